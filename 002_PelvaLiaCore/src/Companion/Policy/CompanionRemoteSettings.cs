@@ -1,0 +1,117 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Text.Json;
+using PelvaLia.Core.Companion.Wire;
+
+namespace PelvaLia.Core.Companion.Policy;
+
+public sealed record CompanionRemoteSettingOption(string Value, string Label);
+
+/// <summary>
+/// One remote setting from the desktop snapshot, matched to the phone's Settings &gt; Remote controls
+/// by <see cref="Key"/>. Only editable when the phone can actually show and set it — unknown kinds
+/// come through as uneditable rather than as a control that fights the desktop.
+/// </summary>
+public sealed record CompanionRemoteSetting(
+    string Key,
+    string Label,
+    string Section,
+    CompanionRemoteSettingKind Kind,
+    string Value,
+    IReadOnlyList<CompanionRemoteSettingOption> Options,
+    double? Min,
+    double? Max,
+    double? Step,
+    string? Unit,
+    int? MaxSelected,
+    string? Applies,
+    bool? Enabled,
+    string? ManagedBy,
+    string? Note)
+{
+    /// <summary>
+    /// Anything outside these six strings maps to Unsupported, including null and other casings
+    /// such as "Bool". IsEditable then reports false.
+    /// </summary>
+    public static CompanionRemoteSettingKind ParseKind(string? raw) => raw switch
+    {
+        "bool" => CompanionRemoteSettingKind.Bool,
+        "choice" => CompanionRemoteSettingKind.Choice,
+        "number" => CompanionRemoteSettingKind.Number,
+        "text" => CompanionRemoteSettingKind.Text,
+        "multiChoice" => CompanionRemoteSettingKind.MultiChoice,
+        "action" => CompanionRemoteSettingKind.Action,
+        _ => CompanionRemoteSettingKind.Unsupported,
+    };
+
+    /// <summary>The one condition for a control to be actionable: the desktop said its value is live,
+    /// accepts a <c>setSetting</c>, and the snapshot claimed a kind the phone knows how to edit.</summary>
+    public bool IsEditable => (Enabled ?? true) && ManagedBy == null && Kind != CompanionRemoteSettingKind.Unsupported;
+}
+
+/// <summary>
+/// The studio's editable settings, grouped the way its Settings window groups them, plus a one-shot
+/// record of why the last <c>setSetting</c> was refused.
+/// </summary>
+public sealed record CompanionRemoteSettings(
+    IReadOnlyList<CompanionRemoteSetting> Settings,
+    string? RejectedKey,
+    string? RejectedReason)
+{
+    /// <summary>The fixed order sections appear in. Sections not named here (a future desktop build)
+    /// still render, after these, in the order they first appear.</summary>
+    public static readonly string[] SectionOrder =
+    [
+        "General", "Camera", "Capture & Audio", "Teleprompter", "SnapPresenter", "Connection", "Phone Screen", "Diagnostics"
+    ];
+
+    public IReadOnlyList<(string Section, IReadOnlyList<CompanionRemoteSetting> Settings)> Sections()
+    {
+        // Listed sections come first, in SectionOrder, and are skipped when no setting uses them.
+        // An empty Settings list yields no sections.
+        var present = SectionOrder.Where(n => Settings.Any(s => s.Section == n)).ToList();
+        foreach (var s in Settings)
+        {
+            // Unlisted sections are appended in order of first appearance. The Contains check
+            // keeps each name once.
+            if (!present.Contains(s.Section)) present.Add(s.Section);
+        }
+        // Within a section, settings keep their snapshot order.
+        return present.Select(n => (n, (IReadOnlyList<CompanionRemoteSetting>)Settings.Where(s => s.Section == n).ToList())).ToList();
+    }
+
+    /// <summary>
+    /// Both rejection fields are cleared together. The copy shares the same Settings list.
+    /// </summary>
+    public CompanionRemoteSettings WithoutRejection() => this with { RejectedKey = null, RejectedReason = null };
+
+    /// <summary>
+    /// The <c>arguments</c> of one <c>setSetting</c>. Values travel as strings whatever the setting's
+    /// own type.
+    /// </summary>
+    public static Dictionary<string, string> SetPayload(string key, string value) => new()
+    {
+        ["key"] = key,
+        ["value"] = value,
+    };
+
+    public static string NumberString(double n) => SwiftFormat.Number(n);
+
+    /// <summary>
+    /// A JSON null throws JsonException. A missing property or a non-string value throws from
+    /// GetProperty or GetString instead.
+    /// </summary>
+    private static string Required(string name, JsonElement value) => value.GetProperty(name).GetString() ?? throw new JsonException(name);
+
+    /// <summary>
+    /// A present but non-string value reads as absent rather than throwing.
+    /// </summary>
+    private static string? Optional(string name, JsonElement value) =>
+        value.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
+
+    /// <summary>
+    /// A non-numeric value, such as the string "5", reads as absent.
+    /// </summary>
+    private static double? NumberOf(string name, JsonElement value) =>
+        value.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.Number ? v.GetDouble() : null;
+}

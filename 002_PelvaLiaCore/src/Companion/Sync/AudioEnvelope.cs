@@ -1,0 +1,1 @@
+namespace PelvaLia.Core.Companion.Sync;

@@ -1,0 +1,8 @@
+namespace PelvaLia.Core.Compositing.Effects;
+
+public enum LightLeakStyle
+{
+    WarmLeak,
+    RainbowLeak,
+    LensFlare,
+}

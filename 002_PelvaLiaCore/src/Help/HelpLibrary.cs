@@ -1,0 +1,5 @@
+namespace PelvaLia.Core.Help;
+
+public static partial class HelpLibrary
+{
+}

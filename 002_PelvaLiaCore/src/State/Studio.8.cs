@@ -1,0 +1,186 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+using PelvaLia.Core.AutoSwitcher;
+using PelvaLia.Core.Companion.Master;
+using PelvaLia.Core.Localization;
+using PelvaLia.Core.Models;
+using PelvaLia.Core.Ptz;
+using PelvaLia.Core.Sports;
+using System.Text.Json;
+
+namespace PelvaLia.Core.State;
+
+/// <summary>Main Studio State, shared and platform-independent.</summary>
+public partial class Studio : ObservableObject, IDisposable
+{
+    /// <summary>Holds the PTZ backend factories the platform host wires (HTTP/serial/NDI/frames).</summary>
+    public sealed class PtzPlatform
+    {
+        public IViscaTransportFactory? Visca { get; init; }
+        public Func<string, int, Ptz.Brands.ICameraHttpClient>? Http { get; init; }
+        public ISerialLinkFactory? Serial { get; init; }
+        public INdiPtzChannelProvider? Ndi { get; init; }
+        public IPtzFrameProvider? Frames { get; init; }
+        public IFrameRegistration? Registration { get; init; }
+        public IVirtualPtz? VirtualPtz { get; init; }
+        public Func<Guid, IUvcControl?>? Uvc { get; init; }
+    }
+
+    /// <summary>Wires the PTZ engine's host-facing gates onto the live <see cref="Studio"/>.</summary>
+    private sealed class StudioPtzModuleGate : IPtzModuleGate
+    {
+        private Studio s;
+        public StudioPtzModuleGate(Studio s) { this.s = s; }
+        /// <summary>
+        /// Only CinematicMotion and Ministry have their own module keys; every other PTZ feature
+        /// module is gated by the "creatorEffects" unlock.
+        /// </summary>
+        public bool IsUnlocked(PtzFeatureModule module) => module switch
+        {
+            PtzFeatureModule.CinematicMotion => s.ModuleUnlocked("cinematicMotion"),
+            PtzFeatureModule.Ministry => s.ModuleUnlocked("ministry"),
+            _ => s.ModuleUnlocked("creatorEffects"),
+        };
+    }
+
+    /// <summary>Live program/recording/broadcast status of the PTZ Limits page.</summary>
+    private sealed class StudioPtzStatus : IPtzStudioStatus
+    {
+        private Studio s;
+        public StudioPtzStatus(Studio s) { this.s = s; }
+        /// <summary>
+        /// A missing recorder or broadcaster reads as not recording or not broadcasting rather than
+        /// throwing.
+        /// </summary>
+        public bool IsRecording => s.Recording?.IsRecording == true;
+        public bool IsBroadcasting => s.Broadcast?.IsBroadcasting == true;
+        public bool IsNdiOutputEnabled => s.IsNdiOutputEnabled;
+        public bool IsVirtualCameraEnabled => s.IsVirtualCameraEnabled;
+        /// <summary>
+        /// True only when the active scene is an auto scene and its own source is the one asked
+        /// about; any other source reads false.
+        /// </summary>
+        public bool IsAutoSceneActive(Guid sourceId)
+            => s.ActiveScene is { IsAutoScene: true } && s.AutoSceneSourceId() == sourceId;
+        public bool IsInProgramOutput(Guid sourceId) => s.OnAirSourceIds().Contains(sourceId);
+        public float? SourceAudioLevel(Guid sourceId)
+        {
+            // Mixer sources are keyed by the content key, matched case-insensitively. With no
+            // audio engine or no matching source the level is null.
+            var source = s.AudioEngine?.Mixer.Sources.FirstOrDefault(m =>
+                m.Key.Equals(Studio.ContentKey(sourceId), StringComparison.OrdinalIgnoreCase));
+            return source?.Level;
+        }
+    }
+
+    /// <summary>Bridges the companion master-mode, Command Deck, pack-action catalog and
+    /// module-gate surfaces onto the live <see cref="Studio"/>.</summary>
+    private sealed partial class CompanionBridge : IMasterModeStudio, IMasterModeActions, ICommandDeckStudio, IPackActionCatalog, ICompanionModuleGate
+    {
+        public void SetAwareness(string kind, bool? enabled)
+        {
+            // Any kind other than "zone" or "gap" is treated as music awareness.
+            var a = kind switch { "zone" => AwarenessKind.Zone, "gap" => AwarenessKind.Gap, _ => AwarenessKind.Music };
+            // With no programmed auto-switcher the current state counts as off, so a toggle
+            // request turns the setting on.
+            var cur = smg.ProgramAutoSwitcherOverlay()?.AutoSwitcherSettings is { } s
+                ? a switch { AwarenessKind.Zone => s.FaceAwareSwitchingEnabled, AwarenessKind.Gap => s.SpeechPauseEnabled, _ => s.ConcertModeEnabled }
+                : false;
+            // A null enabled flips the current state; a value sets it outright.
+            smg.SetAwareness(a, enabled ?? !cur);
+        }
+
+        public void NudgeGroupMix(string group, int delta)
+            => smg.NudgeGroupMix(CameraGroupExtensions.FromLetter(group), delta);
+
+        public void RunPackAction(string actionId, Guid fromDeviceId, Action<string> fail)
+        {
+            // Reports failure when no runner is wired, as well as when the runner declines the
+            // action.
+            if (smg.PackActionRunner?.Invoke(actionId, fromDeviceId) != true) fail("That action is not available yet.");
+        }
+
+        public IReadOnlyList<(Guid Id, string Name)> Cameras() => CameraList();
+
+        public IReadOnlyList<(Guid Id, string Name)> Scenes()
+            => smg.Scenes.Select(sc => (sc.Id, sc.Name)).ToList();
+
+        public IReadOnlyList<(Guid Id, string Name)> Overlays()
+            => smg.Overlays.Select(o => (o.Id, o.Name)).ToList();
+
+        public bool IsModuleUnlocked(string moduleId) => smg.ModuleUnlocked(moduleId);
+        public Guid? LiveSourceId => smg.ProgramSourceId;
+        public string ZoneLabel(Guid sourceId, Guid zoneId) => smg.StageZoneLabel?.Invoke(sourceId, zoneId);
+        /// <summary>The current state of a toggle awareness setting, read off the live
+        /// auto-switcher (<see cref="IMasterModeStudio.Awareness"/>).</summary>
+        public bool? Awareness(string kind) => smg.ProgramAutoSwitcherOverlay()?.AutoSwitcherSettings is { } s
+            ? kind switch { "zone" => s.FaceAwareSwitchingEnabled, "gap" => s.SpeechPauseEnabled, _ => s.ConcertModeEnabled }
+            : (bool?)null;
+
+        /// <summary>The current four-camera group mix A/B/C/D, read off the live
+        /// auto-switcher; null before one is programmed.</summary>
+        public IReadOnlyList<int>? GroupMix()
+        {
+            // Null until an auto-switcher is programmed, so callers can tell "no mix" apart from
+            // an all-zero mix.
+            if (smg.ProgramAutoSwitcherOverlay()?.AutoSwitcherSettings is not { } s) return null;
+            // Order is always A, B, C, D, matching the group letters that SetGroupMix and
+            // NudgeGroupMix accept.
+            IReadOnlyList<int> mix = new[] { s.GroupAPercentage, s.GroupBPercentage, s.GroupCPercentage, s.GroupDPercentage };
+            return mix;
+        }
+        /// <summary>
+        /// The deck always passes an explicit value, so this path sets the setting and never
+        /// toggles it.
+        /// </summary>
+        void ICommandDeckStudio.SetAwareness(string kind, bool enabled) => SetAwareness(kind, enabled);
+        public void SetGroupMix(string group, int percentage)
+            => smg.SetGroupMix(CameraGroupExtensions.FromLetter(group), percentage);
+
+        // IPackActionCatalog (MCP) — the Creator Pack Actions catalog/state, forwarded.
+        public PackActionInfo? Definition(string id) => smg.PackActions?.Definition(id);
+        /// <summary>
+        /// With no pack-action catalog every action reports unavailable.
+        /// </summary>
+        public bool IsAvailable(string id) => smg.PackActions?.IsAvailable(id) ?? false;
+        public string? Label(string id) => smg.PackActions?.Label(id);
+        public bool? State(string id) => smg.PackActions?.State(id);
+
+        bool ICompanionModuleGate.IsUnlocked(string moduleId) => smg.ModuleUnlocked(moduleId);
+    }
+
+    public Studio()
+    {
+        // Every pack action registered here gets the "sports." prefix, e.g. "replay" becomes
+        // "sports.replay".
+        var r = new Creators.PackActionRegistry();
+        // The optional third argument reports on/off state for toggle-style actions; actions
+        // without it have no state.
+        void One(string key, System.Action<string, Action<string>> run, Func<string, bool>? on = null)
+            => r.Register("sports." + key, run, on);
+        One("replay", (a, b) => SportsReplay?.ReplayAsync(ReplayWhich.End));
+        // Does nothing without a replay engine. Otherwise it sets Slow on the pill options taken
+        // from the replay settings, then replays the end of the last action.
+        One("slowmo", (a, b) => { var rp = SportsReplay; if (rp is null) return; var o = rp.Settings().PillOptions; o.Slow = true; rp.ReplayAsync(ReplayWhich.End, o); });
+        One("stop", (a, b) => SportsReplay?.Stop());
+        // Forces a companion broadcast so devices see the new end mark even when the state diff
+        // would not trigger one.
+        One("rally", (a, b) => { SportsReplay?.MarkEnd(GameEventSource.OperatorDesk); _sportsCompanion?.BroadcastIfChanged(force: true); });
+        // With no saved replays the failure callback receives a localized message instead of
+        // playing an empty reel.
+        One("highlights", (a, b) => { var rp = SportsReplay; if (rp is null || rp.SavedReplays is not { Count: > 0 }) { b(L10n.Get("No replays have been saved yet.")); return; }; rp.PlayHighlightReel(); });
+        // Score steps are one point; the dec actions below pass -1 for the same sides.
+        One("score.g1.inc", (a, b) => SportsScoreboard.AdjustScore(PelvaLia.Core.Sports.ScoreSide.First, 1));
+        One("score.g2.inc", (a, b) => SportsScoreboard.AdjustScore(PelvaLia.Core.Sports.ScoreSide.Second, 1));
+        One("score.g1.dec", (a, b) => SportsScoreboard.AdjustScore(PelvaLia.Core.Sports.ScoreSide.First, -1));
+        One("score.g2.dec", (a, b) => SportsScoreboard.AdjustScore(PelvaLia.Core.Sports.ScoreSide.Second, -1));
+        // Flips the current scorebug visibility; the state getter lets the deck show the toggle as
+        // on or off.
+        One("scorebug", (a, b) => SportsScoreboard.SetScorebugFromPane(!SportsScoreboard.IsScorebugVisible), a => SportsScoreboard.IsScorebugVisible);
+        One("clock.toggle", (a, b) => SportsScoreboard.ToggleManualClock(), a => SportsScoreboard.IsManualClockRunning);
+        // Resets the shot clock to the full length configured in the scoreboard settings.
+        One("clock.shot", (a, b) => SportsScoreboard.ResetShotClock(SportsScoreboardSettings.ShotClockFullSeconds));
+        // Assigned only after every action is registered, so nothing sees a partly filled
+        // registry.
+        PackActions = r;
+    }
+}

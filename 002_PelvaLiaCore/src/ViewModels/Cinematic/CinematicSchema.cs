@@ -1,0 +1,38 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+
+namespace PelvaLia.Core.ViewModels.Cinematic;
+
+/// <summary>One control on a card, bound to a single doc key.</summary>
+public sealed record CinematicControl(
+    CinematicControlKind Kind, string Title, string Path, double Min = 0, double Max = 1, double Step = 0.01,
+    double Default = 0, CinematicFormat Format = CinematicFormat.Percent,
+    System.Collections.Generic.IReadOnlyList<CinematicChoice>? Choices = null,
+    System.Collections.Generic.IReadOnlyList<CinematicPreset>? Presets = null, string? Prompt = null, CinematicStore? Store = null,
+    bool BoolDefault = false, object? ChoiceDefault = null)
+{
+    /// <summary>The percent / multiplier / seconds / degrees the number reads as.</summary>
+    public string Text(double v) => Format switch
+    {
+        CinematicFormat.Times => $"{v:0.00}×",
+        CinematicFormat.Seconds => $"{v:0.0} s",
+        CinematicFormat.Degrees => $"{Math.Round(v):0}°",
+        CinematicFormat.HueDegrees => $"{Math.Round(v * 360):0}°",
+        _ => $"{Math.Round(v * 100):0}%"
+    };
+}
+
+/// <summary>One floating card — a float-over, a lens, a film treatment.</summary>
+public sealed record CinematicCard(string Id, CinematicSection Section, string Title, string Subtitle, string Caption, string OnPath, System.Collections.Generic.IReadOnlyList<CinematicControl> Controls, CinematicStore Store = CinematicStore.Look, string ToggleTitle = "On Air", CinematicTrigger Trigger = CinematicTrigger.None, string FireTitle = "Fire", string RunningTitle = "Release", string Glyph = "\uE714")
+{
+    /// <summary>The settings level the card is filed under, derived from its section.</summary>
+    public Settings.ControlLevel Level => Section switch
+    {
+        CinematicSection.Basic => Settings.ControlLevel.Basic,
+        CinematicSection.More or CinematicSection.Advanced => Settings.ControlLevel.More,
+        _ => Settings.ControlLevel.Full
+    };
+}

@@ -1,0 +1,27 @@
+using PelvaLia.App.Shell;
+using PelvaLia.Core.ViewModels.Shell;
+
+namespace PelvaLia.App.Panels.Coach;
+
+/// <summary>
+/// Registers <see cref="TraySurfaceKind.LearnHub"/>'s and
+/// <see cref="TraySurfaceKind.CoachVideoLibrary"/>'s render builders.
+/// </summary>
+internal static class Registration
+{
+    /// <summary>
+    /// Runs when the module loads, so both builders are registered before the shell asks for these
+    /// surfaces.
+    /// </summary>
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void Init()
+    {
+        TrayPanelRegistry.Register(TraySurfaceKind.LearnHub,
+            shell => new LearnHubPane(shell),
+            title: "Learn PelvaLia", wide: true);
+        // The chapter is read from the tray's current surface id at build time.
+        TrayPanelRegistry.Register(TraySurfaceKind.CoachVideoLibrary,
+            shell => new CoachVideoPane(shell, CoachVideoPane.ChapterFromSurfaceId(shell.Tray.Current?.Id)),
+            title: "Coach Video", wide: true);
+    }
+}

@@ -1,0 +1,28 @@
+using PelvaLia.App.Shell;
+using PelvaLia.Core.ViewModels.Shell;
+
+namespace PelvaLia.App.Panels.Media;
+
+internal static class Registration
+{
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void Init()
+    {
+        TrayPanelRegistry.RegisterPanel(PanelType.MediaLibrary,
+            shell => new MediaPane(shell), false);
+
+        ShellSlots.WhenReady(shell =>
+        {
+            // Open the Media panel and stage an Import request for its library.
+            shell.Router.Register("create.media.load", () =>
+            {
+                // Skip re-presenting a panel that is already open.
+                if (shell.Tray.Current?.AsPanel is not PanelType.MediaLibrary)
+                    shell.Tray.Present(TraySurface.Panel(PanelType.MediaLibrary));
+                // Enqueued so the request runs on a later dispatcher turn, after Present; with no
+                // subscriber yet, MediaHub latches it.
+                App.Main?.DispatcherQueue.TryEnqueue(MediaHub.RequestImport);
+            }, null, null);
+        });
+    }
+}

@@ -11,6 +11,7 @@ write() {
     for f in $(printf '%s\n' "${!out[@]}" | sort); do echo "    <Compile Remove=\"$f\" />"; done
     echo '  </ItemGroup>'; echo '</Project>'; } > "$props"
 }
+dotnet restore "$proj" -v:q >/dev/null
 write
 for round in $(seq 1 60); do
   log=$(dotnet build "$proj" --no-restore -clp:NoSummary -v:q 2>&1)

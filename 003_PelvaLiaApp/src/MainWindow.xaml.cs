@@ -1039,7 +1039,7 @@ public sealed partial class MainWindow : Window
                 XamlRoot = Root.XamlRoot,
                 Title = L10n.Get("PelvaLia License"),
                 CloseButtonText = L10n.Get("Close"),
-                Content = new LicenseView(_host.License, onDone: () => dialog?.Hide()),
+                Content = new LicenseView(_host.License, onChanged: () => dialog?.Hide()),
             };
             await dialog.ShowAsync();
         }

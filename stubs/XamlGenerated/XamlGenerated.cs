@@ -24,12 +24,22 @@ namespace PelvaLia.App
         public IXamlType GetXamlType(Type type) => throw XamlStandIn.NotHere();
         public IXamlType GetXamlType(string fullName) => throw XamlStandIn.NotHere();
         public XmlnsDefinition[] GetXmlnsDefinitions() => Array.Empty<XmlnsDefinition>();
+    }
 
+    /// <summary>The generated entry point (the XAML compiler puts it in a class named Program).</summary>
+    public static class Program
+    {
         [STAThread]
         private static void Main(string[] args)
         {
             global::WinRT.ComWrappersSupport.InitializeComWrappers();
-            Application.Start(p => new App());
+            Application.Start(p =>
+            {
+                var context = new global::Microsoft.UI.Dispatching.DispatcherQueueSynchronizationContext(
+                    global::Microsoft.UI.Dispatching.DispatcherQueue.GetForCurrentThread());
+                global::System.Threading.SynchronizationContext.SetSynchronizationContext(context);
+                new App();
+            });
         }
     }
 

@@ -66,8 +66,8 @@ public sealed class WasapiAudioEngine : PelvaLia.Core.Audio.IAudioEngineControl,
         Pipeline = new InputPipeline(Mixer, _timings);
         _captureFactory = new WasapiCaptureFactory(sampleRate);
         Resilience = new AudioResilienceController(_clock, () => _timings);
-        AppSource = Mixer.AddSource("app", SourceKind.App);
-        PadSource = Mixer.AddSource("pads", SourceKind.Pads);
+        AppSource = Mixer.AddSource("app", SourceKind.AppAudio);
+        PadSource = Mixer.AddSource("pads", SourceKind.SoundPads);
         PadDeck = new SoundPadDeck(sampleRate);
         Pads = new SoundPadPlayer(Mixer, PadSource, PadDeck,
             () => SportsAudioSettings.FromJson(_settings.SportsAudio),
@@ -221,7 +221,7 @@ public sealed class WasapiAudioEngine : PelvaLia.Core.Audio.IAudioEngineControl,
                 tried.Add(candidate);
                 var decision = AudioHealth.EvaluateDeviceFailover(
                     candidate, before, _settings.AudioFallbackDeviceName, devices.Select(d => d.Name).ToList(), tried);
-                if (decision.Kind == AudioHealth.FailoverKind.Silence)
+                if (decision.Kind == AudioHealth.FailoverKind.GiveUp)
                 {
                     CloseCapture();
                     Resilience.ApplyFallbackOrSilence(name);
@@ -246,12 +246,12 @@ public sealed class WasapiAudioEngine : PelvaLia.Core.Audio.IAudioEngineControl,
             NamedInputSet? named = _settings.NamedInputsByDevice.TryGetValue(info.Name, out var namedEl)
                 ? NamedInputSet.FromJson(namedEl) : null;
             var echo = AudioHealth.ResolveEchoCancellation(info.Name, _settings.EchoCancellationByDevice, info.IsInternalMic);
-            Pipeline.Configure(info.Channels, routing, named);
+            Pipeline.Configure(info.Channels, routing, named, 4096);
             var outId = _devices.FindOutputIdByName(_settings.SelectedOutputDeviceName);
             // Echo cancellation needs both the per-device choice and the global switch. The
             // selected output, or null, is passed as its reference.
             var options = new CaptureOptions(Mixer.SampleRate, info.Channels,
-                Echo: echo && _settings.EchoCancellationEnabled
+                EchoCancellation: echo && _settings.EchoCancellationEnabled
                     ? new EchoCancellationOptions(true, outId,
                         AudioHealth.EchoStrength(_settings.EchoCancellationAuto,
                             _settings.EchoCancellationStrength, _settings.MasterVolume))
@@ -342,7 +342,7 @@ public sealed class WasapiAudioEngine : PelvaLia.Core.Audio.IAudioEngineControl,
         EngineStartError = message;
         // The decision below knows whether the device is gone, because it looks it up.
         var present = SelectedName != null && _devices.InputDevices().Any(d => d.Name == SelectedName);
-        Resilience.OnSelectedDevicePropertyChanged(present, interfaceContender: true);
+        Resilience.OnSelectedDevicePropertyChanged(present, alive: true);
     }
 
     private void OnTick()
@@ -362,30 +362,30 @@ public sealed class WasapiAudioEngine : PelvaLia.Core.Audio.IAudioEngineControl,
         foreach (var a in actions)
             switch (a.Kind)
             {
-                case PelvaLia.Core.Audio.AudioActionKind.SelectInput:
+                case PelvaLia.Core.Audio.AudioActionKind.SelectDevice:
                     if (a.Device != null) SelectInputDevice(a.Device, a.Persist);
                     break;
-                case PelvaLia.Core.Audio.AudioActionKind.RestartEngine:
-                case PelvaLia.Core.Audio.AudioActionKind.ProbeEngine:
-                case PelvaLia.Core.Audio.AudioActionKind.MonitorRecovery:
+                case PelvaLia.Core.Audio.AudioActionKind.Restart:
+                case PelvaLia.Core.Audio.AudioActionKind.SoftResume:
+                case PelvaLia.Core.Audio.AudioActionKind.CoalescedRebuild:
                     // Restarts reuse the open device, otherwise the silenced one. With neither,
                     // nothing is opened.
                     if (SelectedName != null || Resilience.State.SilencedDeviceName != null)
                         SelectInputDevice(SelectedName ?? Resilience.State.SilencedDeviceName!, persist: false);
                     break;
-                case PelvaLia.Core.Audio.AudioActionKind.StopCapture:
-                case PelvaLia.Core.Audio.AudioActionKind.StopEngine:
+                case PelvaLia.Core.Audio.AudioActionKind.SoftStop:
+                case PelvaLia.Core.Audio.AudioActionKind.ApplySilence:
                     CloseCapture();
                     break;
-                case PelvaLia.Core.Audio.AudioActionKind.CameraBackupChanged:
+                case PelvaLia.Core.Audio.AudioActionKind.EngageCameraBackup:
                     CameraBackupChanged?.Invoke(a.Camera, true);
                     RefreshInputChain();
                     break;
-                case PelvaLia.Core.Audio.AudioActionKind.CameraBackupReleased:
+                case PelvaLia.Core.Audio.AudioActionKind.ReleaseCameraBackup:
                     CameraBackupChanged?.Invoke(null, false);
                     RefreshInputChain();
                     break;
-                case PelvaLia.Core.Audio.AudioActionKind.InterfaceDegraded:
+                case PelvaLia.Core.Audio.AudioActionKind.FlagInstability:
                     EngineStartError = "Audio interface unstable — check the cable or USB port";
                     break;
             }

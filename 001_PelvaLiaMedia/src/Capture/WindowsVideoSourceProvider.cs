@@ -194,7 +194,7 @@ public sealed class WindowsVideoSourceProvider : IVideoSourceProvider, IDisposab
 
         // This fires after every pass, including the timer-driven ones, whether or not the list
         // changed.
-        SourcesChanged?.Invoke(VideoSourceChange.Ndi);
+        SourcesChanged?.Invoke(VideoSourceChange.NdiSources);
     }
 
     /// <summary>The per-source receiver, started on demand.</summary>
@@ -424,7 +424,7 @@ public sealed class WindowsVideoSourceProvider : IVideoSourceProvider, IDisposab
 
             // Old network rows are dropped and rebuilt from the new configuration, while
             // enumerated local cameras stay as they were.
-            _local = WithNetworkCameras(_local.Where(c => c.Type != LocalCameraType.Network));
+            _local = WithNetworkCameras(_local.Where(c => c.Type != LocalCameraType.NetworkCamera));
         }
 
         // Handlers and Dispose run after the lock is released, because they may re-enter the
@@ -444,7 +444,7 @@ public sealed class WindowsVideoSourceProvider : IVideoSourceProvider, IDisposab
     private List<DiscoveredLocalCamera> WithNetworkCameras(IEnumerable<DiscoveredLocalCamera> local) =>
         local.Concat(_networkCameras.Select(e =>
                 new DiscoveredLocalCamera(e.Camera.SourceId, e.Camera.Name, e.Camera.DeviceId,
-                    LocalCameraType.Network, true)))
+                    LocalCameraType.NetworkCamera, true)))
             .ToList();
 
     /// <summary>A network capture session by id, built from its stored configuration.</summary>

@@ -601,14 +601,14 @@ public sealed partial class EffectsGpu : IDisposable
                     }
                     break;
                 }
-                case CreatorBackgroundMode.Flat:
+                case CreatorBackgroundMode.ColorPop:
                 {
                     var flat = Get("room0", w, h);
                     Pass("PSGrade", F(C(spec.ColorPopSaturation), 1f, 0f, 0f, 0f, 0f, 0f, 0f, 1f, 1f, 1f), flat, r.Cur);
                     room = flat.Srv;
                     break;
                 }
-                case CreatorBackgroundMode.Solid:
+                case CreatorBackgroundMode.Color:
                 {
                     var solid = Get("room0", w, h);
                     var col = EffectColor.Parse(spec.BackgroundColorHex);
@@ -626,7 +626,7 @@ public sealed partial class EffectsGpu : IDisposable
                     room = grad.Srv;
                     break;
                 }
-                case CreatorBackgroundMode.StillImage:
+                case CreatorBackgroundMode.Image:
                     if (!string.IsNullOrEmpty(spec.BackgroundImagePath)
                         && pictures?.Invoke(spec.BackgroundImagePath) is { } bg)
                     {
@@ -654,34 +654,34 @@ public sealed partial class EffectsGpu : IDisposable
                 return dst.Srv;
             }
 
-            if (spec.IsOn(CreatorLook.Spin))
+            if (spec.IsOn(CreatorLook.ColorSpinRoom))
             {
                 var col = EffectColor.Parse(spec.SpinColorAHex);
                 var to = EffectColor.Parse(spec.SpinColorBHex);
                 var grad = Get("spin", w, h);
                 Pass("PSGradient", F(C(col.X), C(col.Y), C(col.Z), 0, C(to.X), C(to.Y), C(to.Z), 0, C(CreatorParams.SpinAngle(c.Phase)), 0), grad, room);
-                room = Mini("PSMix", F(C(spec.Amount(CreatorLook.Spin))), grad.Srv);
+                room = Mini("PSMix", F(C(spec.Amount(CreatorLook.ColorSpinRoom))), grad.Srv);
             }
-            if (spec.IsOn(CreatorLook.Kaleidoscope))
+            if (spec.IsOn(CreatorLook.KaleidoscopeRoom))
             {
                 var kal = Get("kal", w, h);
                 Pass("PSKaleidoscope", F(0.5f, 0.5f, 6f, C(CreatorParams.SpinAngle(c.Phase))), kal, room);
-                room = Mini("PSMix", F(C(spec.Amount(CreatorLook.Kaleidoscope))), kal.Srv);
+                room = Mini("PSMix", F(C(spec.Amount(CreatorLook.KaleidoscopeRoom))), kal.Srv);
             }
-            if (spec.IsOn(CreatorLook.Pixelate))
-                room = Mini("PSPixellate", F(C(CreatorParams.PixelateScale(spec.Amount(CreatorLook.Pixelate), w))));
-            if (spec.IsOn(CreatorLook.Duotone))
+            if (spec.IsOn(CreatorLook.PixelateRoom))
+                room = Mini("PSPixellate", F(C(CreatorParams.PixelateScale(spec.Amount(CreatorLook.PixelateRoom), w))));
+            if (spec.IsOn(CreatorLook.DuotoneRoom))
             {
                 var duo = Get("duo", w, h);
                 Pass("PSFalseColor", Rgb(EffectColor.Parse(spec.DuotoneShadowHex))
                     .Concat(Rgb(EffectColor.Parse(spec.DuotoneHighlightHex))).ToArray(), duo, room);
-                room = Mini("PSMix", F(C(spec.Amount(CreatorLook.Duotone))), duo.Srv);
+                room = Mini("PSMix", F(C(spec.Amount(CreatorLook.DuotoneRoom))), duo.Srv);
             }
-            if (spec.IsOn(CreatorLook.DimBackground))
-                room = Mini("PSExposure", F(C(CreatorParams.DimExposure(spec.Amount(CreatorLook.DimBackground)))));
-            if (spec.IsOn(CreatorLook.Spotlight))
+            if (spec.IsOn(CreatorLook.BackgroundDim))
+                room = Mini("PSExposure", F(C(CreatorParams.DimExposure(spec.Amount(CreatorLook.BackgroundDim)))));
+            if (spec.IsOn(CreatorLook.SpotlightRoom))
             {
-                double a = spec.Amount(CreatorLook.Spotlight);
+                double a = spec.Amount(CreatorLook.SpotlightRoom);
                 // The matte is cut to an eighth before blurring, never below 8 pixels; 1920x1080
                 // gives 240x135.
                 var m = Down(matte!, w, h, 0.125, "spotDown");
@@ -690,9 +690,9 @@ public sealed partial class EffectsGpu : IDisposable
                 Pass("PSGain", F(C(2.4)), gained, soft.Srv);
                 room = Mini("PSMaskedExposure", F(C(CreatorParams.SpotlightExposure(a))), gained.Srv);
             }
-            if (spec.IsOn(CreatorLook.Glow))
+            if (spec.IsOn(CreatorLook.SubjectGlow))
             {
-                double a = spec.Amount(CreatorLook.Glow);
+                double a = spec.Amount(CreatorLook.SubjectGlow);
                 var g = Blur(matte!, w, h, CreatorParams.GlowSigma(a, h), "glow");
                 var col = EffectColor.Parse(spec.GlowColorHex);
                 room = Mini("PSGlow", F(C(col.X), C(col.Y), C(col.Z), C(CreatorParams.GlowDissolve(a))), g.Srv);
@@ -710,9 +710,9 @@ public sealed partial class EffectsGpu : IDisposable
             Draw("PSMaskBlend", F(), null, null, dst.Rtv, w, h, rb, room, matte);
             r.Cur = dst.Srv;
 
-            if (spec.IsOn(CreatorLook.NeonEdge) && matte is not null)
+            if (spec.IsOn(CreatorLook.NeonOutline) && matte is not null)
             {
-                double maj = CreatorParams.NeonDilate(spec.Amount(CreatorLook.NeonEdge), h);
+                double maj = CreatorParams.NeonDilate(spec.Amount(CreatorLook.NeonOutline), h);
                 // The ring is the dilated matte minus the matte, a band just outside the subject.
                 // Every edge look reuses "dil" and "ringDiff".
                 var outside = RingOf(matte, w, h, maj);
@@ -721,9 +721,9 @@ public sealed partial class EffectsGpu : IDisposable
                 // Rewrites r.Cur while softRing comes from a scratch — no aliasing.
                 Step(r, "PSOutlineColor", F(C(col.X), C(col.Y), C(col.Z), 0, 0, 2), softRing.Srv);
             }
-            if (spec.IsOn(CreatorLook.RainbowEdge) && matte is not null)
+            if (spec.IsOn(CreatorLook.RainbowOutline) && matte is not null)
             {
-                var outside = RingOf(matte, w, h, CreatorParams.RainbowBand(spec.Amount(CreatorLook.RainbowEdge), h));
+                var outside = RingOf(matte, w, h, CreatorParams.RainbowBand(spec.Amount(CreatorLook.RainbowOutline), h));
                 Step(r, "PSOutlineColor", F(1f, 1f, 1f, 1f, C(c.Phase), 2), outside.Srv);
             }
             if (spec.IsOn(CreatorLook.GlitchEdge) && matte is not null)
@@ -761,13 +761,13 @@ public sealed partial class EffectsGpu : IDisposable
             var nw = ColorEffectsMath.KelvinWhite(6500);
             Step(r, "PSGrade", F(1f, 1f, 0f, 0f,   1f, 1f, 1f, 0f,   C(u.X / nw.X), C(u.Y / nw.Y), C(u.Z / nw.Z)));
         }
-        if (spec.IsOn(CreatorLook.DreamyBloom))
+        if (spec.IsOn(CreatorLook.DreamyGlow))
         {
             var bloom = Blur(r.Cur, w, h, CreatorParams.DreamyBloomRadius(h), "dream");
-            Step(r, "PSScreenMix", F(C(spec.Amount(CreatorLook.DreamyBloom))), bloom.Srv);
+            Step(r, "PSScreenMix", F(C(spec.Amount(CreatorLook.DreamyGlow))), bloom.Srv);
         }
-        if (spec.IsOn(CreatorLook.ComicBook))
-            Step(r, "PSComic", F(C(spec.Amount(CreatorLook.ComicBook))));
+        if (spec.IsOn(CreatorLook.Comic))
+            Step(r, "PSComic", F(C(spec.Amount(CreatorLook.Comic))));
         if (spec.IsOn(CreatorLook.VintageFilm))
         {
             double a = spec.Amount(CreatorLook.VintageFilm);
@@ -800,9 +800,9 @@ public sealed partial class EffectsGpu : IDisposable
         }
         if (spec.IsOn(CreatorLook.Halftone))
             Step(r, "PSHalftone", F(C(CreatorParams.HalftoneWidth(h)), C(0.7)));
-        if (spec.IsOn(CreatorLook.Retrowave))
+        if (spec.IsOn(CreatorLook.RetroTV))
         {
-            double a = spec.Amount(CreatorLook.Retrowave);
+            double a = spec.Amount(CreatorLook.RetroTV);
             Step(r, "PSChromaSplit", F(C(CreatorParams.RetroSplit(a, w))));
             Step(r, "PSGrade", F(C(CreatorParams.RetroSaturation(a)), C(CreatorParams.RetroContrast(a)), 0, 0,   1, 1, 1,   0,   1, 1, 1));
             Step(r, "PSStripes", F(C(CreatorParams.RetroScanWidth(h)), C(CreatorParams.RetroScanAlpha(a)), C(CreatorParams.RetroBarTop(c.Phase)), C(0.12), C(CreatorParams.RetroBarAlpha(a))));

@@ -92,7 +92,7 @@ public sealed class ProgramCompositor : IDisposable
     /// <summary>Registers a sink for one output target; its role decides whether it receives
     /// the raw composite or a decorated copy.</summary>
     public void AddSink(IProgramFrameSink sink, ProgramTarget target = ProgramTarget.Landscape,
-        SinkRole role = SinkRole.Raw)
+        SinkRole role = SinkRole.Program)
     {
         lock (_sinks) _sinks.Add(new SinkEntry { Sink = sink, Target = target, Role = role });
     }

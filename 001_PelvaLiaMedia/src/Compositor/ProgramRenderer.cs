@@ -240,7 +240,7 @@ public sealed class ProgramRenderer : IDisposable
         // A replacement is used only when green screen is on, not set to transparent, and its key
         // resolves to an image.
         var replacement = fx is { GreenScreenEnabled: true, GreenScreenTransparent: false, GreenScreenReplacementKey: { } rk }
-            && _resolver.TryResolve(LayerKind.Image, rk, out repl);
+            && _resolver.TryResolve(LayerKind.Overlay, rk, out repl);
         var p = LayerConstants.Pack(list, layer with { Effects = fx }, src.Width, src.Height, replacement, bounds.Value);
         ID3D11ShaderResourceView? backdrop = null, plateSrv = null;
         ID3D11ShaderResourceView sourceSrv = src.View;
@@ -258,7 +258,7 @@ public sealed class ProgramRenderer : IDisposable
         }
 
         bool hasPrivacy = layer.PrivacyRects.Count > 0;
-        bool hasPlate = layer.Fit != FitMode.Fill && layer.Letterbox == LetterboxStyle.BlurBackdrop;
+        bool hasPlate = layer.Fit != FitMode.Fill && layer.Letterbox == LetterboxStyle.Blurred;
         if (hasPrivacy || hasPlate)
         {
             // With both privacy rects and a blur plate, the privacy radius wins and one blurred
@@ -282,7 +282,7 @@ public sealed class ProgramRenderer : IDisposable
         }
 
         // Backdrop snapshot for blend modes BEFORE this layer is written back.
-        if (layer.Blend != BlendMode.Normal)
+        if (layer.Blend != LayerBlendMode.Normal)
         {
             var bk = GetScratch("backdrop", target.W, target.H);
             // A texture cannot be read and written in the same pass, so the shader reads
@@ -301,7 +301,7 @@ public sealed class ProgramRenderer : IDisposable
         _ctx.PSSetConstantBuffer(0, _layerCb);
         // Non-normal modes already mix with the backdrop inside the shader, so the output replaces
         // the pixel instead of being alpha-blended again.
-        _ctx.OMSetBlendState(layer.Blend != BlendMode.Normal ? _blendOpaque : _blendPremultiplied);
+        _ctx.OMSetBlendState(layer.Blend != LayerBlendMode.Normal ? _blendOpaque : _blendPremultiplied);
         // Slot order is source, backdrop, chroma cube, blurred plate, replacement. It must match
         // the layer shader, and unused slots are bound as null.
         _ctx.PSSetShaderResources(0, new[] { sourceSrv, backdrop, fx is { GreenScreenEnabled: true } ? GetCube(fx) : null, plateSrv, replacementSrv });

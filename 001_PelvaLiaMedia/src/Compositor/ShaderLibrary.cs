@@ -22,7 +22,7 @@ public static class ShaderLibrary
     /// Fragments are joined with newlines in the listed order, so a fragment can use anything
     /// defined before it. That is why Common is always listed first.
     /// </summary>
-    public static string Source(string[] files)
+    public static string Source(params string[] files)
         => string.Join("\n", files.Select(Resource));
 
     public static byte[] Compile(string source, string sourceName, string entry,

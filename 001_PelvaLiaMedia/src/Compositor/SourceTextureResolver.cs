@@ -36,7 +36,7 @@ public sealed class SourceTextureResolver : ICompositorTextureResolver, IDisposa
     {
         texture = default;
         // Only camera layers whose key parses as a Guid are resolved; any other key returns false.
-        if (kind != LayerKind.Camera || !Guid.TryParse(key, out var id)) return false;
+        if (kind != LayerKind.Source || !Guid.TryParse(key, out var id)) return false;
         if (_device() is not { } device) return false;
         if (_frameOf(id) is not { } frame) return false;
 

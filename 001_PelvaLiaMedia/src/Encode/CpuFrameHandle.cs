@@ -14,6 +14,20 @@ public sealed partial class CpuFrameHandle : IMediaFrame, IVideoFrameHandle
         _frame = frame;
     }
 
+    public int Width => _frame.Width;
+    public int Height => _frame.Height;
+
+    /// <summary>Copies the pixels, tightly packed, into a pooled buffer the encoder owns.</summary>
+    public IRetainedFrame Retain()
+    {
+        int row = _frame.Width * 4;
+        var buffer = FramePool.Rent(row * _frame.Height);
+        var src = _frame.Data.Span;
+        for (int y = 0; y < _frame.Height; y++)
+            src.Slice(y * _frame.Stride, row).CopyTo(buffer.AsSpan(y * row, row));
+        return new Copy(buffer, _frame.Width, _frame.Height);
+    }
+
     // A pooled copy of the pixels; disposing returns the buffer to the pool exactly once.
     private sealed class Copy : IRetainedFrame, IDisposable
     {

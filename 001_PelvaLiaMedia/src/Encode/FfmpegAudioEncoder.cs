@@ -22,6 +22,51 @@ public sealed unsafe class FfmpegAudioEncoder : IDisposable
     private bool _ptsSet;
     private int _frameSize;
 
+    /// <summary>Opens the format's encoder with a resampler from interleaved float at the same rate.</summary>
+    public FfmpegAudioEncoder(AudioEncoderParams p)
+    {
+        _p = p;
+        if (!FfmpegRuntime.EnsureLoaded())
+            throw new FfmpegException("FFmpeg libraries are not available: " + FfmpegRuntime.Error);
+        var codec = ffmpeg.avcodec_find_encoder_by_name(CodecName(p.Format));
+        if (codec == null) throw new FfmpegException("Audio encoder not present: " + CodecName(p.Format));
+        try
+        {
+            _ctx = ffmpeg.avcodec_alloc_context3(codec);
+            // The codec's first supported sample format, or planar float when it lists none.
+            _ctx->sample_fmt = codec->sample_fmts != null ? codec->sample_fmts[0] : AVSampleFormat.AV_SAMPLE_FMT_FLTP;
+            _ctx->sample_rate = p.SampleRate;
+            ffmpeg.av_channel_layout_default(&_ctx->ch_layout, p.Channels);
+            _ctx->bit_rate = p.BitRate;
+            _ctx->time_base = new AVRational { num = 1, den = p.SampleRate };
+            if (p.GlobalHeader) _ctx->flags |= ffmpeg.AV_CODEC_FLAG_GLOBAL_HEADER;
+            FfmpegRuntime.Check(ffmpeg.avcodec_open2(_ctx, codec, null), "open audio encoder");
+            // PCM codecs take any frame size; they get 1024-sample frames like AAC.
+            _frameSize = _ctx->frame_size > 0 ? _ctx->frame_size : 1024;
+
+            _frame = ffmpeg.av_frame_alloc();
+            _frame->format = (int)_ctx->sample_fmt;
+            _frame->sample_rate = p.SampleRate;
+            _frame->nb_samples = _frameSize;
+            FfmpegRuntime.Check(ffmpeg.av_channel_layout_copy(&_frame->ch_layout, &_ctx->ch_layout), "audio layout");
+            FfmpegRuntime.Check(ffmpeg.av_frame_get_buffer(_frame, 0), "audio frame buffer");
+            _pkt = ffmpeg.av_packet_alloc();
+
+            AVChannelLayout input;
+            ffmpeg.av_channel_layout_default(&input, p.Channels);
+            SwrContext* swr = null;
+            FfmpegRuntime.Check(ffmpeg.swr_alloc_set_opts2(&swr, &_ctx->ch_layout, _ctx->sample_fmt, p.SampleRate,
+                &input, AVSampleFormat.AV_SAMPLE_FMT_FLT, p.SampleRate, 0, null), "audio resampler");
+            _swr = swr;
+            FfmpegRuntime.Check(ffmpeg.swr_init(_swr), "audio resampler init");
+        }
+        catch
+        {
+            Dispose();
+            throw;
+        }
+    }
+
     public AudioEncoderParams Params => _p;
     public AVCodecContext* Context => _ctx;
     public int FrameSize => _frameSize;

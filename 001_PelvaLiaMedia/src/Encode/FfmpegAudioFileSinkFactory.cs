@@ -30,7 +30,7 @@ public sealed class FfmpegAudioFileSinkFactory : IAudioFileSinkFactory
             var fmt = Parse(format);
             // The bitrate goes in as bits per second, e.g. 192 kbps becomes 192000.
             var spec = new WriterSpec(
-                WriterRole.AudioFile, path,
+                WriterRole.SeparateAudio, path,
                 RecordingCodec.H264, RecordingContainer.Mp4,
                 0, 0, 30, null, false,
                 new AudioFileSpec(fmt, bitrateKbps * 1000, sampleRate, channels),

@@ -31,7 +31,7 @@ public sealed unsafe class FfmpegVideoEncoder : IDisposable
     public static IReadOnlyList<string> Candidates(VideoCodec codec) => codec switch
     {
         VideoCodec.H264   => new[] { "h264_nvenc", "h264_qsv", "h264_amf", "h264_mf", "libx264" },
-        VideoCodec.HEVC   => new[] { "hevc_nvenc", "hevc_qsv", "hevc_amf", "hevc_mf", "libx265" },
+        VideoCodec.Hevc   => new[] { "hevc_nvenc", "hevc_qsv", "hevc_amf", "hevc_mf", "libx265" },
         _                 => new[] { "prores_ks" }
     };
 
@@ -77,18 +77,12 @@ public sealed unsafe class FfmpegVideoEncoder : IDisposable
                 false, false, 3, 90_000, false));
             // Only FfmpegException is caught, and Open wraps every exhausted search in one, so a
             // missing encoder yields null.
-            var hw = enc.CodecName.Contains("nvenc") || enc.CodecName.Contains("qsv")
-                     || enc.CodecName.Contains("amf") || enc.CodecName.Contains("_mf")
-                     || enc.CodecName.StartsWith("libx");
             return new EncoderCapability(
                 codec, width, height,
-                CanEncodeRealtime: true,
-                CanUseHardware: codec != VideoCodec.ProRes && hw,
-                CanUseHdr: enc.CodecName.Contains("hevc") || enc.CodecName.Contains("265"),
-                CanUseCustomBitrate: true,
-                CanAuditPackets: true,
-                RateControlCanChange: true,
-                IsHardware: enc.IsHardware);
+                Available: true,
+                SupportsConstantQuality: true,
+                Supports10Bit: enc.CodecName.Contains("hevc") || enc.CodecName.Contains("265"),
+                SupportsDynamicBitrate: true);
         }
         catch (FfmpegException) { return null; }
     }

@@ -347,11 +347,11 @@ public sealed class DrawListRenderer : IDisposable
         switch (item.Fit)
         {
             case ImageFit.Contain:
-                var (cw, ch) = LayerGeometry.FitSize(src.Width, src.Height, dest.Width, dest.Height, bothAxes: false);
+                var (cw, ch) = LayerGeometry.FitSize(src.Width, src.Height, dest.Width, dest.Height, fill: false);
                 dest = new RectD(dest.X + (dest.Width - cw) / 2, dest.Y + (dest.Height - ch) / 2, cw, ch);
                 break;
             case ImageFit.Cover:
-                var (covW, covH) = LayerGeometry.FitSize(src.Width, src.Height, dest.Width, dest.Height, bothAxes: true);
+                var (covW, covH) = LayerGeometry.FitSize(src.Width, src.Height, dest.Width, dest.Height, fill: true);
                 // Keeps the dest/cov share of each source side, centred. If a 200×100 source
                 // covers a 100×100 box at 200×100, only its middle 100×100 is used.
                 double sw = src.Width * dest.Width / covW, sh = src.Height * dest.Height / covH;

@@ -8,18 +8,6 @@ using PelvaLia.Media.Compositor;
 
 namespace PelvaLia.Media.Graphics;
 
-/// <summary>
-/// Live media behind the overlay renderer's "ndi:" keys.
-/// TryResolve must keep the texture's backing storage alive exactly as long as the returned view
-/// is retained — the compositor holds it for the frame only.
-/// </summary>
-public interface ILiveTextureSource
-{
-    bool Handles(string key);
-    bool TryResolve(ID3D11Device device, string key, out SourceTexture texture);
-    void Retain(IReadOnlySet<string> activeKeys);
-}
-
 /// <summary>Media-side answer to the compositor's overlay sources: background textures keyed as
 /// the renderer names them ("ov:&lt;id&gt;|&lt;w&gt;x&lt;h&gt;", "img:&lt;path…&gt;", "black"), rasterized +
 /// cached by slot/variant.</summary>

@@ -105,14 +105,14 @@ public sealed partial class WindowGraphicsCapture : IVideoSource, IDisposable
     /// <summary>
     /// The status stays Failed until the first frame is published.
     /// </summary>
-    private SourceStatus _status = SourceStatus.Failed;
+    private SourceStatus _status = SourceStatus.Disconnected;
 
     public WindowGraphicsCapture(CaptureWindow window, double minIntervalSeconds = 1.0 / 30.0)
     { _window = window; _minInterval = minIntervalSeconds; }
 
     public Guid Id => _window.Id;
     public string Name => _window.Title;
-    public SourceKind Kind => SourceKind.Window;
+    public SourceKind Kind => SourceKind.Screen;
     public bool IsRunning { get; private set; }
     public bool HasEverReceivedFrame { get; private set; }
     public double CurrentFps => 0.0;
@@ -145,14 +145,14 @@ public sealed partial class WindowGraphicsCapture : IVideoSource, IDisposable
             _session = _pool.CreateCaptureSession(_item);
             _session.IsCursorCaptureEnabled = false;
             // When the window closes, capture stops and the source reports Failed.
-            _item.Closed += (_, _) => { Stop(); SetStatus(SourceStatus.Failed); };
+            _item.Closed += (_, _) => { Stop(); SetStatus(SourceStatus.Disconnected); };
             _session.StartCapture();
             // IsRunning is set only after StartCapture succeeds. Any listed failure before that
             // tears down what was built.
             IsRunning = true;
         }
         catch (Exception ex) when (ex is COMException or InvalidOperationException or UnauthorizedAccessException)
-        { Stop(); SetStatus(SourceStatus.Failed); }
+        { Stop(); SetStatus(SourceStatus.Disconnected); }
     }
 
     public void Stop()
@@ -205,7 +205,7 @@ public sealed partial class WindowGraphicsCapture : IVideoSource, IDisposable
             var src = new ReadOnlySpan<byte>((void*)map.DataPointer, (int)map.RowPitch * ch);
             // WGC frames are premultiplied in practice
             PixelConvert.BgraFromBgrx(src, (int)map.RowPitch, cw, ch, buf.AsSpan(0, cw * ch * 4),
-                premultiplied: true, forceOpaqueAlpha: false);
+                forceOpaque: false);
             double now = HostClock.Now;
             // Sequences start at 1 and always increase. OverlayFeedHost uploads only when the
             // sequence changes.
@@ -217,7 +217,7 @@ public sealed partial class WindowGraphicsCapture : IVideoSource, IDisposable
             // readers may still hold it from LatestFrame.
             _graveyard.Bury(prev);
             FrameArrived?.Invoke(frame);
-            SetStatus(SourceStatus.OK);
+            SetStatus(SourceStatus.Active);
         }
         finally { ctx.Unmap(_staging, 0); }
     }

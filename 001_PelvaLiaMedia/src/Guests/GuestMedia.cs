@@ -104,14 +104,14 @@ public sealed class GuestVideoFrame(byte[] bgra, int width, int height, double c
     /// The stride assumes rows are tightly packed at 4 bytes per pixel.
     /// </summary>
     public BgraFrame? ReadCpuCopy() =>
-        new(bgra, Width, Height, Width * 4, PixelOrder.BGRA);
+        new(bgra, Width, Height, Width * 4, PixelOrder.Bgra);
 
     public void Dispose() { }
 }
 
 /// <summary>
 /// Guest audio routing: playback → one <see cref="SourceIngest"/> per voice inside the
-/// <see cref="AudioMixer"/>, registered as <see cref="SourceKind.User"/> on the room bus.
+/// <see cref="AudioMixer"/>, registered as <see cref="PelvaLia.Core.Audio.SourceKind.GuestVoice"/> on the guest bus.
 /// The dictionary below is guarded by _gate; <see cref="Write"/> is called from the
 /// playback threads.
 /// </summary>
@@ -131,12 +131,12 @@ public sealed class GuestVoices : IGuestVoices
         SourceIngest ingest;
         lock (_gate)
         {
-            // A mixer source is created lazily on a participant's first audio, on the Room bus at
-            // gain 0.25. It is removed only through Release.
+            // A mixer source is created lazily on a participant's first audio, on the Guest bus with
+            // a 0.25 s ring. It is removed only through Release.
             if (!_voices.TryGetValue(sourceId, out var found))
             {
                 _voices[sourceId] = found = new SourceIngest(
-                    _mixer.AddSource(Key(sourceId), SourceKind.User, MixerBus.Room, 0.25),
+                    _mixer.AddSource(Key(sourceId), PelvaLia.Core.Audio.SourceKind.GuestVoice, MixerBus.Guest, 0.25),
                     _mixer.SampleRate);
             }
 

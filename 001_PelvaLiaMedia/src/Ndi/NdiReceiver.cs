@@ -46,7 +46,7 @@ public sealed class NdiReceiver : IVideoSource, IDisposable
 
     public Guid Id { get; }
     public string Name { get; }
-    public SourceKind Kind => SourceKind.NdiSource;
+    public SourceKind Kind => SourceKind.Ndi;
 
     /// <summary>PTZ control channel (actual for KIND_PTZ sources only).</summary>
     public INdiPtzChannel Ptz { get; }
@@ -141,7 +141,7 @@ public sealed class NdiReceiver : IVideoSource, IDisposable
     volatile bool _stop;
     bool _lowBandwidth;
     string _url;
-    SourceStatus _status = SourceStatus.Offline;
+    SourceStatus _status = SourceStatus.Disconnected;
     IVideoFrame? _lastPaced;
     double? _lastFrameTime;
     double _receiverStart;
@@ -158,7 +158,7 @@ public sealed class NdiReceiver : IVideoSource, IDisposable
         if (!NdiRuntime.Acquire())
         {
             _log.Warn(Category, $"'{Name}' NDI runtime unavailable; receiver not started");
-            SetStatus(SourceStatus.Offline);
+            SetStatus(SourceStatus.Disconnected);
             return;
         }
         StartReceiving();
@@ -222,7 +222,7 @@ public sealed class NdiReceiver : IVideoSource, IDisposable
             {
                 SourceToConnectTo = new NdiNative.Source { PNdiName = (byte*)nameUtf8, PUrlAddress = (byte*)urlUtf8 },
                 ColorFormat = 0,
-                Bandwidth = _lowBandwidth ? NdiNative.Bandwidth.Lowest : NdiNative.Bandwidth.Highest,
+                Bandwidth = _lowBandwidth ? NdiNative.BandwidthLowest : NdiNative.BandwidthHighest,
                 AllowVideoFields = 0,
                 PNdiRecvName = (byte*)recvUtf8
             };
@@ -299,13 +299,13 @@ public sealed class NdiReceiver : IVideoSource, IDisposable
             var type = NdiNative.NDIlib_recv_capture_v2(recv, &v, &a, null, timeoutMs);
             switch (type)
             {
-                case NdiNative.FrameType.Video:
+                case NdiNative.FrameVideo:
                     // The native frame is returned to the SDK even if handling throws.
                     try { HandleVideo(in v); }
                     finally { NdiNative.NDIlib_recv_free_video_v2(recv, &v); }
                     frames++;
                     break;
-                case NdiNative.FrameType.Audio:
+                case NdiNative.FrameAudio:
                     try { HandleAudio(in a); }
                     finally { NdiNative.NDIlib_recv_free_audio_v2(recv, &a); }
                     break;
@@ -326,14 +326,14 @@ public sealed class NdiReceiver : IVideoSource, IDisposable
         // formats 4. So 1920 UYVY gives 3840.
         int stride = v.LineStrideInBytes > 0
             ? v.LineStrideInBytes
-            : w * (v.FourCC == NdiNative.FourCc.UYVY ? 2 : 4);
+            : w * (v.FourCC == NdiNative.FourCcUyvy ? 2 : 4);
         var src = new ReadOnlySpan<byte>(v.PData, stride * h);
 
-        if (v.FourCC == NdiNative.FourCc.UYVY)
+        if (v.FourCC == NdiNative.FourCcUyvy)
             PixelConvert.BgraFromUyvy(src, stride, w, h, dst);
         else
             PixelConvert.BgraFromBgrx(src, stride, w, h, dst,
-                v.FourCC == NdiNative.FourCc.BGRX, premultiplied: false);
+                v.FourCC == NdiNative.FourCcBgrx);
 
         double now = HostClock.Now;
         var frame = new CpuVideoFrame(buf, w, h, now, Interlocked.Increment(ref _sequence), v.Timestamp);
@@ -364,7 +364,7 @@ public sealed class NdiReceiver : IVideoSource, IDisposable
             _lastFrameTime = now;
         }
         // Called for every frame. SetStatus returns early when the status is unchanged.
-        SetStatus(SourceStatus.Live);
+        SetStatus(SourceStatus.Active);
     }
 
     private unsafe void HandleAudio(in NdiNative.AudioFrameV2 a)
@@ -402,7 +402,7 @@ public sealed class NdiReceiver : IVideoSource, IDisposable
             _status = s;
             lastFrame = _lastFrameTime is double t ? HostClock.Now - t : null;
         }
-        var level = s == SourceStatus.Live ? LogLevel.Info : LogLevel.Warn;
+        var level = s == SourceStatus.Active ? LogLevel.Info : LogLevel.Warn;
         _log.Write(level, Category, $"'{Name}' status {old} -> {s}{(lastFrame is double lf ? $", last frame {lf:F1} s ago" : ", no frame since (re)connect")} ({Stats()})");
         StatusChanged?.Invoke(s);
     }
@@ -455,7 +455,7 @@ public sealed class NdiReceiver : IVideoSource, IDisposable
 
         double now = HostClock.Now;
         _reconnect.ReceiverStartTime = _receiverStart;
-        if (!_reconnect.TryBegin(_t, now, urlAvailable: !string.IsNullOrEmpty(_url), _lowBandwidth))
+        if (!_reconnect.TryBegin(_t, now, hasUrl: !string.IsNullOrEmpty(_url), _lowBandwidth))
             return;
 
         // A source that never delivered at full bandwidth stays on the low-bandwidth stream until
@@ -497,9 +497,9 @@ public sealed class NdiReceiver : IVideoSource, IDisposable
 
     static string FourCcName(int fourCc) => fourCc switch
     {
-        NdiNative.FourCc.UYVY => "UYVY",
-        NdiNative.FourCc.BGRX => "BGRX",
-        NdiNative.FourCc.BGRA => "BGRA",
+        NdiNative.FourCcUyvy => "UYVY",
+        NdiNative.FourCcBgrx => "BGRX",
+        NdiNative.FourCcBgra => "BGRA",
         _ => $"0x{fourCc:X8}"
     };
 

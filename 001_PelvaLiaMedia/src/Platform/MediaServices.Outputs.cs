@@ -104,7 +104,7 @@ public sealed partial class MediaServices
                     // Refreshes the destination's OAuth token and hands back the current one.
                     async d =>
                     {
-                        await streaming.EnsureYouTubeTokenAsync(d);
+                        await streaming.EnsureYouTubeTokenAsync(d, false);
                         // An empty string stands for no token.
                         return d.AccessToken ?? "";
                     },

@@ -298,7 +298,7 @@ namespace PelvaLia.Media.Platform
             {
                 var overlayImages = Own(new ImageStore());
                 var overlayText = Own(new DWriteTextMeasurer());
-                VideoOverlays = Try("Video overlays", () => Own(new MfVideoOverlayHost(studio.OverlayAudioOutput, _log)));
+                VideoOverlays = Try("Video overlays", () => Own(new MfVideoOverlayHost(studio.OverlayAudioOutput)));
                 OverlayFeeds = Try("NDI and window overlays", () => Own(new OverlayFeedHost(OpenNdi, CloseNdi)));
                 var liveOverlays = new List<ILiveTextureSource>();
                 if (VideoOverlays is not null) liveOverlays.Add(VideoOverlays);
@@ -474,8 +474,8 @@ namespace PelvaLia.Media.Platform
                 var compositor = Compositor;
                 if (compositor is not null)
                 {
-                    _broadcastLandscape = new BroadcastProgramSink(compositor, broadcast, PelvaLia.Core.Streaming.ProgrammeTarget.Standard);
-                    _broadcastPortrait = new BroadcastProgramSink(compositor, broadcast, PelvaLia.Core.Streaming.ProgrammeTarget.Portrait);
+                    _broadcastLandscape = new BroadcastProgramSink(compositor, broadcast, PelvaLia.Core.Models.ProgrammeTarget.Landscape);
+                    _broadcastPortrait = new BroadcastProgramSink(compositor, broadcast, PelvaLia.Core.Models.ProgrammeTarget.Portrait);
                     compositor.AddSink(_broadcastLandscape, ProgramTarget.Landscape);
                     // Portrait is wired only when a programme switch puts it on air.
                 }
@@ -524,10 +524,9 @@ namespace PelvaLia.Media.Platform
                 var watcher = _recordingSink;
                 if (watcher is not null)
                 {
-                    // Ultra4K records at the Broadcast target. Every other setting records at
-                    // Compatibility.
-                    var target = watcher.Target(studio.Settings.ProgramRecordingResolution == ProgramRecordingResolution.Ultra4K
-                        ? ProgramRecordingResolutionKind.Broadcast : ProgramRecordingResolutionKind.Compatibility);
+                    // 2160p records at the 4K target. Every other setting records the 1080p final.
+                    var target = watcher.Target(studio.Settings.ProgramRecordingResolution == ProgramRecordingResolution.Uhd2160
+                        ? ProgramRecordingResolutionKind.FourK : ProgramRecordingResolutionKind.Hd);
                     // While recording, a resolution change is left pending and applies on the
                     // first call after recording stops.
                     if (_recordingTarget != target && Recording?.IsRecording != true)
@@ -535,7 +534,7 @@ namespace PelvaLia.Media.Platform
                         // A running watcher is never replaced; when the target changes the old one leaves first,
                         // and on first attach nothing is there.
                         if (_recordingTarget.HasValue) compositor.RemoveSink(watcher);
-                        compositor.AddSink(watcher, target, SinkRole.Mutation);
+                        compositor.AddSink(watcher, target, SinkRole.Recording);
                         _recordingTarget = target;
                     }
                 }
@@ -574,6 +573,8 @@ namespace PelvaLia.Media.Platform
             // The auto-slate holds until its speaker goes quiet.
             studio.SecondsSinceAudibleSpeech = () => speech.SecondsSinceAudible;
             Audio?.Mixer.AddTap(speech.Tap);
+            // The scripture settings' recognizer and audio tests run against this engine.
+            PelvaLia.Core.ViewModels.Scripture.ScriptureAutoDisplaySettingsViewModel.Diagnostics = new WhisperSpeechDiagnostics(speech);
             WireCaptions(studio, speech);
         }
 
@@ -839,7 +840,7 @@ namespace PelvaLia.Media.Platform
             }
 
             public void Play(Guid fromDevice, uint sampleRate, float[] samples) =>
-                _audio.OnReceive(fromDevice, WalkiePacket.Encode(samples, sampleRate));
+                _audio.OnReceive(fromDevice, PelvaLia.Core.Audio.WalkiePacket.Encode(sampleRate, samples));
 
             public void StopPlaying(Guid fromDevice) => _audio.ReceiveStopped(fromDevice);
         }

@@ -41,7 +41,7 @@ public static class ProducerMedia
         var compositor = media.Compositor;
         if (compositor is null) return;
 
-        compositor.AddSink(new ProducerProgramSink(compositor, service), Compositor.ProgramTarget.Landscape, Core.Compositing.SinkRole.NdiProgram);
+        compositor.AddSink(new ProducerProgramSink(compositor, service), Compositor.ProgramTarget.Landscape, Core.Compositing.SinkRole.Program);
     }
 }
 

@@ -65,7 +65,7 @@ public sealed unsafe partial class FfmpegFileWriter : IRecordingFileWriter
 
     public bool AppendVideo(IVideoFrameHandle frame, long pts90k)
     {
-        if (_status != WriterStatus.Active || _video == null || frame is not IMediaFrame media) return false;
+        if (_status != WriterStatus.Healthy || _video == null || frame is not IMediaFrame media) return false;
         // Frames whose size differs from the writer's declared geometry are rejected.
         if (frame.Width != _spec.Width || frame.Height != _spec.Height) return false;
         // Incrementing before the check reserves a slot atomically, so concurrent callers cannot
@@ -84,7 +84,7 @@ public sealed unsafe partial class FfmpegFileWriter : IRecordingFileWriter
 
     public void AppendAudio(AudioBuffer buffer, long ptsSamples)
     {
-        if (_status != WriterStatus.Active || _audio == null) return;
+        if (_status != WriterStatus.Healthy || _audio == null) return;
         // Samples are copied so the queued work does not refer to the caller's buffer.
         var samples = buffer.Samples.ToArray();
         _queue.Add(new AudioWork(samples, ptsSamples));
@@ -140,7 +140,7 @@ public sealed unsafe partial class FfmpegFileWriter : IRecordingFileWriter
 
     public bool Finish(TimeSpan timeout)
     {
-        if (_status == WriterStatus.FinishedSuccessfully) return true;
+        if (_status == WriterStatus.Finished) return true;
         // Add throws once adding has completed, as on a second Finish; that call then only waits.
         try { _queue.Add(new Stop()); }
         catch (InvalidOperationException) { }
@@ -148,8 +148,8 @@ public sealed unsafe partial class FfmpegFileWriter : IRecordingFileWriter
         // A zero timeout is turned into a 1 ms wait.
         var done = _done.Wait(timeout == TimeSpan.Zero ? TimeSpan.FromMilliseconds(1) : timeout);
         // Success needs the thread to have exited, no failure recorded, and the trailer written.
-        if (done && _status == WriterStatus.Active && _trailerWritten)
-        { _status = WriterStatus.FinishedSuccessfully; Cleanup(); return true; }
+        if (done && _status == WriterStatus.Healthy && _trailerWritten)
+        { _status = WriterStatus.Finished; Cleanup(); return true; }
         // Resources are not released while the writer thread may still be using them.
         if (done) Cleanup();
         return false;

@@ -38,7 +38,7 @@ public static class MfEncoders
             var output = new RegisterTypeInfo
             {
                 GuidMajorType = MediaTypeGuids.Video,
-                GuidSubtype = codec == VideoCodec.H265 ? VideoFormatGuids.Hevc : VideoFormatGuids.H264,
+                GuidSubtype = codec == VideoCodec.Hevc ? VideoFormatGuids.Hevc : VideoFormatGuids.H264,
             };
             // MFT_ENUM_FLAG_SYNCMFT | ASYNCMFT | HARDWARE | SORTANDFILTER
             uint flags = 0x1 | 0x2 | 0x4 | 0x40;

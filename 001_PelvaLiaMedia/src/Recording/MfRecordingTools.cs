@@ -17,6 +17,7 @@ using PelvaLia.Media.Jpeg;
 using PelvaLia.Media.Vision;
 using Vortice.MediaFoundation;
 using TranscriptRow = PelvaLia.Core.Recording.TranscriptRow;
+using AudioBuffer = PelvaLia.Core.Recording.AudioBuffer;
 
 namespace PelvaLia.Media.Recording;
 
@@ -466,7 +467,7 @@ public sealed class MfRecordingTools : IRecordingTools
         /// Opens a recording file, asking the source reader for RGB32 frames and, when wanted,
         /// float stereo PCM at 48 kHz. Null when the file cannot be read.
         /// </summary>
-        public static MfFileReader? Open(string path, bool withAudio)
+        public static MfFileReader? Open(string path, bool withAudio = false)
         {
             try
             {
@@ -590,7 +591,7 @@ public sealed class MfRecordingTools : IRecordingTools
                     if (currentLength < _stride * Height) continue;
                     var pixels = new byte[Width * Height * 4];
                     PixelConvert.BgraFromBgrx(new ReadOnlySpan<byte>((void*)pointer, _stride * Height),
-                        _stride, Width, Height, pixels, bgrx: true, bottomUp: _bottomUp);
+                        _stride, Width, Height, pixels, forceOpaque: true, flipVertical: _bottomUp);
                     return new VideoFrame(pixels, time);
                 }
                 finally { buffer.Unlock(); }
@@ -647,7 +648,7 @@ public sealed class MfRecordingTools : IRecordingTools
             _finishTimeout = finishTimeout;
             var spec = new WriterSpec(role, Path: path, RecordingCodec.H264, RecordingContainer.Mp4,
                 Width: width, Height: height, FrameRate: frameRate,
-                Plan: null, Improved: false,
+                Plan: null, Hdr: false,
                 Audio: audio
                     ? new AudioFileSpec(SeparateAudioFormat.Aac, 192_000, MfFileReader.AudioRate, 2)
                     : null,
@@ -660,7 +661,7 @@ public sealed class MfRecordingTools : IRecordingTools
         /// the size the encoder was opened at.
         /// </summary>
         public void AddVideo(byte[] bgra, int sourceW, int sourceH, double seconds,
-            (int X, int Width, int Height)? crop)
+            (int X, int Width, int Height)? crop = null)
         {
             var frame = bgra;
             if (crop is { } c)

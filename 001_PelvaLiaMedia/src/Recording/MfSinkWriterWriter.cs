@@ -101,7 +101,7 @@ public sealed class MfSinkWriterWriter : IRecordingFileWriter
         {
             var plan = _spec.Plan;
             // An HDR file is never H.264.
-            var hevc = _spec.Codec == RecordingCodec.H265 || _spec.Hdr;
+            var hevc = _spec.Codec == RecordingCodec.Hevc || _spec.Hdr;
             using (var output = MediaFactory.MFCreateMediaType())
             {
                 output.Set(MediaTypeAttributeKeys.MajorType, MediaTypeGuids.Video);
@@ -182,7 +182,7 @@ public sealed class MfSinkWriterWriter : IRecordingFileWriter
     public bool AppendVideo(IVideoFrameHandle frame, long pts90k)
     {
         // Only frames that can be retained are queued; the queue outlives the caller's borrow.
-        if (_status != WriterStatus.Running || _videoStream < 0 || frame is not IMediaFrame retainable) return false;
+        if (_status != WriterStatus.Healthy || _videoStream < 0 || frame is not IMediaFrame retainable) return false;
         // The size must match the ring textures and the declared media types.
         if (frame.Width != _spec.Width || frame.Height != _spec.Height) return false;
         // The queue bound is the writer's backpressure: a frame over it is
@@ -200,7 +200,7 @@ public sealed class MfSinkWriterWriter : IRecordingFileWriter
 
     public void AppendAudio(AudioBuffer buffer, long ptsSamples)
     {
-        if (_status != WriterStatus.Running || _audioStream < 0) return;
+        if (_status != WriterStatus.Healthy || _audioStream < 0) return;
         // The buffer is borrowed; the queue keeps a copy.
         _queue.Add(new AudioWork(buffer.Samples.ToArray(), ptsSamples));
     }
@@ -350,5 +350,5 @@ public sealed class MfSinkWriterWriter : IRecordingFileWriter
 
 internal static class WriterRoleExtensions
 {
-    public static bool IsVideo(this WriterRole r) => r is WriterRole.CombinedVideoAudio or WriterRole.SingleVideo or WriterRole.CameraVideo or WriterRole.MultiVideo;
+    public static bool IsVideo(this WriterRole r) => r != WriterRole.SeparateAudio;
 }

@@ -51,10 +51,10 @@ public sealed class BroadcastProgramSink : IProgramFrameSink
 {
     private readonly ProgramCompositor _compositor;
     private readonly PelvaLia.Core.Streaming.BroadcastService _broadcast;
-    private readonly PelvaLia.Core.Streaming.ProgrammeTarget _target;
+    private readonly PelvaLia.Core.Models.ProgrammeTarget _target;
 
     public BroadcastProgramSink(ProgramCompositor compositor, PelvaLia.Core.Streaming.BroadcastService broadcast,
-        PelvaLia.Core.Streaming.ProgrammeTarget target)
+        PelvaLia.Core.Models.ProgrammeTarget target)
     { _compositor = compositor; _broadcast = broadcast; _target = target; }
 
     /// <summary>

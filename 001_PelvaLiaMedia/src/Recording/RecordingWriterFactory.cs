@@ -38,16 +38,16 @@ public sealed class RecordingWriterFactory : IRecordingWriterFactory
     {
         var ffmpegReady = FfmpegRuntime.EnsureLoaded();
         // Side-car means a non-MP4 container or an audio-only writer, so the main MP4 never is.
-        var sideCar = spec.Container != RecordingContainer.Mp4 || spec.Role == WriterRole.AudioOnly;
+        var sideCar = spec.Container != RecordingContainer.Mp4 || spec.Role == WriterRole.SeparateAudio;
         // Only side-cars can go to Media Foundation first, and only when they are not ProRes, not
         // HDR and not non-FLAC separate audio.
         var ffmpegFirst = !sideCar
             || EncodeQualityPolicy.IsProRes(spec.Codec)
             || spec.Hdr
-            || (spec.Role == WriterRole.Audio && spec.Audio?.Format != SeparateAudioFormat.Flac)
+            || (spec.Role == WriterRole.SeparateAudio && spec.Audio?.Format != SeparateAudioFormat.Flac)
             || !PreferMediaFoundation;
         // Compositor-fed roles can only go through Media Foundation when a compositor is present.
-        var needsCompositor = spec.Role is WriterRole.Program or WriterRole.Clean or WriterRole.Vertical or WriterRole.Additional;
+        var needsCompositor = spec.Role is WriterRole.Program or WriterRole.Clean or WriterRole.Vertical;
         // WAV and raw PCM audio rule out Media Foundation. A spec with no audio settings still
         // qualifies.
         var canUseMf = (!needsCompositor || _compositor is not null)

@@ -37,7 +37,7 @@ public sealed class FfmpegStreamEncoder : IStreamEncoderSession
         _bitrate = cfg.VideoBitrate;
         _video = OpenVideo(cfg.VideoBitrate);
         _audio = new FfmpegAudioEncoder(new AudioEncoderParams(
-            SeparateAudioFormat.Aac, cfg.SampleRate, cfg.Channels, cfg.AudioBitrate, Fragmented: false));
+            SeparateAudioFormat.Aac, cfg.SampleRate, cfg.Channels, cfg.AudioBitrate, GlobalHeader: false));
         _thread = new Thread(Run) { IsBackground = true, Name = "Stream encoder" };
         _thread.Start();
     }

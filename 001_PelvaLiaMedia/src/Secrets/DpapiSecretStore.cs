@@ -61,7 +61,7 @@ namespace PelvaLia.Media.Secrets
             {
                 VaultLookup.Found => SecretLookup.Found,
                 VaultLookup.Absent => SecretLookup.Absent,
-                _ => SecretLookup.Unavailable
+                _ => SecretLookup.Unreadable
             };
 
         public bool Set(string service, string account, byte[] value) =>

@@ -23,7 +23,7 @@ public sealed class CenteredVerticalClipWriter : IVerticalClipWriter
     {
         return Task.Run(() =>
         {
-            using var reader = MediaRecording.MfFileReader.Open(sourcePath, decodeVideo: true)
+            using var reader = MediaRecording.MfFileReader.Open(sourcePath, withAudio: true)
                 ?? throw new IOException("That clip has no video this PC can read.");
             var crop = SportsArchiveExport.VerticalCrop(reader.Width, reader.Height);
             // Rounds both sizes down to even numbers, e.g. a crop 607.5 wide becomes 606.

@@ -113,7 +113,7 @@ public sealed class HeldStillBuilder
             {
                 return null;
             }
-            using var reader = MfRecordingTools.MfFileReader.Open(path, video: false);
+            using var reader = MfRecordingTools.MfFileReader.Open(path, withAudio: false);
             if (reader == null)
             {
                 return null;

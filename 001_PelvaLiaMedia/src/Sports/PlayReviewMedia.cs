@@ -11,9 +11,9 @@ namespace PelvaLia.Media.Sports;
 /// <summary>Probes one captured angle and copies its shared second out as a flat file.</summary>
 public static class PlayReviewMedia
 {
-    public static Task<ProxySource> DescribeAsync(string path) => Task.Run(() =>
+    public static Task<ProxySource?> DescribeAsync(string path) => Task.Run<ProxySource?>(() =>
     {
-        using var reader = MediaRecording.MfFileReader.Open(path, decodeVideo: false)
+        using var reader = MediaRecording.MfFileReader.Open(path, withAudio: false)
             ?? throw new IOException("The angle's clip could not be read.");
         return new ProxySource(reader.Width, reader.Height, reader.Duration, reader.FrameRate);
     });
@@ -21,7 +21,7 @@ public static class PlayReviewMedia
     public static Task WriteProxyAsync(string source, string target, PlayReviewProxyPlan plan,
         double keyframeSeconds, Func<TimeSpan> finishTimeout, CancellationToken ct) => Task.Run(() =>
     {
-        using var reader = MediaRecording.MfFileReader.Open(source, decodeVideo: false)
+        using var reader = MediaRecording.MfFileReader.Open(source, withAudio: false)
             ?? throw new IOException("The angle's clip could not be read.");
         // A reported rate of 0 would give a zero frame rate and keyframe interval.
         var fps = Math.Max(1, reader.FrameRate);

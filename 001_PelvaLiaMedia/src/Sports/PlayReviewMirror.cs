@@ -36,7 +36,7 @@ public sealed class PlayReviewMirror : IPlayReviewMirror
         _now = now;
         foreach (var (angle, (path, _)) in clips)
         {
-            var reader = MediaRecording.MfFileReader.Open(path, decodeVideo: false);
+            var reader = MediaRecording.MfFileReader.Open(path, withAudio: false);
             // An unreadable clip is skipped, and its angle renders as having no picture.
             if (reader == null) continue;
             _readers[angle] = reader;
@@ -76,7 +76,7 @@ public sealed class PlayReviewMirror : IPlayReviewMirror
             {
                 ReviewId = reviewId,
                 FocusedAngle = angle,
-                Layout = PlayReviewLayout.SingleFocused,
+                Layout = PlayReviewLayout.Single,
                 Time = time,
                 Rate = 0,
             };

@@ -188,8 +188,8 @@ public sealed partial class ProgramReplayBuffer : IReplayBuffer, IProgramFrameSi
     /// </summary>
     public void SubmitCameraFrame(Guid cameraId, BgraFrame frame, double hostTime)
     {
-        // Only bottom-up frames with a positive size are buffered; anything else is ignored.
-        if (!_armed || frame.Order != PixelOrder.BottomUp || frame.Width <= 0 || frame.Height <= 0) return;
+        // Only BGRA frames with a positive size are buffered; anything else is ignored.
+        if (!_armed || frame.Order != PixelOrder.Bgra || frame.Width <= 0 || frame.Height <= 0) return;
         Feed feed;
         lock (_gate) {
             if (!_feeds.TryGetValue(cameraId, out Feed? existing)) _feeds[cameraId] = existing = new Feed(cameraId);
@@ -383,7 +383,7 @@ public sealed partial class ProgramReplayBuffer : IReplayBuffer, IProgramFrameSi
                 try {
                     // Stored packets are muxed directly; when that yields no clip, it falls back
                     // to a snapshot and transcode outside _gate.
-                    mux = ReplayBufferCore<Packet>.MuxSingle(_core.Select(cameraId, double.NegativeInfinity, double.PositiveInfinity),
+                    mux = MuxSingle(cameraId, _core.Frames(cameraId, double.NegativeInfinity, double.PositiveInfinity),
                         p => p.Data, p => p.Pts / 90000.0, span, path, ct);
                 } catch (OperationCanceledException) {
                     throw;

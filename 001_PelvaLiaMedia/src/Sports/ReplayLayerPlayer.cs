@@ -10,7 +10,7 @@ namespace PelvaLia.Media.Sports;
 /// is on air (an easy thing to do on a keyboard) replaces it: the previous clip is stopped
 /// whenever a new one starts.
 /// </summary>
-public sealed class ReplayLayerPlayer : IReplayPlayer
+public sealed class ReplayLayerPlayer : IReplayPlayer, IDisposable
 {
     private readonly MfVideoOverlayHost _host;
     private readonly object _gate = new();
@@ -37,7 +37,8 @@ public sealed class ReplayLayerPlayer : IReplayPlayer
     /// </summary>
     public void Start(Guid id, string name, string path, double volume, double rate, double startAt, bool paused)
     {
-        var spec = new VideoPlayerSpec(id, path, VideoLoopMode.Stop, 0, PlayAudio: volume > 0, Volume: volume);
+        var spec = new VideoPlayerSpec(id, path, VideoLoopMode.Once, 0, PlayAudio: volume > 0, Volume: volume,
+            LowCut: false, LowCutHz: 0, HighCut: false, HighCutHz: 0, Compressor: false, DeEsser: false, NoiseGate: false, NoiseGateDb: 0);
         Guid? previous;
         lock (_gate) {
             previous = _active;

@@ -1,6 +1,6 @@
 using PelvaLia.Core.Creators;
 using PelvaLia.Core.Recording;
-using PelvaLia.Media.Recording.MfRecordingTools;
+using static PelvaLia.Media.Recording.MfRecordingTools;
 
 namespace PelvaLia.Media.Sports;
 
@@ -22,7 +22,7 @@ public static class SpeedRampMedia
             if (frames.Length == 0) throw new IOException("The speed ramp has no frames to write.");
             // Rounded down to even sizes: 1921 becomes 1920.
             int width = reader.Width & ~1, height = reader.Height & ~1;
-            using var sink = new TranscodeSink(outputPath, WriterRole.Primary, width, height, Math.Max(1, (int)Math.Round(fps)),
+            using var sink = new TranscodeSink(outputPath, WriterRole.SportsEvent, width, height, Math.Max(1, (int)Math.Round(fps)),
                 false, finishTimeout);
             // The first decoded frame at or after each output time; nothing else is kept, so a
             // twenty second pass never sits in memory as four thousand decoded frames.

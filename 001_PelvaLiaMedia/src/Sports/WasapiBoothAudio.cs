@@ -4,6 +4,7 @@ using NAudio.Wave;
 using NAudio.Wave.SampleProviders;
 using PelvaLia.Core.Recording;
 using PelvaLia.Core.Sports;
+using AudioBuffer = PelvaLia.Core.Recording.AudioBuffer;
 
 namespace PelvaLia.Media.Sports;
 
@@ -44,9 +45,8 @@ public sealed partial class WasapiBoothAudio : IBoothAudio
         var format = capture.WaveFormat;
         // Holds at most one second of raw microphone audio. Overflow is discarded rather than
         // thrown.
-        var mic = new BufferedWaveProvider(format)
+        var mic = new BufferedWaveProvider(format, TimeSpan.FromSeconds(1))
         {
-            BufferDuration = TimeSpan.FromSeconds(1),
             DiscardOnBufferOverflow = true,
         };
         // Bring it up to the booth's format once, here, rather than per buffer — resampling has a filter to keep.

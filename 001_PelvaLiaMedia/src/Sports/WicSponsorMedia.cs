@@ -15,7 +15,7 @@ namespace PelvaLia.Media.Sports;
 public sealed class WicSponsorMedia : ISponsorMedia
 {
     /// <summary>An image as BGRA, or null when the file does not decode to one.</summary>
-    public (byte[] Bgra, int Width, int Height)? DecodeImage(string path)
+    public (byte[] Pixels, int Width, int Height)? DecodeImage(string path)
     {
         try
         {
@@ -67,14 +67,14 @@ public sealed class WicSponsorMedia : ISponsorMedia
 
     public double? VideoDuration(string path)
     {
-        using var reader = MfRecordingTools.MfFileReader.Open(path, video: false);
+        using var reader = MfRecordingTools.MfFileReader.Open(path, withAudio: false);
         // A file that will not open, or a duration of zero or less, reports no duration.
         return reader is { Duration: > 0 } r ? r.Duration : null;
     }
 
-    public (byte[] Bgra, int Width, int Height)? PosterFrame(string path, double seconds, int maxWidth, int maxHeight)
+    public (byte[] Pixels, int Width, int Height)? PosterFrame(string path, double seconds, int maxWidth, int maxHeight)
     {
-        using var reader = MfRecordingTools.MfFileReader.Open(path, video: false);
+        using var reader = MfRecordingTools.MfFileReader.Open(path, withAudio: false);
         if (reader == null)
         {
             return null;

@@ -7,6 +7,7 @@ using Windows.Globalization;
 using Windows.Graphics.Imaging;
 using Windows.Media.Ocr;
 using Windows.Storage.Streams;
+using OcrLine = PelvaLia.Core.Sports.OcrLine;
 
 namespace PelvaLia.Media.Sports;
 

@@ -98,7 +98,7 @@ public sealed class OpenCvRegistration : IDisposable
         var content = frame.Data.ToArray();
         using var wrapper = Mat.FromPixelData(frame.Height, frame.Width, MatType.CV_8UC4, content, frame.Stride);
         var gray = new Mat();
-        Cv2.CvtColor(wrapper, gray, frame.Order == PixelOrder.RedFirst
+        Cv2.CvtColor(wrapper, gray, frame.Order == PixelOrder.Rgba
             ? ColorConversionCodes.RGBA2GRAY : ColorConversionCodes.BGRA2GRAY);
         // No upscaling: at scale 1 or above the full-size gray image is used.
         if (scale >= 1.0) return gray;

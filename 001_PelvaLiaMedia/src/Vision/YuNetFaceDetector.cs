@@ -38,8 +38,8 @@ public sealed class YuNetFaceDetector : IDisposable
             // order uses 0, 1, 2.
             var (cr, cg, cb) = frame.Order switch
             {
-                PixelOrder.RedFirst => (2, 1, 0),
-                PixelOrder.BlueFirst => (3, 2, 1),
+                PixelOrder.Rgba => (2, 1, 0),
+                PixelOrder.Argb => (3, 2, 1),
                 _ => (0, 1, 2),
             };
             CourtDecode.FillInput(frame.Data.Span, frame.Stride, frame.Width, frame.Height,

@@ -238,7 +238,7 @@ public sealed class AudioMixer
     {
         var source = new MixerSource(key, kind, bus, _rate, ringSeconds, maxDelaySeconds,
             _timings.DelayCrossfadeSeconds, _timings);
-        if (kind is SourceKind.Microphone or SourceKind.NamedInput)
+        if (kind is SourceKind.HardwareInput or SourceKind.NamedInput)
             source.Voice = new VoiceEffectKernel(_rate, VoiceTargets, 2);
         if (kind == SourceKind.NamedInput)
             source.Band = new VoiceBandMeter();

@@ -174,7 +174,7 @@ public sealed class AudioResilienceController
             // A rebuild due while recording, or one that needs silence after silence has ended, is
             // dropped, not deferred.
             if (!State.Recording && (!_rebuildNeedsSilence || State.DeliberateSilence))
-                _out.Add(new AudioAction(AudioActionKind.RebuildGraph, silenceFirst: _rebuildNeedsSilence));
+                _out.Add(new AudioAction(AudioActionKind.CoalescedRebuild, RequireSilence: _rebuildNeedsSilence));
         }
         if (_restartDue is { } rsd && now >= rsd)
         {
@@ -303,14 +303,14 @@ public sealed class AudioResilienceController
             if (State.FallbackCameraId is { } camId && State.CameraHasLivePlayer)
             {
                 CameraBackupEngaged = true;
-                _out.Add(new AudioAction(AudioActionKind.EngageCameraBackup, CameraId: camId));
+                _out.Add(new AudioAction(AudioActionKind.EngageCameraBackup, Camera: camId));
                 return;
             }
             // While recording, the engine is left running.
             if (!State.Recording)
             {
                 State.EngineRunning = false;
-                _out.Add(new AudioAction(AudioActionKind.StopEngine, name));
+                _out.Add(new AudioAction(AudioActionKind.SoftStop, name));
             }
         }
         finally { _lostGuard = false; }
@@ -332,14 +332,14 @@ public sealed class AudioResilienceController
         if (State.FallbackCameraId is { } camId && State.CameraHasLivePlayer)
         {
             CameraBackupEngaged = true;
-            _out.Add(new AudioAction(AudioActionKind.EngageCameraBackup, CameraId: camId));
+            _out.Add(new AudioAction(AudioActionKind.EngageCameraBackup, Camera: camId));
             return;
         }
         // The lost name is remembered, so HandleDeviceChange can rebuild when that device returns.
         // Only OnDevicePicked clears the silence.
         State.DeliberateSilence = true;
         State.SilencedDeviceName = lostName;
-        _out.Add(new AudioAction(AudioActionKind.ApplyNoInput, lostName));
+        _out.Add(new AudioAction(AudioActionKind.ApplySilence, lostName));
     }
 
     private readonly List<ResilienceEvent> _events = new();

@@ -64,6 +64,18 @@ public static class AudioContentTypeInfo
         _ => "For microphones that hear the room or the congregation. PelvaLia removes rumble and mutes the mic when the room goes quiet.",
     };
 
+    /// <summary>The name a cue uses for the type outright, the first name <see cref="Named"/> maps to it.</summary>
+    public static string Raw(this AudioContentType t) => t switch
+    {
+        AudioContentType.FullMix => "fullMix",
+        AudioContentType.Choir => "choir",
+        AudioContentType.WorshipLeader => "leader",
+        AudioContentType.SoloVocal => "soloVocal",
+        AudioContentType.Speech => "speech",
+        AudioContentType.Instrument => "instrument",
+        _ => "audience",
+    };
+
     /// <summary>The type the name means outright, a semantic mapping for a related name, or null for a name the app
     /// has no idea about.</summary>
     public static AudioContentType? Named(string name) => name.ToUpperInvariant() switch

@@ -394,6 +394,34 @@ public sealed class SoundPadDeck
                 Stop(id);
     }
 
+    /// <summary>
+    /// Mixes the sounding voices into <paramref name="left"/> and <paramref name="right"/> (added
+    /// to what is there) and advances them: loops wrap, a stopping voice fades out over its fade
+    /// length, and ended voices are dropped. A mono pad plays on both sides.
+    /// </summary>
+    public void Render(Span<float> left, Span<float> right)
+    {
+        lock (_lock)
+        {
+            foreach (var v in _voices)
+            {
+                if (v.Total == 0) { v.FadeLeft = 0; continue; }
+                var l = v.Samples[0];
+                var r = v.Samples.Length > 1 ? v.Samples[1] : l;
+                for (int i = 0; i < left.Length && !Ended(v); i++)
+                {
+                    if (v.Frame >= v.Total) v.Frame = 0;
+                    float g = v.Gain;
+                    if (v.FadeLeft > 0) { g *= (float)v.FadeLeft / v.FadeLength; v.FadeLeft--; }
+                    left[i] += l[v.Frame] * g;
+                    right[i] += r[v.Frame] * g;
+                    v.Frame++;
+                }
+            }
+            _voices.RemoveAll(Ended);
+        }
+    }
+
     /// A voice ends when a one-shot or a fading voice runs past its last frame, or when its
     /// fade has finished.
     private static bool Ended(Voice v) =>

@@ -80,11 +80,11 @@ public sealed class VoiceEffectKernel
             switch (effect)
             {
                 case VoiceEffect.Giant:
-                    st.Shelf.Set(VoiceBiquad.Kind.LowShelf, 130, nyq, db: 6);
+                    st.Shelf.Set(VoiceBiquad.Kind.LowShelf, 130, nyq, gainDb: 6);
                     st.Reverb.Feedback = 0.8f; st.Reverb.Damping = 0.35f;
                     break;
                 case VoiceEffect.Monster:
-                    st.Shelf.Set(VoiceBiquad.Kind.LowShelf, 160, nyq, db: 6);
+                    st.Shelf.Set(VoiceBiquad.Kind.LowShelf, 160, nyq, gainDb: 6);
                     st.Lp1.Set(VoiceBiquad.Kind.LowPass, 3500, nyq);
                     break;
                 case VoiceEffect.Telephone:
@@ -97,7 +97,7 @@ public sealed class VoiceEffectKernel
                     break;
                 case VoiceEffect.Megaphone:
                     st.Hp1.Set(VoiceBiquad.Kind.HighPass, 600, nyq); st.Hp2.Set(VoiceBiquad.Kind.HighPass, 600, nyq);
-                    st.Lp1.Set(VoiceBiquad.Kind.LowPass, 4500, nyq); st.Peak.Set(VoiceBiquad.Kind.Peak, 1800, nyq, q: 1, db: 9);
+                    st.Lp1.Set(VoiceBiquad.Kind.LowPass, 4500, nyq); st.Peak.Set(VoiceBiquad.Kind.Peak, 1800, nyq, q: 1, gainDb: 9);
                     break;
                 case VoiceEffect.Stadium: st.Reverb.Feedback = 0.84f; st.Reverb.Damping = 0.2f; break;
                 case VoiceEffect.Cathedral: st.Reverb.Feedback = 0.85f + 0.08f * s; st.Reverb.Damping = 0.3f; break;

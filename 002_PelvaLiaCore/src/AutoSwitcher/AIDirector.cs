@@ -1,7 +1,6 @@
 using System.Text;
 using System.Text.Json.Nodes;
 using PelvaLia.Core.Platform;
-using PelvaLia.Core.Preview;
 
 namespace PelvaLia.Core.AutoSwitcher;
 

@@ -2,8 +2,6 @@ using System.Buffers;
 using System.Diagnostics.CodeAnalysis;
 using System.Numerics;
 using PelvaLia.Core.Audio;
-using PelvaLia.Core.ImageAnalysis;
-using PelvaLia.Core.Model;
 
 namespace PelvaLia.Core.AutoSwitcher;
 

@@ -99,7 +99,7 @@ public sealed class CameraHealthMonitor
         var level = current <= 1 || lastFrameAgo > 5
             ? HealthLevel.Red
             : (min <= 5 || stall >= 3)
-                ? HealthLevel.Yellow
+                ? HealthLevel.Amber
                 : HealthLevel.Green;
         return new CameraHealthSummary(current, avg, min, stall, lastFrameAgo, level);
     }

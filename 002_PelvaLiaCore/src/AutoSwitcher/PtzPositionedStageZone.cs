@@ -62,4 +62,7 @@ public sealed class PtzPositionedStageZone
 		string wanted = SubjectResolver.Normalize(subject);
 		return wanted.Length > 0 && AllNames.Any(n => SubjectResolver.Normalize(n) == wanted);
 	}
+
+	/// <summary>The zone as a scene source stores it, written by <see cref="PtzPositionedStageZoneConverter"/>.</summary>
+	public JsonElement ToJson() => JsonSerializer.SerializeToElement(this);
 }

@@ -60,6 +60,6 @@ public sealed class ZoneReadSamples
             Pct(t => t == ZoneTier.Face),
             Pct(t => t == ZoneTier.Person),
             Pct(t => t == ZoneTier.Motion),
-            Pct(t => t <= ZoneTier.Both));
+            Pct(t => t <= ZoneTier.Empty));
     }
 }

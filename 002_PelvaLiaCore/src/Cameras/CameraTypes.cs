@@ -34,6 +34,7 @@ public enum ConnectionFix
     ProgramPreview,
     Heartbeat,
     CameraQuality,
+    CompanionBattery,
 }
 
 public enum ConnectionGrade
@@ -62,13 +63,6 @@ public enum ConnectionSuggestionKind
     LowerReturnFeed,
     LowerCaptureQuality,
     HeartbeatJitter,
-}
-
-public enum FallbackActionKind
-{
-    Hold,
-    Cut,
-    Fallback,
 }
 
 public enum FallbackPhaseKind
@@ -262,13 +256,6 @@ public enum ThermalMitigation
     CameraPreviews,
     ProgramPreview,
     AutoSwitcherAnalysis,
-}
-
-public enum VerdictSeverity
-{
-    Informational,
-    Warning,
-    Blocking,
 }
 
 /// <summary>

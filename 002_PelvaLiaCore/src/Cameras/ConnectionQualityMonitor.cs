@@ -219,7 +219,7 @@ public sealed class ConnectionQualityMonitor : IDisposable
                     Offline: camera is { IsConnected: false },
                     Stalled: camera?.SignalStalled == true,
                     AnyDropOrStall: recent.Any(e => e.Device == id && e is { Kind: Kind.Lost or Kind.Stalled }),
-                    Best: values[0], Worst: values[^1], Median: values[values.Count / 2], Current: null,
+                    Best: values[0], Slowest: values[^1], Median: values[values.Count / 2], Jitter: null,
                     Reconnects: recent.Count(e => e.Device == id && e.Kind == Kind.Reconnect),
                     Stalls: recent.Count(e => e.Device == id && e.Kind == Kind.Stalled),
                     Drops: recent.Count(e => e.Device == id && e.Kind == Kind.Lost),

@@ -3,9 +3,9 @@ namespace PelvaLia.Core.Cameras
     /// <summary>Ren hälsologik per tick i receive-loopen:
     ///
     /// 1. Tystnad längre än DisconnectedAfterSeconds -> borta (Disconnected),
-    ///    Dropped sätts
+    ///    AttemptReconnect sätts
     /// 2. Tystnad längre än FrozenAfterSeconds -> frusen (Frozen)
-    /// 3. Färsk bild -> MarkRecovered
+    /// 3. Färsk bild -> ResetReconnectAttempts
     ///
     /// Har ingen bild setts ännu gäller InitialConnectionGraceSeconds räknat
     /// från mottagarens start.</summary>
@@ -29,34 +29,34 @@ namespace PelvaLia.Core.Cameras
                 // count.
                 if (age > t.DisconnectedAfterSeconds)
                 {
-                    // Borta: status Disconnected och Dropped.
-                    return new HealthCheckResult(SourceStatus.Disconnected, Dropped: true,
-                        MarkRecovered: false);
+                    // Borta: status Disconnected och AttemptReconnect.
+                    return new HealthCheckResult(SourceStatus.Disconnected, AttemptReconnect: true,
+                        ResetReconnectAttempts: false);
                 }
                 if (age > t.FrozenAfterSeconds)
                 {
-                    // Frusen: ingen Dropped.
-                    return new HealthCheckResult(SourceStatus.Frozen, Dropped: false,
-                        MarkRecovered: false);
+                    // Frusen: ingen AttemptReconnect.
+                    return new HealthCheckResult(SourceStatus.Frozen, AttemptReconnect: false,
+                        ResetReconnectAttempts: false);
                 }
-                return new HealthCheckResult(null, Dropped: false, MarkRecovered: true);
+                return new HealthCheckResult(null, AttemptReconnect: false, ResetReconnectAttempts: true);
             }
             // Ingen bild har setts ännu (kallstart).
             if (now - receiverStartTime > t.InitialConnectionGraceSeconds)
             {
-                return new HealthCheckResult(SourceStatus.Disconnected, Dropped: true,
-                    MarkRecovered: false);
+                return new HealthCheckResult(SourceStatus.Disconnected, AttemptReconnect: true,
+                    ResetReconnectAttempts: false);
             }
             // Inom graceperioden: utan anslutning sätts Disconnected direkt
-            // (utan Dropped); med anslutning väntas hela graceperioden ut.
+            // (utan AttemptReconnect); med anslutning väntas hela graceperioden ut.
             if (!isConnected)
             {
-                return new HealthCheckResult(SourceStatus.Disconnected, Dropped: false,
-                    MarkRecovered: false);
+                return new HealthCheckResult(SourceStatus.Disconnected, AttemptReconnect: false,
+                    ResetReconnectAttempts: false);
             }
             // Connected and within grace: no status and no recovery, so the current status stays
             // as it is.
-            return new HealthCheckResult(null, Dropped: false, MarkRecovered: false);
+            return new HealthCheckResult(null, AttemptReconnect: false, ResetReconnectAttempts: false);
         }
     }
 }

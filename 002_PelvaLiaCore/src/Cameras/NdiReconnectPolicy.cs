@@ -100,7 +100,7 @@ namespace PelvaLia.Core.Cameras
         public bool ShouldReconnectOnRediscovery(SourceStatus status)
         {
             // A live source keeps its attempt count and is not reconnected.
-            if (status == SourceStatus.Live)
+            if (status == SourceStatus.Active)
                 return false;
             Attempts = 0;
             return true;

@@ -20,7 +20,7 @@ public static class PreviewPowerModes
     /// <summary>
     /// Off has a rate of 0. PumpInterval handles Off before dividing by this.
     /// </summary>
-    public static int FrameRate(PreviewPowerMode m) => m switch
+    public static int FrameRate(this PreviewPowerMode m) => m switch
     {
         PreviewPowerMode.High => 30,
         PreviewPowerMode.Med => 10,
@@ -29,7 +29,7 @@ public static class PreviewPowerModes
     };
 
     /// <summary>The value stored in settings.</summary>
-    public static string Raw(PreviewPowerMode m) => m switch
+    public static string Raw(this PreviewPowerMode m) => m switch
     {
         PreviewPowerMode.High => "high",
         PreviewPowerMode.Med => "med",

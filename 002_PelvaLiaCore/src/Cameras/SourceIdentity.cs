@@ -24,6 +24,10 @@ public static class SourceIdentity
     public static Guid LocalCameraId(string deviceId) =>
         FromBytes(SHA256.HashData(Encoding.UTF8.GetBytes(deviceId)).AsSpan(0, 16));
 
+    /// <summary>An NDI source's id, hashed from its full name the same way, so a source keeps its id across runs.</summary>
+    public static Guid NdiSourceId(string ndiName) =>
+        FromBytes(SHA256.HashData(Encoding.UTF8.GetBytes(ndiName)).AsSpan(0, 16));
+
     /// Displays are ID-STABLE: the same display key always yields the same id.
     public static Guid DisplayId(string displayKey) =>
         Guid.Parse($"5c000000-0000-0000-0000-{Math.Abs(Encoding.UTF8.GetBytes("display-" + displayKey).Aggregate(0L, (s, b) => s + b)):x12}");

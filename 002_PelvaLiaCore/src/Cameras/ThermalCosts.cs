@@ -18,7 +18,7 @@ public static class ThermalCosts
             // Clamped: a sample interval near zero would otherwise blow up to an
             // infinite cost that then OUTRANKS every other candidate and gets shed first.
             analyzedSources * programPixels / Math.Max(minSeconds, sampleSeconds),
-            Worthwhile: analyzedSources > 0);
+            IsRunning: analyzedSources > 0);
 
     /// <summary>
     /// The camera previews: the sources times the pixels per second of the preview mode
@@ -28,7 +28,7 @@ public static class ThermalCosts
     public static ThermalCandidate CameraPreviews(int cameraCount, PreviewPowerMode mode) =>
         new(ThermalMitigation.CameraPreviews,
             cameraCount * PreviewPowerModes.PixelsPerSecond(mode),
-            Worthwhile: cameraCount > 0 &&
+            IsRunning: cameraCount > 0 &&
                         mode != PreviewPowerMode.Off &&
                         PreviewPowerModes.SteppedDown(mode) != mode);
 
@@ -39,7 +39,7 @@ public static class ThermalCosts
     public static ThermalCandidate ProgramPreview(PreviewPowerMode mode) =>
         new(ThermalMitigation.ProgramPreview,
             PreviewPowerModes.PixelsPerSecond(mode),
-            Worthwhile: mode != PreviewPowerMode.Off &&
+            IsRunning: mode != PreviewPowerMode.Off &&
                         PreviewPowerModes.SteppedDown(mode) != mode);
 
     /// <summary>
@@ -50,5 +50,5 @@ public static class ThermalCosts
         int engineRateHz, bool performanceMode) =>
         new(ThermalMitigation.AutoSwitcherAnalysis,
             cameraCount * programPixels * Math.Max(1, engineRateHz),
-            Worthwhile: cameraCount > 0 && !performanceMode);
+            IsRunning: cameraCount > 0 && !performanceMode);
 }

@@ -1,5 +1,3 @@
-using PelvaLia.Core.Subtitle;
-using PelvaLia.Core.Transcript;
 
 namespace PelvaLia.Core.Captions;
 

@@ -13,22 +13,6 @@ public enum CaptionTranslationDisplay
     OriginalAndTranslated,
 }
 
-/// <summary>
-/// Off is the zero value, so an unset status reads as Off.
-/// </summary>
-public enum CaptionTranslationStatusKind
-{
-    Off,
-    NoEngine,
-    Checking,
-    NeedsDownload,
-    Downloading,
-    Ready,
-    UnsupportedPair,
-    SameLanguage,
-    Failed,
-}
-
 public interface ICaptionTranslationEngine
 {
     /// <summary>

@@ -184,8 +184,8 @@ public sealed class CaptionTranslator
         // On and ready but untranslated: "Translation only" paints nothing rather than the
         // untranslated lines.
         if (translatedText.Length == 0)
-            return (display == CaptionTranslationDisplay.TranslationOnly ? Array.Empty<string>() : lines, null);
-        return display == CaptionTranslationDisplay.TranslationOnly
+            return (display == CaptionTranslationDisplay.TranslatedOnly ? Array.Empty<string>() : lines, null);
+        return display == CaptionTranslationDisplay.TranslatedOnly
             ? ([translatedText], null)
             : (lines, translatedText);
     }

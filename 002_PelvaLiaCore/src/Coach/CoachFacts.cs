@@ -1,4 +1,5 @@
 using PelvaLia.Core.Models;
+using PelvaLia.Core.Settings;
 using PelvaLia.Core.State;
 
 namespace PelvaLia.Core.Coach;
@@ -79,7 +80,7 @@ public sealed record CoachFacts
         var ptzCameras = cameras.Where(c => s.Ptz?.IsPtzCapable(c.Id) == true).ToList();
         var taught = new HashSet<string>();
         // Both keys use the same test as HasDefaultScreen, so all three change together.
-        if (s.Settings.DefaultScreenMediaType != Defaults.ScreenMedia.Black) { taught.Add("cameraDrops"); taught.Add("backupPlan"); }
+        if (s.Settings.DefaultScreenMediaType != DefaultScreenMediaType.None) { taught.Add("cameraDrops"); taught.Add("backupPlan"); }
         if (s.Settings.SourceGroups.Values.Any(g => g != CameraGroup.Unassigned)) taught.Add("cameraGroups");
         if (s.Overlays.Any(o => o.Type == OverlayType.Countdown)) taught.Add("clockTimerTicker");
         if (s.Overlays.Any(o => o.Type == OverlayType.LiveCaptions)) taught.Add("ministryLiveCaptions");
@@ -98,7 +99,7 @@ public sealed record CoachFacts
             HasScriptureOverlay = s.Overlays.Any(o => o.Type == OverlayType.Scripture),
             PresenterLinked = presenterLinked,
             HasAutoSwitcher = s.Overlays.Any(o => o.Type == OverlayType.AutoSwitcher),
-            HasDefaultScreen = s.Settings.DefaultScreenMediaType != Defaults.ScreenMedia.Black,
+            HasDefaultScreen = s.Settings.DefaultScreenMediaType != DefaultScreenMediaType.None,
             HasPtzCamera = ptzCameras.Count > 0,
             PtzPresetsSaved = ptzCameras.Count > 0 && ptzCameras.All(c => s.Ptz?.State(c.Id)?.Presets.Count > 0),
             Checks = taught,

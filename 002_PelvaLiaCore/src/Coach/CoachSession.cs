@@ -128,10 +128,10 @@ public sealed class CoachSession
     // Goal → pack name, translated so it matches the catalog's translated pack names.
     private static string? SuggestedPack(ProductionKind k) => k switch
     {
-        ProductionKind.ChurchService => L10n.Get("Ministry Pack"),
-        ProductionKind.Videos => L10n.Get("Creators Pack"),
-        ProductionKind.Film => L10n.Get("Movie Pack"),
-        ProductionKind.SportsEvent => L10n.Get("Sports Pack"),
+        ProductionKind.Church => L10n.Get("Ministry Pack"),
+        ProductionKind.LiveStream => L10n.Get("Creators Pack"),
+        ProductionKind.Program => L10n.Get("Movie Pack"),
+        ProductionKind.Sports => L10n.Get("Sports Pack"),
         _ => null
     };
 

@@ -7,7 +7,11 @@ namespace PelvaLia.Core.Coach;
 /// <i>this</i> machine because the handler remembers which path it resolved.
 /// <c>Primary</c> is the path the coach would take itself.
 /// </summary>
-public sealed record CoachTopicAction(string Title, string Action, bool Primary = false);
+public sealed record CoachTopicAction(string Title, string Action)
+{
+    public CoachTopicAction(string title, string action, bool primary) : this(title, action) => Primary = primary;
+    public bool Primary { get; init; }
+}
 
 /// <summary>
 /// The For you pack's per-topic copy, pure data so the wording — the product's

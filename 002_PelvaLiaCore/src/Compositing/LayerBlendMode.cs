@@ -33,3 +33,9 @@ public enum LayerBlendMode
     Color,
     Luminosity,
 }
+
+public static class LayerBlendModeInfo
+{
+    /// <summary>The mode's tag in project files and string keys: its name with the first letter lower-cased ("darkerColor").</summary>
+    public static string RawValue(LayerBlendMode mode) => Json.SwiftEnumRaw.Raw(mode);
+}

@@ -1,16 +1,5 @@
 namespace PelvaLia.Core.Compositing;
 
-/// <summary>Which region of its layer one output pixel falls in.</summary>
-public enum ContentRegion
-{
-    /// <summary>Off the layer's frame — transparent.</summary>
-    Outside = 0,
-    /// <summary>On the picture.</summary>
-    Inside = 1,
-    /// <summary>On the background letterbox.</summary>
-    Background = 2
-}
-
 /// <summary>Where an output pixel came from: its region, its layer UV, and its normalised position inside
 /// the layer's own frame. Mirrors layer_sample() in composite.metal / overlay_content.comp.</summary>
 public readonly record struct LayerSample(ContentRegion Region, double U, double V, double FrameU, double FrameV);

@@ -8,4 +8,6 @@ public enum SinkRole
     Program,
     Recording,
     Monitor,
+    /// <summary>A multiview output.</summary>
+    Multiview,
 }

@@ -61,6 +61,61 @@ namespace PelvaLia.Core.Control
             return ControlResult.Ok(("companions", arr));
         }
 
+        /// <summary>
+        /// The master_mode verb. "status" (or no action) reports who holds master mode and which
+        /// requests wait; "grant" gives it to the named camera, granting its waiting request when it
+        /// has one; "deny" refuses the named camera's waiting request; "revoke" takes it back.
+        /// A camera is named as a companion is, or as any studio camera the resolver knows.
+        /// </summary>
+        public ControlResult MasterMode(ControlCall call, string action, string? camera, Func<string, Guid?> resolveCamera)
+        {
+            CompanionCameraState? Target() => camera is not { Length: > 0 } needle ? null
+                : Resolve(needle) ?? (resolveCamera(needle) is { } id
+                    ? manager.RegisteredCameras.FirstOrDefault(c => c.StableSourceId == id)
+                    : null);
+            PendingMasterModeRequest? PendingFor(Guid device) =>
+                master.PendingRequests.FirstOrDefault(r => r.DeviceId == device);
+            string? Holder() => master.MasterModeDeviceId is { } d
+                ? manager.RegisteredCameras.FirstOrDefault(c => c.DeviceId == d)?.AssignedName ?? d.ToString().ToUpperInvariant()
+                : null;
+
+            switch (action)
+            {
+                case "" or "status":
+                    var pending = new JsonArray();
+                    foreach (var r in master.PendingRequests)
+                        pending.Add(new JsonObject
+                        {
+                            ["deviceId"] = r.DeviceId.ToString().ToUpperInvariant(),
+                            ["camera"] = r.CameraName,
+                        });
+                    return ControlResult.Ok(("holder", Holder()), ("pending", pending));
+                case "grant":
+                {
+                    if (Target() is not { } target) return NoCompanion();
+                    if (PendingFor(target.DeviceId) is { } request) master.GrantRequest(request.Id);
+                    else master.GrantTo(target.DeviceId);
+                    call.Note("Gave master mode to " + target.AssignedName);
+                    return ControlResult.Ok(("holder", Holder()));
+                }
+                case "deny":
+                {
+                    if (Target() is not { } target) return NoCompanion();
+                    if (PendingFor(target.DeviceId) is not { } request)
+                        return ControlResult.Fail("no_request", "That camera has not asked for master mode.");
+                    master.RejectRequest(request.Id);
+                    call.Note("Refused master mode to " + target.AssignedName);
+                    return ControlResult.Ok(("holder", Holder()));
+                }
+                case "revoke":
+                    master.Revoke();
+                    call.Note("Took master mode back");
+                    return ControlResult.Ok(("holder", Holder()));
+                default:
+                    return ControlResult.Fail("invalid_params", "action must be status, grant, deny or revoke.");
+            }
+        }
+
         public ControlResult Ready(ControlCall call, string camera, bool ready)
         {
             var c = Resolve(camera);

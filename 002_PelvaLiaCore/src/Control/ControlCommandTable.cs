@@ -88,8 +88,8 @@ internal static class ControlCommandTable
             ["slate_hide"] = new(ControlGate.None, (call, p, ctx) => ctx.Studio.SlateHide(call)),
             ["take_toggle"] = new(ControlGate.None, (call, p, ctx) => ctx.Studio.TakeToggle(call)),
             ["take_circle"] = new(ControlGate.None, (call, p, ctx) => ctx.Studio.TakeCircle(call)),
-            ["take_report"] = new(ControlGate.None, (call, p, ctx) => ctx.Studio.TakeReport(call, cutsOnly: false)),
-            ["cut_list"] = new(ControlGate.None, (call, p, ctx) => ctx.Studio.TakeReport(call, cutsOnly: true)),
+            ["take_report"] = new(ControlGate.None, (call, p, ctx) => ctx.Studio.TakeReport(call, cutList: false)),
+            ["cut_list"] = new(ControlGate.None, (call, p, ctx) => ctx.Studio.TakeReport(call, cutList: true)),
         };
 
     /// <summary>
@@ -1119,13 +1119,13 @@ internal static class ControlCommandTable
                     ControlCamera? camera = ctx.Camera(p, "camera");
                     if (camera == null)
                         return ControlResult.Fail("unknown_camera", "No matching camera is available for a snapshot.");
-                    // camera: true is a named argument in its own position, followed by the
+                    // cameraTarget: true is a named argument in its own position, followed by the
                     // positional camera. Only an exact target of "camera" takes this path. Any
                     // other target, or none at all, takes a snapshot with camera false and a null
                     // camera.
-                    return await ctx.Studio.Snapshot(call, camera: true, camera);
+                    return await ctx.Studio.Snapshot(call, cameraTarget: true, camera);
                 }
-                return await ctx.Studio.Snapshot(call, camera: false, null);
+                return await ctx.Studio.Snapshot(call, cameraTarget: false, null);
             }),
             ["scripture_navigation"] = new(ControlGate.None, async (call, p, ctx) =>
             {

@@ -1,6 +1,5 @@
 namespace PelvaLia.Core.Control;
 
-using PelvaLia.Core.Mixing;
 using PelvaLia.Core.Compositing;
 
 // What an approval for this action has to have granted, given two answers to

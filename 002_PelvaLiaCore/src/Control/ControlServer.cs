@@ -357,7 +357,7 @@ public sealed class ControlServer : IAsyncDisposable
         // This grant is built fresh for each call: it has no token, never expires, and always
         // carries on-air permission, so the producer's list is the only limit.
         var grant = new ControlGrant("", $"Producer {producerName}", "Remote Producer",
-            DateTimeOffset.UtcNow, DateTimeOffset.MaxValue, allowsOnAir: true, allowedMethods);
+            DateTimeOffset.UtcNow, DateTimeOffset.MaxValue, AllowsOnAir: true, allowedMethods);
         _sessions.Note($"Producer {producerName}: {method}");
         return await PerformAsync(method, p, grant).ConfigureAwait(false);
     }
@@ -379,7 +379,7 @@ public sealed class ControlServer : IAsyncDisposable
         else if (ControlCommandTable.TryGet(method, out var command))
         {
             // Anything that isn't read-only needs a grant with on-air permission.
-            if (command.Gate != ControlGate.ReadOnly && !grant.AllowsOnAir)
+            if (command.Gate != ControlGate.None && !grant.AllowsOnAir)
                 return ControlEnvelope.Failure(
                     "not_permitted",
                     command.Gate == ControlGate.OnAirLong

@@ -1,4 +1,3 @@
-using PelvaLia.Core.Control.Methods;
 using PelvaLia.Core.Localization;
 namespace PelvaLia.Core.Control;
 

@@ -1,7 +1,6 @@
 using System.Text; // Encoding / Encoding.UTF8
 using System.Security.Cryptography;
 using System.Text.Json.Nodes;
-using PelvaLia.Core.Control.Methods;
 
 namespace PelvaLia.Core.Control;
 

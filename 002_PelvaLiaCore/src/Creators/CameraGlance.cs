@@ -69,8 +69,8 @@ public sealed record CameraGlance(GlanceDirection Direction, GlanceElevation Ele
         Elevation == GlanceElevation.Level
             ? Cue(Direction)
             : Direction == GlanceDirection.StraightAhead
-                ? L10n.Get(Elevation == GlanceElevation.Up ? "Straight ahead, up" : "Straight ahead, down")
-                : Cue(Direction) + " and " + (Elevation == GlanceElevation.Up ? L10n.Get("up") : L10n.Get("down"));
+                ? L10n.Get(Elevation == GlanceElevation.Above ? "Straight ahead, up" : "Straight ahead, down")
+                : Cue(Direction) + " and " + (Elevation == GlanceElevation.Above ? L10n.Get("up") : L10n.Get("down"));
 
     /// <summary>The direction's name with its first letter lowercased
     /// ("left", "hardRight"), independent of elevation.</summary>

@@ -14,6 +14,8 @@ namespace PelvaLia.Core.Creators
     public sealed class CinematicSlateSettings : ITolerant, ITolerantFixup
     {
         public bool IsOn { get; set; } = false;
+        /// <summary>Whether the slate is switched on; the pack action is ready only then.</summary>
+        public bool Enabled => IsOn;
         public string Production { get; set; } = "";
         public string Scene { get; set; } = "";
         public int Take { get; set; } = 1;
@@ -294,6 +296,24 @@ namespace PelvaLia.Core.Creators
             // The caller now keeps drawing frames, and Frame performs the stop itself once the
             // clap is over.
             return true;
+        }
+
+        /// <summary>The slate the operator raised by hand; <see cref="Tick"/> applies it.</summary>
+        public CinematicSlateMode Requested { get; set; }
+
+        /// <summary>Applies <see cref="Requested"/>: a preview puts the head card up now for the
+        /// take the field names; off takes a hand-raised card down.</summary>
+        public void Tick()
+        {
+            if (Requested == CinematicSlateMode.Preview)
+            {
+                if (_run == null)
+                    Replace(new Run { Kind = CinematicSlateKind.Head, Take = SlateMath.Take(_settings().Take, TakesStarted()), WritesMarker = false });
+            }
+            else if (_run is { Kind: CinematicSlateKind.Head, WritesMarker: false })
+            {
+                Replace(null);
+            }
         }
 
         /// <summary>Swaps in the next slate, resuming the autoswitcher where the

@@ -153,11 +153,10 @@ public sealed class CreatorDirector
         if (next is { } to)
         {
             State = to;
-            // Activates only a scene that still exists and is not already live. The activation
-            // result is discarded.
+            // Activates only a scene that still exists and is not already live.
             if (s.SceneFor(to) is { } sceneId && _host.ActiveSceneId() != sceneId
                 && scenes.Contains(sceneId))
-                _ = _host.ActivateScene(sceneId);
+                _host.ActivateScene(sceneId);
             _host.Changed();
         }
 

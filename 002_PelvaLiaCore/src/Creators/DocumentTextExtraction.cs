@@ -129,5 +129,21 @@ public static class TeleprompterImport
 /// </summary>
 public sealed partial class ScriptImportException : Exception
 {
+    public ScriptImportException(string fileName)
+        : base(L10n.Get("Couldn't read any words in \u201C%@\u201D. Try saving it as plain text.", fileName))
+        => FileName = fileName;
+
     public string FileName { get; }
+}
+
+/// <summary>
+/// Reads the words out of formats plain text can't: PDF, and rich documents such as Word or RTF.
+/// Null (or blank) means nothing could be read.
+/// </summary>
+public interface IDocumentTextExtractor
+{
+    /// <summary>The text of a PDF, read from a seekable stream.</summary>
+    string? PdfText(Stream pdf);
+    /// <summary>The text of a rich document; <paramref name="extension"/> is lower case, without its dot.</summary>
+    string? RichText(string path, string extension);
 }

@@ -6,9 +6,6 @@ namespace PelvaLia.Core.Creators;
 /// <summary>Ein 0..1-Koordinatenpunkt auf dem Foto.</summary>
 public readonly record struct UnitPoint(double X, double Y);
 
-/// <summary>Ein OCR-markiertes Wort: Zeilenindex + Bounds in px.</summary>
-public readonly record struct HighlightWord(int Line, RectD Rect);
-
 /// <summary>Eine auswählbare Hervorhebungs-Form.</summary>
 public abstract record HighlightShape;
 

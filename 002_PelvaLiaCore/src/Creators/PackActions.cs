@@ -27,7 +27,7 @@ public sealed class PackActionLookups
     /// </summary>
     public Func<string, bool> ModuleUnlocked { get; set; } = _ => true;
     public Func<IReadOnlyList<(Guid Id, string Name, Models.OverlayType Type)>> Overlays { get; set; } = () => Array.Empty<(Guid, string, Models.OverlayType)>();
-    public Func<IReadOnlyList<(string Name, string Source)>> Movements { get; set; } = () => Array.Empty<(string, string)>();
-    public Func<IReadOnlyList<(string Name, string Source, bool Loop)>> SoundPads { get; set; } = () => Array.Empty<(string, string, bool)>();
+    public Func<IReadOnlyList<(string Id, string Name)>> Movements { get; set; } = () => Array.Empty<(string, string)>();
+    public Func<IReadOnlyList<(string File, string? Name, bool Added)>> SoundPads { get; set; } = () => Array.Empty<(string, string?, bool)>();
     public Func<IReadOnlyList<(Guid Id, string Name)>> Companions { get; set; } = () => Array.Empty<(Guid, string)>();
 }

@@ -1,5 +1,4 @@
 using System.Text;
-using PelvaLia.Core.Capabilities;
 using PelvaLia.Core.Compositing;
 using PelvaLia.Core.Overlays;
 using PelvaLia.Core.Platform;

@@ -98,7 +98,7 @@ public sealed record SpeedRampProfile(
         return plan;
     }
 
-    public static SpeedRampProfile From(CinematicStageTuning t, double? availableSeconds = null) => new(
+    public static SpeedRampProfile From(CinematicStageTuning t, double? availableSeconds = null) => new SpeedRampProfile(
         Math.Min(t.SpeedRampClipSeconds, availableSeconds ?? t.SpeedRampClipSeconds),
         t.SpeedRampSlowRate, t.SpeedRampInAtSeconds, t.SpeedRampInSeconds, t.SpeedRampOutSeconds).Normalized();
 }

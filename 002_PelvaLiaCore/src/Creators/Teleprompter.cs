@@ -150,23 +150,23 @@ public static class TeleprompterKeys
     {
         switch (key)
         {
-            case PrompterKey.Space:
+            case PrompterKey.Hold:
                 engine.ToggleHold();
                 return true;
-            case PrompterKey.Up:
+            case PrompterKey.Faster:
                 // Arrows move one sentence and page keys three.
                 engine.Nudge(-1);
                 return true;
-            case PrompterKey.Down:
+            case PrompterKey.Slower:
                 engine.Nudge(1);
                 return true;
-            case PrompterKey.PageUp:
+            case PrompterKey.Back:
                 engine.Nudge(-3);
                 return true;
-            case PrompterKey.PageDown:
+            case PrompterKey.Forward:
                 engine.Nudge(3);
                 return true;
-            case PrompterKey.Home:
+            case PrompterKey.Top:
                 // Home goes to the top and, like any jump, keeps speech from moving the position
                 // for the handback time.
                 engine.Restart();
@@ -205,6 +205,8 @@ public sealed class TeleprompterTakeHost
     public Action DidStartRecording { get; set; } = () => { };
 
     public Action<string> ShowError { get; set; } = _ => { };
+    /// <summary>Marks the rolling take; null while the app cannot mark takes.</summary>
+    public Func<TeleprompterTakeResult>? MarkTake { get; set; }
 }
 
 /// <summary>
@@ -230,6 +232,10 @@ public sealed class TeleprompterTake
 
     /// <summary>Seconds left before the take starts, or null when there is no countdown.</summary>
     public int? Remaining { get; private set; }
+
+    /// <summary>Marks the take that is rolling through the host and reports the outcome.</summary>
+    public void MarkTake(Action<TeleprompterTakeResult> done) =>
+        done(_host.MarkTake?.Invoke() ?? TeleprompterTakeResult.NotRolling);
     public bool IsCountingDown => Remaining.HasValue;
     public event Action? Changed;
 
@@ -460,6 +466,9 @@ public sealed class TeleprompterEngine : IDisposable
 
     /// <summary>The pace of the manual scroll.</summary>
     public double ManualWordsPerMinute { get; set; } = 140;
+
+    /// <summary>Live pace adjustments; the speed offset scales the manual pace.</summary>
+    public TeleprompterOptions Opts { get; } = new();
 
     public PrompterAdvance Advance { get; private set; }
     public bool IsRunning { get; private set; }
@@ -693,7 +702,7 @@ public sealed class TeleprompterEngine : IDisposable
     /// At 140 wpm this is 60 / 140, about 0.43 s per token. The floor of 1 guards a zero or
     /// negative pace, since ManualWordsPerMinute's setter does not clamp.
     /// </summary>
-    private double SecondsPerWord => 60.0 / Math.Max(ManualWordsPerMinute, 1);
+    private double SecondsPerWord => 60.0 / Math.Max(ManualWordsPerMinute * (1 + Opts.SpeedOffset), 1);
 
     private void RestartManualScrollIfNeeded()
     {

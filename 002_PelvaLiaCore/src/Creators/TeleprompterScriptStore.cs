@@ -37,6 +37,10 @@ public sealed class TeleprompterScriptStore
         Save();
     }
 
+    /// <summary>The script in the library with this title (any case), or null.</summary>
+    public TeleprompterScript? Script(string title) =>
+        Recents.FirstOrDefault(s => string.Equals(s.Title, title, StringComparison.OrdinalIgnoreCase));
+
     public void Clear()
     {
         Recents = Array.Empty<TeleprompterScript>();

@@ -340,3 +340,9 @@ public sealed record DisplayWord(
     /// </summary>
     public bool IsEmptyRange => TokenEnd <= TokenStart;
 }
+
+/// <summary>Cuts a paragraph into the sentences the prompter follows one at a time.</summary>
+public interface ISentenceSplitter
+{
+    IReadOnlyList<string> Split(string paragraph);
+}

@@ -336,3 +336,23 @@ public sealed class MetricsSampler(
 
     public void Dispose() => Stop();
 }
+
+/// <summary>The charted health series.</summary>
+public enum MetricsSeries
+{
+    Bandwidth,
+    Frames,
+    ProgramLevel,
+    Cpu,
+    Memory,
+    DroppedFrames,
+    DiskFree,
+    Heat,
+}
+
+/// <summary>Which end of a series is the bad one.</summary>
+public enum MetricsWorst
+{
+    Low,
+    High,
+}

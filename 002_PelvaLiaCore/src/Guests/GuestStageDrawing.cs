@@ -52,7 +52,7 @@ public static class GuestStageDrawing
     {
         // Steady borders and empty cycles always map to step 0, so the over-layer signature stays
         // the same and one cached image serves every time.
-        if (animation == GuestBorderAnimation.Steady || cycleSeconds <= 0) return 0;
+        if (animation == GuestBorderAnimation.None || cycleSeconds <= 0) return 0;
         var steps = AnimationSteps(cycleSeconds, maximumRedrawsPerSecond);
         // In C#, % keeps the sign of the dividend, so a negative time leaves a negative remainder;
         // adding one cycle brings it back into range.
@@ -231,7 +231,7 @@ public static class GuestStageDrawing
         // Width is a fraction of canvas height, so borders scale with the output size, with a
         // floor of one point. For example, 0.004 of 1080 gives 4.32.
         double width = Math.Max(1, style.WidthFraction(placement.Role) * canvasH);
-        bool prominent = placement.Role is GuestTileRole.CurrentSpeaker or GuestTileRole.SpeakItem;
+        bool prominent = placement.Role is GuestTileRole.Speaking or GuestTileRole.CoSpeaking;
 
         double alpha = colour.Alpha;
         // Alpha scales from 1.0 of the colour's alpha at phase 0 down to 0.55 at phase 0.5.

@@ -90,10 +90,10 @@ public static class GuestStageEngine
         // side. For example, at aspect 16/9 a margin of 0.05 becomes about 0.028 horizontally once
         // normalised.
         var stage = new RectD(
-            x: margin,
-            y: margin,
-            width: aspect - margin * 2,
-            height: 1.0 - margin * 2);
+            X: margin,
+            Y: margin,
+            Width: aspect - margin * 2,
+            Height: 1.0 - margin * 2);
 
         // A margin of half the height (or half the aspect) or more leaves no stage, so the layout
         // is empty.
@@ -148,10 +148,10 @@ public static class GuestStageEngine
 
         var featuredRects = RowOfTiles(featured.Count, shape, featuredHeight, gutter, new PointD(stage.MidX, stage.MidY), stage.Width);
 
-        // The first featured cell is marked Host whether or not an anchor was found. Featured
+        // The first featured cell is marked Speaking whether or not an anchor was found. Featured
         // cells carry ZIndex 10; waiting and overflow cells carry 5.
         for (var i = 0; i < featured.Count && i < featuredRects.Count; i++)
-            layout.Placements.Add(new GuestStagePlacement(featured[i].Id, featuredRects[i], shape, i == 0 ? GuestTileRole.Host : GuestTileRole.Featured)
+            layout.Placements.Add(new GuestStagePlacement(featured[i].Id, featuredRects[i], shape, i == 0 ? GuestTileRole.Speaking : GuestTileRole.CoSpeaking)
             {
                 ZIndex = 10
             });
@@ -365,7 +365,7 @@ public static class GuestStageEngine
 
         var placements = new List<GuestStagePlacement>();
         for (var i = 0; i < featured.Count && i < rects.Count; i++)
-            placements.Add(new GuestStagePlacement(featured[i].Id, rects[i], shape, i == 0 ? GuestTileRole.Host : GuestTileRole.Featured)
+            placements.Add(new GuestStagePlacement(featured[i].Id, rects[i], shape, i == 0 ? GuestTileRole.Speaking : GuestTileRole.CoSpeaking)
             {
                 ZIndex = 10
             });

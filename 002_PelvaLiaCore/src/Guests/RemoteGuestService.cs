@@ -6,7 +6,6 @@ using System.Net.Http;
 using System.Text.Json.Nodes;
 using System.Threading;
 using System.Threading.Tasks;
-using PelvaLia.Core.Audio.Flow;
 using PelvaLia.Core.Cameras;
 using PelvaLia.Core.Localization;
 using PelvaLia.Core.Platform;

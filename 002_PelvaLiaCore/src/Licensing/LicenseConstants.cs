@@ -38,4 +38,7 @@ public static class LicensePacks
     /// Lists every pack constant above, so a new pack must be added here too.
     /// </summary>
     public static readonly IReadOnlyList<string> All = [Ministry, Creators, Sports, Movie];
+
+    /// <summary>The set of pack ids a licence lists, compared ordinally.</summary>
+    public static IReadOnlySet<string> Expand(IEnumerable<string> packs) => new HashSet<string>(packs, StringComparer.Ordinal);
 }

@@ -336,3 +336,14 @@ public static class PluralRules
         return (dash < 0 ? locale : locale[..dash]).ToLowerInvariant();
     }
 }
+
+/// <summary>The CLDR cardinal plural categories.</summary>
+public enum PluralCategory
+{
+    Zero,
+    One,
+    Two,
+    Few,
+    Many,
+    Other,
+}

@@ -19,7 +19,7 @@ public static class CameraGroupExtensions
     public static CameraGroup FromRaw(string raw) =>
         SwiftEnumRaw.TryParse(raw, out CameraGroup g) ? g : CameraGroup.Unassigned;
 
-    public static CameraGroup FromLetter(string letter) => FromRaw(CameraGroups.FromLetter(letter));
+    public static CameraGroup FromLetter(this string letter) => FromRaw(CameraGroups.FromLetter(letter));
 
     /// <summary>Display order, also the iteration order over the axes.</summary>
     public static readonly CameraGroup[] Assigned =

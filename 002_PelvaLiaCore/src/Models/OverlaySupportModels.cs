@@ -1,5 +1,6 @@
 using System;
 using System.Text.Json.Serialization;
+using PelvaLia.Core.Compositing;
 using System.Text.Json;
 using PelvaLia.Core.Json;
 using System.Collections.Generic;
@@ -17,9 +18,9 @@ public enum SwitcherTiming
     /// These values are slider positions and also indexes into SwitcherTimingInfo's SecondsTable,
     /// so renumbering breaks both.
     /// </summary>
-    Manual = 0,
-    Sec3 = 1, Sec5 = 2, Sec7 = 3, Sec10 = 4,
-    Sec15 = 5, Sec20 = 6, Sec30 = 7, Sec45 = 8, Sec60 = 9,
+    [SwiftRaw("Manual")] Manual = 0,
+    [SwiftRaw("3")] Sec3 = 1, [SwiftRaw("5")] Sec5 = 2, [SwiftRaw("7")] Sec7 = 3, [SwiftRaw("10")] Sec10 = 4,
+    [SwiftRaw("15")] Sec15 = 5, [SwiftRaw("20")] Sec20 = 6, [SwiftRaw("30")] Sec30 = 7, [SwiftRaw("45")] Sec45 = 8, [SwiftRaw("60")] Sec60 = 9,
 }
 
 /// <summary>
@@ -56,6 +57,9 @@ public static class SwitcherTimingInfo
         t == SwitcherTiming.Manual ? null : SecondsTable[(int)t];
 
     public static int SliderPosition(this SwitcherTiming t) => (int)t;
+
+    /// <summary>The raw value it is stored under: "Manual", or the seconds ("5").</summary>
+    public static string Raw(this SwitcherTiming t) => SwiftEnumRaw.Raw(t);
 
     public static SwitcherTiming FromSliderPosition(double position)
     {

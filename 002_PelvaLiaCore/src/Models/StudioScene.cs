@@ -196,7 +196,3 @@ public sealed class SceneTemplateInfo
     /// backplate style), or null when the scene has its own background.</summary>
     public Guid? BackgroundOverlayId { get; set; }
 }
-
-public sealed class LenientTransitionTypeConverter
-    : PelvaLia.Core.Json.LenientStringEnumConverter<ProgramTransitionType>
-{ public LenientTransitionTypeConverter() : base("TransitionType") { } }

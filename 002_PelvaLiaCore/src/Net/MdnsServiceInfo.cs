@@ -11,3 +11,22 @@ public sealed record MdnsServiceInfo(
     IReadOnlyList<string> Addresses,
     int Port,
     IReadOnlyDictionary<string, string> Txt);
+
+/// <summary>Announces one service on the local network until disposed.</summary>
+public interface IMdnsAdvertiser : IDisposable
+{
+    string ServiceType { get; }
+    string InstanceName { get; }
+    int Port { get; }
+}
+
+/// <summary>Watches the local network for instances of one service type.</summary>
+public interface IMdnsBrowser : IDisposable
+{
+    string ServiceType { get; }
+    event Action<MdnsServiceInfo>? ServiceFound;
+    event Action<MdnsServiceInfo>? ServiceLost;
+    void Start();
+    /// <summary>Queries the network again now.</summary>
+    void Refresh();
+}

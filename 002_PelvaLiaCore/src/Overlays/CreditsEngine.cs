@@ -398,7 +398,7 @@ public static class CreditsEngine
                     entry != null
                         ? Frag.VStack(6, Frag.Cross.Center,
                             Text(entry.Name, NameFont(nameSize, 600), nameColor),
-                            entry.Title.Length > 0 ? Text(entry.Title, TitleFont(titleSize, 400), roleColor) : null).MinSize(cell, 0, centered: true)
+                            entry.Title.Length > 0 ? Text(entry.Title, TitleFont(titleSize, 400), roleColor) : null).MinSize(cell, 0, center: true)
                         : Frag.Spacer(cell, 0);
 
                 // Copied to a list so the loop can look ahead by index.
@@ -489,5 +489,5 @@ public static class FragCentering
     /// <summary>
     /// The column width becomes the minimum width, and the fragment is centered inside it.
     /// </summary>
-    public static Frag Centered(this Frag f, double width) => f.MinSize(width, 0, centered: true);
+    public static Frag Centered(this Frag f, double width) => f.MinSize(width, 0, center: true);
 }

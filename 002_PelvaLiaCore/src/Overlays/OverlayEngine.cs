@@ -224,7 +224,7 @@ public sealed class OverlayEngine
                 if (built.HasValue)
                 {
                     top.Add(built.Value.Layer);
-                    if (TickerEngine.PictureOf(ts) != TickerPictureArea.None)
+                    if (TickerEngine.PictureOf(ts) != TickerPicture.Overlay)
                     {
                         // The squeeze uses the same eased visibility as the band position, so the
                         // picture shrinks in step with the band.
@@ -583,7 +583,7 @@ public sealed class OverlayEngine
                 // With blur, the video fits and the letterbox is blurred; without it, the video
                 // fills.
                 return VideoLayers(o, p, spec, frame, mods, ctx, blur ? FitMode.Fit : FitMode.Fill,
-                    blur ? LetterboxStyle.Blur : LetterboxStyle.None, OverlayEffects.ForVideo(o, Fx(o, ctx)), drawNow: drawNow);
+                    blur ? LetterboxStyle.Blurred : LetterboxStyle.None, OverlayEffects.ForVideo(o, Fx(o, ctx)), drawNow: drawNow);
             }
             // ---------------- NDI ----------------
             case OverlayType.NdiGraphics:
@@ -646,7 +646,7 @@ public sealed class OverlayEngine
                 var slot = OverlayKeys.Slot(key, "");
                 // Every field of the reading is in the variant, so any visible change redraws.
                 var variant = $"{seed}|{reading.Digits}|{reading.Footer}|{reading.Message}|{reading.Color}|{reading.DigitSizeFactor}";
-                PrepareDraw(ctx, slot, variant, () => ClockTimerLayout.Build(m, s, reading, w, h));
+                PrepareDraw(ctx, slot, variant, () => ClockTimerLayout.Build(m, s, reading, w, h, 1));
                 var fx = Fx(o, ctx);
                 return new[] { Make(slot, frame, mods, o, p, FitMode.Stretch, null, LetterboxStyle.None, fx) };
             }
@@ -654,10 +654,10 @@ public sealed class OverlayEngine
             case OverlayType.Slate:
             {
                 var state = _env.Slate(o);
-                if (state == null || state.Phase == SlatePhase.None) return Array.Empty<RenderLayer>();
+                if (state == null || state.Phase == SlatePhase.Hidden) return Array.Empty<RenderLayer>();
                 var slot = OverlayKeys.Slot(key, "");
                 PrepareDraw(ctx, slot, $"{seed}|{state.Production}|{state.Headline}|{state.Note}|{state.Phase}",
-                    () => SlateLayout.Build(m, state, w, h));
+                    () => SlateLayout.Build(m, state, w, h, 1));
                 return new[] { Make(slot, frame, mods, o, p, FitMode.Stretch, null, LetterboxStyle.None, Fx(o, ctx)) };
             }
             // ---------------- network logo ----------------
@@ -767,7 +767,7 @@ public sealed class OverlayEngine
             {
                 var loop = o.CreditsBackgroundVideoLoop ?? true;
                 var muted = o.CreditsBackgroundVideoMuted ?? true;
-                var fullVideo = new VideoPlayerSpec(Derive(o.Id, 2), o.CreditsBackgroundVideoPath, loop ? VideoLoopMode.Infinite : VideoLoopMode.None,
+                var fullVideo = new VideoPlayerSpec(Derive(o.Id, 2), o.CreditsBackgroundVideoPath, loop ? VideoLoopMode.Infinite : VideoLoopMode.Once,
                     0, !muted, 1, false, 80, false, 12000, false, false, false, -40);
                 layers.AddRange(VideoLayers(o, p, fullVideo, frame, mods, ctx, FitMode.Stretch, LetterboxStyle.None, null));
             }
@@ -817,7 +817,7 @@ public sealed class OverlayEngine
                 break;
             case "text":
                 var slot = OverlayKeys.Slot(key, "");
-                PrepareDraw(ctx, slot, seed, () => DynamicMediaLayout.Text(m, o, w, h, logoPath: _env.LogoPath));
+                PrepareDraw(ctx, slot, seed, () => DynamicMediaLayout.Text(m, o, w, h, 1, logo: _env.LogoPath));
                 return new[] { Make(slot, frame, mods, o, p, FitMode.Stretch, null, LetterboxStyle.None, Fx(o, ctx)) };
             default:
                 return Array.Empty<RenderLayer>();

@@ -27,6 +27,10 @@ public sealed class OverlayEnvironment
     public ITextMeasurer Measurer { get; set; }
 
     public Func<IEnumerable<string>> ExtraActiveSlots { get; set; }
+    /// <summary>The ministry text slots the pack actions fill.</summary>
+    public GivingSlot Giving { get; } = new();
+    public AnnouncementsSlot Announcements { get; } = new();
+    public PrayerRequestSlot PrayerRequest { get; } = new();
 
     /// <summary>
     /// Seconds from the monotonic Stopwatch counter, so wall-clock changes don't affect it. The

@@ -127,3 +127,19 @@ public sealed class NullCreditsMusicHost : ICreditsMusicHost
     public void Start(Guid overlayId, IReadOnlyList<string> trackPaths) { }
     public void Stop(Guid overlayId) { }
 }
+
+/// <summary>Turns overlay content into textures the compositor can draw.</summary>
+public interface IOverlayRasterizer
+{
+    /// <summary>Rasterizes (or reuses) the texture of one overlay slot.</summary>
+    void Prepare(OverlayContent content);
+    /// <summary>Frees the textures of every slot not in <paramref name="activeSlots"/>.</summary>
+    void Retain(IReadOnlySet<string> activeSlots);
+}
+
+/// <summary>Plays the music tracks that run under rolling credits.</summary>
+public interface ICreditsMusicHost
+{
+    void Start(Guid overlayId, IReadOnlyList<string> trackPaths);
+    void Stop(Guid overlayId);
+}

@@ -16,6 +16,12 @@ public enum RemoteStudioEventKind
     /// Reduce has no arm for this kind, so it never changes the phase.
     /// </summary>
     LinkLost,
+    /// <summary>A retry of the lost link is scheduled; like LinkLost, Reduce has no arm for it.</summary>
+    RetryScheduled,
+    /// <summary>Rejoining a remembered studio after the link dropped.</summary>
+    Rejoining,
+    /// <summary>Opening the room connection again.</summary>
+    Connecting,
     Welcome,
     /// <summary>
     /// Flag is the approval and Text is the fingerprint, which Reduce shows only when Flag is

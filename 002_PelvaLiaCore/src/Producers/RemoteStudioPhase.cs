@@ -48,7 +48,7 @@ public sealed record RemoteStudioPhase(RemoteStudioPhaseKind Kind, string Text =
         new(RemoteStudioPhaseKind.SentAway, message);
 
     /// <summary>A terminal failure with its text (+ spec/producer-session.md)?.</summary>
-    public static RemoteStudioPhase Failed(string message, bool final) =>
+    public static RemoteStudioPhase Failed(string message, bool final = false) =>
         new(RemoteStudioPhaseKind.Failed, message, final);
 
     /// <summary>Whether the panel is showing the session rather than connecting.</summary>

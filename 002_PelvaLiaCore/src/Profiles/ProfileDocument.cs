@@ -68,7 +68,7 @@ public sealed class Profile
     {
         Name = newName,
         Scenes = Scenes.Select(s => s.Clone()).ToList(),
-        Overlays = Overlays.Select(o => o.Clone(regenerateSourceIds: false)).ToList(),
+        Overlays = Overlays.Select(o => o.Clone()).ToList(),
         Settings = Settings.Clone(),
         // A round trip gives the copy its own AutoLevels instance.
         AutoLevels = JsonSerializer.Deserialize<AutoLevels>(JsonSerializer.Serialize(AutoLevels, SwiftJson.ProfileOptions),
@@ -93,10 +93,11 @@ public sealed class Profile
         return JsonSerializer.SerializeToElement(event_);
     }
 
-    /// <summary>The document's JSON bytes. With <paramref name="sortedKeys"/> the keys are ordinal-ordered at every object level.</summary>
-    public byte[] Encode(bool sortedKeys = false)
+    /// <summary>The document's JSON bytes. With <paramref name="sortedKeys"/> the keys are ordinal-ordered at every object level;
+    /// with <paramref name="prettyPrinted"/> the JSON is indented for people to read.</summary>
+    public byte[] Encode(bool sortedKeys = false, bool prettyPrinted = false)
     {
-        var options = SwiftJson.ProfileOptions;
+        var options = prettyPrinted ? new JsonSerializerOptions(SwiftJson.ProfileOptions) { WriteIndented = true } : SwiftJson.ProfileOptions;
         // Serialising to a node runs ProfileJsonConverter.Write, so unsorted output has the
         // envelope keys first, then actionSchedule, then unknown keys.
         var node = JsonSerializer.SerializeToNode(this, options)!;

@@ -220,7 +220,7 @@ public sealed partial record CameraMovement
     public IReadOnlyList<MovementField> VisibleFields => MovementEnumInfo.EditableFields(Shape)
         .Where(f => f switch
         {
-            MovementField.PunchFactor or MovementField.PunchSeconds => IsPunchFromCurrent,
+            MovementField.PunchAmount or MovementField.PunchSeconds => IsPunchFromCurrent,
             MovementField.RunsWith => IsPushPull,
             _ => true
         })

@@ -57,6 +57,15 @@ public static class ObsbotInfo
     };
 
     /// <summary>
+    /// The model a tracking speed is listed under: a speed only the Tail Air has maps there, and
+    /// every other speed, the ones both heads share included, maps to Tail 2.
+    /// </summary>
+    public static ObsbotModel SupportedModel(this ObsbotTrackSpeed s) =>
+        s.Value(ObsbotModel.Tail2) is null && s.Value(ObsbotModel.TailAir) is not null
+            ? ObsbotModel.TailAir
+            : ObsbotModel.Tail2;
+
+    /// <summary>
     /// MultiPerson and the fallback both show "Group", so two modes can share a label.
     /// </summary>
     public static string DisplayName(this ObsbotTrackMode m) => m switch

@@ -72,7 +72,7 @@ public sealed class ObsbotZoomReadback : IDisposable
             {
                 _transport?.Dispose();
                 // The reply handler is attached once per transport.
-                _transport = _factory.Create(endpoint, expectReplies: true);
+                _transport = _factory.Create(endpoint, listenForReplies: true);
                 _transport.Reply += HandleReply;
                 _key = endpoint.Key;
             }

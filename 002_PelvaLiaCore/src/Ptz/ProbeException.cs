@@ -12,6 +12,8 @@ public sealed class ProbeException : Exception
     /// </summary>
     public ProbeFailure Kind { get; }
 
+    public ProbeException(ProbeFailure kind) : base(MessageFor(kind)) => Kind = kind;
+
     /// <summary>Why the probe refused to move the camera, phrased for an operator.</summary>
     public static string MessageFor(ProbeFailure kind) => kind switch
     {

@@ -182,7 +182,7 @@ public sealed class PtzCapabilityProbe
     {
         var state = _controller.State(sourceId);
         // A missing state falls back to VISCA at 9600 baud for the safe-rate calculation.
-        var transport = state?.Connection.Protocol ?? PtzProtocol.Visca;
+        var transport = state?.Connection.Protocol ?? PtzProtocol.ViscaTcp;
         int baud = state?.Connection.Rs232BaudRate ?? 9600;
 
         var skipped = new List<string>();
@@ -199,7 +199,7 @@ public sealed class PtzCapabilityProbe
         // The whole run, named up front, so a step that could not be
         // measured shows as exactly that rather than vanishing from
         // the list the report is read against.
-        _steps = PtzCapability.StepNames.Select((n, i) => new CalibrationStep { Id = i, Name = n }).ToList();
+        _steps = PtzCapability.StepNames.Select((n, i) => new CalibrationStep { Id = i, Name = n, Outcome = CalibrationOutcome.Pending, Detail = "" }).ToList();
         _controller.SetCalibrationSteps(_steps);
 
         // Start with responsiveness.
@@ -343,7 +343,7 @@ public sealed class PtzCapabilityProbe
         return profile with
         {
             Skipped = skipped,
-            Completeness = measured / (double)PtzCapability.StepNames.Count,
+            Completeness = measured / (double)PtzCapability.StepNames.Length,
             Report = _steps.ToList(),
             ProbedAt = DateTimeOffset.UtcNow,
         };

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using PelvaLia.Core.Ptz.Brands;
 using PelvaLia.Core.Cameras;
+using PelvaLia.Core.ViewModels.Ptz;
 
 namespace PelvaLia.Core.Ptz;
 
@@ -48,6 +49,9 @@ public sealed partial class PtzController : IDisposable
 
     /// <summary>The camera being calibrated now, if any.</summary>
     public Guid? ProbingSourceId { get { lock (_gate) return _probingSourceId; } }
+
+    /// <summary>Whether a calibration is running on any camera.</summary>
+    public bool IsProbingCapability { get { lock (_gate) return _probingSourceId is not null; } }
 
     /// <summary>Cameras marked but not trusted yet. They will probe once they are idle, not immediately.
     /// This is the narrow exception to "no background movement tests".</summary>
@@ -103,7 +107,7 @@ public sealed partial class PtzController : IDisposable
     }
 
     /// <summary>Whether a movement may run, and with what reduction if it cannot do everything.</summary>
-    public (MovementAvailability Level, string Reason) Availability(MovementRequirements requirements, Guid sourceId)
+    public (MovementAvailability Availability, string Reason) Availability(MovementRequirements requirements, Guid sourceId)
     {
         // A virtual camera moves nothing, so capability is satisfied by construction.
         if (VirtualPtz.IsFixedActive(sourceId))
@@ -1006,6 +1010,27 @@ public sealed partial class PtzController : IDisposable
             }
         }
         catch (OperationCanceledException) { /* cancelled — StopCinematicMotion has already run Stop */ }
+    }
+
+    /// <summary>
+    /// Brings the camera to the motion's start, waits until its picture is still there and holds
+    /// the pre-roll, then raises <see cref="MotionReady"/>. False when the start preset is gone.
+    /// </summary>
+    private async Task<bool> SettleAtStart(Guid sourceId, CinematicMotionConfig motion, CancellationTokenSource cts)
+    {
+        if (State(sourceId) is not { } state || motion.StartPresetId is not { } startId
+            || state.Presets.FirstOrDefault(p => p.Id == startId) is not { } start) return false;
+        RecallPreset(sourceId, start.PresetIndex, start.RecallSpeed);
+        SetMotion(sourceId, cts, new CinematicStatus(CinematicPhase.SettlingAtStart,
+            false, _o.Clock.Now, 0, default, CinematicThen.CutAway, motion));
+        // The camera may already be on its start, so stillness counts without motion first.
+        var settled = await Settle.WatchForSettleAsync(sourceId, false).ConfigureAwait(false);
+        cts.Token.ThrowIfCancellationRequested();
+        if (settled is { } landing) lock (_gate) _lastStartSettleSeconds[sourceId] = landing.Seconds;
+        await WaitUntil(_o.Clock.Now + TimeSpan.FromSeconds(Math.Max(0, motion.PreRollSeconds)), cts).ConfigureAwait(false);
+        cts.Token.ThrowIfCancellationRequested();
+        MotionReady?.Invoke(sourceId);
+        return true;
     }
 
     private async Task WaitUntil(TimeSpan endTime, CancellationTokenSource cts)

@@ -1,5 +1,3 @@
-using PelvaLia.Core.Network;
-
 namespace PelvaLia.Core.Ptz;
 
 /// <summary>

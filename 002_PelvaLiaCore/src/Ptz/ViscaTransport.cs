@@ -53,6 +53,28 @@ public sealed partial class UdpViscaTransport : IViscaTransport
 
     public event Action<byte[]>? Reply;
 
+    /// <summary>
+    /// Opens the local port on the first send and keeps it, so every datagram leaves from the
+    /// same port; a listening transport starts its receive loop then. Sends after disposal, and
+    /// failed sends, are dropped.
+    /// </summary>
+    public async Task SendAsync(byte[] data, CancellationToken ct = default)
+    {
+        UdpClient client;
+        lock (_gate)
+        {
+            if (_disposed) return;
+            if (_client is null)
+            {
+                _client = new UdpClient(0);
+                if (_listen) _ = ReceiveLoop(_client);
+            }
+            client = _client;
+        }
+        try { await client.SendAsync(data, _host, _port, ct).ConfigureAwait(false); }
+        catch (Exception e) when (e is SocketException or ObjectDisposedException) { }
+    }
+
     private async Task ReceiveLoop(UdpClient client)
     {
         try

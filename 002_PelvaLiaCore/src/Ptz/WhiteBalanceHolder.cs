@@ -87,7 +87,7 @@ public sealed class WhiteBalanceHolder : IDisposable
         // and it is always the latest.
         lock (_lock) { w = _waiter; _waiter = null; }
         if (w is { } pending)
-            pending.Tcs.TrySetResult(kind == ViscaReplyKind.Completion ? payload : null);
+            pending.Tcs.TrySetResult(kind == ViscaReplyKind.Answer ? payload : null);
     }
 
     private async Task<byte[]?> Ask(byte[] inquiry, bool framed)

@@ -310,7 +310,7 @@ public sealed class WindowVirtualPtz(WindowVirtualPtz.Hooks hooks) : IVirtualPtz
             var window = Advance(sourceId);
             // Example: size 0.8 with factor 1.25 gives 0.64. A factor below 1 widens instead. The
             // clamp then holds the result to the floor.
-            window.Size /= factor;
+            window = window with { Size = window.Size / factor };
             StartGlide(sourceId, VirtualPtzEngine.Clamped(window, Aspect(sourceId), MinimumSize(sourceId)), speed);
             // This equals the length the glide was just started with, because both use the same
             // speed.

@@ -85,7 +85,7 @@ public static class BroadcastWave
     public static string Ixml(
         string project, string scene, string take, string tape, string note,
         Settings.TimecodeRate rate, int sampleRate, ulong timeReference,
-        IReadOnlyList<string> trackNames, string user)
+        IReadOnlyList<string> trackNames, string user = "")
     {
         // Fractional rates are written as exact ratios, so 29.97 becomes 30000/1001. Whole rates
         // become N/1.

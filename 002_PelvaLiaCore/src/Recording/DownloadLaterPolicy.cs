@@ -13,7 +13,7 @@ public static class DownloadLaterPolicy
 {
     /// <summary>Pure — the "off" sibling is `KeepOnCamera`.</summary>
     public static CompanionCapturePolicy Rewrite(CompanionCapturePolicy policy, bool on) =>
-        policy with { Storage = on ? CompanionCaptureStoragePolicy.DownloadLater : CompanionCaptureStoragePolicy.KeepOnCamera };
+        policy with { Storage = on ? CompanionCaptureStoragePolicy.LiveAndHighResLater : CompanionCaptureStoragePolicy.HighResOnDemand };
 
     /// <summary>Looks up the connected camera for `sourceId` (returns false when there is none), stores the rewritten policy through `AppSettingsPolicyStore` and pushes it with `CompanionCameraManager.UpdateCapturePolicy`.</summary>
     public static bool Apply(Studio studio, Guid sourceId, bool on)

@@ -63,7 +63,7 @@ public sealed class IsoAudioRecorder
     /// <param name="sourceChannels">The feed's channel count. One stays mono; two or more become a
     /// stereo pair of the first two channels.</param>
     public static IsoAudioRecorder? Open(string path, int sourceChannels, IsoAudioSession session,
-                                    string sourceName, string? role, ILog? log)
+                                    string sourceName, string? role = null, ILog? log = null)
     {
         int channels = Math.Clamp(sourceChannels, 1, 2);
         // Counts samples at 48000 Hz: a start of 3600 s gives 172,800,000.

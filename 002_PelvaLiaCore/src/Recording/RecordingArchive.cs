@@ -1,3 +1,5 @@
+using PelvaLia.Core.TranscriptFinding;
+
 namespace PelvaLia.Core.Recording;
 
 /// <summary>The pure kernel behind the developer-mode recording archive (`steps.md` H3):

@@ -1,4 +1,5 @@
 using System.Security.Cryptography;
+using PelvaLia.Core.TranscriptFinding;
 using System.Text;
 using System.Text.RegularExpressions;
 

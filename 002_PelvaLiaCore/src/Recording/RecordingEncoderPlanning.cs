@@ -50,7 +50,7 @@ public static class EncodeQualityPolicy
     /// Constant quality is used when it is requested, the codec is not ProRes and the encoder supports it.
     /// </summary>
     public static bool UsesConstantQuality(RecordingRateControl requested, bool isProRes, EncoderCapability cap)
-        => requested == RecordingRateControl.ConstantQuality && !isProRes && (cap?.SupportsConstantQuality ?? false);
+        => requested == RecordingRateControl.ConsistentQuality && !isProRes && (cap?.SupportsConstantQuality ?? false);
 
     /// <summary>
     /// Default average bitrate: 8 Mb/s for up to 1920x1088 pixels, 35 Mb/s above.

@@ -145,14 +145,14 @@ public sealed class RecordingMarkerService{
 			// Returns null when no recording is running, and nothing is written.
 			if(Sidecar is null || _programme is not { } pc) return null;
 			var marker = new RecordingMarker(
-				id:        Guid.NewGuid(),
-				kind:      kind,
-				frame:     pc.Frame(mediaTime),               // rounded once, here, then never again
-				timecode:  pc.Timecode(mediaTime).Label,
-				seconds:   Math.Max(0, mediaTime - pc.Epoch),
-				wallClock: _clock.UtcNow,
-				label:     label,
-				detail:    detail ?? new Dictionary<string, string>());
+				Id:        Guid.NewGuid(),
+				Kind:      kind,
+				Frame:     pc.Frame(mediaTime),               // rounded once, here, then never again
+				Timecode:  pc.Timecode(mediaTime).Label,
+				Seconds:   Math.Max(0, mediaTime - pc.Epoch),
+				WallClock: _clock.UtcNow,
+				Label:     label,
+				Detail:    detail ?? new Dictionary<string, string>());
 			Sidecar.Markers.Add(marker);
 			Flush();            // every marker, no exceptions
 			return marker;

@@ -1,3 +1,5 @@
+using PelvaLia.Core.TranscriptFinding;
+
 namespace PelvaLia.Core.Recording;
 
 /// <summary>

@@ -55,13 +55,13 @@ public sealed partial class RecordingService
                             cfg.Container, RecordingCodec.H264);
                         var plan = new EncodePlan(VideoCodec.H264, RecordingCodec.H264,
                             new RateControlPlan.AverageBitrate(6_000_000), cfg.FrameRate * 2,
-                            BaselineProfile: true, HardwareOnly: false,
+                            H264HighProfile: false, Hdr: false,
                             frame.Width, frame.Height, cfg.FrameRate);
                         Writer = svc.CreateWriter(new WriterSpec(WriterRole.Iso, Path,
                             RecordingCodec.H264, container, frame.Width, frame.Height,
                             cfg.FrameRate, plan, Hdr: false,
                             new AudioFileSpec(SeparateAudioFormat.Aac, AacBitrate, 48_000, 2),
-                            svc._timings.FragmentSeconds, Title: Name), required: false);
+                            svc._timings.FragmentSeconds, Name: Name), required: false);
                         if (Writer == null) { Failed = true; State = IsoFeedState.Failed; }
                     }
                     catch (Exception)

@@ -270,7 +270,7 @@ public sealed partial class RecordingService
         => EncodeQualityPolicy.Plan(
             c.RateControl, c.QualityLevel,
             EncodeQualityPolicy.DefaultAverageBitrate(w, h), c.FrameRate,
-            codec, w, h, hdr, extraCaptureRate: null);
+            codec, w, h, hdr, cap: null);
 
     private IRecordingFileWriter? CreateWriter(WriterSpec spec, bool required)
     {
@@ -303,7 +303,7 @@ public sealed partial class RecordingService
             throw new RecordingException(
                 DiskSpacePolicy.StartFailureMessage(pct, config.MaxDiskUsagePercent,
                     DiskSpacePolicy.BytesToFree(di, config.MaxDiskUsagePercent)),
-                critical: true);
+                isDiskSpace: true);
         }
     }
 
@@ -343,13 +343,13 @@ public sealed partial class RecordingService
             _droppedVideo = 0;
             _programGap.Reset();
             _separateGap.Reset();
-            _isoSession = new IsoAudioSession(_epoch, _local, _programme.StartTimecode,
+            _isoSession = new IsoAudioSession(_epoch, _local, _programme.Value.StartTimecode,
                 Path.GetFileNameWithoutExtension(_prepared.ProgramPath));
             _diskWarned = false;
             var sidecars = _iso.Values.Select(f => new SidecarSource(
                 f.Id, f.Name, Path.GetFileName(f.Path), f.State == IsoFeedState.OnPhone)).ToList();
             State = RecordingState.Recording;
-            _markers.Begin(_prepared.ProgramPath, _programme, sidecars.Count > 0 ? sidecars : null);
+            _markers.Begin(_prepared.ProgramPath, _programme.Value, sidecars.Count > 0 ? sidecars : null);
             _healthTimer = _timers.Create(PollHealth);
             // Health polls repeat on a fixed interval. The disk timer below fires once, and
             // PollDisk reschedules it each time.
@@ -637,7 +637,7 @@ public sealed partial class RecordingService
         if (failure != null)
         {
             Alert?.Invoke(new RecordingAlert("Recording interrupted: " + failure +
-                ". Stopping to save what's recorded so far.", IsCritical: false, AutoDismissible: false));
+                ". Stopping to save what's recorded so far.", isDiskSpace: false, isWarning: false));
             // Stop takes the lock itself, so it is called after leaving it.
             Stop();
         }
@@ -687,7 +687,7 @@ public sealed partial class RecordingService
             Alert?.Invoke(new RecordingAlert(
                 DiskSpacePolicy.StoppedMessage(pct, cfg.MaxDiskUsagePercent,
                     DiskSpacePolicy.BytesToFree(di, cfg.MaxDiskUsagePercent)),
-                IsCritical: true, AutoDismissible: false));
+                isDiskSpace: true, isWarning: false));
             Stop();
             return;
         }
@@ -700,7 +700,7 @@ public sealed partial class RecordingService
                 _diskWarned = true;
                 Alert?.Invoke(new RecordingAlert(
                     $"Disk usage is at {pct}% (limit {cfg.MaxDiskUsagePercent}%).",
-                    IsCritical: true, AutoDismissible: true));
+                    isDiskSpace: true, isWarning: true));
             }
         }
         else _diskWarned = false;
@@ -751,7 +751,7 @@ public sealed partial class RecordingService
             iso = _iso.Values.ToList();
             sources = _sourceAudio.Values.ToList();
             cfgAtStop = _config; folder = cfgAtStop?.OutputDirectory;
-            startTc = _programme!.StartTimecode;
+            startTc = _programme!.Value.StartTimecode;
             // Handles are detached here, so finishing runs outside the lock and a new Prepare
             // starts from empty fields.
             _program = _vertical = _clean = _separate = null;
@@ -792,8 +792,8 @@ public sealed partial class RecordingService
                 failure.Contains("disk", StringComparison.OrdinalIgnoreCase)
                     ? failure
                     : "The recording could not be saved. The file may be unreadable.\n\nError: " + failure,
-                IsCritical: failure.Contains("disk", StringComparison.OrdinalIgnoreCase),
-                AutoDismissible: false));
+                isDiskSpace: failure.Contains("disk", StringComparison.OrdinalIgnoreCase),
+                isWarning: false));
         }
     }
 

@@ -122,15 +122,15 @@ public sealed class RecordingSidecar{
 								? kv.Value.GetString()!
 								: kv.Value.ToString();
 					s.Markers.Add(new RecordingMarker(
-						id:        Guid.TryParse(Str(el, "id"), out var g) ? g : Guid.NewGuid(),
-						kind:      kind,
-						frame:     Int(el, "frame") ?? 0,
-						timecode:  Str(el, "timecode") ?? "",
-						seconds:   el.TryGetProperty("seconds", out var sec) && sec.ValueKind == JsonValueKind.Number
+						Id:        Guid.TryParse(Str(el, "id"), out var g) ? g : Guid.NewGuid(),
+						Kind:      kind,
+						Frame:     Int(el, "frame") ?? 0,
+						Timecode:  Str(el, "timecode") ?? "",
+						Seconds:   el.TryGetProperty("seconds", out var sec) && sec.ValueKind == JsonValueKind.Number
 		                               ? sec.GetDouble() : 0,
-						wallClock: Date(el, "wallClock") ?? default,
-						label:     Str(el, "label")      ?? "", 
-						detail:    detail));
+						WallClock: Date(el, "wallClock") ?? default,
+						Label:     Str(el, "label")      ?? "", 
+						Detail:    detail));
 				}
 			return s;
 		}catch(JsonException){ return null; }

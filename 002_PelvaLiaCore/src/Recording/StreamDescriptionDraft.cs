@@ -1,3 +1,5 @@
+using PelvaLia.Core.TranscriptFinding;
+
 namespace PelvaLia.Core.Recording;
 
 /// <summary>Topic tags and a video description drawn from what a service's own transcript distinctively said.</summary>
@@ -58,7 +60,7 @@ public static class StreamDescriptionDraft
         var pieces = new List<string>();
         if (!string.IsNullOrWhiteSpace(serviceName)) pieces.Add(serviceName.Trim());
         var subject = RecordingNameSuggestion.Subject(rows, 3);
-        if (subject is not null) pieces.Add($"“{RecordingChapters.Title(subject, maxCharacters: 14)}”");
+        if (subject is not null) pieces.Add($"“{RecordingChapters.Title(subject, wordLimit: 14)}”");
         var tags = Tags(rows, maximum: tagLimit);
         if (tags.Count > 0) pieces.Add("Topics: " + string.Join(", ", tags));
         // If there is no name, subject or tag, the text is empty and no captions are returned.

@@ -69,10 +69,10 @@ public sealed partial class BibleLoader
         ["Due"] = "Deu",
     };
 
-    public BibleLoader(string? bundledFolder = null, string? userFolder = null)
+    public BibleLoader(string? bundledResourceFolder = null, string? bundledDocumentFolder = null)
     {
-        _bundledFolder = bundledFolder ?? DefaultBundledFolder();
-        _userFolder = userFolder;
+        _bundledFolder = bundledResourceFolder ?? DefaultBundledFolder();
+        _userFolder = bundledDocumentFolder;
     }
 
     public static string DefaultBundledFolder() =>

@@ -13,9 +13,22 @@ public sealed record ScriptureMetricsChapter(string Book, int Chapter);
 
 public sealed record ScriptureMetricsWord(string W, double T);
 
-public enum ScriptureMetricsTrigger { Explicit, Ordinal, Phrase, Movement, AutoTag }
-public enum ScriptureMetricsArmSource { ExplicitVerse, ExplicitChapter, ExplicitNumber, OrdinalCue, Phrase }
-public enum ScriptureMetricsEndReason { SpokenSwitch, Dealt, Dwell }
+public enum ScriptureMetricsTrigger
+{
+    Explicit, Ordinal, Phrase, Movement, AutoTag,
+    SpokenReference, SkipTokenMomentum, FollowAhead, CalloutLeadIn, ArmedChapterMatch, RecentCallOutMatch,
+    WholeBibleMatch, AssumedContinuation, NetworkCalloutDisplay, OperatorPill,
+}
+public enum ScriptureMetricsArmSource
+{
+    ExplicitVerse, ExplicitChapter, ExplicitNumber, OrdinalCue, Phrase,
+    SpokenReference, LateVerseCue, NetworkCallout,
+}
+public enum ScriptureMetricsEndReason
+{
+    SpokenSwitch, Dealt, Dwell,
+    Replaced, AutoHide, OperatorDismissed, OperatorTookOver, CalloutCleared, FeatureOff, SessionEnded,
+}
 
 public static class ScriptureMetricsWire
 {

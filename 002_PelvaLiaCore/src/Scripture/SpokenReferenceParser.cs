@@ -243,6 +243,60 @@ public sealed class SpokenReferenceParser
         return null;
     }
 
+    /// <summary>Transcript words as the parser reads them: folded, edge punctuation dropped, and a
+    /// written "3:16" split into its two numbers.</summary>
+    static List<string> Words(IEnumerable<string> rawTokens)
+    {
+        var words = new List<string>();
+        foreach (var token in Normalized(rawTokens))
+        {
+            foreach (var part in token.Split(':', StringSplitOptions.RemoveEmptyEntries))
+            {
+                var word = part.Trim('.', ',', ';', '!', '?', '"', '\'', '(', ')', '\u201C', '\u201D');
+                if (word.Length > 0) { words.Add(word); }
+            }
+        }
+        return words;
+    }
+
+    /// <summary>The most recent spoken reference in a window of transcript tokens: a book name followed by a
+    /// chapter ("john three", "psalm 23", "john chapter 3") and, when one follows, a verse ("john three
+    /// sixteen", "john 3 verse 16", "John 3:16"). For a one-chapter book a single number is the verse
+    /// ("jude 3"). Numbers outside the book are not a reference. Null when the window names none.</summary>
+    public Parsed? ParseLatest(IEnumerable<string> rawTokens)
+    {
+        var tokens = Words(rawTokens);
+        Parsed? latest = null;
+        for (var i = 0; i < tokens.Count; i++)
+        {
+            if (MatchBook(tokens, i) is not { } match) { continue; }
+            var book = match.Book;
+            var j = match.Consumed;
+            if (j < tokens.Count && tokens[j] is "chapter" or "chapters" or "capitulo") { j++; }
+            if (ParseNumber(tokens, ref j) is not { } first) { continue; }
+            if (book.ChapterCount == 1 && first > 1)
+            {
+                // "Jude 3": a one-chapter book is cited by verse alone.
+                if (first <= book.VerseCount(1)) { latest = new Parsed(book, 1, first, true); i = j - 1; }
+                continue;
+            }
+            if (first < 1 || first > book.ChapterCount) { continue; }
+            var parsed = new Parsed(book, first, 1, false);
+            var k = j;
+            var skipped = 0;
+            while (k < tokens.Count && skipped < 2 && tokens[k] is "verse" or "verses" or "v" or "colon" or "and" or "versiculo")
+            { k++; skipped++; }
+            if (ParseNumber(tokens, ref k, allowHomophones: skipped > 0) is { } verse && verse >= 1 && verse <= book.VerseCount(first))
+            {
+                parsed = new Parsed(book, first, verse, true);
+                j = k;
+            }
+            latest = parsed;
+            i = j - 1;
+        }
+        return latest;
+    }
+
     /// <summary>The last "verse {n}" / "verse number {n}" / "{ordinal} verse" cue in a batch of raw transcript tokens,
     /// scanning from <paramref name="start"/>; null when there is none.</summary>
     public int? LastStandaloneVerseCue(IEnumerable<string> rawTokens, int start = 0)

@@ -209,7 +209,7 @@ public sealed partial class AppSettings
         k.Add(Key.Of("soundCharacter",
             s => s.SoundCharacter,
             (s, v) => s.SoundCharacter = v,
-            normalise: v => Math.Clamp(v, 0, 1)));
+            normalize: v => Math.Clamp(v, 0, 1)));
         k.Add(Key.Of("followSnapPresenterAudio",
             s => s.FollowSnapPresenterAudio,
             (s, v) => s.FollowSnapPresenterAudio = v));
@@ -279,7 +279,7 @@ public sealed partial class AppSettings
         k.Add(Key.Of("deEsserReduction",
             s => s.DeEsserReduction,
             (s, v) => s.DeEsserReduction = v,
-            normalise: v => v > 0 ? -v : v));
+            normalize: v => v > 0 ? -v : v));
         k.Add(Key.Of("echoCancellationEnabled",
             s => s.EchoCancellationEnabled,
             (s, v) => s.EchoCancellationEnabled = v));

@@ -5,7 +5,6 @@ using PelvaLia.Core.Audio;
 using PelvaLia.Core.Cameras;
 using PelvaLia.Core.Json;
 using PelvaLia.Core.Models;
-using PelvaLia.Core.Models.MainMix;
 
 namespace PelvaLia.Core.Settings;
 
@@ -18,8 +17,15 @@ public sealed partial class AppSettings
 {
     public static IReadOnlyList<SettingKey> PersistedKeys => Keys;
 
-    /// <summary>Collects every registered key, ordered by <see cref="CodingKeyOrder"/>; keys not
-    /// listed there go last.</summary>
+    /// <summary>Each key by its JSON name; a name registered twice keeps its first key.</summary>
+    private static Dictionary<string, SettingKey> BuildKeyByName()
+    {
+        var d = new Dictionary<string, SettingKey>(StringComparer.Ordinal);
+        foreach (var k in Keys) d.TryAdd(k.Name, k);
+        return d;
+    }
+
+    /// <summary>Collects every registered key in registration order, which <see cref="CodingKeyOrder"/> follows.</summary>
     private static List<SettingKey> BuildKeys()
     {
         var b = new List<SettingKey>(460);
@@ -41,12 +47,10 @@ public sealed partial class AppSettings
         RegisterNetworkCameras(b);
         RegisterRtspOutput(b);
         RegisterTalker(b);
-        // ToDictionary throws if CodingKeyOrder lists a name twice, so every name there must be
-        // unique.
-        var order = CodingKeyOrder.Select((n, i) => (n, i)).ToDictionary(t => t.n, t => t.i);
-        // OrderBy is stable, so keys missing from CodingKeyOrder share int.MaxValue and keep their
-        // registration order at the end.
-        return b.OrderBy(x => order.GetValueOrDefault(x.Name, int.MaxValue)).ToList();
+        // CodingKeyOrder is derived from these keys (it initializes after Keys), so the
+        // registration order is the coding-key order.
+        for (var i = 0; i < b.Count; i++) b[i].OrderIndex = i;
+        return b;
     }
 
     /// <summary>Keys that need codecs beyond <see cref="Key.Of{T}"/>'s JsonElement conversion.</summary>

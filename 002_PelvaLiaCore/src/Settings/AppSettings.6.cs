@@ -211,7 +211,7 @@ public sealed partial class AppSettings
     /// per-source choice (header double-click) overrides without
     /// touching this default.
     /// </summary>
-    public QualityChipMetric QualityChipMetric { get; set; } = QualityChipMetric.Vmaf;
+    public QualityChipMetric QualityChipMetric { get; set; } = QualityChipMetric.FrameQuality;
 
     public bool RequireRecordingForGroupCD { get; set; }
 
@@ -227,7 +227,7 @@ public sealed partial class AppSettings
     /// careful. The Plan's Q means QUICK, so only the UI relabels.
     /// </summary>
     public AutoFrameResponsiveness AutoFrameResponsiveness { get; set; } =
-        AutoFrameResponsiveness.Careful;
+        AutoFrameResponsiveness.Lazy;
 
     /// <summary>
     /// Cinematic look tuning override (contracts F10, schema 10): the image

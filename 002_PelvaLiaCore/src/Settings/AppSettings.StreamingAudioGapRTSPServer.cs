@@ -181,7 +181,7 @@ public sealed partial class AppSettings
         k.Add(Key.Of("streamBitrateRecoveryReports", s => s.StreamBitrateRecoveryReports, (s, v) => s.StreamBitrateRecoveryReports = v));
         // The backlog limit is held to the range 5 through 120. For example, 200 becomes 120, 2
         // becomes 5, and 60 is unchanged.
-        k.Add(Key.Of("broadcastFrameBacklogLimit", s => s.BroadcastFrameBacklogLimit, (s, v) => s.BroadcastFrameBacklogLimit = v, clamp: static v => Math.Clamp(v, 5, 120)));
+        k.Add(Key.Of("broadcastFrameBacklogLimit", s => s.BroadcastFrameBacklogLimit, (s, v) => s.BroadcastFrameBacklogLimit = v, normalize: static v => Math.Clamp(v, 5, 120)));
         k.Add(Key.Of("streamSyncEnabled", s => s.StreamSyncEnabled, (s, v) => s.StreamSyncEnabled = v));
         k.Add(Key.Of("streamSyncMaxHoldSeconds", s => s.StreamSyncMaxHoldSeconds, (s, v) => s.StreamSyncMaxHoldSeconds = v));
         k.Add(Key.Of("streamSyncSoundOffsetMs", s => s.StreamSyncSoundOffsetMs, (s, v) => s.StreamSyncSoundOffsetMs = v));

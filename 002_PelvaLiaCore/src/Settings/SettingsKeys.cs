@@ -21,6 +21,12 @@ public abstract class SettingKey
     /// <summary>When the value is written back.</summary>
     public WriteMode Mode { get; }
 
+    /// <summary>The JSON property name (<see cref="Name"/>).</summary>
+    public string JsonName => Name;
+
+    /// <summary>The key's place in the coding-key order, set when the key table is built.</summary>
+    public int OrderIndex { get; internal set; }
+
     /// <summary>
     /// Receives the element of this key's property. Implementations report a bad value through warn
     /// and leave the current value in place instead of throwing.
@@ -38,7 +44,7 @@ public static partial class Key
     /// before it is stored.
     /// </summary>
     public static SettingKey Of<T>(string name, Func<AppSettings, T> get, Action<AppSettings, T> set,
-        WriteMode mode, Func<T, T>? normalize = null) => new TypedKey<T>(name, get, set, mode, normalize);
+        WriteMode mode = WriteMode.Always, Func<T, T>? normalize = null) => new TypedKey<T>(name, get, set, mode, normalize);
 
     /// <summary>A setting whose JSON shape is not a scalar (arrays, nested objects). Supply its own read and write.</summary>
     public static SettingKey Custom(string name, WriteMode mode,
@@ -76,6 +82,18 @@ public static partial class Key
                 // Exceptions outside the filtered types escape the read.
                 warn($"Setting '{Name}' has a bad value ({ex.Message}); using its default.");
             }
+        }
+
+        internal override void Write(AppSettings settings, Utf8JsonWriter writer, JsonSerializerOptions options)
+        {
+            // Never keys are only read; IfPresent keys are left out while their value is null.
+            if (Mode == WriteMode.Never)
+                return;
+            var value = _get(settings);
+            if (value is null && Mode == WriteMode.IfPresent)
+                return;
+            writer.WritePropertyName(Name);
+            JsonSerializer.Serialize(writer, value, options);
         }
     }
 

@@ -20,8 +20,8 @@ public sealed class BoardDriftTracker
     {
         var tolerance = TolerantJson.Clamp(
             settings.DriftTolerance,
-            SportsBoardReaderSettings.DriftToleranceRange.Minimum,
-            SportsBoardReaderSettings.DriftToleranceRange.Maximum);
+            SportsBoardReaderSettings.DriftToleranceRange.Min,
+            SportsBoardReaderSettings.DriftToleranceRange.Max);
         // No reading means the board is lost. Otherwise the shift's straight-line length is
         // tested: (3, 4) is 5 away, so it counts as moved only when the tolerance is below 5.
         BoardDriftStatus status = shift is not { } s

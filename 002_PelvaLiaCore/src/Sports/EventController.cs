@@ -743,7 +743,7 @@ public sealed class EventController
             // The adjustment starts from the live reading, which may come from the machine, not
             // from the stored match. The result is floored at 0: a live 4 adjusted by −5 becomes
             // 0.
-            if (side == ScoreSide.A) m.ScoreA = Math.Max(0, (live.A ?? 0) + points);
+            if (side == ScoreSide.First) m.ScoreA = Math.Max(0, (live.A ?? 0) + points);
             else m.ScoreB = Math.Max(0, (live.B ?? 0) + points);
         });
         EditBout(stripId, b => b.IsCalled = false);
@@ -822,7 +822,7 @@ public sealed class EventController
         {
             return null;
         }
-        var period = TolerantJson.Clamp(Settings.Tournament.PeriodSeconds, SportsTournament.PeriodRange.min, SportsTournament.PeriodRange.max);
+        var period = TolerantJson.Clamp(Settings.Tournament.PeriodSeconds, SportsTournament.PeriodRange.Min, SportsTournament.PeriodRange.Max);
         // Time left is the period minus the elapsed time, floored at 0. For example, a 180 s
         // period with 200 s elapsed shows 0. The period is clamped here too, so an out-of-range
         // stored value can't produce a nonsense clock.
@@ -913,7 +913,7 @@ public sealed class EventController
         EditDivision(divisionId, d => d.CutPercent = Math.Min(Math.Max(value, 0), 90));
 
     public void SetPeriodSeconds(double value) =>
-        Edit(s => s.Tournament.PeriodSeconds = TolerantJson.Clamp(value, SportsTournament.PeriodRange.min, SportsTournament.PeriodRange.max));
+        Edit(s => s.Tournament.PeriodSeconds = TolerantJson.Clamp(value, SportsTournament.PeriodRange.Min, SportsTournament.PeriodRange.Max));
 
     // MARK: - Snapshot
 

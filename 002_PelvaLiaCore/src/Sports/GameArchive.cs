@@ -159,10 +159,10 @@ public sealed class GameArchive
     public void NoteMarker(SportsMarker marker)
     {
         EnsureGame();
-        // An End marker without a label reads "Play" unless its source is Comet; every other
+        // An End marker without a label reads "Play" unless its source is the scoring machine; every other
         // unlabeled marker gets an empty label.
         var label = marker.Label.Length != 0 ? marker.Label
-            : marker.Kind == SportsMarkerKind.End && marker.Source != SportsMarkerSource.Comet ? L10n.Get("Play") : "";
+            : marker.Kind == SportsMarkerKind.End && marker.Source != GameEventSource.ScoringMachine ? L10n.Get("Play") : "";
         Current.Events.Add(new GameLogEvent
         {
             Kind = GameLogEventKind.Marker,

@@ -13,6 +13,7 @@ public enum GameLogEventKind
     Score,
     Marker,
     Card,
+    Replay,
 }
 
 public sealed class GameLogEvent

@@ -20,6 +20,12 @@ public enum GameEventSource
     Clock,
     /// <summary>An operator — confirmations of a proposed final run from here.</summary>
     OperatorDesk,
+    /// <summary>A scorekeeper on a companion device.</summary>
+    Scorekeeper,
+    /// <summary>A fencing scoring machine (Cyrano) or its lamps.</summary>
+    ScoringMachine,
+    /// <summary>The board reader watching the venue scoreboard.</summary>
+    BoardReader,
 }
 
 public static class GameStateInfo
@@ -57,7 +63,7 @@ public enum GameEventKind
 /// </summary>
 public readonly record struct GameEvent(
     GameEventKind Kind,
-    GameSide Side = GameSide.Home,
+    GameSide Side = GameSide.First,
     GameState Target = GameState.Pregame)
 {
     public static GameEvent Start => new(GameEventKind.Start);

@@ -198,7 +198,7 @@ public sealed class MultiStripController
         var tiles = new List<MultiStripTile>();
         for (var i = 0; i < live.Count; i++)
             if (live[i].CameraID is Guid camera)       // only strips with a camera have a picture to give a tile
-                tiles.Add(new MultiStripTile(live[i].Id, camera, placed[i], Slot: i));
+                tiles.Add(new MultiStripTile(live[i].Id, camera, placed[i], ZIndex: i));
         return tiles;
     }
 

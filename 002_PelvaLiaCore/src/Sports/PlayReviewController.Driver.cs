@@ -146,7 +146,7 @@ public sealed partial class PlayReviewController
                 if (Current?.Id != id) return;
                 try
                 {
-                    var source = await _host.DescribeProxySourceAsync(angle.ClipPath);
+                    var source = (await _host.DescribeProxySourceAsync(angle.ClipPath)).Value;
                     var plan = PlayReviewProxyPlan.Make(source.Width, source.Height, source.Duration,
                         source.FrameRate, settings.ProxyLongSide, settings.ProxyBudgetBytes);
                     // "Review X Cam.mov" becomes "Review X Cam.proxy.mp4".

@@ -1,5 +1,4 @@
 using System.Globalization;
-using PelvaLia.Core.Broadcast;
 using PelvaLia.Core.Json;
 using PelvaLia.Core.Localization;
 

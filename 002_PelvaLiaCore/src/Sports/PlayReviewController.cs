@@ -1,4 +1,3 @@
-using PelvaLia.Core.Broadcast;
 using PelvaLia.Core.Json;
 using PelvaLia.Core.Localization;
 

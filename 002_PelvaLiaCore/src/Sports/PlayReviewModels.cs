@@ -190,8 +190,8 @@ public sealed class PlayReviewLedger
         // Refusal first.
         tally.Thrown++;
         if (outcome == PlayReviewOutcome.Overturned) tally.Won++;
-        // Only a Stands outcome can cost a timeout, and only under rules that say so.
-        return outcome == PlayReviewOutcome.Stands && rules.LostChallengeCostsTimeout;
+        // Only an Upheld outcome can cost a timeout, and only under rules that say so.
+        return outcome == PlayReviewOutcome.Upheld && rules.LostChallengeCostsTimeout;
     }
 
     public void Reset()

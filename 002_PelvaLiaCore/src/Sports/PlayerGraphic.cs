@@ -79,14 +79,14 @@ public sealed record PlayerGraphicRequest(
         // A leading side letter counts only before L, R or C, so "HO1" returns null. V is read as
         // Away.
         if (s.Length > 1 && "HAV".Contains(s[0]) && "LRC".Contains(s[1]))
-        { side = s[0] == 'H' ? ScoreSide.Home : ScoreSide.Away; s = s[1..]; }
+        { side = s[0] == 'H' ? ScoreSide.First : ScoreSide.Second; s = s[1..]; }
 
         var letter = s[0];
         var rest2 = s[1..];
         // A trailing side letter ("LA16") is taken only when there was no leading one, so "HLA16"
         // returns null.
         if (side is null && rest2.Length > 0 && "HAV".Contains(rest2[0]))
-        { side = rest2[0] == 'H' ? ScoreSide.Home : ScoreSide.Away; rest2 = rest2[1..]; }
+        { side = rest2[0] == 'H' ? ScoreSide.First : ScoreSide.Second; rest2 = rest2[1..]; }
         // The number stays a string, so "07" is passed on as typed, not as 7.
         if (!AllNumbers(rest2)) return null;
 
@@ -121,7 +121,7 @@ public static class PlayerLookup
         string number, ScoreSide? side, ScoreSide active, SportsTeam first, SportsTeam second)
     {
         // Home maps to first, and every other side maps to second.
-        SportsTeam Take(ScoreSide s) => s == ScoreSide.Home ? first : second;
+        SportsTeam Take(ScoreSide s) => s == ScoreSide.First ? first : second;
 
         if (side is { } given)
         {
@@ -130,7 +130,7 @@ public static class PlayerLookup
             return wearing is null ? null : (given, wearing);
         }
 
-        var preferred = active == ScoreSide.Home ? ScoreSide.Away : ScoreSide.Home;
+        var preferred = active == ScoreSide.First ? ScoreSide.Second : ScoreSide.First;
 
         // When both teams wear the number, the active side wins.
         var first_ = Take(active)?.PlayersWearing(number).FirstOrDefault();

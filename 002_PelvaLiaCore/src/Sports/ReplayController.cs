@@ -197,20 +197,20 @@ namespace PelvaLia.Core.Sports
             return marker;
         }
 
-        public SportsMarker MarkStart(GameEventSource source, bool cut, double? time = null, string? playerNumber = null)
+        public SportsMarker MarkStart(GameEventSource source, bool cutToStartShot = true, double? at = null, string? player = null)
         {
-            var marker = Mark(SportsMarkerKind.ActionStart, source, time, playerNumber);
-            if (cut) (StartShotCut ?? Host.CutToStartShot)();
+            var marker = Mark(SportsMarkerKind.ActionStart, source, at, player);
+            if (cutToStartShot) (StartShotCut ?? Host.CutToStartShot)();
             return marker;
         }
 
-        public SportsMarker MarkEnd(GameEventSource source, double? time = null, string? playerNumber = null)
+        public SportsMarker MarkEnd(GameEventSource source, double? at = null, string? player = null)
         {
             // The latest start and end are read before the new end mark is added, since afterwards
             // LatestEnd would be the mark being made and the span would reach back to itself.
             var since = LatestStart?.Time;
             var lastEnd = LatestEnd?.Time;
-            var marker = Mark(SportsMarkerKind.End, source, time, playerNumber);
+            var marker = Mark(SportsMarkerKind.End, source, at, player);
 
             var span = ReplayMarkRange.TakeSpan(since, lastEnd, marker.Time, Settings().BufferSeconds, MarkWindow());
             // CapturingEndId is set before the capture starts because the capture may finish
@@ -301,7 +301,7 @@ namespace PelvaLia.Core.Sports
             // The playing and latest take can be the same take; ReplaceTake updates both through
             // one id.
             foreach (var take in new[] { PlayingTake, LatestTake }.Where(t => t is { IsTrimmed: true }))
-                ReplaceTake(take.Value with { InPoint = null, OutPoint = null });
+                ReplaceTake(take! with { InPoint = null, OutPoint = null });
 
             if (_current != null) Host.Player.SetPlaybackEnd(null, _current.Id);
         }
@@ -458,13 +458,13 @@ namespace PelvaLia.Core.Sports
             // The unclamped bundle is changed so the toggle is kept; Settings() returns a clamped
             // copy.
             var s = SettingsOverride ?? Host.ReplaySettings;
-            if (pill == ReplayPill.SlowMotion) s.ReplaySlow = !s.ReplaySlow;
+            if (pill == ReplayPill.Slow) s.ReplaySlow = !s.ReplaySlow;
             else s.ReplayAngles = !s.ReplayAngles;
             // An override bundle is changed in place without telling the host.
             if (SettingsOverride is null) Host.SettingsChanged();
 
             if (!IsPlaying) return;
-            if (pill == ReplayPill.SlowMotion)
+            if (pill == ReplayPill.Slow)
             {
                 LiveSlow = Settings().ReplaySlow;
                 ApplyLiveRate();
@@ -481,7 +481,7 @@ namespace PelvaLia.Core.Sports
 
         /// <summary>Replays a stretch given as plain start and end times.</summary>
         public Task ReplayScoreAsync(double? start, double end)
-            => PressAsync(ReplayRequest.ForScore(start, end));
+            => PressAsync(ReplayRequest.ForScore(start, end, Settings().PillOptions));
 
         /// <summary>Cues the latest take paused on its first frame, ready for Play.</summary>
         public async Task LoadLatestPausedAsync()

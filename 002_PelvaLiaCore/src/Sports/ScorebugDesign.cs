@@ -48,6 +48,7 @@ public enum TeamColorUse
     Fill,    // the team color fills the team's name field
     Trim,    // fills + a thin outline of the center color
     Stripe,  // fine stripe at each field's outer edge, neutral fill
+    None,    // no team color; the theme base everywhere
 }
 
 /// <summary>

@@ -34,7 +34,7 @@ public sealed class SponsorReportPdf : ISponsorReportWriter
             Localization.L10n.Get("Sponsor"), Localization.L10n.Get("Promised"),
             Localization.L10n.Get("Shown"), Localization.L10n.Get("Seconds"),
             Localization.L10n.Get("Breaks"), Localization.L10n.Get("Met")]),
-            fontSize: 10, face: PdfDocument.Face.Bold, columns: sponsorCols, shade: Header);
+            size: 10, face: PdfDocument.Face.Bold, tabs: sponsorCols, background: Header);
         // Sponsors that missed their guarantee print in red. Even-indexed rows, starting with the
         // first, get the light band.
         for (var i = 0; i < lines.Count; i++)
@@ -47,8 +47,8 @@ public sealed class SponsorReportPdf : ISponsorReportWriter
                     l.Seconds.ToString("0", CultureInfo.InvariantCulture),
                     l.ByPlacement.GetValueOrDefault(SponsorPlacement.BreakSlide).ToString(CultureInfo.InvariantCulture),
                     l.MetGuarantee ? Localization.L10n.Get("Yes") : Localization.L10n.Get("No")]),
-                fontSize: 10, face: PdfDocument.Face.Mono, color: l.MetGuarantee ? PdfDocument.Rgb.Black : Red,
-                columns: sponsorCols, shade: i % 2 == 0 ? Band : null);
+                size: 10, face: PdfDocument.Face.Mono, color: l.MetGuarantee ? PdfDocument.Rgb.Black : Red,
+                tabs: sponsorCols, background: i % 2 == 0 ? Band : null);
         }
 
         doc.Blank();
@@ -56,7 +56,7 @@ public sealed class SponsorReportPdf : ISponsorReportWriter
         doc.Line(Localization.L10n.Get("Every Exposure"), 13, PdfDocument.Face.Bold);
         doc.Line(string.Join("\t",
             [Localization.L10n.Get("Time"), Localization.L10n.Get("Sponsor"), Localization.L10n.Get("Placement"), Localization.L10n.Get("Seconds")]),
-            fontSize: 10, face: PdfDocument.Face.Bold, columns: exposureCols, shade: Header);
+            size: 10, face: PdfDocument.Face.Bold, tabs: exposureCols, background: Header);
         // OrderBy is stable, so exposures with the same start time keep their input order. The
         // caller's list is left as it was.
         var rows = exposures.OrderBy(e => e.StartedAt).ToList();
@@ -68,7 +68,7 @@ public sealed class SponsorReportPdf : ISponsorReportWriter
             doc.Line(string.Join("\t",
                 [e.StartedAt.ToLocalTime().ToString("T"), e.SponsorName,
                     SponsorPlacementInfo.DisplayName(e.Placement), e.Seconds.ToString("0.0", CultureInfo.InvariantCulture)]),
-                fontSize: 10, face: PdfDocument.Face.Mono, columns: exposureCols, shade: i % 2 == 0 ? Band : null);
+                size: 10, face: PdfDocument.Face.Mono, tabs: exposureCols, background: i % 2 == 0 ? Band : null);
         }
 
         return doc;

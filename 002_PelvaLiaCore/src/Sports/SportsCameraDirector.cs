@@ -28,12 +28,12 @@ public sealed record SportsCameraMoment(
 public static class SportsCameraRules
 {
     /// <summary>
-    /// Example: basketball, Idle, clock running gives live. Fencing has no clock, so Idle with a
+    /// Example: basketball, Pregame, clock running gives live. Fencing has no clock, so Idle with a
     /// ticking clock is not live; only the Live state is.
     /// </summary>
     public static bool IsLivePlay(SportsCameraMoment m) => m.State switch
     {
-        GameState.Idle or GameState.Live => true,
+        GameState.Pregame or GameState.Live => true,
         // Any other state can be reached even mid-action: a stale ticking
         // clock is NOT live play there.
         _ => false,
@@ -122,9 +122,9 @@ public sealed class SportsCameraDirector
         // tick a lamp was actually on.
         if (board.First.LampOn || board.Second.LampOn) _lampSeenAt = now;
         var state = _host.FlowState;
-        // A running clock promotes Idle to Live, so a clockless sport still reads as live play
+        // A running clock promotes Pregame to Live, so a clockless sport still reads as live play
         // here.
-        if (state == GameState.Idle && board.ClockRunning) state = GameState.Live;
+        if (state == GameState.Pregame && board.ClockRunning) state = GameState.Live;
         var moment = new SportsCameraMoment(
             Sport: _host.Scoreboard.Sport,
             State: state,

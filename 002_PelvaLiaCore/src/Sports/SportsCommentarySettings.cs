@@ -7,7 +7,7 @@ namespace PelvaLia.Core.Sports;
 /// each is, and what the booth does to the programme while you talk.</summary>
 public sealed class SportsCommentarySettings : ITolerant
 {
-    public static readonly (double Minimum, double Maximum) DuckRange = (-40, 0);
+    public static readonly (double Min, double Max) DuckRange = (-40, 0);
 
     /// <summary>What this booth feeds back to its camera.</summary>
     public bool SendReturnFeed { get; set; }

@@ -219,7 +219,7 @@ public sealed class SportsCompanionBridge
         // Whether a start is lit is judged at arrival time, but the mark itself is stamped at
         // tappedAt.
         var mark = SportsCompanionWire.ParseMark(payload, rp.IsStartLit(now));
-        if (mark.IsStart) rp.MarkStart(GameEventSource.Scorekeeper, cut: mark.Cut, at: tappedAt, player: player);
+        if (mark.IsStart) rp.MarkStart(GameEventSource.Scorekeeper, cutToStartShot: mark.Cut, at: tappedAt, player: player);
         else rp.MarkEnd(GameEventSource.Scorekeeper, at: tappedAt, player: player);
         BroadcastIfChanged(force: true);
     }

@@ -91,7 +91,7 @@ public static class SportsCompanionWire
         var payload = new Dictionary<string, string>
         {
             ["modules"] = string.Join(",", modules),
-            ["sport"] = settings.Sport.Raw<SportKind>(),
+            ["sport"] = settings.Sport.Raw(),
             ["sides"] = def.Sides.Raw(),
             ["firstName"] = settings.FirstShortName,
             ["secondName"] = settings.SecondShortName,

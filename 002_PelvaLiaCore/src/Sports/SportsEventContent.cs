@@ -65,7 +65,7 @@ public static class SportsEventContent
         // Competitors missing from this map get no place on either board.
         var places = FieldRanking.Places(heat.Entries, meet.Order);
         // The mark formatter depends on the meet's score order.
-        var format = meet.Order == FieldScoreOrder.HighestWins
+        var format = meet.Order == FieldOrder.HighestFirst
             ? (Func<double, string>)FieldMark.Format
             : FieldMark.FormatScore;
         switch (graphic)
@@ -106,7 +106,7 @@ public static class SportsEventContent
                     race.AdvanceCount > 0 && qualified.Contains(e.Id)
                         ? sport == SportKind.Swimming ? L10n.Get("FINAL") : L10n.Get("Q")
                         : "",
-                    IsHighlight: !e.IsFinished)).ToList();
+                    Dimmed: !e.IsFinished)).ToList();
                 return new SportsEventGraphicContent.Board(new BoardContent(
                     race.Name.ToUpperInvariant(),
                     L10n.Get("HEAT %lld · RESULTS", (long)heat.Number),
@@ -348,6 +348,17 @@ internal sealed class CsvColumns
     /// </summary>
     public CsvColumns(IEnumerable<string> header) =>
         _names = header.Select(h => h.ToLowerInvariant().Trim(' ', '\t')).ToList();
+
+    /// <summary>The first column whose header is one of the names (in that form); null when none is.</summary>
+    public int? Index(IEnumerable<string> names)
+    {
+        foreach (var name in names)
+        {
+            var i = _names.IndexOf(name);
+            if (i >= 0) return i;
+        }
+        return null;
+    }
 
     /// <summary>
     /// A null or past-the-end index yields an empty string.

@@ -12,7 +12,7 @@ public abstract record SportsEventGraphicContent
 
     public sealed record Board(BoardContent Content) : SportsEventGraphicContent;
 
-    public sealed record LowerThird(string Title, string Subtitle, string Badge) : SportsEventGraphicContent;
+    public sealed record LowerThird(string Title, string Subtitle, string Badge = "") : SportsEventGraphicContent;
 
     public sealed record Ticker(string Label, IReadOnlyList<TickerItem> Items) : SportsEventGraphicContent;
 

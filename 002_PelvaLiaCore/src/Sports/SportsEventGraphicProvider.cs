@@ -25,7 +25,7 @@ public sealed record LaneStripLine(int Lane, string Name, string Team, string Ma
 public sealed record EventBoardRow(string Name, string Place = "", string Number = "", string Detail = "", string Value = "", string Note = "", bool Dimmed = false);
 
 /// <summary>Everything a board graphic draws: a title, a subtitle, the rows, a footer and an optional cut line.</summary>
-public sealed record BoardContent(string Title, string Subtitle, IReadOnlyList<EventBoardRow> Rows, string Footer, int? CutAfter);
+public sealed record BoardContent(string Title, string Subtitle, IReadOnlyList<EventBoardRow> Rows, string? Footer = null, int? CutAfter = null);
 
 /// <summary>A competitor's status: its kind plus an optional detail.</summary>
 public readonly record struct CompetitorStatus(CompetitorStatusKind Kind, string Detail = "")
@@ -45,7 +45,7 @@ public static class SportsEventGraphicInfo
     /// is neither full screen nor lower third.
     /// </summary>
     public static bool IsFullScreen(this SportsEventGraphic g) =>
-        g is SportsEventGraphic.Leaderboard or SportsEventGraphic.Results
+        g is SportsEventGraphic.Standings or SportsEventGraphic.ResultsBoard
             or SportsEventGraphic.GolfLeaderboard or SportsEventGraphic.Bracket or SportsEventGraphic.PoolResults or SportsEventGraphic.TeamScores;
 
     /// <summary>

@@ -34,7 +34,7 @@ public static class SportsEventSamples
         // Lanes are numbered from 1 in the order the swimmers are supplied. Only swimmers with a
         // mark get the Split status; the rest keep the default.
         foreach (var s in swimmers)
-            heat.Entries.Add(new FieldEntry { Lane = ++lane, Name = s.Name, Team = s.Team, Seed = s.Seed, Mark = s.Mark,Status = s.Mark != null ? FieldResultStatus.Split : default});
+            heat.Entries.Add(new FieldEntry { Lane = ++lane, Name = s.Name, Team = s.Team, Seed = s.Seed, Mark = s.Mark,Status = s.Mark != null ? FieldResultStatus.Finished : default});
         return heat;
     }
 

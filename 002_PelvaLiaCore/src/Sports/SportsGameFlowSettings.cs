@@ -82,21 +82,21 @@ public sealed class SportsGameFlowSettings : ITolerant
     /// BugSizeRange, which are frame fractions, and CommercialCountRange, which is a count. Every
     /// default sits inside its range, so keep that true when changing either side.
     /// </summary>
-    public static readonly (double Low, double High) SlideRange = (2, 30);
-    public static readonly (double Low, double High) ReturnRange = (0, 5);
-    public static readonly (double Low, double High) CardRange = (0, 60);
-    public static readonly (double Low, double High) FadeRange = (0, 2);
-    public static readonly (double Low, double High) BugRange = (5, 120);
-    public static readonly (double Low, double High) SeparationRange = (0, 600);
-    public static readonly (double Low, double High) PictureRange = (0.15, 0.5);
-    public static readonly (double Low, double High) BugSizeRange = (0.05, 0.25);
-    public static readonly (int Low, int High) CommercialCountRange = (1, 12);
-    public static readonly (double Low, double High) CommercialSecondsRange = (15, 300);
+    public static readonly (double Min, double Max) SlideRange = (2, 30);
+    public static readonly (double Min, double Max) ReturnRange = (0, 5);
+    public static readonly (double Min, double Max) CardRange = (0, 60);
+    public static readonly (double Min, double Max) FadeRange = (0, 2);
+    public static readonly (double Min, double Max) BugRange = (5, 120);
+    public static readonly (double Min, double Max) SeparationRange = (0, 600);
+    public static readonly (double Min, double Max) PictureRange = (0.15, 0.5);
+    public static readonly (double Min, double Max) BugSizeRange = (0.05, 0.25);
+    public static readonly (int Min, int Max) CommercialCountRange = (1, 12);
+    public static readonly (double Min, double Max) CommercialSecondsRange = (15, 300);
 
-    public static readonly (double Low, double High) BreakLengthRange = (30, 900);
-    public static readonly (double Low, double High) HalftimeCardRange = (0, 120);
-    public static readonly (double Low, double High) HalftimeSponsorRange = (0, 1800);
-    public static readonly (double Low, double High) HalftimeReturnRange = (0, 120);
+    public static readonly (double Min, double Max) BreakLengthRange = (30, 900);
+    public static readonly (double Min, double Max) HalftimeCardRange = (0, 120);
+    public static readonly (double Min, double Max) HalftimeSponsorRange = (0, 1800);
+    public static readonly (double Min, double Max) HalftimeReturnRange = (0, 120);
 
     /// <summary>Keys the app does not read, carried verbatim so nothing written gets dropped.</summary>
     [JsonExtensionData]

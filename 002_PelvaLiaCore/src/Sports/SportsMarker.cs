@@ -4,7 +4,7 @@ namespace PelvaLia.Core.Sports;
 public static class SportsMarkerKindInfo
 {
     /// <summary>Lowercase on purpose: integrations branch on this string.</summary>
-    public static string WireName(this SportsMarkerKind k) => k == SportsMarkerKind.Start ? "start" : "end";
+    public static string WireName(this SportsMarkerKind k) => k == SportsMarkerKind.ActionStart ? "start" : "end";
 }
 
 /// <summary>

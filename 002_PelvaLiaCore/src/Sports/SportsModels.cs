@@ -340,7 +340,7 @@ public sealed class SportsScoreboardSettings : ITolerant
 
     public bool CyranoEnabled { get; set; }
     public double WidthFraction { get; set; } = 0.34;
-    public static readonly (double, double) WidthRange = (0.18, 0.6);
+    public static readonly (double Min, double Max) WidthRange = (0.18, 0.6);
 
     /// <summary>
     /// This is derived from WidthFraction and is never written to the file.
@@ -380,18 +380,18 @@ public sealed class SportsScoreboardSettings : ITolerant
     public string CyranoPiste { get; set; } = "1";
     public string CyranoCompetition { get; set; } = "";
     public double CyranoHelloSeconds { get; set; } = 15;
-    public static readonly (double, double) HelloRange = (2.0, 40.0);
+    public static readonly (double Min, double Max) HelloRange = (2.0, 40.0);
 
     /// How long the end-of-point and red-card indications stay on the graphic after the
     /// machine fires them.
     public double LampHoldSeconds { get; set; } = 6;
-    public static readonly (double, double) HoldRange = (0, 20);
+    public static readonly (double Min, double Max) HoldRange = (0, 20);
 
     public double ReplayAfterLampSeconds { get; set; } = 6;
 
     /// How long the changed score is marked after the machine sends it.
     public double ScoreFlashSeconds { get; set; } = 1.5;
-    public static readonly (double, double) FlashRange = (0, 5);
+    public static readonly (double Min, double Max) FlashRange = (0, 5);
 
     public double ShotClockFullSeconds { get; set; } = 24;
     public double ShotClockShortSeconds { get; set; } = 14;
@@ -408,9 +408,9 @@ public sealed class SportsScoreboardSettings : ITolerant
 
     /// How long a player graphic stays on screen.
     public double PlayerGraphicSeconds { get; set; } = 8;
-    public static readonly (double, double) GraphicRange = (0, 30);
+    public static readonly (double Min, double Max) GraphicRange = (0, 30);
     public double PlayerGraphicFadeSeconds { get; set; } = 0.4;
-    public static readonly (double, double) FadeRange = (0, 2);
+    public static readonly (double Min, double Max) FadeRange = (0, 2);
 
     /// <summary>
     /// Unknown fields are kept here, so a file written with extra keys keeps them when it is saved
@@ -467,7 +467,7 @@ public sealed class ReplayMarkWindow : ITolerant
     public static readonly (double, double) Range = (0.0, 30.0);
     /// A longer count-back is allowed than the others, so a game that was running before the
     /// recording began still gets a full replay of the period from its start.
-    public static readonly (double, double) BeforeEndRange = (0.0, 300.0);
+    public static readonly (double Min, double Max) BeforeEndRange = (0.0, 300.0);
 
     /// <summary>
     /// Comparison is exact on all four values, and GetHashCode combines the same four.
@@ -481,7 +481,7 @@ public sealed class SportsReplaySettings : ITolerant
 {
     public bool IsEnabled { get; set; } = true;
     public double BufferSeconds { get; set; } = 60;
-    public static readonly (double, double) BufferRange = (10.0, 300.0);
+    public static readonly (double Min, double Max) BufferRange = (10.0, 300.0);
 
     /// How long before a mark's start and after its end the clip includes, per sport. A sport
     /// with none stored uses its defaults.
@@ -567,10 +567,10 @@ public sealed class SportsReplaySettings : ITolerant
     /// </summary>
     public static string SportRaw(SportKind sport) => SwiftEnumRaw.Raw(sport);
 
-    public static readonly (double, double) SlowMotionRange = (0.1, 0.9);
-    public static readonly (double, double) KeyframeRange = (0.25, 4.0);
+    public static readonly (double Min, double Max) SlowMotionRange = (0.1, 0.9);
+    public static readonly (double Min, double Max) KeyframeRange = (0.25, 4.0);
 
-    public static readonly (int, int) AngleRange = (1, 6);
+    public static readonly (int Min, int Max) AngleRange = (1, 6);
 
     /// The pill switches a clip's edit applies.
     [JsonIgnore] public ReplayOptions PillOptions => new(ReplayAll, ReplaySlow, ReplayAngles);

@@ -40,7 +40,7 @@ public sealed class SportsTournament
     /// <summary>
     /// Bounds in seconds for PeriodSeconds; the default of 180 lies inside them.
     /// </summary>
-    public static readonly (double Lo, double Hi) PeriodRange = (30, 600);
+    public static readonly (double Min, double Max) PeriodRange = (30, 600);
 
     [JsonIgnore]
     public int? SelectedDivisionIndex

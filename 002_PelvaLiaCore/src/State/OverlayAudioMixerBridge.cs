@@ -26,7 +26,7 @@ public sealed class OverlayAudioMixerBridge(Func<AudioMixer?> mixer) : IOverlayA
         if (m is null) return;
         // Main bus: the overlay's audio rides alongside the selected camera's into the program
         // track.
-        AudioSource src = m.Source(Key(id)) ?? m.AddSource(Key(id), SourceKind.VideoOverlay, MixerBus.Main, 0.25, 0d);
+        MixerSource src = m.Source(Key(id)) ?? m.AddSource(Key(id), SourceKind.VideoOverlay, MixerBus.Main, 0.25, 0d);
         src.Write(left, right);
     }
 

@@ -238,7 +238,7 @@ namespace PelvaLia.Core.State
             // operator only as a transient message.
             _ = Task.Run(async () =>
             {
-                var result = await ptz.RunMovementAsync(movement, id, socialImproved: false, socialSimple: true, effectsSuppressed: false).ConfigureAwait(false);
+                var result = await ptz.RunMovementAsync(movement, id).ConfigureAwait(false);
                 if (result.IsRefused && result.Reason is { } why) ShowTransientMessage(why, Preferences.GetDouble("effects.noticeSeconds", 4.0));
             });
             return null;

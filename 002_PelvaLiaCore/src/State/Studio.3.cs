@@ -184,8 +184,8 @@ public partial class Studio : ObservableObject, IDisposable
             // countdown.
             r.Register($"{p}.countdown", (arg, c) => { Countdown.Start(Math.Clamp(Seconds(arg), 1, 3600)); c($"{p} countdown started"); }, arg => Seconds(arg) > 0);
             // Ready only while a studio timer exists.
-            r.Register($"{p}.timerStartStop", (id, c) => { if (OverlayEnv.StudioTimer.Running) OverlayEnv.StudioTimer.Stop(); else OverlayEnv.StudioTimer.Start(); c($"{p} timer {(OverlayEnv.StudioTimer.Running ? "started" : "stopped")}"); }, _ => OverlayEnv.StudioTimer != null);
-            r.Register($"{p}.timerReset", (id, c) => { OverlayEnv.StudioTimer.Reset(); c($"{p} timer reset"); }, null);
+            r.Register($"{p}.timerStartStop", (id, c) => { if (StudioTimer.Running) StudioTimer.Stop(); else StudioTimer.Start(); c($"{p} timer {(StudioTimer.Running ? "started" : "stopped")}"); }, _ => StudioTimer != null);
+            r.Register($"{p}.timerReset", (id, c) => { StudioTimer.Reset(); c($"{p} timer reset"); }, null);
         }
         // Each registration captures its own slot, so the switch selects that slot's handler.
         // Ready requires a non-blank argument.
@@ -201,8 +201,8 @@ public partial class Studio : ObservableObject, IDisposable
                     default: c($"Not a ministry slot: {slot}"); break;
                 }
             }, arg => !string.IsNullOrWhiteSpace(arg));
-        // With no highlights recorder the action reports that instead of marking.
-        r.Register("ministry.markClip", (arg, c) => { if (OverlayEnv.SportsHighlights is { } h) { h.TryMarkBookmark(arg, null, out _); c("Clip marked"); } else c("Highlights recorder unavailable"); }, null);
+        // The clip is a Clip marker in the recording; with nothing recording the action says so.
+        r.Register("ministry.markClip", (arg, c) => { if (Movie.Mark(PelvaLia.Core.Recording.MarkerKind.Clip, string.IsNullOrWhiteSpace(arg) ? "Sermon clip" : arg.Trim(), null) is not null) c("Clip marked"); else c("Not recording"); }, null);
     }
 
     /// <summary>
@@ -251,10 +251,8 @@ public partial class Studio : ObservableObject, IDisposable
     public HashSet<Guid> CueHeldCameraIds { get; } = new HashSet<Guid>();
     public HashSet<Guid> CueGroupHeldCameraIds { get; } = new HashSet<Guid>();
 
-    private readonly Dictionary<Guid, (JsonElement, GuestStageSection)> _stageCache = new Dictionary<Guid, (JsonElement, GuestStageSection)>();
-    private readonly Dictionary<string, GuestSpeakerFollower> _followers = new Dictionary<string, GuestSpeakerFollower>();
+    private readonly Dictionary<Guid, (JsonElement Payload, GuestStageSection Section)> _stageCache = new Dictionary<Guid, (JsonElement Payload, GuestStageSection Section)>();
     private readonly HashSet<string> _guestSlots = new HashSet<string>();
-    private readonly object _followerGate = new object();
     private readonly Dictionary<Guid, NetworkCameraStatus> _networkCameraStatuses = new Dictionary<Guid, NetworkCameraStatus>();
     private readonly HashSet<Guid> _hiddenByHideAll = new HashSet<Guid>();
     private readonly Dictionary<Guid, GuestScheduleRunner> _guestRunners = new Dictionary<Guid, GuestScheduleRunner>();
@@ -265,7 +263,7 @@ public partial class Studio : ObservableObject, IDisposable
     public IOverlaySourceHost OverlaySources { get; set; } = new NullOverlaySourceHost();
     public ICreditsMusicHost CreditsMusic { get; set; } = new NullCreditsMusicHost();
 
-    private readonly FallbackStateMachine _fallback = new FallbackStateMachine();
+    private readonly Compositing.FallbackStateMachine _fallback = new Compositing.FallbackStateMachine();
 
     public Func<double?> SecondsSinceAudibleSpeech { get; set; } = () => null;
 

@@ -154,7 +154,7 @@ public partial class Studio : ObservableObject, IDisposable
     {
         if (OverlayById(id) is not { } original)
             return null;
-        Overlay copy = original.Clone(includeId: true);
+        Overlay copy = original.Clone(newId: true);
         copy.Name = original.Name + " Copy";
         copy.IsVisible = false;
         copy.KeyboardShortcut = null;
@@ -271,7 +271,7 @@ public partial class Studio : ObservableObject, IDisposable
             if (scene.Id != ActiveSceneId)
                 ActivateScene(scene.Id);
             else
-                OverlayEngine.Transitions.Begin(placement.Id, overlay.Transition, overlay.TransitionDuration,
+                OverlayEngine.Transitions.Begin(placement.Id, overlay.Transition, overlay.EffectiveTransitionDuration,
                     true, OverlayEnv.Now());
         }
         TriggerAutosave();
@@ -370,7 +370,7 @@ public partial class Studio : ObservableObject, IDisposable
     /// <paramref name="seekSeconds"/> is set, else toggle pause. Returns false when the
     /// scene shape doesn't qualify.
     /// </summary>
-    public bool VideoSceneTransport(double? seekSeconds)
+    public bool VideoSceneTransport(double? seekSeconds = null)
     {
         if (ActiveScene is not { } scene) return false;
         List<Overlay> visibleOverlays = scene.Overlays.Where(p => p.IsVisible)
@@ -475,7 +475,7 @@ public partial class Studio : ObservableObject, IDisposable
     /// <summary>The content key of the replay source. Host provides.</summary>
     public Func<string>? ReplayContentKey { get; set; }
 
-    public FallbackStateMachine Fallback => _fallback;
+    public Compositing.FallbackStateMachine Fallback => _fallback;
 
     /// <summary>
     /// Whether any real producer frame has arrived this session.

@@ -423,19 +423,22 @@ public partial class Studio : ObservableObject, IDisposable
         {
             Scorebug = SafeSnapshot(() => SportsScorebug(scoreboardSettings, unlocked, theme, t)),
         };
-        frame.Player = player?.Item1;
-        frame.PlayerOpacity = player?.Item2 ?? 0;
-        frame.Theme = theme;
-        frame.Events = SafeSnapshot(() => SportsEventGraphics(t));
+        frame = frame with { Player = player?.Item1 };
+        frame = frame with { PlayerOpacity = player?.Item2 ?? 0 };
+        frame = frame with { Theme = theme };
+        frame = frame with { Events = SafeSnapshot(() => SportsEventGraphics(t)) };
         // The flow is read once into a local, so the null check and the lambdas all see the same
         // controller even if a new flow is attached meanwhile.
-        frame.Flow = flow is null ? null : SafeSnapshot(() => SportsFlowGraphics(flow, flowSettings, t));
-        frame.Replay = SafeSnapshot(() => SportsReplayIndicator(t));
-        frame.CommercialPlaying = flow?.IsPlayingCommercial ?? false;
-        frame.CommercialCorner = flow is not null
-            ? SafeRect(() => SportsCommercialCorner(flow, flowSettings))
-            : null;
-        frame.ScorebugOverCommercials = flowSettings.ShowScorebugDuringCommercials;
+        frame = frame with { Flow = flow is null ? null : SafeSnapshot(() => SportsFlowGraphics(flow, flowSettings, t)) };
+        frame = frame with { Replay = SafeSnapshot(() => SportsReplayIndicator(t)) };
+        frame = frame with { CommercialPlaying = flow?.IsPlayingCommercial ?? false };
+        frame = frame with
+        {
+            CommercialCorner = flow is not null
+                ? SafeRect(() => SportsCommercialCorner(flow, flowSettings))
+                : null,
+        };
+        frame = frame with { ScorebugOverCommercials = flowSettings.ShowScorebugDuringCommercials };
         // The cached frame holds no strips. They are layered on per call, so the cache must never
         // hold the result of WithSportsStrips.
         _sportsFrame = (now, frame);

@@ -23,7 +23,6 @@ public partial class Studio : ObservableObject, IDisposable
     [ObservableProperty] private Profile? _activeProfile;
     [ObservableProperty] private Guid? _activeSceneId;
     [ObservableProperty] private Guid? _selectedSceneId;
-    [ObservableProperty] private AutoLevels _autoLevels;
     [ObservableProperty] private string? _audioHealthWarning;
     [ObservableProperty] private Guid? _commandOverrideSourceId;
     [ObservableProperty] private bool _isNdiOutputEnabled;
@@ -297,7 +296,7 @@ public partial class Studio : ObservableObject, IDisposable
     {
         // Written as !(seconds > 0) so that NaN is rejected along with zero and negative
         // durations.
-        if (!(seconds > 0) || type == ProgramTransitionType.None) return;
+        if (!(seconds > 0) || type == ProgramTransitionType.Cut) return;
         lock (_transitionGate)
         {
             // Only one request is held. A second call before the next render pass replaces the
@@ -373,7 +372,7 @@ public partial class Studio : ObservableObject, IDisposable
     }
 
     // MARK: TalkerFollow
-    public TalkerFollow TalkerFollow { get; internal set; } = new();
+    public TalkerFollow? TalkerFollow { get; internal set; }
     /// <summary>Zone naming: layout zone id → (sourceId, name).</summary>
     public Func<Guid, IReadOnlyList<(Guid SourceId, string Name)>>? StageZoneNames { get; set; }
 
@@ -391,7 +390,7 @@ public partial class Studio : ObservableObject, IDisposable
     {
         // Only the identity — "Natural" — is free. Anything that colours the mic is the
         // paid effect.
-        if (effect is not VoiceEffect.None
+        if (effect is not VoiceEffect.Off
             && !ModuleUnlocked("creatorEffects")) return false;
         // Store, apply, then notify, so observers see the effect already running on the mic.
         _voiceEffect = effect;

@@ -3,47 +3,24 @@ using System.Net.Sockets;
 using System.Text.Json;
 using CommunityToolkit.Mvvm.ComponentModel;
 using PelvaLia.Core.AutoSwitcher;
-using PelvaLia.Core.Autopilot;
 using PelvaLia.Core.Audio;
 using PelvaLia.Core.Cameras;
 using PelvaLia.Core.Compositing;
-using PelvaLia.Core.Files;
 using PelvaLia.Core.Creators;
-using PelvaLia.Core.Cutouts;
-using PelvaLia.Core.Firmware;
 using PelvaLia.Core.Models;
-using PelvaLia.Core.NDI;
-using PelvaLia.Core.Permissions;
 using PelvaLia.Core.Ptz;
 using PelvaLia.Core.Ptz.Brands;
 using PelvaLia.Core.Recording;
-using PelvaLia.Core.Recovery;
-using PelvaLia.Core.Sections;
 using PelvaLia.Core.Sports;
 using PelvaLia.Core.Streaming;
-using PelvaLia.Core.StreamKey;
-using PelvaLia.Core.Studio;
-using PelvaLia.Core.Support;
-using PelvaLia.Core.Support.Serial;
 using PelvaLia.Core.Scripture;
 using PelvaLia.Core.Settings;
 using PelvaLia.Core.Updates;
-using PelvaLia.Core.Wls;
-using PelvaLia.Core.Wwyd;
-using PelvaLia.Core.Effects;
-using PelvaLia.Core.Faces;
-using PelvaLia.Core.Focus;
 using PelvaLia.Core.Guests;
-using PelvaLia.Core.Jobs;
-using PelvaLia.Core.Logging;
 using PelvaLia.Core.Overlays;
-using PelvaLia.Core.Portrait;
 using PelvaLia.Core.Profiles;
-using PelvaLia.Core.Stats;
 using PelvaLia.Core.Companion.Link;
 using PelvaLia.Core.Companion.Master;
-using PelvaLia.Core.Designs;
-using PelvaLia.Core.Motion;
 
 namespace PelvaLia.Core.State;
 
@@ -332,10 +309,10 @@ public partial class Studio : ObservableObject, IDisposable
             // With nothing placed, the three scripture fields stay null and ScriptureVisible is
             // false. A placed but hidden verse also leaves the three fields null.
             var placed = studio.PlacedScriptureOverlay();
-            state.ActiveScriptureReference = placed is { SceneEntry.IsVisible: true } ? placed.Value.Overlay.ScriptureReference : null;
-            state.ActiveScriptureText = placed is { SceneEntry.IsVisible: true } ? placed.Value.Overlay.ScriptureText : null;
-            state.ActiveScriptureVersion = placed is { SceneEntry.IsVisible: true } ? placed.Value.Overlay.ScriptureVersion : null;
-            state.ScriptureVisible = placed?.SceneEntry.IsVisible ?? false;
+            state = state with { ActiveScriptureReference = placed is { SceneEntry.IsVisible: true } ? placed.Value.Overlay.ScriptureReference : null };
+            state = state with { ActiveScriptureText = placed is { SceneEntry.IsVisible: true } ? placed.Value.Overlay.ScriptureText : null };
+            state = state with { ActiveScriptureVersion = placed is { SceneEntry.IsVisible: true } ? placed.Value.Overlay.ScriptureVersion : null };
+            state = state with { ScriptureVisible = placed?.SceneEntry.IsVisible ?? false };
             return state;
         }
 

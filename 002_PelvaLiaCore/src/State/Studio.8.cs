@@ -76,6 +76,9 @@ public partial class Studio : ObservableObject, IDisposable
     /// module-gate surfaces onto the live <see cref="Studio"/>.</summary>
     private sealed partial class CompanionBridge : IMasterModeStudio, IMasterModeActions, ICommandDeckStudio, IPackActionCatalog, ICompanionModuleGate
     {
+        /// <summary>The studio this bridge serves.</summary>
+        private Studio smg => studio;
+
         public void SetAwareness(string kind, bool? enabled)
         {
             // Any kind other than "zone" or "gap" is treated as music awareness.
@@ -146,41 +149,5 @@ public partial class Studio : ObservableObject, IDisposable
         public bool? State(string id) => smg.PackActions?.State(id);
 
         bool ICompanionModuleGate.IsUnlocked(string moduleId) => smg.ModuleUnlocked(moduleId);
-    }
-
-    public Studio()
-    {
-        // Every pack action registered here gets the "sports." prefix, e.g. "replay" becomes
-        // "sports.replay".
-        var r = new Creators.PackActionRegistry();
-        // The optional third argument reports on/off state for toggle-style actions; actions
-        // without it have no state.
-        void One(string key, System.Action<string, Action<string>> run, Func<string, bool>? on = null)
-            => r.Register("sports." + key, run, on);
-        One("replay", (a, b) => SportsReplay?.ReplayAsync(ReplayWhich.End));
-        // Does nothing without a replay engine. Otherwise it sets Slow on the pill options taken
-        // from the replay settings, then replays the end of the last action.
-        One("slowmo", (a, b) => { var rp = SportsReplay; if (rp is null) return; var o = rp.Settings().PillOptions; o.Slow = true; rp.ReplayAsync(ReplayWhich.End, o); });
-        One("stop", (a, b) => SportsReplay?.Stop());
-        // Forces a companion broadcast so devices see the new end mark even when the state diff
-        // would not trigger one.
-        One("rally", (a, b) => { SportsReplay?.MarkEnd(GameEventSource.OperatorDesk); _sportsCompanion?.BroadcastIfChanged(force: true); });
-        // With no saved replays the failure callback receives a localized message instead of
-        // playing an empty reel.
-        One("highlights", (a, b) => { var rp = SportsReplay; if (rp is null || rp.SavedReplays is not { Count: > 0 }) { b(L10n.Get("No replays have been saved yet.")); return; }; rp.PlayHighlightReel(); });
-        // Score steps are one point; the dec actions below pass -1 for the same sides.
-        One("score.g1.inc", (a, b) => SportsScoreboard.AdjustScore(PelvaLia.Core.Sports.ScoreSide.First, 1));
-        One("score.g2.inc", (a, b) => SportsScoreboard.AdjustScore(PelvaLia.Core.Sports.ScoreSide.Second, 1));
-        One("score.g1.dec", (a, b) => SportsScoreboard.AdjustScore(PelvaLia.Core.Sports.ScoreSide.First, -1));
-        One("score.g2.dec", (a, b) => SportsScoreboard.AdjustScore(PelvaLia.Core.Sports.ScoreSide.Second, -1));
-        // Flips the current scorebug visibility; the state getter lets the deck show the toggle as
-        // on or off.
-        One("scorebug", (a, b) => SportsScoreboard.SetScorebugFromPane(!SportsScoreboard.IsScorebugVisible), a => SportsScoreboard.IsScorebugVisible);
-        One("clock.toggle", (a, b) => SportsScoreboard.ToggleManualClock(), a => SportsScoreboard.IsManualClockRunning);
-        // Resets the shot clock to the full length configured in the scoreboard settings.
-        One("clock.shot", (a, b) => SportsScoreboard.ResetShotClock(SportsScoreboardSettings.ShotClockFullSeconds));
-        // Assigned only after every action is registered, so nothing sees a partly filled
-        // registry.
-        PackActions = r;
     }
 }

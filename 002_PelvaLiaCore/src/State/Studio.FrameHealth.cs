@@ -3,7 +3,6 @@ namespace PelvaLia.Core.State;
 using PelvaLia.Core.AutoSwitcher;
 using PelvaLia.Core.Cameras;
 using PelvaLia.Core.Models;
-using PelvaLia.Core.Video;
 
 /// <summary>
 /// Frame health: one periodic pass over every assigned source. Its dark,

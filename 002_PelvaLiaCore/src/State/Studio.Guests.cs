@@ -5,7 +5,6 @@ using PelvaLia.Core.AutoSwitcher;
 using PelvaLia.Core.Cameras;
 using PelvaLia.Core.Compositing;
 using PelvaLia.Core.Guests;
-using PelvaLia.Core.IO;
 using PelvaLia.Core.Models;
 using PelvaLia.Core.Overlays;
 using PelvaLia.Core.Settings;
@@ -183,13 +182,15 @@ public partial class Studio
     {
         var people = new List<GuestStageParticipant>();
         // Ids with no slot are dropped and section order is kept. A guest who never spoke reads as
-        // infinitely long ago; with a last-spoke tick of 100 and Clock.Ticks at 103.5, the value
-        // is 3.5.
+        // infinitely long ago.
         people.AddRange(section.SlotIds.Select(id => guests.Slots.Slot(id))
             .OfType<GuestSlot>()
-            .Select(slot => new GuestStageParticipant(
-                slot.Number, slot.Id, slot.Invitation == SlotInvitation.None, slot.Invitee.Name,
-                guests.WhenSpokeToProgram.TryGetValue(slot.Number, out var when) ? Clock.Ticks - when : double.PositiveInfinity)));
+            .Select(slot => new GuestStageParticipant(slot.Id)
+            {
+                Name = slot.Invitee.Name,
+                SecondsSinceSpoke = guests.SecondsSinceSpoke(slot.Id),
+                IsAnchor = section.AnchorSlotId == slot.Id,
+            }));
         return people;
     }
 
@@ -270,13 +271,13 @@ public partial class Studio
         // The stage draws under and over its guests' video.
         layers.Add(StageLayer($"guests:under:{scene.Id:N}",
             GuestStageDrawing.Signature(section, tiles, canvasW, canvasH, step, over: false),
-            () => GuestStageDrawing.Draw(false, section, tiles, canvasW, canvasH, step, env, density)));
+            () => GuestStageDrawing.Under(section, tiles, canvasW, canvasH, env)));
         // The list order, under then video then over, is the draw order within the section's
         // single z-index; keep it.
         layers.AddRange(GuestStageDrawing.VideoLayers(section, tiles, canvasW, canvasH));
         layers.Add(StageLayer($"guests:over:{scene.Id:N}",
             GuestStageDrawing.Signature(section, tiles, canvasW, canvasH, step, over: true),
-            () => GuestStageDrawing.Draw(true, section, tiles, canvasW, canvasH, step, env, density)));
+            () => GuestStageDrawing.Over(section, tiles, canvasW, canvasH, step, maxRedraws, env, n => PelvaLia.Core.Localization.L10n.Get("+%lld", n))));
         return (section.ZIndex, layers);
     }
 

@@ -297,7 +297,7 @@ public partial class Studio
     }
 
     /// <summary>The first scripture overlay placed in the active scene.</summary>
-    public (Overlay Overlay, SceneOverlay Placement)? PlacedScriptureOverlay()
+    public (Overlay Overlay, SceneOverlay SceneEntry)? PlacedScriptureOverlay()
     {
         // Only the active scene is searched, in placement order, and the first scripture overlay
         // wins.
@@ -350,8 +350,8 @@ public partial class Studio
 
     public void HideScriptureOverlay()
     {
-        if (PlacedScriptureOverlay() is { } placed && placed.Placement.IsVisible)
-            SetPlacementVisible(placed.Placement, placed.Overlay, false);
+        if (PlacedScriptureOverlay() is { } placed && placed.SceneEntry.IsVisible)
+            SetPlacementVisible(placed.SceneEntry, placed.Overlay, false);
     }
 
     public bool CaptionsRunning { get; set; }
@@ -389,16 +389,16 @@ public partial class Studio
     public Action<string>? SportsMessage { get; set; }
 
     /// <summary>The stop-on-time replay window.</summary>
-    public ReplayController SportsReplay { get; private set; } = new();
+    public ReplayController? SportsReplay { get; private set; }
 
     /// <summary>The recognized-verb vocabulary + its outcomes.</summary>
-    public GameFlowController SportsFlow { get; private set; } = new();
+    public GameFlowController? SportsFlow { get; private set; }
 
     /// <summary>The play-review machine.</summary>
-    public PlayReviewController SportsReview { get; private set; } = new();
+    public PlayReviewController? SportsReview { get; private set; }
 
     /// <summary>The commentary queue.</summary>
-    public CommentaryController SportsCommentary { get; private set; } = new();
+    public CommentaryController? SportsCommentary { get; private set; }
 
     /// <summary>The companion subsystem — null before the wiring runs.</summary>
     public SportsCompanionBridge? SportsCompanion => _sportsCompanion;

@@ -33,8 +33,9 @@ public partial class Studio
         if (entry.IsVideo)
         {
             // The clip plays once, muted, at normal speed.
-            var spec = new VideoPlayerSpec(id, entry.FilePath, VideoLoopMode.Once, Volume: 0,
-                                           Muted: true, Rate: 1, HwDecode: false);
+            var spec = new VideoPlayerSpec(id, entry.FilePath, VideoLoopMode.Once, LoopCrossfade: 0,
+                                           PlayAudio: false, Volume: 0, LowCut: false, LowCutHz: 0, HighCut: false,
+                                           HighCutHz: 0, Compressor: false, DeEsser: false, NoiseGate: false, NoiseGateDb: 0);
             VideoOverlays.EnsurePlaying(spec);
             // Trim in: skip to the set start point.
             if (entry.VideoStartTime is { } t and > 0) VideoOverlays.Seek(id, t);
@@ -155,11 +156,11 @@ public partial class Studio
 
     private ConcertDetector CreateConcert()
     {
-        var d = new ConcertDetector(settings: Engine.Concert);
+        var d = new ConcertDetector(timings: Engine.Concert);
         // Beats ask for a tight shot and vocal onsets for a wide one. Both are marshalled to the
         // dispatcher and do nothing when no auto switcher exists.
-        d.OnBeatSwitch += () => Dispatcher.Post(() => ProgramAutoSwitcher?.TriggerConcertSwitch(wideShot: false));
-        d.OnVocalSwitch += () => Dispatcher.Post(() => ProgramAutoSwitcher?.TriggerConcertSwitch(wideShot: true));
+        d.OnBeatSwitch += () => Dispatcher.Post(() => ProgramAutoSwitcher?.TriggerConcertSwitch(phraseStart: false));
+        d.OnVocalSwitch += () => Dispatcher.Post(() => ProgramAutoSwitcher?.TriggerConcertSwitch(phraseStart: true));
         // Settings are copied before the detector is returned, so its first use already has the
         // saved values.
         CopyConcertSettings(d);
@@ -497,7 +498,7 @@ public partial class Studio
     {
         var eff = EffectiveOverlay(overlay, placement);
         OverlayEngine.Transitions.Begin(placement.Id, eff.Transition,
-                                        eff.TransitionDuration, visible, OverlayEnv.Now());
+                                        eff.EffectiveTransitionDuration, visible, OverlayEnv.Now());
         placement.IsVisible = visible;
         TriggerAutosave();
     }

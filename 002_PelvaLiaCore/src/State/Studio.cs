@@ -1,37 +1,15 @@
 namespace PelvaLia.Core.State;
 
 using PelvaLia.Core.Audio;
-using PelvaLia.Core.Channel;
-using PelvaLia.Core.Chat;
-using PelvaLia.Core.ChatBot;
 using PelvaLia.Core.Compositing;
 using PelvaLia.Core.Cameras;
-using PelvaLia.Core.Cameras.NDI;
-using PelvaLia.Core.Health;
-using PelvaLia.Core.Interaction;
-using PelvaLia.Core.Macros;
 using PelvaLia.Core.Models;
-using PelvaLia.Core.ObsIntegration;
 using PelvaLia.Core.Platform;
 using PelvaLia.Core.Profiles;
 using PelvaLia.Core.Ptz;
-using PelvaLia.Core.Raid;
 using PelvaLia.Core.Recording;
-using PelvaLia.Core.Recovery;
-using PelvaLia.Core.Remote;
-using PelvaLia.Core.Rocket;
-using PelvaLia.Core.Twitch;
 using PelvaLia.Core.AutoSwitcher;
 using PelvaLia.Core.Creators;
-using PelvaLia.Core.AutoEditor;
-using PelvaLia.Core.KeyFrames;
-using PelvaLia.Core.Wifi;
-using PelvaLia.Core.Wizard;
-using PelvaLia.Core.Update;
-using PelvaLia.Core.Subtitles;
-using PelvaLia.Core.VirtualCamera;
-using PelvaLia.Core.VisionHost;
-using PelvaLia.Core.YouTube;
 using System.Reflection;
 using System.Text.Json.Nodes;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -541,9 +519,9 @@ public partial class Studio : ObservableObject, IDisposable
         {
             return source.Kind switch
             {
-                SourceKind.Local => CameraSourceType.Local,
-                SourceKind.Screen => CameraSourceType.ScreenCapture,
-                SourceKind.Companion => CameraSourceType.Companion,
+                PelvaLia.Core.Cameras.SourceKind.Local => CameraSourceType.Local,
+                PelvaLia.Core.Cameras.SourceKind.Screen => CameraSourceType.ScreenCapture,
+                PelvaLia.Core.Cameras.SourceKind.Companion => CameraSourceType.Companion,
                 _ => CameraSourceType.Ndi
             };
         }

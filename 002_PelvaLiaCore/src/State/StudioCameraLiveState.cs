@@ -137,21 +137,20 @@ public sealed class StudioCameraLiveState : ICameraLiveState, IDisposable
                 // The name is the saved name, then the camera's own name, then empty.
                 rows.Add(new CameraSourceInfo(
                     Id: camera.Id,
-                    Name: settings.SavedSourceNames.GetValueOrDefault(camera.Id) ?? camera.Name ?? "",
+                    SourceName: settings.SavedSourceNames.GetValueOrDefault(camera.Id) ?? camera.Name ?? "",
                     Type: type, IsConnected: connected,
                     IsPtzCapable: ptz?.IsPtzCapable(camera.Id) ?? false,
-                    IsVirtuallyControlled: ptz?.VirtualPtz.IsFixedActive(camera.Id) ?? false,
+                    IsVirtualPtz: ptz?.VirtualPtz.IsFixedActive(camera.Id) ?? false,
                     IsGraphicContent: camera.IsGraphicContent,
-                    IsPhoneComingSoon: type == CameraSourceType.Companion,
-                    IsAlwaysAvailable: settings.AlwaysAvailableSources.GetValueOrDefault(camera.Id),
-                    IsPendingNew: false,
-                    IsPortraitSource: settings.SourcePortraitMode.GetValueOrDefault(camera.Id),
-                    HasKnownSize: hasSize,
+                    IsCompanion: type == CameraSourceType.Companion,
+                    AlwaysAvailable: settings.AlwaysAvailableSources.GetValueOrDefault(camera.Id),
+                    IsPortraitMode: settings.SourcePortraitMode.GetValueOrDefault(camera.Id),
+                    HasFrame: hasSize,
                     Fps: _s.SourceFps(camera.Id),
                     MinimumFps: _s.MinimumFpsFor(camera.Id),
                     IsMuted: _s.IsSourceMuted(camera.Id),
                     QualityScore: _s.FrameQualityScore(camera.Id),
-                    IsFeedingProgram: _s.Source(camera.Id) is not null));
+                    IsRunning: _s.Source(camera.Id) is not null));
             }
 
             // A guest attendee is a source once they have joined, so the switcher shows *their face* next
@@ -167,14 +166,14 @@ public sealed class StudioCameraLiveState : ICameraLiveState, IDisposable
                     var live = guests.FrameFor(slot.Id) is not null;
                     rows.Add(new CameraSourceInfo(
                         Id: slot.Id,
-                        Name: slot.Invitee.Name.Length > 0 ? $"{slot.DisplayNumber} {slot.Invitee.Name}" : slot.DisplayNumber,
-                        Type: CameraSourceType.Guest,
+                        SourceName: slot.Invitee.Name.Length > 0 ? $"{slot.DisplayNumber} {slot.Invitee.Name}" : slot.DisplayNumber,
+                        Type: CameraSourceType.GuestSlot,
                         IsConnected: guest?.IsConnected ?? false,
-                        IsPtzCapable: false, IsVirtuallyControlled: false, IsGraphicContent: false,
-                        IsPhoneComingSoon: false, IsAlwaysAvailable: false, IsPendingNew: false,
-                        IsPortraitSource: false, HasKnownSize: live,
+                        IsPtzCapable: false, IsVirtualPtz: false, IsGraphicContent: false,
+                        IsCompanion: false, AlwaysAvailable: false,
+                        IsPortraitMode: false, HasFrame: live,
                         Fps: 0, MinimumFps: 0, IsMuted: guest?.IsMutedByHost ?? false,
-                        IsFeedingProgram: false));
+                        IsRunning: live));
                 }
             }
             return rows;
@@ -198,7 +197,7 @@ public sealed class StudioCameraLiveState : ICameraLiveState, IDisposable
                 timers = new Dictionary<Guid, double> { [next] = auto.CountdownSeconds };
             }
             // Preview-only mode is always off here.
-            return new CameraProgramState(active, _s.CommandOverrideSourceId, timers, IsPreviewOnlyMode: false);
+            return new CameraProgramState(active, _s.CommandOverrideSourceId, timers);
         }
     }
 

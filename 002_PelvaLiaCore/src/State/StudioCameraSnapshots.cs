@@ -41,27 +41,27 @@ public static class StudioCameraSnapshots
             if (local is not null)
             {
                 snapshot.Locals.Add(new StaleCameraSnapshot.Local(id, local.Name, local.IsAvailable,
-                    Selected: settings.ActiveLocalCameraIds.Contains(id),
-                    Hidden: settings.HiddenLocalCameraIds.Contains(id),
-                    Running: s.Source(id) is not null, HasPicture: Picture(id)));
+                    IsSavedActive: settings.ActiveLocalCameraIds.Contains(id),
+                    IsHidden: settings.HiddenLocalCameraIds.Contains(id),
+                    IsCapturing: s.Source(id) is not null, HasPicture: Picture(id)));
                 continue;
             }
             var display = sources?.Displays.FirstOrDefault(d => d.Id == id);
             if (display is not null)
             {
                 snapshot.Screens.Add(new StaleCameraSnapshot.Screen(id, display.Name,
-                    Hidden: settings.HiddenScreenCaptureIds.Contains(id),
-                    Running: s.Source(id) is not null, HasPicture: Picture(id)));
+                    IsHidden: settings.HiddenScreenCaptureIds.Contains(id),
+                    IsCapturing: s.Source(id) is not null, HasPicture: Picture(id)));
                 continue;
             }
             // NDI is the catch-all, so its name may be empty when none was saved.
             snapshot.NdiSources.Add(new StaleCameraSnapshot.Ndi(
                 id,
                 name,
-                Visible: sources?.NdiSources.Any(n => n.Id == id) ?? false,
+                IsDiscovered: sources?.NdiSources.Any(n => n.Id == id) ?? false,
                 HasPicture: Picture(id),
                 IsGraphicContent: settings.SourceIsGraphicContent.GetValueOrDefault(id),
-                WasRemoved: settings.RemovedNDISourceIds.Contains(id)));
+                IsRemoved: settings.RemovedNDISourceIds.Contains(id)));
         }
         return snapshot;
     }

@@ -39,10 +39,10 @@ public sealed class StudioChoreographyRig : IChoreographyRig
             return new CameraChoreography.CameraInfo(
                 Id: c.Id,
                 Name: _s.Settings.CameraDisplayName(c.Id),
-                PresetSlots: slots,
-                HasKnownPresets: capable,
-                SupportsGoToPreset: capable,
-                SupportsPanTiltZoom: ptz?.HasPtzControls(c.Id) ?? false);
+                Presets: slots,
+                CanZoom: ptz?.HasPtzControls(c.Id) ?? false,
+                CanPan: ptz?.HasPtzControls(c.Id) ?? false,
+                CanRunMovements: capable);
         }).ToList();
     }
 

@@ -15,7 +15,7 @@ public sealed partial class StudioCommands
         if (replay is null) return Unavailable("Instant replay");
         // Any value other than "start", including null or a misspelling, replays from the latest
         // end mark.
-        var side = Is(which, "start") ? ReplayWhich.LatestStart : ReplayWhich.LatestEnd;
+        var side = Is(which, "start") ? ReplayWhich.Start : ReplayWhich.End;
         var options = new ReplayOptions(all ?? false, slow ?? false, angles ?? false);
         // Read before the await, so the result tells whether this press came while an earlier
         // replay was still running or preparing. Read afterwards, it would reflect the replay this
@@ -70,8 +70,8 @@ public sealed partial class StudioCommands
             ("playing", replay.IsPlaying),
             ("preparing", replay.IsPreparing),
             ("markers", replay.Markers.Count),
-            ("startMarkedSecondsAgo", replay.LatestStart is { } start ? now - start.CapturedAt : (double?)null),
-            ("endMarkedSecondsAgo", replay.LatestEnd is { } end ? now - end.CapturedAt : null),
+            ("startMarkedSecondsAgo", replay.LatestStart is { } start ? now - start.TappedAt : (double?)null),
+            ("endMarkedSecondsAgo", replay.LatestEnd is { } end ? now - end.TappedAt : null),
             ("startLit", replay.IsStartLit(now)),
             ("endLit", replay.IsEndLit(now)),
             ("savedReplays", replay.SavedReplays.TakeLast(20).Select(x => x.Path).ToList()),

@@ -6,12 +6,8 @@ using PelvaLia.Core.Scripture;
 using PelvaLia.Core.Sports;
 using PelvaLia.Core.Audio;
 using PelvaLia.Core.ViewModels.Audio;
-using PelvaLia.Core.PTZ;
-using PelvaLia.Core.Visca;
 using PelvaLia.Core.AutoSwitcher;
 using PelvaLia.Core.ViewModels.AutoSwitcher;
-using PelvaLia.Core.ViewModels.PreFlight;
-using PelvaLia.Core.ViewModels.TwitchChat;
 
 namespace PelvaLia.Core.State;
 
@@ -362,6 +358,4 @@ public sealed partial class StudioCommands : IStudioCommands
     }
 
     private static readonly JsonSerializerOptions ZoneOptions = new();
-
-    private readonly record struct DiskInfoSnapshot(bool Available);
 }

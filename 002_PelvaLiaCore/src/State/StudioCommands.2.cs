@@ -1,18 +1,13 @@
 using System.Diagnostics.CodeAnalysis;
 using CommunityToolkit.Mvvm.ComponentModel;
 using PelvaLia.Core.AutoSwitcher;
-using PelvaLia.Core.Backups;
-using PelvaLia.Core.Broadcast;
 using PelvaLia.Core.Cameras;
-using PelvaLia.Core.Chat;
 using PelvaLia.Core.Companion;
 using PelvaLia.Core.Companion.Link;
 using PelvaLia.Core.Compositing;
 using PelvaLia.Core.Control;
 using PelvaLia.Core.Media;
 using PelvaLia.Core.Models;
-using PelvaLia.Core.Ndi;
-using PelvaLia.Core.Ndi.Bindings;
 using PelvaLia.Core.Ptz;
 using PelvaLia.Core.Scripture;
 
@@ -24,7 +19,6 @@ namespace PelvaLia.Core.State;
 /// </summary>
 public sealed partial class StudioCommands : IStudioCommands
 {
-    private readonly Studio S;
 
 
 
@@ -143,11 +137,6 @@ public sealed partial class StudioCommands : IStudioCommands
 
     public Task<ControlResult> CameraTracking(ControlCall call, ControlCamera camera, bool on)
         => CourtTracking(call, on ? "start" : "stop", camera);
-
-    public StudioCommands(Studio studio)
-    {
-        S = studio;
-    }
 
     /// <summary>Set by the app — snapshot the on-air program. Raw wire id in, success out.</summary>
     public Func<string, bool>? CaptureProgramSnapshot { get; set; }

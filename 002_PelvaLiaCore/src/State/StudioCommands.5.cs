@@ -3,6 +3,7 @@ using PelvaLia.Core.Control;
 using PelvaLia.Core.Json;
 using PelvaLia.Core.Models;
 using PelvaLia.Core.Ptz;
+using PelvaLia.Core.ViewModels.Ptz;
 using PelvaLia.Core.Scenes;
 using PelvaLia.Core.Settings;
 using PelvaLia.Core.Streaming;

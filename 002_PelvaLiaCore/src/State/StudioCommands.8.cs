@@ -31,7 +31,7 @@ public sealed partial class StudioCommands : IStudioCommands
             return ControlResult.Fail("not_safe", $"Capability tests move the camera. {Label(camera.Id)} is on air, on deck, or the studio is recording or broadcasting.");
 
         call.Note($"Running motion calibration on {Label(camera.Id)} — it will move");
-        var profile = await S.Ptz.ProbeCapabilityAsync(camera.Id, confirmed: true);
+        var profile = await S.Ptz.ProbeCapabilityAsync(camera.Id, operatorRequested: true);
         // A null profile is the only failure signal from the probe.
         if (profile is null)
             return ControlResult.Fail("probe_failed", "Motion calibration did not complete. The camera was returned to its starting position.");

@@ -213,7 +213,7 @@ public sealed partial class StudioCommands
         var zoneName = string.IsNullOrEmpty(zone.Name) ? "Zone" : zone.Name;
         var cameraName = CameraLabel(camera);
         // Armed before the recall, so the settle watch sees the whole move.
-        var wait = ptz.Settle.WatchForSettleAsync(camera);
+        var wait = ptz.Settle.WatchForSettleAsync(camera, requireMotionFirst: true);
         RecallZone(camera, zone);
         S.ShowTransientMessage(L10n.Get("%@ armed on %@ — cutting once it settles",
             zoneName, cameraName), 3);
@@ -255,7 +255,7 @@ public sealed partial class StudioCommands
             return;
         }
 
-        var wait = ptz.Settle.WatchForSettleAsync(camera);
+        var wait = ptz.Settle.WatchForSettleAsync(camera, requireMotionFirst: true);
         RecallZone(camera, zone);
         wait.ContinueWith(task => S.Dispatcher.Post(() =>
         {

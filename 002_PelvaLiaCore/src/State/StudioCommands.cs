@@ -11,7 +11,6 @@ using PelvaLia.Core.Models;
 using PelvaLia.Core.Overlays;
 using PelvaLia.Core.Sports;
 using PelvaLia.Core.Scripture;
-using PelvaLia.Core.Takes;
 
 namespace PelvaLia.Core.State;
 

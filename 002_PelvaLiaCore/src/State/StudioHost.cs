@@ -8,7 +8,6 @@ using PelvaLia.Core.Ptz;
 using PelvaLia.Core.Producers;
 using PelvaLia.Core.Scripture;
 using PelvaLia.Core.Sports;
-using PelvaLia.Core.Webcast;
 
 namespace PelvaLia.Core.State;
 

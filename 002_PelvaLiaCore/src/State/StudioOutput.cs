@@ -97,7 +97,7 @@ public partial class Studio
                 };
             // Any action other than SendLive returns null, so the outputs keep what they last
             // showed.
-            if (decision.Action != FallbackAction.SendLive) return null;
+            if (decision.Action != FallbackAction.RenderScene) return null;
         }
 
         // Portrait may carry the active scene's paired vertical scene.
@@ -258,7 +258,7 @@ public partial class Studio
             ContentKey = ContentKey(id),
             Frame = frame,
             Crop = adjust?.Item1 ?? AutoFrameCrop(id) ?? crop,
-            Fit = letterbox == default ? FitMode.Stretch : FitMode.Contain,
+            Fit = letterbox == default ? FitMode.Stretch : FitMode.Fit,
             Letterbox = letterbox,
             Perspective = perspective,
             RollDegrees = adjust?.Item2 ?? 0,
@@ -348,7 +348,7 @@ public partial class Studio
         }
         opts.RunDollyZoom = RunDollyZoomAsync;
         opts.TriggerCrashZoom = id =>
-            Effects.TriggerCrashZoom(id, FaceBottomLeft(id), this.EffectsNow);
+            Effects.TriggerCrashZoom(id, FaceBottomLeft(id), EffectsNow);
         if (platform.Frames is not null) opts.Frames = platform.Frames;
         if (platform.Registration is not null) opts.Registration = platform.Registration;
         var ptz = new PtzController(opts)

@@ -1,7 +1,7 @@
 using System.Text.Json;
 using PelvaLia.Core.Json;
 using PelvaLia.Core.Models;
-using PelvaLia.Core.Ptz.PresetTransfer;
+using static PelvaLia.Core.Ptz.PresetTransfer;
 using PelvaLia.Core.ViewModels.Ptz;
 
 namespace PelvaLia.Core.State;

@@ -197,18 +197,17 @@ public sealed class StudioCueHost : PelvaLia.Core.Suite.ICueStudio
             // counts as occupied.
             bool occupied = zoneName is not null
                             && (studio.CueZoneOccupied?.Invoke(cam.Id) ?? true);
-            // ZoneDetecting and HasFreshFrame are fixed values here, whatever the camera's real
-            // state.
+            // FaceFrontal is a fixed value here, whatever the camera's real state.
             facts.Add(new PelvaLia.Core.Creators.CueCameraFacts(
-                Id: cam.Id,
-                ZoneName: zoneName,
-                ZoneOccupied: occupied,
-                ZoneDetecting: false,
-                IsProgram: program == cam.Id,
-                IsMoving: IsMoving(cam.Id),
-                IsHeldOut: IsHeldOut(cam.Id),
-                HasFreshFrame: true,
-                LastFrameAge: double.MaxValue));   // the Studio behind this port has no stale-frame gate of its own
+                SourceId: cam.Id,
+                ActiveZoneName: zoneName ?? "",
+                Occupied: occupied,
+                FaceFrontal: false,
+                OnProgram: program == cam.Id,
+                Moving: IsMoving(cam.Id),
+                Muted: studio.IsSourceMuted(cam.Id),
+                // A camera held out of cues is not a usable target.
+                Healthy: !IsHeldOut(cam.Id)));
         }
         return facts;
     }
@@ -330,7 +329,7 @@ public sealed class StudioCueHost : PelvaLia.Core.Suite.ICueStudio
     public void ArmMovement(CameraMovement movement, Guid camera, MovementTiming timing) =>
         _ = studio.Ptz?.ArmMovementAsync(
             studio.Movements.On(movement, camera),
-            camera, timing, focusFirst: true);
+            camera, timing);
 
     /// <summary>The main-mix profile, read and applied through the engine.</summary>
     public DeviceAudioProfile MainMix => studio.MainMixProfile;

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using PelvaLia.Core.Models;
 using PelvaLia.Core.Sports;
 
 namespace PelvaLia.Core.State

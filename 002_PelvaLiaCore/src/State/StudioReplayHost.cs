@@ -90,10 +90,10 @@ namespace PelvaLia.Core.State
                 .Where(c => c.Group.IsAssigned() && !c.IsGraphicContent).ToList();
             var plan = StartShotResolver.Resolve(
                 startShot,
-                usable: _studio.IsSourceUsable,
-                firstAssignedForLetter: letter => cameras
+                ready: _studio.IsSourceUsable,
+                bestInGroup: letter => cameras
                     .FirstOrDefault(c => c.Group.Letter() == letter && _studio.IsSourceUsable(c.Id))?.Id,
-                currentAuto: () => _studio.ProgramAutoSwitcher?.CurrentSourceId);
+                bestAny: () => _studio.ProgramAutoSwitcher?.CurrentSourceId);
             // With no target, the current override is left as it was.
             if (plan.Target is not { } target) return false;
 
@@ -184,7 +184,7 @@ namespace PelvaLia.Core.State
         /// Commercials always play from the beginning, once.
         /// </summary>
         public void StartCommercial(Guid id, string name, string path, double volume, double rate)
-            => _media.Player.Start(id, name, path, volume, rate, startAt: 0, loop: false);
+            => _media.Player.Start(id, name, path, volume, rate, startAt: 0, paused: false);
         public void EndCommercial() => _media.Player.End();
         public void SetCommercialVolume(Guid id, double volume)
             => _media.Player.SetVolume(id, volume);

@@ -22,10 +22,10 @@ public sealed class ApiClient
     private readonly HttpClient _http;
     public ApiClient(HttpClient http) => _http = http;
 
-    public async Task<JsonNode?> SendAsync(HttpMethod method, string url, string? bearer, string platform, bool isYouTube,
-        HttpContent? content = null, CancellationToken ct = default, Dictionary<string,string>? headers = null)
+    public async Task<JsonNode?> SendAsync(HttpMethod method, string url, string? bearer, string platform, bool authorized = false,
+        HttpContent? form = null, CancellationToken ct = default, Dictionary<string,string>? headers = null)
     {
-        using var req = new HttpRequestMessage(method, url) { Content = content };
+        using var req = new HttpRequestMessage(method, url) { Content = form };
         if (bearer != null) req.Headers.Authorization = new AuthenticationHeaderValue("Bearer", bearer);
         // Rejected headers are silently skipped, because the TryAdd result is ignored.
         if (headers != null) foreach (var h in headers) req.Headers.TryAddWithoutValidation(h.Key, h.Value);
@@ -36,7 +36,7 @@ public sealed class ApiClient
         // 401 is handled before the general failure path, so the user gets reconnect guidance
         // instead of the raw response body.
         if (resp.StatusCode == HttpStatusCode.Unauthorized)
-            throw new StreamingApiException(isYouTube
+            throw new StreamingApiException(authorized
                 ? $"{platform} rejected the saved authorization. Select Switch Google Account to reconnect."
                 : $"{platform} rejected the saved authorization. Reconnect the account and try again.",
                 (int)resp.StatusCode);

@@ -1,5 +1,6 @@
 namespace PelvaLia.Core.Streaming;
 
+using PelvaLia.Core.Models;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,4 +1,5 @@
 using PelvaLia.Core.Recording;
+using PelvaLia.Core.TranscriptFinding;
 
 namespace PelvaLia.Core.Streaming;
 

@@ -1,3 +1,4 @@
+using PelvaLia.Core.Models;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using PelvaLia.Core.Platform;

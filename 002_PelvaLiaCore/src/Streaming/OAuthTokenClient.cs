@@ -70,7 +70,7 @@ public sealed class OAuthTokenClient
         {
             // Revoked/expired: clear the dead credentials and surface a clean
             // reconnect hint instead of a generic exchange failure.
-            d.ClearCredentials(CredentialScope.Session);
+            d.ClearCredentials(CredentialScope.All);
             throw new StreamingApiException(
                 "Google authorization expired or was revoked. Select Switch Google Account to reconnect.");
         }
@@ -83,7 +83,7 @@ public sealed class OAuthTokenClient
         {
             // isGoogle is true only for the exact name "Google", which the refresh path passes.
             var body = await _api.SendAsync(HttpMethod.Post, url, null, name,
-                isGoogle: name == "Google", ApiClient.Form(fields), ct);
+                authorized: name == "Google", ApiClient.Form(fields), ct);
             var access = body?["access_token"]?.GetValue<string>();
             // Thrown with Status 0, so the filter below lets it through unwrapped.
             if (string.IsNullOrEmpty(access))

@@ -1,6 +1,6 @@
 namespace PelvaLia.Core.Streaming;
 
-public enum StreamTransportKind { Rtmp, Srt, Whip }
+public enum StreamTransportKind { Rtmp, Srt, Rist, Whip }
 
 public static class StreamTransport
 {
@@ -16,11 +16,12 @@ public static class StreamTransport
         {
             "rtmp" or "rtmps" => StreamTransportKind.Rtmp,
             "srt" => StreamTransportKind.Srt,
+            "rist" => StreamTransportKind.Rist,
             "http" or "https" => StreamTransportKind.Whip,
             _ => null,
         };
     }
 
     public static string DisplayName(this StreamTransportKind k) =>
-        k switch { StreamTransportKind.Srt => "SRT", StreamTransportKind.Whip => "WHIP", _ => "RTMP" };
+        k switch { StreamTransportKind.Srt => "SRT", StreamTransportKind.Rist => "RIST", StreamTransportKind.Whip => "WHIP", _ => "RTMP" };
 }

@@ -1,3 +1,5 @@
+using PelvaLia.Core.Models;
+
 namespace PelvaLia.Core.Streaming;
 
 /// <summary>

@@ -10,9 +10,3 @@ public sealed record YouTubeUpcoming(string Id, string Title, DateTime? Schedule
     /// </summary>
     public bool CanAcceptStreamingSoftware => !string.IsNullOrEmpty(BoundStreamId);
 }
-
-// The live chat messages returned by one poll, with the page token and the polling interval
-// for the next poll.
-public sealed record YouTubeChatPage(
-    IReadOnlyList<(DateTime? PublishedAt, string AuthorChannelId, string DisplayText)> Messages,
-    string? NextPageToken, int PollingIntervalMillis);

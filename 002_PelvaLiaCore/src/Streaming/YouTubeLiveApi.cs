@@ -3,12 +3,11 @@ using System.Text.Json.Nodes;
 
 namespace PelvaLia.Core.Streaming;
 
-public sealed record YouTubeStreamInfo(string StreamId, string StreamKey, string IngestUrl);
-public sealed record YouTubeUpcoming(string Id, string Title, DateTime? ScheduledStart,
-                                     string? LifeCycle, string? Privacy, string? StreamId);
+// The live chat messages returned by one poll, with the page token and the polling interval
+// for the next poll.
 public sealed record YouTubeChatPage(
     IReadOnlyList<(DateTime? Published, string Text, string Author)> Messages,
-    string? NextPageToken, int PollIntervalMs);
+    string? NextPageToken, int PollingIntervalMillis);
 
 /// <summary>
 /// YouTube Live Streaming, v3: create an RTMP stream, create a broadcast,
@@ -36,7 +35,7 @@ public sealed class YouTubeLiveApi
         _api.SendAsync(HttpMethod.Get, Base + rel, token, P, authorized: true, ct: ct);
     private Task<JsonNode?> Post(string rel, string token, object? body, CancellationToken ct) =>
         _api.SendAsync(HttpMethod.Post, Base + rel, token, P, authorized: true,
-                       content: body == null ? new StringContent("") : ApiClient.Json(body), ct: ct);
+                       form: body == null ? new StringContent("") : ApiClient.Json(body), ct: ct);
 
     /// <summary>Channel title and channel id of the authorized account.</summary>
     public async Task<(string Title, string ChannelId)> GetChannelAsync(
@@ -89,7 +88,7 @@ public sealed class YouTubeLiveApi
 
     public async Task<string> CreateBroadcastAsync(
         string token, string title, string description, DateTime startUtc,
-        bool isPublic, bool goLive, CancellationToken ct = default)
+        bool isPublic, bool startNow, CancellationToken ct = default)
     {
         var j = await Post("liveBroadcasts?part=snippet,status,contentDetails", token,
             new
@@ -102,7 +101,7 @@ public sealed class YouTubeLiveApi
                 },
                 status = new { privacyStatus = isPublic ? "public" : "private",
                                selfDeclaredMadeForKids = false },
-                contentDetails = new { enableAutoStart = goLive, enableAutoStop = goLive },
+                contentDetails = new { enableAutoStart = startNow, enableAutoStop = startNow },
             }, ct);
         return j?["id"]?.GetValue<string>()
                ?? throw new StreamingApiException("Could not parse the YouTube response: no broadcast id.", 0);
@@ -146,7 +145,7 @@ public sealed class YouTubeLiveApi
         // null is sent in its place.
         var scheduled = d?["items"]?.AsArray().FirstOrDefault()?["snippet"]?["scheduledStartTime"]?.GetValue<string>();
         await _api.SendAsync(HttpMethod.Put, Base + "liveBroadcasts?part=snippet", token, P,
-            authorized: true, content: ApiClient.Json(new {
+            authorized: true, form: ApiClient.Json(new {
                 id = broadcastId,
                 snippet = new {
                     title = PlatformTextLimit.YouTubeTitle(title),
@@ -223,7 +222,7 @@ public sealed class YouTubeLiveApi
                 await _api.SendAsync(HttpMethod.Post,
                     "https://www.googleapis.com/upload/youtube/v3/thumbnails/set" +
                     $"?videoId={broadcastId}&uploadType=media", token, P,
-                    authorized: true, content: content, ct: ct);
+                    authorized: true, form: content, ct: ct);
                 return null;
             }
             catch (StreamingApiException ex)
@@ -270,8 +269,8 @@ public sealed class YouTubeLiveApi
                 out var d) ? d : null;
             return new YouTubeUpcoming(i["id"]?.GetValue<string>() ?? "",
                 i["snippet"]?["title"]?.GetValue<string>() ?? "", start,
-                i["status"]?["lifeCycleStatus"]?.GetValue<string>(),
-                i["status"]?["privacyStatus"]?.GetValue<string>(),
+                i["status"]?["lifeCycleStatus"]?.GetValue<string>() ?? "",
+                i["status"]?["privacyStatus"]?.GetValue<string>() ?? "",
                 i["contentDetails"]?["boundStreamId"]?.GetValue<string>());
         }).OrderBy(x => x.ScheduledStart ?? DateTime.MaxValue).ToList();
     }

@@ -496,8 +496,8 @@ return CueOutcome.Done(result);
                 break;
             case "DISSOLVE" or "FADE":
                 s.DefaultTransitionType = name is "FADE"
-                    ? ProgramTransitionType.FadeThroughBlack
-                    : ProgramTransitionType.Dissolve;
+                    ? ProgramTransitionType.DipToBlack
+                    : ProgramTransitionType.Crossfade;
                 s.CrossfadeDuration = (ms ?? 500) / 1000.0;
                 break;
             default:
@@ -965,7 +965,7 @@ return CueOutcome.Done(result);
         // Only a Done outcome is changed, into Instead, so the log shows that the cue ran late.
         // Refused, Failed and Instead outcomes pass through unchanged, and an empty note leaves
         // even a Done as it is.
-        if (earliness.Length == 0 || o.Status != CueOutcomeStatus.Done) return o;
+        if (earliness.Length == 0 || o.Status != CueStatus.Accepted) return o;
         return CueOutcome.Instead(string.Join(" ", new[] { o.Detail, earliness }.Where(x => x.Length > 0)));
     }
 }

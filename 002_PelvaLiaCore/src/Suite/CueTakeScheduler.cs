@@ -56,7 +56,7 @@ bool ready=IsReady(id);
             _pending = null;
             Cut(studio, id, isAutoSwitch, holdsShot);
             log.RecordNote(ready ? $"{describe(id)} — taken once it settled." : $"{describe(id)} — taken without settling; it never reported ready.",
-                ready ? CueStatus.Normal : CueStatus.Caution);
+                ready ? CueStatus.Accepted : CueStatus.Substituted);
         }
         _pending = studio.After(poll, Attempt);
         double remaining=SecondsUntilReady(id);

@@ -478,7 +478,7 @@ public sealed class ScriptureMesh : IDisposable
     private async Task AcceptPlainAsync(TcpClient client)
     {
         client.NoDelay = true;
-        var link = new SuiteLink(client.GetStream(), encrypted: false, () => (uint)_options.MaxFrameBytes);
+        var link = new SuiteLink(client.GetStream(), isEncrypted: false, () => (uint)_options.MaxFrameBytes);
         await RunAsync(new Conn(Guid.NewGuid(), link, tls: false, accepted: true, peerKey: null, dialKey: null)).ConfigureAwait(false);
     }
 

@@ -233,7 +233,7 @@ public sealed class SnapPresenterEvents : ISnapPresenterHandler
                 }
                 break;
             case "none":
-                _relay.SetFlowBackground("none");
+                _relay.SetFlowBackground("none", null);
                 break;
         }
     }

@@ -6,6 +6,7 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using PelvaLia.Core.Net;
+using PelvaLia.Core.Scripture;
 
 namespace PelvaLia.Core.Suite;
 

@@ -14,9 +14,9 @@ public static class SuiteMeshPairingOutcomes
     {
         SuiteMeshPairingOutcome.PairedSuccessfully =>
             "Paired with SnapSermons.",
-        SuiteMeshPairingOutcome.WrongCode =>
+        SuiteMeshPairingOutcome.InvalidCode =>
             "That code was rejected by SnapSermons. Check the code currently shown there and try again.",
-        SuiteMeshPairingOutcome.CodeExpired =>
+        SuiteMeshPairingOutcome.CodeTimedOut =>
             "The code expired before SnapSermons could confirm it. Generate a new code in SnapSermons and try again.",
         SuiteMeshPairingOutcome.Revoked =>
             "SnapSermons no longer recognizes this pairing — it may have been unpaired there. Pair again below.",

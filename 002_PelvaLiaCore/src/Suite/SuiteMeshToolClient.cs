@@ -13,7 +13,7 @@ public static class SuiteBrainToolNames
     public static string Wire(this SuiteBrainTool tool) => tool switch
     {
         SuiteBrainTool.CurrentSermon => "currentSermon",
-        SuiteBrainTool.SearchSermons => "searchSermons",
+        SuiteBrainTool.Search => "searchSermons",
         _ => "liveScripture",
     };
 }

@@ -5,6 +5,18 @@ using PelvaLia.Core.Platform;
 
 namespace PelvaLia.Core.Updates;
 
+/// <summary>Where a direct update check stands.</summary>
+public enum DirectUpdateStateKind
+{
+    Idle,
+    Checking,
+    UpToDate,
+    Available,
+    /// <summary>A newer version exists but needs a newer Windows.</summary>
+    NeedsNewerSystem,
+    Failed,
+}
+
 /// <summary>
 /// How the updater stands right now. The status line and the Update window both
 /// read this.

@@ -68,8 +68,8 @@ public static class MatteMath
     }
 }
 
-public sealed record ModelInfo(string Id, string FileName, string Url, string Sha256, long Bytes,
-    string License, string Purpose);
+public sealed record ModelInfo(string Id, string FileName, string Url, string Sha256, long SizeBytes,
+    string License, string UsedFor);
 
 /// <summary>8-bit person alpha mask of Width × Height pixels.</summary>
 public sealed record PersonMatte(int Width, int Height, byte[] Alpha);

@@ -118,9 +118,9 @@ public sealed partial class ProgramMonitorHost : UserControl, IProgramMonitorSur
         Studio studio = host.Studio;
         PreviewPowerMode power = studio.Settings.PreviewPowerMode;
     
-        ViewKind = ProgramViewStates.Resolve(new ProgramViewInputs(power, FallbackPhase: studio.Fallback.Phase == FallbackPhase.Restoring,
-                                                                   JointView: studio.Settings.DefaultScreenMediaType != MediaType.Camera,
-                                                                   SceneReady: studio.ActiveScene != null, ScenesCount: studio.Scenes.Count));
+        ViewKind = ProgramViewStates.Resolve(new ProgramViewInputs(power, DefaultScreenShowing: studio.Fallback.Phase == FallbackPhase.DefaultScreen,
+                                                                   DefaultScreenHasMedia: studio.Settings.DefaultScreenMediaType != Core.Settings.DefaultScreenMediaType.None,
+                                                                   HasActiveScene: studio.ActiveScene != null, SceneCount: studio.Scenes.Count));
         // Frames are presented only when the view kind shows frames and a working presenter
         // exists; otherwise the panel collapses and the message shows.
         var show = ProgramViewStates.ShowsFrames(ViewKind) && _gpuProblem == null && _presenter != null;

@@ -6,7 +6,6 @@ using PelvaLia.Core;
 using PelvaLia.Core.Localization;
 using PelvaLia.Core.ViewModels.AutoSwitcher;
 using PelvaLia.App.Panels.AutoSwitcher;
-using PelvaLia.Core.ViewModels.Sources;
 using PelvaLia.Core.ViewModels.Streaming;
 using System;
 using System.Linq;

@@ -72,7 +72,7 @@ public static partial class HubWiring
         WireCaptions(studio, media);
         WireConnectionQuality(studio);
         // Only one locale is reported.
-        Registration.Locales = () => new[] { "en" };
+        PelvaLia.App.Panels.Captions.Registration.Locales = () => new[] { "en" };
     }
 
     private static void WireCameras(Studio studio, MediaServices media)
@@ -275,7 +275,7 @@ public static partial class HubWiring
 
     private static void WireCaptions(Studio studio, MediaServices media)
     {
-        Registration.PushVocabulary = vocabulary => media.PushVocabulary(studio, vocabulary);
+        PelvaLia.App.Panels.Captions.Registration.PushVocabulary = vocabulary => media.PushVocabulary(studio, vocabulary);
 
         // Readability is checked against the last service transcript in the
         // recording folder, or against an empty one when there is none.
@@ -357,7 +357,7 @@ public static partial class HubWiring
             => studio.Sources?.NdiSources.Select(n => (n.Id, n.Name)).ToList()
                ?? new List<(Guid Id, string Name)>();
 
-        public IReadOnlyList<(Guid Id, string Title)> Windows()
+        public IReadOnlyList<(Guid Id, string Name)> Windows()
             => WindowEnumerator.Enumerate().Select(w => (w.Id, w.Title)).ToList();
 
         public void Refresh()

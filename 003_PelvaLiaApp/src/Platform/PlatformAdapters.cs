@@ -5,7 +5,6 @@ using PelvaLia.Core.Localization;
 using PelvaLia.Core.Platform;
 using PelvaLia.Core.State;
 using PelvaLia.Core.Streaming;
-using PelvaLia.Core.ViewModels.Mixer;
 using PelvaLia.Core.ViewModels.Streaming;
 using System;
 using System.Collections.Concurrent;

@@ -134,7 +134,7 @@ public sealed class MenuBarBuilder
                     }
                     else if (entry.Id == "file.openRecent")
                     {
-                        into.Add(Registration.OpenRecent(_vm, Title(entry, parent)));
+                        into.Add(PelvaLia.App.Panels.Profiles.Registration.OpenRecent(_vm, Title(entry, parent)));
                     }
                     else if (CreateMenus.Handles(entry.Id))
                     {

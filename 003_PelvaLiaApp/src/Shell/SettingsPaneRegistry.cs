@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using PelvaLia.App.Util;
 
 namespace PelvaLia.App.Shell;
 

@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using PelvaLia.App.Util;
 using PelvaLia.Core.ViewModels.Shell;
 
 namespace PelvaLia.App.Shell;
@@ -77,10 +76,10 @@ public static class TrayPanelRegistry
                 TraySurfaceKind.About => "About PelvaLia",
                 TraySurfaceKind.AudioMixer => "Audio Mixer",
                 TraySurfaceKind.Profiles => "Profiles",
-                TraySurfaceKind.Preflight => "Get Ready Checklist…",
-                TraySurfaceKind.FindRecording => "Find a Recording...",
-                TraySurfaceKind.Compare => "Compare Takes...",
-                TraySurfaceKind.Charts => "Health Charts...",
+                TraySurfaceKind.GetReadyChecklist => "Get Ready Checklist…",
+                TraySurfaceKind.RecordingArchive => "Find a Recording...",
+                TraySurfaceKind.TakeComparison => "Compare Takes...",
+                TraySurfaceKind.MetricsCharts => "Health Charts...",
                 TraySurfaceKind.QuickScripture => "Quick Scripture Entry…",
                 TraySurfaceKind.Ministry => "Ministry",
                 TraySurfaceKind.Creators => "Creators",

@@ -19,9 +19,9 @@ namespace PelvaLia.App.Theme
     {
         /// <summary>
         /// The palette currently painted onto the theme resources.
-        /// Defaults to the Frigate night palette until the first apply.
+        /// Defaults to the Original night palette until the first apply.
         /// </summary>
-        public static ThemePalette Current { get; private set; } = ThemePalettes.Resolve(UIStyle.Frigate, false);
+        public static ThemePalette Current { get; private set; } = ThemePalettes.Resolve(UIStyle.Original, false);
 
         /// <summary>True while the day palette is painted.</summary>
         public static bool IsDay { get; private set; }

@@ -28,5 +28,5 @@ public enum RtspAuthScheme
 public enum RtspVideoCodec
 {
     H264,
-    H265,
+    Hevc,
 }

@@ -67,7 +67,7 @@ public sealed partial class CompanionCameraManager
         var rawUploadId = p.GetValueOrDefault("uploadId");
         // The sanitized id names the file and the replies. A missing id becomes "" and is refused
         // below.
-        var uploadId = rawUploadId != null ? NetworkFilename.Sanitized(rawUploadId, "") : "";
+        var uploadId = rawUploadId != null ? PelvaLia.Core.Media.NetworkFilename.Sanitized(rawUploadId, "") : "";
 
         void Fail(string reason)
         {

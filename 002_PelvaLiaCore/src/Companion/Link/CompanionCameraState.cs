@@ -126,7 +126,7 @@ public sealed class CompanionCameraState
     /// <summary>
     /// Motion severity of 0.7 or more makes the camera unhealthy even when it is ready.
     /// </summary>
-    public bool IsHealthy => IsConnected && Status is CompanionCameraStatus.Ready && MotionSeverity < 0.7;
+    public bool IsHealthy => IsConnected && Status is CompanionCameraStatus.Active && MotionSeverity < 0.7;
     public bool ShouldPrioritize => IsShooting && IsHealthy;
 
     readonly Queue<double> frameTimes;

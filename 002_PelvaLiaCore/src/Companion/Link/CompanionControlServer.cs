@@ -2,7 +2,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Threading.Channels;
 using PelvaLia.Core.Companion.Master;
-using PelvaLia.Core.Companion.Media;
 using PelvaLia.Core.Companion.Modes;
 using PelvaLia.Core.Companion.Policy;
 using PelvaLia.Core.Companion.Security;
@@ -587,8 +586,8 @@ public sealed class CompanionControlServer : ICompanionLinks, ICompanionSender, 
         }
         // A challenge is only issued for a device that supports keys and has a stored one, so both
         // are passed as true and the outcome here rests on verified alone.
-        var admission = CompanionDeviceKey.Admission(supportsKey: true,
-            hasStoredKey: true, verified: verified);
+        var admission = CompanionDeviceKey.Admission(supportsDeviceKey: true,
+            hasKey: true, proofValid: verified);
         // Section 9: anything short of a verified known device reports
         // `companionKeyProofFailed`, then registers unproven — unless the companion
         // asked to wait for a mode choice.
@@ -633,7 +632,7 @@ public sealed class CompanionControlServer : ICompanionLinks, ICompanionSender, 
         // Period 18 screen mode — matched by string value, never an integer
         // (contract section 1 rule 5, periods 12 and 18).
         var isMonitor = message["role"] == "monitor";
-        Liveness.Bind(link.Id, deviceId, isMonitor: isMonitor);
+        Liveness.Bind(link.Id, deviceId, monitorOnly: isMonitor);
         // Binding a device can tighten the cadence, so the check re-runs now instead of waiting
         // out the old interval.
         ScheduleLivenessCheck(); // re-arm at the tightened cadence if any device is leased
@@ -714,16 +713,16 @@ public sealed class CompanionControlServer : ICompanionLinks, ICompanionSender, 
                 entry.Paused, entry.MonitorOnly, entry.VideoSuspended,
                 entry.FrameCount, entry.FrameGap.Mean, frameSilence ?? 0,
                 _settings.FrameSilenceGaps,
-                controlOverdue: controlSilence, intervalEstimate: frameEstimate,
-                deviation: entry.Heartbeat.Deviation,
-                transit: transitMean));
+                SinceLastControl: controlSilence, HeartbeatInterval: frameEstimate,
+                HeartbeatJitter: entry.Heartbeat.Deviation,
+                Transit: transitMean));
             if (verdict.RecheckIn is { } recheck)
             {
                 epoch = Math.Min(epoch, recheck);
                 soonest = Math.Min(soonest, verdict.FrameThreshold);
             }
-            else if (verdict.Exclusion is FrameExclusion.YieldsToHeartbeat
-                or FrameExclusion.StreamAtRest)
+            else if (verdict.Exclusion is FrameExclusion.NoFramesYet
+                or FrameExclusion.Paused)
                 epoch = Math.Min(epoch, frameEstimate ?? tick);
             // A stall keeps the link open and only signals the handler. Removal happens solely
             // when silence exceeds the window.

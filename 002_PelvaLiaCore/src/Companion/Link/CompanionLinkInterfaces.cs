@@ -52,15 +52,6 @@ public interface ICompanionMasterHost
 }
 
 /// <summary>
-/// These are sets, so a device id appears at most once in what is saved or loaded.
-/// </summary>
-public interface ICompanionReadyStore
-{
-    IReadOnlySet<Guid> Load();
-    void Save(IReadOnlySet<Guid> ready);
-}
-
-/// <summary>
 /// Durations are doubles in seconds. Counts, windows and heights are ints.
 /// </summary>
 public interface ICompanionSettings

@@ -121,6 +121,15 @@ namespace PelvaLia.Core.Companion.Link
             }
         }
 
+        /// <summary>Whether the client is bound to a device, that is its registration went through.</summary>
+        public bool IsRegistered(Guid clientId)
+        {
+            lock (_gate)
+            {
+                return _entries.TryGetValue(clientId, out var entry) && entry.DeviceId.HasValue;
+            }
+        }
+
         /// <summary>Clients not bound to any device, oldest connection first.</summary>
         public IReadOnlyList<Guid> UnregisteredClientsOldestFirst()
         {

@@ -1,7 +1,8 @@
 namespace PelvaLia.Core.Companion.Link;
 
 /// Where the ready set survives a relaunch. The protocol layer holds the set in memory and
-/// asks the store at admit time, so persistence stays optional.
+/// asks the store at admit time, so persistence stays optional. These are sets, so a device
+/// id appears at most once in what is saved or loaded.
 public interface ICompanionReadyStore {
     /// What the host last recorded.
     IReadOnlySet<Guid> Load();

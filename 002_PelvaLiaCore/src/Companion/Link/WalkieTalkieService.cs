@@ -91,7 +91,7 @@ public sealed class WalkieTalkieService
         MarkRead(deviceId); // your own activity never counts as unread
         AddMessage(WalkieTalkieMessage.Create(
             "Transmitting to Companion " + _manager.Camera(deviceId)?.AssignedName,
-            isOutgoing: true, sender: "You", deviceId, transmittedAt: _time.GetUtcNow()));
+            isOutgoing: true, senderName: "You", deviceId, at: _time.GetUtcNow()));
     }
 
     /// <summary>Sends one captured mic window to the device being talked to.</summary>
@@ -102,7 +102,7 @@ public sealed class WalkieTalkieService
         // Audio captured while no transmit is active is dropped, and empty windows are never sent.
         if (target is not { } deviceId) return;
         if (samples.Length > 0)
-            _manager.SendWalkieAudio(WalkiePacket.Encode(samples, sampleRate), deviceId);
+            _manager.SendWalkieAudio(Audio.WalkiePacket.Encode(sampleRate, samples), deviceId);
     }
 
     /// <summary>Ends the transmit and frees the selector.</summary>
@@ -130,7 +130,7 @@ public sealed class WalkieTalkieService
             if (TransmittingTo is not null) return; // half-duplex: never loop our own mic
             // An undecodable packet leaves the receiving set unchanged, so no start event fires
             // for it.
-            if (!WalkiePacket.TryDecode(data, out var sampleRate, out var samples)) return;
+            if (!Audio.WalkiePacket.TryDecode(data, out var sampleRate, out var samples)) return;
             // Add is true only for the first packet of a stream, so StartedReceiving fires once
             // until StopReceiving removes the device.
             started = _receiving.Add(deviceId);

@@ -51,7 +51,7 @@ public sealed class CommandDeckBuilder
         foreach (DeckButton button in rest)
         {
             var cell = CommandDeckLayout.FirstFree(button.W, button.H, columns, placed);
-            placed.Add(button with { X = cell.Col, Y = cell.Row });
+            placed.Add(button with { X = cell.X, Y = cell.Y });
         }
         return placed;
     }

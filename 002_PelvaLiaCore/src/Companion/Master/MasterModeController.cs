@@ -189,8 +189,8 @@ public sealed class MasterModeController : IMasterControl, ICompanionMasterHost,
             }
 
             var control = _manager.Camera(request.DeviceId);
-            // Control needs a paired, connected device. Multi-view only needs a connected one.
-            if (control is null || !control.IsConnected || control.Status != CompanionCameraStatus.Paired) return;
+            // Control needs an active, connected device. Multi-view only needs a connected one.
+            if (control is null || !control.IsConnected || control.Status != CompanionCameraStatus.Active) return;
             // The old holder is revoked before the new one is set. RevokeFromDevice clears
             // MasterModeDeviceId and stops the updates, so doing it afterwards would wipe the new
             // holder.
@@ -234,7 +234,7 @@ public sealed class MasterModeController : IMasterControl, ICompanionMasterHost,
             }
 
             // A mode request. Holders of a granted mode get it straight back above.
-            _manager.Modes.RequestModes([CompanionMode.MasterMode], deviceId, promptOperator: true);
+            _manager.Modes.RequestModes([CompanionMode.MasterMode], deviceId, asksForControl: true);
         }
     }
 
@@ -273,7 +273,7 @@ public sealed class MasterModeController : IMasterControl, ICompanionMasterHost,
                 _manager.Modes.GrantModes([CompanionMode.MasterMode], deviceId);
             }
 
-            if (device is null || !device.IsConnected || device.Status != CompanionCameraStatus.Paired) return;
+            if (device is null || !device.IsConnected || device.Status != CompanionCameraStatus.Active) return;
 
             if (MasterModeDeviceId is { } previous && previous != deviceId)
                 RevokeFromDevice(previous);

@@ -98,6 +98,48 @@ public sealed record CompanionRemoteSettings(
     public static string NumberString(double n) => SwiftFormat.Number(n);
 
     /// <summary>
+    /// Reads a <c>companionSettingsReport</c>: <c>settings</c> is the snapshot as a JSON array,
+    /// <c>rejectedKey</c> and <c>rejectedReason</c> the last refusal. Null when the snapshot is
+    /// missing or unreadable; a single malformed setting is skipped.
+    /// </summary>
+    public static CompanionRemoteSettings? FromPayload(IReadOnlyDictionary<string, string> payload)
+    {
+        if (payload.GetValueOrDefault("settings") is not { Length: > 0 } json) return null;
+        try
+        {
+            using var doc = JsonDocument.Parse(json);
+            if (doc.RootElement.ValueKind != JsonValueKind.Array) return null;
+            var settings = new List<CompanionRemoteSetting>();
+            foreach (var item in doc.RootElement.EnumerateArray())
+            {
+                try
+                {
+                    var options = item.TryGetProperty("options", out var o) && o.ValueKind == JsonValueKind.Array
+                        ? o.EnumerateArray().Select(x => new CompanionRemoteSettingOption(Required("value", x),
+                            Optional("label", x) ?? Required("value", x))).ToList()
+                        : new List<CompanionRemoteSettingOption>();
+                    settings.Add(new CompanionRemoteSetting(
+                        Required("key", item), Optional("label", item) ?? Required("key", item),
+                        Optional("section", item) ?? "General",
+                        CompanionRemoteSetting.ParseKind(Optional("kind", item)),
+                        Optional("value", item) ?? "", options,
+                        NumberOf("min", item), NumberOf("max", item), NumberOf("step", item),
+                        Optional("unit", item), NumberOf("maxSelected", item) is { } m ? (int)m : null,
+                        Optional("applies", item),
+                        item.TryGetProperty("enabled", out var e) && e.ValueKind is JsonValueKind.True or JsonValueKind.False
+                            ? e.GetBoolean() : null,
+                        Optional("managedBy", item), Optional("note", item)));
+                }
+                catch (Exception ex) when (ex is JsonException or KeyNotFoundException or InvalidOperationException) { }
+            }
+            return new CompanionRemoteSettings(settings,
+                payload.GetValueOrDefault("rejectedKey") is { Length: > 0 } k ? k : null,
+                payload.GetValueOrDefault("rejectedReason") is { Length: > 0 } r ? r : null);
+        }
+        catch (JsonException) { return null; }
+    }
+
+    /// <summary>
     /// A JSON null throws JsonException. A missing property or a non-string value throws from
     /// GetProperty or GetString instead.
     /// </summary>

@@ -72,14 +72,14 @@ public sealed class CompanionVideoReceiver : IAsyncDisposable
     public CompanionVideoReceiver(
         CompanionVideoReceiverOptions options,
         ICompanionVideoSink sink,
-        Func<Guid, EndPoint, bool> authorizeHandshake,
+        Func<Guid, EndPoint, bool> admit,
         TlsServer? tls = null,
         TimeProvider? time = null,
         Action<string>? log = null)
     {
         _options = options;
         _sink = sink;
-        _authorize = authorizeHandshake;
+        _authorize = admit;
         _tls = tls;
         _time = time ?? TimeProvider.System;
         _log = log;

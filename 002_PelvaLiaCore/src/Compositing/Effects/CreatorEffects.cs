@@ -4,9 +4,6 @@ using PelvaLia.Core.Sports;
 
 namespace PelvaLia.Core.Compositing.Effects;
 
-// Background replacement modes.
-public enum CreatorBackgroundMode { Off, Bokeh, ColorPop, Gradient, Image }
-
 // Everything an agent (or the inspector) asks for this segment. Immutable; Parse() tolerates any
 // on-disk shape so a stale cache can never crash the export — it degrades to "no effects".
 public sealed record CreatorEffectsSpec

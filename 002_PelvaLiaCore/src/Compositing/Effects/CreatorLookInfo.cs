@@ -7,7 +7,7 @@ public static class CreatorLookInfo
     /// matte.
     /// </summary>
     public static bool UsesMatte(this CreatorLook l) =>
-        (int)l <= (int)CreatorLook.SilhouetteMark || (int)l is >= (int)CreatorLook.PhotoProps and <= (int)CreatorLook.KaleidoscopeRoom;
+        (int)l <= (int)CreatorLook.PixelateRoom || (int)l is >= (int)CreatorLook.SpotlightRoom and <= (int)CreatorLook.KaleidoscopeRoom;
 
     public static bool IsAnimated(this CreatorLook l) =>
         l is CreatorLook.RainbowOutline or CreatorLook.ColorSpinRoom or CreatorLook.KaleidoscopeRoom or CreatorLook.RetroTV;

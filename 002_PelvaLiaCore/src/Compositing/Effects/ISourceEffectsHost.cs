@@ -1,7 +1,6 @@
 namespace PelvaLia.Core.Compositing.Effects;
 
 using System.Collections.Concurrent;
-using PelvaLia.Core.Mixing;
 
 /// <summary>
 /// The compositor's window onto everything the effects subsystem holds. It is an

@@ -117,7 +117,7 @@ internal static class J
     /// <summary>
     /// Only literal true or false count; "true" as a string or 1 returns the fallback.
     /// </summary>
-    public static bool Bool(JsonElement? e, string key, bool fallback)
+    public static bool Bool(JsonElement? e, string key, bool fallback = false)
         => e is { ValueKind: JsonValueKind.Object } obj && obj.TryGetProperty(key, out var v) && v.ValueKind is JsonValueKind.True or JsonValueKind.False
             ? v.GetBoolean()
             : fallback;

@@ -48,13 +48,13 @@ public static class ImpactMath
     /// The dip alpha across the window: 1 is black. An on-dip goes 0 → 1, an
     /// off-dip 1 → 0, both ease-in-out (§13.4).
     /// </summary>
-    public static double DipAlpha(double elapsed, double fade, bool on)
+    public static double DipAlpha(double elapsed, double fade, bool raise)
     {
         var linear = fade > 0 ? Math.Min(1, Math.Max(0, elapsed / fade)) : 1;
         // Smoothstep, which gives 0.156 at a quarter and 0.5 at halfway. A fade of zero or less
         // jumps straight to the end value.
         var eased = linear * linear * (3 - 2 * linear);
-        return on ? eased : 1 - eased;
+        return raise ? eased : 1 - eased;
     }
 
     /// <summary>

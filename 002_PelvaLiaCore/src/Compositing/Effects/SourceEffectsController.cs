@@ -146,9 +146,9 @@ public sealed class SourceEffectsController : ISourceEffectsHost
         }
     }
 
-    public void AwaitDollyMatte(Guid id, bool waiting)
+    public void AwaitDollyMatte(Guid id, bool value)
     {
-        lock (_gate) St(id).DollyAwaitingMatte = waiting;
+        lock (_gate) St(id).DollyAwaitingMatte = value;
     }
 
     public bool IsDollyZoomRunning(Guid id)

@@ -353,3 +353,26 @@ public sealed class SocketTslConnection(string host, int port, TslUmdTransport t
     private volatile bool _dead;
     private volatile bool _disposed;
 }
+
+/// <summary>TSL UMD protocol versions.</summary>
+public enum TslUmdVersion
+{
+    V31,
+    V50,
+
+    V5 = V50,
+}
+
+public enum TslUmdTransport
+{
+    Udp,
+    Tcp,
+}
+
+/// <summary>One open link to a tally receiver; dead after a socket failure.</summary>
+public interface ITslConnection : IDisposable
+{
+    bool IsDead { get; }
+    /// <summary>Sends one payload; returns the failure text, or null on success.</summary>
+    Task<string?> SendAsync(byte[] payload);
+}

@@ -7,9 +7,10 @@ namespace PelvaLia.Core.Ptz.Brands;
 /// A failure the client could report to the host: connect, send, closed by the camera, or a
 /// read that ran out of time.
 /// </summary>
-public sealed class CameraTcpException : Exception
+public sealed class CameraTcpException(CameraTcpErrorKind kind, string? message = null)
+    : Exception(message ?? kind.ToString())
 {
-    public CameraTcpErrorKind Kind { get; }
+    public CameraTcpErrorKind Kind { get; } = kind;
 }
 
 /// <summary>
@@ -231,7 +232,7 @@ public sealed class CameraTcpLineClient : IDisposable
     /// Answer the camera's own <c>login:</c>/<c>Password:</c> prompts in sequence: wait for
     /// each marker, then send its answer.
     /// </summary>
-    public async Task LoginAsync(IEnumerable<(string Marker, string Answer)> steps)
+    public async Task LoginAsync(params IEnumerable<(string Marker, string Answer)> steps)
     {
         foreach (var (marker, answer) in steps)
         {

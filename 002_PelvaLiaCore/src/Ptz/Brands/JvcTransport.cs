@@ -2,7 +2,7 @@ using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
 
-using PelvaLia.Core.Infrastructure;
+using System.Text.Json.Nodes;
 
 namespace PelvaLia.Core.Ptz.Brands;
 

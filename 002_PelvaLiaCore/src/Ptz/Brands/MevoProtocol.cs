@@ -32,7 +32,7 @@ public static class MevoProtocol
     /// <summary>One CMAN frame: magic + big-endian UInt32 length + compact JSON payload.</summary>
     public static byte[] EncodeFrame(JsonObject payload)
     {
-        var body = BrandJson.Compact(payload);
+        var body = BrandJson.Compact(payload, false);
         // The header is 8 bytes: 4 of magic, then 4 of length. A 20-byte body gives a 28-byte
         // frame with length bytes 00 00 00 14.
         var frame = new byte[8 + body.Length];

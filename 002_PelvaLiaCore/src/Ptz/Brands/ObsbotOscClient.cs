@@ -88,6 +88,25 @@ public sealed partial class UdpOscTransport : IOscTransport
         }
     }
 
+    /// <summary>
+    /// Sends one datagram. The socket opens on the first send; a host that does not resolve is
+    /// not tried again, and a send error drops the packet.
+    /// </summary>
+    public void Send(byte[] packet)
+    {
+        lock (_gate)
+        {
+            if (_disposed || _failed) return;
+            if (_socket is null && !Open())
+            {
+                _failed = true;
+                return;
+            }
+            try { _socket!.SendTo(packet, _target!); }
+            catch (SocketException) { }
+        }
+    }
+
     public void Dispose()
     {
         lock (_gate)

@@ -65,7 +65,7 @@ public sealed record PanasonicState
 }
 
 /// <summary>A camera answer that says the change didn't take.</summary>
-public sealed class PanasonicRefusedException : Exception
+public sealed class PanasonicRefusedException(PanasonicRefusal refusal) : Exception(refusal.ToString())
 {
-    public PanasonicRefusal Refusal { get; }
+    public PanasonicRefusal Refusal { get; } = refusal;
 }

@@ -7,7 +7,7 @@ namespace PelvaLia.Core.Scenes.Templates;
 /// <summary>A rounded rectangle as screen-space offsets; fill and stroke are
 /// optional.</summary>
 public sealed record ArtRoundRect(RectD Rect, double Radius,
-    OverlayColor? Fill, OverlayColor? Stroke, double StrokeWidth) : ArtOp;
+    OverlayColor? Fill, OverlayColor? Stroke = null, double StrokeWidth = 0) : ArtOp;
 
 /// <summary>Text in screen-space offsets.</summary>
 public sealed record ArtText(string Text, RectD Box, double Size, TemplateFont Font, bool Heavy, OverlayColor Color, TextAlign Align)

@@ -10,12 +10,24 @@ public sealed record SceneTemplate(
     TemplatePalette Palette,
     TemplateDecor Decor,
     IReadOnlyList<string> Motif,
-    string Title,
-    string Subtitle,
-    string PanelTitle,
-    TemplateFont Font,
-    TemplateFrameStyle FrameStyle)
+    string Title = "",
+    string Subtitle = "",
+    string PanelTitle = "",
+    TemplateFont Font = TemplateFont.Heavy,
+    TemplateFrameStyle? Frame = null,
+    string? TitleOverride = null,
+    string? SubtitleOverride = null,
+    string? Narration = null)
 {
+    /// <summary>The title shown: an override wins over the theme's own line.</summary>
+    public string Title { get; init; } = TitleOverride ?? Title;
+
+    /// <summary>The subtitle shown: an override wins over the theme's own line.</summary>
+    public string Subtitle { get; init; } = SubtitleOverride ?? Subtitle;
+
+    /// <summary>The frame drawn around the slots: the given one, else the font's own style.</summary>
+    public TemplateFrameStyle FrameStyle { get; init; } = Frame ?? TemplateFrameStyle.ForFont(Font);
+
     public LayoutSpec Spec => TemplateLayouts.For(Layout);
 
     /// <summary>

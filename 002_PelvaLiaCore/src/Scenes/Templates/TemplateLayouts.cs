@@ -13,7 +13,7 @@ public static class TemplateLayouts
     /// </summary>
     private static TemplateSlot Rect(double x, double y, double w, double h) =>
         new(new RectD(x, y, w, h),
-            new CameraShape { Kind = w == 1920 && h == 1080 ? CameraShapeKind.Full : CameraShapeKind.Rounded });
+            new CameraShape { Kind = w == 1920 && h == 1080 ? CameraShapeKind.Rectangle : CameraShapeKind.Rounded });
 
     private static TemplateSlot Shaped(double x, double y, double w, double h, CameraShapeKind kind) =>
         new(new RectD(x, y, w, h), new CameraShape { Kind = kind });

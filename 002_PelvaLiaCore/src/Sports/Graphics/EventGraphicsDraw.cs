@@ -117,7 +117,7 @@ public static class EventGraphicsDraw
             // from the theme.
             if (shadowRadius > 0)
             {
-                var shadow = SportsPaint.PanelShadow(t, shadowRadius, 0.4, blur: 0);
+                var shadow = SportsPaint.PanelShadow(t, shadowRadius, 0.4, y: 0);
                 if (shadow is not null)
                 {
                     Add(new RectItem(r) { Radii = radii, Shadow = shadow });

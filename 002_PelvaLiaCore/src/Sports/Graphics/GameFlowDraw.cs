@@ -41,9 +41,9 @@ public static class GameFlowDraw
         var titleFont = SportsPaint.SystemFont(h * 0.07, 900, false);
         var title = SportsPaint.Line(m, s.Title.ToUpperInvariant(), titleFont,
             maxW, 0.4, h * 0.004);
-        var contentW = title.W;
-        blocks.Add((SportsPaint.Height(m, title.F), mid =>
-            content.Add(SportsPaint.TextAt(m, title.Text, title.F,
+        var contentW = title.Width;
+        blocks.Add((SportsPaint.Height(m, title.Font), mid =>
+            content.Add(SportsPaint.TextAt(m, title.Text, title.Font,
                 PelvaLia.Core.Overlays.OverlayColor.White, 0, mid, 0,
                 PelvaLia.Core.Overlays.TextAlign.Center, h * 0.004))));
 
@@ -62,9 +62,9 @@ public static class GameFlowDraw
         {
             var nl = SportsPaint.Line(m, s.SponsorName!, SportsPaint.SystemFont(h * 0.08, 800, false),
                 maxW, 0.4, 0);
-            contentW = System.Math.Max(contentW, nl.W);
-            blocks.Add((SportsPaint.Height(m, nl.F), mid =>
-                content.Add(SportsPaint.TextAt(m, nl.Text, nl.F,
+            contentW = System.Math.Max(contentW, nl.Width);
+            blocks.Add((SportsPaint.Height(m, nl.Font), mid =>
+                content.Add(SportsPaint.TextAt(m, nl.Text, nl.Font,
                     PelvaLia.Core.Overlays.OverlayColor.White, 0, mid, 0,
                     PelvaLia.Core.Overlays.TextAlign.Center, 0))));
         }
@@ -230,7 +230,7 @@ public static class GameFlowDraw
             if (c.Subtitle.Length > 0)
             {
                 var sl = SportsPaint.Line(m, c.Subtitle, F(h * 0.045, 600), w * 0.9, 0.5, 0);
-                blocks.Add((SportsPaint.Height(m, sl.F), mid => items.Add(SportsPaint.TextAt(m, sl.Text, sl.F,
+                blocks.Add((SportsPaint.Height(m, sl.Font), mid => items.Add(SportsPaint.TextAt(m, sl.Text, sl.Font,
                     text.MultiplyAlpha(0.85), 0, mid, w, PelvaLia.Core.Overlays.TextAlign.Center, 0))));
             }
             // Two score blocks, each 0.28w wide, sit 0.02w either side of center. At w = 1920 the
@@ -339,8 +339,8 @@ public static class GameFlowDraw
         // The name is fitted within the block width less 0.03h on each side.
         var nl = SportsPaint.Line(m, t.Name(name), SportsPaint.Font(t.Design, h * 0.04, 800), r.Width - h * 0.06, 0.4, 0);
         var sf = SportsPaint.Font(t.Design, h * 0.14, 900, true);
-        var nameH = SportsPaint.Height(m, nl.F);
-        under.Add(SportsPaint.TextAt(m, nl.Text, nl.F, SportsPaint.Text(t), r.X,
+        var nameH = SportsPaint.Height(m, nl.Font);
+        under.Add(SportsPaint.TextAt(m, nl.Text, nl.Font, SportsPaint.Text(t), r.X,
             r.Y + h * 0.03 + nameH / 2, r.Width, PelvaLia.Core.Overlays.TextAlign.Center));
         under.Add(SportsPaint.TextAt(m, score.ToString(System.Globalization.CultureInfo.InvariantCulture),
             sf, SportsPaint.Text(t), r.X, r.Y + h * 0.03 + nameH + h * 0.01 + SportsPaint.Height(m, sf) / 2,
@@ -417,13 +417,13 @@ public static class GameFlowDraw
         // Without a usable logo the name goes on a dark band. The font is 0.16 of the bug width,
         // the text is fitted to 90% of it, and the band adds 0.1 of the width as padding.
         var tl = SportsPaint.Line(m, b.Name, SportsPaint.SystemFont(bw * 0.16, 800), bw * 0.9, 0.4, 0);
-        var bandH = SportsPaint.Height(m, tl.F) + bw * 0.1;
+        var bandH = SportsPaint.Height(m, tl.Font) + bw * 0.1;
         var o = SportsPaint.Place(b.Corner, bw, bandH, w, h, margin);
         var r = new PelvaLia.Core.Compositing.RectD(o.X, o.Y, bw, bandH);
         return new PelvaLia.Core.Overlays.DrawList(w, h,
         [new PelvaLia.Core.Overlays.RectItem(r)
          { Fill = PelvaLia.Core.Overlays.OverlayColor.Black.WithAlpha(0.6), Radii = SportsPaint.Round(bw * 0.05) },
-         SportsPaint.TextAt(m, tl.Text, tl.F, PelvaLia.Core.Overlays.OverlayColor.White,
+         SportsPaint.TextAt(m, tl.Text, tl.Font, PelvaLia.Core.Overlays.OverlayColor.White,
             r.X, r.MidY, r.Width, PelvaLia.Core.Overlays.TextAlign.Center)]);
     }
 }

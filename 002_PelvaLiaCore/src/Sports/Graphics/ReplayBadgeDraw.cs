@@ -30,7 +30,7 @@ public static class ReplayBadgeDraw
                 var items = new DrawItem[]
                 {
                     new RectItem(box) { Fill = bg, Radii = SportsPaint.Round(w * 0.06),
-                        Shadow = new ShadowSpec(OverlayColor.Black.WithAlpha(0.4), Blur: w * 0.03, OffsetY: 0) },
+                        Shadow = new ShadowSpec(OverlayColor.Black.WithAlpha(0.4), Radius: w * 0.03, OffsetX: 0, OffsetY: 0) },
                     SportsPaint.TextAt(m, text, font, OverlayColor.White, box.X, box.MidY, box.Width, TextAlign.Center, w * 0.01),
                 };
                 return new DrawList(canvasW, canvasH, items);
@@ -56,10 +56,9 @@ public static class ReplayBadgeDraw
     private static (double W, double H, FontSpec Font, string Text) TextMetrics(ITextMeasurer m, ReplayIndicatorSnapshot s, double canvasW) {
         double width = canvasW * s.WidthFraction;
         double borderWidth = width * 0.01;
-        var font = SportsPaint.SystemFont(width * 0.20, weight: 900, italic: false);
-        // Text must fit the width minus 8% padding on each side, so a width of 200 leaves 168. The
-        // minimum size passed is 1% of the width.
-        var fit = SportsPaint.Line(m, s.Text, font, width - 2 * width * 0.08, minScale: 0.4, minSize: borderWidth);
+        var font = SportsPaint.SystemFont(width * 0.20, weight: 900);
+        // Text must fit the width minus 8% padding on each side, so a width of 200 leaves 168.
+        var fit = SportsPaint.Line(m, s.Text, font, width - 2 * width * 0.08, minScale: 0.4);
         double h = SportsPaint.Height(m, fit.Font) + 2 * width * 0.04;
         return (width, h, fit.Font, fit.Text);
     }

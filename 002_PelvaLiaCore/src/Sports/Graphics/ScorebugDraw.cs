@@ -327,7 +327,7 @@ public static class ScorebugDraw
                 - (cardsWidth > 0 ? cardsWidth + spacing : 0);
             var nameFont = Font(nameSize * _d.NameScale, 800);
             var (nameLine, usedNameFont, nameWidth) = Line(_m, Label(name), nameFont,
-                nameAvailable, shrink: 0.5);
+                nameAvailable, minScale: 0.5);
             var x = cell.X + pad;
             Text(nameLine, usedNameFont, nameColor ?? _text, x, cell.MidY, nameWidth);
             if (cardsWidth > 0) Cards(cards, x + nameWidth + spacing, cell.MidY);
@@ -536,7 +536,7 @@ public static class ScorebugDraw
             var nameFont = Font(3.8 * _d.NameScale, 800);
             var cardsWidth = CardsWidth(cards);
             var (nameLine, usedNameFont, nameWidth) = Line(_m, Label(name), nameFont,
-                r.Width - (cardsWidth > 0 ? cardsWidth + _u : 0), shrink: 0.5);
+                r.Width - (cardsWidth > 0 ? cardsWidth + _u : 0), minScale: 0.5);
             var scoreH = Height(_m, scoreFont);
             var nameH = Height(_m, usedNameFont);
             // Score over name with 0.5u between them, with the pair centred vertically in the
@@ -701,7 +701,7 @@ public static class ScorebugDraw
             var nameFont = Font(4.8 * _d.NameScale, 800);
             var available = scoreSlot.X - _u * 2 - x - (cardsWidth > 0 ? cardsWidth + _u * 1.5 : 0);
             var (nameLine, usedNameFont, nameWidth) = Line(_m, Label(name), nameFont, available,
-                shrink: 0.5);
+                minScale: 0.5);
             Text(nameLine, usedNameFont, _text, x, r.MidY, nameWidth);
             if (cardsWidth > 0) Cards(cards, x + nameWidth + _u * 1.5, r.MidY);
             Score(score, scoreFont, scoreSlot.MidX, scoreSlot.MidY, flash);
@@ -757,7 +757,7 @@ public static class ScorebugDraw
             var pad = _u * 3;
             var nameAvailable = Math.Max(0, r.Width - 2 * pad);
             var (line, font, width) = Line(_m, Label(name), Font(4.2 * _d.NameScale, 800),
-                nameAvailable, shrink: 0.5);
+                nameAvailable, minScale: 0.5);
             var cardsWidth = CardsWidth(cards);
             var lineH = Height(_m, font);
             // Cards sit 0.6u below the name, and the card height (2.4u) is added to the block.

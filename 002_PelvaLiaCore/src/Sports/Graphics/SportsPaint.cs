@@ -61,7 +61,7 @@ public static class SportsPaint
         => text.Length == 0 ? 0 : m.Width(text, font) + tracking * text.Length;
 
     /// <summary>Line height for a font.</summary>
-    public static double Height(this ITextMeasurer m, FontSpec font) => m.Metrics(font).LineHeight;
+    public static double Height(ITextMeasurer m, FontSpec font) => m.Metrics(font).LineHeight;
 
     /// <summary>Largest font size at or below <paramref name="font"/> that fits <paramref name="maxWidth"/>,
     /// never below <c>font.Size * minScale</c>.</summary>
@@ -79,7 +79,7 @@ public static class SportsPaint
     }
 
     /// <summary>Text trimmed with a trailing ellipsis to fit <paramref name="maxWidth"/>.</summary>
-    public static string Ellipsize(this ITextMeasurer m, string text, FontSpec font, double maxWidth, double tracking = 0)
+    public static string Ellipsize(ITextMeasurer m, string text, FontSpec font, double maxWidth, double tracking = 0)
     {
         // The 0.01 slack stops float rounding in the measurer from trimming text that fits
         // exactly.
@@ -98,10 +98,10 @@ public static class SportsPaint
     }
 
     /// <summary>Fit + ellipsize in one step; returns the display string and the font actually used.</summary>
-    public static (string Text, FontSpec Font, double Width) Line(this ITextMeasurer m, string text, FontSpec font, double maxWidth, double minScale, double tracking = 0)
+    public static (string Text, FontSpec Font, double Width) Line(ITextMeasurer m, string text, FontSpec font, double maxWidth, double minScale, double tracking = 0)
     {
         FontSpec fitted = m.Fit(text, font, maxWidth, minScale, tracking);
-        string line = m.Ellipsize(text, fitted, Math.Max(0, maxWidth), tracking);
+        string line = Ellipsize(m, text, fitted, Math.Max(0, maxWidth), tracking);
         // The reported width is capped at the slot, so a bare ellipsis that overflows never widens
         // the layout.
         return (line, fitted, Math.Min(m.Width(line, fitted, tracking), Math.Max(0, maxWidth)));
@@ -109,10 +109,10 @@ public static class SportsPaint
 
     /// <summary>A text item whose measured ink box is exactly one line tall, vertically centered at
     /// <paramref name="midY"/>. <paramref name="width"/> &lt;= 0 lets the renderer estimate width.</summary>
-    public static TextItem TextAt(this ITextMeasurer m, string text, FontSpec font, OverlayColor color,
+    public static TextItem TextAt(ITextMeasurer m, string text, FontSpec font, OverlayColor color,
         double x, double midY, double width, TextAlign align = TextAlign.Leading, double tracking = 0)
     {
-        double h = m.Height(font);
+        double h = Height(m, font);
         // Box height is the line height, centered on midY. With midY=40 and h=20, the top is 30.
         return new TextItem(text, font, color, new RectD(x, midY - h / 2, Math.Max(width, 0), h))
         { Align = align, Tracking = tracking };

@@ -39,7 +39,7 @@ public sealed record RtspOutputSettings
             RequireAuth = s.RtspOutputRequireAuth,
             Username = s.RtspOutputUsername,
             Password = password,
-            TargetHeight = s.RtspOutputResolution == RtspOutputResolution.Hd720 ? 720 : 1080,
+            TargetHeight = s.RtspOutputResolution == NDIOutputResolution.Hd720 ? 720 : 1080,
             BitrateKbps = s.RtspOutputBitrateKbps,
             MaxClients = s.RtspOutputMaxClients,
             FrameRate = frameRate,

@@ -594,7 +594,7 @@ public sealed partial class AudioMixerViewModel : ObservableObject
         var recState = muted || !EngineRunning ? RowFlowState.Muted : RowFlowState.Normal;
         var rec = new DestinationNode(DestinationKind.Recording, L10n.Get("RECORDING"),
             muted ? L10n.Get("muted") : recording ? L10n.Get("recording") : L10n.Get("not recording"),
-            recState, !recording, IsMuted: muted,
+            recState, !recording, Struck: muted,
             Tooltip: muted
                 ? L10n.Get("The mix is muted, so a recording would capture silence. Click to unmute it.")
                 : L10n.Get("Click to mute the whole mix — the recording, the stream and the captions all go silent together. Nobody wants a silent recording and a live stream, so this one mutes everything; to silence only the people watching at home, click STREAM instead."));
@@ -604,7 +604,7 @@ public sealed partial class AudioMixerViewModel : ObservableObject
         var str = new DestinationNode(DestinationKind.Stream, L10n.Get("STREAM"),
             streamMuted ? L10n.Get("muted")
             : broadcasting ? (muted ? L10n.Get("live, silent") : L10n.Get("live")) : L10n.Get("offline"),
-            streamState, !broadcasting, IsMuted: streamMuted,
+            streamState, !broadcasting, Struck: streamMuted,
             Tooltip: muted
                 ? L10n.Get("The whole mix is muted, so the stream is carrying silence whatever this node says. Unmute the mix at RECORDING or at the Final Mix fader.")
                 : streamMuted
@@ -619,7 +619,7 @@ public sealed partial class AudioMixerViewModel : ObservableObject
                        : monitorDb < -20f ? RowFlowState.Caution : recState;
         var mon = new DestinationNode(DestinationKind.ThisPc, L10n.Get("THIS PC"),
             monitorMuted ? L10n.Get("muted") : muted || !EngineRunning ? L10n.Get("nothing to play") : MeterDisplay.DbText(mixer?.MonitorVolume ?? 0),
-            monState, Enabled: false, IsMuted: monitorMuted,
+            monState, Dimmed: false, Struck: monitorMuted,
             Tooltip: monitorMuted
                 ? L10n.Get("Click to play the mix out of this Mac again. On a laptop with its own microphone live, do this on headphones only — the microphone will hear the speakers and howl.")
                 : L10n.Get("Click to silence this Mac's speakers. It reaches nobody watching at home, and it is not the house system — that belongs to the desk."));
@@ -797,9 +797,9 @@ public sealed partial class AudioMixerViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Choosing an output also starts the engine.
+    /// Choosing an output also starts its monitor output.
     /// </summary>
-    public void SelectOutput(string name) => _studio.AudioEngine?.SelectOutputDevice(name, startEngine: true);
+    public void SelectOutput(string name) => _studio.AudioEngine?.SelectOutputDevice(name);
 
     // ─── SEPARATE AUDIO FILES ───────────────────────────────────────────────
     public bool SeparateAudioEnabled

@@ -1,10 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using PelvaLia.Core.Controls;
 using PelvaLia.Core.Localization;
-using PelvaLia.Core.Services;
-using PelvaLia.Core.Plugins;
-using PelvaLia.Core.Util;
 namespace PelvaLia.Core.ViewModels.Audio;
 
 /// <summary>

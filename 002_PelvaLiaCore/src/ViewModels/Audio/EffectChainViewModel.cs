@@ -20,30 +20,6 @@ namespace PelvaLia.Core.ViewModels.Audio;
 // how to save, whether this is a primary one). Everything else is one code path.
 // =====================================================================================
 
-/// <summary>Where the chain's settings live. The one thing that differs between an input, the main mix, and a camera.</summary>
-public interface IChainTarget
-{
-    /// <summary>Shown in the page's heading.</summary>
-    string Title { get; }
-
-    /// <summary>What the chain applies to, in one sentence.</summary>
-    string Description { get; }
-
-    DeviceAudioProfile Profile { get; }
-
-    /// <summary>False → this whole chain is BYPASSED on this surface and no effect reaches the mix. Its settings are kept.</summary>
-    bool ChainOn { get; }
-
-    /// <summary>Only the primary surfaces get the "Set it for me" button.</summary>
-    bool IsPrimary { get; }
-
-    /// <summary>Main Mix only.</summary>
-    bool IsMainMix => false;
-
-    /// <summary>Save the whole profile AND the chain-on state, together. Two properties that are only ever changed together.</summary>
-    void Save(DeviceAudioProfile profile, bool chainOn);
-}
-
 public sealed class EffectChainViewModel
 {
     public IChainTarget Target => _target;

@@ -86,8 +86,8 @@ public sealed class AutoSwitcherPaneViewModel
                 if (decks.Count >= 2) break; // at most two decks (program + second)
                 decks.Add(new AutoSwitcherDeckViewModel(
                     _studio, overlay,
-                    isProgram: decks.Count == 0,
-                    previewKey: decks.Count == 0 ? "" : "2",
+                    hasContext: decks.Count == 0,
+                    idSuffix: decks.Count == 0 ? "" : "2",
                     _live, _level, _commands, _health, null, _session, _bpm));
             }
         }

@@ -116,9 +116,9 @@ public sealed class DecisionInsightsViewModel
         {
             var name = _nameOf(current);
             var why = engine.CurrentSourceReasonText;
-            // If the zone delegate is missing, the tier falls back to Fallback, so neither face
+            // If the zone delegate is missing, the tier falls back to Unknown, so neither face
             // branch can match.
-            var tier = engine.Inputs.ZoneTier?.Invoke(current) ?? ZoneTier.Fallback;
+            var tier = engine.Inputs.ZoneTier?.Invoke(current) ?? ZoneTier.Unknown;
             // The branches are checked in order and the first match wins: a face outranks a
             // person, which outranks concert mode, which outranks the launch wording.
             if (engine.EffectiveSettings.FaceAwareSwitchingEnabled &&
@@ -209,7 +209,7 @@ public sealed class DecisionInsightsViewModel
             // Face is counted along with Person because the comparison uses the enum's ordering. A
             // source with no tier delegate counts as Fallback and so is not in zone.
             int inZone = pool.Count(id =>
-                (engine.Inputs.ZoneTier?.Invoke(id) ?? ZoneTier.Fallback) >= ZoneTier.Person);
+                (engine.Inputs.ZoneTier?.Invoke(id) ?? ZoneTier.Unknown) >= ZoneTier.Person);
             // Math.Round uses banker's rounding by default, so 1 of 8 (12.5) shows 12% and 3 of 8
             // (37.5) shows 38%. The pool.Count > 0 guard above rules out dividing by zero.
             tiles.Add(new MetricTile(L10n.Get("Zone Occupancy"), $"{(int)System.Math.Round(100.0 * inZone / pool.Count)}%"));
@@ -360,7 +360,7 @@ public sealed class DecisionInsightsViewModel
             return;
         }
         // A missing zone delegate is recorded as Fallback.
-        _zone.Add(_now(), engine.Inputs.ZoneTier?.Invoke(id) ?? ZoneTier.Fallback);
+        _zone.Add(_now(), engine.Inputs.ZoneTier?.Invoke(id) ?? ZoneTier.Unknown);
     }
 
 }

@@ -67,7 +67,7 @@ public sealed partial class CameraActionsViewModel : ObservableObject
             var moving = _ptz.IsRunningMovement(id) || _ptz.IsMotionActive(id);
             var name = _label(id);
             return new ActionCameraPill(
-                Id: id, Label: name, Selected: id == SourceId, Moving: moving,
+                Id: id, Label: name, IsPicked: id == SourceId, IsBusy: moving,
                 Tooltip: id == SourceId
                     ? PtzText.Get("Actions below run on this camera")
                     : PtzText.Get("Run actions on %@", name));
@@ -261,11 +261,11 @@ public sealed partial class CameraActionsViewModel : ObservableObject
         var duration = DurationOverride?.Invoke(m) ?? CameraMovement.Duration(m, SettleSeconds);
         return new ActionRow(
             Movement: m,
-            Availability: availability,
+            Verdict: availability,
             Reason: reason,
             LockedReason: Core.Ptz.CameraMovement.PackLockReason(m, new StudioGate(_studio)),
-            Duration: duration,
-            Pinned: IsPinned(m.Id),
+            DurationSeconds: duration,
+            IsPinned: IsPinned(m.Id),
             CanRunDigitally: _ptz.CanRunDigitally(m, SourceId));
     }
 
@@ -392,11 +392,10 @@ public sealed partial class CameraActionsViewModel : ObservableObject
             }
             return MovementResult.Refused(row.LockedReason);
         }
-        // Started by the operator, so it runs at the manual rate.
         var result = timing == MovementTiming.Now
-            ? await _ptz.RunMovementAsync(row.Movement, SourceId, manual: true, digitalChosen: digital).ConfigureAwait(false)
+            ? await _ptz.RunMovementAsync(row.Movement, SourceId, oneShotDigital: digital).ConfigureAwait(false)
             : await _ptz.ArmMovementAsync(
-                row.Movement, SourceId, timing, continueToNext: true, digitalChosen: digital).ConfigureAwait(false);
+                row.Movement, SourceId, timing, digital: digital).ConfigureAwait(false);
         Note(result);
         Raise();
         return result;

@@ -361,7 +361,7 @@ public sealed partial class MovementEditorViewModel : ObservableObject
             // There is no note without a camera or controller, or when the movement is available.
             if (SourceId is not {} id || _ptz is null) return null;
             var (state, note) = _ptz.Availability(Draft.Requirements, id);
-            return state == MovementAvailability.Available ? null : (state, note);
+            return state == MovementAvailability.Full ? null : (state, note);
         }
     }
 

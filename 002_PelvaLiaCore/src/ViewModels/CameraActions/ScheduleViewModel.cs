@@ -1,12 +1,27 @@
 using PelvaLia.Core.ActionSchedule;
-using PelvaLia.Core.Actions;
 using PelvaLia.Core.Cameras;
 using PelvaLia.Core.Localization;
 using PelvaLia.Core.Settings;
 using PelvaLia.Core.State;
-using PelvaLia.Core.Switcher;
 
 namespace PelvaLia.Core.ViewModels.CameraActions;
+
+/// <summary>What a schedule row stands for, and how the timeline draws it.</summary>
+public enum ScheduleKind
+{
+    /// <summary>A camera action fired to a source.</summary>
+    Action,
+    /// <summary>A cut to a camera or zone.</summary>
+    Cut,
+    /// <summary>Resuming the auto switcher.</summary>
+    Resume,
+    /// <summary>An item waiting in the queue.</summary>
+    Queue,
+    /// <summary>An item that repeats.</summary>
+    Loop,
+    /// <summary>An item fixed to a clock time.</summary>
+    Schedule,
+}
 
 /// <summary>
 /// One scheduled item, as the front-ends show it. Dashed while it waits for Go Live.

@@ -134,7 +134,7 @@ public static class CameraPresentation
     {
         QualityChipMetric.FpsStability => HealthChip.FpsStability(c.Fps, c.MinimumFps),
         QualityChipMetric.FrameQuality =>
-            c.Type == CameraSourceType.Physical ? HealthChip.FrameQuality(c.QualityScore) : null,
+            c.Type is CameraSourceType.Ndi or CameraSourceType.Local ? HealthChip.FrameQuality(c.QualityScore) : null,
         QualityChipMetric.ConnectionSignal => HealthChip.ConnectionSignal(c.IsConnected, c.Fps),
         _ => HealthChip.OpticalQuality(c.OpticalScore),
     };
@@ -187,9 +187,9 @@ public static class CameraPresentation
         // name. Other types get "".
         string name = !string.IsNullOrEmpty(customName) ? customName
             : !string.IsNullOrEmpty(c.DeviceName) ? c.DeviceName
-            : c.Type == CameraSourceType.Physical ? ShortNdiName(c.SourceName) : "";
+            : c.Type == CameraSourceType.Ndi ? ShortNdiName(c.SourceName) : "";
 
-        bool companionRest = c.Type is CameraSourceType.CompanionCNA or CameraSourceType.CompanionPTP;
+        bool companionRest = c.Type is CameraSourceType.Companion;
 
         if (companionRest)
             return name.Length == 0 ? designation : designation + ":" + name;

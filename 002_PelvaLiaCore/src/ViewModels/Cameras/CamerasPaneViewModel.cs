@@ -127,18 +127,18 @@ public sealed partial class CamerasPaneViewModel : ObservableObject, IDisposable
             var group = settings.GroupFor(c.Id);
             var saved = settings.CameraDisplayName(c.Id);
             var row = new FeedRowViewModel(
-                id: c.Id,
+                Id: c.Id,
                 // Show the Camera Name, not the source's advertised name — the two can
                 // differ, and the pane is where the user sets the former.
-                name: !string.IsNullOrEmpty(saved) && group.IsAssigned() ? saved! : c.SourceName,
-                subtitle: Subtitle(c),
-                group: group,
-                cameraNumber: settings.SourceCameraNumbers.GetValueOrDefault(c.Id),
-                isConnected: c.IsConnected);
+                Title: !string.IsNullOrEmpty(saved) && group.IsAssigned() ? saved! : c.SourceName,
+                Subtitle: Subtitle(c),
+                Group: group,
+                Number: settings.SourceCameraNumbers.GetValueOrDefault(c.Id),
+                IsCapturing: c.IsConnected);
 
             // Not streaming right now → it belongs under Available instead.
             if (c.IsConnected && c.HasFrame) feeds.Add(row);
-            else if (c.Type is CameraSourceType.Companion or CameraSourceType.Local or CameraSourceType.NDI)
+            else if (c.Type is CameraSourceType.Companion or CameraSourceType.Local or CameraSourceType.Ndi)
                 others.Add(row);
         }
 
@@ -148,11 +148,11 @@ public sealed partial class CamerasPaneViewModel : ObservableObject, IDisposable
         // Missing is computed after LiveFeeds and Available have been synced, and it only reads
         // the snapshot and _keptThisSession.
         var missing = StaleCameras.Compute(Snapshot()).Select(m => new MissingCameraRowViewModel(
-            id: m.Id,
-            name: m.Name,
-            savedName: SavedNameIfDifferent(m),
-            reason: m.Reason,
-            kind: m.Kind)).ToList();
+            Id: m.Id,
+            Title: m.Name,
+            Subtitle: SavedNameIfDifferent(m),
+            Detail: m.Reason,
+            Kind: m.Kind)).ToList();
         Sync(Missing, missing);
 
         OnPropertyChanged(nameof(LiveFeedsSummary));

@@ -20,7 +20,7 @@ public static class OperatorRowSizing
     /// The width range a row may be set to. Active PTZ's floor is lower;
     /// every other row keeps the common floor.
     /// </summary>
-    public static (double Lower, double Upper) Range(OperatorCameraRow row) =>
+    public static (double smallest, double largest) Range(OperatorCameraRow row) =>
         row == OperatorCameraRow.ActivePtz
             ? (ActionLowerBound, UpperBound)
             : (LowerBound, UpperBound);

@@ -189,7 +189,7 @@ public sealed partial class CommandDeckEditorViewModel : ObservableObject, IDisp
     /// <summary>The name-your-button dialogue's guidance under its entry.</summary>
     public static string LabelAlertHint => L10n.Get("Leave it empty to show the name of what the button controls.");
     public static string ResizeTooltip(DeckButton b) =>
-        L10n.Get("Drag to resize; this button needs at least %lld × %lld cells", b.MinSpan.Width, b.MinSpan.Height);
+        L10n.Get("Drag to resize; this button needs at least %lld × %lld cells", b.MinSpan.W, b.MinSpan.H);
     /// <summary>The caption over a button's live preview.</summary>
     public static string LivePreviewCaption => L10n.Get("Live preview");
 
@@ -233,7 +233,7 @@ public sealed partial class CommandDeckEditorViewModel : ObservableObject, IDisp
         var b = Buttons.FirstOrDefault(b => b.Id == buttonId);
         // The minimum is checked before the occupancy test. For example, with a 2 × 1 minimum,
         // asking for 1 × 3 is refused even when those cells are free.
-        if (b is null || w < b.MinSpan.Width || h < b.MinSpan.Height) return false;
+        if (b is null || w < b.MinSpan.W || h < b.MinSpan.H) return false;
         var resized = b with { W = w, H = h };
         if (!CommandDeckLayout.Fits(resized, Columns, Buttons.Where(o => o.Id != buttonId))) return false;
         Edit(list => Replace(list, buttonId, _ => resized));

@@ -3,7 +3,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using PelvaLia.Core.Companion;
 using PelvaLia.Core.Companion.Link;
 using PelvaLia.Core.Localization;
-using PelvaLia.Core.Services.Preview;
 using PelvaLia.Core.Settings;
 
 namespace PelvaLia.Core.ViewModels.Companion;
@@ -534,7 +533,7 @@ public sealed class CompanionDevicesViewModel : ObservableObject
                 synced ? L10n.Get(
                     "%@ · %lld samples. Streamed frames are still stamped on arrival; this is measurement only for now.",
                     est!.Confidence.ToString(), est.SampleCount) : null,
-                synced ? est!.Confidence : ClockConfidence.None,
+                synced ? est!.Confidence : ClockConfidence.Unknown,
                 Level(ControlLevel.Full));
         })
         .ToList();

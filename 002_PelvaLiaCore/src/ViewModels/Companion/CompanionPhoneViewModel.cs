@@ -229,21 +229,21 @@ public sealed partial class CompanionPhoneViewModel : ObservableObject
     public void SetStorage(CompanionCaptureStoragePolicy value)
     {
         var policy = _policies.Get(CameraId);
-        policy.Storage = value;
+        policy = policy with { Storage = value };
         Commit(policy);
     }
 
     public void SetAudio(CompanionAudioPolicy value)
     {
         var policy = _policies.Get(CameraId);
-        policy.Audio = value;
+        policy = policy with { Audio = value };
         Commit(policy);
     }
 
     public void SetQuality(CompanionQualityPolicy value)
     {
         var policy = _policies.Get(CameraId);
-        policy.Quality = value;
+        policy = policy with { Quality = value };
         Commit(policy);
     }
 
@@ -254,7 +254,7 @@ public sealed partial class CompanionPhoneViewModel : ObservableObject
         if (IsAlwaysAvailable) return;
 
         var policy = _policies.Get(CameraId);
-        policy.Stabilization = value;
+        policy = policy with { Stabilization = value };
         Commit(policy);
     }
 
@@ -339,11 +339,11 @@ public sealed partial class CompanionPhoneViewModel : ObservableObject
                     m,
                     L10n.Get(CompanionModes.DisplayName(m)),
                     L10n.Get(CompanionModes.Detail(m)),
-                    Granted: granted.Contains(m),
+                    IsOn: granted.Contains(m),
                     // Pending and not granted: the phone needs something. A
                     // granted mode's pending copy (if any) is not worth
                     // showing on top of the Granted badge.
-                    Needs: pending.Contains(m) && !granted.Contains(m)))
+                    IsWaiting: pending.Contains(m) && !granted.Contains(m)))
                 .ToList();
         }
     }
@@ -468,8 +468,8 @@ public sealed partial class CompanionPhoneViewModel : ObservableObject
         Footnote(s),
         // A setting the camera cannot take is shown, not hidden — greying it
         // out is how the list explains per-camera support.
-        Editable: s.IsEditable && IsConnected,
-        MultiOptions: s.Kind == CompanionRemoteSettingKind.MultiChoice
+        IsEditable: s.IsEditable && IsConnected,
+        SelectedValues: s.Kind == CompanionRemoteSettingKind.MultiChoice
             ? s.Value.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
             : []);
 

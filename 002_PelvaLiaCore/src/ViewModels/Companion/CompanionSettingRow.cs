@@ -37,3 +37,11 @@ public sealed record CompanionSettingsSection(
     ControlLevel MinLevel,
     string? Intro,
     IReadOnlyList<CompanionSettingRow> Rows);
+
+/// <summary>How a settings row is drawn and read: a numeric stepper or an on/off switch
+/// (where any nonzero value is on).</summary>
+public enum CompanionSettingKind
+{
+    Number,
+    Toggle,
+}

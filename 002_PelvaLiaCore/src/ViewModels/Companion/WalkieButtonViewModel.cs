@@ -168,3 +168,23 @@ public sealed class WalkieButtonViewModel
     /// </summary>
     public void ClearMessages() => _walkie?.ClearMessages();
 }
+
+/// <summary>What one camera's walkie button shows.</summary>
+public enum WalkieState
+{
+    Idle,
+    /// <summary>This studio is talking to the camera.</summary>
+    Transmitting,
+    /// <summary>The camera's audio is playing here.</summary>
+    Receiving,
+}
+
+/// <summary>What a release of the walkie button asks the view to do next.</summary>
+public enum WalkieReleaseResult
+{
+    Nothing,
+    /// <summary>A transmit ended.</summary>
+    StoppedTransmitting,
+    /// <summary>A tap: open the messages popover.</summary>
+    OpenMessages,
+}

@@ -270,7 +270,7 @@ public sealed class TeleprompterViewModel
     public bool LoadFile(string path, IDocumentTextExtractor? extractor = null)
     {
         // Only ScriptImportException becomes LastError; any other exception reaches the caller.
-        try { Load(TeleprompterImport.Script(path, extractor)); return true; }
+        try { Load(TeleprompterImport.Script(path, extractor ?? DocumentTextExtractor.Default)); return true; }
         catch (ScriptImportException error) { LastError = error.Message; Changed?.Invoke(); return false; }
     }
 

@@ -179,7 +179,7 @@ public static class GetReadyChecklist
             : (x.MasterVolume < 0.6f) ? GetReadyStepStatus.Warning
             : (x.HasInputSignal ? GetReadyStepStatus.Complete : GetReadyStepStatus.Incomplete),
 
-        GetReadyStepId.Cameras => x.LiveCameras.Any(c => c.IsRouted) ? GetReadyStepStatus.Complete : GetReadyStepStatus.Incomplete,
+        GetReadyStepId.Cameras => x.LiveCameras.Any(c => c.HasGroup) ? GetReadyStepStatus.Complete : GetReadyStepStatus.Incomplete,
 
         GetReadyStepId.DefaultScreen => (x.DefaultScreenMedia == null) ? GetReadyStepStatus.Incomplete : GetReadyStepStatus.Complete,
 
@@ -233,7 +233,7 @@ public static class GetReadyChecklist
             var name => L10n.Get("Using %@", name),
         },
 
-        GetReadyStepId.Cameras => x.LiveCameras.Count(c => c.IsRouted) switch
+        GetReadyStepId.Cameras => x.LiveCameras.Count(c => c.HasGroup) switch
         {
             0 => L10n.Get("No cameras assigned"),
             1 => L10n.Get("1 camera assigned"),

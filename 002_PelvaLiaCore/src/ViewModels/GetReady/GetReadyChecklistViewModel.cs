@@ -156,7 +156,7 @@ public sealed class GetReadyChecklistViewModel
         // With no active scene nothing happens, and no overlay is created.
         if (scene is null) return;
         var overlay = _studio.AddOverlay(OverlayFactory.DefaultAutoSwitcher());
-        _studio.AddOverlayToScene(scene, overlay, show: true);
+        _studio.AddOverlayToScene(scene, overlay, visible: true);
         Recompute();
     }
 
@@ -193,5 +193,5 @@ public sealed class GetReadyChecklistViewModel
 
     /// <summary>"<file> · <reason>" lines for the configured-but-missing / unreadable overlays.</summary>
     public IReadOnlyList<string> MissingOverlayLines =>
-        Inputs.MissingOverlayFiles.Select(m => $"{m.label} · {L10n.Get(m.reason)}").ToList();
+        Inputs.MissingOverlayFiles.Select(m => $"{m.OverlayName} · {L10n.Get(m.Kind)}").ToList();
 }

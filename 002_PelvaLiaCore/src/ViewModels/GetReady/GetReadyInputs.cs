@@ -1,3 +1,4 @@
+using PelvaLia.Core.Models;
 using PelvaLia.Core.State;
 
 namespace PelvaLia.Core.ViewModels.GetReady;

@@ -263,3 +263,12 @@ public sealed class GuestStagePanelViewModel
     public static System.Collections.Generic.IReadOnlyList<GuestStageTemplate> Templates { get; }
         = System.Enum.GetValues<GuestStageTemplate>();
 }
+
+/// <summary>The background picker's choices, in the order the panel offers them; Scene means transparent.</summary>
+public enum GuestBackgroundChoice
+{
+    Scene,
+    Color,
+    Image,
+    Video,
+}

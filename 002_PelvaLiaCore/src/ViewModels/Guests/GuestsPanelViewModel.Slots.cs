@@ -34,14 +34,14 @@ public sealed partial class GuestsPanelViewModel
             guest?.Id,
             IsConnected: guest?.IsConnected == true,
             HasVideo: guest?.HasVideo == true,
-            OnAir: guest?.Stage == GuestStage.OnAir,
-            IsMutedByHost: guest?.IsMutedByHost == true,
+            IsOnAir: guest?.Stage == GuestStage.OnAir,
+            IsMuted: guest?.IsMutedByHost == true,
             // With no guest in the slot, it cannot be put on screen.
             CanPromote: guest is { IsConnected: true, HasVideo: true },
-            HasPublicName: s.Invitee.Name.Length > 0,
+            HasName: s.Invitee.Name.Length > 0,
             LowerThirdUp: IsLowerThirdUp(s.Number),
             HasConflicts: s.HasConflicts,
-            ShowsEmptyPlaceholder: guest == null);
+            IsExpected: guest == null);
     }
 
     public GuestSlot? SlotById(Guid id) => Service.Slots.Slot(id);

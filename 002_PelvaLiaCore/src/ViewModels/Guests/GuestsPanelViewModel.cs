@@ -151,7 +151,7 @@ public sealed partial class GuestsPanelViewModel : IDisposable
     private GuestRowItem Row(RemoteGuest g) => new(
         g.Id, g.SourceId, g.DisplayName,
         StatusLine(g), g.IsConnected, g.HasVideo,
-        OnAir: g.Stage == GuestStage.OnAir, g.IsMutedByHost,
+        IsOnAir: g.Stage == GuestStage.OnAir, IsMuted: g.IsMutedByHost,
         CanPromote: g.IsConnected && g.HasVideo,
         PromoteHelp(g),
         Service.Slots.SlotBoundTo(g.Id)?.DisplayNumber);

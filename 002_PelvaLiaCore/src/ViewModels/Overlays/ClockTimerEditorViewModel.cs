@@ -6,6 +6,7 @@ using System.Text.Json;
 using PelvaLia.Core.Localization;
 using PelvaLia.Core.Models;
 using PelvaLia.Core.Overlays;
+using PelvaLia.Core.State;
 
 namespace PelvaLia.Core.ViewModels.Overlays
 {
@@ -21,6 +22,13 @@ namespace PelvaLia.Core.ViewModels.Overlays
     public sealed class ClockTimerEditorViewModel : SettingsEditor<CountdownSettings>
     {
         private readonly Overlay _overlay;
+
+        /// <summary>Edits the overlay's clock settings, creating them on first use.</summary>
+        public ClockTimerEditorViewModel(Studio studio, Overlay overlay)
+            : base(studio, overlay.CountdownSettings ??= new CountdownSettings())
+        {
+            _overlay = overlay;
+        }
 
         // An unknown mode falls back to the last entry of the list.
         public ClockMode CurrentMode => Modes.FirstOrDefault(m => m.Raw == Settings.Mode)

@@ -127,7 +127,7 @@ public static class EffectsEditing
     public static readonly IReadOnlyList<EffectSlider> Sliders = PictureFields.All
         .Select(f => new EffectSlider(
             PictureFields.Label(f),
-            PictureFields.Range(f).Min, PictureFields.Range(f).Max, PictureFields.Neutral(f),
+            PictureFields.Range(f).Lo, PictureFields.Range(f).Hi, PictureFields.Neutral(f),
             fx => fx.Get(f),
             (fx, v) => fx.Set(f, PictureFields.Clamped(f, v))))
         .ToList();

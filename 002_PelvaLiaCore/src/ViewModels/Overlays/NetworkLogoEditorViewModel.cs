@@ -1,6 +1,7 @@
 using System;
 using PelvaLia.Core.Localization;
 using PelvaLia.Core.Models;
+using PelvaLia.Core.State;
 
 namespace PelvaLia.Core.ViewModels.Overlays;
 
@@ -8,7 +9,8 @@ namespace PelvaLia.Core.ViewModels.Overlays;
 /// The network logo overlay's settings editor: its media, what it does during commercial
 /// breaks, whether it shows on every scene, and its opacity.
 /// </summary>
-public sealed class NetworkLogoEditorViewModel(Overlay overlay) : SettingsEditor<NetworkLogoSettings>(overlay)
+public sealed class NetworkLogoEditorViewModel(Studio studio, Overlay overlay)
+    : SettingsEditor<NetworkLogoSettings>(studio, overlay.NetworkLogoSettings ??= new NetworkLogoSettings())
 {
     private readonly Overlay _overlay = overlay;
 

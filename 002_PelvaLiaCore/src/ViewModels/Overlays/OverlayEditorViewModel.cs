@@ -251,7 +251,7 @@ public sealed class OverlayEditorViewModel : ObservableObject
     public string VideoChromaKeyThresholdText => $"{(int)System.Math.Round(VideoChromaKeyThreshold * 100)}%";
 
     public VideoLoopMode VideoLoopMode { get => Effective.VideoLoopMode; set => EditVisual(o => o.VideoLoopMode = value, nameof(VideoLoopMode), nameof(VideoLoopMode), nameof(ShowsLoopCrossfade)); }
-    public bool ShowsLoopCrossfade => VideoLoopMode != VideoLoopMode.Off;
+    public bool ShowsLoopCrossfade => VideoLoopMode != VideoLoopMode.Once;
     /// <summary>
     /// Crossfade is clamped to 0–2 s and rounded to one decimal.
     /// </summary>

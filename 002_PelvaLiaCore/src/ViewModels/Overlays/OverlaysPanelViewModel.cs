@@ -205,10 +205,10 @@ public sealed partial class OverlaysPanelViewModel : ObservableObject, IDisposab
         string? key = OverlayShortcuts.Normalize(o.KeyboardShortcut);
         return new(
             o, o.Name, OverlayPresentation.TypeName(o.Type), OverlayPresentation.Icon(o.Type),
-            key ?? "", HasShortcut: key is not null, IsOnSceneVisible: visible && placed,
-            IsOnScene: placed,
+            key ?? "", HasShortcut: key is not null, IsVisible: visible && placed,
+            CanToggle: placed,
             EyeHelp: OverlayPresentation.EyeHelp(o.Name, placed, visible),
-            IsDefaultAutoSwitcher: o.IsDefaultAutoSwitcher,
+            IsProtected: o.IsDefaultAutoSwitcher,
             IsSelected: o.Id == SelectedId);
     }
 
@@ -236,7 +236,7 @@ public sealed partial class OverlaysPanelViewModel : ObservableObject, IDisposab
     {
         // For an unknown id the result carries a null state and is not hosted.
         if (Studio.OverlayById(id) is not { } overlay)
-            return new(null, Hosted: false);
+            return new(null, AwaitingConfirmation: false);
         OverlayToggleResult result = Studio.ToggleOverlayInActiveScene(overlay);
         Refresh();
         return result;
@@ -260,7 +260,7 @@ public sealed partial class OverlaysPanelViewModel : ObservableObject, IDisposab
             && Studio.ActiveScene?.Overlays.FirstOrDefault(p => p.Id == pid) is { } placement)
             Studio.SetPlacementVisible(placement, row.Overlay, false);
         Refresh();
-        return new(false, Hosted: false);
+        return new(false, AwaitingConfirmation: false);
     }
 
     /// <summary>Take the whole active scene off — reports how many are still running in the background.</summary>

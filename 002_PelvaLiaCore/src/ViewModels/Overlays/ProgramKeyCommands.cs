@@ -31,8 +31,8 @@ public static class ProgramKeyCommands
 
         var router = shell.Router;
         // Arrows are enabled only when there is a verse to step or a video-only scene to seek.
-        router.Register("key.arrow.left", () => Nudge(-1), enabled: () => ScripturePlaying() || studio.IsVideoOnlyScene());
-        router.Register("key.arrow.right", () => Nudge(1), enabled: () => ScripturePlaying() || studio.IsVideoOnlyScene());
+        router.Register("key.arrow.left", () => Nudge(-1), canExecute: () => ScripturePlaying() || studio.IsVideoOnlyScene());
+        router.Register("key.arrow.right", () => Nudge(1), canExecute: () => ScripturePlaying() || studio.IsVideoOnlyScene());
         router.Register("key.space", () =>
         {
             // A false return sends Space to the auto switcher's Next instead.

@@ -143,7 +143,7 @@ public sealed class BirdDogPanelViewModel : BrandPanelViewModel
                     var whiteBalance = new List<BrandControl>
                     {
                         new BrandPicker("wb", PtzText.Get("Mode"),
-                            [.. BirdDogModelInfo.WhiteBalanceModes(model).Select(x => new BrandChoice(x.Tag, PtzText.Get(x.Label)))], wb,
+                            [.. BirdDogModelInfo.WhiteBalanceModes(model).Select(x => new BrandChoice(x.Value, PtzText.Get(x.Title)))], wb,
                             v => Write("wb", BirdDogCamera.WhiteBalanceMode(v), x => x with { WhiteBalanceMode = v }))
                     };
                     if (BirdDogModelInfo.ColorTemperatureRange(model) is { } kelvin)
@@ -182,7 +182,7 @@ public sealed class BirdDogPanelViewModel : BrandPanelViewModel
                 if (BirdDogModelInfo.TallyKind(model) is { } tallyKind)
                 {
                     var tally = new List<BrandControl>();
-                    if (tallyKind == BirdDogTallyKind.Standard && s.TallyModeOn is { } on)
+                    if (tallyKind == BirdDogTallyKind.EncodeMode && s.TallyModeOn is { } on)
                         tally.Add(new BrandToggle("tally", PtzText.Get("Tally Light"), on, v => Write("tally", BirdDogCamera.TallyMode(v), x => x with { TallyModeOn = v })));
                     if (tallyKind == BirdDogTallyKind.Onboard)
                     {

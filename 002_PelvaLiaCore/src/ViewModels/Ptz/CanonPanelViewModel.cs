@@ -333,7 +333,7 @@ public sealed class CanonPanelViewModel : BrandPanelViewModel
                       Confirm = new BrandConfirmation(
                           PtzText.Get("Put this camera in standby?"),
                           PtzText.Get("The camera stops sending video until it is woken again."),
-                          PtzText.Get("Standby"), destructive: true),
+                          PtzText.Get("Standby"), Destructive: true),
                   }
                 : new BrandButton("wake", PtzText.Get("Wake"), "\uE7E8", () =>
                 {

@@ -64,20 +64,20 @@ public sealed class ObsbotPanelViewModel : BrandPanelViewModel
     public bool TrackingIsOn => _tracking && !_courtTrackingActive();
 
     /// <summary>The tracking modes each model offers.</summary>
-    public static IReadOnlyList<ObsbotTrackMode> ModesFor(ObsbotModel m) => m == ObsbotModel.Tail
+    public static IReadOnlyList<ObsbotTrackMode> ModesFor(ObsbotModel m) => m == ObsbotModel.Tail2
         ? [ObsbotTrackMode.SinglePerson, ObsbotTrackMode.MultiPerson]
         : [ObsbotTrackMode.Normal, ObsbotTrackMode.UpperBody, ObsbotTrackMode.CloseUp,
            ObsbotTrackMode.Animal, ObsbotTrackMode.Group];
 
     /// <summary>The tracking speeds each model offers (Tail's five; the other models' three).</summary>
-    public static IReadOnlyList<ObsbotTrackSpeed> SpeedsFor(ObsbotModel m) => m == ObsbotModel.Tail
+    public static IReadOnlyList<ObsbotTrackSpeed> SpeedsFor(ObsbotModel m) => m == ObsbotModel.Tail2
         ? [ObsbotTrackSpeed.SuperLazy, ObsbotTrackSpeed.Lazy, ObsbotTrackSpeed.Slow,
            ObsbotTrackSpeed.Fast, ObsbotTrackSpeed.Crazy]
         : [ObsbotTrackSpeed.Slow, ObsbotTrackSpeed.Standard, ObsbotTrackSpeed.Fast];
 
     /// <summary>"Group" rather than "Multi Person" on Tail.</summary>
     public static string ModeLabel(ObsbotModel m, ObsbotTrackMode mode) =>
-        PtzText.Get(m == ObsbotModel.Tail && mode == ObsbotTrackMode.MultiPerson ? "Group" : ObsbotInfo.DisplayName(mode));
+        PtzText.Get(m == ObsbotModel.Tail2 && mode == ObsbotTrackMode.MultiPerson ? "Group" : ObsbotInfo.DisplayName(mode));
 
     /// <summary>
     /// Any value not listed above falls to the last label.
@@ -217,7 +217,7 @@ public sealed class ObsbotPanelViewModel : BrandPanelViewModel
                 _speed?.ToString(), v => SetSpeed(Enum.Parse<ObsbotTrackSpeed>(v))) { Unknown = PtzText.Get("Not set") },
         };
         // Tail adds Auto Zoom and Only Me.
-        if (_model == ObsbotModel.Tail)
+        if (_model == ObsbotModel.Tail2)
         {
             tracking.Add(new BrandPicker("autoZoom", PtzText.Get("Auto Zoom"),
                 Enum.GetValues<ObsbotAutoZoom>().Where(z => ObsbotInfo.IsAvailable(z, multi))

@@ -200,7 +200,7 @@ public sealed partial class PtzCalibrationViewModel : ObservableObject
         PtzCapabilityProfile? profile = null;
         try
         {
-            profile = await _ptz.ProbeCapabilityAsync(SourceId, save: true, ct).ConfigureAwait(false);
+            profile = await _ptz.ProbeCapabilityAsync(SourceId, operatorRequested: true, ct).ConfigureAwait(false);
         }
         finally
         {

@@ -163,7 +163,7 @@ public sealed class ZowietekPanelViewModel : BrandPanelViewModel
             // Shown only after a read has run, so the page does not report a fault before the
             // camera has been asked.
             if (_read && !_reachable)
-                controls.Add(new BrandNote("down", PtzText.Get("Not responding"), highlighted: true));
+                controls.Add(new BrandNote("down", PtzText.Get("Not responding"), IsWarning: true));
 
             controls.Add(new BrandReadout("input", PtzText.Get("Input"),
                 _input is { HasSignal: true } i ? $"{i.Width}x{i.Height} @ {i.FrameRate}"
@@ -211,7 +211,7 @@ public sealed class ZowietekPanelViewModel : BrandPanelViewModel
                     s.On ? PtzText.Get("Live") : PtzText.Get("Off")));
                 controls.Add(s.On
                     ? new BrandButton($"stop{s.Index}", PtzText.Get("Stop"),
-                        onExecute: () => Write(SetStream(s.Index, false)))
+                        "", () => Write(SetStream(s.Index, false)))
                     {
                         // Stopping a live stream asks first; starting one does not.
                         Confirm = new BrandConfirmation(
@@ -221,7 +221,7 @@ public sealed class ZowietekPanelViewModel : BrandPanelViewModel
                             true),
                     }
                     : new BrandButton($"start{s.Index}", PtzText.Get("Start"),
-                        onExecute: () => Write(SetStream(s.Index, true))));
+                        "", () => Write(SetStream(s.Index, true))));
             }
 
             if (_streams.Count == 0)
@@ -242,17 +242,17 @@ public sealed class ZowietekPanelViewModel : BrandPanelViewModel
                         task.IsPaused ? PtzText.Get("Paused") : PtzText.Get("Recording")));
                     controls.Add(task.IsPaused
                         ? new BrandButton("resume" + task.Id, PtzText.Get("Resume"),
-                            onExecute: () => Write(SetRecording(RecordingCommand.Resume, task.Id)))
+                            "", () => Write(SetRecording(RecordingCommand.Resume, task.Id)))
                         : new BrandButton("pause" + task.Id, PtzText.Get("Pause"),
-                            onExecute: () => Write(SetRecording(RecordingCommand.Pause, task.Id))));
+                            "", () => Write(SetRecording(RecordingCommand.Pause, task.Id))));
                     controls.Add(new BrandButton("stoprec" + task.Id, PtzText.Get("Stop"),
-                        onExecute: () => Write(SetRecording(RecordingCommand.Stop, task.Id))));
+                        "", () => Write(SetRecording(RecordingCommand.Stop, task.Id))));
                 }
                 else
                 {
                     controls.Add(new BrandReadout("rec" + task.Id, task.Name, ""));
                     controls.Add(new BrandButton("record" + task.Id, PtzText.Get("Record"),
-                        onExecute: () => Write(SetRecording(RecordingCommand.Start, task.Id))));
+                        "", () => Write(SetRecording(RecordingCommand.Start, task.Id))));
                 }
             }
             sections.Add(new BrandSection(PtzText.Get("Recording"), controls));

@@ -1,4 +1,4 @@
-using PelvaLia.Core.Recording.TakeComparison;
+using static PelvaLia.Core.Recording.TakeComparison;
 
 namespace PelvaLia.Core.ViewModels.Recording;
 

@@ -17,10 +17,10 @@ public sealed record LayerItem(
     bool IsOverride,
     bool IsSelected,
     bool IsOffline,
-    bool CanMoveUp,
-    bool CanMoveDown,
-    string OverlayTypeName,
-    int ZIndex)
+    bool CanMoveUp = false,
+    bool CanMoveDown = false,
+    string OverlayTypeName = "",
+    int ZIndex = 0)
 {
     /// <summary>
     /// TypeGlyph tests only IsSource, so every kind other than Source gets the overlay glyph.

@@ -10,7 +10,7 @@ using PelvaLia.Core.ViewModels.Cameras;
 
 namespace PelvaLia.Core.ViewModels.Scenes;
 
-public enum BuilderTab { Layers, GreenRoom, Overlays, PtzControl, Guests }
+public enum BuilderTab { Layers, GreenRoom, Overlays, Effects, PtzControl, Guests }
 
 /// The Scene Builder — Layers, Green Room, Overlays, PTZ Control and Guests edit
 /// one scene, and the canvas shows that scene. Everything writes through to the
@@ -271,10 +271,10 @@ public sealed partial class SceneBuilderViewModel : ObservableObject
                 : (online ? resolved : L10n.Get("%@ (offline)", resolved));
 
         return new LayerItem(
-            s.Id, LayerKind.Camera, name,
+            s.Id, LayerKind.Source, name,
             _live.ShortcutLabel(s.SourceId),
             s.IsVisible, s.IsOverride,
-            SelectedLayerId == s.Id, IsMissing: !online,
+            SelectedLayerId == s.Id, IsOffline: !online,
             ZIndex: s.ZIndex);
     }
 
@@ -288,8 +288,8 @@ public sealed partial class SceneBuilderViewModel : ObservableObject
             ov?.Name ?? L10n.Get("Missing overlay"),
             ov?.KeyboardShortcut,
             o.IsVisible, false,
-            SelectedLayerId == o.Id, IsMissing: ov is null,
-            Type: ov?.Type.ToString(),
+            SelectedLayerId == o.Id, IsOffline: ov is null,
+            OverlayTypeName: ov?.Type.ToString() ?? "",
             ZIndex: o.ZIndex);
     }
 

@@ -61,13 +61,13 @@ public sealed class SceneEffectsViewModel
 
     // One row per field, in `PictureFields.All` order.
     public IReadOnlyList<ColorEffectRow> Colors =>
-        PictureFields.All.Select(field => new ColorEffectRow(
-            PictureFields.Raw(field),
-            PictureFields.Label(field),
-            PictureFields.Range(field).Item1,
-            PictureFields.Range(field).Item2,
-            PictureFields.Neutral(field),
-            Effects.Get(field)))
+        PictureFields.All.Select(@field => new ColorEffectRow(
+            PictureFields.Raw(@field),
+            PictureFields.Label(@field),
+            PictureFields.Range(@field).Item1,
+            PictureFields.Range(@field).Item2,
+            PictureFields.Neutral(@field),
+            Effects.Get(@field)))
             .ToList();
 
     public bool Invert

@@ -152,6 +152,9 @@ public sealed partial class QuickScriptureViewModel : ObservableObject
 
     // ── Actions ───────────────────────────────────────────────────────
 
+    /// <summary>Whether Show and Prepare have a reference to act on.</summary>
+    public bool CanShow => Target is not null;
+
     /// <summary>Show now: display it on program output and close the tray (#457).</summary>
     public bool ShowNow()
     {

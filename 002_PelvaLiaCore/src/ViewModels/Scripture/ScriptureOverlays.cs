@@ -43,7 +43,7 @@ public static class ScriptureOverlays
         // A null style is measured as "rightHalf" on a fixed reference frame, so the ceiling never
         // depends on the overlay's own frame. A preset font size of 40 gives a ceiling of 120.
         var preset = ScriptureLayouts.LegacyPreset(style ?? "rightHalf", new Compositing.RectD(100, 850, 1720, 200));
-        return preset.FontSize * 3;
+        return preset.TextSize * 3;
     }
 
     /// <summary>

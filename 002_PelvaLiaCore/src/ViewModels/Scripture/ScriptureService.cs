@@ -225,3 +225,18 @@ public sealed class ScriptureService
         return true;
     }
 }
+
+/// <summary>How a passage came to be shown, so listeners can tell a fresh show from a live edit.</summary>
+public enum ScriptureShownKind
+{
+    /// <summary>Shown now from the console.</summary>
+    ShowNow,
+    /// <summary>The showing overlay's content changed in place (scroll, font).</summary>
+    Edit,
+    /// <summary>Stepped to the next or previous verse.</summary>
+    Step,
+    /// <summary>A whole passage asked for elsewhere, not placed on an overlay here.</summary>
+    Passage,
+    /// <summary>An overlay's own scripture text changed.</summary>
+    Overlay,
+}

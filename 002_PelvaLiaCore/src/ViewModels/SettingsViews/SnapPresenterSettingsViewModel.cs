@@ -2,7 +2,6 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using PelvaLia.Core.Localization;
 using PelvaLia.Core.Models;
-using PelvaLia.Core.Panes;
 using PelvaLia.Core.Platform;
 using PelvaLia.Core.Settings;
 using PelvaLia.Core.State;

@@ -1,5 +1,4 @@
 using PelvaLia.Core.Localization;
-using PelvaLia.Core.Services;
 
 namespace PelvaLia.Core.ViewModels.SettingsViews;
 

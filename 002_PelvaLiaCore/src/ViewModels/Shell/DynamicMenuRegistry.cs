@@ -36,7 +36,10 @@ public sealed record DynamicMenuContent(
     bool Inline = false,
     // The panel appears only when this menu has rows; a go with nothing to say this moment
     // keeps its strip clean.
-    bool HideWhenEmpty = false);
+    bool HideWhenEmpty = false,
+    // The panel takes the keyboard while open (arrow keys move between its rows) instead of
+    // letting the shell's shortcuts through.
+    bool HandlesKeys = false);
 
 /// <summary>
 /// One registry per running shell, passed in (never static). Menu builders for Content="Dynamic"

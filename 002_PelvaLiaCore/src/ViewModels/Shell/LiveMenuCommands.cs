@@ -36,7 +36,7 @@ public static class LiveMenuCommands
         b.Register("live.scenes.list", () => studio.Scenes.Count > 0
             ? new DynamicMenuContent([.. studio.Scenes.Select((s, i) =>
                 new DynamicMenuItem(i < 9 ? $"{i + 1}  {s.Name}" : s.Name,
-                    () => studio.ActivateScene(s.Id), Selected: studio.ActiveSceneId == s.Id))])
+                    () => studio.ActivateScene(s.Id), Checked: studio.ActiveSceneId == s.Id))])
             : new DynamicMenuContent([DynamicMenuItem.Header(L10n.Get("No scenes yet"))]));
 
         // The Cameras menu's sources - each device expands to its per-camera submenu (Camera
@@ -72,7 +72,7 @@ public static class LiveMenuCommands
         {
             var engine = studio.AudioEngine;
             // All three checks must pass. Otherwise the Input Device button has no menu content.
-            if (engine is null || engine.InputDevices.Count == 0 || shell.Level.Effective < UiLevel.Standard) return null;
+            if (engine is null || engine.InputDevices.Count == 0 || shell.Level.Effective < ControlLevel.Standard) return null;
             return new DynamicMenuContent(DynamicMenuRegistry.Choices(
                 engine.InputDevices, dev => dev.Name, dev => engine.SelectedName == dev.Name,
                 dev => engine.SelectInputDevice(dev.Name, persist: true)));
@@ -80,14 +80,14 @@ public static class LiveMenuCommands
 
         // Outputs and view options.
         r.Register("live.outputs.stopAll", () => OutputsHub.External?.StopAll(),
-            isDisabled: null, isOn: null);
+            canExecute: null, isChecked: null);
         r.Register("live.outputs.ndi",
-            action: () => OutputsHub.SetNdi?.Invoke("toggle"),
-            isDisabled: () => OutputsHub.SetNdi is not null, isOn: () => studio.IsNdiOutputEnabled);
+            execute: () => OutputsHub.SetNdi?.Invoke("toggle"),
+            canExecute: () => OutputsHub.SetNdi is not null, isChecked: () => studio.IsNdiOutputEnabled);
         r.Register("live.outputs.virtualCamera",
-            action: () => OutputsHub.SetVirtualCamera?.Invoke(!studio.IsVirtualCameraEnabled),
-            isDisabled: () => OutputsHub.SetVirtualCamera is not null && OutputsHub.VirtualCameraInstalled?.Invoke() == true,
-            isOn: () => studio.IsVirtualCameraEnabled);
+            execute: () => OutputsHub.SetVirtualCamera?.Invoke(!studio.IsVirtualCameraEnabled),
+            canExecute: () => OutputsHub.SetVirtualCamera is not null && OutputsHub.VirtualCameraInstalled?.Invoke() == true,
+            isChecked: () => studio.IsVirtualCameraEnabled);
         // Program Preview on the companion phones.
         r.Register("live.outputs.companions", () =>
         {
@@ -98,8 +98,8 @@ public static class LiveMenuCommands
                 manager.IsProgramPreviewEnabled = !manager.IsProgramPreviewEnabled;
                 r.Invalidate();
             }
-        }, isDisabled: () => studio.Companion is not null,
-           isOn: () => studio.Companion?.Manager.IsProgramPreviewEnabled == true);
+        }, canExecute: () => studio.Companion is not null,
+           isChecked: () => studio.Companion?.Manager.IsProgramPreviewEnabled == true);
 
         // Displays: add a floating output window, or send a chosen content to a screen.
         b.Register("live.outputs.displays", () => DisplaysMenu(studio));
@@ -108,7 +108,7 @@ public static class LiveMenuCommands
         b.Register("setup.ndiOutputSize", () =>
         {
             // This returns null below Pro, so the size picker has no rows.
-            if (shell.Level.Effective < UiLevel.Pro) return null;
+            if (shell.Level.Effective < ControlLevel.Pro) return null;
             return new DynamicMenuContent(DynamicMenuRegistry.Choices(
                 OutputsViewModel.Resolutions, OutputsViewModel.ResolutionName,
                 v => studio.Settings.NdiOutputResolution == v,
@@ -133,7 +133,7 @@ public static class LiveMenuCommands
             else
                 shell.ShowTransient(L10n.Get(
                     "Replay self-test running. It uses test cameras of its own; program is not touched."), 3);
-        }, isDisabled: () => shell.ModuleUnlocked("sportsReplay"));
+        }, canExecute: () => shell.ModuleUnlocked("sportsReplay"));
 
         // Portrait Broadcast Mode: on/off.
         r.Register("view.workspace.portrait", () =>
@@ -143,10 +143,10 @@ public static class LiveMenuCommands
             studio.Settings.PortraitBroadcastMode = !studio.Settings.PortraitBroadcastMode;
             studio.SettingsChanged();
             r.Invalidate();
-        }, isDisabled: null, isOn: () => studio.Settings.PortraitBroadcastMode);
+        }, canExecute: null, isChecked: () => studio.Settings.PortraitBroadcastMode);
 
         // The quality-chip metric picker (Pro).
-        b.Register("view.display.qualityChip", () => shell.Level.Effective >= UiLevel.Pro
+        b.Register("view.display.qualityChip", () => shell.Level.Effective >= ControlLevel.Pro
             ? new DynamicMenuContent(DynamicMenuRegistry.Choices(
                 (QualityChipMetric[])Enum.GetValues(typeof(QualityChipMetric)), CameraPresentation.ChipDisplayName,
                 m => studio.Settings.QualityChipMetric == m,
@@ -170,7 +170,7 @@ public static class LiveMenuCommands
                 return;
             }
             studio.Effects.TriggerPunchIn(source, studio.FaceBottomLeft(source), Studio.EffectsNow);
-        }, isDisabled: () => shell.ModuleUnlocked("creatorEffects"), isOn: null);
+        }, canExecute: () => shell.ModuleUnlocked("creatorEffects"), isChecked: null);
 
         // The menu IDs are "live.effects." plus these names, so a name here must match the ID the
         // menus call. "hit" maps to Shake, not a kind named Hit.
@@ -186,8 +186,8 @@ public static class LiveMenuCommands
         foreach (var (name, kind) in kinds)
             shell.Router.Register("live.effects." + name,
                 () => studio.Effects.Impact.Hit(kind, Studio.EffectsNow),
-                isDisabled: () => shell.ModuleUnlocked("creatorEffects"),
-                isOn: ImpactKindInfo.IsToggle(kind) ? () => studio.Effects.Impact.IsOn(kind) : null);
+                canExecute: () => shell.ModuleUnlocked("creatorEffects"),
+                isChecked: ImpactKindInfo.IsToggle(kind) ? () => studio.Effects.Impact.IsOn(kind) : null);
     }
 
     /// <summary>
@@ -259,7 +259,7 @@ public static class LiveMenuCommands
         Studio s, ShellViewModel shell, Func<AutoSwitcherOverlaySettings, IReadOnlyList<DynamicMenuItem>> rows)
     {
         // Returning null hides the submenu below Standard or when no auto-switcher overlay exists.
-        if (shell.Level.Effective < UiLevel.Standard || MenuOverlay(s) is not { } overlay) return null;
+        if (shell.Level.Effective < ControlLevel.Standard || MenuOverlay(s) is not { } overlay) return null;
         // With no stored settings, the rows are judged against a default settings object, the same
         // one an edit would start from.
         return new DynamicMenuContent(rows(overlay.AutoSwitcherSettings ?? new()));
@@ -280,7 +280,7 @@ public static class LiveMenuCommands
         // "Desk".
         items.AddRange(rows.Select(row =>
             new DynamicMenuItem(row.Detail is { Length: > 0 } d && d != row.Title ? $"{row.Title}  ({d})" : row.Title,
-                Submenu: CameraItems(shell, row.Id))));
+                Children: CameraItems(shell, row.Id))));
         return new DynamicMenuContent(items, HandlesKeys: true);
     }
 
@@ -308,7 +308,7 @@ public static class LiveMenuCommands
     /// </summary>
     private static DynamicMenuContent? UnassignedSection(ShellViewModel shell)
     {
-        if (shell.Level.Effective < UiLevel.Pro) return null;
+        if (shell.Level.Effective < ControlLevel.Pro) return null;
         var s = shell.Studio;
         // Currently discovered NDI sources.
         var live = s.Sources?.NdiSources.Select(n => n.Id).ToHashSet() ?? [];
@@ -335,7 +335,7 @@ public static class LiveMenuCommands
             }.OfType<string>());
             // `Name` is preferred when present; `DisplayName` covers a null name.
             items.Add(new DynamicMenuItem($"{e.Name ?? e.DisplayName} ({reasons})",
-                Submenu: CameraItems(shell, e.Id)));
+                Children: CameraItems(shell, e.Id)));
         }
         // The count goes into the title as a long to match the `%lld` placeholder.
         return new DynamicMenuContent(items,
@@ -357,9 +357,9 @@ public static class LiveMenuCommands
         ];
         // There is one row per `CameraGroup` value. Invalidate after assigning so the Cameras
         // sections rebuild with the camera in its new group.
-        items.Add(new DynamicMenuItem(L10n.Get("Group"), Submenu: Enum.GetValues<CameraGroup>().Select(g =>
+        items.Add(new DynamicMenuItem(L10n.Get("Group"), Children: Enum.GetValues<CameraGroup>().Select(g =>
             new DynamicMenuItem(L10n.Get(g.Raw()), () => { s.AssignCamera(id, g); shell.Router.Invalidate(); },
-                Selected: entry?.Group == g)).ToList()));
+                Checked: entry?.Group == g)).ToList()));
         return items;
     }
 
@@ -379,24 +379,24 @@ public static class LiveMenuCommands
             List<DynamicMenuItem> kids =
             [
                 new(L10n.Get("Program Output"), () => ext.SendToScreen(screen.Id, OutputContent.Program),
-                    Selected: ext.ContentOn(screen.Id)?.Kind == OutputContentKind.Program),
+                    Checked: ext.ContentOn(screen.Id)?.Kind == OutputContentKind.Program),
                 new(L10n.Get("Multiview"), () => ext.SendToScreen(screen.Id, OutputContent.Multiview),
-                    Selected: ext.ContentOn(screen.Id)?.Kind == OutputContentKind.Multiview),
+                    Checked: ext.ContentOn(screen.Id)?.Kind == OutputContentKind.Multiview),
             ];
             // The camera row appears only when `Cameras()` has entries. Each entry's first item is
             // the id used for the check mark, the second its title.
             if (ext.Cameras() is { Count: > 0 } cams)
                 kids.Add(new DynamicMenuItem(OutputsViewModel.CameraTo(screen.Name),
-                    Submenu: cams.Select(c => new DynamicMenuItem(c.Item2,
+                    Children: cams.Select(c => new DynamicMenuItem(c.Item2,
                         () => ext.SendToScreen(screen.Id, OutputContent.Camera(c.Item1, c.Item2)),
-                        Selected: ext.ContentOn(screen.Id)?.CameraId == c.Item1)).ToList()));
+                        Checked: ext.ContentOn(screen.Id)?.CameraId == c.Item1)).ToList()));
             // Stop is part of the screen's own submenu.
             if (sending)
             {
                 kids.Add(DynamicMenuItem.Separator);
                 kids.Add(new DynamicMenuItem(OutputsViewModel.StopLabel, () => ext.StopScreen(screen.Id)));
             }
-            items.Add(new DynamicMenuItem(sending ? $"{screen.Name} {ext.SuffixFor(screen.Id)}" : screen.Name, Submenu: kids));
+            items.Add(new DynamicMenuItem(sending ? $"{screen.Name} {ext.SuffixFor(screen.Id)}" : screen.Name, Children: kids));
         }
         items.Add(DynamicMenuItem.Separator);
         items.Add(new DynamicMenuItem(OutputsViewModel.OpenInWindow, ext.OpenFloating));

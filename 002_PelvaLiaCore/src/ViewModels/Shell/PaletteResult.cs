@@ -8,7 +8,17 @@ public enum PaletteResultKind
     // A source to switch to on Live.
     Source,
     // A missing-camera review row.
-    StalePoolReview
+    StalePoolReview,
+    // A settings pane to open at its target.
+    Setting,
+    // A scene to activate.
+    Scene,
+    // A camera to put on air.
+    Camera,
+    // An overlay to toggle.
+    Overlay,
+    // A palette action to run.
+    Action
 }
 
 // One palette result: the title and subtitle the surfaces draw, and the target identifier the driver maps to

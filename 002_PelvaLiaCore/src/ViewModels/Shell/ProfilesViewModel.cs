@@ -108,7 +108,7 @@ public sealed class ProfilesViewModel
         _studio.Profiles.Delete(p);
         // The replacement is loaded only when the store has picked a new current profile.
         if (wasActive && _studio.Profiles.CurrentProfile is { } next)
-            _studio.LoadProfile(next, restart: false);
+            _studio.LoadProfile(next);
         return true;
     }
 

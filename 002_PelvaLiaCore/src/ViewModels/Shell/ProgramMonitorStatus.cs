@@ -122,7 +122,7 @@ public sealed record ProgramMonitorStatus
             studio.Settings.ActiveStageZoneIdsBySource.TryGetValue(sourceId, out var activeZoneId);
             bool isPtz = studio.Ptz?.IsPtzCapable(sourceId) == true;
             var resolved = PelvaLia.Core.AutoSwitcher.StageZoneResolution.Resolve(zones, isPtz, true,
-                activeZoneId == Guid.Empty ? null : activeZoneId);
+                activeZoneId == Guid.Empty ? null : activeZoneId, lenientFallback: false);
             // A camera whose zones resolve to nothing valid gets no outline.
             if (resolved == null || !resolved.IsValid) continue;
             // The id and name come from the entry wrapping the resolved zone, or from the first
@@ -136,7 +136,7 @@ public sealed record ProgramMonitorStatus
                 .Select(p => new Compositing.PointD(rect.X + p.X * rect.Width, rect.Y + p.Y * rect.Height))
                 .ToList();
             result.Add(new ProgramZoneOverlay(sourceId, positioned.Id, positioned.Name, points, rect,
-                zoneStatus?.Invoke(sourceId) ?? ZoneOverlayStatus.None));
+                zoneStatus?.Invoke(sourceId) ?? ZoneOverlayStatus.Empty));
         }
         return result;
     }

@@ -200,28 +200,28 @@ public sealed partial class ShellViewModel : ObservableObject, IDisposable
         Router.Register("view.nextControlLevel", () => Level.Next());
         // The second delegate reports the entry's state from the saved level, not from any pending
         // one.
-        Router.Register("view.controls.basic", () => Level.TrySet(ControlLevel.Basic), () => Level.Saved == ControlLevel.Basic);
-        Router.Register("view.controls.more", () => Level.TrySet(ControlLevel.More), () => Level.Saved == ControlLevel.More);
-        Router.Register("view.controls.full", () => Level.TrySet(ControlLevel.Full), () => Level.Saved == ControlLevel.Full);
+        Router.Register("view.controls.basic", () => Level.TrySet(ControlLevel.Basic), isChecked: () => Level.Saved == ControlLevel.Basic);
+        Router.Register("view.controls.more", () => Level.TrySet(ControlLevel.More), isChecked: () => Level.Saved == ControlLevel.More);
+        Router.Register("view.controls.full", () => Level.TrySet(ControlLevel.Full), isChecked: () => Level.Saved == ControlLevel.Full);
         Router.Register("view.appearance.dark", () => SetAppearance(ThemeAppearance.Dark),
-            () => Studio.Settings.ThemeAppearance == ThemeAppearance.Dark);
+            isChecked: () => Studio.Settings.ThemeAppearance == ThemeAppearance.Dark);
         Router.Register("view.appearance.day", () => SetAppearance(ThemeAppearance.Day),
-            () => Studio.Settings.ThemeAppearance == ThemeAppearance.Day);
+            isChecked: () => Studio.Settings.ThemeAppearance == ThemeAppearance.Day);
         Router.Register("view.appearance.automatic", () => SetAppearance(ThemeAppearance.Automatic),
-            () => Studio.Settings.ThemeAppearance == ThemeAppearance.Automatic);
+            isChecked: () => Studio.Settings.ThemeAppearance == ThemeAppearance.Automatic);
         foreach (var (look, route, _) in ThemePalettes.Looks)
         {
             // The look is copied into a local so each route's delegates close over their own
             // style.
             var l = look;
-            Router.Register(ThemePalettes.MenuId(route), () => SetStyle(l), () => Studio.Settings.UiStyle == l);
+            Router.Register(ThemePalettes.MenuId(route), () => SetStyle(l), isChecked: () => Studio.Settings.UiStyle == l);
         }
         Router.Register("view.workspace.pauseWhenInactive", () =>
         {
             // The flag is flipped and then saved. A repeated invoke toggles it back.
             Studio.Settings.PauseWhenInactive = !Studio.Settings.PauseWhenInactive;
             Studio.SettingsChanged();
-        }, () => Studio.Settings.PauseWhenInactive);
+        }, isChecked: () => Studio.Settings.PauseWhenInactive);
         // Menu IDs from two menus open the same panel. Both report state from whichever panel the
         // tray currently shows.
         Panel("live.cameras.showPanel", PanelType.Cameras);
@@ -262,14 +262,14 @@ public sealed partial class ShellViewModel : ObservableObject, IDisposable
         // Escape dismisses the tray only while no Command Bar is open over it.
         Router.Register("key.escape", () => Tray.Dismiss(), () => Tray.IsOpen && !IsPaletteOpen);
         // The route exists with a no-op action and a state that is always false.
-        Router.Register("setup.showTooltips", () => { }, () => false);   // disabled
+        Router.Register("setup.showTooltips", () => { }, isChecked: () => false);   // disabled
     }
 
     private void Panel(string id, PanelType p)
     {
         // The state check compares against a newly built surface, so it can only hold if
         // TraySurface compares by value.
-        Router.Register(id, () => Tray.TogglePanel(p), () => Tray.Current == TraySurface.Panel(p));
+        Router.Register(id, () => Tray.TogglePanel(p), isChecked: () => Tray.Current == TraySurface.Panel(p));
     }
 
     private void SetAppearance(ThemeAppearance a)
@@ -337,7 +337,7 @@ public sealed partial class ShellViewModel : ObservableObject, IDisposable
             Studio.Scenes.Select(s => new PaletteScene(s.Id, s.Name ?? "", s.IsAutoScene)),
             Studio.Cameras.Select(c => new PaletteCamera(c.Id, c.DisplayName, c.Name)),
             Studio.Overlays.Select(o => new PaletteOverlay(o.Id, o.Name ?? "")),
-            isEnabled: a => Router.IsRegistered("palette." + a));
+            actionVisible: a => Router.IsRegistered("palette." + a));
 
     /// <summary>
     /// The timer is the only resource released here.

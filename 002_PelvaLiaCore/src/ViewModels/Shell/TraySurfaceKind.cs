@@ -43,4 +43,10 @@ public enum TraySurfaceKind
 
     /// <summary>SuiteMesh pairing link panel.</summary>
     SuiteMeshPairing,
+
+    /// <summary>The guests' stage and invites.</summary>
+    Guests,
+
+    /// <summary>A companion page registered by its own id (a device's Master Mode commands).</summary>
+    CompanionPane,
 }

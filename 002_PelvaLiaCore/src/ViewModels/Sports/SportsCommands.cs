@@ -76,7 +76,7 @@ public static class SportsCommands
                 // Whether an item is enabled is read when the menu is built, not when the item is
                 // chosen.
                 var enabled = replay.CanPlaySaved;
-                return new DynamicMenuItem(title, action, enabled: enabled);
+                return new DynamicMenuItem(title, action, Enabled: enabled);
             }).ToList();
             return new DynamicMenuContent(items);
         });

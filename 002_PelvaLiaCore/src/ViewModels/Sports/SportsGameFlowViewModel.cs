@@ -60,7 +60,7 @@ public sealed class SportsGameFlowViewModel
     // ----- Cards -------------------------------------------------------
 
     public string SideName(ScoreSide side) =>
-        side == ScoreSide.Home
+        side == ScoreSide.First
             ? _studio.SportsScoreboardSettings.FirstShortName
             : _studio.SportsScoreboardSettings.SecondShortName;
 

@@ -1111,7 +1111,7 @@ public sealed class SportsSettingsViewModel
     /// </summary>
     public string? DriftNotice => Reader.IsEnabled
         && Reader.ActiveVenue is { Regions.Count: > 0 }
-        && _studio.SportsMachines.Drift.Kind != BoardDriftKind.Matches
+        && _studio.SportsMachines.Drift.Kind != BoardDriftKind.OnTarget
         ? BoardDriftTracker.Message(_studio.SportsMachines.Drift)
         : null;
 
@@ -1139,12 +1139,12 @@ public sealed class SportsSettingsViewModel
             var rows = new List<(string, string, bool)>();
             // Rows follow the declared order of BoardField, not the dictionary's order. Fields
             // with no reading yet are left out.
-            foreach (var field in Enum.GetValues<BoardField>())
+            foreach (var @field in Enum.GetValues<BoardField>())
             {
-                if (!_studio.SportsScoreboard.LatestReadings.TryGetValue(field, out var r)) continue;
+                if (!_studio.SportsScoreboard.LatestReadings.TryGetValue(@field, out var r)) continue;
                 // A reading is marked unsure only when it falls strictly below the floor. A
                 // confidence equal to the floor counts as sure.
-                rows.Add((BoardFieldInfo.DisplayName(field, Board.FirstShortName, Board.SecondShortName),
+                rows.Add((BoardFieldInfo.DisplayName(@field, Board.FirstShortName, Board.SecondShortName),
                     Describe(r), r.Confidence < Reader.ConfidenceFloor));
             }
             return rows;

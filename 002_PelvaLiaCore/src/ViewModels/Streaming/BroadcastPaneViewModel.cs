@@ -241,7 +241,7 @@ public sealed class BroadcastPaneViewModel : IDisposable
 
     /// <summary>What the bitrate governor last did, in words — empty while it has nothing to say.</summary>
     public string AdaptiveSentence =>
-        IsLive && StreamingHub.LastAdaptive?.Invoke() is { Kind: AdaptiveBitrateEventKind.Lowered } last
+        IsLive && StreamingHub.LastAdaptive?.Invoke() is { Kind: AdaptiveEventKind.Congestion } last
             ? last.Description
             : "";
 

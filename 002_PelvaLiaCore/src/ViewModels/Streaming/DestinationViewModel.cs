@@ -1,3 +1,4 @@
+using PelvaLia.Core.Models;
 using PelvaLia.Core.Localization;
 using PelvaLia.Core.Settings;
 using PelvaLia.Core.State;

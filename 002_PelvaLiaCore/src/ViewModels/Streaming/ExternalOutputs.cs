@@ -317,21 +317,6 @@ using PelvaLia.Core.Localization;
         int Width,
         int Height);
 
-    /// <summary>
-    /// What the external-output windows talk to. The view model never touches a native
-    /// window class, so it can be tested by supplying a fake host.
-    /// </summary>
-    public interface IOutputWindowHost
-    {
-        /// <summary>Fresh each call; the arrangement can change while the app runs.</summary>
-        IReadOnlyList<ExternalScreenInfo> Screens();
-        /// <summary>Closed either by the operator or by <see cref="IOutputWindow.Close"/>.</summary>
-        IOutputWindow OpenFloating(Guid id, OutputContent content);
-        /// <summary>Borderless and full screen on that screen.</summary>
-        IOutputWindow OpenFullScreen(ExternalScreenInfo screen, OutputContent content);
-        /// <summary>Whether the system mirrors this display onto the external screen instead.</summary>
-        bool IsMirroring();
-    }
 
 
     /// <summary>Hooks the Output menu uses to reach each output.</summary>

@@ -52,7 +52,7 @@ public static class StreamingHub
 	/// <summary>Sends the title and description already on this page to YouTube, keeping the chosen audience.</summary>
 	public static Func<CancellationToken, Task<string>>? UpdateLive { get; set; }
 	/// <summary>The encoders' own key-frame timing.</summary>
-	public static Func<(double Seconds, string Interval)?>? StreamHold { get; set; }
+	public static Func<(double Hold, string Slowest)?>? StreamHold { get; set; }
 	/// <summary>Reports a clock reading arriving or going stale, so the switcher asks for a new one.</summary>
 	public static Action? StreamSyncChanged { get; set; }
 	/// <summary>YouTube's own stream list, read when the page opens.</summary>

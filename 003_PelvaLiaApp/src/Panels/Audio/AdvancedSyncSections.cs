@@ -5,7 +5,7 @@ using PelvaLia.Core.Localization;
 using PelvaLia.Core.State;
 using PelvaLia.Core.ViewModels.Audio;
 using Windows.Foundation;
-using static PelvaLia.App.Kit;
+using static PelvaLia.App.Panels.Audio.Kit;
 
 namespace PelvaLia.App.Panels.Audio;
 

@@ -11,7 +11,6 @@ using PelvaLia.Core.Settings;
 using PelvaLia.Core.ViewModels.Audio;
 using PelvaLia.Core.ViewModels.Shell;
 using PelvaLia.App.Panels.Cameras;
-using PelvaLia.App.Panels.Program;
 using PelvaLia.App.Shell;
 using UiRect = Microsoft.UI.Xaml.Shapes.Rectangle;
 
@@ -484,7 +483,7 @@ public sealed class AudioMixerPane : UserControl
 
         // Row state is read through the lambda on every Refresh, but dimmed is captured once, so a
         // change in dimming shows only after a Rebuild.
-        _wires.AddRow(g, node: card, fx: fxNode, person: personNode, pull: () => row.State, dim: () => dimmed);
+        _wires.AddRow(g, card, fxNode, personNode, () => row.State, () => dimmed);
         return g;
     }
 
@@ -532,7 +531,7 @@ public sealed class AudioMixerPane : UserControl
         col.Children.Add(levelBar);
         if (!_vm.EngineRunning)
             col.Children.Add(Kit.Pill(L10n.Get("Engine stopped — restart"), () =>
-            { _vm.Studio.AudioEngine?.Start(); Rebuild(); }, icon: "\uE72C"));
+            { _vm.Studio.AudioEngine?.Start(); Rebuild(); }, glyph: "\uE72C"));
         var mixCard = Kit.Card(col, clipped ? "LiveBrush" : flagOpen ? "LinkBrush" : "TileBorderBrush",
             clipped ? "FieldBrush" : "TileBrush", padX: 10, padY: 10);
         // Same floor as the row cards beside it, so the wires ending on it
@@ -582,7 +581,7 @@ public sealed class AudioMixerPane : UserControl
             g.Children.Add(fxNode);
         }
 
-        _wires.SetMix(band: g, node: mixCard, fx: fxNode, pull: () => _vm.MixState);
+        _wires.SetMix(g, mixCard, fxNode, () => _vm.MixState);
 
         var destinations = new StackPanel { Spacing = 11, VerticalAlignment = VerticalAlignment.Center };
         var nodes = _vm.Destinations();

@@ -68,7 +68,7 @@ public sealed class SoundPadsView : UserControl
             var tile = new Button
             {
                 Content = new StackPanel { Spacing = 4, HorizontalAlignment = HorizontalAlignment.Center }
-                    .A(Kit.Text(pad.Name, 11, semibold: true, color: "InkBrush"))
+                    .A(Kit.Text(pad.Name, 11, bold: true, color: "InkBrush"))
                     .A(bar),
                 HorizontalAlignment = HorizontalAlignment.Stretch,
                 Padding = new Thickness(6, 10, 6, 8),
@@ -95,7 +95,7 @@ public sealed class SoundPadsView : UserControl
         if (count % columns == 0) _grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
         var add = new Button
         {
-            Content = Kit.Text(L10n.Get("Add Sound…"), 11, semibold: true, color: "InkBrush"),
+            Content = Kit.Text(L10n.Get("Add Sound…"), 11, bold: true, color: "InkBrush"),
             HorizontalAlignment = HorizontalAlignment.Stretch,
             Padding = new Thickness(6, 10, 6, 8),
             CornerRadius = new CornerRadius(8),
@@ -106,7 +106,7 @@ public sealed class SoundPadsView : UserControl
         Kit.Tip(add, L10n.Get("Add a sound file of your own as a pad"));
         add.Click += async (_, _) =>
         {
-            var file = await Kit.PickFile(Kit.AudioTypes.ToArray());
+            var file = await Overlays.Kit.PickFile(Overlays.Kit.AudioTypes.ToArray());
             // A cancelled pick or prompt leaves the pads unchanged.
             if (file is null) return;
             var title = await SportsUi.Prompt(XamlRoot, L10n.Get("Name the New Pad"), L10n.Get("Title"),
@@ -145,7 +145,7 @@ public sealed class SoundPadsView : UserControl
         var change = new MenuFlyoutItem { Text = L10n.Get("Change Sound…") };
         change.Click += async (_, _) =>
         {
-            var file = await Kit.PickFile(Kit.AudioTypes.ToArray());
+            var file = await Overlays.Kit.PickFile(Overlays.Kit.AudioTypes.ToArray());
             if (file is null) return;
             _vm.ChangeSound(pad, file);
             Rebuild();

@@ -10,7 +10,7 @@ using Microsoft.UI.Xaml.Shapes;
 using PelvaLia.Core.Localization;
 using PelvaLia.Core.State;
 using PelvaLia.Core.ViewModels.Audio;
-using static PelvaLia.App.Kit;
+using static PelvaLia.App.Panels.Audio.Kit;
 
 namespace PelvaLia.App.Panels.Audio;
 

@@ -55,12 +55,12 @@ internal static class Kit
     public static FontFamily MonoFont => (FontFamily)Application.Current.Resources["MonoFont"];
 
     public static TextBlock Text(string text, double size = 12, bool bold = false, string brush = "InkBrush",
-        double opacity = 1, bool wrap = false) => new()
+        double opacity = 1, bool wrap = false, string? color = null) => new()
         {
             Text = text,
             FontSize = size,
             FontWeight = bold ? Microsoft.UI.Text.FontWeights.SemiBold : Microsoft.UI.Text.FontWeights.Normal,
-            Foreground = B(brush),
+            Foreground = B(color ?? brush),
             Opacity = opacity,
             TextWrapping = wrap ? TextWrapping.WrapWholeWords : TextWrapping.NoWrap,
             TextTrimming = TextTrimming.None,
@@ -84,14 +84,14 @@ internal static class Kit
         }
     }
 
-    public static Border Card(UIElement child, string stroke = "TileBorderBrush", string fill = "TileBrush",
-        double padding = 10, double radius = 8) => new()
+    public static Border Card(UIElement child, string border = "TileBorderBrush", string background = "TileBrush",
+        double padding = 10, double radius = 8, double? padX = null, double? padY = null) => new()
         {
             Child = child,
-            Padding = new(padding),
+            Padding = new(padX ?? padding, padY ?? padding, padX ?? padding, padY ?? padding),
             CornerRadius = new(radius),
-            Background = B(fill),
-            BorderBrush = B(stroke),
+            Background = B(background),
+            BorderBrush = B(border),
             BorderThickness = new(1),
         };
 

@@ -42,12 +42,12 @@ internal static class AutoKit
     /// <summary>
     /// With trimming off, text that does not wrap is clipped rather than shown with an ellipsis.
     /// </summary>
-    public static TextBlock Text(string text, double size = 12, bool bold = false, string brush = "InkBrush", double opacity = 1, bool wrap = false) => new()
+    public static TextBlock Text(string text, double size = 12, bool bold = false, string brush = "InkBrush", double opacity = 1, bool wrap = false, string? color = null) => new()
     {
         Text = text,
         FontSize = size,
         FontWeight = bold ? Microsoft.UI.Text.FontWeights.SemiBold : Microsoft.UI.Text.FontWeights.Normal,
-        Foreground = B(brush),
+        Foreground = B(color ?? brush),
         Opacity = opacity,
         TextWrapping = wrap ? TextWrapping.Wrap : TextWrapping.NoWrap,
         TextTrimming = TextTrimming.None,
@@ -171,7 +171,7 @@ internal static class AutoKit
     }
 
     /// <summary>Section card: glyph/title header over a caption and the content.</summary>
-    public static Expander Card(string title, string subtitle, string? summary, UIElement content, bool expanded, string glyph, Brush? tint = null)
+    public static Expander Card(string title, string subtitle, string? summary, UIElement content, bool expanded = true, string glyph = "", Brush? tint = null)
     {
         // Header is the title plus an optional summary beside it, with the subtitle below.
         StackPanel header = new StackPanel { Spacing = 1 };

@@ -86,7 +86,7 @@ public sealed class AutoSwitcherOverlayEditorPane : UserControl
             g.Children.Add(remove);
             rows.Children.Add(AutoKit.Box(g, "SeparatorBrush", "RecessBrush", 8, 6));
         }
-        return AutoKit.Card(L10n.Get("Pool"), L10n.Get("Cameras the switcher will cycle through"), _ed.PoolSummary, rows, icon: "\uE714");
+        return AutoKit.Card(L10n.Get("Pool"), L10n.Get("Cameras the switcher will cycle through"), _ed.PoolSummary, rows, glyph: "\uE714");
     }
 
     private UIElement AvailableCard()
@@ -111,7 +111,7 @@ public sealed class AutoSwitcherOverlayEditorPane : UserControl
             g.Children.Add(add);
             rows.Children.Add(AutoKit.Box(g, "SeparatorBrush", "RecessBrush", 8, 6));
         }
-        return AutoKit.Card(L10n.Get("Available Cameras"), L10n.Get("Cameras not yet in the Pool"), "", rows, icon: "\uE7C8");
+        return AutoKit.Card(L10n.Get("Available Cameras"), L10n.Get("Cameras not yet in the Pool"), "", rows, true, "\uE7C8");
     }
 
     private UIElement IntervalCard()
@@ -159,7 +159,7 @@ public sealed class AutoSwitcherOverlayEditorPane : UserControl
             s.Children.Add(Labeled(L10n.Get("Selection Mode:"), mode));
             s.Children.Add(desc);
         }
-        return AutoKit.Card(L10n.Get("Switch Interval"), L10n.Get("How often the picture changes"), _ed.TimingSummary, s, icon: "\uE916");
+        return AutoKit.Card(L10n.Get("Switch Interval"), L10n.Get("How often the picture changes"), _ed.TimingSummary, s, glyph: "\uE916");
     }
 
     private UIElement SilenceCard()
@@ -183,7 +183,7 @@ public sealed class AutoSwitcherOverlayEditorPane : UserControl
             s.Children.Add(AutoKit.SliderRow(L10n.Get("Give Up After:"), 2, 30, 1, _ed.DeferMaxWait, v => $"{v:0}s", v => _ed.DeferMaxWait = v));
             s.Children.Add(AutoKit.Text(L10n.Get("When the countdown ends while someone is still talking, the cut is held until they pause — or until the give-up time, so a long monologue can't stall the rotation."), 11, brush: "InkTertiaryBrush", wrap: true));
         }
-        return AutoKit.Card(L10n.Get("Silence Gaps"), L10n.Get("Cut when the room goes quiet"), "", s, icon: "\uE8D6");
+        return AutoKit.Card(L10n.Get("Silence Gaps"), L10n.Get("Cut when the room goes quiet"), "", s, true, "\uE8D6");
     }
 
     private UIElement FallbackCard()
@@ -227,11 +227,11 @@ public sealed class AutoSwitcherOverlayEditorPane : UserControl
                 : L10n.Get("Default Screen: %@", SoundPadLibrary.StemOf(media)), 11, brush: "InkSecondaryBrush"));
         }
         s.Children.Add(AutoKit.SliderRow(L10n.Get("Grace period:"), 1, 30, 1, _ed.Grace, v => $"{(int)v}s", v => _ed.Grace = v,
-            help: L10n.Get("Tolerate detection blips this long before falling back. Longer = more tolerance, slower visible response when the room truly empties.")));
+            caption: L10n.Get("Tolerate detection blips this long before falling back. Longer = more tolerance, slower visible response when the room truly empties.")));
         // A warmup of 0 is shown as "off" rather than "0.0s".
         s.Children.Add(AutoKit.SliderRow(L10n.Get("Recovery warmup:"), 0, 15, 0.5, _ed.Warmup, v => v <= 0 ? L10n.Get("off") : $"{v:0.0}s", v => _ed.Warmup = v,
-            help: L10n.Get("After resuming from fallback, hold on the recovery camera at least this long. Prevents whipsawing when a speaker arrives, briefly disappears, and reappears at a different camera.")));
-        return AutoKit.Card(L10n.Get("When No Camera Is Available"), L10n.Get("What to show instead"), "", s, icon: "\uE7BA");
+            caption: L10n.Get("After resuming from fallback, hold on the recovery camera at least this long. Prevents whipsawing when a speaker arrives, briefly disappears, and reappears at a different camera.")));
+        return AutoKit.Card(L10n.Get("When No Camera Is Available"), L10n.Get("What to show instead"), "", s, true, "\uE7BA");
     }
 
     private UIElement GroupsCard()
@@ -246,7 +246,7 @@ public sealed class AutoSwitcherOverlayEditorPane : UserControl
             var names = sources.Where(c => _ed.Settings.ResolveGroup(c.Id, () => _shell.Studio.Settings.GroupFor(c.Id)) == group1)
                 .Select(c => NameOf(c.Id)).ToList();
             var row = AutoKit.SliderRow(L10n.Get("Group %@", group.Letter()), 0, 100, 5, _ed.GroupValue(group),
-                v => $"{(int)v}%", v => _ed.SetGroup(group, (int)v), width: 90, onChange: Rebuild);
+                v => $"{(int)v}%", v => _ed.SetGroup(group, (int)v), labelWidth: 90, committed: Rebuild);
             // The Background slider is still shown but ignores input.
             if (group == CameraGroup.Background) row.IsHitTestVisible = false;
             s.Children.Add(row);
@@ -260,7 +260,7 @@ public sealed class AutoSwitcherOverlayEditorPane : UserControl
         summary.Children.Add(AutoKit.Text(L10n.Get("Total:"), 11, bold: true));
         summary.Children.Add(AutoKit.Text($"{_ed.TotalGroupPercentage}%", 11));
         s.Children.Add(summary);
-        return AutoKit.Card(L10n.Get("Group Priorities"), L10n.Get("Adjust how often cameras from each group are selected (C auto-fills to 100%)"), "", s, icon: "\uE9D2");
+        return AutoKit.Card(L10n.Get("Group Priorities"), L10n.Get("Adjust how often cameras from each group are selected (C auto-fills to 100%)"), "", s, true, "\uE9D2");
     }
 
     private static UIElement Labeled(string label, UIElement control) =>

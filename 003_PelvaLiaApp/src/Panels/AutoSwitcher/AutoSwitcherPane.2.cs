@@ -6,6 +6,7 @@ using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Imaging;
 using Microsoft.UI.Xaml.Shapes;
+using Path = Microsoft.UI.Xaml.Shapes.Path;
 using System;
 using System.Linq;
 using PelvaLia.Core.AutoSwitcher;
@@ -165,7 +166,7 @@ public sealed class StageZoneRailView : UserControl
     /// If a hub delegate is unset, the rail shows no cards and a recall does nothing.
     /// </summary>
     public static StageZoneRailView FromHub() => new(new StageZoneRailViewModel(
-        cards: () => AutoSwitcherHub.StageZones?.Invoke() ?? Array.Empty<StageZoneCard>(),
+        zones: () => AutoSwitcherHub.StageZones?.Invoke() ?? Array.Empty<StageZoneCard>(),
         recall: (camera, zone) => AutoSwitcherHub.RecallStageZone?.Invoke(camera, zone)));
 
     public void Refresh()

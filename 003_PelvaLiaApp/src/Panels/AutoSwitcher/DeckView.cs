@@ -220,7 +220,7 @@ internal sealed class DeckView : UserControl
             var box = new TextBox { PlaceholderText = L10n.Get("Instruct the director — e.g. “stay wide during worship”"), AcceptsReturn = false };
             var reply = AutoKit.Text("", 11, color: "InkSecondaryBrush", wrap: true);
             // The empty action is a placeholder; sending is wired through Click below.
-            var go = AutoKit.Pill(L10n.Get("Send"), () => { }, L10n.Get("Send this instruction to the director"), "\uE724", bold: true);
+            var go = AutoKit.Pill(L10n.Get("Send"), () => { }, L10n.Get("Send this instruction to the director"), "\uE724");
             // Whitespace-only input is ignored. Send is disabled while the reply is awaited, and
             // the box is cleared only after the reply arrives. A null reply clears the reply text.
             async void Go()
@@ -242,7 +242,7 @@ internal sealed class DeckView : UserControl
         }
         // A missing delegate counts as no active session, so End is hidden.
         if (AutoSwitcherHub.ControlSessionActive?.Invoke() == true)
-            stack.Children.Add(AutoKit.Pill(L10n.Get("End"), () => _shell.Router.Execute("live.autoSwitcher.endAiSession"), bold: true));
+            stack.Children.Add(AutoKit.Pill(L10n.Get("End"), () => _shell.Router.Execute("live.autoSwitcher.endAiSession")));
         return stack;
     }
 
@@ -331,7 +331,7 @@ internal sealed class DeckView : UserControl
         // Reset is offered only when a style preset is active.
         if (e.Style is not null)
             modeRow.Children.Add(AutoKit.Pill(L10n.Get("Reset"), () => { e.ResetTiming(); Rebuild(); },
-                L10n.Get("Reset Timing to the %@ preset's defaults", e.Settings.DirectorStyle ?? ""), bold: true));
+                L10n.Get("Reset Timing to the %@ preset's defaults", e.Settings.DirectorStyle ?? "")));
         stack.Children.Add(modeRow);
 
         if (e.Mode == TimingMode.Range)
@@ -340,13 +340,13 @@ internal sealed class DeckView : UserControl
             // argument is true when the minimum moved and false when the maximum moved. Titles
             // show the position at build time and update on Rebuild.
             stack.Children.Add(AutoKit.SliderRow(L10n.Get("Min %@", AutoSwitcherSettingsEditor.IntervalLabel(e.MinPosition)), 0, 9, 1, e.MinPosition,
-                v => AutoSwitcherSettingsEditor.IntervalLabel((int)v), v => e.SetRange((int)v, e.MaxPosition, true), onReset: Rebuild));
+                v => AutoSwitcherSettingsEditor.IntervalLabel((int)v), v => e.SetRange((int)v, e.MaxPosition, true), committed: Rebuild));
             stack.Children.Add(AutoKit.SliderRow(L10n.Get("Max %@", AutoSwitcherSettingsEditor.IntervalLabel(e.MaxPosition)), 0, 9, 1, e.MaxPosition,
-                v => AutoSwitcherSettingsEditor.IntervalLabel((int)v), v => e.SetRange(e.MinPosition, (int)v, false), onReset: Rebuild));
+                v => AutoSwitcherSettingsEditor.IntervalLabel((int)v), v => e.SetRange(e.MinPosition, (int)v, false), committed: Rebuild));
         }
         else
             stack.Children.Add(AutoKit.SliderRow(L10n.Get("Cut every"), 0, 9, 1, e.MinPosition,
-                v => AutoSwitcherSettingsEditor.IntervalLabel((int)v), v => e.SetFixedInterval((int)v), onReset: Rebuild));
+                v => AutoSwitcherSettingsEditor.IntervalLabel((int)v), v => e.SetFixedInterval((int)v), committed: Rebuild));
 
         // Dwell and cool-down appear only when the editor allows them at the current level.
         if (e.ShowsDwellRow(Level))
@@ -400,7 +400,7 @@ internal sealed class DeckView : UserControl
             // The pill also shows when the override is already on, so the operator can turn it
             // off. The callback passes the negated current state.
             if (setStatic is not null && (r.StaticPromptable || r.StaticOverridden))
-                text.Children.Add(AutoKit.Pill(r.StaticPillText, () => { setStatic(r.Id, !r.StaticOverridden); Refresh(); }, r.StaticPillTooltip, bold: true));
+                text.Children.Add(AutoKit.Pill(r.StaticPillText, () => { setStatic(r.Id, !r.StaticOverridden); Refresh(); }, r.StaticPillTooltip));
             Grid.SetColumn(text, 1);
             card.Children.Add(text);
 
@@ -485,7 +485,7 @@ internal sealed class DeckView : UserControl
             var name = labels[idx++];
             var byInGroup = group == CameraGroup.By;
             var row = AutoKit.SliderRow(group.Letter() + " · " + name, 0, 100, 5, e.GroupValue(group),
-                v => $"{(int)v}%", v => e.SetGroup(group, (int)v), nameWidth: 120, onReset: Rebuild);
+                v => $"{(int)v}%", v => e.SetGroup(group, (int)v), labelWidth: 120, committed: Rebuild);
             // The By slider still shows its value but ignores input.
             if (byInGroup) row.IsHitTestVisible = false;
             stack.Children.Add(row);
@@ -494,7 +494,7 @@ internal sealed class DeckView : UserControl
         var footer = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10 };
         footer.Children.Add(AutoKit.Text(L10n.Get("C fills the rest automatically"), 11, color: "InkTertiaryBrush"));
         if (e.Style is not null)
-            footer.Children.Add(AutoKit.Pill(L10n.Get("Reset"), () => { e.ResetGroupMix(); Rebuild(); }, bold: true));
+            footer.Children.Add(AutoKit.Pill(L10n.Get("Reset"), () => { e.ResetGroupMix(); Rebuild(); }));
         stack.Children.Add(footer);
         return stack;
     }
@@ -521,7 +521,7 @@ internal sealed class DeckView : UserControl
         }
         // Reset appears only when the zone mix differs from the preset and a preset exists.
         if (e.ZoneMixDiffersFromPreset && e.Style is not null)
-            stack.Children.Add(AutoKit.Pill(L10n.Get("Reset"), () => { e.ResetZoneMix(); Rebuild(); }, bold: true));
+            stack.Children.Add(AutoKit.Pill(L10n.Get("Reset"), () => { e.ResetZoneMix(); Rebuild(); }));
 
         // The per-zone mix is shown only at Power level and above.
         if (Level >= ControlLevel.Power)
@@ -539,7 +539,7 @@ internal sealed class DeckView : UserControl
                 // iterations. Without the copy, every slider's callback would see i == 4.
                 var idx = i;
                 panel.Children.Add(AutoKit.SliderRow(labels[i], 0, 100, 5, e.ZoneValue(i),
-                    v => $"{(int)v}%", v => e.SetZoneMix(idx, (int)v), nameWidth: 90, onReset: Rebuild));
+                    v => $"{(int)v}%", v => e.SetZoneMix(idx, (int)v), labelWidth: 90, committed: Rebuild));
             }
             stack.Children.Add(AutoKit.Box(panel, "SeparatorBrush", "RecessBrush", 10, 8));
         }
@@ -554,7 +554,7 @@ internal sealed class DeckView : UserControl
         toggle.Toggled += (_, _) => { e.SetGapAwareness(toggle.IsOn); Rebuild(); };
         stack.Children.Add(toggle);
         stack.Children.Add(AutoKit.SliderRow(L10n.Get("Gap Cooldown"), 0, 30, 1, e.GapCooldown,
-            v => $"{(int)v}s", v => e.GapCooldown = v, nameWidth: 130));
+            v => $"{(int)v}s", v => e.GapCooldown = v, labelWidth: 130));
         stack.Children.Add(AutoKit.ToggleRow(L10n.Get("Wait for a Pause to Cut"), e.DeferEnabled,
             on => { e.DeferEnabled = on; Rebuild(); }, e.DeferExplanation));
         // The pause sub-settings need Power level and deferral turned on.
@@ -564,9 +564,9 @@ internal sealed class DeckView : UserControl
                 on => e.DeferSentenceEnd = on,
                 L10n.Get("Uses the speech recognizer to cut the instant a sentence finishes. Needs Live Captions or Scripture Auto-Display running.")));
             stack.Children.Add(AutoKit.SliderRow(L10n.Get("Pause Length"), 1, 5, 1, e.DeferGap,
-                v => $"{(int)v}s", v => e.DeferGap = v, nameWidth: 130));
+                v => $"{(int)v}s", v => e.DeferGap = v, labelWidth: 130));
             stack.Children.Add(AutoKit.SliderRow(L10n.Get("Give Up After"), 2, 30, 1, e.DeferMaxWait,
-                v => $"{(int)v}s", v => e.DeferMaxWait = v, nameWidth: 130));
+                v => $"{(int)v}s", v => e.DeferMaxWait = v, labelWidth: 130));
         }
         return stack;
     }

@@ -64,7 +64,7 @@ public sealed class ActionScheduleBar : UserControl
         _root.Children.Clear();
 
         var chevron = PtzUi.Icon(_vm.Expanded ? "\uE70D" : "\uE76C", 11);
-        StackPanel head = PtzUi.Row(6, chevron, PtzUi.Text(ActionScheduleViewModel.Title, 12, strong: true));
+        StackPanel head = PtzUi.Row(6, chevron, PtzUi.Text(ActionScheduleViewModel.Title, 12, bold: true));
         if (_vm.CollapsedCount.Length > 0)
         {
             head.Children.Add(PtzUi.Text(_vm.CollapsedCount, 11, false, 0.7));
@@ -80,8 +80,8 @@ public sealed class ActionScheduleBar : UserControl
         {
             _root.Children.Add(PtzUi.Row(8,
                 PtzUi.Icon("\uEA8F", 12),
-                PtzUi.Text(w.Title, 12, strong: true),
-                PtzUi.Text(ActionScheduleViewModel.FormatCountdown(w.SecondsLeft), 12, strong: true),
+                PtzUi.Text(w.Title, 12, bold: true),
+                PtzUi.Text(ActionScheduleViewModel.FormatCountdown(w.SecondsLeft), 12, bold: true),
                 PtzUi.Pill(PtzText.Get("Cancel"), () => _vm.CancelWarning(w))));
         }
 
@@ -143,7 +143,7 @@ public sealed class ActionScheduleBar : UserControl
         // however often Build runs.
         if (_timeline is null)
         {
-            _timeline = new ActionScheduleTimeline(_vm, origin, full: false, RowMenu);
+            _timeline = new ActionScheduleTimeline(_vm, origin, floating: false, RowMenu);
             _timeline.AllowDrop = true;
             _timeline.DragOver += (_, e) =>
             {

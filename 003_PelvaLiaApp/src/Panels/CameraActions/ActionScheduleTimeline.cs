@@ -102,7 +102,7 @@ internal sealed class ActionScheduleTimeline : UserControl
             Background = fill, Opacity = row.IsDashed ? 0.45 : 0.9,
             BorderBrush = PtzUi.Res("InkBrush"), BorderThickness = new Microsoft.UI.Xaml.Thickness(row.IsDashed ? 1 : 0),
             Child = PtzUi.Text(row.Title, 10, bold: true, opacity: 1,
-                brush: PtzUi.TryRes("OnActionBrush")),
+                foreground: PtzUi.TryRes("OnActionBrush")),
         };
         // Keep the label clear of the trim grip.
         var label = (TextBlock)body.Child;

@@ -153,7 +153,7 @@ public sealed class CameraActionsPane : UserControl
         _host.Children.Add(header);
 
         // Tabs (filter pills).
-        var tabs = new WrapRow();
+        var tabs = new Overlays.WrapFlow();
         foreach (var pill in _vm.Pills)
         {
             var label = PtzUi.Row(4);
@@ -212,12 +212,12 @@ public sealed class CameraActionsPane : UserControl
             // While a move runs, only its stop strip shows.
             _host.Children.Add(Banner(
                 PtzUi.Row(6, PtzUi.Icon("\uE7C8", 12), PtzUi.Text(CameraActionsViewModel.RunningLabel, 12, true)),
-                PtzUi.Pill(CameraActionsViewModel.StopLabel, _vm.StopRunning, icon: "\uE71A")));
+                PtzUi.Pill(CameraActionsViewModel.StopLabel, _vm.StopRunning, glyph: "\uE71A")));
         }
         else if (_vm.ArmedText is { } armed)
         {
             var buttons = PtzUi.Row(6);
-            if (_vm.ShowsFire) buttons.Children.Add(PtzUi.Pill(CameraActionsViewModel.FireLabel, async () => await _vm.FireAsync(), accent: PtzUi.TryRes("SuccessBrush")));
+            if (_vm.ShowsFire) buttons.Children.Add(PtzUi.Pill(CameraActionsViewModel.FireLabel, async () => await _vm.FireAsync(), background: PtzUi.TryRes("SuccessBrush")));
             buttons.Children.Add(PtzUi.Pill(CameraActionsViewModel.DisarmLabel, _vm.Disarm));
             _host.Children.Add(Banner(PtzUi.Row(6, PtzUi.Icon("\uE945", 12), PtzUi.Text(armed, 12, true)), buttons));
         }
@@ -236,16 +236,16 @@ public sealed class CameraActionsPane : UserControl
                     _calibration.Stop();
                 else
                     await CalibrationUi.OfferAsync(_shell, _calibration, XamlRoot);
-            }, _calibration.MenuTooltip, _calibration.CanCalibrate || _calibration.IsRunning, icon: "\uE9D9"));
+            }, _calibration.MenuTooltip, _calibration.CanCalibrate || _calibration.IsRunning, glyph: "\uE9D9"));
         }
 
         // Pinned tiles.
         if (_vm.Pinned.Count > 0)
         {
-            var tiles = new WrapRow { HorizontalSpacing = 8, VerticalSpacing = 8 };
+            var tiles = new Overlays.WrapFlow { HorizontalSpacing = 8, VerticalSpacing = 8 };
             foreach (var row in _vm.Pinned) tiles.Children.Add(PinnedButton(row));
             _host.Children.Add(PtzUi.Card(PtzText.Get("Pinned"), CameraActionsViewModel.PinnedSubtitle, _vm.PinnedSummary, tiles,
-                emphasized: true, accent: accent));
+                expanded: true, tint: accent));
         }
 
         // Pack sections.
@@ -254,7 +254,7 @@ public sealed class CameraActionsPane : UserControl
             var rows = PtzUi.Column(6);
             foreach (var row in section.Rows) rows.Children.Add(Row(row, more: rowsVisible));
             _host.Children.Add(PtzUi.Card(section.Title, section.Subtitle, section.Summary, rows,
-                emphasized: section.Pack == MovementPack.Family, accent: accent));
+                expanded: section.Pack == MovementPack.Family, tint: accent));
         }
     }
 
@@ -358,7 +358,7 @@ public sealed class CameraActionsPane : UserControl
         grid.Children.Add(summary);
 
         // Timing pills, or the reason plus a digital fallback pill.
-        var timings = new WrapRow { HorizontalSpacing = 6 };
+        var timings = new Overlays.WrapFlow { HorizontalSpacing = 6 };
         // A digital-only row drops its timing pills. It shows the reason and a single crop pill
         // instead.
         if (row.OffersDigitalOnly)
@@ -366,7 +366,7 @@ public sealed class CameraActionsPane : UserControl
             var reason = PtzUi.Caption(row.Reason, 11, 1);
             if (PtzUi.TryRes("StatusErrorBrush") is Brush warn) reason.Foreground = warn;
             timings.Children.Add(reason);
-            var digital = PtzUi.Pill(CameraActionsViewModel.DigitalPillLabel, async () => await _vm!.RunDigitallyAsync(row), CameraActionsViewModel.DigitalPillTooltip, icon: "\uE7A8");
+            var digital = PtzUi.Pill(CameraActionsViewModel.DigitalPillLabel, async () => await _vm!.RunDigitallyAsync(row), CameraActionsViewModel.DigitalPillTooltip, glyph: "\uE7A8");
             timings.Children.Add(digital);
         }
         else
@@ -379,7 +379,7 @@ public sealed class CameraActionsPane : UserControl
                     async () => await _vm!.RunAsync(row, timing, alt: AltHeld() && croppable),
                     CameraActionsViewModel.TimingTooltip(timing, croppable),
                     enabled: row.PillsEnabled && !_vm!.IsRunning,
-                    accent: timing switch
+                    background: timing switch
                     {
                         MovementTiming.Stop => PtzUi.TryRes("ActionBrush"),
                         MovementTiming.Fire => PtzUi.TryRes("SuccessBrush"),

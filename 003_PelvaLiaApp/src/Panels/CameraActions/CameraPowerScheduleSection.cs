@@ -46,7 +46,7 @@ public sealed class CameraPowerScheduleSection : UserControl
         var header = PtzUi.Row(6,
             PtzUi.Icon(_vm.Expanded ? "" : "", 11),
             PtzUi.Text(CameraPowerScheduleViewModel.Title, 12, bold: true));
-        if (_vm.NextText.Length > 0) header.Children.Add(PtzUi.Text(_vm.NextText, 11, dim: 0.7));
+        if (_vm.NextText.Length > 0) header.Children.Add(PtzUi.Text(_vm.NextText, 11, opacity: 0.7));
         var toggle = new Button { Content = header, Background = null, BorderThickness = new Thickness(0), Padding = new Thickness(0) };
         toggle.Click += (_, _) => { _vm.Expanded = !_vm.Expanded; Build(); };
         _root.Children.Add(toggle);
@@ -80,7 +80,7 @@ public sealed class CameraPowerScheduleSection : UserControl
             foreach (var camera in s.Cameras)
                 _root.Children.Add(PtzUi.Row(6,
                     PtzUi.Text(CameraPowerScheduleViewModel.CameraLine(camera), 11),
-                    PtzUi.Pill("✕", () => s.Forget(camera.Id), tip: PtzText.Get("Forget this camera"))));
+                    PtzUi.Pill("✕", () => s.Forget(camera.Id), tooltip: PtzText.Get("Forget this camera"))));
         }
 
         if (s.LastResult is { } result) _root.Children.Add(PtzUi.Caption(result, 11));
@@ -129,8 +129,8 @@ public sealed class CameraPowerScheduleSection : UserControl
             s.Update(rule with { CameraIds = id is { } known ? [known] : null });
         };
         var runNow = PtzUi.Pill(PtzText.Get("Run Now"), () => s.RunNow(rule),
-            tip: CameraPowerScheduleViewModel.RunNowHelp(rule));
-        var remove = PtzUi.Pill("", () => s.Remove(rule.Id), tip: PtzText.Get("Delete this cue"));
+            tooltip: CameraPowerScheduleViewModel.RunNowHelp(rule));
+        var remove = PtzUi.Pill("", () => s.Remove(rule.Id), tooltip: PtzText.Get("Delete this cue"));
         var row = PtzUi.Row(8, on, type, day, time, camera, runNow, remove);
         row.Opacity = rule.IsEnabled ? 1 : 0.6;
         return row;

@@ -407,14 +407,14 @@ public sealed partial class CameraTileView : UserControl
         var settings = _shell!.Studio.Settings;
         var source = vm.Source;
         var context = new SpeedDialContext(
-            IsDevice: source.Type == CameraSourceType.Device,
-            IsPtzCapable: source.IsPtzCapable || source.IsVirtualPtz,
+            IsNdi: source.Type == CameraSourceType.Ndi,
+            HasPtzOrVirtualPtz: source.IsPtzCapable || source.IsVirtualPtz,
             PositionedZones: PositionedZones(vm.Id),
             HasFrame: source.HasFrame,
             IsGraphicContent: source.IsGraphicContent,
-            IsBoardReader: CameraHub.IsBoardReaderCamera?.Invoke(vm.Id) ?? false,
+            IsBoardReaderCamera: CameraHub.IsBoardReaderCamera?.Invoke(vm.Id) ?? false,
             IsCompanion: source.IsCompanion,
-            FitsInCompact: source.Type is CameraSourceType.Device or CameraSourceType.Ndi);
+            HasReceiver: source.HasFrame);
         var actions = CameraSpeedDial.Resolve(settings, context);
 
         // The dial is taken down when the feature is off, when the level is below Pro, when the
@@ -841,12 +841,12 @@ public sealed partial class CameraTileView : UserControl
         var settings = _shell!.Studio.Settings;
         var source = vm.Source;
         var context = new SpeedDialContext(
-            source.Type == CameraSourceType.Device,
+            source.Type == CameraSourceType.Ndi,
             source.IsPtzCapable || source.IsVirtualPtz,
             PositionedZones: 0, source.HasFrame,
             source.IsGraphicContent,
             CameraHub.IsBoardReaderCamera?.Invoke(vm.Id) ?? false,
-            source.IsCompanion, FitsInCompact: true);   // pinning, not placing — no tile to fit
+            source.IsCompanion, HasReceiver: true);   // pinning, not placing — offered whether or not a receiver runs
 
         var submenu = new MenuFlyoutSubItem
         {

@@ -71,7 +71,7 @@ internal sealed class NetworkCameraView : UserControl
         _message.Refresh();
     });
 
-    private static TextBlock Headline(string text) => Label(text, 15, semibold: true);
+    private static TextBlock Headline(string text) => Label(text, 15, bold: true);
 
     private UIElement Saved()
     {
@@ -246,7 +246,7 @@ internal sealed class NetworkCameraView : UserControl
         // Cancel appears only while an existing camera is being edited.
         if (_vm.EditingId is not null)
             row.Children.Add(TextButton(L10n.Get("Cancel"), _vm.ClearManual));
-        save = TextButton(_vm.ManualSaveTitle, _vm.SaveManual, primary: true);
+        save = TextButton(_vm.ManualSaveTitle, _vm.SaveManual, accent: true);
         ManualSaveEnabled();
         row.Children.Add(save);
         block.Children.Add(row);
@@ -263,7 +263,7 @@ internal sealed class NetworkCameraView : UserControl
         TimingRow(L10n.Get("Reconnect after (seconds)"), _vm.ReconnectSeconds, v => _vm.ReconnectSeconds = v),
         TimingRow(L10n.Get("Wait for a camera to answer (seconds)"), _vm.RequestTimeoutSeconds, v => _vm.RequestTimeoutSeconds = v),
         TimingRow(L10n.Get("Listen for cameras when finding (seconds)"), _vm.DiscoverySeconds, v => _vm.DiscoverySeconds = v),
-        Caption(L10n.Get("Reconnect doubles after each failed try, up to 16 times this value."), fontSize: 11, opacity: 0.7));
+        Caption(L10n.Get("Reconnect doubles after each failed try, up to 16 times this value."), size: 11, opacity: 0.7));
 
     private static TextBlock Wrap(TextBlock t)
     {

@@ -11,8 +11,6 @@ using Microsoft.UI.Xaml.Media;
 using PelvaLia.App.Panels.Sports;
 using PelvaLia.App.Shell;
 using PelvaLia.Core.Cameras;
-using PelvaLia.Core.Composition;
-using PelvaLia.Core.Core;
 using PelvaLia.Core.Localization;
 using PelvaLia.Core.State;
 using PelvaLia.Core.ViewModels.Cameras;
@@ -40,19 +38,19 @@ internal static class Registration
     {
         TrayPanelRegistry.RegisterPanel(PanelType.Cameras, shell => new CamerasPane(shell));
 
-        TrayPanelRegistry.Register(TraySurfaceKind.CameraDetail, shell =>
+        TrayPanelRegistry.Register(TraySurfaceKind.CameraSettings, shell =>
         {
             var suffix = shell.Tray.Current?.Id ?? "";
             // With no '.' IndexOf gives -1 and the whole Id is parsed. A missing or non-GUID
             // suffix falls back to the plain cameras pane.
             var raw = suffix.Substring(suffix.IndexOf('.') + 1);
             return Guid.TryParse(raw, out var id) ? new CameraDetailPane(shell, id) : new CamerasPane(shell);
-        }, anchorId: "Cameras");
+        });
 
         TrayPanelRegistry.Register(TraySurfaceKind.NewCameraDetected, shell => new NewCameraPane(shell, CameraHub.PendingNewCameras()),
-            titleKey: "New Camera Found");
-        TrayPanelRegistry.Register(TraySurfaceKind.StaleCameraPool, shell => new StalePoolPane(shell),
-            titleKey: "Previously Used Cameras");
+            title: "New Camera Found");
+        TrayPanelRegistry.Register(TraySurfaceKind.StalePoolReview, shell => new StalePoolPane(shell),
+            title: "Previously Used Cameras");
 
         ShellSlots.WhenReady(shell =>
         {
@@ -117,7 +115,7 @@ internal static class Registration
         var studio = shell.Studio;
 
         // ??= keeps a hook that is already set, so only the first shell to get here installs it.
-        CameraHub.CaptureStill ??= async id =>
+        CameraHub.CaptureStill ??= async (Guid id) =>
         {
             var name = studio.Cameras.FirstOrDefault(c => c.Id == id)?.DisplayName ?? "";
             // A missing source, a missing frame, a non-BGRA order or zero width all end here with
@@ -146,7 +144,7 @@ internal static class Registration
             }
         };
 
-        CameraHub.IsBoardReaderCamera ??= id =>
+        CameraHub.IsBoardReaderCamera ??= (Guid id) =>
             studio.SportsBoardReaderSettings is { IsEnabled: true } reader
             && reader.ActiveVenue?.CameraID == id
             && shell.ModuleUnlocked("sports");

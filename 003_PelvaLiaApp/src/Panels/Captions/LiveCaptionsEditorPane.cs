@@ -251,7 +251,7 @@ public sealed class LiveCaptionsEditorPane : UserControl
             // The colour is picked after the check has run, so it matches the verdict just written
             // into result.
             result.Foreground = _vm.ReadabilityIsClean ? Kit.Static("StatusPreviewBrush") : Kit.Static("StatusWarningBrush");
-        }, help: _vm.CheckHelp);
+        }, tip: _vm.CheckHelp);
         body.Children.Add(check);
         body.Children.Add(result);
         body.Children.Add(Kit.Toggle(L10n.Get("Rolling Text"), _vm.RollingPartialText, v => _vm.RollingPartialText = v));

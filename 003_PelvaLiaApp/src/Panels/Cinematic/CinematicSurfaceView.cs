@@ -53,7 +53,7 @@ public sealed class CinematicSurfaceView : UserControl
 
         _effects.Children.Add(PtzUi.Row(6,
             PtzUi.Icon("\uE714", 13),
-            PtzUi.Text(L10n.Get("Cinematic"), 13, semibold: true),
+            PtzUi.Text(L10n.Get("Cinematic"), 13, bold: true),
             PtzUi.Caption(_vm.CameraName, 11)));
 
         if (_vm.IsLocked)
@@ -61,7 +61,7 @@ public sealed class CinematicSurfaceView : UserControl
             _effects.Children.Add(PtzUi.Caption(L10n.Get("The Cinematic looks are part of the Movie Pack."), 11));
             _effects.Children.Add(PtzUi.Pill(L10n.Get("Unlock the Movie Pack"),
                 () => _shell.Router.Execute("app.settings"),
-                tint: true, glyph: "\uE785"));
+                background: PtzUi.Res("ActionBrush"), glyph: "\uE785"));
             // Returning here leaves no cards and no live refreshes while locked.
             return;
         }
@@ -99,7 +99,7 @@ public sealed class CinematicSurfaceView : UserControl
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
 
         grid.Children.Add(PtzUi.Column(1,
-            PtzUi.Row(6, PtzUi.Icon(card.Glyph, 12), PtzUi.Text(L10n.Get(card.Title), 12, semibold: true)),
+            PtzUi.Row(6, PtzUi.Icon(card.Glyph, 12), PtzUi.Text(L10n.Get(card.Title), 12, bold: true)),
             PtzUi.Caption(L10n.Get(card.Subtitle), 10)));
 
         var buttons = PtzUi.Row(6);
@@ -183,7 +183,7 @@ public sealed class CinematicSurfaceView : UserControl
             case CinematicControlKind.Text:
             {
                 var box = Kit.Field(c.Prompt ?? "", _vm.Text(card, c), t => _vm.SetText(card, c, t), width: 160);
-                return Kit.Row(L10n.Get(c.Title), box, width: 80);
+                return Kit.Row(L10n.Get(c.Title), box, labelWidth: 80);
             }
 
             case CinematicControlKind.Choice when c.Choices is not null:
@@ -196,7 +196,7 @@ public sealed class CinematicSurfaceView : UserControl
                 UIElement picker = options.Count <= 4
                     ? Kit.Segmented(options, value, x => L10n.Get(x.Label), x => _vm.SetChoice(card, c, x))
                     : Kit.Combo(options, value, x => L10n.Get(x.Label), x => _vm.SetChoice(card, c, x), width: 160);
-                return Kit.Row(L10n.Get(c.Title), picker, width: 80);
+                return Kit.Row(L10n.Get(c.Title), picker, labelWidth: 80);
             }
 
             case CinematicControlKind.Color:
@@ -230,7 +230,7 @@ public sealed class CinematicSurfaceView : UserControl
                     var current = _vm.IsPresetCurrent(card, p);
                     // Rebuilt so the highlight moves to the preset that is now current.
                     var pill = PtzUi.Pill(L10n.Get(p.Label), () => { _vm.ApplyPreset(card, p); Build(); },
-                        tint: true, tintBrush: current ? PtzUi.TryRes("WarningBrush") : null);
+                        background: current ? PtzUi.TryRes("WarningBrush") : null);
                     bar.Children.Add(pill);
                 }
                 return bar;
@@ -255,7 +255,7 @@ public sealed class CinematicSurfaceView : UserControl
                     Grid.SetRow(cell, index / 3); Grid.SetColumn(cell, index % 3);
                     pad.Children.Add(cell);
                 }
-                return Kit.Row(L10n.Get(c.Title), pad, width: 80);
+                return Kit.Row(L10n.Get(c.Title), pad, labelWidth: 80);
             }
 
             case CinematicControlKind.LutFile:
@@ -272,10 +272,10 @@ public sealed class CinematicSurfaceView : UserControl
                         // On failure the view stays and shows the error. On success a rebuild
                         // shows the new name and the Remove pill.
                         if (error is not null) message.Text = error; else Build();
-                    }, tint: true));
+                    }, background: PtzUi.Res("ActionBrush")));
                 // Remove is offered only while a colour table path is set.
                 if (!string.IsNullOrEmpty(_vm.LutPath))
-                    row.Children.Add(PtzUi.Pill(L10n.Get("Remove"), () => { _vm.RemoveLut(); Build(); }, tint: true));
+                    row.Children.Add(PtzUi.Pill(L10n.Get("Remove"), () => { _vm.RemoveLut(); Build(); }, background: PtzUi.Res("ActionBrush")));
                 return PtzUi.Column(2, row, message);
             }
         }

@@ -101,7 +101,7 @@ public sealed class LearnHubPane : UserControl
 			Grid.SetColumn(textStack, 1);
 			row.Children.Add(textStack);
 
-			var open = Kit.TextButton(L10n.Get("Walk Me Through"), () => _session.Open(next), tinted: true);
+			var open = Kit.TextButton(L10n.Get("Walk Me Through"), () => _session.Open(next), accent: true);
 			Grid.SetColumn(open, 2);
 			row.Children.Add(open);
 			suggestion.Children.Add(row);
@@ -145,7 +145,7 @@ public sealed class LearnHubPane : UserControl
 		actions.Children.Add(Kit.TextButton(L10n.Get("Start From the Beginning"), _session.Restart));
 		// video buttons only exist once the manifest has loaded and holds a clip. ManifestLoaded
 		// rebuilds the pane so they appear without reopening it
-		if (CoachHub.Manifest?.Clip() != null) actions.Children.Add(Kit.TextButton(L10n.Get("Watch the Whole Video"), () => _shell.Tray.Present(TraySurface.CoachVideo())));
+		if (CoachHub.Manifest?.Clip(null) != null) actions.Children.Add(Kit.TextButton(L10n.Get("Watch the Whole Video"), () => _shell.Tray.Present(TraySurface.CoachVideo())));
 		actions.Children.Add(Kit.TextButton(L10n.Get("Help Topics"), () => _shell.Tray.Present(TraySurface.Help("Getting Started"))));
 		body.Children.Add(actions);
 		return stack;
@@ -215,7 +215,7 @@ public sealed class LearnHubPane : UserControl
 		body.Children.Add(Says(L10n.Get("Hi, call me Coach. Let's get PelvaLia ready for your first service, using your own cameras and sound. It usually takes about five minutes, and I'll skip anything you've already done.")));
 		var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
 		row.Children.Add(Kit.TextButton(L10n.Get("Show Me Around"), _session.Begin, true));
-		if (CoachHub.Manifest?.Clip() != null) row.Children.Add(Kit.TextButton(L10n.Get("Watch the 3-Minute Video"), () => _shell.Tray.Present(TraySurface.CoachVideo())));
+		if (CoachHub.Manifest?.Clip(null) != null) row.Children.Add(Kit.TextButton(L10n.Get("Watch the 3-Minute Video"), () => _shell.Tray.Present(TraySurface.CoachVideo())));
 		row.Children.Add(Kit.TextButton(L10n.Get("Not Now"), _session.NotNow));
 		body.Children.Add(row);
 		body.Children.Add(Footnote(Help(L10n.Get("You can bring me back any time from Help ▸ Continue Coach Lessons."))));
@@ -350,7 +350,7 @@ public sealed class LearnHubPane : UserControl
 		// appears
 		if (_session.Course == CoachCourse.FirstRun) actions.Children.Add(Kit.TextButton(L10n.Get("Get Ready Checklist"), () => { _session.Finish(); _shell.Tray.Present(TraySurface.GetReadyChecklist()); }));
 		actions.Children.Add(Kit.TextButton(next is null ? L10n.Get("Done") : L10n.Get("Later"), _session.Pause));
-		if (CoachHub.Manifest?.Clip() != null) actions.Children.Add(Kit.TextButton(L10n.Get("Watch Overview"), () => _shell.Tray.Present(TraySurface.CoachVideo())));
+		if (CoachHub.Manifest?.Clip(null) != null) actions.Children.Add(Kit.TextButton(L10n.Get("Watch Overview"), () => _shell.Tray.Present(TraySurface.CoachVideo())));
 		body.Children.Add(actions);
 		body.Children.Add(Footnote(Help(L10n.Get("Every lesson is in Help ▸ All Lessons."))));
 	}

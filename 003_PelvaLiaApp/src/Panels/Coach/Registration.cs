@@ -5,7 +5,7 @@ namespace PelvaLia.App.Panels.Coach;
 
 /// <summary>
 /// Registers <see cref="TraySurfaceKind.LearnHub"/>'s and
-/// <see cref="TraySurfaceKind.CoachVideoLibrary"/>'s render builders.
+/// <see cref="TraySurfaceKind.CoachVideo"/>'s render builders.
 /// </summary>
 internal static class Registration
 {
@@ -18,10 +18,10 @@ internal static class Registration
     {
         TrayPanelRegistry.Register(TraySurfaceKind.LearnHub,
             shell => new LearnHubPane(shell),
-            title: "Learn PelvaLia", wide: true);
+            title: "Learn PelvaLia");
         // The chapter is read from the tray's current surface id at build time.
-        TrayPanelRegistry.Register(TraySurfaceKind.CoachVideoLibrary,
+        TrayPanelRegistry.Register(TraySurfaceKind.CoachVideo,
             shell => new CoachVideoPane(shell, CoachVideoPane.ChapterFromSurfaceId(shell.Tray.Current?.Id)),
-            title: "Coach Video", wide: true);
+            title: "Coach Video");
     }
 }

@@ -19,7 +19,7 @@ public sealed class CompanionApprovalPane : CompanionPaneBase
     /// </summary>
     private readonly Dictionary<Guid, ApprovalCard> _cards = new();
 
-    public CompanionApprovalPane(ShellViewModel shell) : base(shell, hostsMasterModeControls: true) { }
+    public CompanionApprovalPane(ShellViewModel shell) : base(shell, scroll: true) { }
 
     protected override void Rebuild()
     {

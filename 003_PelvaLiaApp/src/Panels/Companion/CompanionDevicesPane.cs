@@ -26,7 +26,7 @@ public sealed class CompanionDevicesPane(ShellViewModel shell) : CompanionPaneBa
         // Cards are added in a fixed order: server, then the general sections, then pending,
         // blocked, connected and the instructions last.
         if (vm.ServerSectionVisible)
-            Host.Children.Add(PC.Card(L10n.Get("Companion Camera Server"), null, null, ServerBody(vm), accent: topAccent));
+            Host.Children.Add(PC.Card(L10n.Get("Companion Camera Server"), null, null, ServerBody(vm), tint: topAccent));
 
         // General settings sections.
         foreach (var section in vm.Sections)
@@ -48,13 +48,13 @@ public sealed class CompanionDevicesPane(ShellViewModel shell) : CompanionPaneBa
         }
 
         if (vm.PendingSectionVisible)
-            Host.Children.Add(PC.Card(L10n.Get("Pending Requests"), null, null, PendingBody(vm), accent: topAccent));
+            Host.Children.Add(PC.Card(L10n.Get("Pending Requests"), null, null, PendingBody(vm), tint: topAccent));
         // This card is shown only when something is blocked. Pending and Connected cards can be
         // shown empty with a placeholder caption instead.
         if (vm.Blocked.Count > 0)
-            Host.Children.Add(PC.Card(L10n.Get("Blocked Requests"), null, null, BlockedBody(vm), accent: topAccent));
+            Host.Children.Add(PC.Card(L10n.Get("Blocked Requests"), null, null, BlockedBody(vm), tint: topAccent));
         if (vm.ConnectedSectionVisible)
-            Host.Children.Add(PC.Card(L10n.Get("Connected Cameras"), null, null, ConnectedBody(vm), accent: topAccent));
+            Host.Children.Add(PC.Card(L10n.Get("Connected Cameras"), null, null, ConnectedBody(vm), tint: topAccent));
 
         var instructions = new StackPanel { Spacing = 4 };
         // Steps are numbered from 1, so the first instruction shows as "1. ...".
@@ -361,7 +361,7 @@ public sealed class CompanionDevicesPane(ShellViewModel shell) : CompanionPaneBa
             var l = letter;
             var item = new ToggleMenuFlyoutItem
             {
-                Text = L10n.Get("Group %@", [l]),
+                Text = L10n.Get("Group %@", l),
                 IsChecked = row.GroupLetter == l,
             };
             // Unlike the other actions in this pane, choosing a group does not call Queue.

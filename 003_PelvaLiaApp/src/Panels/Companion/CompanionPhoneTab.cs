@@ -76,7 +76,7 @@ public sealed class CompanionPhoneTab : CompanionPaneBase
         };
         var inner = CompanionUi.Wrap(new UIElement[]
         {
-            dot, CompanionUi.Text(L10n.Get("Ready"), 13, emphasized: true),
+            dot, CompanionUi.Text(L10n.Get("Ready"), 13, bold: true),
         });
         var button = new Button { Content = inner, HorizontalAlignment = HorizontalAlignment.Left,
             Padding = new Thickness(10, 4, 10, 4) };
@@ -90,7 +90,7 @@ public sealed class CompanionPhoneTab : CompanionPaneBase
         var row = CompanionUi.Btn(
             CompanionPhoneViewModel.CommandsRowTitle,
             () => CommandDeckEditorPane.Show(Shell, _cameraId),
-            tooltip: CompanionPhoneViewModel.CommandsRowTooltip, icon: "\uE80F");
+            tooltip: CompanionPhoneViewModel.CommandsRowTooltip, glyph: "\uE80F");
         row.HorizontalAlignment = HorizontalAlignment.Stretch;
         row.HorizontalContentAlignment = HorizontalAlignment.Left;
         return row;
@@ -121,7 +121,7 @@ public sealed class CompanionPhoneTab : CompanionPaneBase
         {
             var forget = CompanionUi.Btn(
                 L10n.Get("Forget this device"), () => ForgetConfirmed(vm),
-                tint: CompanionUi.Danger, enabled: vm.CanForget,
+                background: CompanionUi.Danger, enabled: vm.CanForget,
                 tooltip: CompanionPhoneViewModel.ForgetTooltip);
             forget.HorizontalAlignment = HorizontalAlignment.Left;
             panel.Children.Add(forget);
@@ -215,8 +215,8 @@ public sealed class CompanionPhoneTab : CompanionPaneBase
             return panel;
         }
         panel.Children.Add(CompanionUi.Btn(
-            L10n.Get("Phone"), () => { _page = ""; Queue(); }, icon: "\uE72B"));
-        panel.Children.Add(CompanionUi.Text(page.Title, 13, emphasized: true));
+            L10n.Get("Phone"), () => { _page = ""; Queue(); }, glyph: "\uE72B"));
+        panel.Children.Add(CompanionUi.Text(page.Title, 13, bold: true));
         // The zoom slider is shown only on the page with id "lensFormat", and only when the phone
         // reports zoom support.
         if (page.Id == "lensFormat" && vm.ZoomSupported) panel.Children.Add(ZoomRow(vm));
@@ -395,8 +395,8 @@ public sealed class CompanionPhoneTab : CompanionPaneBase
     {
         var panel = new StackPanel { Spacing = 4 };
         panel.Children.Add(CompanionUi.TwoColumn(
-            CompanionUi.Text(vm.ConnectionText, 12, emphasized: true,
-                brush: vm.IsConnected ? CompanionUi.Success : CompanionUi.Danger),
+            CompanionUi.Text(vm.ConnectionText, 12, bold: true,
+                color: vm.IsConnected ? CompanionUi.Success : CompanionUi.Danger),
             CompanionUi.Wrap(new UIElement[]
             {
                 CompanionUi.Text(vm.BatteryText, 12),
@@ -405,7 +405,7 @@ public sealed class CompanionPhoneTab : CompanionPaneBase
         // The pattern also rejects null, so a missing note and an empty note both add nothing.
         if (vm.PressureNote is not null and { Length: > 0 })
             panel.Children.Add(CompanionUi.Caption(vm.PressureNote, 11, 0.9));
-        panel.Children.Add(CompanionUi.Text(vm.AudioTitle, 12, emphasized: true));
+        panel.Children.Add(CompanionUi.Text(vm.AudioTitle, 12, bold: true));
         panel.Children.Add(CompanionUi.Caption(vm.AudioNote, 11, 0.7));
         return panel;
     }

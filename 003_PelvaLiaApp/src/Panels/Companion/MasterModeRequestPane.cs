@@ -11,7 +11,7 @@ namespace PelvaLia.App.Panels.Companion;
 /// </summary>
 public sealed class MasterModeRequestPane : CompanionPaneBase
 {
-    public MasterModeRequestPane(ShellViewModel shell) : base(shell, hostsMasterModeControls: true) { }
+    public MasterModeRequestPane(ShellViewModel shell) : base(shell, scroll: true) { }
 
     /// <summary>
     /// Each rebuild reads vm.Requests again. Unlike the approval pane, no per-request state is kept

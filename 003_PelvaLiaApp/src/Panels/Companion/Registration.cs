@@ -11,17 +11,17 @@ internal static class Registration
     [System.Runtime.CompilerServices.ModuleInitializer]
     internal static void Init()
     {
-        PelvaLia.App.Shell.TrayPanelRegistry.Register(TraySurfaceKind.CompanionApproval, shell => new CompanionApprovalPane(shell),
+        PelvaLia.App.Shell.TrayPanelRegistry.Register(TraySurfaceKind.CompanionRegistration, shell => new CompanionApprovalPane(shell),
             "Companion App Requests");
-        PelvaLia.App.Shell.TrayPanelRegistry.Register(TraySurfaceKind.CompanionMasterRequest, shell => new MasterModeRequestPane(shell),
+        PelvaLia.App.Shell.TrayPanelRegistry.Register(TraySurfaceKind.MasterModeRequest, shell => new MasterModeRequestPane(shell),
             "Master Mode Request");
-        PelvaLia.App.Shell.TrayPanelRegistry.Register(TraySurfaceKind.CompanionWalkie, shell => new WalkieMessagesPane(shell),
+        PelvaLia.App.Shell.TrayPanelRegistry.Register(TraySurfaceKind.WalkieMessages, shell => new WalkieMessagesPane(shell),
             "Messages");
-        PelvaLia.App.Shell.TrayPanelRegistry.Register(TraySurfaceKind.CompanionMeshPairing, shell => new SuiteMeshPairingPane(shell),
+        PelvaLia.App.Shell.TrayPanelRegistry.Register(TraySurfaceKind.SuiteMeshPairing, shell => new SuiteMeshPairingPane(shell),
             "Suite Mesh Pairing");
         // The device settings pane needs the surface's identifier, so it cannot be a
         // parameterless register: resolve the camera id from the current surface.
-        PelvaLia.App.Shell.TrayPanelRegistry.Register(TraySurfaceKind.CompanionCamera, shell =>
+        PelvaLia.App.Shell.TrayPanelRegistry.Register(TraySurfaceKind.CompanionCameraSettings, shell =>
         {
             // The camera id is the text after the first '.'; for "a.b.c" that is "b.c". With no
             // '.', IndexOf gives -1 and the whole id is parsed. No current surface yields "",

@@ -16,7 +16,7 @@ namespace PelvaLia.App.Panels.Companion;
 /// sermon, live scripture, search) and the Word On Top device list with its security settings.</summary>
 public sealed class SuiteMeshPairingPane : CompanionPaneBase
 {
-    public SuiteMeshPairingPane(ShellViewModel shell) : base(shell, actions: true) { }
+    public SuiteMeshPairingPane(ShellViewModel shell) : base(shell, scroll: true) { }
     protected override bool NeedsStack => false;
 
     /// <summary>

@@ -12,7 +12,7 @@ public sealed class WalkieBubbleStack : CompanionPaneBase
 {
     private readonly Guid _cameraId;
 
-    public WalkieBubbleStack(ShellViewModel shell, Guid cameraId) : base(shell, actions: false)
+    public WalkieBubbleStack(ShellViewModel shell, Guid cameraId) : base(shell, scroll: false)
     {
         _cameraId = cameraId;
         Host.Padding = new Thickness(0);

@@ -119,7 +119,7 @@ public sealed class WalkieTalkieButton : UserControl
         _hold.Stop();
         if (_vm is null || !_pressed) return;
         _pressed = false;
-        if (_vm.Release() == WalkieReleaseResult.Sent)
+        if (_vm.Release() == WalkieReleaseResult.OpenMessages)
         {
             _vm.MarkRead();   // a sent message also reads everything already unread
             _shell.Tray.Present(TraySurface.WalkieMessages());
@@ -130,7 +130,7 @@ public sealed class WalkieTalkieButton : UserControl
     private void Refresh()
     {
         if (_vm is not { } vm) return;
-        var d = WalkieButtonViewModel.Diameter(_scale, vm.State == WalkieState.Waiting);
+        var d = WalkieButtonViewModel.Diameter(_scale, vm.State == WalkieState.Transmitting);
         _face.Width = d;
         _face.Height = d;
         // A corner radius of half the diameter makes the face a circle, for example 20 for a
@@ -138,8 +138,8 @@ public sealed class WalkieTalkieButton : UserControl
         _face.CornerRadius = new CornerRadius(d / 2);
         _face.Background = vm.State switch
         {
-            WalkieState.Waiting => CompanionUi.Warning,
-            WalkieState.Playing => CompanionUi.Success,
+            WalkieState.Transmitting => CompanionUi.Warning,
+            WalkieState.Receiving => CompanionUi.Success,
             _ => PanelBrushes.Resolve("RaisedBrush")
         };
         _icon.Glyph = CompanionUi.Glyph(vm.Symbol);

@@ -103,7 +103,7 @@ internal sealed class HighlightsCard : SignatureCard
 			{
 				// ProgramHighlights.Yellow is passed as Parse's fallback value.
 				_h.InkColor = HexColor.Parse(hex, ProgramHighlights.Yellow);
-			}, showAlpha: true));
+			}, withAlpha: true));
 			stackPanel.Children.Add(SportsUi.Pill(L10n.Get("Clear"), delegate
 			{
 				_h.ClearAll();
@@ -196,7 +196,7 @@ internal sealed class AutoDirectCard : SignatureCard
 				_vm.RemoveCue(phrase);
 				// Rebuild so the pill list matches the cues.
 				Rebuild();
-			}, compact: false, L10n.Get("Remove this cue")));
+			}, lit: false, L10n.Get("Remove this cue")));
 		}
 		stackPanel.Children.Add(wrapFlow);
 		// The text is read only when Add is clicked, so the change callback does nothing.

@@ -35,7 +35,7 @@ internal sealed class HitsCard : SignatureCard
             // A null result from PunchIn leaves the caption empty. Only the note text is set here;
             // the card is not rebuilt.
             note.Text = _vm.PunchIn() ?? "";
-        }, enabled: true, PelvaLia.Core.Localization.L10n.Get("Punch In on the camera chosen above, the live camera unless you pick another · ⌃⌥P. Press again while held to bring it back early."), true), PelvaLia.App.Panels.Overlays.Kit.Mono((!_vm.SourceId.HasValue) ? "⌃⌥P" : ("⌃⌥P · " + _vm.CameraName), 10d, 0.8)));
+        }, lit: true, PelvaLia.Core.Localization.L10n.Get("Punch In on the camera chosen above, the live camera unless you pick another · ⌃⌥P. Press again while held to bring it back early."), true), PelvaLia.App.Panels.Overlays.Kit.Mono((!_vm.SourceId.HasValue) ? "⌃⌥P" : ("⌃⌥P · " + _vm.CameraName), 10d, 0.8)));
         ((Panel)stackPanel).Children.Add(note);
         PelvaLia.App.Panels.Overlays.WrapFlow wrapFlow = PelvaLia.App.Panels.Sports.SportsUi.Flow(System.Array.Empty<Microsoft.UI.Xaml.UIElement>());
         foreach (var (title, icon, kind, help) in CreatorEffectsViewModel.Hits)

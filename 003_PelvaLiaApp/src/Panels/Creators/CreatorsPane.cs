@@ -86,7 +86,7 @@ public sealed class CreatorsPane : UserControl
         _pane.Clear();
 
         var banner = SportsUi.Banner(_vm.BannerEyebrow, _vm.BannerHeadline, _vm.BannerAccent,
-            accentBrushKey: "BrandPurpleBrush");
+            tintBrush: "BrandPurpleBrush");
         var cameras = _vm.Effects.Cameras;
         // The camera picker appears only when effects are unlocked, at least one camera exists and
         // a source is selected. Otherwise the strip is just the banner.
@@ -145,7 +145,7 @@ public sealed class CreatorsPane : UserControl
                 _ => (Func<string>?)null,
             };
             _pane.AddCard(new CardFrame(preferences, card.Id, card.Title, card.Subtitle, glyph, body!,
-                card.Locked ? null : status, accentBrushKey: "BrandPurpleBrush"));
+                card.Locked ? null : status, tint: "BrandPurpleBrush"));
         }
     }
 
@@ -194,23 +194,23 @@ internal sealed class PrompterCard : SignatureCard
     {
         var panel = Kit.VStack(8);
         panel.Children.Add(Kit.Label(Vm.ScriptTitle is { } title ? $"{title} · {Vm.Status}" : Vm.Status,
-            secondary: true));
+            opacity: 0.7));
         if (!Vm.HasScript)
             panel.Children.Add(Kit.Caption(_pane.EmptyHint));
 
         // Open stays disabled while no window opener is set. The call is still null-checked.
         panel.Children.Add(SportsUi.Flow(
             SportsUi.Pill(L10n.Get("Open"), () => TeleprompterHub.OpenWindow?.Invoke(),
-                accent: true, hoverHelp: _pane.OpenHelp,
+                lit: true, tip: _pane.OpenHelp,
                 enabled: TeleprompterHub.OpenWindow is not null),
             SportsUi.Pill(Vm.HoldButton, () => { Vm.ToggleHold(); Rebuild(); },
-                accent: Vm.IsHeld, hoverHelp: Vm.HoldHelp, enabled: Vm.HasScript),
+                lit: Vm.IsHeld, tip: Vm.HoldHelp, enabled: Vm.HasScript),
             SportsUi.Pill(L10n.Get("Restart"), () => { Vm.Restart(); Rebuild(); },
-                hoverHelp: L10n.Get("Go back to the first sentence"), enabled: Vm.HasScript)));
+                tip: L10n.Get("Go back to the first sentence"), enabled: Vm.HasScript)));
 
         panel.Children.Add(Kit.Toggle(L10n.Get("Follow Speech"), Vm.FollowSpeech,
             on => { Vm.FollowSpeech = on; Rebuild(); },
-            hoverHelp: L10n.Get("Scroll as the speaker reads, instead of at a steady pace")));
+            tip: L10n.Get("Scroll as the speaker reads, instead of at a steady pace")));
         if (_pane.ShowsMore)
         {
             // The handback slider runs from 0 to 30 seconds and the off-script slider from 1 to
@@ -254,7 +254,7 @@ internal sealed class TakesSlateCard : SignatureCard
     {
         var panel = Kit.VStack(10);
 
-        panel.Children.Add(Kit.Label(L10n.Get("Slate Details"), secondary: true));
+        panel.Children.Add(Kit.Label(L10n.Get("Slate Details"), opacity: 0.7));
         var fields = Kit.VStack(6);
         fields.Children.Add(Kit.Row(L10n.Get("Production"),
             Kit.Field("", _vm.Production, t => { _vm.Production = t; Typed(); }, 160)));
@@ -267,33 +267,33 @@ internal sealed class TakesSlateCard : SignatureCard
             Kit.Field("", _vm.Note, t => _vm.Note = t, 200)));
         fields.Children.Add(Kit.Caption(_vm.TakeFieldHelp));
         panel.Children.Add(fields);
-        _headline = Kit.Mono(_vm.Headline, emphasis: 0.9);
+        _headline = Kit.Mono(_vm.Headline, opacity: 0.9);
         panel.Children.Add(_headline);
         panel.Children.Add(SportsUi.Flow(
-            SportsUi.Pill(_vm.ShowButton, () => { _vm.Show(); Rebuild(); }, accent: _vm.Phase == Core.Overlays.SlatePhase.OnScreen),
+            SportsUi.Pill(_vm.ShowButton, () => { _vm.Show(); Rebuild(); }, lit: _vm.Phase == Core.Overlays.SlatePhase.Open),
             SportsUi.Pill(L10n.Get("Clap Slate"), () => { _vm.Clap(); Rebuild(); }, enabled: _vm.CanClap),
             SportsUi.Pill(L10n.Get("Hide Slate"), () => { _vm.Hide(); Rebuild(); }, enabled: _vm.CanHide)));
 
         panel.Children.Add(Kit.Divider());
-        panel.Children.Add(Kit.Label(L10n.Get("Take Log"), secondary: true));
+        panel.Children.Add(Kit.Label(L10n.Get("Take Log"), opacity: 0.7));
         panel.Children.Add(Kit.Caption(_vm.TakeHelp));
         panel.Children.Add(SportsUi.Flow(
             SportsUi.Pill(_vm.TakeButton, () => { _vm.ToggleTake(); Rebuild(); },
-                accent: _vm.IsRolling, enabled: _vm.HasRecording,
-                symbol: _vm.IsRolling ? "\uE71A" : "\uE7C8"),
+                lit: _vm.IsRolling, enabled: _vm.HasRecording,
+                glyph: _vm.IsRolling ? "\uE71A" : "\uE7C8"),
             SportsUi.Pill(L10n.Get("Circle Take"), () => { _vm.CircleTake(); Rebuild(); },
-                hoverHelp: L10n.Get("Circle the latest take (⌥⇧⌘C)"), enabled: _vm.HasRecording),
+                tip: L10n.Get("Circle the latest take (⌥⇧⌘C)"), enabled: _vm.HasRecording),
             SportsUi.Pill(L10n.Get("Supervisor Report"), () => _vm.WriteReport(), enabled: _vm.HasRecording)));
         foreach (var take in _vm.Takes)
             panel.Children.Add(Kit.Mono(
                 $"{(take.Circled ? "★ " : "  ")}{take.Number,-3} {take.StartTimecode}  {take.EndTimecode ?? "—"}  {take.Note}",
-                size: 10, emphasis: 0.85));
+                size: 10, opacity: 0.85));
 
         panel.Children.Add(Kit.Divider());
-        panel.Children.Add(Kit.Label(L10n.Get("Recording Slate"), secondary: true));
+        panel.Children.Add(Kit.Label(L10n.Get("Recording Slate"), opacity: 0.7));
         panel.Children.Add(Kit.Toggle(L10n.Get("Slate at Record Start"), _vm.SlateOnRecord,
             on => _vm.SlateOnRecord = on,
-            hoverHelp: L10n.Get("Put a clapper slate at the start of the recording. The same setting as Cinematic > Slate.")));
+            tip: L10n.Get("Put a clapper slate at the start of the recording. The same setting as Cinematic > Slate.")));
         panel.Children.Add(Kit.Toggle(L10n.Get("Slate each Take Review take"), _vm.EachTake, on => _vm.EachTake = on));
         panel.Children.Add(Kit.Toggle(L10n.Get("Upside-down tail slate"), _vm.TailSlate, on => _vm.TailSlate = on));
         return panel;
@@ -314,10 +314,10 @@ internal sealed class BreaksCard : SignatureCard
     {
         // The break button is enabled only when a toggle is allowed and the flow is attached.
         var panel = Kit.VStack(8,
-            Kit.Label(_vm.BreakCaption, secondary: true),
+            Kit.Label(_vm.BreakCaption, opacity: 0.7),
             Kit.Caption(_vm.BreakDetail),
             SportsUi.Pill(_vm.BreakButton, () => { _vm.ToggleBreak(); Rebuild(); },
-                accent: _vm.InBreak, enabled: _vm.CanToggleBreak && _vm.IsAttached));
+                lit: _vm.InBreak, enabled: _vm.CanToggleBreak && _vm.IsAttached));
         if (_vm.IsPlayingCommercial)
         {
             var commercialActions = SportsUi.Flow();
@@ -334,10 +334,10 @@ internal sealed class BreaksCard : SignatureCard
         // A preview can be present while its name is null. The name then shows as empty.
         if (_vm.Preview != null)
             panel.Children.Add(SportsUi.Tile(Kit.VStack(6,
-                Kit.Label(L10n.Get("Preview"), secondary: true),
+                Kit.Label(L10n.Get("Preview"), opacity: 0.7),
                 Kit.Label(_vm.PreviewName ?? ""),
                 SportsUi.Flow(
-                    SportsUi.Pill(L10n.Get("Take Preview"), () => { _vm.TakePreview(); Rebuild(); }, accent: true),
+                    SportsUi.Pill(L10n.Get("Take Preview"), () => { _vm.TakePreview(); Rebuild(); }, lit: true),
                     SportsUi.Pill(L10n.Get("Cancel"), () => { _vm.CancelPreview(); Rebuild(); })))));
         panel.Children.Add(Kit.Toggle(L10n.Get("Preview before Take"), _vm.PreviewBeforeTake,
             on => _vm.PreviewBeforeTake = on));

@@ -23,7 +23,7 @@ internal static class Registration
     [System.Runtime.CompilerServices.ModuleInitializer]
     internal static void Init()
     {
-        TrayPanelRegistry.Register(TraySurfaceKind.Feature, s => new CreatorsPane(s), "Creators");
+        TrayPanelRegistry.Register(TraySurfaceKind.Creators, s => new CreatorsPane(s), "Creators");
         // The window openers and inputs need shell.Studio, so they are wired only once the shell
         // exists.
         ShellSlots.WhenReady(shell =>

@@ -16,6 +16,8 @@ using PelvaLia.Core.ViewModels.Creators;
 using Windows.System;
 using static PelvaLia.Core.Creators.TeleprompterImport;
 using Grid = Microsoft.UI.Xaml.Controls.Grid;
+using DispatcherQueue = Microsoft.UI.Dispatching.DispatcherQueue;
+using DispatcherQueueTimer = Microsoft.UI.Dispatching.DispatcherQueueTimer;
 
 namespace PelvaLia.App.Panels.Creators;
 

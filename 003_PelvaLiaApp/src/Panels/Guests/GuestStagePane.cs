@@ -123,7 +123,7 @@ public sealed class GuestStagePane : UserControl
             // Placement rects are fractions of the canvas. A width of 0.5 on a 320 canvas is 160
             // px.
             double w = p.Rect.Width * width, h = p.Rect.Height * height;
-            Microsoft.UI.Xaml.Shapes.Shape shape = p.Shape == GuestTileShape.Oval
+            Microsoft.UI.Xaml.Shapes.Shape shape = p.Shape == GuestTileShape.Circle
                 ? new Microsoft.UI.Xaml.Shapes.Ellipse()
                 : new Microsoft.UI.Xaml.Shapes.Rectangle
                   {
@@ -134,7 +134,7 @@ public sealed class GuestStagePane : UserControl
             shape.Height = h;
             shape.Stroke = Role(p.Role, options.Border);
             // Both speaking roles get a thicker ring than the others.
-            shape.StrokeThickness = p.Role is GuestTileRole.Speaking or GuestTileRole.CoSpeaker ? 2 : 1;
+            shape.StrokeThickness = p.Role is GuestTileRole.Speaking or GuestTileRole.CoSpeaking ? 2 : 1;
             shape.Fill = Hex("#808080", p.Role == GuestTileRole.Overflow ? (byte)90 : (byte)50);
             Canvas.SetLeft(shape, p.Rect.X * width);
             Canvas.SetTop(shape, p.Rect.Y * height);
@@ -363,7 +363,7 @@ public sealed class GuestStagePane : UserControl
                 h => { var rgb = ParseHex(h); _vm.SetBorderColour(role, new GuestBorderColour(rgb.R / 255.0, rgb.G / 255.0, rgb.B / 255.0, c.Alpha)); }, false), 110);
 
         stack.Children.Add(ColourRow(L10n.Get("Talking now"), GuestTileRole.Speaking, bo.Speaking));
-        stack.Children.Add(ColourRow(L10n.Get("Second speaker"), GuestTileRole.CoSpeaker, bo.CoSpeaking));
+        stack.Children.Add(ColourRow(L10n.Get("Second speaker"), GuestTileRole.CoSpeaking, bo.CoSpeaking));
         stack.Children.Add(ColourRow(L10n.Get("Waiting"), GuestTileRole.Waiting, bo.Waiting));
         if (Level(ControlLevel.Deep))
         {

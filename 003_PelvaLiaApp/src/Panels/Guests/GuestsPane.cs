@@ -27,7 +27,7 @@ public sealed partial class GuestsPane : GuestsViewBase
         var toggle = Vm.IsConnecting
             ? new ProgressRing { Width = 18, Height = 18, IsActive = true }
             : Vm.IsConnected
-                ? (FrameworkElement)Small(L10n.Get("Disconnect"), () => Vm.DisconnectAsync(), primary: false)
+                ? (FrameworkElement)Small(L10n.Get("Disconnect"), () => Vm.DisconnectAsync(), accent: false)
                 : Small(L10n.Get("Connect"), () => Vm.ConnectAsync());
         Grid.SetColumn(toggle, 1);
         title.Children.Add(toggle);
@@ -38,7 +38,7 @@ public sealed partial class GuestsPane : GuestsViewBase
         if (!Vm.IsConnected)
         {
             Host.Children.Add(Kit.Caption(GuestsPanelViewModel.NotConnectedText, 11, 0.8));
-            Host.Children.Add(Small(L10n.Get("Guest Settings"), () => Shell.Router.Execute("app.settings"), primary: false));
+            Host.Children.Add(Small(L10n.Get("Guest Settings"), () => Shell.Router.Execute("app.settings"), accent: false));
         }
         else
         {
@@ -88,7 +88,7 @@ public sealed partial class GuestsPane : GuestsViewBase
         // Nothing is copied when InviteAsync returns null.
         var invite = Kit.TextButton(L10n.Get("Invite a guest"),
             async () => { if (await Vm.InviteAsync() is { } url) CopyToClipboard(url); },
-            help: GuestsPanelViewModel.InviteTooltip);
+            tip: GuestsPanelViewModel.InviteTooltip);
         // This reflects IsInviting only when the row is built, so it takes a rebuild to re-enable
         // the button.
         invite.IsEnabled = !Vm.IsInviting;
@@ -109,7 +109,7 @@ public sealed partial class GuestsPane : GuestsViewBase
         if (Vm.CanClearScreen)
         {
             var clear = Kit.TextButton(L10n.Get("Clear screen"), Vm.ClearScreen,
-                help: L10n.Get("Send every guest back to the green room"));
+                tip: L10n.Get("Send every guest back to the green room"));
             Grid.SetColumn(clear, 3);
             grid.Children.Add(clear);
         }
@@ -118,7 +118,7 @@ public sealed partial class GuestsPane : GuestsViewBase
 
     private void Section(string title, IReadOnlyList<GuestRowItem> list, string empty)
     {
-        Host.Children.Add(Kit.Label(title, 10, bold: true, shade: 0.8));
+        Host.Children.Add(Kit.Label(title, 10, bold: true, opacity: 0.8));
         // The empty caption replaces the rows, and the method returns before the loop.
         if (list.Count == 0) { Host.Children.Add(Kit.Caption(empty, 10, 0.6)); return; }
         foreach (var guest in list) Host.Children.Add(Row(guest));
@@ -151,7 +151,7 @@ public sealed partial class GuestsPane : GuestsViewBase
         var info = new StackPanel { Spacing = 1, VerticalAlignment = VerticalAlignment.Center };
         // When a slot label exists, it precedes the name, separated by two spaces.
         info.Children.Add(Kit.Label(g.SlotLabel is null ? g.Name : $"{g.SlotLabel}  {g.Name}", 11, bold: true));
-        info.Children.Add(Kit.Label(g.Status, 9, shade: g.IsConnected ? 0.6 : 0.9));
+        info.Children.Add(Kit.Label(g.Status, 9, opacity: g.IsConnected ? 0.6 : 0.9));
         Grid.SetColumn(info, 1);
         grid.Children.Add(info);
 
@@ -164,7 +164,7 @@ public sealed partial class GuestsPane : GuestsViewBase
             actions.Children.Add(Kit.TextButton(L10n.Get("Take off"), () => Vm.Demote(g.Id)));
         else
         {
-            var on = Kit.TextButton(L10n.Get("Put on"), () => Vm.Promote(g.Id), primary: true, help: g.PromoteHelp);
+            var on = Kit.TextButton(L10n.Get("Put on"), () => Vm.Promote(g.Id), accent: true, tip: g.PromoteHelp);
             on.IsEnabled = g.CanPromote;
             actions.Children.Add(on);
         }

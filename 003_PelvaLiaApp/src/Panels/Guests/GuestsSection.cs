@@ -40,7 +40,7 @@ public sealed class GuestsSection : GuestsViewBase
         var actions = Kit.HStack(6,
             Vm.IsConnected
                 ? Small(L10n.Get("Disconnect"), () => Vm.DisconnectAsync())
-                : Small(L10n.Get("Connect"), () => Vm.ConnectAsync(), primary: true),
+                : Small(L10n.Get("Connect"), () => Vm.ConnectAsync(), accent: true),
             Kit.IconButton("", L10n.Get("Add a numbered guest slot, then invite someone into it"),
                            () => Vm.AddSlot()));
         // The buttons take the auto-width column, and the title label fills the star column to
@@ -138,7 +138,7 @@ public sealed class GuestsSection : GuestsViewBase
             }
             else
             {
-                var on = Kit.TextButton(L10n.Get("Put On Screen"), () => Vm.Promote(gid), primary: true);
+                var on = Kit.TextButton(L10n.Get("Put On Screen"), () => Vm.Promote(gid), accent: true);
                 // The button stays visible but disabled when promotion isn't allowed.
                 on.IsEnabled = s.CanPromote;
                 buttons.Children.Add(on);

@@ -223,7 +223,7 @@ public abstract class GuestsViewBase : UserControl
 internal static class Registration
 {
 	public static readonly TraySurface Surface =
-		new(TraySurfaceKind.Guests, "guests", 0);
+		new(TraySurfaceKind.Guests, "guests") { PreferredMinWidth = 0 };
 
 	/// <summary>
 	/// Runs when the assembly loads, so the panel is registered before any of its code is used.

@@ -8,7 +8,7 @@ internal static class Registration
     [System.Runtime.CompilerServices.ModuleInitializer]
     internal static void Init()
     {
-        TrayPanelRegistry.RegisterPanel(PanelType.MediaLibrary,
+        TrayPanelRegistry.RegisterPanel(PanelType.Stills,
             shell => new MediaPane(shell), false);
 
         ShellSlots.WhenReady(shell =>
@@ -17,8 +17,8 @@ internal static class Registration
             shell.Router.Register("create.media.load", () =>
             {
                 // Skip re-presenting a panel that is already open.
-                if (shell.Tray.Current?.AsPanel is not PanelType.MediaLibrary)
-                    shell.Tray.Present(TraySurface.Panel(PanelType.MediaLibrary));
+                if (shell.Tray.Current?.AsPanel is not PanelType.Stills)
+                    shell.Tray.Present(TraySurface.Panel(PanelType.Stills));
                 // Enqueued so the request runs on a later dispatcher turn, after Present; with no
                 // subscriber yet, MediaHub latches it.
                 App.Main?.DispatcherQueue.TryEnqueue(MediaHub.RequestImport);

@@ -115,13 +115,13 @@ public sealed class MinistryPane : UserControl
         var buttons = SportsUi.Flow(
             SportsUi.Pill(L10n.Get("Quick Scripture Entry…"),
                 () => _shell.Router.Execute("pack.ministry.quickScripture"),
-                unlocked: _vm.Unlocked),
+                enabled: _vm.Unlocked),
             SportsUi.Pill(L10n.Get("Scripture Auto-Display Settings…"),
                 () => _shell.Router.Execute("pack.ministry.autoDisplaySettings"),
-                unlocked: _vm.Unlocked),
+                enabled: _vm.Unlocked),
             SportsUi.Pill(L10n.Get("SnapPresenter Integration…"),
                 () => _shell.Router.Execute("pack.ministry.snapPresenter"),
-                unlocked: _vm.SnapPresenterUnlocked));
+                enabled: _vm.SnapPresenterUnlocked));
         stack.Children.Add(buttons);
 
         stack.Children.Add(SportsUi.Pill(L10n.Get("Mark Sermon Clip"),
@@ -132,7 +132,7 @@ public sealed class MinistryPane : UserControl
             },
             false,
             _vm.MarkClipHelp,
-            unlocked: _vm.Unlocked && _vm.CanMarkClip));
+            enabled: _vm.Unlocked && _vm.CanMarkClip));
 
         return stack;
     }
@@ -141,7 +141,7 @@ public sealed class MinistryPane : UserControl
     {
         var stack = Kit.VStack(8);
         stack.Children.Add(SportsUi.Flow(
-            SportsUi.Pill(L10n.Get("Export Cue Sheet..."), () => _ = ExportAsync(), prominent: true),
+            SportsUi.Pill(L10n.Get("Export Cue Sheet..."), () => _ = ExportAsync(), lit: true),
             SportsUi.Pill(L10n.Get("Copy"), () =>
             {
                 // Copy does nothing on an empty sheet, unlike Export, which explains why it

@@ -12,5 +12,5 @@ internal static class Registration
     internal static void Init() => TrayPanelRegistry.Register(
         TraySurfaceKind.Ministry,
         shell => new MinistryPane(shell),
-        nameResource: "Ministry");
+        title: "Ministry");
 }

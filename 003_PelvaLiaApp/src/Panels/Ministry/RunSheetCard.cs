@@ -31,7 +31,7 @@ internal sealed class RunSheetCard : UserControl
         var stack = Kit.VStack(8);
         var pills = SportsUi.Flow(
             SportsUi.Pill(L10n.Get("Latest Recording"),
-                () => { _vm.LoadLatest(); _body.Refresh(); }, highlight: true),
+                () => { _vm.LoadLatest(); _body.Refresh(); }, lit: true),
             SportsUi.Pill(L10n.Get("Choose…"), async () =>
             {
                 // A cancelled picker gives null; then nothing loads and the card stays as it was.
@@ -41,7 +41,7 @@ internal sealed class RunSheetCard : UserControl
         stack.Children.Add(pills);
         // Checked before HasSheet so a failed load still shows its warning even with no sheet.
         if (_vm.LastError is { } error)
-            stack.Children.Add(RecordingUi.Colored(error, "WarningBrush", 11, bold: true));
+            stack.Children.Add(RecordingUi.Colored(error, "WarningBrush", 11, wrap: true));
         // Without a sheet the card ends at the pills and any warning.
         if (!_vm.HasSheet) return stack;
         if (_vm.SourceName is { } src)

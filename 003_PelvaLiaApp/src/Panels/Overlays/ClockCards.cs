@@ -43,7 +43,7 @@ internal static class ClockCards
             var show = Kit.VStack(8,
                 Kit.Row(L10n.Get("Shows"), Kit.Combo(ClockTimerEditorViewModel.Modes, vm.CurrentMode,
                     m => L10n.Get(m.Label),
-                    m => { vm.Mode = m.Raw; Rebuild(); }, minWidth: 260)),
+                    m => { vm.Mode = m.Raw; Rebuild(); }, width: 260)),
                 Kit.Caption(ExplanationOf(vm), 11, 0.7));
 
             if (vm.IsClock)
@@ -62,12 +62,12 @@ internal static class ClockCards
                 show.Children.Add(Kit.Row(L10n.Get("Date"), Kit.Combo(ClockTimerEditorViewModel.DateStyles,
                     vm.ClockDateStyle,
                     d => d switch { "none" => L10n.Get("No date"), "weekday" => L10n.Get("Weekday"), "short" => L10n.Get("Short date"), "medium" => L10n.Get("Medium date"), "long" => L10n.Get("Long date"), _ => L10n.Get("Weekday and date") },
-                    d => vm.ClockDateStyle = d, minWidth: 180)));
+                    d => vm.ClockDateStyle = d, width: 180)));
                 // If no zone matches the stored ID, FirstOrDefault gives the default value, so the
                 // combo opens with that as its selection.
                 show.Children.Add(Kit.Row(L10n.Get("Time zone"), Kit.Combo(ClockTimerEditorViewModel.TimeZones(),
                     ClockTimerEditorViewModel.TimeZones().FirstOrDefault(z => z.Id == vm.ClockTimeZoneID),
-                    z => z.Name, z => vm.ClockTimeZoneID = z.Id, minWidth: 220)));
+                    z => z.Name, z => vm.ClockTimeZoneID = z.Id, width: 220)));
             }
             else if (vm.IsTimer)
             {
@@ -80,7 +80,7 @@ internal static class ClockCards
                 show.Children.Add(Kit.Caption(vm.DurationCaption, 11, 0.7));
                 if (vm.ShowsWarnColor)
                 {
-                    show.Children.Add(Kit.ColorField(L10n.Get("Warning color"), vm.UrgentForegroundHex, v => vm.UrgentForegroundHex = v, faded: false));
+                    show.Children.Add(Kit.ColorField(L10n.Get("Warning color"), vm.UrgentForegroundHex, v => vm.UrgentForegroundHex = v));
                 }
             }
             else if (vm.IsLength)
@@ -223,8 +223,8 @@ internal static class ClockCards
         // StartStop must run before rebuild, or the new button would show the old state.
         start.Click += (_, _) => { vm.StartStop(); rebuild(); };
         buttons.Children.Add(start);
-        buttons.Children.Add(Kit.TextButton(L10n.Get("Reset"), () => { vm.Reset(); rebuild(); }, tooltip: L10n.Get("Back to the start, stopped")));
-        buttons.Children.Add(Kit.TextButton(L10n.Get("Restart"), () => { vm.Restart(); rebuild(); }, tooltip: L10n.Get("Back to the start, running")));
+        buttons.Children.Add(Kit.TextButton(L10n.Get("Reset"), () => { vm.Reset(); rebuild(); }, tip: L10n.Get("Back to the start, stopped")));
+        buttons.Children.Add(Kit.TextButton(L10n.Get("Restart"), () => { vm.Restart(); rebuild(); }, tip: L10n.Get("Back to the start, running")));
 
         var status = Kit.HStack(6,
             Kit.Glyph(vm.OnProgram ? "\uE7F7" : "\uED1A", 12, vm.OnProgram ? Kit.Static("StatusPreviewBrush") : null),
@@ -238,7 +238,7 @@ internal static class ClockCards
             Kit.Row(L10n.Get("Each time it appears"), Kit.Combo(ClockTimerEditorViewModel.ShowPolicies,
                 vm.ShowPolicy,
                 p => L10n.Get(p switch { "startOver" => "Start over", "resume" => "Pick up where it stopped", _ => "Keep running while hidden" }),
-                p => vm.ShowPolicy = p, minWidth: 220)));
+                p => vm.ShowPolicy = p, width: 220)));
     }
 
     // MARK: - Look, shared by both
@@ -273,7 +273,7 @@ internal static class ClockCards
 
         // words
         var words = Kit.VStack(8,
-            Kit.Row(L10n.Get("Label"), Kit.Field("", vm.PrefixText, v => vm.PrefixText = v, minWidth: 160)),
+            Kit.Row(L10n.Get("Label"), Kit.Field("", vm.PrefixText, v => vm.PrefixText = v, width: 160)),
             Kit.Row(L10n.Get("Label"), Kit.Segmented(new[] { "above", "below" }, vm.LabelPosition,
                 v => L10n.Get(v == "above" ? "Above" : "Below"),
                 v => vm.LabelPosition = v)),
@@ -289,7 +289,7 @@ internal static class ClockCards
                 zeroHost.Children.Add(Kit.Row(L10n.Get("At zero"),
                     Kit.Combo(ClockTimerEditorViewModel.ZeroBehaviors, vm.ZeroBehavior,
                         z => L10n.Get(z switch { "hold" => "Hold at zero", "showMessage" => "Show a message", "hide" => "Hide the overlay", "cutToScene" => "Cut to a scene", _ => "Count up past zero" }),
-                        z => { vm.ZeroBehavior = z; RebuildZero(); }, minWidth: 200)));
+                        z => { vm.ZeroBehavior = z; RebuildZero(); }, width: 200)));
                 if (vm.ShowsZeroMessage)
                 {
                     zeroHost.Children.Add(Kit.Field(L10n.Get("Starting now"), vm.ZeroMessage, v => vm.ZeroMessage = v));
@@ -302,12 +302,12 @@ internal static class ClockCards
                     scenesList.AddRange(scenes.Scenes().Select(s => ((Guid?)s.Id, s.Name)));
                     zeroHost.Children.Add(Kit.Combo(scenesList,
                         scenesList.FirstOrDefault(c => c.Item1 == vm.ZeroSceneID),
-                        c => c.Item2, c => vm.ZeroSceneID = c.Item1, minWidth: 220));
+                        c => c.Item2, c => vm.ZeroSceneID = c.Item1, width: 220));
                     zeroHost.Children.Add(Kit.Caption(vm.ZeroSceneHint, 11, 0.7));
                 }
                 if (vm.ShowsOvertimeColor)
                 {
-                    zeroHost.Children.Add(Kit.ColorField(L10n.Get("Overtime color"), vm.OvertimeHex, v => vm.OvertimeHex = v, faded: false));
+                    zeroHost.Children.Add(Kit.ColorField(L10n.Get("Overtime color"), vm.OvertimeHex, v => vm.OvertimeHex = v));
                 }
             }
             RebuildZero();
@@ -321,7 +321,7 @@ internal static class ClockCards
             var format = Kit.VStack(8,
                 Kit.Row(L10n.Get("Show as"), Kit.Combo(ClockTimerEditorViewModel.UnitChoices, vm.Units,
                     u => L10n.Get(u switch { "auto" => "Automatic", "hoursMinutesSeconds" => "Hours, minutes, seconds", "minutesSeconds" => "Minutes and seconds", _ => "Seconds only" }),
-                    u => vm.Units = u, minWidth: 220)));
+                    u => vm.Units = u, width: 220)));
             if (vm.IsCountdown)
             {
                 // The slider runs from 0 to 300 seconds in steps of 15. Zero is shown as "Off".
@@ -330,7 +330,7 @@ internal static class ClockCards
                 format.Children.Add(warn);
                 if (vm.UrgentThresholdSeconds > 0)
                 {
-                    format.Children.Add(Kit.ColorField(L10n.Get("Warning color"), vm.UrgentForegroundHex, v => vm.UrgentForegroundHex = v, faded: false));
+                    format.Children.Add(Kit.ColorField(L10n.Get("Warning color"), vm.UrgentForegroundHex, v => vm.UrgentForegroundHex = v));
                 }
                 // The slider runs from 0 to 30 seconds in steps of 5. Zero is shown as "Off".
                 format.Children.Add(Kit.SliderRow(L10n.Get("Tenths under"), 0, 30, 5, vm.TenthsThresholdSeconds,
@@ -350,9 +350,9 @@ internal static class ClockCards
             Kit.Toggle(L10n.Get("Steady digits"), vm.IsMonospacedDigits, v => vm.IsMonospacedDigits = v,
                 L10n.Get("Every digit the same width, so the number doesn't shift sideways as it changes.")),
             Kit.SliderRow(L10n.Get("Letter spacing"), -10, 40, 1, vm.LetterSpacing, v => vm.LetterSpacing = v, v => ((int)v).ToString()),
-            Kit.HStack(8, Kit.Toggle(L10n.Get("Outline"), vm.OutlineEnabled, v => vm.OutlineEnabled = v), Kit.ColorField("", vm.OutlineHex, v => vm.OutlineHex = v, faded: false)),
+            Kit.HStack(8, Kit.Toggle(L10n.Get("Outline"), vm.OutlineEnabled, v => vm.OutlineEnabled = v), Kit.ColorField("", vm.OutlineHex, v => vm.OutlineHex = v)),
             Kit.SliderRow(L10n.Get("Width"), 0.5, 12, 0.5, vm.OutlineWidth, v => vm.OutlineWidth = v, v => v.ToString("0.0")),
-            Kit.HStack(8, Kit.Toggle(L10n.Get("Shadow"), vm.ShadowEnabled, v => vm.ShadowEnabled = v), Kit.ColorField("", vm.ShadowHex, v => vm.ShadowHex = v, faded: false)),
+            Kit.HStack(8, Kit.Toggle(L10n.Get("Shadow"), vm.ShadowEnabled, v => vm.ShadowEnabled = v), Kit.ColorField("", vm.ShadowHex, v => vm.ShadowHex = v)),
             Kit.SliderRow(L10n.Get("Blur"), 0, 40, 1, vm.ShadowRadius, v => vm.ShadowRadius = v, v => ((int)v).ToString()),
             Kit.SliderRow(L10n.Get("Distance"), 0, 30, 1, vm.ShadowDistance, v => vm.ShadowDistance = v, v => ((int)v).ToString()));
         host.Children.Add(Group(L10n.Get("Text"), "\uE8D2", text));
@@ -369,7 +369,7 @@ internal static class ClockCards
                 s => { vm.Style = s; RebuildBackground(); })));
             if (vm.ShowsCardColor)
             {
-                background.Children.Add(Kit.ColorField(L10n.Get("Color"), vm.BackgroundHex, v => vm.BackgroundHex = v, faded: false));
+                background.Children.Add(Kit.ColorField(L10n.Get("Color"), vm.BackgroundHex, v => vm.BackgroundHex = v));
                 // Opacity is stored from 0 to 1 and shown as a rounded percentage, so 0.35 shows
                 // as "35%".
                 background.Children.Add(Kit.SliderRow(L10n.Get("Opacity"), 0, 1, 0.05, vm.BackgroundOpacity, v => vm.BackgroundOpacity = v, v => $"{(int)Math.Round(v * 100)}%"));
@@ -392,13 +392,13 @@ internal static class ClockCards
         var style = digits ? vm.DigitStyle : vm.LabelStyle;
         var line = new WrapFlow { HorizontalSpacing = 8, VerticalSpacing = 6 };
 
-        line.Children.Add(Kit.Field("System", style.FontName, v => vm.EditText(digits, s => s.FontName = v), minWidth: 130));
+        line.Children.Add(Kit.Field("System", style.FontName, v => vm.EditText(digits, s => s.FontName = v), width: 130));
 
         var weights = new[] { "Thin", "Light", "Regular", "Medium", "Semibold", "Bold", "Heavy" };
         // The weight is stored as an index from 0 to 6 into the names above, so the list and the
         // range must keep the same length.
         line.Children.Add(Kit.Combo(Enumerable.Range(0, 7).ToList(), style.Weight,
-            i => L10n.Get(weights[i]), i => vm.EditText(digits, s => s.Weight = i), minWidth: 110));
+            i => L10n.Get(weights[i]), i => vm.EditText(digits, s => s.Weight = i), width: 110));
 
         var size = new NumberBox
         {
@@ -413,7 +413,7 @@ internal static class ClockCards
 
         // The hex is stored without '#' and shown with it, so "#FF8800" from the field is saved as
         // "FF8800".
-        line.Children.Add(Kit.ColorField("", "#" + style.TextColorHex, hex => vm.EditText(digits, s => s.TextColorHex = hex.TrimStart('#')), faded: false));
+        line.Children.Add(Kit.ColorField("", "#" + style.TextColorHex, hex => vm.EditText(digits, s => s.TextColorHex = hex.TrimStart('#'))));
         line.Children.Add(Kit.Check(L10n.Get("B"), style.Bold, v => vm.EditText(digits, s => s.Bold = v)));
         line.Children.Add(Kit.Check(L10n.Get("I"), style.Italic, v => vm.EditText(digits, s => s.Italic = v)));
         line.Children.Add(Kit.Check(L10n.Get("U"), style.Underline, v => vm.EditText(digits, s => s.Underline = v)));

@@ -39,7 +39,7 @@ public sealed class CreateOverlayPane : UserControl
             // Marking the key handled keeps Enter from reaching any further handlers.
             if (e.Key == Windows.System.VirtualKey.Enter) { _vm.Create(); e.Handled = true; }
         };
-        var create = Kit.TextButton(L10n("Create"), () => _vm.Create(), primary: true);
+        var create = Kit.TextButton(L10n("Create"), () => _vm.Create(), accent: true);
         create.HorizontalAlignment = HorizontalAlignment.Stretch;
         var cancel = Kit.TextButton(L10n("Cancel"), _vm.Cancel);
         // Cancel sits on the left (dismissive), Create on the right.
@@ -50,7 +50,7 @@ public sealed class CreateOverlayPane : UserControl
         Grid.SetColumn(create, 1);
         actions.Children.Add(create);
 
-        var title = Kit.Label(_vm.Title, 20, semibold: true);
+        var title = Kit.Label(_vm.Title, 20, bold: true);
         title.HorizontalAlignment = HorizontalAlignment.Center;
         var typeLabel = Kit.Label(_vm.TypeSectionLabel, 10, true, 0.6);
         // These row indices must match the five RowDefinitions below, and the title stays in row
@@ -107,7 +107,7 @@ public sealed class CreateOverlayPane : UserControl
         {
             var selected = row.Type == _vm.SelectedType;
             var content = Kit.VStack(2,
-                Kit.Label(row.Name, 14, semibold: true),
+                Kit.Label(row.Name, 14, bold: true),
                 new TextBlock { Text = row.Description, FontSize = 11, Opacity = 0.7,
                     TextWrapping = TextWrapping.Wrap, MaxLines = 2 });
             var grid = new Grid { ColumnSpacing = 10 };

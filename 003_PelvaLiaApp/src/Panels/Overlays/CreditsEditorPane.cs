@@ -53,7 +53,7 @@ public sealed class CreditsEditorPane : UserControl
 
     private UIElement Strip()
     {
-        var done = Kit.TextButton(L10n.Get("Done"), _vm.Done, primary: true);
+        var done = Kit.TextButton(L10n.Get("Done"), _vm.Done, accent: true);
         done.HorizontalAlignment = HorizontalAlignment.Right;
         return new Grid { Padding = new Thickness(12, 8, 12, 8), Children = { done } };
     }
@@ -122,7 +122,7 @@ public sealed class CreditsEditorPane : UserControl
             var name = Kit.Field(L10n.Get("e.g. John Smith"), _vm.Name, v => _vm.Name = v);
             var title = Kit.Field(L10n.Get("e.g. Worship Leader"), _vm.Title, v => _vm.Title = v);
             var add = Kit.TextButton(L10n.Get("Add"), () => { if (_vm.AddPerson()) Build("list"); },
-                primary: true);
+                accent: true);
             void OnEnter(object _, KeyRoutedEventArgs r)
             {
                 // Enter in either field tries to add. The key is marked handled only when the add
@@ -147,7 +147,7 @@ public sealed class CreditsEditorPane : UserControl
             }
             var btns = Kit.HStack(8, Kit.TextButton(L10n.Get("Add Name"), () => { _vm.AddNameField(); Build("list"); }),
                 Kit.TextButton(L10n.Get("Add Group"), () => { if (_vm.AddGroup()) Build("list"); },
-                    primary: true));
+                    accent: true));
             body.Children.Add(Kit.VStack(6, Kit.Label(L10n.Get("Group Label"), 11, false, 0.7), grp,
                 Kit.Label(L10n.Get("Names"), 11, false, 0.7), fields, btns));
         }
@@ -275,7 +275,7 @@ public sealed class CreditsEditorPane : UserControl
             case "transparent":
                 body.Children.Add(Kit.Caption(_vm.NoBackgroundNote, 11, 0.7)); break;
             case "color":
-                body.Children.Add(Kit.ColorField(L10n.Get("Background Color"), _vm.BackgroundColor, v => _vm.BackgroundColor = v, alpha: true));
+                body.Children.Add(Kit.ColorField(L10n.Get("Background Color"), _vm.BackgroundColor, v => _vm.BackgroundColor = v, withAlpha: true));
                 break;
             case "image":
                 body.Children.Add(MediaRow(L10n.Get("No image selected"), _vm.BackgroundImagePath,

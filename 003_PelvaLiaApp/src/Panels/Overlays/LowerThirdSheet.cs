@@ -102,7 +102,7 @@ internal static class LowerThirdSheet
         }
 
         var form = Kit.VStack(12);
-        form.Children.Add(Kit.Label(L10n.Get("Content"), 13, strong: true));
+        form.Children.Add(Kit.Label(L10n.Get("Content"), 13, bold: true));
         // This is the only field that re-evaluates CanSave; other edits leave the Save button as
         // it was.
         form.Children.Add(Kit.Field(L10n.Get("Enter name..."), vm.PrimaryText,
@@ -112,7 +112,7 @@ internal static class LowerThirdSheet
         form.Children.Add(Kit.Field(L10n.Get("e.g., Pastor Smith"), vm.OverlayName,
             v => vm.OverlayName = v));
 
-        form.Children.Add(Kit.Label(L10n.Get("Styling"), 13, strong: true));
+        form.Children.Add(Kit.Label(L10n.Get("Styling"), 13, bold: true));
         // The preview draws neither font family, font style nor accent, so those callbacks do not
         // refresh it.
         form.Children.Add(Kit.Row(L10n.Get("Font"), Kit.Combo(LowerThirdSheetViewModel.Fonts,
@@ -123,11 +123,10 @@ internal static class LowerThirdSheet
 
         form.Children.Add(Kit.HStack(12,
             Kit.ColorField(L10n.Get("Background"), vm.BackgroundColor,
-                v => { vm.BackgroundColor = v; RefreshPreview(); }, includeNone: true),
+                v => { vm.BackgroundColor = v; RefreshPreview(); }),
             Kit.ColorField(L10n.Get("Text Color"), vm.TextColor,
                 v => { vm.TextColor = v; RefreshPreview(); }),
-            Kit.ColorField(L10n.Get("Accent"), vm.AccentColor, v => vm.AccentColor = v,
-                includeNone: true)));
+            Kit.ColorField(L10n.Get("Accent"), vm.AccentColor, v => vm.AccentColor = v)));
 
         // Any value other than regular, bold or italic is labelled "Bold Italic".
         form.Children.Add(Kit.Row(L10n.Get("Font Style"), Kit.Combo(LowerThirdSheetViewModel.FontStyles,
@@ -178,7 +177,7 @@ internal static class LowerThirdSheet
             m => m == 0 ? L10n.Get("Manual") : L10n.Get("Every %d min", m),
             m => vm.AutoDisplayMinutes = m)));
 
-        form.Children.Add(Kit.Label(L10n.Get("Preview"), 13, strong: true));
+        form.Children.Add(Kit.Label(L10n.Get("Preview"), 13, bold: true));
         form.Children.Add(preview);
         // First fill of the gallery and preview; later updates come from the callbacks above.
         RefreshStyles();

@@ -3,13 +3,11 @@ using Microsoft.UI.Xaml.Controls;
 using System;
 using System.Linq;
 using System.Threading.Tasks;
-using PelvaLia.App.Theming;
 using PelvaLia.Core.Models;
 using PelvaLia.Core.ViewModels.Overlays;
 using PelvaLia.Core.ViewModels.Shell;
 using PelvaLia.Core.Localization;
 using PelvaLia.App.Panels.Scenes;
-using PelvaLia.App.Panels.Layout;
 
 namespace PelvaLia.App.Panels.Overlays;
 
@@ -44,7 +42,7 @@ public sealed class OverlayEditorPane : UserControl
                 Child = Kit.Mono(L10n.Get("Scene Override"), 11, 1),
             });
             right.Children.Add(Kit.TextButton(L10n.Get("Reset to Default"), () => { vm.ResetToDefault(); sceneBadgeChanged(true); },
-                tooltip: L10n.Get("Clear per-scene overrides and use base overlay settings")));
+                tip: L10n.Get("Clear per-scene overrides and use base overlay settings")));
         }
         Button delete = Kit.IconButton("\uE74D", L10n.Get("Delete this overlay"), async () =>
         {
@@ -97,7 +95,7 @@ public sealed class OverlayEditorPane : UserControl
             // NetworkLogoSettings), add no card at all rather than an empty one.
             if (content is not null)
             {
-                _pane.AddCard(PackCards.Card(c, content, assignable: true, tint), c.Span);
+                _pane.AddCard(PackCards.Card(c, content, expanded: true, tint), c.Span);
             }
         }
     }

@@ -72,9 +72,9 @@ internal sealed class OverlaySlotsView : UserControl
             // An unrecognised slot is always drawn as a skeleton. An overlay that is on shows as
             // on, even when it is not in the scene.
             var state = slot.Recognized
-                ? (slot.IsOn ? RailKeyState.OverlayOn
-                    : slot.InScene ? RailKeyState.OverlayOff : RailKeyState.OverlayNotInScene)
-                : RailKeyState.OverlaySkeleton;
+                ? (slot.IsOn ? RailKeyState.OverlayShowing
+                    : slot.InScene ? RailKeyState.OverlayHidden : RailKeyState.OverlayAbsent)
+                : RailKeyState.OverlayAbsent;
             // Only Variable overlays show a subtype; an empty version counts as none.
             var subtype = slot.Overlay.Type == OverlayType.Variable
                 ? slot.Overlay.ScriptureVersion : null;

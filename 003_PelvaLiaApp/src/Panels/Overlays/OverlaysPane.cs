@@ -6,7 +6,6 @@ using Microsoft.UI.Dispatching;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
-using PelvaLia.App.Panels.Shared;
 using PelvaLia.Core.Models;
 using PelvaLia.Core.ViewModels.Overlays;
 using PelvaLia.Core.ViewModels.Shell;
@@ -120,7 +119,7 @@ public sealed partial class OverlaysPane : UserControl
     private UIElement EmptyState()
     {
         var stack = Kit.VStack(8, Kit.Glyph(OverlayPresentation.Icon(OverlayType.Image), 32),
-            Kit.Label(PelvaLia.Core.Localization.L10n.Get("No overlays"), 13, alpha: 0.8));
+            Kit.Label(PelvaLia.Core.Localization.L10n.Get("No overlays"), 13, opacity: 0.8));
         stack.HorizontalAlignment = HorizontalAlignment.Center;
         stack.Padding = new Thickness(0, 12, 0, 12);
         if (_vm.ShowsEmptyAddButton)
@@ -335,6 +334,17 @@ public sealed partial class OverlaysPane : UserControl
         Grid.SetColumn(hide, 1);
         grid.Children.Add(hide);
         return grid;
+    }
+
+    // ToolBar: new · duplicate · delete the selected overlay.
+    private UIElement ToolBar()
+    {
+        var add = Kit.IconButton("\uE710", PelvaLia.Core.Localization.L10n.Get("New overlay"), NewOverlay);
+        var duplicate = Kit.IconButton("\uE8C8", PelvaLia.Core.Localization.L10n.Get("Duplicate overlay"), DuplicateOverlay);
+        var delete = Kit.IconButton("\uE74D", PelvaLia.Core.Localization.L10n.Get("Delete overlay"), DeleteOverlay);
+        // Duplicate and delete act on the selection, so they wait for one.
+        duplicate.IsEnabled = delete.IsEnabled = _vm.SelectedId is not null;
+        return Kit.HStack(6, add, duplicate, delete);
     }
 
     private void NewOverlay() => _vm.Edit();

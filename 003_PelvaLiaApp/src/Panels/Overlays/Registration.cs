@@ -26,7 +26,7 @@ internal static class Registration
     internal static void Init()
     {
         TrayPanelRegistry.RegisterPanel(PanelType.Overlays, shell => new OverlaysPane(shell));
-        TrayPanelRegistry.Register(TraySurfaceKind.OverlayCreate, shell => new CreateOverlayPane(shell),
+        TrayPanelRegistry.Register(TraySurfaceKind.CreateOverlay, shell => new CreateOverlayPane(shell),
             title: "Create New Overlay");
         TrayPanelRegistry.Register(TraySurfaceKind.QuickLowerThird, shell => new QuickLowerThirdPane(shell),
             title: "Quick Lower Third");
@@ -79,8 +79,8 @@ internal static class Registration
         if (Editors.TryGetValue(overlay.Type, out var make)) return make(shell, overlay, usage, scene);
         return overlay.Type switch
         {
-            OverlayType.Scripture => App.Panels.Scripture.Registration.ScriptureEditor(shell, overlay, usage, scene),
-            OverlayType.Captions => App.Panels.Captions.Registration.CaptionsEditor(shell, overlay, usage, scene),
+            OverlayType.Scripture => PelvaLia.App.Panels.Scripture.Registration.ScriptureEditor(shell, overlay, usage, scene),
+            OverlayType.Captions => PelvaLia.App.Panels.Captions.Registration.CaptionsEditor(shell, overlay, usage, scene),
             OverlayType.Credits => new CreditsEditorPane(shell, overlay, usage, scene),
             _ => new OverlayEditorPane(shell, overlay, usage, scene)
         };

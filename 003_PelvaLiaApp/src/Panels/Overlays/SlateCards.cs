@@ -70,9 +70,9 @@ internal static class SlateCards
     /// <summary>The clapper card: the headline, then show, clap and hide.</summary>
     static UIElement Clapper(SlateOverlayViewModel vm)
     {
-        Button show = Kit.TextButton(vm.ShowLabel, vm.Show, accent: true, tooltip: vm.ShowHelp);
+        Button show = Kit.TextButton(vm.ShowLabel, vm.Show, accent: true, tip: vm.ShowHelp);
         // Disabled rather than hidden.
-        Button clap = Kit.TextButton(L10n.Get("Clap"), vm.Clap, tooltip: vm.ClapHelp);
+        Button clap = Kit.TextButton(L10n.Get("Clap"), vm.Clap, tip: vm.ClapHelp);
         // Read once per build; Refresh replaces the button when the view model changes.
         clap.IsEnabled = vm.CanClap;
         Button hide = Kit.TextButton(L10n.Get("Hide"), vm.Hide);
@@ -89,8 +89,8 @@ internal static class SlateCards
     static UIElement Recording(SlateOverlayViewModel vm)
         => Kit.VStack(
             8,
-            Kit.Toggle(L10n.Get("Slate each recording"), vm.SlateEachRecording, on => vm.SlateEachRecording = on, help: null),
-            Kit.Toggle(L10n.Get("Slate each Take Review take"), vm.SlateEachTake, on => vm.SlateEachTake = on, help: null),
-            Kit.Toggle(L10n.Get("Upside-down tail slate"), vm.TailSlate, on => vm.TailSlate = on, help: null),
+            Kit.Toggle(L10n.Get("Slate each recording"), vm.SlateEachRecording, on => vm.SlateEachRecording = on, tip: null),
+            Kit.Toggle(L10n.Get("Slate each Take Review take"), vm.SlateEachTake, on => vm.SlateEachTake = on, tip: null),
+            Kit.Toggle(L10n.Get("Upside-down tail slate"), vm.TailSlate, on => vm.TailSlate = on, tip: null),
             Kit.Caption(vm.RecordingCaption));
 }

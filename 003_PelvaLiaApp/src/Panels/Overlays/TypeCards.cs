@@ -238,7 +238,7 @@ internal static class TypeCards
 	{
 		// The "None" tile gets a translucent black background (alpha 102 of 255); real sources get
 		// opaque black.
-		var content = new Grid { Width = 150, Height = 84, Background = Kit.Hex("#000000", id is null ? 102 : 255), Children = { Kit.Glyph(glyph, 22, Kit.Ink("#BFBFBF")) } };
+		var content = new Grid { Width = 150, Height = 84, Background = Kit.Hex("#000000", (byte)(id is null ? 102 : 255)), Children = { Kit.Glyph(glyph, 22, Kit.Ink("#BFBFBF")) } };
 		var tile = Kit.VStack(4,
 			new Border { Child = content, CornerRadius = new CornerRadius(6), BorderThickness = new Thickness(chosen ? 3 : 1), BorderBrush = chosen ? Kit.Static("ActionBrush") : Kit.Hex("#FFFFFF", 46) },
 			Kit.Mono(name, 11, 1.0));

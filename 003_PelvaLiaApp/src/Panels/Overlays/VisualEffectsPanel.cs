@@ -41,7 +41,7 @@ internal static class VisualEffectsPanel
             {
                 Content = Kit.HStack(4,
                     Kit.Glyph("\uE7AD", 12),
-                    Kit.Label(EffectsEditing.RotationText(fx), 12, wrap: false, opacity: 1)),
+                    Kit.Label(EffectsEditing.RotationText(fx), 12, opacity: 1)),
                 Padding = new Thickness(8, 3, 8, 3)
             };
             ToolTipService.SetToolTip(rotateButton, L10n.Get("Rotate 90°"));
@@ -65,7 +65,7 @@ internal static class VisualEffectsPanel
                 {
                     edit(f => f.ResetAll());
                     Build();
-                }, a11yName: L10n.Get("Reset all visual effects")));
+                }, tip: L10n.Get("Reset all visual effects")));
             host.Children.Add(quick);
 
             // The key's options only exist when the key is on.
@@ -142,7 +142,7 @@ internal static class VisualEffectsPanel
         }
         else
         {
-            var replacement = Kit.HStack(8, Kit.Label(string.IsNullOrEmpty(fx.GreenScreenReplacementImagePath) ? "" : Kit.FileName(fx.GreenScreenReplacementImagePath), 11, wrap: false, opacity: 0.8));
+            var replacement = Kit.HStack(8, Kit.Label(string.IsNullOrEmpty(fx.GreenScreenReplacementImagePath) ? "" : Kit.FileName(fx.GreenScreenReplacementImagePath), 11, opacity: 0.8));
             replacement.Children.Add(Kit.TextButton(L10n.Get("Choose..."), async () =>
             {
                 var picked = await Kit.PickFile(Kit.ImageTypes);
@@ -158,7 +158,7 @@ internal static class VisualEffectsPanel
                     });
                     rebuild();
                 }
-            }, a11yName: L10n.Get("Choose replacement background image")));
+            }, tip: L10n.Get("Choose replacement background image")));
             if (!string.IsNullOrEmpty(fx.GreenScreenReplacementImagePath))
                 replacement.Children.Add(Kit.TextButton(L10n.Get("Clear"), () =>
                 {
@@ -168,7 +168,7 @@ internal static class VisualEffectsPanel
                         f.GreenScreenReplacementBookmark = null;
                     });
                     rebuild();
-                }, a11yName: L10n.Get("Clear replacement background image")));
+                }, tip: L10n.Get("Clear replacement background image")));
             stack.Children.Add(replacement);
         }
         if (full)

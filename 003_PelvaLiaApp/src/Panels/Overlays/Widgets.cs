@@ -54,12 +54,13 @@ internal static class Kit
         Foreground = foreground
     };
 
-    public static TextBlock Label(string text, double size = 12, bool bold = false, double opacity = 1) => new()
+    public static TextBlock Label(string text, double size = 12, bool bold = false, double opacity = 1, int maxLines = 0) => new()
     {
         Text = text,
         FontSize = size,
         FontWeight = bold ? FontWeights.SemiBold : FontWeights.Normal,
         Opacity = opacity,
+        MaxLines = maxLines,
         TextWrapping = TextWrapping.NoWrap,
         TextTrimming = TextTrimming.None,
         VerticalAlignment = VerticalAlignment.Center
@@ -235,13 +236,13 @@ internal static class Kit
     }
 
     /// <summary>A labelled colour well (opens the colour panel).</summary>
-    public static StackPanel ColorField(string label, string hex, Action<string> changed, bool alpha = false)
+    public static StackPanel ColorField(string label, string hex, Action<string> changed, bool withAlpha = false)
     {
         // A blank hex opens the well on white, matching ParseHex's fallback.
         var well = Controls.MacColorPanel.Well(
             string.IsNullOrWhiteSpace(hex) ? "#FFFFFF" : hex,
             changed,
-            alpha: alpha);
+            alpha: withAlpha);
         var row = HStack();
         if (!string.IsNullOrEmpty(label)) row.Children.Add(Label(label, 11, opacity: 0.8));
         row.Children.Add(well);

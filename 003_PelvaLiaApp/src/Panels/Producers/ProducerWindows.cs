@@ -392,7 +392,7 @@ public static class ProducerWindows
                         Btn(T("Next Camera"), () => client.Perform(RemoteStudioAction.NextCamera()))));
             }
             // Scenes and overlays appear with either the Cameras or the Scenes ability.
-            if (client.Abilities.Contains(ProducerAbility.Cameras) || client.Abilities.Contains(ProducerAbility.Scenes))
+            if (client.Abilities.Contains(ProducerAbility.Cameras) || client.Abilities.Contains(ProducerAbility.Switching))
             {
                 controls.Children.Add(Text(T("Scenes"), 15, true));
                 var scenes = new VariableSizedWrapGrid { Orientation = Orientation.Horizontal };

@@ -16,9 +16,8 @@ internal static class Registration
     internal static void Init()
     {
         TrayPanelRegistry.Register(
-            TraySurfaceKind.ProfilesPane,
-            shell => new ProfilesPane(shell),
-            headerStyle: null);
+            TraySurfaceKind.Profiles,
+            shell => new ProfilesPane(shell));
 
         // The commands need a shell, so they are registered only once one is ready.
         ShellSlots.WhenReady(shell =>

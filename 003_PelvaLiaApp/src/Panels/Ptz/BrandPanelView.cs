@@ -49,7 +49,7 @@ public sealed class BrandPanelView : UserControl
         if (_vm.StatusNote.Length > 0)
         {
             _root.Children.Add(PtzUi.Text(_vm.StatusNote, 10,
-                brush: PtzUi.TryRes("WarningBrush")));
+                foreground: PtzUi.TryRes("WarningBrush")));
         }
 
         // Empty sections are skipped before the divider check, so dividers fall only between
@@ -106,7 +106,7 @@ public sealed class BrandPanelView : UserControl
                 b.Invoke();
             },
             enabled: b.Enabled,
-            icon: b.Glyph.Length > 0 ? b.Glyph : null),
+            glyph: b.Glyph.Length > 0 ? b.Glyph : null),
 
         BrandHold h => PtzUi.HoldButton(PtzUi.Text(h.Label, 11, bold: true), 72, 26,
             h.Press, h.Release),

@@ -100,7 +100,7 @@ public sealed class CalibrationProgressView : UserControl
         else
         {
             _root.Children.Add(PtzUi.Pill(PtzText.Get("Stop"), _vm.Stop,
-                PtzCalibrationViewModel.StopTooltip, icon: "\uE71A"));
+                PtzCalibrationViewModel.StopTooltip, glyph: "\uE71A"));
         }
     }
 }

@@ -81,7 +81,7 @@ public sealed class PresetsView : UserControl
             var label = PtzUi.Text((slot.Index + 1).ToString(), 16, true);
             label.FontFamily = (FontFamily)Application.Current.Resources["MonoFont"];
             var button = PtzUi.TapButton(label, 38, 38, () => _vm.Tap(slot.Index),
-                _vm.PadTooltip(slot.Index), cornerRadius: 5);
+                _vm.PadTooltip(slot.Index), radius: 5);
             if (slot.IsStored)
             {
                 // Accent at 40% when stored.

@@ -16,10 +16,10 @@ public sealed class PtzControlSettingsSection : UserControl
     {
         var vm = new PtzSettingsViewModel(shell.Studio);
         var root = new StackPanel { Spacing = 10 };
-        root.Children.Add(PtzUi.Text(PtzSettingsViewModel.PtzControlTitle, fontSize: 14, bold: true));
+        root.Children.Add(PtzUi.Text(PtzSettingsViewModel.PtzControlTitle, size: 14, bold: true));
         foreach (var row in vm.Rows)
         {
-            var valueLabel = PtzUi.Text(row.ValueText, fontSize: 12, bold: true);
+            var valueLabel = PtzUi.Text(row.ValueText, size: 12, bold: true);
             // Minimum and Maximum are set before Value, so the initial value isn't clamped to the
             // default range.
             var slider = new Slider
@@ -35,7 +35,7 @@ public sealed class PtzControlSettingsSection : UserControl
             // its natural width.
             header.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             header.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-            header.Children.Add(PtzUi.Text(row.Title, fontSize: 12));
+            header.Children.Add(PtzUi.Text(row.Title, size: 12));
             Grid.SetColumn(valueLabel, 1);
             header.Children.Add(valueLabel);
 

@@ -83,7 +83,7 @@ public sealed class PtzPadView : UserControl
         {
             // Without a PTZ controller the pad is only a caption. No key, refresh or unload
             // handlers are wired, so the null fields are never used.
-            Content = PtzUi.Caption(Get("PTZ Not Detected"), fontSize: 11); _vm = null; _presets = null; _stop = null; return;
+            Content = PtzUi.Caption(Get("PTZ Not Detected"), size: 11); _vm = null; _presets = null; _stop = null; return;
         }
         _vm = new Core.ViewModels.Ptz.PtzPadViewModel(shell.Studio, controller, cameraId);
         _presets = new Core.ViewModels.Ptz.PtzPresetsViewModel(shell.Studio, controller, cameraId);
@@ -152,7 +152,7 @@ public sealed class PtzPadView : UserControl
 
     UIElement PadDrive()
     {
-        var row = PtzUi.Row(8, PtzUi.Text(Get("Pad drives"), fontSize: 10, opacity: 0.7));
+        var row = PtzUi.Row(8, PtzUi.Text(Get("Pad drives"), size: 10, opacity: 0.7));
         // false is Motor and true is Digital. Motor is always selectable; Digital only when the
         // camera can drive digitally.
         var seg = PtzUi.Segmented(new[] { false, true },

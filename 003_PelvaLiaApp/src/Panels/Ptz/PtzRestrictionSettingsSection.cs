@@ -24,7 +24,7 @@ public sealed class PtzRestrictionSettingsSection : UserControl
     {
         // Cleared first so repeated builds replace the rows rather than stacking them.
         _root.Children.Clear();
-        _root.Children.Add(PtzUi.Text(PtzSettingsViewModel.RestrictionTitle, fontSize: 14, bold: true));
+        _root.Children.Add(PtzUi.Text(PtzSettingsViewModel.RestrictionTitle, size: 14, bold: true));
         var toggle = new ToggleSwitch { Header = PtzSettingsViewModel.RestrictionLabel, IsOn = _vm.RestrictionEnabled };
         // The whole section is rebuilt after each change so that rows depending on the new state,
         // such as the override toggle, are re-evaluated.

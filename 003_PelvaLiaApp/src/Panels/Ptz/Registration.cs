@@ -32,7 +32,7 @@ internal static class Registration
     internal static void Init()
     {
         // Without a source GUID the tray shows a text notice instead of the panel.
-        TrayPanelRegistry.Register(TraySurfaceKind.PtzControl,
+        TrayPanelRegistry.Register(TraySurfaceKind.PtzController,
             shell => SourceOf(shell, 1) is { } src
                 ? new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = new PtzControlPanel(shell, src) }
                 : (UIElement)new TextBlock { Text = PtzText.Get("PTZ Not Detected") },

@@ -44,7 +44,7 @@ public sealed class RecordingCardView : UserControl
         var stack = Kit.VStack(8);
         if (_vm.IsRecording)
         {
-            stack.Children.Add(Kit.Caption(L10n.Get("Recording"), tint: 0.7));
+            stack.Children.Add(Kit.Caption(L10n.Get("Recording"), opacity: 0.7));
             var duration = Kit.Label(_vm.DurationText, 30, bold: true);
             duration.FontFamily = (FontFamily)Application.Current.Resources["MonoFont"];
             duration.Foreground = RecordingUi.Brush("LiveBrush");
@@ -55,23 +55,23 @@ public sealed class RecordingCardView : UserControl
 
         // Disabled while preparing so a second press cannot act mid-preparation; while recording
         // this is the destructive stop action.
-        var record = RecordingUi.Wide(_vm.ActionLabel, OnMain, isDestructive: _vm.IsRecording, isEnabled: _vm.Available && !_vm.IsPreparing);
+        var record = RecordingUi.Wide(_vm.ActionLabel, OnMain, accent: _vm.IsRecording, enabled: _vm.Available && !_vm.IsPreparing);
         stack.Children.Add(record);
 
         if (_vm.IsRecording)
-            stack.Children.Add(RecordingUi.Wide(_vm.PauseLabel, _vm.PauseOrResume, isDestructive: false));
+            stack.Children.Add(RecordingUi.Wide(_vm.PauseLabel, _vm.PauseOrResume, accent: false));
 
         if (_vm.ShowSlate)
         {
             var slate = Kit.Toggle(L10n.Get("Slate"), _vm.SlateOn, v => _vm.SlateOn = v,
                 L10n.Get("Put a clapper slate at the start of the recording. The same setting as Cinematic > Slate."));
             stack.Children.Add(slate);
-            if (_vm.SlateReadout is { } readout) stack.Children.Add(Kit.Mono(readout, 11, tint: 0.8));
+            if (_vm.SlateReadout is { } readout) stack.Children.Add(Kit.Mono(readout, 11, opacity: 0.8));
         }
 
         var folderRow = Kit.HStack(6,
             Kit.Glyph("\uE8B7", 12),
-            Kit.Caption(L10n.Get("Folder:"), tint: 0.7),
+            Kit.Caption(L10n.Get("Folder:"), opacity: 0.7),
             Kit.Label(_vm.FolderName, 11));
         // An empty folder path gets no reveal button.
         if (_vm.FolderPath.Length > 0)
@@ -81,9 +81,9 @@ public sealed class RecordingCardView : UserControl
         if (_vm.ShowFolderControls)
         {
             stack.Children.Add(Kit.HStack(8,
-                Kit.TextButton(L10n.Get("Change Folder…"), () => _ = ChangeFolder(), help: L10n.Get("Change recording folder")),
+                Kit.TextButton(L10n.Get("Change Folder…"), () => _ = ChangeFolder(), tip: L10n.Get("Change recording folder")),
                 Kit.TextButton(L10n.Get("Recording Settings"),
-                    () => _shell.Tray.Present(TraySurface.Settings("recording")), help: L10n.Get("Open recording settings"))));
+                    () => _shell.Tray.Present(TraySurface.Settings("recording")), tip: L10n.Get("Open recording settings"))));
         }
         return stack;
     }
@@ -99,7 +99,7 @@ public sealed class RecordingCardView : UserControl
         var rows = _vm.IsoRows;
         // With no rows, even the caption is omitted.
         if (rows.Count == 0) return;
-        stack.Children.Add(Kit.Caption(L10n.Get("Camera Recordings"), tint: 0.7));
+        stack.Children.Add(Kit.Caption(L10n.Get("Camera Recordings"), opacity: 0.7));
         foreach (var row in rows)
         {
             // Any other tone falls back to the secondary ink brush.

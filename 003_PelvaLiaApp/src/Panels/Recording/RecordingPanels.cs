@@ -244,7 +244,7 @@ internal static class Registration
                 // one and is otherwise silent.
                 if (pane.Start() is RecordingStartOutcome.Started)
                 {
-                    shell.Tray.Present(TraySurface.Panel(PanelType.Recording));
+                    shell.Tray.Present(TraySurface.Panel(PanelType.Broadcast));
                     return;
                 }
 

@@ -22,7 +22,7 @@ namespace PelvaLia.App.Panels.Scenes
                 return new ScenesPane(shell);
             });
 
-            TrayPanelRegistry.Register(TraySurfaceKind.SceneBuilder, shell =>
+            TrayPanelRegistry.Register(TraySurfaceKind.SceneEditor, shell =>
             {
                 SceneHub.EnsureDefault(shell.Studio);
                 var dot = shell.Tray.Current?.Id ?? "";

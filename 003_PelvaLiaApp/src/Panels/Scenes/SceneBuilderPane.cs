@@ -924,7 +924,7 @@ public sealed partial class SceneBuilderPane : UserControl
             ? _vm.Scene.Sources.FirstOrDefault(s => s.Id == layer.Id) : null;
         if (source is { IsOverride: false })
         {
-            var flow = new WrapRow { HorizontalSpacing = 6, VerticalSpacing = 6 };
+            var flow = new Overlays.WrapFlow { HorizontalSpacing = 6, VerticalSpacing = 6 };
             var current = source.Shape?.Kind ?? CameraShapeKind.None;
             foreach (var kind in Enum.GetValues<CameraShapeKind>())
             {
@@ -1100,7 +1100,7 @@ public sealed partial class SceneBuilderPane : UserControl
         if (!ptz.HasAssignment) return;
 
         var behaviorBox = new StackPanel { Spacing = 8 };
-        var triggers = new WrapRow { HorizontalSpacing = 6, VerticalSpacing = 6 };
+        var triggers = new Overlays.WrapFlow { HorizontalSpacing = 6, VerticalSpacing = 6 };
         foreach (var trigger in Core.ViewModels.Scenes.ScenePtzControlViewModel.Triggers)
         {
             var t = trigger;

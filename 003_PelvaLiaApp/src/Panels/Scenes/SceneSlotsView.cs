@@ -72,8 +72,8 @@ public sealed class SceneSlotsView : UserControl
         // The scene may be null when the id doesn't resolve; the tooltip and shortcut flag
         // tolerate that.
         var scene = slot.SceneId is { } id ? _shell.Studio.SceneById(id) : null;
-        var state = slot.IsEmpty ? RailKeyState.Empty
-            : slot.IsActive ? RailKeyState.Active
+        var state = slot.IsEmpty ? RailKeyState.Idle
+            : slot.IsActive ? RailKeyState.Live
             : slot.IsSelected ? RailKeyState.Selected
             : RailKeyState.Idle;
 

@@ -38,7 +38,7 @@ internal sealed class TemplateCards
     public UIElement ThemesCard(Brush tint)
     {
         var column = new StackPanel { Spacing = 8 };
-        var row = new WrapRow { HorizontalSpacing = 6, VerticalSpacing = 6 };
+        var row = new Overlays.WrapFlow { HorizontalSpacing = 6, VerticalSpacing = 6 };
         foreach (var category in Enum.GetValues<SceneThemeCategory>())
         {
             var c = category;
@@ -55,7 +55,7 @@ internal sealed class TemplateCards
     public UIElement TemplatesCard(Brush tint)
     {
         var column = new StackPanel { Spacing = 8 };
-        var audiences = new WrapRow { HorizontalSpacing = 6, VerticalSpacing = 6 };
+        var audiences = new Overlays.WrapFlow { HorizontalSpacing = 6, VerticalSpacing = 6 };
         foreach (var audience in Enum.GetValues<SceneTemplateAudience>())
         {
             var a = audience;
@@ -255,7 +255,7 @@ internal sealed class TemplateCards
 
     private UIElement TileGrid(IReadOnlyList<TemplateTile> tiles)
     {
-        var grid = new WrapRow { HorizontalSpacing = 8, VerticalSpacing = 8 };
+        var grid = new Overlays.WrapFlow { HorizontalSpacing = 8, VerticalSpacing = 8 };
         foreach (var tile in tiles) grid.Children.Add(Tile(tile));
         return grid;
     }

@@ -69,7 +69,7 @@ public sealed class ScriptureAutoDisplaySettingsPane : UserControl
         var modes = new StackPanel { Spacing = 4 };
         // This array sets the on-screen order of the choices, independent of the enum's values.
         ScriptureAutoDisplayMode[] order =
-            [ScriptureAutoDisplayMode.SelectOnly, ScriptureAutoDisplayMode.Temporary, ScriptureAutoDisplayMode.Sticky];
+            [ScriptureAutoDisplayMode.Off, ScriptureAutoDisplayMode.Immediate, ScriptureAutoDisplayMode.WaitForRecital];
         foreach (var m in order)
         {
             var rb = new RadioButton

@@ -55,7 +55,7 @@ public sealed class ScriptureEditorPane : UserControl
             string key = c.Id[(c.Id.IndexOf('.') + 1)..];
             var body = Kit.VStack(8);
             _bodies[key] = body;
-            _pane.AddCard(PackCards.Card(c, body, primary: true, ministry), c.Span);
+            _pane.AddCard(PackCards.Card(c, body, expanded: true, ministry), c.Span);
         }
         // Every card is registered before any is filled. ToList snapshots the keys so the
         // dictionary is not enumerated while cards build.
@@ -268,7 +268,7 @@ public sealed class ScriptureEditorPane : UserControl
                 // position card offers.
                 Build("layout");
                 Build("position");
-            }, tooltip: L10n.Get("Switch to a manually positioned layout you can drag and resize on the canvas"));
+            }, tip: L10n.Get("Switch to a manually positioned layout you can drag and resize on the canvas"));
             toManual.HorizontalAlignment = HorizontalAlignment.Right;
             body.Children.Add(toManual);
         }
@@ -310,7 +310,7 @@ public sealed class ScriptureEditorPane : UserControl
     private void Styling(StackPanel body)
     {
         var row = Kit.HStack(8,
-            Kit.Label(L10n.Get("Background:"), 11, weight: 0.8),
+            Kit.Label(L10n.Get("Background:"), 11, opacity: 0.8),
             Kit.Combo(ScriptureEditorViewModel.BackgroundStyles.ToList(),
                       ScriptureEditorViewModel.BackgroundStyles.First(s => s.key == _vm.BackgroundStyle),
                       s => L10n.Get(s.label),
@@ -385,7 +385,7 @@ public sealed class ScriptureEditorPane : UserControl
         body.Children.Add(Kit.Divider());
         var header = Kit.HStack(8, Kit.Label(L10n.Get("Colors"), 12, bold: true));
         header.Children.Add(Kit.TextButton(L10n.Get("Reset"), () => { _vm.ResetColors(); Build("styling"); },
-                                           tooltip: L10n.Get("Reset every scripture color to its default")));
+                                           tip: L10n.Get("Reset every scripture color to its default")));
         body.Children.Add(header);
 
         var wells = new WrapFlow { HorizontalSpacing = 14, VerticalSpacing = 8 };
@@ -393,7 +393,7 @@ public sealed class ScriptureEditorPane : UserControl
         {
             var field = f;
             wells.Children.Add(Kit.ColorField(L10n.Get(f.Label), _vm.ColorHex(f),
-                hex => _vm.SetColor(field, hex), wellOnly: true));
+                hex => _vm.SetColor(field, hex)));
         }
         body.Children.Add(wells);
 
@@ -411,7 +411,7 @@ public sealed class ScriptureEditorPane : UserControl
         void MarginRow(string label, bool background, Core.Models.OverlayMargins m)
         {
             var row = new WrapFlow { HorizontalSpacing = 12, VerticalSpacing = 4 };
-            row.Children.Add(Kit.Label(label, 11, weight: 0.8));
+            row.Children.Add(Kit.Label(label, 11, opacity: 0.8));
             foreach (var (name, side, value) in new[] { ("T", ScriptureEditorViewModel.MarginSide.Top, m.Top),
                                                         ("B", ScriptureEditorViewModel.MarginSide.Bottom, m.Bottom),
                                                         ("L", ScriptureEditorViewModel.MarginSide.Leading, m.Leading),

@@ -33,31 +33,31 @@ internal static class GeneralSections
     internal static void Init()
     {
         GeneralSettingsHub.Add(new GeneralSettingsHub.Section(
-            "lowerThirdText", order: 210, ControlLevel.Power,
+            "lowerThirdText", Order: 210, ControlLevel.Power,
             shell => Host(shell, LowerThird)));
 
         GeneralSettingsHub.Add(new GeneralSettingsHub.Section(
-            "transitions", order: 220, ControlLevel.Guided,
+            "transitions", Order: 220, ControlLevel.Guided,
             shell => Host(shell, Transitions)));
 
         GeneralSettingsHub.Add(new GeneralSettingsHub.Section(
-            "media", order: 230, ControlLevel.Expert,
+            "media", Order: 230, ControlLevel.Expert,
             shell => Host(shell, Media)));
 
         GeneralSettingsHub.Add(new GeneralSettingsHub.Section(
-            "cameraTile", order: 240, ControlLevel.Guided,
+            "cameraTile", Order: 240, ControlLevel.Guided,
             shell => Host(shell, CameraTile)));
 
         GeneralSettingsHub.Add(new GeneralSettingsHub.Section(
-            "rememberedCameras", order: 250, ControlLevel.Expert,
+            "rememberedCameras", Order: 250, ControlLevel.Expert,
             shell => Host(shell, Remembered)));
 
         GeneralSettingsHub.Add(new GeneralSettingsHub.Section(
-            "fieldPerformance", order: 260, ControlLevel.Power,
+            "fieldPerformance", Order: 260, ControlLevel.Power,
             shell => Host(shell, FieldPerformance)));
 
         GeneralSettingsHub.Add(new GeneralSettingsHub.Section(
-            "controlAPI", order: 270, ControlLevel.Expert,
+            "controlAPI", Order: 270, ControlLevel.Expert,
             shell => Host(shell, ControlApi)));
     }
 
@@ -167,7 +167,7 @@ internal static class GeneralSections
                 SpinButtonPlacementMode = NumberBoxSpinButtonPlacementMode.Inline,
                 Width = 110
             };
-            var slotsLabel = Kit.Label(vm.SpeedDialSlotsLabel, size: 11, color: 0.8);
+            var slotsLabel = Kit.Label(vm.SpeedDialSlotsLabel, size: 11, opacity: 0.8);
             slots.ValueChanged += (_, e) =>
             {
                 // NumberBox reports NaN when the box is cleared. Skipping it keeps the last slot
@@ -193,7 +193,7 @@ internal static class GeneralSections
                 GeneralSectionsViewModel.CloseText));
             rows.Add(Kit.Caption(L10n.Get("How long an open dial waits with the cursor away from it before folding itself shut. At zero it stays open until you click it shut.")));
             rows.Add(Kit.TextButton(L10n.Get("Reset Learned Order"), vm.ResetLearnedOrder,
-                hint: L10n.Get("Forgets which actions you use most and drops every pin, so the dial goes back to its default set.")));
+                tip: L10n.Get("Forgets which actions you use most and drops every pin, so the dial goes back to its default set.")));
         }
         rows.Add(Kit.Toggle(L10n.Get("Click Camera to Override"), vm.ClickToOverride, v => vm.ClickToOverride = v));
         rows.Add(Kit.Caption(L10n.Get("When enabled, clicking a camera tile in the Preview Wall immediately overrides Program Output to that camera. When disabled, clicks only select / open camera settings.")));
@@ -337,7 +337,7 @@ internal static class GeneralSections
         if (vm.PanelKey is { } key)
         {
             bool revealed = false;
-            var keyText = Kit.Mono(ControlApiSettingsViewModel.Masked(key), size: 11, color: 0.8);
+            var keyText = Kit.Mono(ControlApiSettingsViewModel.Masked(key), size: 11, opacity: 0.8);
             var copied = Kit.Caption("");
             // Pre-declared so the click handler can change the text of its own button.
             Button reveal = null!;
@@ -359,7 +359,7 @@ internal static class GeneralSections
             }
             var regenerate = Kit.TextButton(L10n.Get("Regenerate"),
                 () => { vm.RegeneratePanelKey(); rebuild(); },
-                    hint: L10n.Get("Creates a new key. Every panel using the old one stops working immediately."));
+                    tip: L10n.Get("Creates a new key. Every panel using the old one stops working immediately."));
             rows.Add(Kit.HStack(8, keyText, reveal, Kit.TextButton(L10n.Get("Copy"), Copy), regenerate));
             rows.Add(copied);
             rows.Add(Kit.Toggle(L10n.Get("Panel can start and stop the broadcast"), vm.PanelAllowsOnAir, v => vm.PanelAllowsOnAir = v));
@@ -370,7 +370,7 @@ internal static class GeneralSections
         if (vm.LanUrl() is { } lanUrl)
         {
             // Selectable and wrapping so the address can be copied whole, even when it is long.
-            var lanText = Kit.Mono(lanUrl, size: 11, color: 0.8);
+            var lanText = Kit.Mono(lanUrl, size: 11, opacity: 0.8);
             lanText.IsTextSelectionEnabled = true;
             lanText.TextWrapping = TextWrapping.Wrap;
             rows.Add(lanText);

@@ -136,7 +136,7 @@ public sealed class SnapPresenterSettingsPane : UserControl
     private UIElement Bridge()
     {
         var hero = Kit.VStack(2,
-            Kit.Label(_vm.Hero, size: 16, strong: true),
+            Kit.Label(_vm.Hero, size: 16, bold: true),
             Kit.Caption(_vm.HeroDetail));
 
         // The range is 1 to 60 in steps of 1. The label shows the value truncated to whole
@@ -172,7 +172,7 @@ public sealed class SnapPresenterSettingsPane : UserControl
         // changed.
         if (_vm.IdentityChangedInstanceId != null)
             group.Children.Add(Kit.TextButton(L10n.Get("Remove Pairing and Re-pair"), _vm.RemovePairingAndRepair,
-                hint: L10n.Get("This SnapPresenter presented a different certificate than the one pinned when it was paired. Re-pair only if you know why it changed.")));
+                tip: L10n.Get("This SnapPresenter presented a different certificate than the one pinned when it was paired. Re-pair only if you know why it changed.")));
 
         if (_vm.ShowsAddress)
         {
@@ -195,7 +195,7 @@ public sealed class SnapPresenterSettingsPane : UserControl
 
     private UIElement Status()
     {
-        var badge = Kit.Label(_vm.StatusBadge, 11, strong: true);
+        var badge = Kit.Label(_vm.StatusBadge, 11, bold: true);
         // The badge is green only while connected. Otherwise it uses the secondary ink.
         badge.Foreground = RecordingUi.Brush(_vm.IsConnected ? "SuccessBrush" : "InkSecondaryBrush");
 
@@ -207,7 +207,7 @@ public sealed class SnapPresenterSettingsPane : UserControl
 
         if (_vm.HasNowPlaying)
         {
-            card.Children.Add(Kit.Label(_vm.NowPlaying, 12, strong: true));
+            card.Children.Add(Kit.Label(_vm.NowPlaying, 12, bold: true));
             card.Children.Add(Kit.Mono(_vm.PositionLine, 10));
         }
 
@@ -251,7 +251,7 @@ public sealed class SnapPresenterSettingsPane : UserControl
             SpinButtonPlacementMode = NumberBoxSpinButtonPlacementMode.Inline,
             Width = 110,
         };
-        var recentLabel = Kit.Label(_vm.RecentLabel, 11, color: 0.8);
+        var recentLabel = Kit.Label(_vm.RecentLabel, 11, opacity: 0.8);
         recent.ValueChanged += (_, e) =>
         {
             if (double.IsNaN(e.NewValue)) return;       // Mid-typing garbage isn't a value
@@ -414,7 +414,7 @@ public sealed class SnapPresenterSettingsPane : UserControl
             items.Add(Kit.Caption(L10n.Get("No cues yet this session.")));
         else
         {
-            items.AddRange(lines.Select(l => (UIElement)Kit.Mono(l, 10, color: 0.8)));
+            items.AddRange(lines.Select(l => (UIElement)Kit.Mono(l, 10, opacity: 0.8)));
             items.Add(Kit.TextButton(L10n.Get("Clear"), _vm.ClearCueMonitor));
         }
 
@@ -432,7 +432,7 @@ public sealed class SnapPresenterSettingsPane : UserControl
         {
             var templ = t;
             items.Add(Kit.HStack(8,
-                Kit.Label(templ, 12, strong: true),
+                Kit.Label(templ, 12, bold: true),
                 Kit.TextButton(L10n.Get("Remove"), () => _vm.RemoveLyricTemplate(templ))));
         }
 

@@ -33,7 +33,7 @@ sealed class BoothCard : SignatureCard
             // Only the id is captured, so each checkbox acts on its guest by id rather than
             // holding the guest object.
             var id = g.Id;
-            var name    = Kit.Label(g.Name, 12, bold: true, dim: 1);
+            var name    = Kit.Label(g.Name, 12, bold: true, opacity: 1);
             var voice   = Kit.Check(SportsPaneViewModel.CommentatorLabel, g.IsCommentator,
                               on => { _vm.SetCommentator(id, on); Rebuild(); });
             ToolTipService.SetToolTip(voice, SportsPaneViewModel.CommentatorHelp);

@@ -39,7 +39,7 @@ internal sealed class CardFrame : UserControl
 
         if (accessory is not null)
         {
-            Grid.SetColumn(accessory, 2);
+            Grid.SetColumn((FrameworkElement)accessory, 2);
             header.Children.Add(accessory);
         }
 

@@ -136,10 +136,11 @@ internal static class EventUi
 
     /// <summary>A table cell, optionally monospaced or right-aligned.</summary>
     public static TextBlock Cell(string text, double size = 12, bool bold = false,
-        double opacity = 1, bool right = false, bool mono = false)
+        double opacity = 1, bool right = false, bool mono = false, bool center = false)
     {
         var t = mono ? Kit.Mono(text, size, opacity) : Kit.Label(text, size, bold, opacity);
         if (right) t.HorizontalAlignment = HorizontalAlignment.Right;
+        if (center) t.HorizontalAlignment = HorizontalAlignment.Center;
         return t;
     }
 
@@ -259,8 +260,8 @@ internal sealed class RolesCard : SignatureCard
             TextBlock text = Kit.Label(request.Text, 12);
             line.Children.Add(text);
             StackPanel buttons = Kit.HStack(6, SportsUi.Pill(L10n.Get("Allow"),
-                () => { _vm.AllowRole(id); Rebuild(); }, primary: true, wide: true),
-                SportsUi.Pill(L10n.Get("Deny"), () => { _vm.DenyRole(id); Rebuild(); }, wide: true));
+                () => { _vm.AllowRole(id); Rebuild(); }, lit: true),
+                SportsUi.Pill(L10n.Get("Deny"), () => { _vm.DenyRole(id); Rebuild(); }));
             Grid.SetColumn(buttons, 1);
             line.Children.Add(buttons);
             column.Children.Add(line);
@@ -289,7 +290,7 @@ internal sealed class TickerCard(SportsTickerViewModel vm, Action openSettings)
             {
                 vm.Create();
                 Rebuild();
-            }, primary: true, tip: L10n.Get("Add a Ticker overlay set up for scores"), wide: true);
+            }, lit: true, tip: L10n.Get("Add a Ticker overlay set up for scores"), enabled: true);
         }
 
         var card = Kit.VStack(8);
@@ -297,7 +298,7 @@ internal sealed class TickerCard(SportsTickerViewModel vm, Action openSettings)
         {
             vm.ToggleOnProgram();
             Rebuild();
-        }, primary: !vm.IsOnProgram, tip: vm.ShowHelp, wide: true);
+        }, lit: !vm.IsOnProgram, tip: vm.ShowHelp, enabled: true);
         // The ticker picker appears only when there is more than one ticker to choose from.
         if (vm.Tickers.Count > 1)
         {
@@ -313,7 +314,7 @@ internal sealed class TickerCard(SportsTickerViewModel vm, Action openSettings)
             card.Children.Add(show);
         }
         card.Children.Add(Kit.Toggle(L10n.Get("Live score"), vm.IncludeScore, on => vm.IncludeScore = on,
-            help: vm.IncludeScoreHelp));
+            tip: vm.IncludeScoreHelp));
         if (vm.SponsorsAvailable)
             card.Children.Add(Kit.Toggle(L10n.Get("Sponsors"), vm.IncludeSponsors,
                 on => vm.IncludeSponsors = on));
@@ -359,8 +360,7 @@ internal sealed class TickerCard(SportsTickerViewModel vm, Action openSettings)
             // Rebuilds only when the view model accepts the text; rejected input stays in the box.
             if (vm.AddLine(add.Text)) Rebuild();
         }
-        card.Children.Add(Kit.HStack(6, add, SportsUi.Pill(L10n.Get("Add"), () => Add(),
-            wide: true)));
+        card.Children.Add(Kit.HStack(6, add, SportsUi.Pill(L10n.Get("Add"), () => Add())));
         card.Children.Add(Kit.TextButton(L10n.Get("More Ticker Settings…"), openSettings));
         return card;
     }

@@ -6,8 +6,6 @@ using Microsoft.UI.Xaml.Media.Imaging;
 using Microsoft.UI.Xaml.Shapes;
 using PelvaLia.App.Panels.Overlays;
 using PelvaLia.App.Panels.Recording;
-using PelvaLia.Core.Assets;
-using PelvaLia.Core.Events;
 using PelvaLia.Core.Localization;
 using PelvaLia.Core.Sports;
 using PelvaLia.Core.State;
@@ -155,7 +153,7 @@ internal sealed class GolfFeaturedGroupCard(Studio studio) : EventCard(studio)
             EventUi.Button(L10n.Get("Post Hole %lld", (long)hole.Number), () => { Events.PostHole(); Rebuild(); }, primary: true, enabled: field.Any(p => Events.StagedStrokes.ContainsKey(p.Id))),
             EventUi.Button(L10n.Get("‹ Hole %lld", (long)Math.Max(1, hole.Number - 1)), () => { Events.MoveFeaturedGroup(-1); Rebuild(); }, enabled: group.Hole > 1),
             EventUi.Button(L10n.Get("Hole %lld ›", (long)Math.Min(Golf.Holes.Count, hole.Number + 1)), () => { Events.MoveFeaturedGroup(1); Rebuild(); }, enabled: group.Hole < Golf.Holes.Count)));
-        if (Events.LastMessage is string message) stack.Children.Add(EventUi.Note(message, emphasized: true));
+        if (Events.LastMessage is string message) stack.Children.Add(EventUi.Note(message, warning: true));
         return stack;
     }
 

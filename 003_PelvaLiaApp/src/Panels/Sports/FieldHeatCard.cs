@@ -98,9 +98,9 @@ sealed class FieldHeatCard : EventCard
             // Start is disabled once the heat is Final.
             panel.Children.Add(EventUi.Flow(
                 heat.IsClockRunning
-                    ? EventUi.Button(L10n.Get("Stop"), () => { Events.StopClock(); Rebuild(); }, warning: true)
+                    ? EventUi.Button(L10n.Get("Stop"), () => { Events.StopClock(); Rebuild(); }, live: true)
                     : EventUi.Button(L10n.Get("Start"), () => { Events.StartClock(); Rebuild(); },
-                                     prominent: true, enabled: heat.State != FieldHeatState.Final),
+                                     primary: true, enabled: heat.State != FieldHeatState.Final),
                 EventUi.Button(L10n.Get("Reset"), () => { Events.ResetHeat(); Rebuild(); },
                     tip: L10n.Get("Clock to zero and every result cleared")),
                 EventUi.Button(L10n.Get("Next Heat ›"), () => { Events.NextHeat(); Rebuild(); },

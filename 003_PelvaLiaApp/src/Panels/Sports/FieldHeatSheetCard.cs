@@ -55,7 +55,7 @@ internal sealed class FieldHeatSheetCard(Studio studio) : EventCard(studio)
             {
                 Events.LoadSample();
                 Rebuild();
-            }, help: L10n.Get("The Fall Invitational from the mockup, to try every card and graphic")) ));
+            }, tip: L10n.Get("The Fall Invitational from the mockup, to try every card and graphic")) ));
 
         if (_adding)
         {

@@ -78,9 +78,9 @@ internal sealed class FieldLanesCard(Studio studio) : EventCard(studio)
             var active = entry.Id == activeId && running;
             var seed = entry.Seed is { } s ? format(s) : "NT";
             var row = EventUi.Row(columns,
-                EventUi.Cell(entry.Lane.ToString(), 12, true, 0.7, header: false),
+                EventUi.Cell(entry.Lane.ToString(), 12, true, 0.7, right: false),
                 who,
-                EventUi.Cell(seed, 11.5, false, 0.7, header: false, mono: true),
+                EventUi.Cell(seed, 11.5, false, 0.7, right: false, mono: true),
                 Result(entry, active, running, format),
                 places.TryGetValue(entry.Id, out var place) ? EventUi.Place(place) : null);
 

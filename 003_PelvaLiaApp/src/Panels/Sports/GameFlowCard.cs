@@ -97,8 +97,8 @@ internal sealed class GameFlowCard : UserControl
             if (_vm.CardIsUp)
             {
                 stack.Children.Add(SportsUi.Pill(
-                    L10n.Get("Resume Play"), _vm.ResumePlay, selected: false,
-                    tooltip: L10n.Get("Take the card off program and resume play"),
+                    L10n.Get("Resume Play"), _vm.ResumePlay, lit: false,
+                    tip: L10n.Get("Take the card off program and resume play"),
                     enabled: true, glyph: "\uE768"));
             }
         }
@@ -154,20 +154,20 @@ internal sealed class GameFlowCard : UserControl
             chips.Children.Add(SportsUi.Pill(
                 HalftimeStepInfo.ShortName(step),
                 () => { _vm.GoToStep(step); _body.Refresh(); },
-                selected: current == step,
-                tooltip: L10n.Get("Go to %@", HalftimeStepInfo.DisplayName(step))));
+                lit: current == step,
+                tip: L10n.Get("Go to %@", HalftimeStepInfo.DisplayName(step))));
         }
         // Live here is the same action as Resume Play below.
         chips.Children.Add(SportsUi.Pill(
             L10n.Get("Live"), () => { _vm.ResumePlay(); _body.Refresh(); },
-            tooltip: L10n.Get("End halftime and resume play")));
+            tip: L10n.Get("End halftime and resume play")));
 
         var actions = SportsUi.Flow(
             SportsUi.Pill(_vm.IsHeld ? L10n.Get("Resume") : L10n.Get("Hold"),
                 () => { _vm.ToggleHold(); _body.Refresh(); },
                 _vm.IsHeld, _vm.HoldHelp),
             SportsUi.Pill(L10n.Get("Skip"), () => { _vm.Skip(); _body.Refresh(); },
-                tooltip: _vm.SkipHelp),
+                tip: _vm.SkipHelp),
             SportsUi.Pill(L10n.Get("Resume Play"), () => { _vm.ResumePlay(); _body.Refresh(); }));
 
         return SportsUi.Tile(Kit.VStack(8,
@@ -332,10 +332,10 @@ internal sealed class GameFlowCard : UserControl
                 // path.
                 if (press == GameFlowPress.ConfirmFinal) _ = ConfirmFinal(fromPreview: true);
                 else _body.Refresh();
-            }, selected: true, tooltip: L10n.Get("Put this on program")),
+            }, lit: true, tip: L10n.Get("Put this on program")),
             SportsUi.Pill(L10n.Get("Cancel"),
                 () => { _vm.CancelPreview(); _body.Refresh(); },
-                selected: false, tooltip: L10n.Get("Clear the preview; program is not touched")))));
+                lit: false, tip: L10n.Get("Clear the preview; program is not touched")))));
 
     private UIElement Timing()
     {

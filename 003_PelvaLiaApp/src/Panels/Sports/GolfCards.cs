@@ -77,7 +77,7 @@ internal sealed class GolfGroupsCard : EventCard
             row.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
             row.Children.Add(select);
             UIElement menu = CameraMenu(group);
-            Grid.SetColumn(menu, 1);
+            Grid.SetColumn((FrameworkElement)menu, 1);
             row.Children.Add(menu);
             root.Children.Add(row);
         }
@@ -150,7 +150,7 @@ internal sealed class GolfOnCameraCard : EventCard
                 string detail = line is null ? "" : $"{GolfScoring.ToParLabel(line.Total)} {L10n.Get("thru")} {GolfScoring.ThruLabel(line.Thru, Golf.Holes.Count)}";
                 var card = new Button
                 {
-                    Content = Kit.VStack(1, Kit.Label(player.Surname, 12.5, bold: true), Kit.Label(detail, 10.5, dim: 0.7)),
+                    Content = Kit.VStack(1, Kit.Label(player.Surname, 12.5, bold: true), Kit.Label(detail, 10.5, opacity: 0.7)),
                     Padding = new Thickness(10, 6, 10, 6),
                     BorderThickness = new Thickness(featured ? 2 : 1),
                 };
@@ -196,7 +196,7 @@ internal sealed class GolfOnCameraCard : EventCard
         root.Children.Add(EventUi.Flow(
             EventUi.Button(onAir ? L10n.Get("Take Off Player Bug") : L10n.Get("Take Player Bug"),
                 () => { Events.Toggle(SportsEventGraphic.PlayerBoard); Rebuild(); }, enabled: current is not null),
-            EventUi.Button(L10n.Get("Clear"), () => { Events.Hide(SportsEventGraphic.PlayerBoard); Events.FeaturePlayer(null); Rebuild(); }, tint: false),
+            EventUi.Button(L10n.Get("Clear"), () => { Events.Hide(SportsEventGraphic.PlayerBoard); Events.FeaturePlayer(null); Rebuild(); }, primary: false),
             new DropDownButton { Content = Kit.Label(L10n.Get("Other Player…"), 12), Flyout = more }));
         return root;
     }
@@ -225,9 +225,9 @@ internal sealed class GolfFieldCard : EventCard
 
         root.Children.Add(EventUi.Flow(
             EventUi.Button(L10n.Get("Load Field…"), () => _ = Import()),
-            EventUi.Button(L10n.Get("Add Player"), () => { _adding = !_adding; Rebuild(); }, tint: false),
+            EventUi.Button(L10n.Get("Add Player"), () => { _adding = !_adding; Rebuild(); }, primary: false),
             EventUi.Button(L10n.Get("Load Sample Event"), () => { Events.LoadSample(); Rebuild(); },
-                tint: false, help: L10n.Get("The Pinecrest Invitational from the mockup"))));
+                primary: false, tip: L10n.Get("The Pinecrest Invitational from the mockup"))));
 
         if (_adding)
         {
@@ -257,9 +257,9 @@ internal sealed class GolfFieldCard : EventCard
         root.Children.Add(EventUi.Divider());
         root.Children.Add(EventUi.Heading(L10n.Get("Other groups")));
         root.Children.Add(EventUi.Note(L10n.Get("Only the featured group is keyed here; other groups' scores come in with the field file, or from a scoring feed once its format is verified.")));
-        root.Children.Add(EventUi.Note(L10n.Get("Scoring-feed format: to verify"), italic: true));
+        root.Children.Add(EventUi.Note(L10n.Get("Scoring-feed format: to verify")));
         if (Events.LastMessage is { } note)
-            root.Children.Add(EventUi.Note(note, italic: true));
+            root.Children.Add(EventUi.Note(note));
         return root;
     }
 

@@ -38,15 +38,15 @@ internal sealed class HoldFrameCard : UserControl
         _builtFor = Shape();
         // While a frame is held, a single selected pill replaces the whole flow.
         if (_vm.IsHoldingFrame)
-            return SportsUi.Pill(L10n.Get("Release Held Frame"), _vm.ReleaseHeldFrame, selected: true);
+            return SportsUi.Pill(L10n.Get("Release Held Frame"), _vm.ReleaseHeldFrame, lit: true);
 
         // Both holds are enabled and disabled together by CanHold.
         return SportsUi.Flow(
             SportsUi.Pill(L10n.Get("Photo Finish"), () => _vm.PhotoFinishAsync(),
-                helpText: L10n.Get("Hold the frame at the last Mark End; again to release"),
+                tip: L10n.Get("Hold the frame at the last Mark End; again to release"),
                 enabled: _vm.CanHold),
             SportsUi.Pill(L10n.Get("Freeze Spotlight"), () => _vm.FreezeSpotlightAsync(),
-                helpText: L10n.Get("Hold this frame with one player lit; again to release"),
+                tip: L10n.Get("Hold this frame with one player lit; again to release"),
                 enabled: _vm.CanHold));
     }
 }

@@ -35,7 +35,7 @@ sealed class MultiViewCard : SignatureCard
         // or view selection.
         if (!_vm.HasViews)
             return Kit.VStack(8,
-                Kit.Caption(_vm.MultiEmptyText, 11, active: 0.7),
+                Kit.Caption(_vm.MultiEmptyText, 11, opacity: 0.7),
                 SportsUi.Pill(L10n.Get("Set Up Views…"), _openSettings));
 
         var panel = Kit.VStack(8);
@@ -46,7 +46,7 @@ sealed class MultiViewCard : SignatureCard
         // is on air.
         flow.Children.Add(SportsUi.Pill(L10n.Get("All Views"),
             () => { _vm.SelectView(null); Rebuild(); },
-            selected: _vm.MultiOnAir && _vm.SelectedView == null, enabled: _vm.MultiOnAir));
+            lit: _vm.MultiOnAir && _vm.SelectedView == null, enabled: _vm.MultiOnAir));
         // Each view pill shows its selection even when it is disabled. It is enabled only while on
         // air and that view is live.
         foreach (var strip in _vm.Views)
@@ -54,7 +54,7 @@ sealed class MultiViewCard : SignatureCard
             var id = strip.Id;
             flow.Children.Add(SportsUi.Pill(strip.Name,
                 () => { _vm.SelectView(id); Rebuild(); },
-                selected: _vm.SelectedView == id,
+                lit: _vm.SelectedView == id,
                 enabled: _vm.MultiOnAir && _vm.ViewIsLive(strip)));
         }
         flow.Children.Add(SportsUi.Pill(L10n.Get("Edit Views…"), _openSettings));
@@ -63,7 +63,7 @@ sealed class MultiViewCard : SignatureCard
         if (_vm.MultiProblem is { } problem)
             panel.Children.Add(RecordingUi.Colored(problem, "WarningBrush", 11, true));
         if (_vm.LeftOffNames is { } leftOff)
-            panel.Children.Add(Kit.Caption(leftOff, 11, active: 0.7));
+            panel.Children.Add(Kit.Caption(leftOff, 11, opacity: 0.7));
         return panel;
     }
 }

@@ -81,14 +81,14 @@ sealed class PlayersCard : SignatureCard
         var list = Kit.VStack(8);
         foreach (var side in new[] { ScoreSide.Home, ScoreSide.Away })
         {
-            list.Children.Add(Kit.Label(_vm.SideTitle(side), 11, bold: true, dim: 1));
+            list.Children.Add(Kit.Label(_vm.SideTitle(side), 11, bold: true, opacity: 1));
             foreach (var player in _vm.Roster(side))
             {
                 // Each tip shows the first character of the code followed by the jersey number.
                 // Both codes must be non-empty, because [..1] throws on an empty string.
                 var row = Kit.HStack(8,
                     Kit.Mono("#" + player.Number, 10, 0.8),
-                    Kit.Label(player.Name, 12, dim: 1),
+                    Kit.Label(player.Name, 12, opacity: 1),
                     SportsUi.Pill(L10n.Get("Lower Third"), () => { _vm.ShowCode(player.LowerThirdCode); Rebuild(); },
                         tip: L10n.Get("Show code %@L%@", player.LowerThirdCode[..1], player.Number)),
                     SportsUi.Pill(L10n.Get("Reveal"), () => { _vm.ShowCode(player.RevealCode); Rebuild(); },
@@ -99,7 +99,7 @@ sealed class PlayersCard : SignatureCard
         // Remembered per card, so rebuilding the card does not snap the roster shut.
         Expander expander = new()
         {
-            Header = Kit.Label(L10n.Get("Roster"), 12, dim: 1),
+            Header = Kit.Label(L10n.Get("Roster"), 12, opacity: 1),
             Content = new ScrollViewer { Content = list, MaxHeight = 220 },
             IsExpanded = _rosterOpen,
             HorizontalAlignment = HorizontalAlignment.Stretch,
@@ -135,7 +135,7 @@ sealed class PlayersCard : SignatureCard
         }, tip: L10n.Get("Add this player to the team's roster in the Team Library"));
 
         return Kit.VStack(6,
-            Kit.Label(L10n.Get("Add Player"), 11, bold: true, dim: 1),
+            Kit.Label(L10n.Get("Add Player"), 11, bold: true, opacity: 1),
             side,
             SportsUi.Flow(number, position, first, last, add));
     }

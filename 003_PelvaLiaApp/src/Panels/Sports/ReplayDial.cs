@@ -5,6 +5,7 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Shapes;
+using Path = Microsoft.UI.Xaml.Shapes.Path;
 using PelvaLia.App.Panels.Recording;
 using PelvaLia.App.Platform;
 using PelvaLia.Core.ViewModels.Sports;

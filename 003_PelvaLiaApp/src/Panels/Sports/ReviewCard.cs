@@ -104,11 +104,11 @@ internal sealed class ReviewCard : UserControl
             // Copied to a local so each pill's closure keeps its own side.
             var side = challenge.Side;
             var pill = SportsUi.Pill(challenge.Label, () => Start(PlayReviewCaller.Team(side)),
-                active: false, help: challenge.Help, enabled: challenge.Enabled);
+                lit: false, tip: challenge.Help, enabled: challenge.Enabled);
             buttons.Children.Add(Kit.VStack(2, pill, Kit.Caption(challenge.Detail, 10, 0.7)));
         }
         buttons.Children.Add(SportsUi.Pill(_vm.OfficialLabel, () => Start(PlayReviewCaller.Official),
-            help: _vm.OfficialHelp, enabled: _vm.CanStart));
+            tip: _vm.OfficialHelp, enabled: _vm.CanStart));
         stack.Children.Add(buttons);
 
         if (_vm.ProblemLine is { } problem) stack.Children.Add(RecordingUi.Notice("\uE7BA", problem, "WarningBrush"));
@@ -196,7 +196,7 @@ internal sealed class ReviewCard : UserControl
                 // reflect the new state.
                 if (_vm.Rule(rid) is { } message) _shell.ShowTransient(message);
                 _body.Refresh();
-            }, help: ruling.Help));
+            }, tip: ruling.Help));
         }
         stack.Children.Add(rulings);
 
@@ -204,7 +204,7 @@ internal sealed class ReviewCard : UserControl
         {
             _vm.CallOff();
             _body.Refresh();
-        }, help: _vm.CallOffHelp));
+        }, tip: _vm.CallOffHelp));
 
         return stack;
     }

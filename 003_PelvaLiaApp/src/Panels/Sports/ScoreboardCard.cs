@@ -71,7 +71,7 @@ internal sealed class ScoreboardCard : UserControl
         stack.Children.Add(ScorebugRow());
         // Replay score, only when the view model offers a label; otherwise the control is absent.
         if (_vm.ReplayScoreLabel is { } label)
-            stack.Children.Add(SportsUi.Pill(label, () => _ = _vm.ReplayScoreAsync(), false, _vm.ReplayScoreHelp, height: true, "\uE768"));
+            stack.Children.Add(SportsUi.Pill(label, () => _ = _vm.ReplayScoreAsync(), false, _vm.ReplayScoreHelp, enabled: true, "\uE768"));
 
         stack.Children.Add(SportsUi.TwoColumns(Side(ScoreSide.Home), Side(ScoreSide.Away)));
         if (_vm.ShowsPeriod && _vm.ShowsClock)
@@ -81,7 +81,7 @@ internal sealed class ScoreboardCard : UserControl
         if (_vm.ShowsShotClock) stack.Children.Add(ShotClockRow());
         if (_vm.ShowsDown) stack.Children.Add(DownRow());
         if (_vm.ShowsResumeAutomatic)
-            stack.Children.Add(SportsUi.Pill(L10n.Get("Resume Automatic"), _vm.ResumeAutomatic, false, _vm.ResumeHelp, height: true));
+            stack.Children.Add(SportsUi.Pill(L10n.Get("Resume Automatic"), _vm.ResumeAutomatic, false, _vm.ResumeHelp, enabled: true));
         return stack;
     }
 
@@ -157,12 +157,12 @@ internal sealed class ScoreboardCard : UserControl
         var actions = SportsUi.Flow();
         // Each scoring action calls Refresh afterwards, so the score updates in place and the pill
         // keeps focus.
-        var takeAway = SportsUi.Pill("−", () => { _vm.TakeAway(side); Refresh(); }, false, row.TakeAwayHelp, height: true);
+        var takeAway = SportsUi.Pill("−", () => { _vm.TakeAway(side); Refresh(); }, false, row.TakeAwayHelp, enabled: true);
         actions.Children.Add(takeAway);
         foreach (int points in row.Increments)
         {
             int captured = points;
-            actions.Children.Add(SportsUi.Pill("+" + captured, () => { _vm.Add(side, captured); Refresh(); }, false, _vm.AddHelp(captured), height: true));
+            actions.Children.Add(SportsUi.Pill("+" + captured, () => { _vm.Add(side, captured); Refresh(); }, false, _vm.AddHelp(captured), enabled: true));
         }
         return SportsUi.Tile(VStack(6, line1, score, actions));
     }
@@ -211,9 +211,9 @@ internal sealed class ScoreboardCard : UserControl
         return SportsUi.Tile(HStack(8,
             Label(L10n.Get("Shot Clock"), 11, false, 0.8),
             _shot,
-            SportsUi.Pill(_vm.ShotFullLabel, () => { _vm.ResetShotClockFull(); Refresh(); }, false, L10n.Get("Reset the shot clock to its full length"), height: true),
-            SportsUi.Pill(_vm.ShotShortLabel, () => { _vm.ResetShotClockShort(); Refresh(); }, false, L10n.Get("Reset the shot clock to its short length (offensive rebound)"), height: true),
-            SportsUi.Pill(L10n.Get("Off"), () => { _vm.ShotClockOff(); Refresh(); }, false, L10n.Get("Take the shot clock off the scorebug"), height: true)));
+            SportsUi.Pill(_vm.ShotFullLabel, () => { _vm.ResetShotClockFull(); Refresh(); }, false, L10n.Get("Reset the shot clock to its full length"), enabled: true),
+            SportsUi.Pill(_vm.ShotShortLabel, () => { _vm.ResetShotClockShort(); Refresh(); }, false, L10n.Get("Reset the shot clock to its short length (offensive rebound)"), enabled: true),
+            SportsUi.Pill(L10n.Get("Off"), () => { _vm.ShotClockOff(); Refresh(); }, false, L10n.Get("Take the shot clock off the scorebug"))));
     }
 
     private UIElement DownRow()
@@ -226,7 +226,7 @@ internal sealed class ScoreboardCard : UserControl
             int down = d;
             // The selected down is fixed when the pills are built, so this rebuilds the card
             // instead of refreshing in place.
-            downs.Children.Add(SportsUi.Pill(d.ToString(), () => { _vm.SetDown(down); _body.Refresh(); }, _vm.Down == d, _vm.DownHelp(d), height: true));
+            downs.Children.Add(SportsUi.Pill(d.ToString(), () => { _vm.SetDown(down); _body.Refresh(); }, _vm.Down == d, _vm.DownHelp(d), enabled: true));
         }
         // To-go and ball-on commit on focus loss rather than on every keystroke.
         var toGo = Field(L10n.Get("To go"), _vm.Distance ?? "", _ => { }, 60);

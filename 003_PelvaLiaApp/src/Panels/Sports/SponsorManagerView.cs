@@ -381,7 +381,7 @@ sealed class SponsorManagerView : UserControl
                 {
                     _vm.TogglePlacement(sponsor, placement);
                     Build();
-                }, selected, accessory: selected ? "\uE73E" : null));
+                }, selected, glyph: selected ? "\uE73E" : null));
         }
 
         var fields = Kit.VStack(14,

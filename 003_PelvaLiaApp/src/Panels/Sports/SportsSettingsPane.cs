@@ -555,7 +555,7 @@ public sealed class SportsSettingsPane : UserControl
             if (_vm.DriftNotice is { } notice)
             {
                 var warning = G.VStack(6,
-                    RecordingUi.Notice("\uE7BA", notice, fallback: "WarningBrush"));
+                    RecordingUi.Notice("\uE7BA", notice, brushKey: "WarningBrush"));
                 var choose = SportsUi.Flow();
                 // Realign is offered only when the view model allows it. Edit Boxes is always
                 // offered beside it as the other way out.

@@ -84,7 +84,7 @@ internal static class SportsUi
         grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         // Left stays in the default column 0; only the right child needs an explicit column.
         grid.Children.Add(left);
-        Grid.SetColumn(right, 1);
+        Grid.SetColumn((FrameworkElement)right, 1);
         grid.Children.Add(right);
         return grid;
     }

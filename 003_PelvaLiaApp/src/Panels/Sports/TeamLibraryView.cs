@@ -164,7 +164,7 @@ internal sealed class TeamLibraryView : UserControl
                 catch (UnauthorizedAccessException) { }
                 _importReport = _vm.ImportRoster(id, csv);
                 Refresh();
-            }, tooltip: L10n.Get("A spreadsheet saved as CSV, with a header row: number, first, last, position, class, hometown, club, consent"))));
+            }, tip: L10n.Get("A spreadsheet saved as CSV, with a header row: number, first, last, position, class, hometown, club, consent"))));
         // The report stays until another team is clicked.
         if (_importReport is not null)
             Players.Add(Kit.Mono(_importReport, 11, 0.8));

@@ -51,7 +51,7 @@ internal sealed class TournamentBracketCard : TournamentCard {
         var root = VStack(8);
         if (Division is not { } d || Round is not { } roundIndex) {
             root.Children.Add(EventUi.Note(L10n.Get("Seed the table under Tournament to draw the bracket.")));
-            if (Events.LastMessage is { } early) root.Children.Add(EventUi.Note(early, action: true));
+            if (Events.LastMessage is { } early) root.Children.Add(EventUi.Note(early, warning: true));
             return root;
         }
         int pages = SportsEventContent.BracketPages(d, roundIndex);
@@ -67,7 +67,7 @@ internal sealed class TournamentBracketCard : TournamentCard {
             // Paging wraps around: with 3 pages, previous from page 0 goes to page 2, and next
             // from page 2 goes to page 0.
             nav.Children.Add(IconButton("\uE76B", TournamentView.PageName((page - 1 + pages) % pages, pages), () => { Events.BracketPage = (page - 1 + pages) % pages; Rebuild(); }));
-            nav.Children.Add(Label(TournamentView.PageName(page, pages), 11.5, weight: 0.7));
+            nav.Children.Add(Label(TournamentView.PageName(page, pages), 11.5, opacity: 0.7));
             nav.Children.Add(IconButton("\uE76C", TournamentView.PageName((page + 1) % pages, pages), () => { Events.BracketPage = (page + 1) % pages; Rebuild(); }));
         }
         root.Children.Add(nav);
@@ -95,7 +95,7 @@ internal sealed class TournamentBracketCard : TournamentCard {
         }
         root.Children.Add(grid);
         root.Children.Add(EventUi.Note(L10n.Get("Click a bout to advance a winner, call it to a %@, or undo it. The on-air bracket shows this page.", new[] { SportEventInfo.BoutPlaceName(Sport).ToLowerInvariant() })));
-        if (Events.LastMessage is { } message) root.Children.Add(EventUi.Note(message, action: true));
+        if (Events.LastMessage is { } message) root.Children.Add(EventUi.Note(message, warning: true));
         return root;
     }
 
@@ -144,9 +144,9 @@ internal sealed class TournamentBracketCard : TournamentCard {
     }
 
     static UIElement Line(int? seed, TournamentCompetitor? c, int? score, bool won, bool decided) {
-        var row = EventUi.Row(new(20, 0, 24), EventUi.Cell(seed?.ToString() ?? "", 10.5, false, 0.6, false, true),
+        var row = EventUi.Row([20, 0, 24], EventUi.Cell(seed?.ToString() ?? "", 10.5, false, 0.6, false, true),
             EventUi.Cell(c?.Surname ?? (decided ? L10n.Get("Bye") : "–"), 12, bold: won),
-            EventUi.Cell(score?.ToString() ?? "", 11.5, monospace: true, center: true));
+            EventUi.Cell(score?.ToString() ?? "", 11.5, mono: true, center: true));
         // Only the losing side of a decided bout is dimmed. Undecided bouts keep both rows at full
         // opacity.
         row.Opacity = decided && !won ? 0.5 : 1;
@@ -164,9 +164,9 @@ internal sealed class TournamentTeamScoresCard : TournamentCard {
         var standings = WrestlingTeamPoints.Standings(Tournament);
         // Shows at most the top 8 teams.
         for (int i = 0; i < Math.Min(8, standings.Count); i++)
-            root.Children.Add(EventUi.Row(new(26, 0, 50), EventUi.Place(i + 1), EventUi.Cell(standings[i].team, 12.5, bold: true), EventUi.Cell($"{standings[i].points:0.0}", 12.5, bold: true, monospace: true, center: true)));
+            root.Children.Add(EventUi.Row([26, 0, 50], EventUi.Place(i + 1), EventUi.Cell(standings[i].team, 12.5, bold: true), EventUi.Cell($"{standings[i].points:0.0}", 12.5, bold: true, mono: true, center: true)));
         root.Children.Add(EventUi.Note(L10n.Get("Updates as each result is entered. Placement points are not counted yet.")));
-        root.Children.Add(EventUi.Note(L10n.Get("Team-point table: to verify"), action: true));
+        root.Children.Add(EventUi.Note(L10n.Get("Team-point table: to verify"), warning: true));
         return root;
     }
 }
@@ -186,10 +186,10 @@ internal sealed class TournamentImportCard : TournamentCard {
         root.Children.Add(EventUi.Flow(
             EventUi.Button(L10n.Get("Import CSV…"), () => Import(), primary: true),
             EventUi.Button(L10n.Get("Load Sample Tournament"), () => { Events.LoadSample(); Rebuild(); },
-                tooltip: Sport == SportKind.Wrestling ? L10n.Get("The Great Lakes Open from the mockup") : L10n.Get("The Lakeshore Open from the mockup"))));
+                tip: Sport == SportKind.Wrestling ? L10n.Get("The Great Lakes Open from the mockup") : L10n.Get("The Lakeshore Open from the mockup"))));
         root.Children.Add(EventUi.Note(L10n.Get("Columns: name (or first and last), club, seed, and the event or weight. Fencing pool results add pool, V, M, TS and TR.")));
-        root.Children.Add(EventUi.Note(Sport == SportKind.Fencing ? L10n.Get("Fencing Time export format and fields: to verify. Until then, save the bout committee's sheet as CSV. FencingTimeLive is never read: its terms forbid it.") : L10n.Get("Tournament-software export formats: to verify"), action: true));
-        if (Events.LastMessage is { } message) root.Children.Add(EventUi.Note(message, action: true));
+        root.Children.Add(EventUi.Note(Sport == SportKind.Fencing ? L10n.Get("Fencing Time export format and fields: to verify. Until then, save the bout committee's sheet as CSV. FencingTimeLive is never read: its terms forbid it.") : L10n.Get("Tournament-software export formats: to verify"), warning: true));
+        if (Events.LastMessage is { } message) root.Children.Add(EventUi.Note(message, warning: true));
         return root;
     }
 

@@ -62,6 +62,50 @@ namespace PelvaLia.App.Panels.Sports
                                 Bout is { } running ? (int)Math.Ceiling(Events.ClockSeconds(running, Studio.Clock.UtcNow) ?? -1) : -1,
                                 Tournament.PeriodSeconds, _result);
 
+        /// <summary>
+        /// The on-air bout: both sides with their scores, the period and clock, how the bout was
+        /// decided, and advancing the winner.
+        /// </summary>
+        protected override UIElement Build()
+        {
+            if (StripId is not { } stripId || Bout is not { } bout || Tournament.MatchOf(bout) is not (var division, _, var match))
+                return EventUi.Note(L10n.Get("No bout on air"));
+            var scores = Events.LiveScores(bout);
+            TournamentCompetitor? a = division.CompetitorOf(match.A), b = division.CompetitorOf(match.B);
+            var root = Kit.VStack(10, Kit.Label(Summary, 13, bold: true));
+            root.Children.Add(EventUi.Row([0, 0], Side(a, match.SeedA, scores.A, Red, ScoreSide.A, stripId),
+                                                 Side(b, match.SeedB, scores.B, Green, ScoreSide.B, stripId)));
+
+            // The period and clock, when the sport has them.
+            var bits = new System.Collections.Generic.List<string>();
+            if (SportKindInfo.Definition(Sport).HasPeriods) bits.Add($"P{bout.Period}");
+            if (Events.ClockSeconds(bout, Studio.Clock.UtcNow) is double t) bits.Add(SportsEventContent.ClockText(t));
+            root.Children.Add(EventUi.Flow(
+                Kit.Mono(string.Join(" · ", bits), 12),
+                bout.IsCalled
+                    ? EventUi.Button(L10n.Get("Start Bout"), () => { Events.StartBout(stripId); Rebuild(); }, primary: true, compact: true)
+                    : EventUi.Button(bout.ClockStartedAt is null ? L10n.Get("Start Clock") : L10n.Get("Stop Clock"),
+                                     () => { Events.ToggleBoutClock(stripId); Rebuild(); }, compact: true),
+                SportKindInfo.Definition(Sport).HasPeriods
+                    ? EventUi.Button(L10n.Get("Next Period"), () => { Events.NextPeriod(stripId); Rebuild(); }, compact: true)
+                    : new Border()));
+
+            // How the bout was decided, then the winner.
+            root.Children.Add(EventUi.Heading(L10n.Get("Result")));
+            var results = new WrapFlow { HorizontalSpacing = 4, VerticalSpacing = 4 };
+            foreach (BoutResult r in Enum.GetValues<BoutResult>().Where(r => r != BoutResult.Bye))
+            {
+                BoutResult chosen = r;
+                results.Children.Add(EventUi.Lit(r.DisplayName(), r == _result, () => { _result = chosen; Rebuild(); }));
+            }
+            root.Children.Add(results);
+            root.Children.Add(EventUi.Flow(
+                a is { } ca ? EventUi.Button(L10n.Get("Advance %@", ca.Surname), () => { Events.Advance(stripId, ca.Id, _result); Rebuild(); }, primary: true) : new Border(),
+                b is { } cb ? EventUi.Button(L10n.Get("Advance %@", cb.Surname), () => { Events.Advance(stripId, cb.Id, _result); Rebuild(); }, primary: true) : new Border()));
+            if (Events.LastMessage is { Length: > 0 } message) root.Children.Add(EventUi.Note(message, true));
+            return root;
+        }
+
         // One athlete's side: their score and the controls that change it.
         private UIElement Side(TournamentCompetitor? c, int? seed, int? score, Brush color, ScoreSide side, Guid stripId)
         {
@@ -93,7 +137,7 @@ namespace PelvaLia.App.Panels.Sports
 
             column.Children.Add(Kit.HStack(6,
                 EventUi.Button("−1", () => { Events.AdjustScore(stripId, side, -1); Rebuild(); }),
-                Sport == SportKind.WrRussian ? new Border() : EventUi.Button("+1", () => { Events.AdjustScore(stripId, side, 1); Rebuild(); }, prominent: true)));
+                Sport == SportKind.WrRussian ? new Border() : EventUi.Button("+1", () => { Events.AdjustScore(stripId, side, 1); Rebuild(); }, primary: true)));
             return column;
         }
     }

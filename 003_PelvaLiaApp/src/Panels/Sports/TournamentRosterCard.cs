@@ -91,7 +91,7 @@ internal sealed class TournamentRosterCard(Studio studio) : TournamentCard(studi
                     Events.AddCompetitor(_name, _club, int.TryParse(_seed, out var seed) ? seed : null);
                     // Club is kept so several entries from one club can be added in a row.
                     _name = ""; _seed = ""; Rebuild();
-                }, primary: true, wide: true)));
+                }, primary: true, enabled: true)));
         return root;
     }
 

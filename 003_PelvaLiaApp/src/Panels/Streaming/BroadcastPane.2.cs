@@ -221,7 +221,7 @@ public sealed partial class BroadcastPane : UserControl
         right.HorizontalAlignment = HorizontalAlignment.Right;
         // The action is accented only while not live. Its task is discarded, so any failure has to
         // surface through the view model.
-        var action = Kit.TextButton(_vm.BannerActionLabel, () => _ = _vm.ToggleAsync(), accent: !_vm.IsLive, help: _vm.BannerActionHelp);
+        var action = Kit.TextButton(_vm.BannerActionLabel, () => _ = _vm.ToggleAsync(), accent: !_vm.IsLive, tip: _vm.BannerActionHelp);
         action.IsEnabled = _vm.BannerActionEnabled;
         right.Children.Add(action);
         if (_vm.IsLive)
@@ -271,7 +271,7 @@ public sealed partial class BroadcastPane : UserControl
         {
             column.Children.Add(Kit.TextButton(L10n.Get("Streaming Settings"),
                 () => _shell.Tray.Present(TraySurface.Settings("streaming")),
-                help: L10n.Get("Open streaming settings")));
+                tip: L10n.Get("Open streaming settings")));
         }
         return column;
     }
@@ -290,7 +290,7 @@ public sealed partial class BroadcastPane : UserControl
         // DetailsNeedUpdate has already cleared.
         if (_vm.DetailsNeedUpdate || _vm.IsUpdating)
         {
-            var button = Kit.TextButton(L10n.Get("Update"), () => _ = _vm.UpdateLiveAsync(), help: _vm.UpdateHelp);
+            var button = Kit.TextButton(L10n.Get("Update"), () => _ = _vm.UpdateLiveAsync(), tip: _vm.UpdateHelp);
             button.IsEnabled = !_vm.IsUpdating;
             var row = Kit.HStack(8, button);
             if (_vm.IsUpdating)
@@ -677,11 +677,11 @@ public sealed partial class BroadcastPane : UserControl
         s.Children.Add(Kit.Row(OutputsViewModel.OutputSizeLabel,
             Kit.Segmented(OutputsViewModel.Resolutions, o.Resolution, OutputsViewModel.ResolutionName, o.SetResolution)));
 
-        var status = Kit.HStack(6, Kit.Label(OutputsViewModel.NdiStatusLabel, 11, dim: 0.7), Kit.Label(o.NdiStatusText, 11, dim: 0.85), Dot(o.NdiOn));
+        var status = Kit.HStack(6, Kit.Label(OutputsViewModel.NdiStatusLabel, 11, opacity: 0.7), Kit.Label(o.NdiStatusText, 11, opacity: 0.85), Dot(o.NdiOn));
         // The bandwidth is worked out from the resolution chosen at build time.
-        var uses = Kit.HStack(6, Kit.Label(OutputsViewModel.UsesAboutLabel, 11, dim: 0.7),
-            Kit.Label(OutputsViewModel.Bandwidth(o.Resolution), 11, dim: 0.85),
-            Kit.Label(OutputsViewModel.PerScreenLabel, 11, dim: 0.7));
+        var uses = Kit.HStack(6, Kit.Label(OutputsViewModel.UsesAboutLabel, 11, opacity: 0.7),
+            Kit.Label(OutputsViewModel.Bandwidth(o.Resolution), 11, opacity: 0.85),
+            Kit.Label(OutputsViewModel.PerScreenLabel, 11, opacity: 0.7));
         s.Children.Add(Kit.VStack(4, status, uses));
     }
 
@@ -695,7 +695,7 @@ public sealed partial class BroadcastPane : UserControl
         var screens = external.Screens();
         if (screens.Count == 0)
         {
-            column.Children.Add(Kit.Caption(OutputsViewModel.ExternalNone, 11, dim: 0.7));
+            column.Children.Add(Kit.Caption(OutputsViewModel.ExternalNone, 11, opacity: 0.7));
         }
         foreach (var screen in screens)
         {
@@ -755,7 +755,7 @@ public sealed partial class BroadcastPane : UserControl
         var column = Kit.VStack(8);
         if (!outputs.CameraSupported)
         {
-            column.Children.Add(Kit.Caption(OutputsViewModel.UnsupportedText, 11, dim: 0.8));
+            column.Children.Add(Kit.Caption(OutputsViewModel.UnsupportedText, 11, opacity: 0.8));
         }
         else
         {
@@ -767,8 +767,8 @@ public sealed partial class BroadcastPane : UserControl
             cameraButton.IsEnabled = !outputs.Busy;
             column.Children.Add(cameraButton);
         }
-        var status = Kit.HStack(6, Kit.Label(OutputsViewModel.CameraStatusLabel, 11, dim: 0.7), Kit.Label(outputs.CameraStatusText, 11, dim: 0.85), Dot(outputs.CameraOn));
-        var name = Kit.HStack(6, Kit.Label(OutputsViewModel.CameraNameLabel, 11, dim: 0.7), Kit.Label(outputs.CameraName, 11, dim: 0.85));
+        var status = Kit.HStack(6, Kit.Label(OutputsViewModel.CameraStatusLabel, 11, opacity: 0.7), Kit.Label(outputs.CameraStatusText, 11, opacity: 0.85), Dot(outputs.CameraOn));
+        var name = Kit.HStack(6, Kit.Label(OutputsViewModel.CameraNameLabel, 11, opacity: 0.7), Kit.Label(outputs.CameraName, 11, opacity: 0.85));
         column.Children.Add(Kit.VStack(4, status, name));
         // This is the same Problem the Screens card shows, so one message can appear on both
         // cards.
@@ -817,7 +817,7 @@ public sealed partial class BroadcastPane : UserControl
                 Kit.Caption(L10n.Get("Starts"), 11, 0.7),
                 RecordingUi.Colored(scheduled.ToString("f"), "SuccessBrush", 11),
                 Kit.TextButton(L10n.Get("Clear"), _vm.ClearSchedule,
-                    help: L10n.Get("Forget the schedule. The broadcast stays on the channel — PelvaLia never deletes a link a church may already have shared."))));
+                    tip: L10n.Get("Forget the schedule. The broadcast stays on the channel — PelvaLia never deletes a link a church may already have shared."))));
         }
         else
         {
@@ -833,7 +833,7 @@ public sealed partial class BroadcastPane : UserControl
             // A new time keeps the chosen date.
             time.TimeChanged += (_, e) => _pick = _pick.Date + e.NewTime;
             var schedule = Kit.TextButton(L10n.Get("Schedule"), () => _ = _vm.ScheduleAsync(_pick),
-                help: L10n.Get("Create the broadcast now so its watch link can be shared before the service."));
+                tip: L10n.Get("Create the broadcast now so its watch link can be shared before the service."));
             schedule.IsEnabled = _vm.CanSchedule;
             column.Children.Add(Kit.HStack(8, date, time, schedule));
         }
@@ -865,11 +865,11 @@ public sealed partial class BroadcastPane : UserControl
         }
         if (_vm.LoadingUpcoming)
         {
-            column.Children.Add(Kit.HStack(6, new ProgressRing { IsActive = true, Width = 14, Height = 14 }, Kit.Label(BroadcastPaneViewModel.UpcomingLoadingText, 10, dim: 0.7)));
+            column.Children.Add(Kit.HStack(6, new ProgressRing { IsActive = true, Width = 14, Height = 14 }, Kit.Label(BroadcastPaneViewModel.UpcomingLoadingText, 10, opacity: 0.7)));
         }
         else if (_vm.Upcoming.Count == 0)
         {
-            column.Children.Add(Kit.Label(BroadcastPaneViewModel.UpcomingEmptyText, 10, dim: 0.7));
+            column.Children.Add(Kit.Label(BroadcastPaneViewModel.UpcomingEmptyText, 10, opacity: 0.7));
         }
         else
         {
@@ -877,7 +877,7 @@ public sealed partial class BroadcastPane : UserControl
             {
                 // A broadcast without a stream attached is one that will start without anything capturing, so
                 // say that before choosing it — rather than after, with a half-prepared broadcast already made.
-                var line = Kit.HStack(4, Kit.Label(BroadcastPaneViewModel.EventLine(chosen), 9, dim: 0.7));
+                var line = Kit.HStack(4, Kit.Label(BroadcastPaneViewModel.EventLine(chosen), 9, opacity: 0.7));
                 if (!chosen.HasStream)
                 {
                     line.Children.Add(RecordingUi.Colored(BroadcastPaneViewModel.NoEncoderText, "WarningBrush", 9));

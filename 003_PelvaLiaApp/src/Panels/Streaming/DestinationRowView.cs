@@ -175,7 +175,7 @@ internal sealed class DestinationRowView : UserControl
             () => _ = _shell.Studio.Broadcast is null
                 ? Task.CompletedTask
                 : AnyLive ? _shell.Studio.StopBroadcastAsync() : _shell.Studio.StartBroadcastAsync(),
-            bold: !AnyLive);
+            accent: !AnyLive);
         if (AnyLive) button.Foreground = RecordingUi.Brush("LiveBrush");
         return button;
     }
@@ -230,7 +230,7 @@ internal sealed class DestinationRowView : UserControl
                     DestinationViewModel.DeleteMessage,
                     L10n.Get("Delete"), L10n.Get("Cancel"), destructive: true))
                 { _vm.Delete(); _changed(); }
-            }, bold: false);
+            }, accent: false);
             delete.Content = Kit.HStack(6,
                 Kit.Glyph("\uE74D", 12, RecordingUi.Brush("LiveBrush")),
                 Kit.Label(L10n.Get("Delete destination"), 12));
@@ -417,7 +417,7 @@ internal sealed class DestinationRowView : UserControl
         if (_vm.Error is { } error)
             s.Children.Add(RecordingUi.Notice("\uE7BA", error, "WarningBrush"));
 
-        var connect = Kit.TextButton(connectLabel, () => _ = _vm.SignInAsync(), bold: true);
+        var connect = Kit.TextButton(connectLabel, () => _ = _vm.SignInAsync(), accent: true);
         // Sign-in is disabled while the view model is busy or when no streaming hub is registered.
         connect.IsEnabled = !_vm.IsBusy && StreamingHub.Service is not null;
         s.Children.Add(Kit.HStack(8, connect,
@@ -528,9 +528,9 @@ internal sealed class DestinationRowView : UserControl
     /// (<c>StreamRowView.configureManualStreamFields</c>).</summary>
     private UIElement ManualFields()
     {
-        var keyWarning = RecordingUi.Colored(_vm.KeyAddressWarning, "LiveBrush", 11, bold: true);
+        var keyWarning = RecordingUi.Colored(_vm.KeyAddressWarning, "LiveBrush", 11, wrap: true);
         keyWarning.Visibility = _vm.KeyLooksLikeAddress ? Visibility.Visible : Visibility.Collapsed;
-        var pasteBoth = RecordingUi.Colored(_vm.PasteBothWarning, "LiveBrush", 11, bold: true);
+        var pasteBoth = RecordingUi.Colored(_vm.PasteBothWarning, "LiveBrush", 11, wrap: true);
         pasteBoth.Visibility = _vm.ShowPasteBoth ? Visibility.Visible : Visibility.Collapsed;
 
         // Password is assigned here, before PasswordChanged is wired below, so seeding the box
@@ -549,11 +549,11 @@ internal sealed class DestinationRowView : UserControl
         // The field's own change callback is a no-op. The TextChanged handler below writes RtmpUrl
         // and refreshes the warnings, so the initial text also lands before any handler is
         // attached.
-        var urlField = Kit.Field(L10n.Get(StreamingPlatforms.ServerPlaceholder(_vm.Destination.Platform)), _vm.RtmpUrl, _ => { }, bold: false);
+        var urlField = Kit.Field(L10n.Get(StreamingPlatforms.ServerPlaceholder(_vm.Destination.Platform)), _vm.RtmpUrl, _ => { });
 
         var reset = Kit.TextButton(L10n.Get("Reset"),
             () => { _vm.ResetUrl(); urlField.Text = _vm.RtmpUrl; },
-            bold: false, help: L10n.Get("Reset to PelvaLia's recommended server destination"));
+            accent: false, tip: L10n.Get("Reset to PelvaLia's recommended server destination"));
         reset.IsEnabled = !_vm.UrlIsDefault;
 
         // Both handlers recompute the same four derived states (key warning, paste-both warning,
@@ -601,7 +601,7 @@ internal sealed class DestinationRowView : UserControl
     private UIElement VerifyContent()
     {
         var stack = Kit.VStack(6);
-        var test = Kit.TextButton(_vm.TestButtonLabel, () => _ = _vm.TestAsync(), bold: false);
+        var test = Kit.TextButton(_vm.TestButtonLabel, () => _ = _vm.TestAsync(), accent: false);
         // Testing needs a completed Connect step, no operation in progress and a streaming hub.
         test.IsEnabled = _vm.Step1Done && !_vm.IsBusy && StreamingHub.Service is not null;
         var row = Kit.HStack(8, test);

@@ -1,0 +1,9 @@
+namespace PelvaLia.Core.ViewModels.SettingsViews;
+
+/// <summary>How often the coach shows a new tip.</summary>
+public enum TipFrequency
+{
+    RightAway,
+    OnceADay,
+    OnceAWeek,
+}

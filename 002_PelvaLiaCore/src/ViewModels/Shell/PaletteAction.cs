@@ -1,0 +1,87 @@
+namespace PelvaLia.Core.ViewModels.Shell;
+
+/// <summary>An action the command palette can run; <see cref="PaletteActions.All"/> gives each its wording.</summary>
+public enum PaletteAction
+{
+    OpenSettings,
+    ToggleRecording,
+    OpenProfiles,
+    RefreshNDISources,
+    CaptureStill,
+    SkipToNextCamera,
+    AnotherOnDeck,
+    ClearCameraOverride,
+    ClearStillOverride,
+    PauseAutoSwitcher,
+    ResumeAutoSwitcher,
+    CameraDiscovery,
+    CancelReachScan,
+    CancelPTZCapabilityTest,
+    HideAllOverlays,
+    ScriptureNext,
+    ScripturePrevious,
+    ToggleScriptureAutoDetect,
+    ToggleBibleLayer,
+    ToggleBroadcastMute,
+    VolumeUp,
+    VolumeDown,
+    ToggleLowCut,
+    ToggleEchoCancellation,
+    PauseRecording,
+    ResumeRecording,
+    ToggleRecordIndividualFeeds,
+    ToggleBroadcast,
+    PauseBroadcast,
+    ResumeBroadcast,
+    StopBroadcastWithFade,
+    PunchIn,
+    ImpactFlash,
+    ImpactShake,
+    ImpactFreeze,
+    CrashZoom,
+    HeroShot,
+    LightLeak,
+    SpeedRamp,
+    CinematicFreeze,
+    DollyZoomCard,
+    ReplayEnd,
+    ReplayStart,
+    ToggleReplaySlow,
+    ToggleReplayAngles,
+    StopReplay,
+    MarkStart,
+    MarkStartWithoutCut,
+    MarkEnd,
+    PhotoFinish,
+    FreezeSpotlight,
+    ToggleScorebug,
+    ReplayScoringPlay,
+    ToggleCommercialBreak,
+    PlayHighlightReel,
+    ToggleNDIOutput,
+    ToggleVirtualCamera,
+    ToggleCompanionServer,
+    StopWalkieTalkie,
+    ClearWalkieMessages,
+    SaveCurrentProfile,
+    TogglePerformanceMode,
+    OpenGetReadyChecklist,
+    PurgeDisposableCaches,
+    SuiteMeshPairing,
+    LearnPelvaLia,
+}
+
+/// <summary>How a control-API command is covered by the palette.</summary>
+public enum PaletteCoverageKind
+{
+    /// <summary>Runs a palette action of its own.</summary>
+    Action,
+    /// <summary>Another name for an action that is already listed.</summary>
+    AliasOf,
+    /// <summary>Needs a parameter the palette cannot ask for.</summary>
+    RequiresParameter,
+    /// <summary>Reads state only; nothing to run.</summary>
+    Diagnostic,
+    /// <summary>Not offered yet; the reason says why.</summary>
+    Deferred,
+}

@@ -1,0 +1,26 @@
+using PelvaLia.Core.Compositing;
+using PelvaLia.Core.State;
+using PelvaLia.Core.ViewModels.Shell;
+
+namespace PelvaLia.App.Platform;
+
+/// <summary>Reads the studio's live state into the inputs the status displays (menu-bar title, notification-area
+/// tooltip and menu) are built from.</summary>
+public static class StudioStatusInputs
+{
+    public static MenuBarInputs Read(Studio studio)
+    {
+        Guid? live = studio.ProgramSourceId;
+        // Cameras are designated by their production number, the number a cut command names.
+        var cameras = studio.Cameras
+            .Select(c => new StatusCamera(c.Number.ToString(System.Globalization.CultureInfo.InvariantCulture), c.Id == live))
+            .ToList();
+        return new MenuBarInputs(
+            cameras,
+            ShowingDefaultScreen: studio.Fallback.Phase == FallbackPhase.DefaultScreen,
+            IsRecording: studio.Recording?.IsRecording == true,
+            IsBroadcasting: studio.Broadcast?.IsBroadcasting == true,
+            IsConnecting: studio.Broadcast?.IsStarting == true,
+            AudioMuted: studio.BroadcastMuted);
+    }
+}

@@ -1,0 +1,294 @@
+using System.Text.Json.Nodes;
+using PelvaLia.Core.Recording;
+using PelvaLia.Core.ViewModels.Help;
+using static PelvaLia.Core.Tests.AppFixture;
+
+namespace PelvaLia.Core.Tests.Parts;
+
+/// <summary>Recording: the disk limit a take starts and stops by.</summary>
+public class RecordingRuleTests
+{
+    [Fact]
+    public void Disk_usage_is_floored_and_the_space_to_free_lands_a_percent_under_the_limit()
+    {
+        var disk = new DiskInfo(TotalBytes: 1_000_000_000_000, AvailableBytes: 45_000_000_000);
+        Assert.Equal(95, DiskSpacePolicy.UsagePercent(disk));
+        Assert.Equal(65_000_000_000, DiskSpacePolicy.BytesToFree(disk, 90));
+        Assert.Equal(0, DiskSpacePolicy.BytesToFree(new DiskInfo(100, 90), 90));
+        Assert.Equal(0, DiskSpacePolicy.UsagePercent(new DiskInfo(0, 0)));
+        Assert.Contains("65 GB", DiskSpacePolicy.StartFailureMessage(95, 90, DiskSpacePolicy.BytesToFree(disk, 90)));
+    }
+}
+
+/// <summary>Overlays: text set from outside.</summary>
+public class OverlayRuleTests
+{
+    [Fact]
+    public async Task An_empty_secondary_line_clears_it_and_a_missing_one_keeps_it()
+    {
+        await using var app = await StartedAsync();
+        var lower = app.Studio.AddOverlay(PelvaLia.Core.Models.OverlayFactory.LowerThird("Speaker", "Ada", "Engineer"));
+        await app.Call("overlay_text", new JsonObject { ["overlay"] = "speak", ["primary"] = "Grace" });
+        Assert.Equal("Engineer", lower.SecondaryText);
+        await app.Call("overlay_text", new JsonObject { ["overlay"] = lower.Id.ToString(), ["secondary"] = "" });
+        Assert.Null(lower.SecondaryText);
+        Assert.Equal("Grace", lower.PrimaryText);
+    }
+}
+
+/// <summary>Help: search and in-help links.</summary>
+public class HelpRuleTests
+{
+    [Fact]
+    public void An_unknown_link_keeps_the_topic_and_a_search_without_matches_says_so()
+    {
+        var help = new HelpViewModel();
+        var start = help.Selected;
+        Assert.False(help.Navigate("no-such-topic"));
+        Assert.Same(start, help.Selected);
+
+        help.Query = "zzqqxxnomatch";
+        Assert.True(help.ShowsNoResults);
+        Assert.Null(help.Selected);
+        help.Query = "   ";
+        Assert.False(help.IsSearching);
+        Assert.Equal("camera", HelpViewModel.TopicFromSurfaceId("help.camera"));
+        Assert.Null(HelpViewModel.TopicFromSurfaceId("help.default"));
+    }
+}
+
+/// <summary>Ministry: the run sheet written into a service's notes.</summary>
+public class MinistryRuleTests
+{
+    [Fact]
+    public void The_last_segment_runs_to_the_end_or_takes_the_median_and_a_lone_one_leaves_the_notes_alone()
+    {
+        var one = PelvaLia.Core.Ministry.ServiceRunSheet.Segments(new[] { new ServiceChapter(0, "All") }, null);
+        Assert.Null(PelvaLia.Core.Ministry.ServiceRunSheet.NotesBody(one));
+        var noTotal = PelvaLia.Core.Ministry.ServiceRunSheet.Segments(
+            new[] { new ServiceChapter(0, "A"), new ServiceChapter(100, "B"), new ServiceChapter(400, "C") }, 50);
+        Assert.Equal(new[] { 100.0, 300.0, 300.0 }, noTotal.Select(s => s.Duration));
+        var toTheEnd = PelvaLia.Core.Ministry.ServiceRunSheet.Segments(
+            new[] { new ServiceChapter(0, "A"), new ServiceChapter(100, "B") }, 1000);
+        Assert.Equal(900, toTheEnd[^1].Duration);
+        Assert.EndsWith("Total: " + PelvaLia.Core.Ministry.ServiceRunSheet.Length(1000), PelvaLia.Core.Ministry.ServiceRunSheet.NotesBody(toTheEnd));
+    }
+}
+
+/// <summary>Health: a paused chart series is not read, and with all paused nothing is recorded.</summary>
+public class HealthRuleTests
+{
+    [Fact]
+    public async Task Paused_series_are_stored_and_skipped_by_the_sampler()
+    {
+        await using var app = new AppFixture();
+        var charts = new PelvaLia.Core.ViewModels.Diagnostics.MetricsChartsViewModel(app.Studio.Metrics, app.Preferences);
+        charts.TogglePause(PelvaLia.Core.Diagnostics.MetricsSeries.Memory);
+        Assert.Equal("memory", app.Preferences.GetString(PelvaLia.Core.Diagnostics.MetricsHistory.PausedSeriesKey));
+
+        app.Studio.Metrics.Tick();
+        Assert.True(double.IsNaN(app.Studio.Metrics.History.Samples.Single().MemoryMb));
+        app.Preferences.SetString(PelvaLia.Core.Diagnostics.MetricsHistory.PausedSeriesKey,
+            PelvaLia.Core.Diagnostics.MetricsHistory.RawPausedSeries(Enum.GetValues<PelvaLia.Core.Diagnostics.MetricsSeries>()));
+        app.Studio.Metrics.Tick();
+        Assert.Single(app.Studio.Metrics.History.Samples);
+    }
+}
+
+/// <summary>Remote producers: only a Sr. Producer changes setup.</summary>
+public class ProducerRuleTests
+{
+    [Fact]
+    public async Task Setup_changes_need_a_sr_producer_and_a_handler()
+    {
+        await using var app = await StartedAsync();
+        var server = app.Host.Control!;
+        var contributor = new HashSet<string> { "settings_patch" };
+        Assert.Equal("not_permitted", Error(await server.ExecuteRemoteProducerAsync("settings_patch", new JsonObject(), "Kim", contributor)));
+        Assert.Equal("unavailable", Error(await server.ExecuteRemoteProducerAsync("setup_patch", new JsonObject(), "Lee", null)));
+        var handled = await server.ExecuteRemoteProducerAsync("setup_patch", new JsonObject(), "Lee", null,
+            (method, _) => PelvaLia.Core.Control.ControlEnvelope.Success(new JsonObject { ["did"] = method }));
+        Assert.Equal("setup_patch", (string?)Result(handled, "did"));
+    }
+}
+
+/// <summary>Companion: a command naming a phone that is not registered.</summary>
+public class CompanionRuleTests
+{
+    [Fact]
+    public async Task An_unknown_phone_is_refused_and_stop_commands_are_harmless()
+    {
+        await using var app = await StartedAsync();
+        Assert.Equal("unknown_companion", Error(await app.Call("companion_policy_get", new JsonObject { ["camera"] = "Pixel" })));
+        Assert.Equal("unknown_companion", Error(await app.Call("companion_settings", new JsonObject { ["camera"] = "Pixel" })));
+        Assert.True(Ok(await app.Call("walkie_clear")));
+    }
+}
+
+/// <summary>Captions: results from an old recognizer session and the silence fade.</summary>
+public class CaptionRuleTests
+{
+    [Fact]
+    public void A_stale_session_is_dropped_and_silence_clears_the_lines_once()
+    {
+        var captions = new PelvaLia.Core.Captions.CaptionsEngineCore();
+        var old = captions.BeginSession();
+        var current = captions.BeginSession();
+        Assert.False(captions.OnRecognition(old, "late words", null, isFinal: true, now: 1).Accepted);
+        Assert.Empty(captions.CommittedLines);
+
+        captions.OnRecognition(current, "hello there", null, isFinal: true, now: 2);
+        Assert.False(captions.OnSilenceFade(2 + captions.Settings.AutoFadeAfterSilenceSeconds - 0.5));
+        Assert.True(captions.OnSilenceFade(2 + captions.Settings.AutoFadeAfterSilenceSeconds));
+        Assert.Empty(captions.CommittedLines);
+        Assert.False(captions.OnSilenceFade(100));
+    }
+}
+
+/// <summary>Cameras: the one label a camera answers to, number clashes and stale memory.</summary>
+public class CameraRuleTests
+{
+    [Fact]
+    public async Task A_camera_is_named_by_choice_then_group_number_then_source_name_then_id()
+    {
+        await using var app = new AppFixture();
+        var s = app.Studio.Settings;
+        Guid chosen = Guid.NewGuid(), numbered = Guid.NewGuid(), found = Guid.NewGuid(), bare = Guid.NewGuid();
+        s.SourceCustomNames[chosen] = "Pulpit";
+        s.SourceGroups[numbered] = PelvaLia.Core.Models.CameraGroup.GroupB;
+        s.SourceCameraNumbers[numbered] = 2;
+        s.SavedSourceNames[found] = "USB Camera";
+
+        Assert.Equal("Pulpit", app.Commands.CameraLabel(chosen));
+        Assert.Equal("B2", app.Commands.CameraLabel(numbered));
+        Assert.Equal("USB Camera", app.Commands.CameraLabel(found));
+        Assert.Equal(bare.ToString("D").ToUpperInvariant()[..8], app.Commands.CameraLabel(bare));
+    }
+
+    [Fact]
+    public void Clashing_numbers_in_a_group_renumber_all_but_the_first_by_name()
+    {
+        var slots = new[]
+        {
+            new PelvaLia.Core.Cameras.CameraNumbering.Slot(Guid.NewGuid(), "Beta", PelvaLia.Core.Cameras.CameraGroups.A, 1),
+            new PelvaLia.Core.Cameras.CameraNumbering.Slot(Guid.NewGuid(), "alpha", PelvaLia.Core.Cameras.CameraGroups.A, 1),
+            new PelvaLia.Core.Cameras.CameraNumbering.Slot(Guid.NewGuid(), "gamma", PelvaLia.Core.Cameras.CameraGroups.A, 2),
+            new PelvaLia.Core.Cameras.CameraNumbering.Slot(Guid.NewGuid(), "solo", PelvaLia.Core.Cameras.CameraGroups.B, 1),
+        };
+        var moved = Assert.Single(PelvaLia.Core.Cameras.CameraNumbering.ResolveDuplicates(slots));
+        Assert.Equal(("Beta", 3), (moved.Name, moved.Number));
+    }
+
+    [Fact]
+    public void Only_cameras_unseen_past_the_threshold_and_not_live_are_stale()
+    {
+        var s = new PelvaLia.Core.Settings.AppSettings { StaleCameraMemoryDays = 7 };
+        var now = new DateTime(2026, 3, 10, 0, 0, 0, DateTimeKind.Utc);
+        Guid old = Guid.NewGuid(), live = Guid.NewGuid(), edge = Guid.NewGuid();
+        s.SourceLastSeen[old] = now.AddDays(-9.5);
+        s.SourceLastSeen[live] = now.AddDays(-30);
+        s.SourceLastSeen[edge] = now.AddDays(-7);
+
+        var stale = Assert.Single(s.StaleCameraMemoryCandidates(new HashSet<Guid> { live }, now));
+        Assert.Equal((old, 9), (stale.Id, stale.DaysUnseen));
+        s.StaleCameraMemoryDays = -1;
+        Assert.Empty(s.StaleCameraMemoryCandidates(null, now));
+    }
+}
+
+/// <summary>PTZ: the Pelco-D bytes a brand protocol sends a camera.</summary>
+public class PelcoDRuleTests
+{
+    [Fact]
+    public void Frames_are_seven_bytes_with_a_wrapped_checksum_and_a_clamped_address()
+    {
+        var frame = PelvaLia.Core.Ptz.PelcoD.Frame(300, 0x00, 0xFF, 0xFF, 0x10);
+        Assert.Equal(new byte[] { 0xFF, 0xFF, 0x00, 0xFF, 0xFF, 0x10, (0xFF + 0xFF + 0xFF + 0x10) & 0xFF }, frame);
+        Assert.Equal(1, PelvaLia.Core.Ptz.PelcoD.Frame(0)[1]);
+        Assert.Equal(PelvaLia.Core.Ptz.PelcoD.Stop(1), PelvaLia.Core.Ptz.PelcoD.PanTilt(1, 0, 0));
+        Assert.Equal(1, PelvaLia.Core.Ptz.PelcoD.RecallPreset(1, 0)[5]);
+    }
+
+    [Fact]
+    public void Any_nonzero_speed_moves_and_speeds_cap_at_the_maximum()
+    {
+        Assert.Equal(0, PelvaLia.Core.Ptz.PelcoD.SpeedByte(0));
+        Assert.Equal(1, PelvaLia.Core.Ptz.PelcoD.SpeedByte(0.005f));
+        Assert.Equal(32, PelvaLia.Core.Ptz.PelcoD.SpeedByte(-0.5f));
+        Assert.Equal(63, PelvaLia.Core.Ptz.PelcoD.SpeedByte(2));
+    }
+}
+
+/// <summary>Audio: the fader's above-unity scale and the walkie wire format.</summary>
+public class AudioRuleTests
+{
+    [Fact]
+    public void Unity_sits_three_quarters_up_an_above_unity_fader_and_the_scale_inverts()
+    {
+        Assert.Equal(0.75, PelvaLia.Core.Audio.FaderMath.Position(1f, 4f), 6);
+        Assert.Equal(0.875, PelvaLia.Core.Audio.FaderMath.Position(2.5f, 4f), 6);
+        Assert.Equal(2.5f, PelvaLia.Core.Audio.FaderMath.Volume(0.875, 4f), 4);
+        Assert.Equal(1.0, PelvaLia.Core.Audio.FaderMath.Position(9f, 1f), 6);
+        Assert.Null(PelvaLia.Core.Audio.FaderMath.UnityTick(0.5f));
+    }
+
+    [Fact]
+    public void A_walkie_packet_round_trips_and_a_keep_alive_or_zero_rate_is_not_audio()
+    {
+        var packet = PelvaLia.Core.Audio.WalkiePacket.Encode(48000, new[] { 0.25f, -0.5f });
+        Assert.True(PelvaLia.Core.Audio.WalkiePacket.TryDecode(packet, out var rate, out var mono));
+        Assert.Equal(48000u, rate);
+        Assert.Equal(new[] { 0.25f, -0.5f }, mono);
+        Assert.False(PelvaLia.Core.Audio.WalkiePacket.TryDecode(PelvaLia.Core.Audio.WalkiePacket.Encode(48000, new[] { 1f }), out _, out _));
+        Assert.False(PelvaLia.Core.Audio.WalkiePacket.TryDecode(PelvaLia.Core.Audio.WalkiePacket.Encode(0, new[] { 1f, 2f }), out _, out _));
+    }
+}
+
+/// <summary>Auto switcher: spoken director commands mapped onto control methods.</summary>
+public class DirectorCommandRuleTests
+{
+    [Fact]
+    public void Spoken_numbers_and_cancel_before_override_are_read_and_unclear_text_is_not()
+    {
+        var cut = PelvaLia.Core.AutoSwitcher.DirectorCommandParser.Parse("Switch to camera two!")!;
+        Assert.Equal(("switch_camera", "2"), (cut.Method, cut.Parameters["camera"]));
+        Assert.Equal("cancel", PelvaLia.Core.AutoSwitcher.DirectorCommandParser.Parse("cancel override camera 3")!.Parameters["action"]);
+        Assert.Equal("set", PelvaLia.Core.AutoSwitcher.DirectorCommandParser.Parse("override camera 3")!.Parameters["action"]);
+        Assert.Equal("pause", PelvaLia.Core.AutoSwitcher.DirectorCommandParser.Parse("stay right there")!.Parameters["action"]);
+        Assert.Null(PelvaLia.Core.AutoSwitcher.DirectorCommandParser.Parse("camera 2 is nice"));
+        Assert.Null(PelvaLia.Core.AutoSwitcher.DirectorCommandParser.Parse("?!"));
+    }
+}
+
+/// <summary>Switching: the fallback decision the compositor is handed on each output tick.</summary>
+public class FallbackRuleTests
+{
+    [Fact]
+    public void A_lost_camera_freezes_through_the_grace_then_crossfades_to_the_default_screen()
+    {
+        var fallback = new PelvaLia.Core.Compositing.FallbackStateMachine();
+        fallback.ShowFallbackScreen(hasLastGoodFrame: true, now: 10);
+        PelvaLia.Core.Compositing.FallbackDecision Tick(double now, bool lastGood = true, bool overrideOn = false) =>
+            fallback.OnOutputTick(now, overrideOn, lastGood, hasDefaultScreenFrame: true, gracePeriod: 2, crossfadeSeconds: 1);
+
+        Assert.Equal(PelvaLia.Core.Compositing.FallbackAction.SendLastGood, Tick(11).Action);
+        Assert.Equal(PelvaLia.Core.Compositing.FallbackAction.Crossfade, Tick(12).Action);
+        Assert.Equal(PelvaLia.Core.Compositing.FallbackAction.SendDefaultScreen, Tick(13.5).Action);
+        Assert.Equal(PelvaLia.Core.Compositing.FallbackPhase.DefaultScreen, fallback.Phase);
+    }
+
+    [Fact]
+    public void An_override_ends_a_freeze_and_losing_the_last_frame_ends_the_grace_early()
+    {
+        var fallback = new PelvaLia.Core.Compositing.FallbackStateMachine();
+        fallback.ShowFallbackScreen(true, 0);
+        Assert.Equal(PelvaLia.Core.Compositing.FallbackAction.RenderScene,
+            fallback.OnOutputTick(0.5, true, true, true, 2, 1).Action);
+
+        fallback.ShowFallbackScreen(true, 1);
+        Assert.Equal(PelvaLia.Core.Compositing.FallbackAction.Crossfade,
+            fallback.OnOutputTick(1.5, false, hasLastGoodFrame: false, true, 2, 1).Action);
+        fallback.ShowFallbackScreen(false, 5);
+        Assert.Equal(PelvaLia.Core.Compositing.FallbackPhase.Crossfading, fallback.Phase);
+    }
+}

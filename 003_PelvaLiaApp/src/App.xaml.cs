@@ -71,15 +71,15 @@ public partial class App : Application, IXamlMetadataProvider
             var others = DuplicateInstanceDialog.OtherCopies();
             // Nothing else was found holding the key, so there is no one to ask and the launch
             // goes ahead.
-            var choice = others.Count == 0 ? DuplicateChoice.Continue : DuplicateInstanceDialog.Ask(others);
-            if (choice == DuplicateChoice.SwitchTo)
+            var choice = others.Count == 0 ? DuplicateChoice.QuitOther : DuplicateInstanceDialog.Ask(others);
+            if (choice == DuplicateChoice.QuitThis)
             {
                 await key.RedirectActivationToAsync(AppInstance.GetCurrent().GetActivatedEventArgs());
                 Environment.Exit(0);
                 return;
             }
             // Any other choice falls through, and this copy starts without taking the key.
-            if (choice == DuplicateChoice.Continue)
+            if (choice == DuplicateChoice.QuitOther)
             {
                 // Stop the other copies, then take the key for this one.
                 DuplicateInstanceDialog.QuitOthers(others, new Core.Platform.JsonFilePreferences(Path.Combine(new Core.Platform.AppPaths().AppDataDirectory, "preferences.json")));

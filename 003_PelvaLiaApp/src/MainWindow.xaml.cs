@@ -816,6 +816,7 @@ public sealed partial class MainWindow : Window
         StartUiHeartbeat();
         // The File menu.
         AppMenuCommands.Register(_host);
+        Panels.Producers.ProducerWindows.Register(_host);
         r.Register("app.exit", () => Close());
         r.Register("window.openMain", BringToFront);
         r.Register("view.fullScreen", ToggleFullScreen, null, () => AppWindow.Presenter.Kind == AppWindowPresenterKind.FullScreen);

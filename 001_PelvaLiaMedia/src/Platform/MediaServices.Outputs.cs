@@ -55,7 +55,11 @@ public sealed partial class MediaServices
     {
         var http = _http;
         StreamingHub.SpeedTest = async (required, ct) =>
-            await new UploadSpeedTest(http).RunAsync(required, studio.Engine.Streaming.SpeedTestTimeout, 3, ct);
+        {
+            // A missing speed-test server is logged; the settings show the test as failed.
+            try { return await new UploadSpeedTest(http).RunAsync(required, studio.Engine.Streaming.SpeedTestTimeout, 3, ct); }
+            catch (InvalidOperationException ex) { _log.Warn("Streaming", ex.Message); throw; }
+        };
         StreamingHub.CurrentDetails = () => coordinator.Details;
         StreamingHub.Schedule = async (start, ct) =>
         {

@@ -143,4 +143,6 @@ public enum UIStyle
     NetworkAmethyst,
     BottomLine,
     PowerLevel,
+    /// <summary>Not in the Looks menu, so it paints the Original palette; rail keys fill with the palette's own brushes.</summary>
+    Tray,
 }

@@ -84,6 +84,10 @@ public enum SportsEventGraphic
     GolfPlayerBug,
     GolfLeaderboard,
     GolfHoleCard,
+    /// <summary>Golf context graphics the golf card counts; no control of their own.</summary>
+    InContextOfEvent,
+    InContextOfRound,
+    FirstTimeScoreInRound,
 }
 
 /// <summary>Where a fencer or wrestler stands in a tournament right now.</summary>

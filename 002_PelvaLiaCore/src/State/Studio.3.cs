@@ -148,7 +148,7 @@ public partial class Studio : ObservableObject, IDisposable
     /// </summary>
     private void RegisterCreatorPackActions(PackActionRegistry r)
     {
-        void Add(string key, Action<string, Action<string>> run, Func<string, bool>? ready = null) => r.Register(key, run, ready);
+        void Add(string key, Action<string, Action<string>> run, Func<string, bool>? ready = null) => r.Register("creators." + key, run, ready);
         // Invariant culture makes "2.5" parse the same in every locale. Null or unparsable text
         // becomes 10 s, so the ready check passes for it.
         static double Seconds(string? text) =>

@@ -325,29 +325,29 @@ public partial class Studio : ObservableObject, IDisposable
 
     private void RegisterSportsPackActions(Creators.PackActionRegistry r)
     {
-        r.Register("replay", ReplayAction, null);
-        r.Register("slowReplay", SlowReplayAction, null);
-        r.Register("stopReplay", StopReplayAction, null);
-        r.Register("markMoment", MarkMomentAction, null);
-        r.Register("highlightReel", HighlightReelAction, null);
-        r.Register("homePlus1", HomePlusOneAction, null);
-        r.Register("awayPlus1", AwayPlusOneAction, null);
-        r.Register("homeMinus1", HomeMinusOneAction, null);
-        r.Register("awayMinus1", AwayMinusOneAction, null);
-        r.Register("scorebug", ScorebugAction, ScorebugActionAccepts);
-        r.Register("clock", ClockAction, ClockActionAccepts);
-        r.Register("shotClockReset", ShotClockResetAction, null);
-        r.Register("scoringPlay", ScoringPlayAction, null);
-        r.Register("halftime", HalftimeAction, HalftimeActionAccepts);
-        r.Register("commercialBreak", CommercialBreakAction, CommercialBreakActionAccepts);
-        r.Register("timeout", TimeoutAction, TimeoutActionAccepts);
-        r.Register("playerGraphic", PlayerGraphicAction, PlayerGraphicActionAccepts);
-        r.Register("gameCard", GameCardAction, null);
-        r.Register("gamePreview", GamePreviewAction, null);
-        r.Register("holdFrame", HoldFrameAction, HoldFrameActionAccepts);
-        r.Register("multiStrip", MultiStripAction, MultiStripActionAccepts);
-        r.Register("officialReview", OfficialReviewAction, OfficialReviewActionAccepts);
-        r.Register("talkback", TalkbackAction, TalkbackActionAccepts);
+        r.Register("sports.replay", ReplayAction, null);
+        r.Register("sports.slowReplay", SlowReplayAction, null);
+        r.Register("sports.stopReplay", StopReplayAction, null);
+        r.Register("sports.markMoment", MarkMomentAction, null);
+        r.Register("sports.highlightReel", HighlightReelAction, null);
+        r.Register("sports.homePlus1", HomePlusOneAction, null);
+        r.Register("sports.awayPlus1", AwayPlusOneAction, null);
+        r.Register("sports.homeMinus1", HomeMinusOneAction, null);
+        r.Register("sports.awayMinus1", AwayMinusOneAction, null);
+        r.Register("sports.scorebug", ScorebugAction, ScorebugActionAccepts);
+        r.Register("sports.clock", ClockAction, ClockActionAccepts);
+        r.Register("sports.shotClockReset", ShotClockResetAction, null);
+        r.Register("sports.scoringPlay", ScoringPlayAction, null);
+        r.Register("sports.halftime", HalftimeAction, HalftimeActionAccepts);
+        r.Register("sports.commercialBreak", CommercialBreakAction, CommercialBreakActionAccepts);
+        r.Register("sports.timeout", TimeoutAction, TimeoutActionAccepts);
+        r.Register("sports.playerGraphic", PlayerGraphicAction, PlayerGraphicActionAccepts);
+        r.Register("sports.gameCard", GameCardAction, null);
+        r.Register("sports.gamePreview", GamePreviewAction, null);
+        r.Register("sports.holdFrame", HoldFrameAction, HoldFrameActionAccepts);
+        r.Register("sports.multiStrip", MultiStripAction, MultiStripActionAccepts);
+        r.Register("sports.officialReview", OfficialReviewAction, OfficialReviewActionAccepts);
+        r.Register("sports.talkback", TalkbackAction, TalkbackActionAccepts);
     }
 
     private Creators.PackActionRegistry BuildPackActionRegistry()

@@ -53,7 +53,12 @@ public partial class Studio
     /// <summary>The whole mix is muted: recording, stream and captions all go silent.</summary>
     public bool BroadcastMuted => _programMute.BroadcastMuted;
 
-    public void SetBroadcastMuted(bool muted) => SetMasterLevel(_programMute.SetBroadcastMuted(muted, MasterVolume));
+    /// <summary>Silences or restores the broadcast stage; the saved master level stays as it is.</summary>
+    public void SetBroadcastMuted(bool muted)
+    {
+        _programMute.SetBroadcastMuted(muted, MasterVolume);
+        ApplyMaster();
+    }
 
     /// <summary>The recording node's and the menu's output mute; un-muting from a sub-audible
     /// level lands at unity.</summary>
@@ -64,7 +69,7 @@ public partial class Studio
 
     private void ApplyMaster()
     {
-        if (_audioEngine is { } e) e.Mixer.MasterVolume = Settings.MasterVolume;
+        if (_audioEngine is { } e) e.Mixer.MasterVolume = _programMute.BroadcastMuted ? 0f : Settings.MasterVolume;
     }
 
     /// <summary>Mutes only what goes to the stream; the recording keeps its sound.</summary>

@@ -1,6 +1,7 @@
 using PelvaLia.Core.Audio;
 using PelvaLia.Core.AutoSwitcher;
 using PelvaLia.Core.Cameras;
+using PelvaLia.Core.Companion.Director;
 using PelvaLia.Core.Companion.Link;
 using PelvaLia.Core.Control;
 using PelvaLia.Core.Platform;
@@ -8,6 +9,7 @@ using PelvaLia.Core.Ptz;
 using PelvaLia.Core.Producers;
 using PelvaLia.Core.Scripture;
 using PelvaLia.Core.Sports;
+using PelvaLia.Core.ViewModels.Companion;
 
 namespace PelvaLia.Core.State;
 
@@ -30,6 +32,12 @@ public sealed class StudioHost : IAsyncDisposable
     private bool _started;
     private IAppTimer? _sportsTimer;
     private IAppTimer? _talkerTimer;
+    private IAppTimer? _programTimer;
+    private IAppTimer? _sportsCameraTimer;
+    private IAppTimer? _directorTimer;
+    private IAppTimer? _promptTimer;
+    private PrompterBroadcaster? _prompter;
+    private StageDirectionBroadcaster? _stageDirection;
 
     public StudioHost(Studio studio, StudioPlatform? platform = null)
     {
@@ -89,7 +97,14 @@ public sealed class StudioHost : IAsyncDisposable
             await s.StartCompanionAsync(_platform.Companion);
         s.EnablePackActions();
         s.RefreshAutoDirect();
-        if (s.Companion is { } companion) WireSportsCompanion(companion);
+        if (s.Companion is { } companion) { WireSportsCompanion(companion); WireCompanionDirector(companion); }
+        // Program Output raises no event, so a poll keeps the PTZ live lock and the companions'
+        // on-air tally in step with it.
+        _programTimer ??= s.Timers.Create(SyncProgramOutput);
+        _programTimer.Start(TimeSpan.FromSeconds(0.1), TimeSpan.FromSeconds(0.1));
+        // The sports camera director's ~0.2 s production tick.
+        _sportsCameraTimer ??= s.Timers.Create(() => s.SportsCameraDirector.Update(s.Clock.Monotonic.TotalSeconds));
+        _sportsCameraTimer.Start(TimeSpan.FromSeconds(0.2), TimeSpan.FromSeconds(0.2));
 
         // The control server starts last because the director and remote producers are built on
         // it.
@@ -121,6 +136,42 @@ public sealed class StudioHost : IAsyncDisposable
         // period are both 0.1 s, so about ten polls a second.
         _talkerTimer ??= s.Timers.Create(() => follow.Update(s.Clock.Monotonic.TotalSeconds));
         _talkerTimer.Start(TimeSpan.FromSeconds(0.1), TimeSpan.FromSeconds(0.1));
+    }
+
+    /// <summary>
+    /// "Block PTZ while camera is live on Program Output": the live cameras are restricted when
+    /// more than one camera is available, less the override camera when its exception is allowed.
+    /// The companion manager sends on-air changes only.
+    /// </summary>
+    private void SyncProgramOutput()
+    {
+        var s = Studio;
+        IEnumerable<Guid> live = s.Settings.PtzRestrictionEnabled && s.CameraPool().Count > 1 ? s.OnAirSourceIds() : [];
+        if (s.Settings.PtzRestrictionAllowOverride && s.CommandOverrideSourceId is { } held)
+            live = live.Where(id => id != held);
+        s.Ptz?.LiveLock.Restrict(live);
+        s.Companion?.Manager.UpdateOnAirStatus(s.ProgramSourceId);
+    }
+
+    /// <summary>
+    /// The teleprompter window and the stage direction go out to the companions on the studio's
+    /// timers, at the broadcasters' default cadences; a phone's prompter seek anchors the prompter.
+    /// </summary>
+    private void WireCompanionDirector(CompanionHost companion)
+    {
+        var s = Studio;
+        Action<Exception> failed = ex => s.Log.Warn("Companion", "Director send failed: " + ex.Message);
+        var prompterOptions = new PrompterBroadcastOptions();
+        var prompter = _prompter = new PrompterBroadcaster(companion.Server, companion.Manager, companion.Modes,
+            new FuncModuleGate(id => s.ModuleUnlocked(id)), s.PrompterSource, prompterOptions) { SendFailed = failed };
+        companion.Manager.PrompterSeekRequested += prompter.HandleSeek;
+        _stageDirection = new StageDirectionBroadcaster(companion.Server, companion.Manager,
+            () => StudioDirectorState.Build(s)) { SendFailed = failed };
+        _promptTimer ??= s.Timers.Create(() => _prompter?.Tick());
+        _promptTimer.Start(TimeSpan.Zero, TimeSpan.FromSeconds(Math.Max(0.05, prompterOptions.UpdateSeconds())));
+        var stage = TimeSpan.FromSeconds(Math.Max(0.05, new StageDirectionOptions().TickSeconds));
+        _directorTimer ??= s.Timers.Create(() => _stageDirection?.BroadcastIfChanged());
+        _directorTimer.Start(stage, stage);
     }
 
     private void WireSportsCompanion(CompanionHost companion)
@@ -253,6 +304,11 @@ public sealed class StudioHost : IAsyncDisposable
         // Timers stop first so their callbacks don't fire into services being torn down.
         _sportsTimer?.Stop();
         _talkerTimer?.Stop();
+        _programTimer?.Stop();
+        _sportsCameraTimer?.Stop();
+        _promptTimer?.Stop();
+        _directorTimer?.Stop();
+        _prompter = null; _stageDirection = null;
         Studio.StopCameraHealth();
         // Re-armed by StartFrameHealth on every Start — a window reopen.
         // Without stopping it, each close/reopen would leak a live timer

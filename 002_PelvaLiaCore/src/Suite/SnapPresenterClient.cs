@@ -111,6 +111,14 @@ public sealed class SnapPresenterClient : IDisposable
         _ = SendAsync(new JsonObject { ["type"] = "presenterState", ["state"] = payload });
     }
 
+    /// <summary>Sends a message to the presenter; false when no link is open.</summary>
+    public bool Send(JsonObject message)
+    {
+        lock (_gate) if (_stream is null) return false;
+        _ = SendAsync(message);
+        return true;
+    }
+
     public void Dispose() => Disconnect();
 
     // ---- the session loop ----

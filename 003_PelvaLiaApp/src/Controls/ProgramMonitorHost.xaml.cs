@@ -74,7 +74,7 @@ public sealed partial class ProgramMonitorHost : UserControl, IProgramMonitorSur
                 RefreshState();
             });
             // Registers the presenter as the compositor's Program sink.
-            compositor.AddSink(presenter, ProgramTarget.Preview, SinkRole.Program);
+            compositor.AddSink(presenter, ProgramTarget.Landscape, SinkRole.Program);
             // Assigned only after AddSink succeeds, so a failure leaves _presenter null and a
             // later Loaded tries again.
             _presenter = presenter;

@@ -197,11 +197,11 @@ internal sealed class ProgramMonitorStatusLayer
         // The current scene runs on its revert/fallback path.
         if (s.Fallback.Kind != FallbackBadgeKind.None)
         {
-            // Any kind other than Reverted or Emergency gets the green badge.
+            // Any kind other than Fallback or Grace gets the green badge.
             var (badge, icon) = s.Fallback.Kind switch
             {
-                FallbackBadgeKind.Reverted => (Windows.UI.Color.FromArgb(217, 242, 194, 0), "\uE7BA"),
-                FallbackBadgeKind.Emergency => (Windows.UI.Color.FromArgb(217, 242, 140, 0), "\uE916"),
+                FallbackBadgeKind.Fallback => (Windows.UI.Color.FromArgb(217, 242, 194, 0), "\uE7BA"),
+                FallbackBadgeKind.Grace => (Windows.UI.Color.FromArgb(217, 242, 140, 0), "\uE916"),
                 _ => (Windows.UI.Color.FromArgb(217, 46, 184, 79), "\uE73E"),
             };
             var badgeRow = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
@@ -281,10 +281,10 @@ internal sealed class ProgramMonitorStatusLayer
     /// </summary>
     private static Windows.UI.Color ZoneColor(ZoneOverlayStatus s) => s switch
     {
-        ZoneOverlayStatus.Switching => Windows.UI.Color.FromArgb(255, 142, 91, 245),
-        ZoneOverlayStatus.Active => Windows.UI.Color.FromArgb(255, 52, 199, 89),
-        ZoneOverlayStatus.Held => Windows.UI.Color.FromArgb(255, 255, 214, 10),
-        _ => Windows.UI.Color.FromArgb(255, 255, 149, 0), // idle
+        ZoneOverlayStatus.Face => Windows.UI.Color.FromArgb(255, 142, 91, 245),
+        ZoneOverlayStatus.Person => Windows.UI.Color.FromArgb(255, 52, 199, 89),
+        ZoneOverlayStatus.Motion => Windows.UI.Color.FromArgb(255, 255, 214, 10),
+        _ => Windows.UI.Color.FromArgb(255, 255, 149, 0), // Empty
     };
 
     // A polygon per zone (layer-relative points scaled by the layer size) plus its status badge,

@@ -15,7 +15,7 @@ public static class RailKey
     public const double ClosedWidth = 58, ClosedHeight = 30, CompactWidth = 42, CompactHeight = 28, Spacing = 7;
 
     public static bool IsCompact => ShellSlots.Shell?.Tray.IsOpen ?? false;
-    static CoreUIStyle Style => ShellSlots.Shell?.Studio.Settings.UiStyle ?? CoreUIStyle.Liquid;
+    static CoreUIStyle Style => ShellSlots.Shell?.Studio.Settings.UiStyle ?? CoreUIStyle.Apple;
 
     static readonly Windows.UI.Color Yellow = Rgb(255, 214, 10), Blue = Rgb(10, 132, 255), Green = Rgb(48, 209, 88), Gray = Rgb(142, 142, 147);
 
@@ -34,14 +34,14 @@ public static class RailKey
 
     public static Button Build(RailKeyState state, string text, string glyph, string? sideText, bool hasShortcut, bool compact)
     {
-        // Liquid is the fallback style when no shell exists, so keys still render before the shell
+        // Apple (listed as Glass) is the fallback style when no shell exists, so keys still render before the shell
         // is up.
         var tray = Style == CoreUIStyle.Tray;
         var ink = Res("InkBrush");
-        // In Liquid the fills are translucent ink. The compact and full sizes use slightly
+        // In Glass the fills are translucent ink. The compact and full sizes use slightly
         // different strengths, so the compact size is not just a scaled copy.
-        var idleBg = Style == CoreUIStyle.Liquid ? A(ink, compact ? .1 : .08) : Res("TileBrush");
-        var idleBorder = Style == CoreUIStyle.Liquid ? A(ink, compact ? .07 : .09) : Res("TileBrush");
+        var idleBg = Style == CoreUIStyle.Apple ? A(ink, compact ? .1 : .08) : Res("TileBrush");
+        var idleBorder = Style == CoreUIStyle.Apple ? A(ink, compact ? .07 : .09) : Res("TileBrush");
         Windows.UI.Color bg, border, bar;
         double bw = 1, barOpacity = 1;
         switch (state)
@@ -57,7 +57,7 @@ public static class RailKey
             case RailKeyState.OverlayHidden:
                 bg = idleBg; border = A(Gray, .3); bar = Rgb(46, 199, 97); break;
             case RailKeyState.OverlayAbsent:
-                bg = Style == CoreUIStyle.Liquid ? A(ink, compact ? .06 : .055) : Res("TileBrush"); border = A(Gray, .2); bar = A(Gray, .5); barOpacity = compact ? .25 : .25; break;
+                bg = Style == CoreUIStyle.Apple ? A(ink, compact ? .06 : .055) : Res("TileBrush"); border = A(Gray, .2); bar = A(Gray, .5); barOpacity = compact ? .25 : .25; break;
             default:
                 bg = idleBorder; border = A(Gray, .2); bar = Colors.Transparent; break;
         }

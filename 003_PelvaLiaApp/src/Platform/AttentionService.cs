@@ -51,14 +51,14 @@ public sealed class AttentionService : INotifier
     public void Activated()
     {
         IsForeground = true;
-        Flash(TaskbarFlash.Stop);
+        Flash(TaskbarFlash.None);
         if (_notificationsReady)
             try { AppNotificationManager.Default.RemoveAllAsync(); } catch (Exception) { }
     }
 
     // INotifier — the recorder-surface messages (armed, saved, warnings, errors).
     public void Notify(string title, string message) => Show(null, title, message);
-    public void RequestAttention() => Flash(TaskbarFlash.UntilForeground);
+    public void RequestAttention() => Flash(TaskbarFlash.Persistent);
 
     private void Show(string? tag, string title, string body)
     {
@@ -83,9 +83,9 @@ public sealed class AttentionService : INotifier
         };
         switch (how)
         {
-            case TaskbarFlash.Stop: info.dwFlags = NativeMethods.FLASHW_STOP; break;
-            case TaskbarFlash.FlashOnce: info.dwFlags = 2u; info.uCount = 1; break;   // FLASHW_TRAY
-            // Every other value, including UntilForeground, ends here. uCount stays 0, so the
+            case TaskbarFlash.None: info.dwFlags = NativeMethods.FLASHW_STOP; break;
+            case TaskbarFlash.Once: info.dwFlags = 2u; info.uCount = 1; break;   // FLASHW_TRAY
+            // Every other value, including Persistent, ends here. uCount stays 0, so the
             // flashing lasts until the window comes to the foreground.
             default: info.dwFlags = 14u; break;                                        // FLASHW_TRAY | FLASHW_TIMERNOFG
         }

@@ -35,7 +35,7 @@ internal static class DuplicateInstanceDialog
     public static DuplicateChoice Ask(IReadOnlyList<Process> others)
     {
         var exe = Environment.ProcessPath ?? "";
-        var choices = new[] { DuplicateChoice.Continue, DuplicateChoice.Quit, DuplicateChoice.Cancel };
+        var choices = new[] { DuplicateChoice.QuitOther, DuplicateChoice.QuitThis, DuplicateChoice.RunBoth };
         var buttons = new TASKDIALOG_BUTTON[choices.Length];
         // Every HGlobal block goes into this list, including the button array. The finally then
         // frees all of them, even if an allocation fails partway.
@@ -47,8 +47,8 @@ internal static class DuplicateInstanceDialog
             {
                 var s = Marshal.StringToHGlobalUni(DuplicateInstanceModel.Label(choices[i]));
                 strings.Add(s);
-                // Button IDs are 100 plus the index into choices: 100 Continue, 101 Quit, 102
-                // Cancel. The switch and nDefaultButton below depend on this order.
+                // Button IDs are 100 plus the index into choices: 100 QuitOther, 101 QuitThis, 102
+                // RunBoth. The switch and nDefaultButton below depend on this order.
                 buttons[i] = new TASKDIALOG_BUTTON { nButtonID = 100 + i, pszButtonText = s };
             }
             array = Marshal.AllocHGlobal(Marshal.SizeOf<TASKDIALOG_BUTTON>() * buttons.Length);
@@ -67,11 +67,11 @@ internal static class DuplicateInstanceDialog
                 pButtons = array,
                 nDefaultButton = 101       // the second choice
             };
-            // A non-zero HRESULT means the dialog did not run. The answer then falls back to Quit.
-            if (TaskDialogIndirect(ref config, out var button, out _, out _) != 0) return DuplicateChoice.Quit;
+            // A non-zero HRESULT means the dialog did not run. The answer then falls back to QuitThis.
+            if (TaskDialogIndirect(ref config, out var button, out _, out _) != 0) return DuplicateChoice.QuitThis;
             // Escape and the titlebar × return IDCANCEL, which is outside 100–102, so they also
-            // map to Quit.
-            return button switch { 100 => DuplicateChoice.Continue, 102 => DuplicateChoice.Cancel, _ => DuplicateChoice.Quit };
+            // map to QuitThis.
+            return button switch { 100 => DuplicateChoice.QuitOther, 102 => DuplicateChoice.RunBoth, _ => DuplicateChoice.QuitThis };
         }
         finally
         {

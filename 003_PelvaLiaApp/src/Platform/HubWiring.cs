@@ -143,6 +143,15 @@ public static partial class HubWiring
         AutoSwitcherHub.RecallStageZone = commands.RecallStageZoneById;
         AutoSwitcherHub.ZoneCoverage = commands.ZoneCoverage;
         AutoSwitcherHub.SetStaticSceneOverride = commands.SetStaticSceneOverride;
+        // The concert detector's tempo, while it has one.
+        AutoSwitcherHub.Bpm = () => studio.Concert.DetectedBpm is > 0 and var bpm ? (int)Math.Round(bpm) : null;
+        // The director exists once the control server has started; its reply is the last turn it wrote.
+        AutoSwitcherHub.DirectorSend = async text =>
+        {
+            if (AppHost.Instance?.Services.Director is not { } director) return "";
+            await director.InstructAsync(text);
+            return director.Transcript.LastOrDefault(t => t.Speaker != DirectorSpeaker.Operator)?.Text ?? "";
+        };
     }
 
     private static void WirePtz(Studio studio, MediaServices media)
@@ -232,8 +241,8 @@ public static partial class HubWiring
             preferences,
             new StudioConnectPairingStore(preferences, secrets),
             type => new MdnsBrowser(type),
-            tls: tlsStatus,
-            contentSink: pushSink,
+            status: tlsStatus,
+            pushed: pushSink,
             deviceName: () => Environment.MachineName,
             log: line => log.Debug("StudioConnect", line));
         CompanionHub.StudioConnect = client;
@@ -286,7 +295,7 @@ public static partial class HubWiring
             if (transcript is { } last)
                 return vm.CheckReadability(
                     last.Rows.Select(r => new PelvaLia.Core.Captions.TranscriptRow(r.Start, r.Text)).ToList(),
-                    last.DurationSeconds, last.Language);
+                    last.Seconds, last.Service);
             // With no transcript, the check runs on no rows, zero duration and an empty language.
             return vm.CheckReadability(Array.Empty<PelvaLia.Core.Captions.TranscriptRow>(), 0, "");
         };

@@ -279,7 +279,7 @@ internal sealed class OutputWindow : IOutputWindow
                     _message.Text = L10n.Get("Preview unavailable: the graphics device stopped");
                     _log.Warn("Outputs", "An output window lost its graphics device", ex);
                 });
-            compositor.AddSink(presenter, ProgramTarget.Program, SinkRole.Output);
+            compositor.AddSink(presenter, ProgramTarget.Landscape, SinkRole.Program);
             // The presenter is stored only after AddSink succeeds, so a failure leaves no
             // half-attached presenter.
             _presenter = presenter;

@@ -88,7 +88,7 @@ public sealed class OutputWindowHost : IOutputWindowHost, IDisposable
                 screens.Add(new ExternalScreenInfo(
                     a.DisplayId.Value.ToString(), label,
                     IsMain: mainId is { } m ? a.DisplayId.Value == m : a.IsPrimary,
-                    OriginX: r.X, OriginY: r.Y, PixelWidth: r.Width, PixelHeight: r.Height));
+                    X: r.X, Y: r.Y, Width: r.Width, Height: r.Height));
             }
             return screens;
         }

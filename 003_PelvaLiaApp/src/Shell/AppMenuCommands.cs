@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using PelvaLia.App.Panels.Sports;
 using PelvaLia.Core.Localization;
+using PelvaLia.Core.Platform;
 using PelvaLia.Core.ViewModels.Ministry;
 
 namespace PelvaLia.App.Shell;

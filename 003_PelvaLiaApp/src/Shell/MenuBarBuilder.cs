@@ -75,7 +75,7 @@ public sealed class MenuBarBuilder
                     if (into.Count > 0 && into[^1] is not MenuFlyoutSeparator)
                         into.Add(new MenuFlyoutSeparator());
                     break;
-                case MenuKind.Check:
+                case MenuKind.Toggle:
                     {
                         var toggle = new ToggleMenuFlyoutItem
                         {
@@ -104,7 +104,7 @@ public sealed class MenuBarBuilder
                         into.Add(radio);
                     }
                     break;
-                case MenuKind.Heading:
+                case MenuKind.Header:
                     // Non-clickable group title.
                     into.Add(new MenuFlyoutItem { Text = L10n.Get(entry.Title), IsEnabled = false, FontWeight = FontWeights.SemiBold });
                     break;
@@ -114,7 +114,7 @@ public sealed class MenuBarBuilder
                     Fill(sub.Items, entry.Children ?? Array.Empty<MenuEntry>(), entry, level);
                     if (sub.Items.Count > 0) into.Add(sub);
                     break;
-                case MenuKind.Language:
+                case MenuKind.Languages:
                     into.Add(LanguageMenu(entry));
                     break;
                 case MenuKind.Dynamic:

@@ -17,6 +17,8 @@ using PelvaLia.Core.ViewModels.SettingsViews;
 using PelvaLia.Core.Localization;
 using PelvaLia.Core.Settings;
 using PelvaLia.Core.Suite;
+using TextBlock = Microsoft.UI.Xaml.Controls.TextBlock;
+using GradientStop = Microsoft.UI.Xaml.Media.GradientStop;
 
 namespace PelvaLia.App.Shell;
 
@@ -84,8 +86,8 @@ public sealed class ProgramToolsColumn : StackPanel
         // The menu lists the modes in this order.
         foreach (PreviewPowerMode m in new[]
         {
-            PreviewPowerMode.Efficient, PreviewPowerMode.Balanced,
-            PreviewPowerMode.Detailed,  PreviewPowerMode.Maximum,
+            PreviewPowerMode.Off, PreviewPowerMode.Low,
+            PreviewPowerMode.Med, PreviewPowerMode.High,
         })
         {
             var item = new MenuFlyoutItem
@@ -187,12 +189,12 @@ public sealed class ProgramToolsColumn : StackPanel
         AppSettings settings = _host.Studio.Settings;
 
         PreviewPowerMode gaugeMode = settings.PreviewPowerMode;
-        // The default arm covers Maximum and any mode not listed, which all show red.
+        // The default arm covers High and any mode not listed, which all show red.
         _gaugeIcon.Foreground = new SolidColorBrush(gaugeMode switch
             {
-                PreviewPowerMode.Efficient => Windows.UI.Color.FromArgb(255, 48, 209, 88),
-                PreviewPowerMode.Balanced  => Windows.UI.Color.FromArgb(255, 255, 214, 10),
-                PreviewPowerMode.Detailed  => Windows.UI.Color.FromArgb(255, 255, 159, 10),
+                PreviewPowerMode.Off       => Windows.UI.Color.FromArgb(255, 48, 209, 88),
+                PreviewPowerMode.Low       => Windows.UI.Color.FromArgb(255, 255, 214, 10),
+                PreviewPowerMode.Med       => Windows.UI.Color.FromArgb(255, 255, 159, 10),
                 _                          => Windows.UI.Color.FromArgb(255, 255, 69, 58),
             });
         ToolTipService.SetToolTip(_gauge,

@@ -39,7 +39,7 @@ namespace PelvaLia.App.Theme
         /// </summary>
         public static bool ResolveDay(ThemeAppearance appearance) => appearance switch
         {
-            ThemeAppearance.Night => false,
+            ThemeAppearance.Dark => false,
             ThemeAppearance.Day => true,
             _ => SystemIsLight(),
         };

@@ -55,7 +55,7 @@ public sealed class SettingsView : UserControl
         Content = root;
 
         // The panes shown at the current level, sorted by localized title for display.
-        _panes = [.. SettingsPanes.SortedByTitle(SettingsPanes.Shown(shell.Level.Effective, false), L10n.Get)];
+        _panes = [.. SettingsPanes.SortedByTitle(SettingsPanes.Shown(shell.Level.Effective, false), t => L10n.Get(t))];
         foreach (var p in _panes)
             _sidebar.Items.Add(Row(p));
 

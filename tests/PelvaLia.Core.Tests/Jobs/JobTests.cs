@@ -77,17 +77,24 @@ public class JobTests
     }
 
     [Fact]
-    public async Task Job05_switching_the_language_changes_the_lookup_chain()
+    public async Task Job05_a_chosen_language_is_kept_sets_the_lookup_chain_and_rebuilds_the_views()
     {
         await using var app = new AppFixture();
         var before = L10n.Locale;
+        var rebuilt = 0;
+        app.Shell.Router.Changed += () => rebuilt++;
         try
         {
+            // What AppHost.SetLanguage does: store the choice, switch the locale, rebuild the views.
             app.Preferences.SetString("appLanguage", "fr-CA");
             L10n.SetLocale(app.Preferences.GetString("appLanguage"));
+            app.Shell.Router.Invalidate();
+
             Assert.Equal("fr-CA", L10n.Locale);
             Assert.Equal(new[] { "fr-CA", "fr" }, L10n.Chain(L10n.Locale));
+            Assert.Equal(1, rebuilt);
             Assert.Equal("Cancel", L10n.Get("Cancel"));
+            Assert.Equal("fr-CA", new PelvaLia.Core.Platform.JsonFilePreferences(Path.Combine(app.Dir, "preferences.json")).GetString("appLanguage"));
         }
         finally { L10n.SetLocale(before); }
     }
@@ -195,6 +202,7 @@ public class JobTests
 
         Assert.True((bool)Result(await app.Call("audio_mute", P(("muted", true))), "broadcastMuted")!);
         Assert.True(app.Studio.BroadcastMuted);
+        Assert.Equal(0.5f, app.Studio.Settings.MasterVolume, 3);
     }
 
     [Fact]
@@ -261,6 +269,21 @@ public class JobTests
     }
 
     [Fact]
+    public async Task Job21_a_guest_invite_is_made_through_the_guest_server()
+    {
+        await using var app = new AppFixture();
+        using var broker = new LocalHttpServer(_ => "{\"url\":\"https://guests.test/join/abc\"}");
+        var guests = new PelvaLia.Core.ViewModels.Guests.GuestsPanelViewModel(app.Studio);
+        app.Studio.Guests.BrokerBaseUrl = broker.Url;
+        app.Studio.Guests.StudioKey = "studio-key";
+
+        Assert.Equal("https://guests.test/join/abc", await guests.InviteAsync());
+        Assert.False(guests.MessageIsError);
+        Assert.Contains("/invite", broker.Paths);
+        Assert.Equal("Bearer studio-key", broker.Authorizations.Single());
+    }
+
+    [Fact]
     public async Task Job22_a_remote_producer_is_held_to_its_grants()
     {
         await using var app = await StartedAsync();
@@ -305,11 +328,17 @@ public class JobTests
     }
 
     [Fact]
-    public async Task Job26_a_scripture_reference_is_read_or_refused()
+    public async Task Job26_a_scripture_reference_is_shown_from_the_bible_text_on_this_pc()
     {
         await using var app = await StartedAsync();
+        Directory.CreateDirectory(Path.Combine(app.Dir, "Bibles"));
+        File.WriteAllText(Path.Combine(app.Dir, "Bibles", "KJV.txt"),
+            "Joh 3:16|For God so loved the world\nJoh 3:17|For God sent not his Son into the world to condemn the world\n");
+
+        var shown = await app.Call("scripture_reference", P(("reference", "john 3:16-17")));
+        Assert.Equal(("John 3:16-17", "KJV"), ((string?)Result(shown, "reference"), (string?)Result(shown, "version")));
+        Assert.Equal("no_text", Error(await app.Call("scripture_reference", P(("reference", "John 3:18")))));
         Assert.Equal("unknown_reference", Error(await app.Call("scripture_reference", P(("reference", "Nothing 99")))));
-        Assert.NotNull(PelvaLia.Core.Scripture.BibleData.ParseReference("John 3:16-18"));
     }
 
     [Fact]
@@ -372,21 +401,6 @@ public class JobTests
         var help = new PelvaLia.Core.ViewModels.Help.HelpViewModel { Query = "camera" };
         Assert.NotEmpty(help.Results);
         Assert.Contains(BuildInfo.Version, app.Shell.VersionText);
-    }
-
-    [Fact]
-    public async Task Job21_a_guest_invite_is_made_through_the_guest_server()
-    {
-        await using var app = new AppFixture();
-        using var broker = new LocalHttpServer(_ => "{\"url\":\"https://guests.test/join/abc\"}");
-        var guests = new PelvaLia.Core.ViewModels.Guests.GuestsPanelViewModel(app.Studio);
-        app.Studio.Guests.BrokerBaseUrl = broker.Url;
-        app.Studio.Guests.StudioKey = "studio-key";
-
-        Assert.Equal("https://guests.test/join/abc", await guests.InviteAsync());
-        Assert.False(guests.MessageIsError);
-        Assert.Contains("/invite", broker.Paths);
-        Assert.Equal("Bearer studio-key", broker.Authorizations.Single());
     }
 
     [Fact]

@@ -4,10 +4,11 @@ using PelvaLia.Core.Platform;
 namespace PelvaLia.Core.Tests.Licensing;
 
 /// <summary>The licence gate: what a key must look like, and a trial that cannot be restarted or lengthened.</summary>
-public class LicenseRuleTests
+public class LicenseRuleTests : IDisposable
 {
-    static JsonFilePreferences Prefs() =>
-        new(Path.Combine(Path.GetTempPath(), "pelvalia-prefs-" + Guid.NewGuid().ToString("N") + ".json"));
+    readonly string _dir = Directory.CreateTempSubdirectory("pelvalia-licence-").FullName;
+    JsonFilePreferences Prefs() => new(Path.Combine(_dir, Guid.NewGuid().ToString("N") + ".json"));
+    public void Dispose() => Directory.Delete(_dir, recursive: true);
 
     [Fact]
     public void Keys_that_are_not_signed_keys_are_refused_with_their_reason()

@@ -292,3 +292,88 @@ public class FallbackRuleTests
         Assert.Equal(PelvaLia.Core.Compositing.FallbackPhase.Crossfading, fallback.Phase);
     }
 }
+
+/// <summary>Scripture detection: a reference heard in the sermon's words.</summary>
+public class SpokenReferenceRuleTests
+{
+    static PelvaLia.Core.Scripture.SpokenReferenceParser.Parsed? Heard(string words) =>
+        new PelvaLia.Core.Scripture.SpokenReferenceParser().ParseLatest(words.Split(' '));
+
+    [Fact]
+    public void Spoken_numbers_homophones_after_verse_and_one_chapter_books_are_read_and_impossible_ones_are_not()
+    {
+        var john = Heard("turn with me to John three sixteen")!;
+        Assert.Equal(("John", 3, 16), (john.Book.Name, john.Chapter, john.Verse));
+        Assert.Equal(2, Heard("john chapter 3 verse to")!.Verse);
+        var jude = Heard("jude three")!;
+        Assert.Equal((1, 3), (jude.Chapter, jude.Verse));
+        Assert.Null(Heard("psalm 200"));
+        Assert.Equal("Romans", Heard("john 3:16 and then romans 8:28")!.Book.Name);
+    }
+}
+
+/// <summary>Settings: the file is read leniently and written back whole.</summary>
+public class SettingsFileRuleTests
+{
+    [Fact]
+    public void A_bad_field_takes_its_default_with_a_warning_and_unknown_keys_survive_a_round_trip()
+    {
+        var warnings = new List<string>();
+        var id = Guid.NewGuid();
+        var s = PelvaLia.Core.Settings.AppSettings.Decode($$"""
+            { "performanceMode": "yes please", "controlServerPort": 9000, "fromANewerStudio": {"x": 1},
+              "sourceGroups": { "{{id.ToString().ToUpperInvariant()}}": "Camera Group C" }, }
+            """, warnings.Add);
+
+        Assert.False(s.PerformanceMode);
+        Assert.NotEmpty(warnings);
+        Assert.Equal(9000, s.ControlServerPort);
+        Assert.Equal(PelvaLia.Core.Models.CameraGroup.GroupC, s.GroupFor(id));
+        var again = PelvaLia.Core.Settings.AppSettings.Decode(s.Encode());
+        Assert.Contains("fromANewerStudio", again.ToJson());
+        Assert.Equal(PelvaLia.Core.Models.CameraGroup.GroupC, again.GroupFor(id));
+    }
+}
+
+/// <summary>Scenes: the scene builder's undo history.</summary>
+public class SceneUndoRuleTests
+{
+    [Fact]
+    public void Undo_and_redo_walk_the_history_and_a_fresh_edit_drops_the_redo_branch()
+    {
+        var history = new PelvaLia.Core.ViewModels.Scenes.UndoStack<string>();
+        Assert.Null(history.Undo("now"));
+        Assert.False(history.CanRedo);
+
+        history.Push("one");
+        history.Push("two");
+        Assert.Equal("two", history.Undo("three"));
+        Assert.Equal("three", history.Redo("two"));
+        history.Undo("three");
+        history.Push("edited");
+        Assert.False(history.CanRedo);
+        Assert.Equal("edited", history.Undo("latest"));
+        Assert.Equal("one", history.Undo("edited"));
+    }
+}
+
+/// <summary>Camera actions: the action schedule across a restart and go-live.</summary>
+public class ActionScheduleRuleTests
+{
+    [Fact]
+    public async Task A_restart_drops_moves_that_came_due_and_keeps_those_waiting_on_go_live()
+    {
+        await using var app = new AppFixture();
+        var schedule = app.Studio.Schedule;
+        var camera = Guid.NewGuid();
+        var overdue = new PelvaLia.Core.ActionSchedule.ScheduledMovement { MovementId = "m", SourceId = camera, FireAt = DateTime.UtcNow.AddMinutes(-5) };
+        var later = new PelvaLia.Core.ActionSchedule.ScheduledMovement { MovementId = "m", SourceId = camera, FireAt = DateTime.UtcNow.AddHours(2) };
+        var onAir = new PelvaLia.Core.ActionSchedule.ScheduledMovement { SourceId = camera, FireAt = DateTime.UtcNow.AddHours(-1), GoLiveOffset = 30 };
+
+        schedule.Restore(new[] { overdue, later, onAir });
+        Assert.Equal(new[] { onAir.Id, later.Id }, schedule.Items.Select(i => i.Id));
+        Assert.True(schedule.IsWaitingForGoLive(onAir));
+        Assert.Equal(0, schedule.ScheduleCut(camera, DateTime.UtcNow.AddHours(-1), afterGoLive: true).GoLiveOffset);
+        schedule.Clear();
+    }
+}

@@ -5,10 +5,13 @@ using PelvaLia.Core.Updates;
 namespace PelvaLia.Core.Tests.Updates;
 
 /// <summary>What the direct update check asks, and what it offers.</summary>
-public class DirectUpdateRuleTests
+public class DirectUpdateRuleTests : IDisposable
 {
-    static DirectUpdateService Service(MemoryHandler feed, string feedUrl = "https://updates.test/latest.json") =>
-        new(new JsonFilePreferences(Path.Combine(Path.GetTempPath(), "pelvalia-upd-" + Guid.NewGuid().ToString("N") + ".json")),
+    readonly string _dir = Directory.CreateTempSubdirectory("pelvalia-updates-").FullName;
+    public void Dispose() => Directory.Delete(_dir, recursive: true);
+
+    DirectUpdateService Service(MemoryHandler feed, string feedUrl = "https://updates.test/latest.json") =>
+        new(new JsonFilePreferences(Path.Combine(_dir, Guid.NewGuid().ToString("N") + ".json")),
             feed, currentVersion: "2.1", currentBuild: "40", systemVersion: "10.0.19045", defaultFeedUrl: feedUrl);
 
     [Fact]

@@ -235,6 +235,7 @@ public sealed partial class MovementEditorViewModel : ObservableObject
         // On a traverse, turning this off starts the move where the camera is and forces
         // ReturnsToStart false, matching CanReturn going false. Turning it back on restores null
         // and keeps ReturnsToStart as it was.
+        get => Draft.Shape == MovementShape.Traverse ? Draft.TraverseStartsWhereItIs != true : Draft.StartPreset is not null;
         set => Edit(m => m.Shape == MovementShape.Traverse
             ? m with { TraverseStartsWhereItIs = value ? null : true, ReturnsToStart = value ? m.ReturnsToStart : false }
             : m with { StartPreset = value ? (m.StartPreset ?? MinSlot) : null });
@@ -247,6 +248,7 @@ public sealed partial class MovementEditorViewModel : ObservableObject
 
     public bool ParksAtEnd
     {
+        get => Draft.EndPreset is not null;
         set => Edit(m => m with { EndPreset = value ? (m.EndPreset ?? MinSlot) : null });
     }
 
@@ -285,6 +287,7 @@ public sealed partial class MovementEditorViewModel : ObservableObject
     public bool AutoExposure
     {
         // Turning this off sets Exposure to null rather than to a manual mode.
+        get => Draft.Exposure == MovementExposureMode.Auto;
         set => Edit(m => m with { Exposure = value ? MovementExposureMode.Auto : null });
     }
 

@@ -39,6 +39,10 @@ public sealed partial record ScheduleRow(
     /// An unset value counts as not pausing.
     /// </summary>
     public bool PausesAutoSwitcher => Item.PausesAutoSwitcher == true;
+    /// <summary>Only a movement with a trimmable length gets the trim grip.</summary>
+    public bool CanTrim => TrimmableSeconds is not null;
+    /// <summary>A trimmed row can go back to its movement's full length.</summary>
+    public bool CanResetLength => CanTrim && Item.TrimmedSeconds is not null;
 }
 
 /// <summary>

@@ -211,6 +211,39 @@ public sealed class MasterModeViewModel
         L10n.Get(CompanionModes.Detail(m)),
         on);
 
+    /// <summary>
+    /// One card per pending request, registrations first: what it asks for (checked), what the
+    /// phone already holds (checked) and what else the studio offers (unchecked).
+    /// </summary>
+    public IReadOnlyList<ApprovalCard> Cards
+    {
+        get
+        {
+            var offered = CompanionModes.Offered(_gate);
+            var cards = new List<ApprovalCard>();
+            foreach (var p in _manager.PendingRegistrations)
+            {
+                var asked = CompanionModes.Ordered(p.RequestedModes.Where(offered.Contains));
+                cards.Add(new ApprovalCard(p.Id, p.DeviceId, true, Name(p.DeviceName), Subtitle(p.DeviceModel),
+                    p.RequestTime, asked.Select(m => Row(m, true)).ToList(), [],
+                    offered.Where(m => !asked.Contains(m)).Select(m => Row(m, false)).ToList(),
+                    asked.Contains(CompanionMode.MasterMode)));
+            }
+            foreach (var r in _manager.Modes.PendingModeRequests)
+            {
+                var held = _manager.Modes.GrantedModes(r.DeviceId);
+                var asked = CompanionModes.Ordered(r.Modes.Where(m => offered.Contains(m) && !held.Contains(m)));
+                var camera = _manager.Camera(r.DeviceId);
+                cards.Add(new ApprovalCard(r.Id, r.DeviceId, false, Name(camera?.DeviceName), Subtitle(camera?.DeviceModel),
+                    r.RequestedAt, asked.Select(m => Row(m, true)).ToList(),
+                    CompanionModes.Ordered(held).Select(m => Row(m, true)).ToList(),
+                    offered.Where(m => !held.Contains(m) && !asked.Contains(m)).Select(m => Row(m, false)).ToList(),
+                    r.AsksForControl));
+            }
+            return cards;
+        }
+    }
+
     // ---- the t_c window's answer ---------------------------------------------------------
 
     /// <summary>

@@ -172,6 +172,9 @@ public sealed record OverlaySlot(Overlay Overlay, string Name, string Glyph, str
     /// A slot's Id is its overlay's Id, which Toggle takes to find the overlay again.
     /// </summary>
     public Guid Id => Overlay.Id;
+
+    /// <summary>Whether this build knows the overlay's type; a type saved by a newer build is drawn as a skeleton.</summary>
+    public bool Recognized => Enum.IsDefined(Overlay.Type);
 }
 
 /// <summary>

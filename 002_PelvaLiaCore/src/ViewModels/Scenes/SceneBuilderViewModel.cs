@@ -10,7 +10,7 @@ using PelvaLia.Core.ViewModels.Cameras;
 
 namespace PelvaLia.Core.ViewModels.Scenes;
 
-public enum BuilderTab { Layers, GreenRoom, Overlays, Effects, PtzControl, Guests }
+public enum BuilderTab { Layers, GreenRoom, Overlays, Effects, PtzControl, Guests, Settings }
 
 /// The Scene Builder — Layers, Green Room, Overlays, PTZ Control and Guests edit
 /// one scene, and the canvas shows that scene. Everything writes through to the

@@ -25,7 +25,7 @@ public sealed record TraySurface(TraySurfaceKind Kind, string Id)
     public static TraySurface Settings(string? pane = null) => Of(TraySurfaceKind.Settings, pane ?? "default");
     /// <summary>Help, open on <paramref name="topic"/>; "help.default" opens the contents.</summary>
     public static TraySurface Help(string? topic = null) => Of(TraySurfaceKind.Help, topic ?? "default");
-    public static TraySurface CoachVideo(string? chapter) => Of(TraySurfaceKind.CoachVideo, chapter ?? "overview");
+    public static TraySurface CoachVideo(string? chapter = null) => Of(TraySurfaceKind.CoachVideo, chapter ?? "overview");
     public static TraySurface SceneEditor(Guid scene) => Of(TraySurfaceKind.SceneEditor, scene.ToString());
     /// <summary>The overlay editor; the third segment names the scene that hosts it, or "none".</summary>
     public static TraySurface OverlayEditor(Guid overlay, Guid? scene = null) =>

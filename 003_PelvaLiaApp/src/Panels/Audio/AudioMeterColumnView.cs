@@ -24,9 +24,9 @@ public sealed class AudioMeterColumnView : UserControl
 
         _fader = new(
             _vm.Knob.MaxValue,
-            getValue: () => studio.MasterVolume,
-            setValue: v => studio.SetMasterVolume(v),
-            doubleClickAction: _vm.Knob.DoubleClick);
+            getVolume: () => studio.MasterVolume,
+            setVolume: v => studio.SetMasterVolume(v),
+            toggleMute: _vm.Knob.DoubleClick);
 
         var card = Kit.Card(_fader, "TileBorderBrush", "TileBrush", padding: 6, radius: 12);
         card.MinHeight = 120;

@@ -153,7 +153,7 @@ public sealed class AudioMixerPane : UserControl
             // so opening a chain no longer carries its own copy.
             if (_vm.OpenNodeKey == "input:" + row.Key)
                 map.Children.Add(new InputPanelView(_vm, row, Rebuild,
-                    row.Kind == AudioRowKind.App ? _picker : null));
+                    row.Kind == AudioRowKind.AppAudio ? _picker : null));
             else if (_vm.OpenNodeKey == "person:" + row.Key)
                 map.Children.Add(new VoicePersonPanel(new VoicePersonViewModel(_shell.Studio, row), Rebuild,
                     () => { _vm.ToggleNode("person:" + row.Key); Rebuild(); }));
@@ -244,12 +244,12 @@ public sealed class AudioMixerPane : UserControl
     private EffectChainViewModel? ChainFor(AudioRowViewModel row)
         => row.Kind switch
         {
-            AudioRowKind.MainMic => EffectChainViewModel.ForMainInput(_shell.Studio, () => _shell.Level.Effective),
+            AudioRowKind.HardwareInput => EffectChainViewModel.ForMainInput(_shell.Studio, () => _shell.Level.Effective),
             // Parsed back out of the key rather than carried in a second
             // field on the row: the key already is the id.
-            AudioRowKind.NamedMic when Guid.TryParse(row.Key, out var micId)
+            AudioRowKind.NamedInput when Guid.TryParse(row.Key, out var micId)
                 => EffectChainViewModel.ForNamedInput(_shell.Studio, micId, () => _shell.Level.Effective),
-            AudioRowKind.Camera or AudioRowKind.ExtraCamera or AudioRowKind.BackgroundCamera
+            AudioRowKind.NdiCamera or AudioRowKind.CompanionCamera or AudioRowKind.LocalCamera
                 when row.SourceId is { } camId
                 => EffectChainViewModel.ForCamera(_shell.Studio, camId, row.Name, () => _shell.Level.Effective),
             _ => null,
@@ -260,7 +260,7 @@ public sealed class AudioMixerPane : UserControl
         _rowByKey[row.Key] = row;
         // App rows never condense. Other rows condense when the panel is condensed and the row is
         // not primary, or when the row condenses while muted.
-        bool condensed = row.Kind != AudioRowKind.App
+        bool condensed = row.Kind != AudioRowKind.AppAudio
             && ((_vm.Condensed && !row.IsPrimary) || row.CondensesWhenMuted);
         bool dimmed = _vm.IsDimmed(row);
         var g = ColumnGrid();
@@ -371,14 +371,14 @@ public sealed class AudioMixerPane : UserControl
             // hasFx is only true when chain is not null, so the null-forgiving operator holds
             // here.
             var state = chain!.NodeState;
-            bool lit = state == FxNodeState.Live;
+            bool lit = state == FxNodeState.Active;
             fxNode = new Button
             {
                 HorizontalAlignment = HorizontalAlignment.Stretch,
                 VerticalAlignment = VerticalAlignment.Center,
                 Height = h, Padding = new(0), CornerRadius = new(10),
                 Background = Kit.B(lit ? "BrandTealBrush" : "FieldBrush"),
-                BorderBrush = Kit.B(state == FxNodeState.Alert ? "WarningBrush" : lit ? "BrandTealBrush" : "SeparatorBrush"),
+                BorderBrush = Kit.B(state == FxNodeState.Bypassed ? "WarningBrush" : lit ? "BrandTealBrush" : "SeparatorBrush"),
                 BorderThickness = new(1),
             };
             var ink = lit ? "PaneBrush" : "InkSecondaryBrush";
@@ -404,7 +404,7 @@ public sealed class AudioMixerPane : UserControl
                 box.Children.Add(word);
                 // The OFF word fits only the tall node; the condensed one shows the alert through
                 // its border colour alone.
-                if (state == FxNodeState.Alert)
+                if (state == FxNodeState.Bypassed)
                     box.Children.Add(Kit.Text(L10n.Get("OFF"), 8, true, "WarningBrush"));
             }
             fxNode.Content = box;
@@ -503,8 +503,8 @@ public sealed class AudioMixerPane : UserControl
         // Bare button: this is only a disclosure, so a plain chevron reads
         // as one instead of nested pressable boxes.
         var col = new StackPanel { Spacing = 6, VerticalAlignment = VerticalAlignment.Center };
-        // Only Alert turns the card red; other mix states keep the normal border.
-        bool clipped = _vm.MixState == RowFlowState.Alert;
+        // Only Muted turns the card red; other mix states keep the normal border.
+        bool clipped = _vm.MixState == RowFlowState.Muted;
         bool flagOpen = _vm.OpenNodeKey == "mix";
         var chipRow = new Grid { ColumnSpacing = 8 };
         chipRow.ColumnDefinitions.Add(new() { Width = GridLength.Auto });
@@ -548,13 +548,13 @@ public sealed class AudioMixerPane : UserControl
         {
             var fxChain = EffectChainViewModel.ForMainMix(_shell.Studio, () => _shell.Level.Effective);
             var state = fxChain.NodeState;
-            bool lit = state == FxNodeState.Live;
+            bool lit = state == FxNodeState.Active;
             fxNode = new Button
             {
                 Width = FxColumn, Height = 56, Padding = new(0), CornerRadius = new(10),
                 VerticalAlignment = VerticalAlignment.Center,
                 Background = Kit.B(lit ? "BrandTealBrush" : "FieldBrush"),
-                BorderBrush = Kit.B(state == FxNodeState.Alert ? "WarningBrush" : "BrandTealBrush"),
+                BorderBrush = Kit.B(state == FxNodeState.Bypassed ? "WarningBrush" : "BrandTealBrush"),
                 BorderThickness = new(1.5),
             };
             var ink = lit ? "PaneBrush" : "InkSecondaryBrush";
@@ -565,7 +565,7 @@ public sealed class AudioMixerPane : UserControl
             word.HorizontalAlignment = HorizontalAlignment.Center;
             box.Children.Add(count);
             box.Children.Add(word);
-            if (state == FxNodeState.Alert)
+            if (state == FxNodeState.Bypassed)
                 box.Children.Add(new Border
                 {
                     Background = Kit.B("WarningBrush"), CornerRadius = new(5),
@@ -606,31 +606,31 @@ public sealed class AudioMixerPane : UserControl
     }
 
     /// <summary>
-    /// Bullet destinations keep their own state; every other leg follows the first destination's
-    /// state, the spine. For states [Alert, Enabled, Clipping] with only the third a Bullet, the
-    /// legs become Alert, Alert, Clipping.
+    /// ThisPc destinations keep their own state; every other leg follows the first destination's
+    /// state, the spine. For states [Muted, Normal, Caution] with only the third a ThisPc, the
+    /// legs become Muted, Muted, Caution.
     /// </summary>
     private void UpdateLegStates(IReadOnlyList<DestinationNode> nodes)
     {
         // With no destinations the loop never runs, so this default is never stored and the array
         // keeps its old values.
-        var spine = nodes.Count > 0 ? nodes[0].State : RowFlowState.Enabled;
+        var spine = nodes.Count > 0 ? nodes[0].State : RowFlowState.Normal;
         for (int i = 0; i < nodes.Count && i < _legStates.Length; i++)
-            _legStates[i] = nodes[i].Kind == DestinationKind.Bullet ? nodes[i].State : spine;
+            _legStates[i] = nodes[i].Kind == DestinationKind.ThisPc ? nodes[i].State : spine;
     }
 
     private Button DestinationNode(DestinationNode d)
     {
         var accent = d.State switch
         {
-            RowFlowState.Clipping => "WarningBrush",
-            RowFlowState.Alert => "LiveBrush",
+            RowFlowState.Caution => "WarningBrush",
+            RowFlowState.Muted => "LiveBrush",
             _ => "SuccessBrush",
         };
         var glyph = d.Kind switch
         {
-            DestinationKind.Program => "\uE7C8",
-            DestinationKind.Monitor => "\uE93E",
+            DestinationKind.Recording => "\uE7C8",
+            DestinationKind.Stream => "\uE93E",
             _ => d.Struck ? "\uE74F" : "\uE767",
         };
         var box = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 7, VerticalAlignment = VerticalAlignment.Center };
@@ -782,7 +782,7 @@ public sealed class AudioMixerPane : UserControl
             var chain = EffectChainViewModel.ForMainMix(_shell.Studio, () => _shell.Level.Effective);
             // The chain's gain link opens the main mic's input panel; with no MainMic row,
             // OpenGain gets null and does nothing.
-            col.Children.Add(new FxPanelView(chain, Rebuild, () => OpenGain(_vm.Rows.FirstOrDefault(r => r.Kind == AudioRowKind.MainMic))));
+            col.Children.Add(new FxPanelView(chain, Rebuild, () => OpenGain(_vm.Rows.FirstOrDefault(r => r.Kind == AudioRowKind.HardwareInput))));
         }
 
         col.Children.Add(Kit.Pill(L10n.Get("Done"), () => { _vm.ToggleNode("mix"); Rebuild(); }));
@@ -816,9 +816,9 @@ public sealed class AudioMixerPane : UserControl
         {
             // A meter whose row is missing from the lookup is skipped instead of throwing.
             if (_rowByKey.TryGetValue(key, out var row))
-                meter.Set(row.Level, row.Peak, row.State == RowFlowState.Alert);
+                meter.Set(row.Level, row.Peak, row.State == RowFlowState.Muted);
         }
-        _mixMeter.Set(_vm.MixLevel, _vm.MixPeak, _vm.MixState == RowFlowState.Alert);
+        _mixMeter.Set(_vm.MixLevel, _vm.MixPeak, _vm.MixState == RowFlowState.Muted);
 
         UpdateBanner();
 
@@ -854,15 +854,15 @@ public sealed class AudioMixerPane : UserControl
         _shownBanner = air;
 
         _banner.Children.Clear();
-        var accent = air.State switch { AudioOutputState.Alert => "LiveBrush", AudioOutputState.Decaying => "WarningBrush", _ => "SuccessBrush" };
-        var glyph = air.State switch { AudioOutputState.Alert => "\uE783", AudioOutputState.Decaying => "\uE7BA", _ => "\uE73E" };
+        var accent = air.State switch { AudioOutputState.Silent => "LiveBrush", AudioOutputState.Low => "WarningBrush", _ => "SuccessBrush" };
+        var glyph = air.State switch { AudioOutputState.Silent => "\uE783", AudioOutputState.Low => "\uE7BA", _ => "\uE73E" };
         var g = new Grid { ColumnSpacing = 10 };
         g.ColumnDefinitions.Add(new() { Width = GridLength.Auto });
         g.ColumnDefinitions.Add(new() { Width = new GridLength(1, GridUnitType.Star) });
         g.ColumnDefinitions.Add(new() { Width = GridLength.Auto });
         g.Children.Add(Kit.Icon(glyph, 17, accent));
         var words = new StackPanel { Spacing = 1 };
-        words.Children.Add(Kit.Text(air.Title, air.State == AudioOutputState.Clipping ? 11.5 : 12.5, true, "InkBrush", wrap: true));
+        words.Children.Add(Kit.Text(air.Title, air.State == AudioOutputState.OnAir ? 11.5 : 12.5, true, "InkBrush", wrap: true));
         words.Children.Add(Kit.Text(air.Detail, 10, false, "InkSecondaryBrush", wrap: true));
         Grid.SetColumn(words, 1);
         g.Children.Add(words);

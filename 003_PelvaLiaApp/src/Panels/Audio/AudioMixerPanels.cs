@@ -119,7 +119,7 @@ internal static class Registration
 {
     /// <summary>
     /// This runs when the module loads, before any of its code is used. The router entries wait for
-    /// WhenReady because they need the shell's studio, notifications and walkie.
+    /// WhenReady because they need the shell's studio.
     /// </summary>
     [ModuleInitializer]
     internal static void Init()
@@ -128,29 +128,27 @@ internal static class Registration
         ShellSlots.WhenReady(shell =>
         {
             var studio = shell.Studio;
-            var p = shell.Notifications;
-            var walkie = shell.Walkie;
 
-            // The six filters, pinned.
-            RegisterFilter(shell, Palette.ShelfId.Gate, ChainEffect.Gate);
-            RegisterFilter(shell, Palette.ShelfId.NoiseReduction, ChainEffect.NoiseReduction);
-            RegisterFilter(shell, Palette.ShelfId.Loudness, ChainEffect.Loudness);
-            RegisterFilter(shell, Palette.ShelfId.Echo, ChainEffect.Echo);
-            RegisterFilter(shell, Palette.ShelfId.Bass, ChainEffect.Bass);
-            RegisterFilter(shell, Palette.ShelfId.Equalizer, ChainEffect.Equalizer);
+            // The six filters, pinned: the Live > Audio > Filters menu toggles.
+            RegisterFilter(shell, "live.audio.noiseGate", ChainEffect.NoiseGate);
+            RegisterFilter(shell, "live.audio.deEsser", ChainEffect.DeEsser);
+            RegisterFilter(shell, "live.audio.compressor", ChainEffect.Compressor);
+            RegisterFilter(shell, "live.audio.echoCancellation", ChainEffect.EchoCancel);
+            RegisterFilter(shell, "live.audio.lowCut", ChainEffect.LowCut);
+            RegisterFilter(shell, "live.audio.presenceEq", ChainEffect.Presence);
 
-            RegisterPalette(shell, PaletteAction.ToggleMicMute, ChainEffect.MenuMute);
+            RegisterPalette(shell, PaletteAction.ToggleLowCut, ChainEffect.LowCut);
             shell.Router.Register("palette.ToggleMicMute", () => studio.ToggleMenuMute(), null, () => studio.MasterVolume <= 0f);
-            shell.Router.Register("palette.ToggleMasterMute", () => studio.SetBroadcastMuted(!studio.BroadcastMuted),
+            shell.Router.Register("palette." + PaletteAction.ToggleBroadcastMute, () => studio.SetBroadcastMuted(!studio.BroadcastMuted),
                 null, () => studio.BroadcastMuted);
             // Volume moves in steps of 0.1 and is held to 0..4. Stepping up from 3.95 gives 4, and
             // stepping down from 0.05 gives 0. Repeated float steps need not land exactly on
             // tenths.
-            shell.Router.Register("palette.MasterVolumeUp", () => studio.SetMasterVolume(Math.Min(4f, studio.MasterVolume + 0.1f)));
-            shell.Router.Register("palette.MasterVolumeDown", () => studio.SetMasterVolume(Math.Max(0f, studio.MasterVolume - 0.1f)));
+            shell.Router.Register("palette." + PaletteAction.VolumeUp, () => studio.SetMasterVolume(Math.Min(4f, studio.MasterVolume + 0.1f)));
+            shell.Router.Register("palette." + PaletteAction.VolumeDown, () => studio.SetMasterVolume(Math.Max(0f, studio.MasterVolume - 0.1f)));
 
             // Clears the walkie messages.
-            p.ActionHandlers["Walkie ignore"] = () => walkie.ClearMessages(null);
+            shell.Router.Register("palette." + PaletteAction.ClearWalkieMessages, () => AudioHub.Walkie?.ClearMessages(null));
         });
     }
 

@@ -213,7 +213,7 @@ internal sealed class AutoSoundSection : UserControl
         grid.Children.Add(Row(L10n.Get("How much to change"), char_,
             L10n.Get("Natural keeps the sound close to what came in. Controlled evens out loud and soft parts, which is easier to follow on a phone.")));
 
-        var modes = new[] { AdaptiveAudioMode.Off, AdaptiveAudioMode.Gentle, AdaptiveAudioMode.Standard, AdaptiveAudioMode.Strong };
+        var modes = new[] { AdaptiveAudioMode.Off, AdaptiveAudioMode.Conservative, AdaptiveAudioMode.Normal, AdaptiveAudioMode.Strong };
         var mode = new ComboBox { MinWidth = 120 };
         foreach (var m in modes)
         {
@@ -316,13 +316,13 @@ internal sealed class AutoSoundSection : UserControl
             grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
 
             var name = Kit.Text(line.Name, 12, true, "InkBrush");
-            // The value colour follows severity: Positive, Caution, or neutral for everything
+            // The value colour follows severity: High, Moderate, or neutral for everything
             // else.
             var value = Kit.Text(
                 line.Value,
                 12,
                 true,
-                line.Severity switch { Severity.Positive => "LiveBrush", Severity.Caution => "WarningBrush", _ => "InkSecondaryBrush" });
+                line.Severity switch { Severity.High => "LiveBrush", Severity.Moderate => "WarningBrush", _ => "InkSecondaryBrush" });
 
             var outcome = new StackPanel { Spacing = 4 };
             outcome.Children.Add(Kit.Text(line.Outcome, 11, false, "InkSecondaryBrush", 1, true));
@@ -336,7 +336,7 @@ internal sealed class AutoSoundSection : UserControl
                     () => _showEffect(effect),
                     L10n.Get("Opens %@ in The chain below, where you can see and change it.", title)));
             }
-            else if (line.Action.Kind == ChangeActionKind.FocusVolume && _goToGain is { } gain)
+            else if (line.Action.Kind == ChangeActionKind.GoToGain && _goToGain is { } gain)
             {
                 outcome.Children.Add(Kit.Pill(
                     L10n.Get("Go to Gain"),

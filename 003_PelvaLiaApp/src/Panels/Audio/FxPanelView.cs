@@ -229,7 +229,7 @@ internal sealed class FxPanelView : UserControl
         panel.Children.Add(Text(info.Description, 11, false, "InkSecondaryBrush", wrap: true));
 
         // A note on when this effect is worth turning on.
-        if (e == ChainEffect.ForClearBroadcast)
+        if (e == ChainEffect.EchoCancel)
         {
             panel.Children.Add(Text(L10n.Get("Recommended when the microphone can hear the speakers."), 11, false, "InkTertiaryBrush",
                 wrap: true));

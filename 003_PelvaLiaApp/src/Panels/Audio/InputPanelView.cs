@@ -47,7 +47,7 @@ internal sealed class InputPanelView : UserControl
         // ---------------- Muted ----------------
         // Shown first, as a state the operator must see before reading anything else
         // here — a muted meter is often indistinguishable from merely quiet speech.
-        if (_row.IsMuted && _row.Kind != AudioRowKind.App)
+        if (_row.IsMuted && _row.Kind != AudioRowKind.AppAudio)
         {
             // This card is only built for a muted row that is not an App row.
             var muted = new StackPanel { Spacing = 4 };
@@ -78,10 +78,10 @@ internal sealed class InputPanelView : UserControl
         }
 
         // ---------------- Source ----------------
-        if (_row.Kind == AudioRowKind.Hardware)
+        if (_row.Kind == AudioRowKind.HardwareInput)
             body.Children.Add(HardwareBody());
 
-        if (_row.Kind == AudioRowKind.App)
+        if (_row.Kind == AudioRowKind.AppAudio)
             body.Children.Add(AppBody());
 
         // The primary input never gets the Source card. Every other row does, whatever its kind.
@@ -92,11 +92,11 @@ internal sealed class InputPanelView : UserControl
 
         // ---------------- Matrix — where this input's signal goes. The grid is
         // left out when the matrix has nothing to show.
-        if (_row.Kind == AudioRowKind.Hardware || _row.Kind == AudioRowKind.AudioOnly)
+        if (_row.Kind == AudioRowKind.HardwareInput || _row.Kind == AudioRowKind.NamedInput)
         {
             // Only an AudioOnly row whose key parses as a Guid passes that Guid. Hardware rows,
             // and AudioOnly rows with any other key, pass null.
-            var row = _row.Kind == AudioRowKind.AudioOnly && Guid.TryParse(_row.Key, out var only)
+            var row = _row.Kind == AudioRowKind.NamedInput && Guid.TryParse(_row.Key, out var only)
                 ? only
                 : (Guid?)null;
             var vm = new RoutingMatrixViewModel(_vm.Studio, row);
@@ -206,7 +206,7 @@ internal sealed class InputPanelView : UserControl
     }
 
     /// <summary>The level a mute will lose, however it happens.</summary>
-    float RestoredGain() => _row.Kind == AudioRowKind.Hardware
+    float RestoredGain() => _row.Kind == AudioRowKind.HardwareInput
         ? _vm.Studio.Settings.PreMuteInputGain
         : _vm.Studio.Settings.SourceVolumes.GetValueOrDefault(_row.SourceId ?? Guid.Empty, 1f);
 
@@ -365,10 +365,10 @@ internal sealed class InputPanelView : UserControl
 
         var kindText = _row.Kind switch
         {
-            AudioRowKind.NdiSource => L10n.Get("NDI · %@", _row.Name),
-            AudioRowKind.Companion => L10n.Get("Companion · %@", _row.Name),
-            AudioRowKind.CameraAudio => L10n.Get("Local device · %@", _row.Name),
-            AudioRowKind.App => L10n.Get("App · %@", _row.Name),
+            AudioRowKind.NdiCamera => L10n.Get("NDI · %@", _row.Name),
+            AudioRowKind.CompanionCamera => L10n.Get("Companion · %@", _row.Name),
+            AudioRowKind.LocalCamera => L10n.Get("Local device · %@", _row.Name),
+            AudioRowKind.AppAudio => L10n.Get("App · %@", _row.Name),
             _ => L10n.Get("Video overlay"),
         };
         var from = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10 };
@@ -378,10 +378,10 @@ internal sealed class InputPanelView : UserControl
 
         var channelsReason = _row.Kind switch
         {
-            AudioRowKind.NdiSource  => L10n.Get("NDI sends finished left and right sound, so there are no channels to pick."),
-            AudioRowKind.Companion  => L10n.Get("The phone sends finished left and right sound, so there are no channels to pick."),
-            AudioRowKind.CameraAudio => L10n.Get("Embedded with the video from this device."),
-            AudioRowKind.App        => L10n.Get("Captured from the app and mixed in alongside the main input."),
+            AudioRowKind.NdiCamera  => L10n.Get("NDI sends finished left and right sound, so there are no channels to pick."),
+            AudioRowKind.CompanionCamera  => L10n.Get("The phone sends finished left and right sound, so there are no channels to pick."),
+            AudioRowKind.LocalCamera => L10n.Get("Embedded with the video from this device."),
+            AudioRowKind.AppAudio        => L10n.Get("Captured from the app and mixed in alongside the main input."),
             _ => L10n.Get("The soundtrack of whatever the overlay is playing."),
         };
         var arrives = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10 };
@@ -404,7 +404,7 @@ internal sealed class InputPanelView : UserControl
                 11, false, "InkTertiaryBrush", 1, true));
         }
 
-        if (_row.Kind == AudioRowKind.CameraAudio && _row.SourceId is { } cameraId)
+        if (_row.Kind == AudioRowKind.LocalCamera && _row.SourceId is { } cameraId)
         {
             body.Children.Add(Kit.ToggleRow(
                 L10n.Get("In the mix"),

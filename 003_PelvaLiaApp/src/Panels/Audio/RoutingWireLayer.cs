@@ -189,7 +189,7 @@ internal sealed class RoutingWireLayer : Canvas
                 path.Move(new Point(fxNode.Right, midY)).Line(new Point(personNode.Left, midY));
             }
             else path.Move(new Point(ir.Right, midY)).Line(new Point(er.Right - GatherGutter, midY));
-            var cableOpacity = dimmed ? 0.22 : rowState == RowFlowState.Working ? 0.45 : 0.85;
+            var cableOpacity = dimmed ? 0.22 : rowState == RowFlowState.Idle ? 0.45 : 0.85;
             Cable(path, rowState, cableOpacity);
         }
 
@@ -202,7 +202,7 @@ internal sealed class RoutingWireLayer : Canvas
             var trunkEnd = mixFx is { } fxRect ? fxRect.Right : mix.Right + 18;
             var trunk = new WirePath().Move(new Point(mix.Right, trunkY))
                 .Line(new Point(mixFx is { } fxNode ? fxNode.Left : trunkEnd, trunkY));
-            Cable(trunk, input, input == RowFlowState.Working ? 0.45 : 0.85);
+            Cable(trunk, input, input == RowFlowState.Idle ? 0.45 : 0.85);
 
             foreach (var (rect, state) in legSpans)
             {
@@ -217,16 +217,16 @@ internal sealed class RoutingWireLayer : Canvas
                            new Point(trunkEnd + rise * 0.45, y),
                            new Point(rect.Left, y));
                 var output = WireFlow(state);
-                Cable(path, output, output == RowFlowState.Working ? 0.6 : 1.0);
+                Cable(path, output, output == RowFlowState.Idle ? 0.6 : 1.0);
             }
         }
     }
 
     /// <summary>
-    /// Waiting is drawn the same as Flowing on the trunk and the legs.
+    /// Quiet is drawn the same as Flowing on the trunk and the legs.
     /// </summary>
     private static RowFlowState WireFlow(RowFlowState s) =>
-        s == RowFlowState.Waiting ? RowFlowState.Flowing : s;
+        s == RowFlowState.Quiet ? RowFlowState.Flowing : s;
     private static double Mid(Rect r) => r.Top + r.Height / 2;
     private static void Sig(StringBuilder sb, Rect? r)
     {
@@ -292,23 +292,23 @@ internal sealed class RoutingWireLayer : Canvas
 
                 var alpha = jDimmed
                     ? 0.45
-                    : joinState == RowFlowState.Working ? 0.7 : 1.0;
+                    : joinState == RowFlowState.Idle ? 0.7 : 1.0;
                 Cable(run, joinState, alpha);
             }
         }
     }
 
     /// <summary>One wire language for every signal path this renderer draws:
-    /// a dashed, thinner cable for the working state, otherwise a shadowed
+    /// a dashed, thinner cable for the idle state, otherwise a shadowed
     /// cable in the state's colour with a light rim.</summary>
     private void Cable(WirePath path, RowFlowState state, double opacity)
     {
         var light = ActualTheme == ElementTheme.Light;
         var armor = Kit.Flow(state);
 
-        if (state == RowFlowState.Working)
+        if (state == RowFlowState.Idle)
         {
-            // 3.5 × 0.7 = 2.45 px. The working cable has no rim.
+            // 3.5 × 0.7 = 2.45 px. The idle cable has no rim.
             const double W = WireWidth * 0.7;
             Stroke(path, Shade(Colors.Black), W, light ? 0.12 : 0.30, 1, true);
             Stroke(path, armor, W, opacity * 0.85, 0, true);

@@ -122,10 +122,10 @@ public sealed class SoundPadsView : UserControl
 
     private static string Tint(SoundPadCategory c) => c switch
     {
-        SoundPadCategory.Sfx => "LinkBrush",
+        SoundPadCategory.Call => "LinkBrush",
         SoundPadCategory.Crowd => "SuccessBrush",
         SoundPadCategory.Horn => "WarningBrush",
-        SoundPadCategory.Music => "LiveBrush",
+        SoundPadCategory.Roar => "LiveBrush",
         _ => "InkSecondaryBrush",
     };
 

@@ -49,7 +49,7 @@ internal sealed class VolumeKnobView : UserControl
 
     public void Refresh()
     {
-        var brush = Kit.B(_vm.ArcColor switch { KnobArcColor.Warning => "WarningBrush", KnobArcColor.Red => "LiveBrush", _ => "SuccessBrush" });
+        var brush = Kit.B(_vm.ArcColor switch { KnobArcColor.Warning => "WarningBrush", KnobArcColor.Live => "LiveBrush", _ => "SuccessBrush" });
         _arc.Stroke = brush;
         if (_vm.RingIsRed) _track.Stroke = Kit.B("LiveBrush");
         var f = Math.Clamp(_vm.Fraction, 0f, 1f);

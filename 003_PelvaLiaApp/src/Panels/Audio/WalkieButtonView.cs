@@ -93,9 +93,9 @@ public sealed class WalkieButtonView : UserControl
         _circle.BorderThickness = new Thickness(1.5);
         switch (_vm.Visual)
         {
-            case WalkieVisual.Sending:
+            case WalkieVisual.Transmitting:
                 _circle.Background = Kit.B("WarningBrush"); _circle.BorderBrush = Kit.B("WarningBrush"); _glyph.Foreground = Kit.B("OnActionBrush"); break;
-            case WalkieVisual.Armed:
+            case WalkieVisual.Receiving:
                 _circle.Background = Kit.B("SuccessBrush"); _circle.BorderBrush = Kit.B("SuccessBrush"); _glyph.Foreground = Kit.B("InkBrush"); break;
             default:
                 _circle.Background = Kit.B("RecessBrush"); _circle.BorderBrush = Kit.B("InkSecondaryBrush"); _glyph.Foreground = Kit.B("InkBrush"); break;

@@ -24,6 +24,13 @@ internal static class Kit
     public static Brush B(string key)
         => Application.Current.Resources.TryGetValue(key, out var v) && v is Brush b ? b : new SolidColorBrush(Colors.Gray);
 
+    /// <summary>Adds a child to a panel and hands the panel back, so children chain.</summary>
+    public static T A<T>(this T panel, UIElement child) where T : Panel
+    {
+        panel.Children.Add(child);
+        return panel;
+    }
+
     /// <summary>
     /// This scales the resource's own alpha instead of replacing it, clamped to 0..1, so 0.5 on an
     /// opaque colour gives 128. Non-solid brushes come back untinted.
@@ -39,12 +46,12 @@ internal static class Kit
     }
 
     /// <summary>
-    /// Every state other than Active and Clipping maps to the success brush.
+    /// Every state other than Muted and Caution maps to the success brush.
     /// </summary>
     public static Brush Flow(RowFlowState s) => s switch
     {
-        RowFlowState.Active => B("LiveBrush"),
-        RowFlowState.Clipping => B("WarningBrush"),
+        RowFlowState.Muted => B("LiveBrush"),
+        RowFlowState.Caution => B("WarningBrush"),
         _ => B("SuccessBrush"),
     };
 

@@ -146,7 +146,7 @@ public sealed class AutoSwitcherOverlayEditorPane : UserControl
             s.Children.Add(AutoKit.Text(L10n.Get("Duration = group % × max, with ±10% variance, floored at min interval"), 11, brush: "InkTertiaryBrush", wrap: true));
 
             var mode = new ComboBox();
-            var modes = new[] { AutoSwitcherSelectionMode.Balanced, AutoSwitcherSelectionMode.GroupPriority, AutoSwitcherSelectionMode.Cycle };
+            var modes = new[] { AutoSwitcherSelectionMode.InverseWeighting, AutoSwitcherSelectionMode.WeightedByPercentage, AutoSwitcherSelectionMode.EqualProbability };
             foreach (var m in modes) mode.Items.Add(L10n.Get(AutoSwitcherSelectionModeInfo.DisplayName(m)));
             // A stored mode outside these three gives -1, which leaves the box with no selection.
             mode.SelectedIndex = Array.IndexOf(modes, _ed.SelectionMode);
@@ -189,7 +189,7 @@ public sealed class AutoSwitcherOverlayEditorPane : UserControl
     private UIElement FallbackCard()
     {
         var s = new StackPanel { Spacing = 8 };
-        var actions = new[] { AutoSwitcherNoGoodCameraAction.HoldCurrent, AutoSwitcherNoGoodCameraAction.FirstAvailable, AutoSwitcherNoGoodCameraAction.RandomAvailable, AutoSwitcherNoGoodCameraAction.WideShot };
+        var actions = new[] { AutoSwitcherNoGoodCameraAction.FreezeLastCamera, AutoSwitcherNoGoodCameraAction.ShowDefaultScreen, AutoSwitcherNoGoodCameraAction.Black, AutoSwitcherNoGoodCameraAction.FreezeWideShot };
         var combo = new ComboBox();
         foreach (var a in actions) combo.Items.Add(L10n.Get(AutoSwitcherNoGoodCameraActionInfo.DisplayName(a)));
         // If the stored action is not one of the four, the box shows no selection.
@@ -204,7 +204,7 @@ public sealed class AutoSwitcherOverlayEditorPane : UserControl
         s.Children.Add(Labeled(L10n.Get("Fallback:"), combo));
         s.Children.Add(AutoKit.Text(L10n.Get(AutoSwitcherNoGoodCameraActionInfo.Description(_ed.FallbackAction)), 11, brush: "InkTertiaryBrush", wrap: true));
 
-        if (_ed.FallbackAction == AutoSwitcherNoGoodCameraAction.WideShot)
+        if (_ed.FallbackAction == AutoSwitcherNoGoodCameraAction.FreezeWideShot)
         {
             var wide = new ComboBox();
             // Item 0 is "None", so each camera sits one index after its place in cams.
@@ -247,8 +247,8 @@ public sealed class AutoSwitcherOverlayEditorPane : UserControl
                 .Select(c => NameOf(c.Id)).ToList();
             var row = AutoKit.SliderRow(L10n.Get("Group %@", group.Letter()), 0, 100, 5, _ed.GroupValue(group),
                 v => $"{(int)v}%", v => _ed.SetGroup(group, (int)v), labelWidth: 90, committed: Rebuild);
-            // The Background slider is still shown but ignores input.
-            if (group == CameraGroup.Background) row.IsHitTestVisible = false;
+            // The Group C slider follows the others: it is still shown but ignores input.
+            if (group == CameraGroup.GroupC) row.IsHitTestVisible = false;
             s.Children.Add(row);
             int n = names.Count;
             // Only a count of exactly 1 uses the singular text. Zero cameras use the plural form

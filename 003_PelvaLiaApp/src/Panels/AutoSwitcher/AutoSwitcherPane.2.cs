@@ -59,10 +59,10 @@ internal static class Registration
                                 studio.AutoSwitcher.Instances.Values.Any(i => i.IsRunning));
 
             // Command palette exposes the same director controls.
-            router.Register("palette." + PaletteAction.AutoSwitcherNext, () => studio.AutoSwitcherNext());
-            router.Register("palette." + PaletteAction.AutoSwitcherJump, () => studio.AutoSwitcherAnotherOnDeck());
-            router.Register("palette." + PaletteAction.AutoSwitcherPause, () => studio.AutoSwitcherPause());
-            router.Register("palette." + PaletteAction.AutoSwitcherResume, () => studio.AutoSwitcherResume());
+            router.Register("palette." + PaletteAction.SkipToNextCamera, () => studio.AutoSwitcherNext());
+            router.Register("palette." + PaletteAction.AnotherOnDeck, () => studio.AutoSwitcherAnotherOnDeck());
+            router.Register("palette." + PaletteAction.PauseAutoSwitcher, () => studio.AutoSwitcherPause());
+            router.Register("palette." + PaletteAction.ResumeAutoSwitcher, () => studio.AutoSwitcherResume());
         });
     }
 }

@@ -394,7 +394,7 @@ internal sealed class DeckView : UserControl
             // Skipped reasons are shown in the warning colour; all other reasons use secondary
             // ink.
             if (r.Reason.Length > 0)
-                text.Children.Add(AutoKit.Text(r.Reason, 11, color: r.State == Core.ViewModels.AutoSwitcher.ReviewState.Skipped ? "WarningBrush" : "InkSecondaryBrush", wrap: true));
+                text.Children.Add(AutoKit.Text(r.Reason, 11, color: r.State == Core.ViewModels.AutoSwitcher.ReviewState.NotEligible ? "WarningBrush" : "InkSecondaryBrush", wrap: true));
             // Read at build time, like the other hub delegates.
             Action<System.Guid, bool>? setStatic = AutoSwitcherHub.SetStaticSceneOverride;
             // The pill also shows when the override is already on, so the operator can turn it
@@ -405,13 +405,13 @@ internal sealed class DeckView : UserControl
             card.Children.Add(text);
 
             var right = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6, VerticalAlignment = VerticalAlignment.Top };
-            // Live and Next share a colour; any state not listed falls back to the tertiary ink.
+            // On air and on deck share a colour; any state not listed falls back to the tertiary ink.
             var badgeColor = r.State switch
             {
-                Core.ViewModels.AutoSwitcher.ReviewState.Live or Core.ViewModels.AutoSwitcher.ReviewState.Next => "LiveBrush",
-                Core.ViewModels.AutoSwitcher.ReviewState.Candidate => "ActionBrush",
-                Core.ViewModels.AutoSwitcher.ReviewState.Armed => "SuccessBrush",
-                Core.ViewModels.AutoSwitcher.ReviewState.Skipped => "WarningBrush",
+                Core.ViewModels.AutoSwitcher.ReviewState.OnAir or Core.ViewModels.AutoSwitcher.ReviewState.OnDeck => "LiveBrush",
+                Core.ViewModels.AutoSwitcher.ReviewState.Eligible => "ActionBrush",
+                Core.ViewModels.AutoSwitcher.ReviewState.SelectedNoFrames => "WarningBrush",
+                Core.ViewModels.AutoSwitcher.ReviewState.NotEligible => "WarningBrush",
                 _ => "InkTertiaryBrush",
             };
             var badge = AutoKit.Text(r.Badge, 10, bold: true);
@@ -456,7 +456,7 @@ internal sealed class DeckView : UserControl
             // Star widths split the bar in proportion to the segment values. Values 60 and 40 give
             // a 3:2 split.
             bar.ColumnDefinitions.Add(new() { Width = new GridLength(segment.Value, GridUnitType.Star) });
-            var fill = AutoKit.GroupBrush(segment.Group);
+            var fill = AutoKit.GroupBrush(segment.Group ?? CameraGroup.Unassigned);
             UIElement? inner = null;
             if (segment.Label is not null)
             {
@@ -483,10 +483,10 @@ internal sealed class DeckView : UserControl
         foreach (var group in CameraGroupExtensions.Assigned)
         {
             var name = labels[idx++];
-            var byInGroup = group == CameraGroup.By;
+            var byInGroup = group == CameraGroup.GroupC;
             var row = AutoKit.SliderRow(group.Letter() + " · " + name, 0, 100, 5, e.GroupValue(group),
                 v => $"{(int)v}%", v => e.SetGroup(group, (int)v), labelWidth: 120, committed: Rebuild);
-            // The By slider still shows its value but ignores input.
+            // The Group C slider follows the others: it still shows its value but ignores input.
             if (byInGroup) row.IsHitTestVisible = false;
             stack.Children.Add(row);
         }

@@ -289,10 +289,10 @@ public sealed class CameraActionsPane : UserControl
             Background = PtzUi.Res("ControlBrush"), BorderBrush = PtzUi.Res("SeparatorBrush"), BorderThickness = new Thickness(1),
         };
         // The reason line is only added when there is a reason to show.
-        ToolTipService.SetToolTip(tile, $"{movement.Name}\n{movement.Summary}\n{PtzText.Get("Click: %@", PtzText.Get(MovementEnumInfo.DisplayName(MovementTiming.Fire)))}" + (row.Reason.Length > 0 ? "\n" + row.Reason : "") + "\n" + PtzText.Get("Right-click: Unpin"));
+        ToolTipService.SetToolTip(tile, $"{movement.Name}\n{movement.Summary}\n{PtzText.Get("Click: %@", PtzText.Get(MovementEnumInfo.DisplayName(MovementTiming.Now)))}" + (row.Reason.Length > 0 ? "\n" + row.Reason : "") + "\n" + PtzText.Get("Right-click: Unpin"));
         // Unlike the row pills, a pinned tile passes Alt through without checking the movement's
         // kind or whether it can crop.
-        tile.Tapped += async (_, _) => await _vm!.RunAsync(row, MovementTiming.Fire, alt: AltHeld());
+        tile.Tapped += async (_, _) => await _vm!.RunAsync(row, MovementTiming.Now, digital: AltHeld());
         tile.ContextFlyout = RowMenu(row, pinnedMenu: true);
         tile.Opacity = row.Opacity;
         return tile;
@@ -376,13 +376,13 @@ public sealed class CameraActionsPane : UserControl
                 // digitally. For any other movement, Alt is ignored.
                 var croppable = movement.IsPushPull && _vm!.CanRunDigitally(row);
                 var pill = PtzUi.Pill(CameraActionsViewModel.TimingLabel(timing),
-                    async () => await _vm!.RunAsync(row, timing, alt: AltHeld() && croppable),
+                    async () => await _vm!.RunAsync(row, timing, digital: AltHeld() && croppable),
                     CameraActionsViewModel.TimingTooltip(timing, croppable),
                     enabled: row.PillsEnabled && !_vm!.IsRunning,
                     background: timing switch
                     {
-                        MovementTiming.Stop => PtzUi.TryRes("ActionBrush"),
-                        MovementTiming.Fire => PtzUi.TryRes("SuccessBrush"),
+                        MovementTiming.OnCue => PtzUi.TryRes("ActionBrush"),
+                        MovementTiming.Now => PtzUi.TryRes("SuccessBrush"),
                         _ => null,
                     });
                 timings.Children.Add(pill);

@@ -94,7 +94,7 @@ public sealed class CameraRowView : UserControl
         // Size control: a slider, with a tick at the speed-dial-fit width.
         _slider = new Slider
         {
-            Width = row.Row == OperatorCameraRow.Camera ? 175 : 125,
+            Width = row.Row == OperatorCameraRow.Fixed ? 175 : 125,
             Minimum = row.SizeMinimum,
             Maximum = row.SizeMaximum,
             StepFrequency = 1,

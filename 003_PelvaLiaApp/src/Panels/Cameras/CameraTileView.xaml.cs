@@ -114,8 +114,8 @@ public sealed partial class CameraTileView : UserControl
         // saving power (force-off only) rather than the camera having stopped.
         PreviewPowerMode previewMode = _strip.PreviewThrottle;
         PreviewOffText.Text = L10n.Get("Preview OFF");
-        PreviewOffText.Visibility = previewMode == PreviewPowerMode.ForceOff ? Visibility.Visible : Visibility.Collapsed;
-        PlaceholderIcon.Glyph = previewMode == PreviewPowerMode.ForceOff ? "\uE7B3" : "\uE714";
+        PreviewOffText.Visibility = previewMode == PreviewPowerMode.Off ? Visibility.Visible : Visibility.Collapsed;
+        PlaceholderIcon.Glyph = previewMode == PreviewPowerMode.Off ? "\uE7B3" : "\uE714";
         AttachPreview(vm);
         UpdateSpeedDial(vm);
 
@@ -229,7 +229,7 @@ public sealed partial class CameraTileView : UserControl
         PillName.FontSize = diameter * 0.5;
         PillName.Visibility = vm.CommandHeld && vm.PillNameText.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
         ToolTipService.SetToolTip(Pill, CameraPresentation.PillTooltip(
-            vm.Reference, vm.Group.IsAssigned() ? vm.Group.Letter() + vm.Number : null, vm.ShortcutLabel));
+            vm.Reference, vm.Group.IsAssigned() ? vm.Group.Letter() + vm.Number : null, vm.ShortcutLabel, ShortcutKey.All.Count));
     }
 
     /// <summary>The centered per-camera status pill — PREVIEW / ON AIR / IDLE / FROZEN
@@ -244,7 +244,7 @@ public sealed partial class CameraTileView : UserControl
         StateCountdown.Text = vm.CountdownText;
         StateCountdown.Visibility = vm.CountdownText.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
         StateMuteIcon.Visibility = vm.State.Kind == TileStateKind.Muted ? Visibility.Visible : Visibility.Collapsed;
-        StateDot.Visibility = vm.State.Kind is TileStateKind.OnAir or TileStateKind.Frozen
+        StateDot.Visibility = vm.State.Kind is TileStateKind.Live or TileStateKind.Override
             ? Visibility.Visible : Visibility.Collapsed;
 
         switch (vm.State.Kind)
@@ -253,12 +253,12 @@ public sealed partial class CameraTileView : UserControl
                 StatePill.Background = PanelBrushes.Hex("#8C1A1A", 140);
                 StatePill.BorderBrush = PanelBrushes.Static("StatusLiveBrush");
                 break;
-            case TileStateKind.OnAir:
+            case TileStateKind.Live:
                 StatePill.Background = PanelBrushes.Hex("#000000", 217);
                 StatePill.BorderBrush = PanelBrushes.Hex("#30D158");
                 StateDot.Fill = PanelBrushes.Hex("#30D158");
                 break;
-            case TileStateKind.Preview:
+            case TileStateKind.OnDeck:
                 StatePill.Background = PanelBrushes.Hex("#000000", 217);
                 StatePill.BorderBrush = PanelBrushes.Static("StatusLiveBrush");
                 break;
@@ -290,7 +290,7 @@ public sealed partial class CameraTileView : UserControl
 
         // Under ForceOff the surface is always dropped, even for the same camera, so no decoder
         // stays open while the preview is off.
-        if (_strip?.PreviewThrottle == PreviewPowerMode.ForceOff)
+        if (_strip?.PreviewThrottle == PreviewPowerMode.Off)
         {
             DetachPreview();
             Placeholder.Visibility = Visibility.Visible;
@@ -421,7 +421,7 @@ public sealed partial class CameraTileView : UserControl
         // picture is too short for this many dishes, or when nothing resolved.
         if (!settings.CameraSpeedDialEnabled
             || !_shell.Level.IsVisible(ControlLevel.Pro)
-            || !CameraSpeedDial.FitsHeight(Picture.Height, actions.Count)
+            || !CameraSpeedDial.FitsHeight(Picture.Height, actions.Count, CameraSpeedDialView.ButtonSize, CameraSpeedDialView.Spacing)
             || actions.Count == 0)
         {
             if (_dial is not null)
@@ -468,27 +468,27 @@ public sealed partial class CameraTileView : UserControl
 
         switch (action)
         {
-            case CameraTileAction.ToggleOnAir:
+            case CameraTileAction.OnAir:
                 _strip.ToggleOverride(id);
                 break;
-            case CameraTileAction.Actions:
+            case CameraTileAction.CameraActions:
                 _shell.Tray.Present(TraySurface.CameraActions(id));
                 break;
-            case CameraTileAction.Shoot:
+            case CameraTileAction.Capture:
                 CameraHub.CaptureStill?.Invoke(id);
                 break;
-            case CameraTileAction.ToggleMute:
+            case CameraTileAction.Mute:
                 _shell.Studio.SetSourceMuted(id, !_shell.Studio.IsSourceMuted(id));
                 break;
-            case CameraTileAction.OpenPtz:
+            case CameraTileAction.PtzPad:
                 // Without a dial, the PTZ pad anchors to the PTZ chip.
                 FrameworkElement anchor = (FrameworkElement)_dial?.Anchor ?? PtzChip;
                 PtzPadPopover.Toggle(anchor, _shell, id, FlyoutPlacementMode.Top);
                 break;
-            case CameraTileAction.Settings:
+            case CameraTileAction.CameraSettings:
                 _shell.Tray.Present(TraySurface.CameraSettings(id));
                 break;
-            case CameraTileAction.MoveToNextZone:
+            case CameraTileAction.NextZone:
                 MoveToNextZone(id);
                 break;
             case CameraTileAction.StageZone:
@@ -497,12 +497,12 @@ public sealed partial class CameraTileView : UserControl
             case CameraTileAction.GraphicContent:
                 _strip.SetGraphicContent(id, !_vm.Source.IsGraphicContent);
                 break;
-            case CameraTileAction.Portrait:
+            case CameraTileAction.PortraitMode:
                 // A per-source 9:16 overlay on otherwise hard-cropped feeds (CK-3630 #3).
                 settings.SourcePortraitMode[id] = !settings.SourcePortraitMode.GetValueOrDefault(id);
                 _shell.Studio.SettingsChanged();
                 break;
-            case CameraTileAction.LowPower:
+            case CameraTileAction.LowBandwidth:
                 // Per-source LOW / car mode: this device's pacing band substitutes the
                 // global one the FPS slider owns (CK-9010 §3.5.1, CK-3630 #5).
                 settings.SourceLowBandwidth[id] = !settings.SourceLowBandwidth.GetValueOrDefault(id);
@@ -513,7 +513,7 @@ public sealed partial class CameraTileView : UserControl
                 settings.AlwaysAvailableSources[id] = !settings.AlwaysAvailableSources.GetValueOrDefault(id);
                 _shell.Studio.SettingsChanged();
                 break;
-            case CameraTileAction.Scoreboard:
+            case CameraTileAction.ScoreboardBoxes:
                 CameraHub.OpenScoreboardBoxes?.Invoke(id);
                 break;
         }
@@ -883,7 +883,7 @@ public sealed partial class CameraTileView : UserControl
         if (!enabled) return;
         var follow = new MenuFlyoutSubItem { Text = L10n.Get("Auto-Frame Follows") };
         var current = studio.AutoFrameSubjectFor(vm.Id);
-        foreach (var subject in new[] { AutoFrameSubject.Person, AutoFrameSubject.Group, AutoFrameSubject.Whole })
+        foreach (var subject in new[] { AutoFrameSubject.People, AutoFrameSubject.TwoPeople, AutoFrameSubject.CatsAndDogs })
         {
             var choice = new ToggleMenuFlyoutItem
             {
@@ -979,7 +979,7 @@ public sealed partial class CameraTileView : UserControl
         var result = await dialog.ShowAsync();
         // Primary removes the camera with auto-reconnect, Secondary removes it without. The close
         // button removes nothing.
-        if (result == ContentDialogResult.Primary) _strip.RemoveCamera(_vm.Id, auto: true);
-        else if (result == ContentDialogResult.Secondary) _strip.RemoveCamera(_vm.Id, auto: false);
+        if (result == ContentDialogResult.Primary) _strip.RemoveCamera(_vm.Id, autoReconnect: true);
+        else if (result == ContentDialogResult.Secondary) _strip.RemoveCamera(_vm.Id, autoReconnect: false);
     }
 }

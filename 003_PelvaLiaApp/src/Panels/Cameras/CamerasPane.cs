@@ -174,7 +174,7 @@ namespace PelvaLia.App.Panels.Cameras
             {
                 // Screen rows reuse the camera row layout with the Screen group and a zero value.
                 // Their green dot and live flag follow IsCapturing.
-                var row = new FeedRowViewModel(r.Id, r.Name, r.KindText, CameraGroup.Screen, 0, r.IsCapturing);
+                var row = new FeedRowViewModel(r.Id, r.Name, r.KindText, CameraGroup.Unassigned, 0, r.IsCapturing);
                 var el = FeedRow(row, r.IsCapturing);
                 // row menu: start/stop capture, hide source
                 if (el is FrameworkElement fe)

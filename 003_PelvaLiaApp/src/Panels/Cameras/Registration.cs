@@ -81,16 +81,16 @@ internal static class Registration
 
             var cmd = shell.Router;
             cmd.Register("live.cameras.groupRows", () => _strip.GroupedIntoRows = !_strip.GroupedIntoRows,
-                isOn: () => _strip.GroupedIntoRows);
+                isChecked: () => _strip.GroupedIntoRows);
             cmd.Register("live.cameras.clickOverride", () => _strip.ClickToOverrideEnabled = !_strip.ClickToOverrideEnabled,
-                isOn: () => _strip.ClickToOverrideEnabled);
+                isChecked: () => _strip.ClickToOverrideEnabled);
             // Refresh first so the dialog's title and message describe the stale set as it is now.
             cmd.Register("live.cameras.removeStale",
                 () => { _commands.Refresh(); _ = Confirm(_commands.RemoveStaleTitle, _commands.RemoveStaleMessage,
-                    L10n.Get("Remove"), _commands.RemoveAll); }, isEnabled: () => _commands.CanRemoveStale);
+                    L10n.Get("Remove"), _commands.RemoveAll); }, canExecute: () => _commands.CanRemoveStale);
             cmd.Register("live.cameras.resetNames",
                 () => _ = Confirm(CamerasPaneViewModel.ResetStaleNamesTitle, CamerasPaneViewModel.ResetStaleNamesMessage,
-                    L10n.Get("Reset"), _commands.ResetStaleNames));
+                    L10n.Get("Reset"), () => _commands.ResetStaleNames()));
             cmd.Register("live.cameras.reassign", () =>
             {
                 var root = ShellSlots.CameraStrip.XamlRoot;

@@ -42,7 +42,7 @@ public sealed class LiveCaptionsEditorPane : UserControl
             var body = Kit.VStack(8);
             // DICTIONARIES.md #10 tags, not type names.
             _bodies[card.Id[(card.Id.IndexOf('.') + 1)..]] = body;
-            _pane.AddCard(PackCards.Card(card, body, chrome: true, pop), card.Span);
+            _pane.AddCard(PackCards.Card(card, body, expanded: true, pop), card.Span);
         }
         // Every body is registered before any is built, because Row looks up _bodies["stage"] by
         // key rather than taking the body it should fill.
@@ -190,8 +190,8 @@ public sealed class LiveCaptionsEditorPane : UserControl
         body.Children.Add(Kit.Divider());
         body.Children.Add(Kit.ColorField(L10n.Get("Text"), _vm.ForegroundHex, v => _vm.ForegroundHex = v));
         body.Children.Add(Kit.Row(L10n.Get("Style"),
-            Kit.Combo([.. LiveCaptionsEditorViewModel.Styles], LiveCaptionsEditorViewModel.Styles.First(s => s.Id == _vm.Style),
-                s => L10n.Get(s.Label), s => { _vm.Style = s.Id; Build("color"); }, width: 170)));
+            Kit.Combo([.. LiveCaptionsEditorViewModel.Styles], LiveCaptionsEditorViewModel.Styles.First(s => s.Raw == _vm.Style),
+                s => L10n.Get(s.Label), s => { _vm.Style = s.Raw; Build("color"); }, width: 170)));
         if (_vm.ShowsOutline)
         {
             body.Children.Add(Kit.ColorField(L10n.Get("Outline"), _vm.OutlineHex, v => _vm.OutlineHex = v));
@@ -213,8 +213,8 @@ public sealed class LiveCaptionsEditorPane : UserControl
         {
             // _vm.Position must match an id in Positions, or First throws.
             body.Children.Add(Kit.Row(L10n.Get("Position"),
-                Kit.Combo([.. LiveCaptionsEditorViewModel.Positions], LiveCaptionsEditorViewModel.Positions.First(p => p.Id == _vm.Position),
-                    p => L10n.Get(p.Label), p => _vm.Position = p.Id, width: 170)));
+                Kit.Combo([.. LiveCaptionsEditorViewModel.Positions], LiveCaptionsEditorViewModel.Positions.First(p => p.Raw == _vm.Position),
+                    p => L10n.Get(p.Label), p => _vm.Position = p.Raw, width: 170)));
         }
         // The label rounds the fraction to a percent, so 0.55 shows "55%".
         body.Children.Add(Kit.SliderRow(L10n.Get("Width"), 0.4, 1, 0.05, _vm.WidthFraction,
@@ -274,7 +274,7 @@ public sealed class LiveCaptionsEditorPane : UserControl
             // would apply preset Length and run past the array.
             var idx = i;
             presets.Children.Add(Kit.TextButton(
-                L10n.Get(LiveCaptionsEditorViewModel.StagePresets[i].Label),
+                L10n.Get(LiveCaptionsEditorViewModel.StagePresets[i].Title),
                 () => { _vm.ApplyStagePreset(idx); Build("stage"); }));
         }
         body.Children.Add(presets);

@@ -348,7 +348,7 @@ public sealed class LearnHubPane : UserControl
 		if (next is { } course) actions.Children.Add(Kit.TextButton(L10n.Get("Start Next Stage"), () => _session.StartCourse(course), true));
 		// Finish runs before the checklist opens, so the session is closed when the checklist
 		// appears
-		if (_session.Course == CoachCourse.FirstRun) actions.Children.Add(Kit.TextButton(L10n.Get("Get Ready Checklist"), () => { _session.Finish(); _shell.Tray.Present(TraySurface.GetReadyChecklist()); }));
+		if (_session.Course == CoachCourse.FirstSteps) actions.Children.Add(Kit.TextButton(L10n.Get("Get Ready Checklist"), () => { _session.Finish(); _shell.Tray.Present(TraySurface.GetReadyChecklist()); }));
 		actions.Children.Add(Kit.TextButton(next is null ? L10n.Get("Done") : L10n.Get("Later"), _session.Pause));
 		if (CoachHub.Manifest?.Clip(null) != null) actions.Children.Add(Kit.TextButton(L10n.Get("Watch Overview"), () => _shell.Tray.Present(TraySurface.CoachVideo())));
 		body.Children.Add(actions);

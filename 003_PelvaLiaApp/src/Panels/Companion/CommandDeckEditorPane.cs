@@ -167,7 +167,7 @@ public sealed class CommandDeckEditorPane : CompanionPaneBase
         actions.Children.Add(open);
 
         // Saving is offered only when the layout can be saved and has unsaved edits.
-        actions.Children.Add(CompanionUi.Btn(L10n.Get("Save"), vm.Save, enabled: vm.CanSave && vm.IsEdited, glyph: "\U0000E74E"));
+        actions.Children.Add(CompanionUi.Btn(L10n.Get("Save"), () => vm.Save(), enabled: vm.CanSave && vm.IsEdited, glyph: "\U0000E74E"));
         actions.Children.Add(CompanionUi.Btn(L10n.Get("Save As…"), () => SaveAs(vm),
             tooltip: CommandDeckEditorViewModel.SaveAsTooltip, glyph: "\U0000E792"));
         if (vm.CanSave)

@@ -321,11 +321,11 @@ public sealed class CompanionDevicesPane(ShellViewModel shell) : CompanionPaneBa
             // Unmeasured readings use the default colour and are dimmed to 0.8. High confidence is
             // green, and every other confidence level falls through to the warning colour.
             var clockText = CompanionUi.Text(clock, 11, false,
-                row.ClockConfidence == ClockConfidence.Unmeasured ? 0.8 : 1,
+                row.ClockConfidence == ClockConfidence.Unknown ? 0.8 : 1,
                 row.ClockConfidence switch
                 {
-                    ClockConfidence.Unmeasured => null,
-                    ClockConfidence.High => CompanionUi.Success,
+                    ClockConfidence.Unknown => null,
+                    ClockConfidence.Tight => CompanionUi.Success,
                     _ => CompanionUi.Warning,
                 });
             if (row.ClockTooltip is not null)

@@ -258,7 +258,7 @@ public sealed class CompanionPhoneTab : CompanionPaneBase
         var panel = new StackPanel { Spacing = 2 };
         switch (s.Kind)
         {
-            case CompanionRemoteSettingKind.Toggle:
+            case CompanionRemoteSettingKind.Bool:
             {
                 // Toggle values travel as the strings "true" and "false". Any other value shows as
                 // off.
@@ -272,7 +272,7 @@ public sealed class CompanionPhoneTab : CompanionPaneBase
                 panel.Children.Add(toggle);
                 break;
             }
-            case CompanionRemoteSettingKind.Select:
+            case CompanionRemoteSettingKind.Choice:
             {
                 var box = new ComboBox { Header = s.Label,
                     HorizontalAlignment = HorizontalAlignment.Stretch,
@@ -338,7 +338,7 @@ public sealed class CompanionPhoneTab : CompanionPaneBase
                 panel.Children.Add(box);
                 break;
             }
-            case CompanionRemoteSettingKind.Multi:
+            case CompanionRemoteSettingKind.MultiChoice:
                 panel.Children.Add(CompanionUi.Text(s.Label, 12));
                 foreach (var option in s.Options ?? Array.Empty<CompanionRemoteSettingOption>())
                 {

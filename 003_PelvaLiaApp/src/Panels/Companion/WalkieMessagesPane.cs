@@ -19,7 +19,7 @@ public sealed class WalkieMessagesPane : CompanionPaneBase
         // A fresh view-model is built on every rebuild, and the clear button's closure keeps this
         // instance.
         var vm = new WalkieButtonViewModel(host.Walkie, host.Manager, Guid.Empty, () => 0, () => 0);
-        IReadOnlyList<Core.Companion.Link.WalkieTalkieMessage> msgs = vm.Messages(toDevice: true);
+        IReadOnlyList<Core.Companion.Link.WalkieTalkieMessage> msgs = vm.Messages(allCameras: true);
         Host.Children.Add(CompanionUi.TwoColumn(
             CompanionUi.Text(L10n.Get("Messages"), bold: true),
             CompanionUi.Btn(WalkieButtonViewModel.ClearText, () => { vm.ClearMessages(); Queue(); }, enabled: msgs.Count > 0),

@@ -8,6 +8,7 @@ using PelvaLia.Core.Creators;
 using PelvaLia.Core.Localization;
 using PelvaLia.Core.Overlays;
 using PelvaLia.Core.ViewModels.Creators;
+using TextBlock = Microsoft.UI.Xaml.Controls.TextBlock;
 
 namespace PelvaLia.App.Panels.Creators;
 

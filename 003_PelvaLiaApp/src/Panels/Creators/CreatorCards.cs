@@ -91,7 +91,7 @@ internal sealed class CameraEffectsCard : SignatureCard
         ((Panel)stackPanel).Children.Add(PelvaLia.App.Panels.Overlays.Kit.Caption(PelvaLia.Core.Localization.L10n.Get("Works on the person the camera sees — no green screen needed."), 10d, 0.7));
         switch (_vm.Background)
         {
-            case CreatorBackgroundMode.Blur:
+            case CreatorBackgroundMode.Bokeh:
                 // The Blur and Room color sliders appear only in full mode. The color, gradient
                 // and picture fields appear in both modes.
                 if (_full())
@@ -360,7 +360,7 @@ internal sealed class PlacementCard : SignatureCard
             // OpenWindow can be null. The pill is disabled in that case, and the null-conditional
             // invoke does nothing if it is pressed anyway.
             CameraPlacementHub.OpenWindow?.Invoke();
-        }, enabled: true, PelvaLia.Core.Localization.L10n.Get("Place the cameras and the presenter on a floor plan · ⇧⌘K"), CameraPlacementHub.OpenWindow != null));
+        }, lit: true, PelvaLia.Core.Localization.L10n.Get("Place the cameras and the presenter on a floor plan · ⇧⌘K"), CameraPlacementHub.OpenWindow != null));
         return stackPanel;
     }
 }

@@ -189,10 +189,10 @@ public sealed class TeleprompterWindow : Window
         _badge.Foreground = (Brush)Application.Current.Resources[_vm.BadgeBrush];
 
         var t = _vm.Options.ActiveTransform;
-        _rig.Rotation = t.rotation;
+        _rig.Rotation = t.Rotation;
         // A scale of -1 mirrors the surface, for glass that reverses the image.
-        _rig.ScaleX = t.flipX ? -1 : 1;
-        _rig.ScaleY = t.flipY ? -1 : 1;
+        _rig.ScaleX = t.MirrorX ? -1 : 1;
+        _rig.ScaleY = t.MirrorY ? -1 : 1;
 
         _testCard.Visibility = _vm.ShowTestCard ? Visibility.Visible : Visibility.Collapsed;
         // The test card is built on first use and then kept, only toggled in visibility.
@@ -479,8 +479,8 @@ public sealed class TeleprompterWindow : Window
         var countdown = new NumberBox
         {
             Value = _vm.CountdownSeconds,
-            Minimum = TeleprompterViewModel.CountdownRange.low,
-            Maximum = TeleprompterViewModel.CountdownRange.high,
+            Minimum = TeleprompterViewModel.CountdownRange.Item1,
+            Maximum = TeleprompterViewModel.CountdownRange.Item2,
             SpinButtonPlacementMode = NumberBoxSpinButtonPlacementMode.Inline,
             Width = 100,
         };
@@ -504,7 +504,7 @@ public sealed class TeleprompterWindow : Window
         transport.Children.Add(recents);
 
         // ---- rig ------------------------------------------------------------
-        var size = Kit.SliderRow(L10n.Get("Size"), TeleprompterViewModel.FontRange.low, TeleprompterViewModel.FontRange.high, 1, _vm.FontSize, v => _vm.FontSize = v, v => ((int)v).ToString());
+        var size = Kit.SliderRow(L10n.Get("Size"), TeleprompterViewModel.FontRange.Item1, TeleprompterViewModel.FontRange.Item2, 1, _vm.FontSize, v => _vm.FontSize = v, v => ((int)v).ToString());
         size.MinWidth = 240;
 
         var rig = Kit.Row(L10n.Get("Rig"), Kit.Combo(_vm.Rigs, _vm.Rig, r => PrompterRigs.DisplayName(r), r => _vm.Rig = r));

@@ -81,7 +81,7 @@ public sealed class GetReadyPane : UserControl
     // MARK: - Rows
 
     private static string DotColor(GetReadyStep s) => s.Status switch
-    { GetReadyStepStatus.Ready => "#30D158", GetReadyStepStatus.Warning => "#FFD60A", GetReadyStepStatus.Skipped => "#8E8E93", _ => "#FF453A" };
+    { GetReadyStepStatus.Complete => "#30D158", GetReadyStepStatus.Warning => "#FFD60A", GetReadyStepStatus.ManuallySkipped => "#8E8E93", _ => "#FF453A" };
 
     /// <summary>
     /// Order decides the colour. A special optional row is always grey, even with an alert. Any
@@ -92,7 +92,7 @@ public sealed class GetReadyPane : UserControl
     {
         if (_vm.IsSpecialOptional(s.Id)) return "#8E8E93";
         if (s.AlertText != null) return "#FF9F0A";
-        return s.Status switch { GetReadyStepStatus.Ready => "#30D158", GetReadyStepStatus.Warning => "#FFD60A", GetReadyStepStatus.Skipped => "#8E8E93", _ => s.IsRequired ? "#FF9F0A" : "#8E8E93" };
+        return s.Status switch { GetReadyStepStatus.Complete => "#30D158", GetReadyStepStatus.Warning => "#FFD60A", GetReadyStepStatus.ManuallySkipped => "#8E8E93", _ => s.IsRequired ? "#FF9F0A" : "#8E8E93" };
     }
 
     private UIElement Row(GetReadyStep step)
@@ -175,7 +175,7 @@ public sealed class GetReadyPane : UserControl
     {
         // Captions gets a single Start action. Every other special step gets the record and
         // broadcast pair.
-        if (id == GetReadyStepId.Captions)
+        if (id == GetReadyStepId.ScriptureAutoDisplay)
             yield return Small(L10n.Get("Start"), "\uE736", () => { _vm.ToggleScriptureAutoDisplay(); Refresh(); }, L10n.Get("Start Scripture Auto Display"));
         else
         {
@@ -203,10 +203,10 @@ public sealed class GetReadyPane : UserControl
 
         switch (step.Id)
         {
-            case GetReadyStepId.Audio:
+            case GetReadyStepId.AudioSource:
                 v.Children.Add(Kit.TextButton(L10n.Get("Open the Audio Mixer"), () => _shell.Tray.Present(TraySurface.AudioMixer()), true));
                 break;
-            case GetReadyStepId.Camera:
+            case GetReadyStepId.Cameras:
                 // With no cameras a hint is shown, but the Cameras panel link below is still
                 // offered.
                 if (_vm.Inputs.LiveCameras.Count == 0)
@@ -215,13 +215,13 @@ public sealed class GetReadyPane : UserControl
                     v.Children.Add(Kit.HStack(6, new FontIcon { Glyph = hasPreview ? "\uE73E" : "\uE711", FontSize = 11, Foreground = Kit.Ink(hasPreview ? "#30D158" : "#8E8E93") }, new TextBlock { Text = name, FontSize = 12 }));
                 v.Children.Add(Kit.TextButton(L10n.Get("Open Cameras Panel for full setup…"), () => _shell.Tray.Present(TraySurface.Panel(PanelType.Cameras))));
                 break;
-            case GetReadyStepId.DefaultMedia:
+            case GetReadyStepId.DefaultScreen:
                 // A cancelled picker returns null and leaves the current default untouched. Only
                 // extensions in AddableExtensions can be picked.
                 v.Children.Add(Location(L10n.Get("Default Screen"), _vm.Inputs.DefaultScreenMedia is { } m ? Path.GetFileName(m) : L10n.Get("Not set"), L10n.Get("Pick File…"),
                     async () => { var p = await Kit.PickFile(MediaItem.AddableExtensions.ToArray()); if (p != null) { _vm.SetDefaultScreenMedia(p); Refresh(); } }));
                 break;
-            case GetReadyStepId.Overlays:
+            case GetReadyStepId.OverlayMedia:
                 // A success line appears only when nothing is missing. The Overlays link appears
                 // only when something is.
                 if (_vm.MissingOverlayLines.Count == 0)
@@ -231,7 +231,7 @@ public sealed class GetReadyPane : UserControl
                 if (_vm.MissingOverlayLines.Count > 0)
                     v.Children.Add(Kit.TextButton(L10n.Get("Overlays"), () => _shell.Tray.Present(TraySurface.Panel(PanelType.Overlays))));
                 break;
-            case GetReadyStepId.Output:
+            case GetReadyStepId.RecordingLocation:
                 // As with the media picker, a null from the folder picker means cancel and nothing
                 // is saved.
                 v.Children.Add(Location(L10n.Get("Recordings"), _vm.RecordingFolderText, L10n.Get("Choose…"),
@@ -239,11 +239,11 @@ public sealed class GetReadyPane : UserControl
                 v.Children.Add(Location(L10n.Get("Media"), _vm.StillsFolderText, L10n.Get("Choose…"),
                     async () => { var p = await RecordingUi.PickFolder(L10n.Get("Select Folder")); if (p != null) { _vm.SetStillsFolder(p); Refresh(); } }));
                 break;
-            case GetReadyStepId.Destinations:
+            case GetReadyStepId.StreamingSetup:
                 v.Children.Add(new TextBlock { Text = _vm.DestinationsText, FontSize = 12 });
                 v.Children.Add(Kit.TextButton(L10n.Get("Open Broadcast Settings…"), () => _shell.Tray.Present(TraySurface.Settings("streaming"))));
                 break;
-            case GetReadyStepId.Switcher:
+            case GetReadyStepId.AutoSwitcher:
                 // Three states. With no active scene there is nothing to attach to. When the
                 // switcher is already in the scene, only where it runs is shown. Otherwise an
                 // action adds it. The settings link follows in every case.
@@ -255,7 +255,7 @@ public sealed class GetReadyPane : UserControl
                     v.Children.Add(Kit.TextButton(_vm.AddAutoSwitcherTitle, () => { _vm.AddAutoSwitcherToActiveScene(); Refresh(); }, true));
                 v.Children.Add(Kit.TextButton(L10n.Get("Fix in AutoSwitcher Settings…"), () => _shell.Tray.Present(TraySurface.Settings("autoSwitcher"))));
                 break;
-            case GetReadyStepId.Captions:
+            case GetReadyStepId.ScriptureAutoDisplay:
                 v.Children.Add(Kit.TextButton(_vm.ScriptureActionTitle, () => { _vm.ToggleScriptureAutoDisplay(); Refresh(); }, true));
                 break;
         }
@@ -267,7 +267,7 @@ public sealed class GetReadyPane : UserControl
             var skip = new HyperlinkButton
             {
                 Content = Kit.HStack(6,
-                    new FontIcon { Glyph = step.Status == GetReadyStepStatus.Skipped ? "\uE73E" : "\uEA3A", FontSize = 11 },
+                    new FontIcon { Glyph = step.Status == GetReadyStepStatus.ManuallySkipped ? "\uE73E" : "\uEA3A", FontSize = 11 },
                     new TextBlock { Text = GetReadyChecklistViewModel.SkipTitle(step), FontSize = 11 }),
                 Padding = new Thickness(2),
             };
@@ -300,8 +300,8 @@ public sealed class GetReadyPane : UserControl
     /// </summary>
     private static string Glyph(GetReadyStepId id) => id switch
     {
-        GetReadyStepId.Audio => "\uE9D9", GetReadyStepId.Camera => "\uE714", GetReadyStepId.DefaultMedia => "\uE91B",
-        GetReadyStepId.Overlays => "\uE7BA", GetReadyStepId.Output => "\uE8B7", GetReadyStepId.Destinations => "\uEC05",
-        GetReadyStepId.Switcher => "\uE8AB", GetReadyStepId.Captions => "\uE736", _ => "\uE768"
+        GetReadyStepId.AudioSource => "\uE9D9", GetReadyStepId.Cameras => "\uE714", GetReadyStepId.DefaultScreen => "\uE91B",
+        GetReadyStepId.OverlayMedia => "\uE7BA", GetReadyStepId.RecordingLocation => "\uE8B7", GetReadyStepId.StreamingSetup => "\uEC05",
+        GetReadyStepId.AutoSwitcher => "\uE8AB", GetReadyStepId.ScriptureAutoDisplay => "\uE736", _ => "\uE768"
     };
 }

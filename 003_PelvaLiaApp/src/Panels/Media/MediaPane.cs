@@ -4,6 +4,7 @@ using PelvaLia.App.Panels.Cameras;
 using PelvaLia.App.Panels.Overlays;
 using PelvaLia.Core.Localization;
 using PelvaLia.Core.Media;
+using PelvaLia.Core.Settings;
 using PelvaLia.Core.ViewModels.Media;
 using PelvaLia.Core.ViewModels.Shell;
 

@@ -66,8 +66,8 @@ internal static class ClockCards
                 // If no zone matches the stored ID, FirstOrDefault gives the default value, so the
                 // combo opens with that as its selection.
                 show.Children.Add(Kit.Row(L10n.Get("Time zone"), Kit.Combo(ClockTimerEditorViewModel.TimeZones(),
-                    ClockTimerEditorViewModel.TimeZones().FirstOrDefault(z => z.Id == vm.ClockTimeZoneID),
-                    z => z.Name, z => vm.ClockTimeZoneID = z.Id, width: 220)));
+                    ClockTimerEditorViewModel.TimeZones().FirstOrDefault(z => z.Tag == vm.ClockTimeZoneID),
+                    z => z.Label, z => vm.ClockTimeZoneID = z.Tag, width: 220)));
             }
             else if (vm.IsTimer)
             {

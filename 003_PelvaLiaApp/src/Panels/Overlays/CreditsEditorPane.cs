@@ -7,6 +7,7 @@ using PelvaLia.Core.Models;
 using PelvaLia.Core.Overlays;
 using PelvaLia.Core.ViewModels.Overlays;
 using PelvaLia.Core.ViewModels.Shell;
+using TextBlock = Microsoft.UI.Xaml.Controls.TextBlock;
 
 namespace PelvaLia.App.Panels.Overlays;
 
@@ -37,7 +38,7 @@ public sealed class CreditsEditorPane : UserControl
             // must match the cases in Build, or the card body stays empty.
             var key = info.Id[(info.Id.IndexOf('.') + 1)..];
             _bodies[key] = body;
-            _pane.AddCard(PackCards.Card(info, body, canResolve: true, tint), info.Span);
+            _pane.AddCard(PackCards.Card(info, body, expanded: true, tint), info.Span);
         }
         // Cards are built only after every body is registered. The key list is copied first so
         // Build can run over a stable snapshot.
@@ -314,10 +315,10 @@ public sealed class CreditsEditorPane : UserControl
             v => { if (name) _vm.NameColor = v; else _vm.TitleColor = v; }));
         var tfs = CreditsEditorViewModel.Typefaces;
         // If the stored typeface is not in the list, FirstOrDefault returns a pair with a null
-        // Key. The combo then shows the first typeface, so the list must not be empty.
+        // Name. The combo then shows the first typeface, so the list must not be empty.
         var current = tfs.FirstOrDefault(f => f.Value == (name ? _vm.NameTypeface : _vm.TitleTypeface));
-        body.Children.Add(Kit.Row(L10n.Get("Typeface"), Kit.Combo(tfs, current.Key is null ? tfs[0] : current,
-            f => L10n.Get(f.Key), f => { if (name) _vm.NameTypeface = f.Value; else _vm.TitleTypeface = f.Value; })));
+        body.Children.Add(Kit.Row(L10n.Get("Typeface"), Kit.Combo(tfs, current.Name is null ? tfs[0] : current,
+            f => L10n.Get(f.Name), f => { if (name) _vm.NameTypeface = f.Value; else _vm.TitleTypeface = f.Value; })));
         // Names allow sizes 12 to 120 and titles 10 to 80.
         var size = new NumberBox { Minimum = name ? 12 : 10, Maximum = name ? 120 : 80, Value = name ? _vm.NameFontSize : _vm.TitleFontSize,
             SmallChange = 2, SpinButtonPlacementMode = NumberBoxSpinButtonPlacementMode.Inline, Width = 120 };

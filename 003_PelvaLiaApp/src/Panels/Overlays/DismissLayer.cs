@@ -39,7 +39,7 @@ internal sealed class DismissLayer
         _canvas.SizeChanged += (_, _) => Schedule();
         shell.Studio.PropertyChanged += (_, e) =>
         {
-            if (e.PropertyName == nameof(PelvaLiaViewModel.ActiveSceneId)) Schedule();
+            if (e.PropertyName == nameof(PelvaLia.Core.State.Studio.ActiveSceneId)) Schedule();
         };
         shell.Studio.Overlays.CollectionChanged += (_, _) => Schedule();
 

@@ -127,8 +127,8 @@ public sealed class OverlayEditorPane : UserControl
         OverlayType.LowerThird => TypeCards.LowerThird(_vm, OpenLowerThirdSheet),
         OverlayType.Image => TypeCards.Image(_vm, _shell),
         OverlayType.Video => TypeCards.Video(_vm, _shell),
-        OverlayType.Ndi => TypeCards.Ndi(_vm),
-        OverlayType.Window => TypeCards.Window(_vm),
+        OverlayType.NdiGraphics => TypeCards.Ndi(_vm),
+        OverlayType.WindowCapture => TypeCards.Window(_vm),
         OverlayType.AutoSwitcher => TypeCards.AutoSwitcher(_vm),
         OverlayType.DynamicMedia => TypeCards.DynamicMedia(_vm),
         OverlayType.NetworkLogo => TypeCards.NetworkLogo(

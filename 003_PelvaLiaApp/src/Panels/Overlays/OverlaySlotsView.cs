@@ -32,12 +32,12 @@ internal sealed class OverlaySlotsView : UserControl
         shell.Studio.Overlays.CollectionChanged += (_, _) => Schedule();
         shell.Studio.PropertyChanged += (_, e) =>
         {
-            if (e.PropertyName == nameof(PelvaLiaViewModel.ActiveSceneId)) Schedule();
+            if (e.PropertyName == nameof(PelvaLia.Core.State.Studio.ActiveSceneId)) Schedule();
         };
         shell.Level.Changed += Schedule;
         shell.Tray.PropertyChanged += (_, e) =>
         {
-            if (e.PropertyName == nameof(RailTrayViewModel.IsOpen)) Schedule();
+            if (e.PropertyName == nameof(TraySurfaceCoordinator.IsOpen)) Schedule();
         };
         ThemeApplier.Changed += Schedule;
         Loaded += (_, _) => Render();
@@ -75,13 +75,14 @@ internal sealed class OverlaySlotsView : UserControl
                 ? (slot.IsOn ? RailKeyState.OverlayShowing
                     : slot.InScene ? RailKeyState.OverlayHidden : RailKeyState.OverlayAbsent)
                 : RailKeyState.OverlayAbsent;
-            // Only Variable overlays show a subtype; an empty version counts as none.
-            var subtype = slot.Overlay.Type == OverlayType.Variable
+            // Only Scripture overlays show a subtype; an empty version counts as none.
+            var subtype = slot.Overlay.Type == OverlayType.Scripture
                 ? slot.Overlay.ScriptureVersion : null;
             var button = RailKey.Build(state,
                 slot.ShortcutText.Length > 0 ? slot.ShortcutText : null,
                 slot.Glyph,
                 string.IsNullOrEmpty(subtype) ? null : subtype,
+                hasShortcut: slot.ShortcutText.Length > 0,
                 compact: compact);
             ToolTipService.SetToolTip(button, slot.Name
                 + (slot.ShortcutText.Length > 0 ? $"  [{slot.ShortcutText}]" : "")

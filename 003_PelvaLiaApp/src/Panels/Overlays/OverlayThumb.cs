@@ -48,7 +48,7 @@ internal static class OverlayThumb
         // These kinds show the thing itself, not a badge for it.
         switch (o.Type)
         {
-            case OverlayType.CustomText:
+            case OverlayType.LowerThird:
                 // A band across the bottom — the same chyron the overlay puts on the output, with
                 // the same look it will have there.
                 var band = new StackPanel
@@ -70,7 +70,7 @@ internal static class OverlayThumb
                 return tile;
 
             case OverlayType.Image:
-            case OverlayType.FromLibrary:
+            case OverlayType.NetworkLogo:
                 // A missing path or a file that no longer exists falls through to the badge
                 // instead of an empty tile.
                 if (!string.IsNullOrEmpty(o.ImagePath) && File.Exists(o.ImagePath))
@@ -117,17 +117,17 @@ internal static class OverlayThumb
         // badge.
         return o.Type switch
         {
-            OverlayType.ScriptureDisplay => (Kit.Hex("#5856D6", 77), Kit.Hex("#5856D6"), o.ScriptureReference ?? "Scripture"),
+            OverlayType.Scripture => (Kit.Hex("#5856D6", 77), Kit.Hex("#5856D6"), o.ScriptureReference ?? "Scripture"),
             OverlayType.Image => (Kit.Hex("#808080", 77), Kit.Hex("#FFFFFF"), ""),
-            OverlayType.CameraFeed => (Kit.Hex("#0A84FF", 77), Kit.Hex("#0A84FF"), ""),
-            OverlayType.NdiSource => (Kit.Hex("#32ADE6", 77), Kit.Hex("#32ADE6"), "NDI"),
-            OverlayType.WebCapture => (Kit.Hex("#0A84FF", 77), Kit.Hex("#0A84FF"), ""),
-            OverlayType.RemoteDisplay => (Kit.Hex("#30B0C7", 77), Kit.Hex("#30B0C7"), ""),
+            OverlayType.AutoSwitcher => (Kit.Hex("#0A84FF", 77), Kit.Hex("#0A84FF"), ""),
+            OverlayType.NdiGraphics => (Kit.Hex("#32ADE6", 77), Kit.Hex("#32ADE6"), "NDI"),
+            OverlayType.WindowCapture => (Kit.Hex("#0A84FF", 77), Kit.Hex("#0A84FF"), ""),
+            OverlayType.DynamicMedia => (Kit.Hex("#30B0C7", 77), Kit.Hex("#30B0C7"), ""),
             OverlayType.LowerThird => (Kit.Hex("#000000", 204), Kit.Hex("#FFFFFF", 179), ""),
-            OverlayType.Captions => (Kit.Hex("#30D158", 64), Kit.Hex("#30D158"), "Captions"),
+            OverlayType.LiveCaptions => (Kit.Hex("#30D158", 64), Kit.Hex("#30D158"), "Captions"),
             OverlayType.Ticker => (Kit.Hex("#000000", 140), Kit.Hex("#FFFFFF", 204), ""),
             OverlayType.Countdown => (Kit.Hex("#FF9F0A", 56), Kit.Hex("#FF9F0A"), ClockCaption(o)),
-            OverlayType.MediaPlayer or OverlayType.MediaQueue => (Kit.Hex("#0A84FF", 77), Kit.Hex("#FFFFFF", 204), ""),
+            OverlayType.Video => (Kit.Hex("#0A84FF", 77), Kit.Hex("#FFFFFF", 204), ""),
             _ => (Kit.Hex("#808080", 77), Kit.Hex("#FFFFFF"), "")
         };
     }

@@ -80,8 +80,8 @@ internal static class Registration
         return overlay.Type switch
         {
             OverlayType.Scripture => PelvaLia.App.Panels.Scripture.Registration.ScriptureEditor(shell, overlay, usage, scene),
-            OverlayType.Captions => PelvaLia.App.Panels.Captions.Registration.CaptionsEditor(shell, overlay, usage, scene),
-            OverlayType.Credits => new CreditsEditorPane(shell, overlay, usage, scene),
+            OverlayType.LiveCaptions => PelvaLia.App.Panels.Captions.Registration.CaptionsEditor(shell, overlay, usage, scene),
+            OverlayType.RollingCredits => new CreditsEditorPane(shell, overlay, usage, scene),
             _ => new OverlayEditorPane(shell, overlay, usage, scene)
         };
     }

@@ -104,9 +104,9 @@ internal static class VisualEffectsPanel
         var modes = EffectsEditing.KeyModes;
         var mode = fx.EffectiveGreenScreenKeyMode;
         stack.Children.Add(Kit.Row(EffectsEditing.KeyTypeLabel,
-            Kit.Combo(modes.Select(m => m.Value).ToList(),
-                modes.Any(m => m.Value == mode) ? mode : "green",
-                m => modes.First(x => x.Value == m).Label,
+            Kit.Combo(modes.Select(m => m.Key).ToList(),
+                modes.Any(m => m.Key == mode) ? mode : "green",
+                m => modes.First(x => x.Key == m).Label,
                 m =>
                 {
                     edit(f => EffectsEditing.SetKeyMode(f, m));

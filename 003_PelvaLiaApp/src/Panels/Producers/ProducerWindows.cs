@@ -131,7 +131,7 @@ public static class ProducerWindows
         {
             if (e.Key == Windows.System.VirtualKey.Enter)
             {
-                service.SendChat(chatBox.Text, targetId: service.ChatTargetId);
+                service.SendChat(chatBox.Text, producerId: service.ChatTargetId);
                 chatBox.Text = "";
             }
         };
@@ -143,7 +143,7 @@ public static class ProducerWindows
         root.Children.Add(producers);
         root.Children.Add(Text(T("Messages"), 15, true));
         root.Children.Add(chatList);
-        root.Children.Add(Row(chatBox, Btn(T("Send"), () => { service.SendChat(chatBox.Text, targetId: service.ChatTargetId); chatBox.Text = ""; })));
+        root.Children.Add(Row(chatBox, Btn(T("Send"), () => { service.SendChat(chatBox.Text, producerId: service.ChatTargetId); chatBox.Text = ""; })));
 
         void Redraw()
         {
@@ -307,21 +307,21 @@ public static class ProducerWindows
             var phase = client.Phase;
             var headline = phase.Kind switch
             {
-                RemoteStudioPhaseKind.NotPaired => T("Not connected."),
-                RemoteStudioPhaseKind.Starting => T("Getting this computer's number…"),
-                RemoteStudioPhaseKind.Code => T("On the studio, open Control Room, click Link with a Producer and type this computer's number. Then type the studio's number here."),
-                RemoteStudioPhaseKind.CodeWaiting => T("Waiting for the studio to type this computer's number…"),
+                RemoteStudioPhaseKind.Idle => T("Not connected."),
+                RemoteStudioPhaseKind.Registering => T("Getting this computer's number…"),
+                RemoteStudioPhaseKind.ShowNumber => T("On the studio, open Control Room, click Link with a Producer and type this computer's number. Then type the studio's number here."),
+                RemoteStudioPhaseKind.WaitingForStudio => T("Waiting for the studio to type this computer's number…"),
                 RemoteStudioPhaseKind.Connecting => T("Connecting to the studio…"),
-                RemoteStudioPhaseKind.Waiting => client.WaitingNotice ?? T("Waiting for the studio…"),
-                RemoteStudioPhaseKind.WaitingForStudio => T("Waiting for the studio to let you in. Check they see %@.", phase.Text),
-                RemoteStudioPhaseKind.InSession => T("Controlling %@ as %@.", client.StudioName, client.RoleTitle),
+                RemoteStudioPhaseKind.AwaitingStudio => client.WaitingNotice ?? T("Waiting for the studio…"),
+                RemoteStudioPhaseKind.PendingApproval => T("Waiting for the studio to let you in. Check they see %@.", phase.Text),
+                RemoteStudioPhaseKind.Controlling => T("Controlling %@ as %@.", client.StudioName, client.RoleTitle),
                 RemoteStudioPhaseKind.Declined => T("The studio declined."),
-                RemoteStudioPhaseKind.Dropped => T("The studio removed this computer."),
+                RemoteStudioPhaseKind.Revoked => T("The studio removed this computer."),
                 _ => phase.Text,
             };
             header.Children.Add(Text(headline, 13, true));
-            // This reads as (Code or CodeWaiting) && a non-empty number.
-            if (phase.Kind is RemoteStudioPhaseKind.Code or RemoteStudioPhaseKind.CodeWaiting && client.MyNumber.Length > 0)
+            // This reads as (ShowNumber or WaitingForStudio) && a non-empty number.
+            if (phase.Kind is RemoteStudioPhaseKind.ShowNumber or RemoteStudioPhaseKind.WaitingForStudio && client.MyNumber.Length > 0)
                 header.Children.Add(Text(T("This computer's number: %@", client.MyNumber), 24, true));
             if (client.PairingNotice is { } pairingNotice)
                 header.Children.Add(Text(pairingNotice, 13));
@@ -337,14 +337,14 @@ public static class ProducerWindows
             if (client.RemembersStudio && !phase.IsSession)
                 actions.Add(Btn(T("Forget This Studio"), () => { _ = client.ForgetStudioAsync(); }));
             // Pair is offered only in phases where no pairing is in progress.
-            if (phase.Kind is RemoteStudioPhaseKind.NotPaired or RemoteStudioPhaseKind.Declined or RemoteStudioPhaseKind.Failed or RemoteStudioPhaseKind.Ended)
+            if (phase.Kind is RemoteStudioPhaseKind.Idle or RemoteStudioPhaseKind.Declined or RemoteStudioPhaseKind.Failed or RemoteStudioPhaseKind.SentAway)
                 actions.Add(Btn(T("Pair"), () => client.Open(true)));
             header.Children.Add(Row(actions.ToArray()));
-            pairing.Visibility = phase.Kind is RemoteStudioPhaseKind.Code or RemoteStudioPhaseKind.CodeWaiting ? Visibility.Visible : Visibility.Collapsed;
+            pairing.Visibility = phase.Kind is RemoteStudioPhaseKind.ShowNumber or RemoteStudioPhaseKind.WaitingForStudio ? Visibility.Visible : Visibility.Collapsed;
 
             controls.Children.Clear();
             // Controls exist only while in session; other phases show just the header.
-            if (phase.Kind != RemoteStudioPhaseKind.InSession)
+            if (phase.Kind != RemoteStudioPhaseKind.Controlling)
                 return;
             var state = client.State;
             // Both buttons send the opposite of the state captured at the last Redraw, which is

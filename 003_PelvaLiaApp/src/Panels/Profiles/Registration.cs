@@ -51,7 +51,7 @@ internal static class Registration
                 var message = vm.SaveCurrent();
                 if (message is not null) shell.ShowTransient(message, null);
             },
-                isEnabled: () => shell.Studio.Profiles.CurrentProfile is not null);
+                canExecute: () => shell.Studio.Profiles.CurrentProfile is not null);
             shell.Router.Register("file.saveProfileAs", async () =>
             {
                 var name = await ProfileDialogs.AskName(

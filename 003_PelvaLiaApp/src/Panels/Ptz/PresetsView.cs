@@ -191,8 +191,8 @@ public sealed class PresetsView : UserControl
         var stored = _vm.PresetAt(index) is not null;
         for (int i = 0; i < items.Count; i++)
         {
-            bool destructive = items[i].destructive;
-            var item = new MenuFlyoutItem { Text = items[i].title };
+            bool destructive = items[i].Destructive;
+            var item = new MenuFlyoutItem { Text = items[i].Title };
             if (destructive)
                 if (PtzUi.TryRes("StatusErrorBrush") is { } red) item.Foreground = red;
             // Kind: empty slots always save; stored slots recall, save or clear.

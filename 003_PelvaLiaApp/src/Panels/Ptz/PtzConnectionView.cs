@@ -42,11 +42,11 @@ public sealed class PtzConnectionView : UserControl
         // attempt.
         switch (_vm.Protocol)
         {
-            case PtzProtocol.Auto:
+            case PtzProtocol.Ndi:
                 _root.Children.Add(PtzUi.Caption(PtzConnectionViewModel.NdiNote, 11, 0.7));
                 break;
 
-            case PtzProtocol.ViscaOverIp or PtzProtocol.ViscaOverTcp:
+            case PtzProtocol.ViscaUdp or PtzProtocol.ViscaTcp:
                 if (_vm.HasDetection)
                 {
                     var banner = PtzUi.Row(6, PtzUi.Icon("\uE945", 12), PtzUi.Text(_vm.DetectedBanner, 11, false));
@@ -64,7 +64,7 @@ public sealed class PtzConnectionView : UserControl
                     _root.Children.Add(PtzUi.Caption(PtzConnectionViewModel.UsingDetectionNote, 10, 0.65));
                 break;
 
-            case PtzProtocol.CgiHttp:
+            case PtzProtocol.HttpCgi:
                 var hh = new TextBox { Header = PtzText.Get("IP Address"), Text = _vm.HttpHost, Width = 140 };
                 var hp = new TextBox { Header = PtzText.Get("Port"), Text = _vm.HttpPort, Width = 55 };
                 var path = new TextBox { Header = PtzText.Get("CGI Path"), Text = _vm.HttpPath, Width = 200 };
@@ -94,7 +94,7 @@ public sealed class PtzConnectionView : UserControl
                 break;
             }
 
-            case PtzProtocol.Pelco:
+            case PtzProtocol.PelcoD:
             {
                 var link = new ComboBox { Header = PtzText.Get("Link") };
                 link.MinWidth = 180;
@@ -141,7 +141,7 @@ public sealed class PtzConnectionView : UserControl
                 break;
             }
 
-            case PtzProtocol.UvcPtz:
+            case PtzProtocol.Uvc:
                 _root.Children.Add(PtzUi.Pill(PtzText.Get("Connect"), () => { _vm.ConnectUvc(); Build(); }));
                 // UvcFound is a nullable bool. Null shows no result line, and true or false picks
                 // the message.

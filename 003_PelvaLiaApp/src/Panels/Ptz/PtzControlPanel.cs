@@ -225,9 +225,9 @@ namespace PelvaLia.App.Panels.Ptz
             // buttons that are in the current tree.
             lensLabels.Clear();
             var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
-            LensButton(LensConfirmation.AutoFocus, vm!.AutoFocus, row);
-            LensButton(LensConfirmation.AutoExposure, vm!.AutoExposure, row);
-            LensButton(LensConfirmation.AutoWhiteBalance, vm!.AutoWhiteBalance, row);
+            LensButton(LensConfirmation.Focus, vm!.AutoFocus, row);
+            LensButton(LensConfirmation.Exposure, vm!.AutoExposure, row);
+            LensButton(LensConfirmation.WhiteBalance, vm!.AutoWhiteBalance, row);
             return new ScrollViewer { Content = row, HorizontalScrollBarVisibility = ScrollBarVisibility.Auto, VerticalScrollBarVisibility = ScrollBarVisibility.Disabled, HorizontalScrollMode = ScrollMode.Auto };
         }
 

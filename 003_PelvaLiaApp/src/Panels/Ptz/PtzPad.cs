@@ -178,7 +178,7 @@ public sealed class PtzPadView : UserControl
             VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(6, 0, 6, 0),
         });
         // Zoom Out sits above Zoom In.
-        row.Children.Add(PtzUi.Column(4, Dir(PadDirection.Out, "\uE8A3"), Dir(PadDirection.In, "\uE71F")));
+        row.Children.Add(PtzUi.Column(4, Dir(PadDirection.ZoomOut, "\uE8A3"), Dir(PadDirection.ZoomIn, "\uE71F")));
         return row;
     }
 
@@ -200,7 +200,7 @@ public sealed class PtzPadView : UserControl
         var cluster = PtzUi.Row(3);
         (PadDirection dir, string glyph)[] parts =
             [(PadDirection.Left, "\uE76B"), (PadDirection.Up, "\uE70E"), (PadDirection.Down, "\uE70D"),
-             (PadDirection.Right, "\uE76C"), (PadDirection.Out, "\uE8A3"), (PadDirection.In, "\uE71F")];
+             (PadDirection.Right, "\uE76C"), (PadDirection.ZoomOut, "\uE8A3"), (PadDirection.ZoomIn, "\uE71F")];
         foreach (var (dir, glyph) in parts)
         {
             cluster.Children.Add(PtzUi.TapButton(PtzUi.Icon(glyph, 11), 25, 24, () => _vm!.StartCrawl(dir),

@@ -157,7 +157,7 @@ public sealed class RecordingArchivePane : Microsoft.UI.Xaml.Controls.UserContro
     {
         var body = Kit.VStack(8);
 
-        // Coverage is shown above whichever state follows, including Scanning, whenever Count is
+        // Coverage is shown above whichever state follows, including Building, whenever Count is
         // above zero.
         if (_vm.IsMore && _vm.Count > 0)
         {
@@ -166,7 +166,7 @@ public sealed class RecordingArchivePane : Microsoft.UI.Xaml.Controls.UserContro
 
         switch (_vm.State)
         {
-            case Core.ViewModels.Recording.ArchiveState.Scanning:
+            case Core.ViewModels.Recording.ArchiveState.Building:
                 body.Children.Add(new Microsoft.UI.Xaml.Controls.ProgressRing
                 {
                     IsActive = true,
@@ -182,7 +182,7 @@ public sealed class RecordingArchivePane : Microsoft.UI.Xaml.Controls.UserContro
                     "Recordings with a transcript appear here after a service is recorded with Live Captions running.")));
                 break;
 
-            case Core.ViewModels.Recording.ArchiveState.NoResults:
+            case Core.ViewModels.Recording.ArchiveState.NoHits:
                 body.Children.Add(Kit.Label(L10n.Get("Nothing matched"), 13, bold: true, maxLines: 1));
                 body.Children.Add(Kit.Caption(L10n.Get(
                     "Try a different word, or a name from the sermon.")));

@@ -105,9 +105,9 @@ public sealed class RecordingCardView : UserControl
             // Any other tone falls back to the secondary ink brush.
             var tint = row.Tone switch
             {
-                IsoRowTone.Succeeded => "SuccessBrush",
+                IsoRowTone.Success => "SuccessBrush",
                 IsoRowTone.Warning => "WarningBrush",
-                IsoRowTone.Failed => "LiveBrush",
+                IsoRowTone.Live => "LiveBrush",
                 _ => "InkSecondaryBrush",
             };
             var dot = new Microsoft.UI.Xaml.Shapes.Ellipse { Width = 8, Height = 8, Fill = RecordingUi.Brush(tint), VerticalAlignment = VerticalAlignment.Center };
@@ -162,7 +162,7 @@ public sealed class RecordingCardView : UserControl
         var result = await dialog.ShowAsync();
         // Cancel or OK does nothing further. Recording elsewhere starts normally once a new folder
         // is picked.
-        if (result == ContentDialogResult.Primary) _vm.Start(forceAnyway: true);
+        if (result == ContentDialogResult.Primary) _vm.Start(skipDiskCheck: true);
         else if (result == ContentDialogResult.Secondary && await ChangeFolder()) _vm.Start();
     }
 }

@@ -288,7 +288,7 @@ internal static class Registration
             });
             router.Register("palette." + PaletteAction.PauseRecording, studio.PauseRecording);
             router.Register("palette." + PaletteAction.ResumeRecording, studio.ResumeRecording);
-            router.Register("palette." + PaletteAction.ToggleIndividual, () =>
+            router.Register("palette." + PaletteAction.ToggleRecordIndividualFeeds, () =>
             {
                 if (!shell.ModuleUnlocked("isoRecording"))
                 {

@@ -359,7 +359,7 @@ public sealed partial class SceneBuilderPane : UserControl
                 case BuilderTab.GreenRoom: BuildGreenRoom(); break;
                 case BuilderTab.Overlays: BuildOverlays(); break;
                 case BuilderTab.Effects: BuildEffects(); break;
-                case BuilderTab.Ptz: BuildPtzControl(); break;
+                case BuilderTab.PtzControl: BuildPtzControl(); break;
                 // A new guest pane is created on every rebuild of this tab.
                 case BuilderTab.Guests: _panel.Children.Add(new GuestStagePane(_shell, _vm.Scene.Id)); break;
                 case BuilderTab.Settings: BuildSettings(); break;
@@ -395,7 +395,7 @@ public sealed partial class SceneBuilderPane : UserControl
         grid.Children.Add(modes);
 
         // The size slider exists only in Preview mode.
-        if (mode == PanelViewMode.Preview)
+        if (mode == PanelViewMode.Previews)
         {
             // Preview tiles are limited to widths from 96 to 340.
             var slider = new Slider { Minimum = 96, Maximum = 340, Value = size, Width = 100, VerticalAlignment = VerticalAlignment.Center };
@@ -430,7 +430,7 @@ public sealed partial class SceneBuilderPane : UserControl
             return;
         }
         // Thumbnail tiles are always 92 wide; Preview uses the stored size.
-        var width = _vm.LayersViewMode == PanelViewMode.Thumbnails ? 92 : _vm.LayersPreviewSize;
+        var width = _vm.LayersViewMode == PanelViewMode.Icons ? 92 : _vm.LayersPreviewSize;
         _panel.Children.Add(TileGrid(_vm.Layers.Select(l => LayerTile(l)).ToList(), width));
     }
 
@@ -566,7 +566,7 @@ public sealed partial class SceneBuilderPane : UserControl
     private UIElement LayerTile(LayerItem l)
     {
         // Must use the same width rule as BuildLayers so tiles match the TileGrid calculation.
-        var size = _vm.LayersViewMode == PanelViewMode.Thumbnails ? 92 : _vm.LayersPreviewSize;
+        var size = _vm.LayersViewMode == PanelViewMode.Icons ? 92 : _vm.LayersPreviewSize;
         var stack = new StackPanel { Width = size, Spacing = 2 };
         var body = new Border
         {
@@ -759,7 +759,7 @@ public sealed partial class SceneBuilderPane : UserControl
         if (XamlRoot is null) return;
         var picker = new StackPanel { Spacing = 4, MinWidth = 320 };
         var sources = CameraHub.Live.Sources;
-        // The empty state checks all sources, while the list below skips virtual ones.
+        // The empty state checks all sources, while the list below skips guest slots.
         if (sources.Count == 0)
         {
             var empty = new StackPanel { HorizontalAlignment = HorizontalAlignment.Center, Spacing = 8 };
@@ -770,7 +770,7 @@ public sealed partial class SceneBuilderPane : UserControl
         // Declared before the buttons so their click handlers can close the dialog. It is assigned
         // below before ShowAsync, which is the only time a button can be clicked.
         ContentDialog? dialog = null;
-        foreach (var cam in sources.Where(s => s.Type != Core.Cameras.CameraSourceType.Virtual))
+        foreach (var cam in sources.Where(s => s.Type != Core.Cameras.CameraSourceType.GuestSlot))
         {
             var src = cam;
             var b = new Button { HorizontalAlignment = HorizontalAlignment.Stretch, HorizontalContentAlignment = HorizontalAlignment.Stretch };
@@ -925,7 +925,7 @@ public sealed partial class SceneBuilderPane : UserControl
         if (source is { IsOverride: false })
         {
             var flow = new Overlays.WrapFlow { HorizontalSpacing = 6, VerticalSpacing = 6 };
-            var current = source.Shape?.Kind ?? CameraShapeKind.None;
+            var current = source.Shape?.Kind ?? CameraShapeKind.Rectangle;
             foreach (var kind in Enum.GetValues<CameraShapeKind>())
             {
                 var k = kind;
@@ -976,11 +976,11 @@ public sealed partial class SceneBuilderPane : UserControl
             // Each inner array is one menu section; separators go between sections, in this order.
             var groups = new[]
             {
-                new[] { LayerBlendMode.Normal, LayerBlendMode.Multiply },
-                new[] { LayerBlendMode.Screen, LayerBlendMode.Overlay, LayerBlendMode.Darken, LayerBlendMode.Lighten, LayerBlendMode.Difference },
-                new[] { LayerBlendMode.AlphaMask, LayerBlendMode.Lighter, LayerBlendMode.Dissolve, LayerBlendMode.LightenOnly, LayerBlendMode.HueOnly },
-                new[] { LayerBlendMode.ColorOnly, LayerBlendMode.Tint, LayerBlendMode.ColorTint, LayerBlendMode.LuminosityMask, LayerBlendMode.LuminescentPremultiply, LayerBlendMode.LuminanceToAlpha, LayerBlendMode.LuminanceToAlphaTint },
-                new[] { LayerBlendMode.ExclusiveAdd, LayerBlendMode.Stencil, LayerBlendMode.Exclude, LayerBlendMode.Reveal },
+                new[] { LayerBlendMode.Normal, LayerBlendMode.Dissolve },
+                new[] { LayerBlendMode.Darken, LayerBlendMode.Multiply, LayerBlendMode.ColorBurn, LayerBlendMode.LinearBurn, LayerBlendMode.DarkerColor },
+                new[] { LayerBlendMode.Lighten, LayerBlendMode.Screen, LayerBlendMode.ColorDodge, LayerBlendMode.Add, LayerBlendMode.LighterColor },
+                new[] { LayerBlendMode.Overlay, LayerBlendMode.SoftLight, LayerBlendMode.HardLight, LayerBlendMode.VividLight, LayerBlendMode.LinearLight, LayerBlendMode.PinLight, LayerBlendMode.HardMix },
+                new[] { LayerBlendMode.Difference, LayerBlendMode.Exclusion, LayerBlendMode.Subtract, LayerBlendMode.Divide },
                 new[] { LayerBlendMode.Hue, LayerBlendMode.Saturation, LayerBlendMode.Color, LayerBlendMode.Luminosity },
             };
             var menu = new MenuFlyout();
@@ -1143,7 +1143,7 @@ public sealed partial class SceneBuilderPane : UserControl
                     behaviorBox.Children.Add(PanelCards.Caption(Core.ViewModels.Scenes.ScenePtzControlViewModel.NoActionsText));
                 else
                 {
-                    var box = new ComboBox { MinWidth = 200, ItemsSource = actions.Select(a => a.Label).ToList() };
+                    var box = new ComboBox { MinWidth = 200, ItemsSource = actions.Select(a => a.Name).ToList() };
                     // Same fallback as the other pickers: an unknown MovementId shows the first
                     // action without writing it.
                     box.SelectedIndex = System.Math.Max(0, actions.ToList().FindIndex(a => a.Id == ptz.MovementId));

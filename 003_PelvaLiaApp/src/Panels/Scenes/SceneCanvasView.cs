@@ -244,6 +244,29 @@ public sealed partial class SceneCanvasView : UserControl
     }
 
     /// <summary>
+    /// One layer's outline over its live picture: blue for a source, purple for an overlay, red
+    /// while offline, dashed and fainter while hidden. A warped layer has no live picture, so its
+    /// quad is also filled with a faint tint.
+    /// </summary>
+    private void DrawLayer(LayerItem item)
+    {
+        if (_vm.FrameOf(item.Id) is not RectD frame) return;
+        var persp = _vm.PerspectiveOf(item.Id);
+        var tint = item.IsOffline ? Windows.UI.Color.FromArgb(255, 255, 69, 58)
+            : item.IsOverlay ? Windows.UI.Color.FromArgb(255, 191, 90, 242)
+            : Windows.UI.Color.FromArgb(255, 10, 132, 255);
+        var outline = new Polygon
+        {
+            Points = QuadPoints(frame, persp),
+            Stroke = new SolidColorBrush(Windows.UI.Color.FromArgb(item.IsVisible ? (byte)153 : (byte)77, tint.R, tint.G, tint.B)),
+            StrokeThickness = 1, IsHitTestVisible = false,
+        };
+        if (persp is not null) outline.Fill = new SolidColorBrush(Windows.UI.Color.FromArgb(51, tint.R, tint.G, tint.B));
+        if (!item.IsVisible) outline.StrokeDashArray = [4, 3];
+        _canvas.Children.Add(outline);
+    }
+
+    /// <summary>
     /// The selection quad (yellow outline), its four edge pills and four corner dots, plus a
     /// floating resolution label below the bottom edge.
     /// </summary>

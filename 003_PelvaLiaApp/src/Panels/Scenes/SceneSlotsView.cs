@@ -29,7 +29,7 @@ public sealed class SceneSlotsView : UserControl
     {
         _shell = shell;
         _vm = new SceneSlotsViewModel(shell.Studio);
-        shell.Tray.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(TrayViewModel.IsOpen)) Schedule(); };
+        shell.Tray.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(TraySurfaceCoordinator.IsOpen)) Schedule(); };
         ThemeApplier.Changed += Schedule;
         SizeChanged += (_, _) => Schedule();
         Loaded += (_, _) => Schedule();

@@ -3,6 +3,7 @@ using Microsoft.UI.Xaml.Controls;
 using PelvaLia.App.Panels.Cameras;
 using PelvaLia.App.Panels.Overlays;
 using PelvaLia.Core.Localization;
+using PelvaLia.Core.Settings;
 using PelvaLia.Core.ViewModels.Scenes;
 using PelvaLia.Core.ViewModels.Shell;
 

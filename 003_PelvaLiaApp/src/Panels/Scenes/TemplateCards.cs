@@ -341,7 +341,7 @@ internal sealed class TemplateCards
         }
         var composed = TemplateComposer.Compose(
             template, template.Title, template.Subtitle, template.PanelTitle,
-            template.ResolvedShapes(), audience: template.Group.Audience);
+            template.ResolvedShapes(), TemplateLayer.Preview, audience: template.Group.Audience);
         var png = await SceneHub.TemplateRenderer.RenderPngAsync(composed, scale: 0.15);
         // With no PNG the ring stops but stays in the layout, and the image stays empty.
         if (png is null) { ring.IsActive = false; return; }

@@ -300,9 +300,9 @@ public sealed class ScriptureEditorPane : UserControl
         if (!_vm.HasPresetLayout) // the generic layout rides alongside, for manual layouts
             body.Children.Add(Kit.Row(L10n.Get("Layout:"), Kit.Combo(
                 ScriptureEditorViewModel.LegacyStyles.ToList(),
-                ScriptureEditorViewModel.LegacyStyles.First(s => s.key == _vm.LegacyStyle),
-                s => L10n.Get(s.label),
-                s => { _vm.LegacyStyle = s.key; Build("styling"); }, 160)));
+                ScriptureEditorViewModel.LegacyStyles.First(s => s.Value == _vm.LegacyStyle),
+                s => L10n.Get(s.Label),
+                s => { _vm.LegacyStyle = s.Value; Build("styling"); }, 160)));
     }
 
     // MARK: - Colors & Styling
@@ -312,9 +312,9 @@ public sealed class ScriptureEditorPane : UserControl
         var row = Kit.HStack(8,
             Kit.Label(L10n.Get("Background:"), 11, opacity: 0.8),
             Kit.Combo(ScriptureEditorViewModel.BackgroundStyles.ToList(),
-                      ScriptureEditorViewModel.BackgroundStyles.First(s => s.key == _vm.BackgroundStyle),
-                      s => L10n.Get(s.label),
-                      s => { _vm.BackgroundStyle = s.key; Build("styling"); }, 110)
+                      ScriptureEditorViewModel.BackgroundStyles.First(s => s.Value == _vm.BackgroundStyle),
+                      s => L10n.Get(s.Label),
+                      s => { _vm.BackgroundStyle = s.Value; Build("styling"); }, 110)
         );
         // Only these three styles add an extra control; any other style shows just the combo.
         switch (_vm.BackgroundStyle)
@@ -368,14 +368,14 @@ public sealed class ScriptureEditorPane : UserControl
 
         body.Children.Add(Kit.Row(L10n.Get("Align:"), Kit.Segmented(
             ScriptureEditorViewModel.Alignments.ToList(),
-            ScriptureEditorViewModel.Alignments.First(a => a.key == _vm.TextAlignment),
-            a => L10n.Get(a.label), a => _vm.TextAlignment = a.key)));
+            ScriptureEditorViewModel.Alignments.First(a => a.Value == _vm.TextAlignment),
+            a => L10n.Get(a.Label), a => _vm.TextAlignment = a.Value)));
 
         body.Children.Add(Kit.HStack(12,
             Kit.Row(L10n.Get("Font:"), Kit.Combo(
                 ScriptureEditorViewModel.FontStyles.ToList(),
-                ScriptureEditorViewModel.FontStyles.First(f => f.key == _vm.FontStyle),
-                f => L10n.Get(f.label), f => _vm.FontStyle = f.key, 110)),
+                ScriptureEditorViewModel.FontStyles.First(f => f.Value == _vm.FontStyle),
+                f => L10n.Get(f.Label), f => _vm.FontStyle = f.Value, 110)),
             Kit.ColorField(L10n.Get("Text:"), _vm.TextColor, v => _vm.TextColor = v, false)
         ));
         // Font size runs from 18 up to MaxFontSize in steps of 2.
@@ -414,8 +414,8 @@ public sealed class ScriptureEditorPane : UserControl
             row.Children.Add(Kit.Label(label, 11, opacity: 0.8));
             foreach (var (name, side, value) in new[] { ("T", ScriptureEditorViewModel.MarginSide.Top, m.Top),
                                                         ("B", ScriptureEditorViewModel.MarginSide.Bottom, m.Bottom),
-                                                        ("L", ScriptureEditorViewModel.MarginSide.Leading, m.Leading),
-                                                        ("R", ScriptureEditorViewModel.MarginSide.Trailing, m.Trailing) })
+                                                        ("L", ScriptureEditorViewModel.MarginSide.Left, m.Leading),
+                                                        ("R", ScriptureEditorViewModel.MarginSide.Right, m.Trailing) })
             {
                 var s = side;
                 // Each margin side runs from 0 to 600 in steps of 5.

@@ -140,11 +140,11 @@ public sealed class ScriptureStripView : UserControl
     {
         string? help = _vm.State switch
         {
-            StripState.Callouts => _vm.DisableCalloutsHelp,
-            StripState.Idle => _vm.TurnOffHelp,
+            StripState.IntegratedCallout => _vm.DisableCalloutsHelp,
+            StripState.Waiting => _vm.TurnOffHelp,
             _ => null,
         };
-        // A close button exists only in the Callouts and Idle states; in other states nothing is
+        // A close button exists only in the IntegratedCallout and Waiting states; in other states nothing is
         // returned, and no column is made for it.
         if (help == null) return null;
         var button = new Button
@@ -160,9 +160,9 @@ public sealed class ScriptureStripView : UserControl
         ToolTipService.SetToolTip(button, help);
         button.Click += (_, _) =>
         {
-            // In Idle the click turns off auto display; in Callouts it disables call-outs. This
+            // In Waiting the click turns off auto display; in IntegratedCallout it disables call-outs. This
             // matches the tooltip picked above.
-            if (_vm.State == StripState.Idle) _vm.TurnOffAutoDisplay();
+            if (_vm.State == StripState.Waiting) _vm.TurnOffAutoDisplay();
             else _vm.DisableCallouts();
         };
         return button;
@@ -179,19 +179,19 @@ public sealed class ScriptureStripView : UserControl
         if (_vm.HoldText is { } hold) panel.Children.Add(HoldPill(hold));
         switch (_vm.State)
         {
-            case StripState.Manual:
+            case StripState.Recognized:
                 panel.Children.Add(Chip(_vm.DisplayLabel, "\uE768", prominent: true, tip: _vm.DisplayHelp, click: _vm.Display));
                 // Empty text gives a glyph-only chip, because Chip skips the label for an empty
                 // string.
                 panel.Children.Add(Chip("", "\uE711", prominent: false, tip: _vm.DismissHelp, click: _vm.Dismiss));
                 break;
-            case StripState.Callouts:
+            case StripState.IntegratedCallout:
                 // The glyph flips with IsCalloutShowing, and the chip is prominent only while the
                 // call-out is not showing.
                 panel.Children.Add(Chip("", _vm.IsCalloutShowing ? "\uED1A" : "\uE7B3", prominent: !_vm.IsCalloutShowing,
                     tip: _vm.CalloutToggleHelp, click: _vm.ToggleCallout));
                 break;
-            case StripState.Displayed:
+            case StripState.Displaying:
                 panel.Children.Add(Chip("", "\uE711", prominent: false, tip: _vm.DismissHelp, click: _vm.Dismiss));
                 break;
         }
@@ -241,7 +241,7 @@ public sealed class ScriptureStripView : UserControl
     private UIElement ModePill()
     {
         var container = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 1 };
-        foreach (var mode in new[] { StripMode.Manual, StripMode.OnDisplay, StripMode.ListenFocus })
+        foreach (var mode in new[] { StripMode.ManualDisplay, StripMode.DisplayImmediately, StripMode.WaitForRecital })
         {
             var selected = _vm.Mode == mode;
             var button = new Button

@@ -29,7 +29,7 @@ public sealed class AutoSwitcherSettingsPane : UserControl
 			() => shell.Level.Effective, PackCatalog.Resolver(shell.ModuleUnlocked));
 
 		_body.Padding = new Thickness(16);
-		Content = _body.Scroll();
+		Content = RecordingUi.Scroll(_body);
 		Rebuild();
 
 		// The queue is captured once, on the thread that builds the pane, so a level change raised
@@ -272,7 +272,7 @@ public sealed class AutoSwitcherSettingsPane : UserControl
 		// Without the music-awareness unlock, a locked notice is shown in place of the editor.
 		if (!_vm.MusicAwarenessUnlocked)
 			return RecordingUi.Group(L10n.Get("Concert Mode", Array.Empty<string>()),
-				RecordingUi.Notice("\uE72E", _vm.MusicAwarenessLocked));
+				RecordingUi.Notice("\uE72E", _vm.MusicAwarenessLocked, "InkSecondaryBrush"));
 
 		// If there is no concert editor, a "No overlay" caption is shown instead.
 		var editor = _vm.Concert;

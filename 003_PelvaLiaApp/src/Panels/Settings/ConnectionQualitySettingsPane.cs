@@ -98,10 +98,10 @@ public sealed class ConnectionQualitySettingsPane : UserControl
         var tone = Kit.Ink(ConnectionQualityViewModel.StatusColorHex(_vm.Verdict));
         var glyph = _vm.Verdict switch
         {
-            ConnectionGrade.Healthy => "\uE73E",   // Checkmark
-            ConnectionGrade.Degraded => "\uE946",  // Info
+            ConnectionGrade.Good => "\uE73E",   // Checkmark
+            ConnectionGrade.Fair => "\uE946",  // Info
             ConnectionGrade.Poor => "\uE7BA",      // Warning
-            ConnectionGrade.Faulty => "\uE711",    // Cancel
+            ConnectionGrade.Critical => "\uE711",    // Cancel
             _ => "\uE897",                         // meter
         };
         var title = Kit.Label(_vm.VerdictLabel, 20, bold: true);
@@ -157,14 +157,14 @@ public sealed class ConnectionQualitySettingsPane : UserControl
         // One max across every series puts all cameras on a shared scale. DefaultIfEmpty keeps Max
         // from throwing on an empty sequence, and the floor of 1 keeps the divisor in Line above
         // zero.
-        var max = Math.Max(1, _vm.Snapshot.RoundTrips.SelectMany(x => x.Points).Select(p => p.ms).DefaultIfEmpty(1).Max());
+        var max = Math.Max(1, _vm.Snapshot.RoundTrips.SelectMany(x => x.Points).Select(p => p.Value).DefaultIfEmpty(1).Max());
         for (var i = 0; i < _vm.Snapshot.RoundTrips.Count; i++)
         {
             var series = _vm.Snapshot.RoundTrips[i];
             // Colours repeat after the eighth series, so a ninth camera shares the first camera's
             // hue.
             var color = Kit.Hex(Palette[i % Palette.Length]);
-            plot.Children.Add(Line(series.Points.Select(p => (p.seconds, p.ms)).ToList(), color, plot.Width, plot.Height, max));
+            plot.Children.Add(Line(series.Points.Select(p => (p.Time, p.Value)).ToList(), color, plot.Width, plot.Height, max));
             legend.Children.Add(Kit.HStack(6,
                 new Border { Width = 10, Height = 3, Background = color, VerticalAlignment = VerticalAlignment.Center },
                 Kit.Caption(series.Name, 10, 0.7)));

@@ -69,7 +69,7 @@ public sealed class DefaultScreenSettingsPane : UserControl
         var box = new Grid { Background = RecordingUi.Brush("RecessBrush"), CornerRadius = new CornerRadius(8), Height = 225, MaxWidth = 400, Width = 400, HorizontalAlignment = HorizontalAlignment.Left };
         switch (_vm.Preview)
         {
-            case DefaultScreenSettingsViewModel.PreviewState.Media: // image card
+            case DefaultScreenSettingsViewModel.PreviewState.Image: // image card
                 // new Uri throws on a relative path, so MediaPath must be absolute when the state
                 // is Media.
                 box.Children.Add(new Image { Source = new BitmapImage(new Uri(_vm.MediaPath)), Stretch = Stretch.Uniform });

@@ -106,7 +106,7 @@ internal static class DirectUpdateSection
                     .With(t => t.TextWrapping = TextWrapping.Wrap)
                     .With(t => t.Foreground = tone switch
                     {
-                        DirectUpdateSettingsViewModel.Tone.Success => RecordingUi.Brush("SuccessBrush"),
+                        DirectUpdateSettingsViewModel.Tone.Good => RecordingUi.Brush("SuccessBrush"),
                         DirectUpdateSettingsViewModel.Tone.Warning => RecordingUi.Brush("WarningBrush"),
                         DirectUpdateSettingsViewModel.Tone.Accent => RecordingUi.Brush("ActionBrush"),
                         _ => t.Foreground,

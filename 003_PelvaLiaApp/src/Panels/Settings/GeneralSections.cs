@@ -162,8 +162,8 @@ internal static class GeneralSections
             var slots = new NumberBox
             {
                 Value = vm.SpeedDialSlots,
-                Minimum = GeneralSectionsViewModel.SpeedDialSlotRange.Min,
-                Maximum = GeneralSectionsViewModel.SpeedDialSlotRange.Max,
+                Minimum = GeneralSectionsViewModel.SpeedDialSlotRange.Lo,
+                Maximum = GeneralSectionsViewModel.SpeedDialSlotRange.Hi,
                 SpinButtonPlacementMode = NumberBoxSpinButtonPlacementMode.Inline,
                 Width = 110
             };

@@ -33,7 +33,7 @@ public sealed class SnapPresenterSettingsPane : UserControl
             shell.Studio,
             SnapPresenterHub.State,
             PackCatalog.Resolver(shell.ModuleUnlocked),
-            restart: () => SnapPresenterHub.Restart?.Invoke());
+            restartConnection: () => SnapPresenterHub.Restart?.Invoke());
 
         // _page starts at the enum's default value. That value may not be among the offered pages.
         if (!_vm.Pages.Contains(_page)) _page = _vm.Pages[0];
@@ -235,8 +235,8 @@ public sealed class SnapPresenterSettingsPane : UserControl
         {
             // The fade controls exist only while AutoRemove is on. AutoRemove is hashed, so
             // toggling it rebuilds the page to show or hide them.
-            items.Add(Kit.SliderRow(L10n.Get("Fade after"), SnapPresenterSettingsViewModel.FadeRange.min,
-                SnapPresenterSettingsViewModel.FadeRange.max, 1, _vm.FadeSeconds,
+            items.Add(Kit.SliderRow(L10n.Get("Fade after"), SnapPresenterSettingsViewModel.FadeRange.Min,
+                SnapPresenterSettingsViewModel.FadeRange.Max, 1, _vm.FadeSeconds,
                 v => _vm.FadeSeconds = v, v => $"{(int)v} sec"));
             items.Add(Kit.Toggle(L10n.Get("Also clear it in SnapPresenter"), _vm.ClearsPresenter, on => _vm.ClearsPresenter = on));
         }
@@ -245,8 +245,8 @@ public sealed class SnapPresenterSettingsPane : UserControl
         var recent = new NumberBox
         {
             Value = _vm.RecentMinutes,
-            Minimum = SnapPresenterSettingsViewModel.RecentMinutesRange.min,
-            Maximum = SnapPresenterSettingsViewModel.RecentMinutesRange.max,
+            Minimum = SnapPresenterSettingsViewModel.RecentMinutesRange.Min,
+            Maximum = SnapPresenterSettingsViewModel.RecentMinutesRange.Max,
             SmallChange = 5,
             SpinButtonPlacementMode = NumberBoxSpinButtonPlacementMode.Inline,
             Width = 110,

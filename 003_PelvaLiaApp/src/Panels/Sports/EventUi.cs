@@ -31,6 +31,10 @@ internal static class EventUi
         return b;
     }
 
+    /// <summary>The text with its first letter in capitals ("fencer" → "Fencer").</summary>
+    public static string ToUpperFirst(this string text)
+        => text.Length == 0 ? text : char.ToUpper(text[0], System.Globalization.CultureInfo.CurrentCulture) + text[1..];
+
     /// <summary>A toggle-looking button: filled when lit.</summary>
     public static Button Lit(string text, bool lit, Action click, bool enabled = true,
         string? tip = null) => Button(text, click, primary: lit, enabled: enabled, tip: tip);

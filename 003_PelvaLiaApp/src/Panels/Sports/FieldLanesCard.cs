@@ -60,7 +60,7 @@ internal sealed class FieldLanesCard(Studio studio) : EventCard(studio)
         var running = Heat?.IsClockRunning ?? false;
         // Seeds, results and the typed-box text all use this one formatter, so they read alike for
         // the meet's order.
-        var format = Meet.Order == FieldOrder.Performance ? (Func<double, string>)FieldMark.Format : FieldMark.FormatScore;
+        var format = Meet.Order == FieldOrder.LowestFirst ? (Func<double, string>)FieldMark.Format : FieldMark.FormatScore;
 
         double[] columns = [22, 0, 54, 86, 28];
         var panel = Kit.VStack(2, EventUi.Row(columns,
@@ -131,7 +131,7 @@ internal sealed class FieldLanesCard(Studio studio) : EventCard(studio)
         {
             return EventUi.Cell(format(mark), 12.5, true, 1, true, mono: true);
         }
-        if (e.Status != FieldResultStatus.Raced)
+        if (e.Status != FieldResultStatus.Pending)
         {
             return EventUi.Tag(e.Status.ShortLabel(), "WarningBrush");
         }

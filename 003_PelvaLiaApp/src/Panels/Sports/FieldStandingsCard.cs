@@ -32,7 +32,7 @@ internal sealed class FieldStandingsCard(Studio studio) : EventCard(studio)
         if (standings.Count == 0)
             return EventUi.Note(L10n.Get("No finishes yet."));
 
-        var format = Meet.Order == FieldOrder.Performance ? (Func<double, string>)FieldMark.Format : FieldMark.FormatScore;
+        var format = Meet.Order == FieldOrder.LowestFirst ? (Func<double, string>)FieldMark.Format : FieldMark.FormatScore;
         var rows = Kit.VStack(2, EventUi.Row([28, 0, 0, 34, 64],
             EventUi.Heading(L10n.Get("Pl")), EventUi.Heading(L10n.Get("Name")), EventUi.Heading(L10n.Get("Team")),
             EventUi.Heading(L10n.Get("Heat")), EventUi.Heading(L10n.Get("Mark"))));

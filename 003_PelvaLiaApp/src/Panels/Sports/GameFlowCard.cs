@@ -54,7 +54,7 @@ internal sealed class GameFlowCard : UserControl
         // through Refresh.
         return HashCode.Combine(TimelineShape(), HashCode.Combine(
                 _vm.IsAttached, _vm.CardIsUp, _vm.HalftimeLit, _vm.FinalLit,
-                _vm.TimeoutLit(ScoreSide.Left), _vm.TimeoutLit(ScoreSide.Right)),
+                _vm.TimeoutLit(ScoreSide.First), _vm.TimeoutLit(ScoreSide.Second)),
             HashCode.Combine(_vm.CurrentStep, _vm.IsHeld, _vm.InBreak,
                 _vm.IsPlayingCommercial, _vm.ShowsLiveAfterThis, _vm.Preview?.DisplayName),
             _shell.Level.Effective, _vm.CanToggleBreak);
@@ -83,12 +83,12 @@ internal sealed class GameFlowCard : UserControl
         if (_vm.HasScoreboard)
         {
             stack.Children.Add(SportsUi.Flow(
-                SportsUi.Pill(_vm.TimeoutLabel(ScoreSide.Left),
-                    () => Press(_vm.PressTimeout(ScoreSide.Left)),
-                    _vm.TimeoutLit(ScoreSide.Left), null, _vm.IsAttached),
-                SportsUi.Pill(_vm.TimeoutLabel(ScoreSide.Right),
-                    () => Press(_vm.PressTimeout(ScoreSide.Right)),
-                    _vm.TimeoutLit(ScoreSide.Right), null, _vm.IsAttached),
+                SportsUi.Pill(_vm.TimeoutLabel(ScoreSide.First),
+                    () => Press(_vm.PressTimeout(ScoreSide.First)),
+                    _vm.TimeoutLit(ScoreSide.First), null, _vm.IsAttached),
+                SportsUi.Pill(_vm.TimeoutLabel(ScoreSide.Second),
+                    () => Press(_vm.PressTimeout(ScoreSide.Second)),
+                    _vm.TimeoutLit(ScoreSide.Second), null, _vm.IsAttached),
                 SportsUi.Pill(L10n.Get("Halftime"), () => Press(_vm.PressHalftime()),
                     _vm.HalftimeLit, null, _vm.IsAttached),
                 SportsUi.Pill(L10n.Get("Final"), () => Press(_vm.PressFinal(), final: true),
@@ -125,7 +125,7 @@ internal sealed class GameFlowCard : UserControl
     {
         // The alert is not awaited here. ConfirmFinal refreshes the card itself only after the
         // operator confirms, so a declined alert leaves the card as it was.
-        if (press == GameFlowPress.ConfirmFinal)
+        if (press == GameFlowPress.NeedsFinalConfirmation)
         {
             _ = ConfirmFinal(fromPreview: false);
             return;
@@ -269,9 +269,9 @@ internal sealed class GameFlowCard : UserControl
             0, 0, 0);
 
         var legend = Kit.HStack(10,
-            Legend(L10n.Get("Commercials"), BreakSegmentKind.Ad),
-            Legend(L10n.Get("Slides"), BreakSegmentKind.Media),
-            Legend(L10n.Get("Live"), BreakSegmentKind.Live));
+            Legend(L10n.Get("Commercials"), BreakSegmentKind.Commercial),
+            Legend(L10n.Get("Slides"), BreakSegmentKind.Sponsors),
+            Legend(L10n.Get("Live"), BreakSegmentKind.ReturnToLive));
         var stack = Kit.VStack(6, panel, bars, legend,
             NowLine("\uE768", L10n.Get("Now"),
                 SportsGameFlowViewModel.BreakNowText(status), status.NowDetail));
@@ -295,12 +295,12 @@ internal sealed class GameFlowCard : UserControl
     }
 
     /// <summary>
-    /// Every kind other than Ad and Media, Live included, is drawn in the success colour.
+    /// Every kind other than Commercial and Sponsors, ReturnToLive included, is drawn in the success colour.
     /// </summary>
     private static Brush SegmentBrush(BreakSegmentKind kind) => RecordingUi.Brush(kind switch
     {
-        BreakSegmentKind.Ad => "BrandBlueBrush",
-        BreakSegmentKind.Media => "BrandAmberBrush",
+        BreakSegmentKind.Commercial => "BrandBlueBrush",
+        BreakSegmentKind.Sponsors => "BrandAmberBrush",
         _ => "SuccessBrush",
     });
 
@@ -330,7 +330,7 @@ internal sealed class GameFlowCard : UserControl
                 var press = _vm.TakePreview();
                 // A take can also end in the final alert. Confirming it goes through the preview
                 // path.
-                if (press == GameFlowPress.ConfirmFinal) _ = ConfirmFinal(fromPreview: true);
+                if (press == GameFlowPress.NeedsFinalConfirmation) _ = ConfirmFinal(fromPreview: true);
                 else _body.Refresh();
             }, lit: true, tip: L10n.Get("Put this on program")),
             SportsUi.Pill(L10n.Get("Cancel"),

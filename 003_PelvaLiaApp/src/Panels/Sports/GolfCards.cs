@@ -123,11 +123,11 @@ internal sealed class GolfOnCameraCard : EventCard
     /// </summary>
     public string Summary
         => GolfScoring.Leaderboard(Golf).FirstOrDefault(r => r.Player.Id == Golf.FeaturedPlayerID) is { } r
-            ? r.Player.Name + (Events.IsOn(SportsEventGraphic.PlayerBoard) ? L10n.Get(" · bug on air") : "")
+            ? r.Player.Name + (Events.IsOn(SportsEventGraphic.GolfPlayerBug) ? L10n.Get(" · bug on air") : "")
             : L10n.Get("No one featured");
 
     protected override int Signature()
-        => HashCode.Combine(Golf.FeaturedGroup, Golf.FeaturedPlayerID, Events.IsOn(SportsEventGraphic.PlayerBoard),
+        => HashCode.Combine(Golf.FeaturedGroup, Golf.FeaturedPlayerID, Events.IsOn(SportsEventGraphic.GolfPlayerBug),
             Fold(GolfScoring.Leaderboard(Golf).Select(r => HashCode.Combine(r.Player.Id, r.Total, r.Thru))));
 
     protected override UIElement Build()
@@ -183,7 +183,7 @@ internal sealed class GolfOnCameraCard : EventCard
                         + L10n.Get("Thru %@ · Today %@", GolfScoring.ThruLabel(current.Thru, Golf.Holes.Count), GolfScoring.ToParLabel(current.Today)))))));
         }
 
-        bool onAir = Events.IsOn(SportsEventGraphic.PlayerBoard);
+        bool onAir = Events.IsOn(SportsEventGraphic.GolfPlayerBug);
         var more = new MenuFlyout();
         // The menu lists at most the first 40 leaderboard rows.
         foreach (GolfStanding row in board.Take(40))
@@ -195,8 +195,8 @@ internal sealed class GolfOnCameraCard : EventCard
         }
         root.Children.Add(EventUi.Flow(
             EventUi.Button(onAir ? L10n.Get("Take Off Player Bug") : L10n.Get("Take Player Bug"),
-                () => { Events.Toggle(SportsEventGraphic.PlayerBoard); Rebuild(); }, enabled: current is not null),
-            EventUi.Button(L10n.Get("Clear"), () => { Events.Hide(SportsEventGraphic.PlayerBoard); Events.FeaturePlayer(null); Rebuild(); }, primary: false),
+                () => { Events.Toggle(SportsEventGraphic.GolfPlayerBug); Rebuild(); }, enabled: current is not null),
+            EventUi.Button(L10n.Get("Clear"), () => { Events.Hide(SportsEventGraphic.GolfPlayerBug); Events.FeaturePlayer(null); Rebuild(); }, primary: false),
             new DropDownButton { Content = Kit.Label(L10n.Get("Other Player…"), 12), Flyout = more }));
         return root;
     }

@@ -20,8 +20,8 @@ internal sealed class GolfGraphicsCard : EventCard
     [
         SportsEventGraphic.InContextOfEvent, SportsEventGraphic.InContextOfRound,
         SportsEventGraphic.FirstTimeScoreInRound,
-        SportsEventGraphic.LeaderboardTickerAtBottom, SportsEventGraphic.PlayerBug,
-        SportsEventGraphic.FullLeaderboard, SportsEventGraphic.HoleCard,
+        SportsEventGraphic.GolfTicker, SportsEventGraphic.GolfPlayerBug,
+        SportsEventGraphic.GolfLeaderboard, SportsEventGraphic.GolfHoleCard,
     ];
 
     public GolfGraphicsCard(Studio studio) : base(studio) { }
@@ -45,14 +45,14 @@ internal sealed class GolfGraphicsCard : EventCard
     protected override int Signature() => Mine.Aggregate(0, (a, g) => a * 2 + (Events.IsOn(g) ? 1 : 0));
     protected override UIElement Build() => Kit.VStack(8,
         EventUi.GraphicSwitch(Events, L10n.Get("Leaderboard Ticker"),
-            L10n.Get("The leaders, along the bottom"), SportsEventGraphic.LeaderboardTickerAtBottom, Rebuild),
+            L10n.Get("The leaders, along the bottom"), SportsEventGraphic.GolfTicker, Rebuild),
         EventUi.Divider(),
         EventUi.GraphicSwitch(Events, L10n.Get("Player Bug"),
-            L10n.Get("Featured player, lower left"), SportsEventGraphic.PlayerBug, Rebuild),
+            L10n.Get("Featured player, lower left"), SportsEventGraphic.GolfPlayerBug, Rebuild),
         EventUi.Divider(),
         EventUi.Flow(
-            EventUi.Lit(L10n.Get("Full Leaderboard"), Events.IsOn(SportsEventGraphic.FullLeaderboard),
-                () => { Events.Toggle(SportsEventGraphic.FullLeaderboard); Rebuild(); }),
-            EventUi.Lit(L10n.Get("Hole Card"), Events.IsOn(SportsEventGraphic.HoleCard),
-                () => { Events.Toggle(SportsEventGraphic.HoleCard); Rebuild(); })));
+            EventUi.Lit(L10n.Get("Full Leaderboard"), Events.IsOn(SportsEventGraphic.GolfLeaderboard),
+                () => { Events.Toggle(SportsEventGraphic.GolfLeaderboard); Rebuild(); }),
+            EventUi.Lit(L10n.Get("Hole Card"), Events.IsOn(SportsEventGraphic.GolfHoleCard),
+                () => { Events.Toggle(SportsEventGraphic.GolfHoleCard); Rebuild(); })));
 }

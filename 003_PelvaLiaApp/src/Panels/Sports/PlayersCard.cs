@@ -15,7 +15,7 @@ sealed class PlayersCard : SignatureCard
 {
     readonly SportsPaneViewModel _vm;
     bool _rosterOpen;
-    ScoreSide _addSide = ScoreSide.Home;
+    ScoreSide _addSide = ScoreSide.First;
 
     public PlayersCard(SportsPaneViewModel vm) => _vm = vm;
 
@@ -24,7 +24,7 @@ sealed class PlayersCard : SignatureCard
     /// </summary>
     protected override int Signature()
         => HashCode.Combine(_vm.PlayerShowing, _vm.TeamsOn, _vm.BoxScoreOn, _vm.PlayerMessage,
-                            _vm.Roster(ScoreSide.Home).Count, _vm.Roster(ScoreSide.Away).Count);
+                            _vm.Roster(ScoreSide.First).Count, _vm.Roster(ScoreSide.Second).Count);
 
     protected override UIElement Build()
     {
@@ -79,7 +79,7 @@ sealed class PlayersCard : SignatureCard
     UIElement Roster()
     {
         var list = Kit.VStack(8);
-        foreach (var side in new[] { ScoreSide.Home, ScoreSide.Away })
+        foreach (var side in new[] { ScoreSide.First, ScoreSide.Second })
         {
             list.Children.Add(Kit.Label(_vm.SideTitle(side), 11, bold: true, opacity: 1));
             foreach (var player in _vm.Roster(side))
@@ -116,7 +116,7 @@ sealed class PlayersCard : SignatureCard
     /// </summary>
     UIElement AddPlayer()
     {
-        var side = Kit.Combo(new[] { ScoreSide.Home, ScoreSide.Away }, _addSide, _vm.SideTitle,
+        var side = Kit.Combo(new[] { ScoreSide.First, ScoreSide.Second }, _addSide, _vm.SideTitle,
                              s => _addSide = s);
         Microsoft.UI.Xaml.Controls.TextBox number = Kit.Field("#", "", _ => { }, width: 50);
         ToolTipService.SetToolTip(number, L10n.Get("Jersey number"));

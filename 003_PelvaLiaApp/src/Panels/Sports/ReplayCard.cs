@@ -102,18 +102,18 @@ internal sealed class ReplayCard : UserControl
         }
 
         if (_vm.IsPlaying)
-            stack.Children.Add(Pill(L10n.Get("Stop Replay"), _vm.Stop, helpText: _vm.StopHelp,
+            stack.Children.Add(Pill(L10n.Get("Stop Replay"), _vm.Stop, tip: _vm.StopHelp,
                 glyph: "\uE71A"));
 
         // Holding Alt at the click passes false to MarkStart.
-        var mark = Pill(_vm.MarkStartLabel, () => _vm.MarkStart(!Held(VirtualKey.Menu)), selected: _vm.StartLit,
-            helpText: _vm.MarkStartHelp);
+        var mark = Pill(_vm.MarkStartLabel, () => _vm.MarkStart(!Held(VirtualKey.Menu)), lit: _vm.StartLit,
+            tip: _vm.MarkStartHelp);
         var transport = Flow(mark);
         if (_vm.StartLit)
             transport.Children.Add(IconButton("\uE71A", _vm.StopRecordingHelp,
                 () => { _vm.StopRecording(); _body.Refresh(); }));
         transport.Children.Add(Pill(L10n.Get("Mark End"), () => { _vm.MarkEnd(); _body.Refresh(); },
-            selected: _vm.EndLit, helpText: _vm.MarkEndHelp));
+            lit: _vm.EndLit, tip: _vm.MarkEndHelp));
 
         if (_vm.IsAttached)
         {
@@ -157,28 +157,28 @@ internal sealed class ReplayCard : UserControl
                 row.Children.Add(Glyph("\uE7BA", 12, Brush("WarningBrush")));
             row.Children.Add(_startShot);
             row.Children.Add(Pill(_vm.CutToStartShotLabel, _vm.CutToStartShot,
-                helpText: _vm.CutToStartShotHelp, enabled: globe.Target is not null));
+                tip: _vm.CutToStartShotHelp, enabled: globe.Target is not null));
             stack.Children.Add(row);
         }
         var secondary = Flow();
         if (_vm.ShowsMore)
             secondary.Children.Add(Pill(L10n.Get("Replay Start"), () => _vm.ReplayStartAsync(),
-                helpText: _vm.ReplayStartHelp, enabled: _vm.CanReplay));
+                tip: _vm.ReplayStartHelp, enabled: _vm.CanReplay));
         secondary.Children.Add(Pill(L10n.Get("Replay End"), () => _vm.ReplayEndAsync(),
-            helpText: _vm.ReplayEndHelp, enabled: _vm.CanReplay));
+            tip: _vm.ReplayEndHelp, enabled: _vm.CanReplay));
         if (_vm.ShowsNextAngle)
             secondary.Children.Add(Pill(L10n.Get("Next Angle"), _vm.NextAngle,
-                helpText: _vm.NextAngleHelp, enabled: _vm.CanNextAngle));
+                tip: _vm.NextAngleHelp, enabled: _vm.CanNextAngle));
         stack.Children.Add(secondary);
 
         if (_vm.ShowsMore)
         {
             stack.Children.Add(Flow(
                 Label(L10n.Get("Show as"), 11, false, 0.8),
-                Pill(L10n.Get("Slow"), () => { _vm.ToggleSlow(); _body.Refresh(); }, selected: _vm.SlowOn,
-                    helpText: _vm.SlowHelp),
-                Pill(L10n.Get("Angles"), () => { _vm.ToggleAngles(); _body.Refresh(); }, selected: _vm.AnglesOn,
-                    helpText: _vm.AnglesHelp)));
+                Pill(L10n.Get("Slow"), () => { _vm.ToggleSlow(); _body.Refresh(); }, lit: _vm.SlowOn,
+                    tip: _vm.SlowHelp),
+                Pill(L10n.Get("Angles"), () => { _vm.ToggleAngles(); _body.Refresh(); }, lit: _vm.AnglesOn,
+                    tip: _vm.AnglesHelp)));
 
             // Wide only, like the buffer line.
             if (wide)

@@ -73,7 +73,7 @@ internal sealed class ScoreboardCard : UserControl
         if (_vm.ReplayScoreLabel is { } label)
             stack.Children.Add(SportsUi.Pill(label, () => _ = _vm.ReplayScoreAsync(), false, _vm.ReplayScoreHelp, enabled: true, "\uE768"));
 
-        stack.Children.Add(SportsUi.TwoColumns(Side(ScoreSide.Home), Side(ScoreSide.Away)));
+        stack.Children.Add(SportsUi.TwoColumns(Side(ScoreSide.First), Side(ScoreSide.Second)));
         if (_vm.ShowsPeriod && _vm.ShowsClock)
             stack.Children.Add(SportsUi.TwoColumns(PeriodBlock(), ClockBlock()));
         else if (_vm.ShowsClock) stack.Children.Add(ClockBlock());
@@ -131,7 +131,7 @@ internal sealed class ScoreboardCard : UserControl
                 Height = 11,
                 CornerRadius = new CornerRadius(6),
                 Opacity = row.LampLit ? 1 : 0.15,
-                Background = RecordingUi.Brush(side == ScoreSide.Home ? "LiveBrush" : "SuccessBrush"),
+                Background = RecordingUi.Brush(side == ScoreSide.First ? "LiveBrush" : "SuccessBrush"),
             };
             _lamps[side] = lamp;
             line1.Children.Add(lamp);

@@ -223,8 +223,7 @@ internal sealed class ScorebugBuilderView : UserControl
 		}
 		// Stacked layouts put both teams and then the middle strip one above the other. All other
 		// layouts place the middle strip between the two teams.
-		UIElement content = design.Layout is ScorebugLayout.BannerUnderName or ScorebugLayout.ScoreAboveName
-			or ScorebugLayout.Stat
+		UIElement content = design.Layout is ScorebugLayout.Stacked or ScorebugLayout.Tiles
 			? VStack(2, [.. sides, middle])
 			: HStack(10, sides[0], middle, sides[1]);
 		// Opacity becomes an alpha byte. For example, 0.5 × 255 = 127.5, which rounds to 128.
@@ -280,7 +279,7 @@ internal sealed class ScorebugBuilderView : UserControl
 			row.Children.Add(Text(score.ToString(), 20 * design.ScoreScale, true));
 			return new Border
 			{
-				Background = design.TeamColorUse == TeamColorUse.FillBehindName ? Hex(fill) : null,
+				Background = design.TeamColorUse == TeamColorUse.Fill ? Hex(fill) : null,
 				Padding = new Thickness(8, 4, 8, 4),
 				Child = row,
 			};
@@ -293,7 +292,7 @@ internal sealed class ScorebugBuilderView : UserControl
 		// Any typeface without a case here is drawn in Segoe UI.
 		string name = typeface switch
 		{
-			ScorebugTypeface.ModernSans => "Segoe UI Variable Display",
+			ScorebugTypeface.Sans => "Segoe UI Variable Display",
 			ScorebugTypeface.Condensed => "Bahnschrift Condensed",
 			ScorebugTypeface.Serif => "Georgia",
 			ScorebugTypeface.Monospaced => "Consolas",

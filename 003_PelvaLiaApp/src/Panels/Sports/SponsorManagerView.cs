@@ -125,17 +125,17 @@ sealed class SponsorManagerView : UserControl
             {
                 // Either a set number of commercials per break, or a volume
                 // of minutes to fill, depending on this choice.
-                CommercialPodLimit[] modes = { CommercialPodLimit.Count, CommercialPodLimit.Time };
+                CommercialPodLimit[] modes = { CommercialPodLimit.Clips, CommercialPodLimit.Seconds };
                 podRows.Add(Kit.VStack(4,
                     Kit.Label(L10n.Get("Each Break Plays"), 12, true),
                     Kit.Segmented(modes, _vm.Limit,
-                        (CommercialPodLimit l) => l == CommercialPodLimit.Count
+                        (CommercialPodLimit l) => l == CommercialPodLimit.Clips
                             ? L10n.Get("A Number of Commercials")
                             : L10n.Get("Up to a Length of Time"),
                         (CommercialPodLimit l) => { _vm.Limit = l; Build(); })));
 
                 // Count mode shows a stepper and time mode shows a slider, never both.
-                if (_vm.Limit == CommercialPodLimit.Count)
+                if (_vm.Limit == CommercialPodLimit.Clips)
                     podRows.Add(Kit.HStack(8,
                         Kit.Label(_vm.CommercialsPerBreakText, 15, true),
                         Kit.IconButton("\uE738", "−", () => { _vm.CommercialsPerBreak--; Build(); }, 12),

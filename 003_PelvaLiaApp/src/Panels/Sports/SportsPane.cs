@@ -148,18 +148,18 @@ public sealed class SportsPane : UserControl
         if (_vm.Replay.IsPreparing) tools.Children.Add(new ProgressRing { IsActive = true, Width = 18, Height = 18 });
         if (_vm.ShowsNewGame)
         {
-            var newGame = K.TextButton(_vm.NewGameButton, () => ConfirmNewGame(), help: _vm.NewGameHelp);
+            var newGame = K.TextButton(_vm.NewGameButton, () => ConfirmNewGame(), tip: _vm.NewGameHelp);
             tools.Children.Add(newGame);
         }
         if (_vm.ShowsGear) tools.Children.Add(K.IconButton("\uE713", L10n.Get("Sports Settings"), OpenSettings, 12));
         // On a streaming scoreboard the tap replays the end, but not while a frame is held. Other
         // shapes toggle the banner graphic and rebuild so the banner shows the change.
-        var tap = _vm.Shape == SportEventShape.StreamingScoreboard
+        var tap = _vm.Shape == SportEventShape.HeadToHead
             ? (Action)(() => { if (!_vm.Replay.IsHoldingFrame) _ = _vm.Replay.ReplayEndAsync(); })
             : () => { _vm.ToggleBannerGraphic(); Rebuild(force: true); };
         var banner = SportsUi.Banner(_vm.BannerEyebrow, title, detail, state, tap, tools, "BrandGreenBrush");
         // The Replay End tooltip is added only when the banner has a state to show.
-        if (_vm.Shape == SportEventShape.StreamingScoreboard && state is not null)
+        if (_vm.Shape == SportEventShape.HeadToHead && state is not null)
             ToolTipService.SetToolTip(banner, L10n.Get("Replay End: the latest saved replay from a few seconds before its End · ⌃⌥R"));
         return banner;
     }
@@ -182,7 +182,7 @@ public sealed class SportsPane : UserControl
         }
         row.Children.Add(choices);
         var caption = _vm.ShapeCaption;
-        if (caption is not null) row.Children.Add(K.Label(caption, 11.5, tone: 0.7));
+        if (caption is not null) row.Children.Add(K.Label(caption, 11.5, opacity: 0.7));
         return new Border { Child = row, Padding = new Thickness(12, 6, 12, 6) };
     }
 

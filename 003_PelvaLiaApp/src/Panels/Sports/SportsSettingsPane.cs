@@ -271,7 +271,7 @@ public sealed class SportsSettingsPane : UserControl
             _vm.IndicatorMode == ReplayIndicatorMode.Animation
                 ? ClipRow(L10n.Get("Animated GIF"), _vm.IndicatorAnimation, [".gif"], p => _vm.IndicatorAnimation = p) : null,
             G.ColorField(L10n.Get("Badge color"), _vm.IndicatorColor, c => _vm.IndicatorColor = c),
-            G.Row(L10n.Get("Position"), G.Combo(Enum.GetValues(typeof(ScorebugCorner)).Cast<ScorebugCorner>(),
+            G.Row(L10n.Get("Position"), G.Combo(Enum.GetValues(typeof(ScorebugCorner)).Cast<ScorebugCorner>().ToArray(),
                 _vm.IndicatorCorner, c => ScorebugCornerInfo.DisplayName(c), c => _vm.IndicatorCorner = c)),
             Row(L10n.Get("Size"), 0.05, 0.5, 0.01, _vm.IndicatorWidth, v => _vm.IndicatorWidth = v, Pct,
                 L10n.Get("Width of the indicator as a share of the picture.")),
@@ -286,9 +286,9 @@ public sealed class SportsSettingsPane : UserControl
     private void Scoreboard()
     {
         Section(L10n.Get("Scorebug"),
-            G.Row(L10n.Get("Style"), G.Combo(Enum.GetValues(typeof(ScorebugStyle)).Cast<ScorebugStyle>(),
+            G.Row(L10n.Get("Style"), G.Combo(Enum.GetValues(typeof(ScorebugStyle)).Cast<ScorebugStyle>().ToArray(),
                 _vm.Style, s => L10n.Get(s.ToString()), s => _vm.Style = s)),
-            G.Row(L10n.Get("Corner"), G.Combo(Enum.GetValues(typeof(ScorebugCorner)).Cast<ScorebugCorner>(),
+            G.Row(L10n.Get("Corner"), G.Combo(Enum.GetValues(typeof(ScorebugCorner)).Cast<ScorebugCorner>().ToArray(),
                 _vm.Corner, c => ScorebugCornerInfo.DisplayName(c), c => _vm.Corner = c)),
             G.SliderRow(L10n.Get("Width"), SportsScoreboardSettings.WidthRange.Min, SportsScoreboardSettings.WidthRange.Max,
                 0.01, _vm.Width, v => _vm.Width = v, v => $"{(int)Math.Round(v * 100)}%"),
@@ -333,7 +333,7 @@ public sealed class SportsSettingsPane : UserControl
                 {
                     if (first) _vm.FirstColor = c;
                     else _vm.SecondColor = c;
-                }, clear: false));
+                }));
         }
         rows.Add(Note(L10n.Get("The short names appear on the scorebug; every scorebug style recolors itself to these two colors. In fencing the touch lamps stay red on the left and green on the right whatever the colors.")));
         Section(L10n.Get("Teams"), rows.ToArray());
@@ -409,9 +409,9 @@ public sealed class SportsSettingsPane : UserControl
                 var entry = index;
                 var row = G.HStack(6,
                     G.Field(L10n.Get("Ruling"), rulings[index].Title, t => _vm.RenameRuling(entry, t), 160),
-                    G.Combo(new[] { PlayReviewOutcome.CallHolds, PlayReviewOutcome.CallReversed },
+                    G.Combo(new[] { PlayReviewOutcome.Upheld, PlayReviewOutcome.Overturned },
                         rulings[index].Outcome,
-                        o => o == PlayReviewOutcome.CallHolds
+                        o => o == PlayReviewOutcome.Upheld
                             ? L10n.Get("Call holds") : L10n.Get("Call changed"),
                         o => _vm.SetRulingOutcome(entry, o)));
                 // When CanRemoveRuling is false, the remove button is left off every row.
@@ -473,13 +473,13 @@ public sealed class SportsSettingsPane : UserControl
         // Network fencing machine, speaking the FIE's Cyrano protocol; the
         // machine must be set to send to this Mac, on the port set here.
         var port = G.Field("50100", _vm.MachinePort.ToString(CultureInfo.InvariantCulture),
-            t => { if (int.TryParse(t, out var v)) _vm.MachinePort = v; }, 90, clear: false);
+            t => { if (int.TryParse(t, out var v)) _vm.MachinePort = v; }, 90);
         Section(L10n.Get("Fencing Scoring Machine (Network)"),
             G.Toggle(L10n.Get("Read the scoring machine over the network"), _vm.MachineEnabled,
                 on => { _vm.MachineEnabled = on; Render(); }),
             G.Row(L10n.Get("Machine address"),
-                G.Field(L10n.Get("Machine IP address"), _vm.MachineHost, t => _vm.MachineHost = t, 160, clear: false)),
-            G.Row(L10n.Get("Piste"), G.Field("1", _vm.MachinePiste, t => _vm.MachinePiste = t, 80, clear: false)),
+                G.Field(L10n.Get("Machine IP address"), _vm.MachineHost, t => _vm.MachineHost = t, 160)),
+            G.Row(L10n.Get("Piste"), G.Field("1", _vm.MachinePiste, t => _vm.MachinePiste = t, 80)),
             G.Row(L10n.Get("Port"), port),
             Row(L10n.Get("Greeting interval"), SportsSettingsViewModel.HelloRange.Min, SportsSettingsViewModel.HelloRange.Max, 1,
                 _vm.HelloSeconds, v => _vm.HelloSeconds = v, Sec,
@@ -502,7 +502,7 @@ public sealed class SportsSettingsPane : UserControl
             G.Row(L10n.Get("Serial port"), G.Combo(ports, _vm.SerialPort,
                 p => p.Length == 0 ? L10n.Get("None") : p, p => { _vm.SerialPort = p; Render(); })),
             G.Row(L10n.Get("Speed"), G.Field("38400", _vm.SerialBaud.ToString(CultureInfo.InvariantCulture),
-                t => { if (int.TryParse(t, out var v)) _vm.SerialBaud = v; }, 90, clear: false)),
+                t => { if (int.TryParse(t, out var v)) _vm.SerialBaud = v; }, 90)),
             G.HStack(8,
                 SportsUi.Pill(L10n.Get("Start Capture"), () => { _vm.StartCapture(); Render(); }, enabled: _vm.SerialPort.Length > 0),
                 SportsUi.Pill(L10n.Get("Stop Capture"), () => { _vm.StopCapture(); Render(); })),
@@ -544,11 +544,11 @@ public sealed class SportsSettingsPane : UserControl
         {
             readerRows.Add(G.Row(L10n.Get("Name"), G.Field(L10n.Get("Venue"), venue.Name, t => _vm.RenameVenue(t), 200)));
             var cameras = new List<Guid?> { null };
-            cameras.AddRange(_vm.CameraChoices.Select(c => (Guid?)c.ID));
+            cameras.AddRange(_vm.CameraChoices.Select(c => (Guid?)c.Id));
             // A camera id with no match in CameraChoices yields the default entry, whose null name
             // shows as an empty string. Null comes first in the list and is shown as None.
             readerRows.Add(G.Row(L10n.Get("Camera"), G.Combo(cameras, venue.CameraID,
-                id => id is { } value ? _vm.CameraChoices.FirstOrDefault(x => x.ID == value).Name ?? "" : L10n.Get("None"),
+                id => id is { } value ? _vm.CameraChoices.FirstOrDefault(x => x.Id == value).Name ?? "" : L10n.Get("None"),
                 c => _vm.SetVenueCamera(c), 200)));
             readerRows.Add(Note(_vm.BoxesDrawn));
 

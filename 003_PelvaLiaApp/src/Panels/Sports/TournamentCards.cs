@@ -156,15 +156,15 @@ internal sealed class TournamentBracketCard : TournamentCard {
 
 internal sealed class TournamentTeamScoresCard : TournamentCard {
     public TournamentTeamScoresCard(Studio studio) : base(studio) { }
-    public string Summary { get { var t = WrestlingTeamPoints.Standings(Tournament).FirstOrDefault(); return $"{t.team} {L10n.Get("leads")} {t.points:0.0}"; } }
-    protected override int Signature() => EventCard.Fold(WrestlingTeamPoints.Standings(Tournament).Select(t => HashCode.Combine(t.team, t.points)));
+    public string Summary { get { var t = WrestlingTeamPoints.Standings(Tournament).FirstOrDefault(); return $"{t.Team} {L10n.Get("leads")} {t.Points:0.0}"; } }
+    protected override int Signature() => EventCard.Fold(WrestlingTeamPoints.Standings(Tournament).Select(t => HashCode.Combine(t.Team, t.Points)));
 
     protected override UIElement Build() {
         var root = VStack(6);
         var standings = WrestlingTeamPoints.Standings(Tournament);
         // Shows at most the top 8 teams.
         for (int i = 0; i < Math.Min(8, standings.Count); i++)
-            root.Children.Add(EventUi.Row([26, 0, 50], EventUi.Place(i + 1), EventUi.Cell(standings[i].team, 12.5, bold: true), EventUi.Cell($"{standings[i].points:0.0}", 12.5, bold: true, mono: true, center: true)));
+            root.Children.Add(EventUi.Row([26, 0, 50], EventUi.Place(i + 1), EventUi.Cell(standings[i].Team, 12.5, bold: true), EventUi.Cell($"{standings[i].Points:0.0}", 12.5, bold: true, mono: true, center: true)));
         root.Children.Add(EventUi.Note(L10n.Get("Updates as each result is entered. Placement points are not counted yet.")));
         root.Children.Add(EventUi.Note(L10n.Get("Team-point table: to verify"), warning: true));
         return root;

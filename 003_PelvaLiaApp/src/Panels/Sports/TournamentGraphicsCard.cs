@@ -69,9 +69,9 @@ internal sealed class TournamentGraphicsCard : TournamentCard
         };
         return Kit.VStack(8,
             EventUi.GraphicSwitch(Events,
-                Sport == SportKind.Tennis ? L10n.Get("Bout Scorebug") : L10n.Get("Bout Bug"),
+                Sport == SportKind.Fencing ? L10n.Get("Bout Scorebug") : L10n.Get("Bout Bug"),
                 L10n.Get("Follows the on-air %@", place),
-                SportsEventGraphic.CurrentBout, Rebuild),
+                SportsEventGraphic.BoutBug, Rebuild),
             EventUi.Divider(),
             EventUi.Flow(controls.ToArray()));
     }

@@ -34,8 +34,8 @@ namespace PelvaLia.App.Panels.Sports
             get
             {
                 if (Bout is { } bout && Tournament.MatchOf(bout) is { } match)
-                    return (Sport == SportKind.WrRussian ? match.division.Name + " · " : "")
-                         + match.division.RoundName(match.round, Sport) + " · " + L10n.Get("on air");
+                    return (Sport == SportKind.Wrestling ? match.Division.Name + " · " : "")
+                         + match.Division.RoundName(match.Round, Sport) + " · " + L10n.Get("on air");
                 return L10n.Get("The bout on the bout bug");
             }
         }
@@ -48,7 +48,7 @@ namespace PelvaLia.App.Panels.Sports
                     return L10n.Get("No bout on air");
                 var scores = Events.LiveScores(bout);
                 // A side with no score yet shows 0.
-                return $"{Surname(division.CompetitorOf(match.A))} {scores.a ?? 0} – {scores.b ?? 0} {Surname(division.CompetitorOf(match.B))}";
+                return $"{Surname(division.CompetitorOf(match.A))} {scores.A ?? 0} – {scores.B ?? 0} {Surname(division.CompetitorOf(match.B))}";
             }
         }
 
@@ -73,8 +73,8 @@ namespace PelvaLia.App.Panels.Sports
             var scores = Events.LiveScores(bout);
             TournamentCompetitor? a = division.CompetitorOf(match.A), b = division.CompetitorOf(match.B);
             var root = Kit.VStack(10, Kit.Label(Summary, 13, bold: true));
-            root.Children.Add(EventUi.Row([0, 0], Side(a, match.SeedA, scores.A, Red, ScoreSide.A, stripId),
-                                                 Side(b, match.SeedB, scores.B, Green, ScoreSide.B, stripId)));
+            root.Children.Add(EventUi.Row([0, 0], Side(a, match.SeedA, scores.A, Red, ScoreSide.First, stripId),
+                                                 Side(b, match.SeedB, scores.B, Green, ScoreSide.Second, stripId)));
 
             // The period and clock, when the sport has them.
             var bits = new System.Collections.Generic.List<string>();
@@ -114,7 +114,7 @@ namespace PelvaLia.App.Panels.Sports
                                                 .Where(x => !string.IsNullOrEmpty(x)));
             var column = Kit.VStack(4, SideRow(c, score ?? 0, color, false, caption));
 
-            if (Sport == SportKind.WrRussian)
+            if (Sport == SportKind.Wrestling)
             {
                 var moves = new WrapFlow { HorizontalSpacing = 4, VerticalSpacing = 4 };
                 foreach (var (name, gives) in WrestlingTeamPoints.Moves)
@@ -137,7 +137,7 @@ namespace PelvaLia.App.Panels.Sports
 
             column.Children.Add(Kit.HStack(6,
                 EventUi.Button("−1", () => { Events.AdjustScore(stripId, side, -1); Rebuild(); }),
-                Sport == SportKind.WrRussian ? new Border() : EventUi.Button("+1", () => { Events.AdjustScore(stripId, side, 1); Rebuild(); }, primary: true)));
+                Sport == SportKind.Wrestling ? new Border() : EventUi.Button("+1", () => { Events.AdjustScore(stripId, side, 1); Rebuild(); }, primary: true)));
             return column;
         }
     }

@@ -100,11 +100,11 @@ internal sealed class TournamentRosterCard(Studio studio) : TournamentCard(studi
     /// </summary>
     private static UIElement StatusTag(CompetitorStatus st) => st.Kind switch
     {
-        CompetitorStatusKind.Fencing => EventUi.Tag(st.Detail, "LiveBrush"),
+        CompetitorStatusKind.OnStrip => EventUi.Tag(st.Detail, "LiveBrush"),
         CompetitorStatusKind.Called => EventUi.Tag(L10n.Get("Called"), "WarningBrush"),
         CompetitorStatusKind.Waiting => EventUi.Tag(L10n.Get("Waiting"), "InkBrush"),
         CompetitorStatusKind.Won => EventUi.Tag(L10n.Get("Won %@", st.Detail), "SuccessBrush"),
-        CompetitorStatusKind.OutAndQualified => EventUi.Tag(L10n.Get("Champion"), "BrandGoldBrush"),
+        CompetitorStatusKind.Champion => EventUi.Tag(L10n.Get("Champion"), "BrandGoldBrush"),
         CompetitorStatusKind.Out => EventUi.Tag(st.Detail.Length == 0 ? L10n.Get("Out") : L10n.Get("Out %@", st.Detail), "InkSecondaryBrush"),
         _ => EventUi.Tag(L10n.Get("Entered"), "InkSecondaryBrush")
     };

@@ -130,13 +130,13 @@ namespace PelvaLia.App.Panels.Sports;
 	        // Every menu action rebuilds the card after it runs, so the score and state show the
 	        // change at once.
 	        void Row(string text, Action act) { var it = new MenuFlyoutItem { Text = text }; it.Click += (_, _) => { act(); Rebuild(); }; menu.Items.Add(it); }
-	        if (ca != null) Row(L10n.Get("Advance %@", ca.Name), () => Events.Advance(id, ca.Id, BoutResult.Normal));
-	        if (cb != null) Row(L10n.Get("Advance %@", cb.Name), () => Events.Advance(id, cb.Id, BoutResult.Normal));
+	        if (ca != null) Row(L10n.Get("Advance %@", ca.Name), () => Events.Advance(id, ca.Id, BoutResult.Points));
+	        if (cb != null) Row(L10n.Get("Advance %@", cb.Name), () => Events.Advance(id, cb.Id, BoutResult.Points));
 	        menu.Items.Add(new MenuFlyoutSeparator());
-	        Row(L10n.Get("+1 %@", TournamentCard.Surname(ca)), () => Events.AdjustScore(id, ScoreSide.A, 1));
-	        Row(L10n.Get("−1 %@", TournamentCard.Surname(ca)), () => Events.AdjustScore(id, ScoreSide.A, -1));
-	        Row(L10n.Get("+1 %@", TournamentCard.Surname(cb)), () => Events.AdjustScore(id, ScoreSide.B, 1));
-	        Row(L10n.Get("−1 %@", TournamentCard.Surname(cb)), () => Events.AdjustScore(id, ScoreSide.B, -1));
+	        Row(L10n.Get("+1 %@", TournamentCard.Surname(ca)), () => Events.AdjustScore(id, ScoreSide.First, 1));
+	        Row(L10n.Get("−1 %@", TournamentCard.Surname(ca)), () => Events.AdjustScore(id, ScoreSide.First, -1));
+	        Row(L10n.Get("+1 %@", TournamentCard.Surname(cb)), () => Events.AdjustScore(id, ScoreSide.Second, 1));
+	        Row(L10n.Get("−1 %@", TournamentCard.Surname(cb)), () => Events.AdjustScore(id, ScoreSide.Second, -1));
 	        menu.Items.Add(new MenuFlyoutSeparator());
 	        Row(L10n.Get("Take Off %@", strip.Name), () => Events.ClearStrip(id));
 	        var fix = new DropDownButton
@@ -148,7 +148,7 @@ namespace PelvaLia.App.Panels.Sports;
 	        ToolTipService.SetToolTip(fix, L10n.Get("Correct the score, advance either side, or take the bout off"));
 	        // Start Bout appears only while the bout is called; once started, the button is gone.
 	        var start = bout.IsCalled ? EventUi.Button(L10n.Get("Start Bout"), () => { Events.StartBout(id); Rebuild(); }, true, true, null, true) : null;
-	        var row = EventUi.Flow(start, leader != null ? EventUi.Button(L10n.Get("Advance %@", leader.Surname), () => { Events.Advance(id, leader.Id, BoutResult.Normal); Rebuild(); }, true, true, null, true) : null, fix);
+	        var row = EventUi.Flow(start, leader != null ? EventUi.Button(L10n.Get("Advance %@", leader.Surname), () => { Events.Advance(id, leader.Id, BoutResult.Points); Rebuild(); }, true, true, null, true) : null, fix);
 	        return row;
 	    }
 

@@ -88,12 +88,12 @@ internal static class AddDestinationSheet
             (StreamingPlatform.Vimeo, "Vimeo"));
         AddGroup(L10n.Get("Church Platforms"),
             (StreamingPlatform.Subsplash, "Subsplash"),
-            (StreamingPlatform.Boxcast, "BoxCast"),
+            (StreamingPlatform.BoxCast, "BoxCast"),
             (StreamingPlatform.Resi, L10n.Get("Resi (Church Streaming TV)")));
         AddGroup(L10n.Get("Other"),
-            (StreamingPlatform.CustomRtmp, L10n.Get("Custom RTMP")),
-            (StreamingPlatform.CustomSrt, L10n.Get("Custom SRT")),
-            (StreamingPlatform.CustomWhip, L10n.Get("Custom WHIP")));
+            (StreamingPlatform.Custom, L10n.Get("Custom RTMP")),
+            (StreamingPlatform.Srt, L10n.Get("Custom SRT")),
+            (StreamingPlatform.Whip, L10n.Get("Custom WHIP")));
 
         // Renders the info once up front so the panel shows YouTube before any click.
         RenderInfo();

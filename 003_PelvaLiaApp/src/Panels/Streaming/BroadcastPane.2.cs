@@ -152,14 +152,14 @@ public sealed partial class BroadcastPane : UserControl
 
         _pane.AddCard(PackCards.Card(
             new("broadcast.stream", _vm.StreamCardTitle, _vm.StreamCardSubtitle, "\uE968"),
-            StreamBody(), expanded: true, accent: live), columns: 1);
+            StreamBody(), expanded: true, tint: live), span: 1);
 
         // The recording card is a view of its own and is not tracked, so Refresh leaves it alone.
         // Only BuildAll replaces it.
         _recCard = new RecordingCardView(_shell, _rec);
         _pane.AddCard(PackCards.Card(
             new("broadcast.recording", _rec.CardTitle, _rec.CardSubtitle, "\uE7C8"),
-            _recCard, expanded: true, accent: live), columns: 1);
+            _recCard, expanded: true, tint: live), span: 1);
 
         _pane.AddCard(PackCards.Card(
             new("broadcast.links", L10n.Get("Watch Links"), L10n.Get("Where people are watching — copy one for the bulletin"), "\uE71B"),
@@ -183,7 +183,7 @@ public sealed partial class BroadcastPane : UserControl
             {
                 _pane.AddCard(PackCards.Card(
                     new("broadcast.ndi", OutputsViewModel.NdiTitle, OutputsViewModel.NdiSubtitle, "\uE701"),
-                    Track(Screens), expanded: true, accent: Brush("BrandTealBrush")), columns: 1);
+                    Track(Screens), expanded: true, tint: Brush("BrandTealBrush")), span: 1);
             }
 
             if (_vm.ScheduleShown)
@@ -197,7 +197,7 @@ public sealed partial class BroadcastPane : UserControl
             {
                 _pane.AddCard(PackCards.Card(
                     new("broadcast.virtualCamera", OutputsViewModel.CameraTitle, _outputs.CameraSubtitle, "\uE714"),
-                    Track(OtherApps), expanded: false, accent: Brush("BrandPurpleBrush")), columns: 1);
+                    Track(OtherApps), expanded: false, tint: Brush("BrandPurpleBrush")), span: 1);
             }
         }
     }
@@ -373,8 +373,8 @@ public sealed partial class BroadcastPane : UserControl
             var color = card.Status switch
             {
                 DestinationStatus.Live => "LiveBrush",
-                DestinationStatus.Connecting or DestinationStatus.Disconnected => "WarningBrush",
-                DestinationStatus.Connected => "SuccessBrush",
+                DestinationStatus.Reconnecting or DestinationStatus.Error => "WarningBrush",
+                DestinationStatus.Ready => "SuccessBrush",
                 _ => "InkSecondaryBrush",
             };
             var status = Kit.Label(card.StatusText, 11);

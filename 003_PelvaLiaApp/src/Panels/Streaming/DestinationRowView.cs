@@ -417,7 +417,7 @@ internal sealed class DestinationRowView : UserControl
         if (_vm.Error is { } error)
             s.Children.Add(RecordingUi.Notice("\uE7BA", error, "WarningBrush"));
 
-        var connect = Kit.TextButton(connectLabel, () => _ = _vm.SignInAsync(), accent: true);
+        var connect = Kit.TextButton(connectLabel, () => _ = _vm.SignInAsync(false), accent: true);
         // Sign-in is disabled while the view model is busy or when no streaming hub is registered.
         connect.IsEnabled = !_vm.IsBusy && StreamingHub.Service is not null;
         s.Children.Add(Kit.HStack(8, connect,
@@ -629,7 +629,7 @@ internal sealed class DestinationRowView : UserControl
         if (_shell.Studio.Scenes.Any(sc => sc.PairedSceneId is not null))
         {
             stack.Children.Add(Kit.Row(L10n.Get("Sends"),
-                Kit.Segmented(new[] { ProgrammeTarget.Landscape, ProgrammeTarget.Portrait },
+                Kit.Segmented(new[] { Core.Models.ProgrammeTarget.Landscape, Core.Models.ProgrammeTarget.Portrait },
                     _vm.Programme, DestinationViewModel.ProgrammeName, v => _vm.Programme = v), 0));
             stack.Children.Add(Kit.Caption(L10n.Get(
                 "Portrait sends the vertical (9:16) program; the live scene needs a vertical counterpart."), 11, 0.7));

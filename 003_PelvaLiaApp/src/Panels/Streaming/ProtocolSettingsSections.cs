@@ -89,8 +89,8 @@ internal static class ProtocolSettingsSections
         var path = Kit.Field("", s.RtspOutputPath, v => s.RtspOutputPath = v, 120);
         // The path is stored on every keystroke but announced only once, when editing ends.
         path.LostFocus += (_, _) => studio.SettingsChanged();
-        var resolution = Kit.Combo(new[] { NDIOutputResolution.HD, NDIOutputResolution.FullHD },
-            s.RtspOutputResolution, r => L10n.Get(r == NDIOutputResolution.HD ? "720p (HD)" : "1080p (Full HD)"),
+        var resolution = Kit.Combo(new[] { NDIOutputResolution.Hd720, NDIOutputResolution.Hd1080 },
+            s.RtspOutputResolution, r => L10n.Get(r == NDIOutputResolution.Hd720 ? "720p (HD)" : "1080p (Full HD)"),
             r => { s.RtspOutputResolution = r; studio.SettingsChanged(); });
         int[] rungs = { 2000, 4000, 6000, 8000, 12000 };
         // A stored bitrate that isn't a rung is shown as 6000 (6 Mbps).

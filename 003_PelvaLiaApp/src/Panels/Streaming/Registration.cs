@@ -75,7 +75,7 @@ internal static class Registration
             shell.Router.Register($"palette.{PaletteAction.ResumeBroadcast}",
                 () => studio.Broadcast?.Resume());
 
-            shell.Router.Register($"palette.{PaletteAction.EndLive}",
+            shell.Router.Register($"palette.{PaletteAction.StopBroadcastWithFade}",
                 () => studio.StopBroadcastWithFadeAsync());
         });
     }

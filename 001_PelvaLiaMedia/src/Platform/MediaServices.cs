@@ -337,6 +337,8 @@ namespace PelvaLia.Media.Platform
                 () => compositor.Device, HeldFrameOf, matteStore, () => PelvaLia.Media.Capture.HostClock.Now, picture.Lookup, rasterizer));
             // Each dolly record needs the still it was set against, by the generation that produced it.
             studio.DollyFrameSequence = id => FrameOf(id)?.Sequence ?? 0;
+            // ...and the source's frame period, from its measured rate (0 while unknown).
+            studio.DollyFramePeriod = id => studio.SourceFps(id) is > 0 and var fps ? 1.0 / fps : 0;
             // A matte counts as ready once its version is above 0.
             studio.DollyMatteReady = id => matteStore.VersionOf(id) > 0;
             late.Inner = new CompositeTextureResolver(effectedSources, rasterizer as ICompositorTextureResolver ?? new LateTextureResolver());
@@ -647,6 +649,23 @@ namespace PelvaLia.Media.Platform
                 GC.WaitForPendingFinalizers();
             };
             commands.CaptureProgramSnapshot = SaveProgramSnapshot;
+            commands.CaptureCameraSnapshot = SaveCameraSnapshot;
+        }
+
+        /// <summary>Saves a camera's latest BGRA frame as a PNG in the Pictures folder under its name and a time
+        /// stamp. False when the camera has no frame or the write fails.</summary>
+        bool SaveCameraSnapshot(Guid id)
+        {
+            if (FrameOf(id)?.ReadCpuCopy() is not { Order: PixelOrder.Bgra } src || src.Width == 0) return false;
+            // Row padding is stripped into tight BGRA, as for thumbnails.
+            var tight = new byte[src.Width * src.Height * 4];
+            for (int y = 0; y < src.Height; y++)
+                src.Data.Slice(y * src.Stride, src.Width * 4).CopyTo(tight.AsMemory(y * src.Width * 4));
+            var name = string.Concat((_studio?.Settings.CameraDisplayName(id) ?? "Camera").Split(System.IO.Path.GetInvalidFileNameChars()));
+            var file = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyPictures),
+                $"PelvaLia {name} {DateTime.Now:yyyy-MM-dd HH-mm-ss}.png");
+            try { StillImages.WritePngAsync(file, tight, src.Width, src.Height).GetAwaiter().GetResult(); return true; }
+            catch (Exception ex) { _log.Error("Media", "Camera snapshot failed: " + ex.Message, ex); return false; }
         }
 
         /// <summary>Saves the latest landscape programme frame as a PNG. With a path it is written there; with null

@@ -70,24 +70,6 @@ public enum LowerThirdStyle
     LogoInline,
 }
 
-/// <summary>How an overlay enters and leaves the program.</summary>
-public enum OverlayTransition
-{
-    Cut,
-    Crossfade,
-    SlowCrossfade,
-    Dissolve,
-    FlyFromBottom,
-    FlyFromTop,
-    FlyFromLeft,
-    FlyFromRight,
-    Flash,
-    Zoom,
-    Bounce,
-    Spin,
-    Wipe,
-}
-
 /// <summary>How often a video overlay plays: the value plus one times, or forever.</summary>
 public enum VideoLoopMode
 {

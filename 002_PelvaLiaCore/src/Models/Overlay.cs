@@ -146,7 +146,7 @@ public sealed class Overlay
 
     public VisualEffects VisualEffects { get; set; } = new();
     public LayerBlendMode? BlendMode { get; set; }
-    public OverlayTransition Transition { get; set; } = OverlayTransition.Crossfade;
+    public OverlayTransitionKind Transition { get; set; } = OverlayTransitionKind.Crossfade;
     public double? TransitionDuration { get; set; }
 
     public JsonElement? LiveCaptionsSettings { get; set; }

@@ -15,10 +15,9 @@ public sealed class OverlayTransitions
     private readonly object _gate = new();
 
     /// <summary>Starts a placement's entry (<paramref name="showing"/>) or exit transition at <paramref name="now"/> seconds.</summary>
-    public void Begin(Guid placementId, OverlayTransition transition, double duration, bool showing, double now)
+    public void Begin(Guid placementId, OverlayTransitionKind transition, double duration, bool showing, double now)
     {
-        var kind = Enum.TryParse<OverlayTransitionKind>(transition.ToString(), out var k) ? k : OverlayTransitionKind.Crossfade;
-        lock (_gate) _running[placementId] = new Running(kind, duration, showing, now);
+        lock (_gate) _running[placementId] = new Running(transition, duration, showing, now);
     }
 
     /// <summary>The modifiers of a placement at <paramref name="now"/>; a finished transition is dropped.</summary>

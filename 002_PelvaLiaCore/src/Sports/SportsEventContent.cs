@@ -65,7 +65,7 @@ public static class SportsEventContent
         // Competitors missing from this map get no place on either board.
         var places = FieldRanking.Places(heat.Entries, meet.Order);
         // The mark formatter depends on the meet's score order.
-        var format = meet.Order == FieldOrder.HighestFirst
+        var format = meet.Order == FieldOrder.LowestFirst
             ? (Func<double, string>)FieldMark.Format
             : FieldMark.FormatScore;
         switch (graphic)

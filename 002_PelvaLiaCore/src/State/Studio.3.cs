@@ -334,6 +334,8 @@ public partial class Studio : ObservableObject, IDisposable
         LoadProfile(Profiles.ResolveInitialProfile(), isLaunchRestore: true);
         RebuildCameras();
         ApplySettingsToEngines();
+        // Frame sizes come from the engine's own sources, companions and guests unless a host set its own view.
+        ProgramSources ??= new ProviderSourceView(this);
     }
 
     /// <summary>

@@ -235,7 +235,7 @@ public partial class Studio : ObservableObject, IDisposable
     /// already active; otherwise the scene is activated.
     /// </summary>
     public Overlay ShowQuickLowerThird(string primary, string? secondary, LowerThirdStyle style,
-        OverlayTransition transition, StudioScene? target = null)
+        OverlayTransitionKind transition, StudioScene? target = null)
     {
         // ToList is needed because RemoveOverlay changes Overlays while this loop runs.
         foreach (Overlay old in Overlays.Where(o => o.IsQuickLowerThird).ToList())

@@ -48,6 +48,7 @@ public sealed class StudioHost : IAsyncDisposable
         studio.CameraShortcutLabel = Commands.ShortcutLabelForCamera;
         studio.CaptureProgramSnapshotHook = path => Commands.CaptureProgramSnapshot?.Invoke(path) == true;
         studio.StageZoneNames = Commands.ZoneNames;
+        studio.StageZoneLabel = (camera, zone) => Commands.ZoneNames(camera).FirstOrDefault(z => z.Id == zone).Name;
     }
 
     public Studio Studio { get; }
@@ -179,7 +180,10 @@ public sealed class StudioHost : IAsyncDisposable
         var s = Studio;
         var bridge = s.AttachSportsCompanion(companion.Manager,
             (device, type, payload) => companion.Manager.SendMessageToDevice(device, type, payload),
-            () => [],
+            // The devices behind the camera the program switcher will cut to next.
+            () => s.ProgramAutoSwitcher?.NextSourceId is { } next
+                ? companion.Manager.RegisteredCameras.Where(c => c.StableSourceId == next).Select(c => c.DeviceId).ToList()
+                : [],
             null);
         s.PackActionFailed = (device, reason) => companion.Master.ReportCommandFailure("packAction", reason, device);
         // Reused across restarts like the talker timer. The null-conditional skips the broadcast

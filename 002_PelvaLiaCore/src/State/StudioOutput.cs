@@ -433,6 +433,8 @@ public partial class Studio
     public void AttachRecording(PelvaLia.Core.Recording.RecordingService recording)
     {
         Recording = recording;
+        // The game archive stamps a game with the running recording's start.
+        SportsRecordingStart = () => recording.IsRecording ? recording.StartTime : null;
         // This flag is captured once per attach and shared by every later state change.
         bool wasRecording = false;
         recording.StateChanged += state =>

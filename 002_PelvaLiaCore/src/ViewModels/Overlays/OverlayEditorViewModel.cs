@@ -29,7 +29,7 @@ public sealed class OverlayEditorViewModel : ObservableObject
     /// <summary>The scene being edited — drives the target-canvas position space.</summary>
     public StudioScene? Scene { get; }
 
-    public IReadOnlyList<OverlayTransition> Transitions { get; } = System.Enum.GetValues<OverlayTransition>();
+    public IReadOnlyList<OverlayTransitionKind> Transitions { get; } = System.Enum.GetValues<OverlayTransitionKind>();
     public IReadOnlyList<LowerThirdStyle> Styles { get; } = System.Enum.GetValues<LowerThirdStyle>();
     public IReadOnlyList<VideoLoopMode> LoopModes { get; } = System.Enum.GetValues<VideoLoopMode>();
 
@@ -168,7 +168,7 @@ public sealed class OverlayEditorViewModel : ObservableObject
     }
 
     // ---- Transition --------------------------------------------------------
-    public OverlayTransition Transition
+    public OverlayTransitionKind Transition
     {
         get => Effective.Transition;
         set
@@ -188,7 +188,7 @@ public sealed class OverlayEditorViewModel : ObservableObject
         set { EditVisual(o => o.TransitionDuration = System.Math.Round(System.Math.Clamp(value, 0.1, 5), 1), nameof(TransitionDuration)); OnPropertyChanged(nameof(TransitionDuration)); }
     }
 
-    public bool ShowsTransitionDuration => Transition != OverlayTransition.Cut;
+    public bool ShowsTransitionDuration => Transition != OverlayTransitionKind.Cut;
     public string TransitionDurationText => $"{TransitionDuration:0.0}s";
 
     // ---- Text / design -----------------------------------------------------

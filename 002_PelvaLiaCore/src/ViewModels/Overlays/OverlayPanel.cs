@@ -1,3 +1,4 @@
+using PelvaLia.Core.Compositing;
 using PelvaLia.Core.Localization;
 using PelvaLia.Core.Models;
 using PelvaLia.Core.Overlays;
@@ -76,7 +77,7 @@ public static class OverlayPresentation
     };
 
     /// <summary>Where an overlay comes on, told the way the first-run wizard presents the same choice.</summary>
-    public static string TransitionName(OverlayTransition t) =>
+    public static string TransitionName(OverlayTransitionKind t) =>
         L10n.Get(OverlayTransitionInfo.DisplayName(t));
 
     /// <summary>How a lower third puts its card up, told the way the style picker names it.</summary>

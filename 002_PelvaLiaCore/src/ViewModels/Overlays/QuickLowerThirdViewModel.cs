@@ -1,3 +1,4 @@
+using PelvaLia.Core.Compositing;
 namespace PelvaLia.Core.ViewModels.Overlays;
 
 using System.Text.Json;
@@ -25,7 +26,7 @@ public sealed partial class QuickLowerThirdViewModel : ObservableObject
     private LowerThirdStyle _style;
 
     [ObservableProperty]
-    private OverlayTransition _transition;
+    private OverlayTransitionKind _transition;
 
     [ObservableProperty]
     private Guid? _sceneId;
@@ -38,7 +39,7 @@ public sealed partial class QuickLowerThirdViewModel : ObservableObject
 
     public IReadOnlyList<LowerThirdStyle> Styles { get; } = Enum.GetValues<LowerThirdStyle>();
 
-    public IReadOnlyList<OverlayTransition> Transitions { get; } = Enum.GetValues<OverlayTransition>();
+    public IReadOnlyList<OverlayTransitionKind> Transitions { get; } = Enum.GetValues<OverlayTransitionKind>();
 
     public QuickLowerThirdViewModel(ShellViewModel shell)
     {
@@ -46,7 +47,7 @@ public sealed partial class QuickLowerThirdViewModel : ObservableObject
         var prefs = shell.Studio.Preferences;
         // Missing or unrecognised stored values fall back to Classic and Crossfade.
         _style = ParseEnum(prefs.GetString(StyleKey), LowerThirdStyle.Classic);
-        _transition = ParseEnum(prefs.GetString(TransitionKey), OverlayTransition.Crossfade);
+        _transition = ParseEnum(prefs.GetString(TransitionKey), OverlayTransitionKind.Crossfade);
         // A saved scene that no longer exists falls back to null, meaning the active scene.
         _sceneId = Guid.TryParse(prefs.GetString(SceneKey), out var id) && shell.Studio.SceneById(id) != null ? id : null;
     }

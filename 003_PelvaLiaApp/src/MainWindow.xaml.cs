@@ -786,7 +786,7 @@ public sealed partial class MainWindow : Window
             // previous one is 850 ms late and gets logged.
             long late = now - _uiLastTickMs - 250;
             _uiLastTickMs = now;
-            if (late > 750) _host.Log.Write(LogLevel.Warning, "UI", $"UI thread stalled {late} ms");
+            if (late > 750) _host.Log.Write(LogLevel.Warn, "UI", $"UI thread stalled {late} ms");
         };
         _uiHeartbeat.Start();
     }

@@ -80,7 +80,7 @@ public sealed unsafe class FfmpegAudioEncoder : IDisposable
     public static string CodecName(SeparateAudioFormat f) => f switch
     {
         SeparateAudioFormat.AppleLossless => "alac",
-        SeparateAudioFormat.LinearPcm => "pcm_s24le",
+        SeparateAudioFormat.Wav => "pcm_s24le",
         _ => "aac",
     };
 

@@ -17,7 +17,7 @@ public sealed class FfmpegAudioFileSinkFactory : IAudioFileSinkFactory
     private static SeparateAudioFormat Parse(string f) => f.ToUpperInvariant() switch
     {
         "ALAC" => SeparateAudioFormat.AppleLossless,
-        "WAV" => SeparateAudioFormat.LinearPcm,
+        "WAV" => SeparateAudioFormat.Wav,
         _ => SeparateAudioFormat.Aac,
     };
 

@@ -271,7 +271,7 @@ public sealed class DrawListRenderer : IDisposable
         double x = t.Align switch
         {
             TextAlign.Center => t.Box.X + (t.Box.Width - width) / 2,
-            TextAlign.Right => t.Box.MaxX - width,
+            TextAlign.Trailing => t.Box.MaxX - width,
             _ => t.Box.X
         };
         double y = t.Box.Y;

@@ -10,9 +10,4 @@ public enum ContentRegion : int
     Outside,
     Content,
     Bar,
-
-    /// <summary>On the picture of a layer (<see cref="LayerSample"/>).</summary>
-    Inside = Content,
-    /// <summary>On a layer's background letterbox.</summary>
-    Background = Bar,
 }

@@ -46,7 +46,7 @@ public sealed class LayerShaderParams
         // Center repeats the edge texels beyond the picture, so it never reports Background.
         if (outside && Fit == FitMode.Center) { fu = Math.Clamp(fu, 0, 1); fv = Math.Clamp(fv, 0, 1); outside = false; }
         // Frame UV is placed inside the crop window of the source.
-        return new LayerSample(outside ? ContentRegion.Background : ContentRegion.Inside,
+        return new LayerSample(outside ? ContentRegion.Bar : ContentRegion.Content,
             Crop.X + fu * Crop.Width, Crop.Y + fv * Crop.Height, u, v);
     }
 }

@@ -134,7 +134,7 @@ public static class LowerThirdLayout
         Frag? Logo()
         {
             if (c.LogoSource is not { Length: > 0 }) return null;
-            return Frag.Image(c.LogoSource, k.LogoSide, k.LogoSide, ImageFit.Fit);
+            return Frag.Image(c.LogoSource, k.LogoSide, k.LogoSide, ImageFit.Contain);
         }
 
         Frag? Social(double size, int weight, OverlayColor color)

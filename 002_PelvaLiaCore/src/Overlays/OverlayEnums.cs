@@ -24,8 +24,6 @@ public enum ImageFit
     Fill,
     Contain,
     Cover,
-
-    Fit = Contain,
 }
 
 /// <summary>Horizontal text alignment in the reading direction.</summary>
@@ -34,8 +32,6 @@ public enum TextAlign
     Leading,
     Center,
     Trailing,
-
-    Right = Trailing,
 }
 
 /// <summary>A request the overlay engine raises for the studio to carry out.</summary>

@@ -5,7 +5,6 @@ public enum LogLevel
     Debug,
     Info,
     Warn,
-    Warning = Warn,
     Error,
 }
 

@@ -240,7 +240,7 @@ public sealed class ProfileSettings
         // The legacy isSimpleMode flag decides the level only when no usable controlLevel was
         // read. Otherwise the level is forced back to Full, which discards nothing because Full is
         // already the default.
-        if (!levelSeen) s.ControlLevel = legacySimple ? ControlLevel.Guided : ControlLevel.Full;
+        if (!levelSeen) s.ControlLevel = legacySimple ? ControlLevel.Basic : ControlLevel.Full;
         return s;
     }
 }

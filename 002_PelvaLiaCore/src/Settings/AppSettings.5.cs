@@ -133,8 +133,8 @@ public sealed partial class AppSettings
         // If the file never defined controlLevel, segregate the implicit default by the
         // legacy isSimpleMode flag exactly like a pre-facet file.
         if (!root.TryGetProperty("controlLevel", out _))
-            ControlLevel = IsSimpleMode ? PelvaLia.Core.Settings.ControlLevel.Simple
-                : PelvaLia.Core.Settings.ControlLevel.Advanced;
+            ControlLevel = IsSimpleMode ? PelvaLia.Core.Settings.ControlLevel.Basic
+                : PelvaLia.Core.Settings.ControlLevel.Full;
 
         // Lift the legacy scalar delay into the per-input dictionary exactly once, so the first
         // save after this upgrade carries it forward.

@@ -4,33 +4,12 @@ namespace PelvaLia.Core.Settings;
 
 /// <summary>
 /// How much of the app shows: Basic for volunteers, More for creative control, Full for everything.
-/// The other names are the same three levels as different screens call them.
 /// </summary>
 public enum ControlLevel
 {
     Basic,
     More,
     Full,
-
-    Simple = Basic,
-    Guided = Basic,
-    Free = Basic,
-    Intermediate = More,
-    Standard = More,
-    Focused = More,
-    Operator = More,
-    Control = More,
-    Power = More,
-    Reactions = More,
-    L2 = More,
-    Editor = More,
-    Advanced = Full,
-    Expert = Full,
-    Pro = Full,
-    Director = Full,
-    FullWithSettings = Full,
-    Deep = Full,
-    Developer = Full,
 }
 
 /// <summary>When a setting key is written to the settings file.</summary>
@@ -106,12 +85,6 @@ public enum SeparateAudioFormat
     [SwiftRaw("FLAC")] Flac,
     [SwiftRaw("MP3")] Mp3,
     [SwiftRaw("PCM")] RawPcm,
-
-    AAC = Aac,
-    WAV = Wav,
-    Alac = AppleLossless,
-    ALAC = AppleLossless,
-    LinearPcm = Wav,
 }
 
 /// <summary>Timecode frame rates; the drop-frame rates count at 30 and 60.</summary>

@@ -34,6 +34,8 @@ public sealed class StudioHost : IAsyncDisposable
     private IAppTimer? _talkerTimer;
     private IAppTimer? _programTimer;
     private IAppTimer? _sportsCameraTimer;
+    private IAppTimer? _lowFpsTimer;
+    private IAppTimer? _stageZoneTimer;
     private IAppTimer? _directorTimer;
     private IAppTimer? _promptTimer;
     private PrompterBroadcaster? _prompter;
@@ -100,12 +102,19 @@ public sealed class StudioHost : IAsyncDisposable
         s.RefreshAutoDirect();
         if (s.Companion is { } companion) { WireSportsCompanion(companion); WireCompanionDirector(companion); }
         // Program Output raises no event, so a poll keeps the PTZ live lock and the companions'
-        // on-air tally in step with it.
-        _programTimer ??= s.Timers.Create(SyncProgramOutput);
+        // on-air tally in step with it. These passes read the document, so they run on the
+        // studio's dispatcher.
+        _programTimer ??= s.Timers.Create(() => s.Dispatcher.Post(SyncProgramOutput));
         _programTimer.Start(TimeSpan.FromSeconds(0.1), TimeSpan.FromSeconds(0.1));
         // The sports camera director's ~0.2 s production tick.
-        _sportsCameraTimer ??= s.Timers.Create(() => s.SportsCameraDirector.Update(s.Clock.Monotonic.TotalSeconds));
+        _sportsCameraTimer ??= s.Timers.Create(() => s.Dispatcher.Post(() => s.SportsCameraDirector.Update(s.Clock.Monotonic.TotalSeconds)));
         _sportsCameraTimer.Start(TimeSpan.FromSeconds(0.2), TimeSpan.FromSeconds(0.2));
+        // The low-FPS watch on the live camera, twice a second.
+        _lowFpsTimer ??= s.Timers.Create(() => s.Dispatcher.Post(s.SweepLowFps));
+        _lowFpsTimer.Start(TimeSpan.FromSeconds(0.5), TimeSpan.FromSeconds(0.5));
+        // Stage-zone occupancy, at the detector's default two passes a second.
+        _stageZoneTimer ??= s.Timers.Create(s.SweepStageZones);
+        _stageZoneTimer.Start(TimeSpan.FromSeconds(0.5), TimeSpan.FromSeconds(0.5));
 
         // The control server starts last because the director and remote producers are built on
         // it.
@@ -168,10 +177,10 @@ public sealed class StudioHost : IAsyncDisposable
         companion.Manager.PrompterSeekRequested += prompter.HandleSeek;
         _stageDirection = new StageDirectionBroadcaster(companion.Server, companion.Manager,
             () => StudioDirectorState.Build(s)) { SendFailed = failed };
-        _promptTimer ??= s.Timers.Create(() => _prompter?.Tick());
+        _promptTimer ??= s.Timers.Create(() => s.Dispatcher.Post(() => _prompter?.Tick()));
         _promptTimer.Start(TimeSpan.Zero, TimeSpan.FromSeconds(Math.Max(0.05, prompterOptions.UpdateSeconds())));
         var stage = TimeSpan.FromSeconds(Math.Max(0.05, new StageDirectionOptions().TickSeconds));
-        _directorTimer ??= s.Timers.Create(() => _stageDirection?.BroadcastIfChanged());
+        _directorTimer ??= s.Timers.Create(() => s.Dispatcher.Post(() => _stageDirection?.BroadcastIfChanged()));
         _directorTimer.Start(stage, stage);
     }
 
@@ -310,6 +319,8 @@ public sealed class StudioHost : IAsyncDisposable
         _talkerTimer?.Stop();
         _programTimer?.Stop();
         _sportsCameraTimer?.Stop();
+        _lowFpsTimer?.Stop();
+        _stageZoneTimer?.Stop();
         _promptTimer?.Stop();
         _directorTimer?.Stop();
         _prompter = null; _stageDirection = null;

@@ -71,6 +71,7 @@ public static partial class HubWiring
         WireOutputs(studio, media, log);
         WireCaptions(studio, media);
         WireConnectionQuality(studio);
+        WireChecklist(studio, commands);
         // Only one locale is reported.
         PelvaLia.App.Panels.Captions.Registration.Locales = () => new[] { "en" };
     }

@@ -201,7 +201,7 @@ public sealed class ProgramToolsColumn : StackPanel
             L10n.Get("Program Output FPS — %@", L10n.Get(PreviewPowerModes.DisplayName(gaugeMode))));
         // The gauge shows only at Editor level. Level.Changed triggers Refresh, so it appears and
         // hides with the level.
-        _gauge.Visibility = _host.Shell.Level.IsVisible(ControlLevel.Editor)
+        _gauge.Visibility = _host.Shell.Level.IsVisible(ControlLevel.More)
             ? Visibility.Visible : Visibility.Collapsed;
 
         SnapPresenterBridgeState bridge = SnapPresenterHub.State;

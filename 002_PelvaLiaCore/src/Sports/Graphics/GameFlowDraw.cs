@@ -56,7 +56,7 @@ public static class GameFlowDraw
             // The logo is drawn centered on x = 0 and shifted into place later.
             blocks.Add((lh, mid => content.Add(new PelvaLia.Core.Overlays.ImageItem(s.LogoPath,
                 new(-lw / 2, mid - lh / 2, lw, lh))
-                { Fit = PelvaLia.Core.Overlays.ImageFit.Fit })));
+                { Fit = PelvaLia.Core.Overlays.ImageFit.Contain })));
         }
         else if (!string.IsNullOrEmpty(s.SponsorName))
         {
@@ -381,7 +381,7 @@ public static class GameFlowDraw
                     PelvaLia.Core.Overlays.TextAlign.Leading, size * 0.04),
                  new PelvaLia.Core.Overlays.ImageItem(logo,
                     new(x + lw + gap, mid - size / 2, iw, size))
-                 { Fit = PelvaLia.Core.Overlays.ImageFit.Fit }]);
+                 { Fit = PelvaLia.Core.Overlays.ImageFit.Contain }]);
         }
 
         if (c.PresentedBy is not { } name) return null;
@@ -412,7 +412,7 @@ public static class GameFlowDraw
             var at = SportsPaint.Place(b.Corner, bw, bh, w, h, margin);
             return new PelvaLia.Core.Overlays.DrawList(w, h,
             [new PelvaLia.Core.Overlays.ImageItem(b.LogoPath, new(at.X, at.Y, bw, bh))
-             { Fit = PelvaLia.Core.Overlays.ImageFit.Fit }]);
+             { Fit = PelvaLia.Core.Overlays.ImageFit.Contain }]);
         }
         // Without a usable logo the name goes on a dark band. The font is 0.16 of the bug width,
         // the text is fitted to 90% of it, and the band adds 0.1 of the width as padding.

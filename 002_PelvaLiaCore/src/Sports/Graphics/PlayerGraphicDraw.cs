@@ -374,7 +374,7 @@ public static class PlayerGraphicDraw
             // placeholder shows the short name on a team-coloured square.
             if (Has(card.LogoPath))
             {
-                Add(new ImageItem(card.LogoPath!, pic) { Fit = ImageFit.Fit });
+                Add(new ImageItem(card.LogoPath!, pic) { Fit = ImageFit.Contain });
             }
             else
             {

@@ -46,7 +46,7 @@ public static class ReplayBadgeDraw
                 double h = nat is { W: > 0, H: > 0 } n ? w * n.H / n.W : w;
                 var o = SportsPaint.Place(s.Corner, w, h, canvasW, canvasH, margin);
                 return new DrawList(canvasW, canvasH,
-                    new DrawItem[] { new ImageItem(s.ImagePath, new RectD(o.X, o.Y, w, h)) { Fit = ImageFit.Fit } });
+                    new DrawItem[] { new ImageItem(s.ImagePath, new RectD(o.X, o.Y, w, h)) { Fit = ImageFit.Contain } });
             }
             default:
                 return null;

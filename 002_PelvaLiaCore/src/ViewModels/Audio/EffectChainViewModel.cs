@@ -163,7 +163,7 @@ public sealed class EffectChainViewModel
     public bool ShowsParameters(ChainEffect e) => _level() >= ControlLevel.Full && IsOn(e);
 
     /// <summary>Whether the FX column appears at all. Simple and Full both show it.</summary>
-    public bool ShowsFxColumn => _level() >= ControlLevel.Simple;
+    public bool ShowsFxColumn => _level() >= ControlLevel.Basic;
 
     /// <summary>"Set it for me" is offered only on primary surfaces.</summary>
     public bool ShowsSetItForMe => _target.IsPrimary;

@@ -61,7 +61,7 @@ public static class AutoSwitcherCards
         // These comparisons rely on ControlLevel's numeric order. Advanced and up is a subset of
         // Basic and up.
         var basicAndUp = level >= ControlLevel.Basic;
-        var advancedAndUp = level >= ControlLevel.Advanced;
+        var advancedAndUp = level >= ControlLevel.Full;
 
         // The order of the adds below is the top-to-bottom order of the deck. Every id goes
         // through FullId with the same suffix, appended with no separator. For example,

@@ -58,7 +58,7 @@ public sealed class AutoSwitcherPaneViewModel
     /// "AI Director" opens the Director panel, so it is shown only from the
     /// Director control level upwards.
     /// </summary>
-    public bool ShowsAiDirectorButton => _level() >= ControlLevel.Director;
+    public bool ShowsAiDirectorButton => _level() >= ControlLevel.Full;
 
     // --------------- Empty state (no AutoSwitcher in this scene) ------
     public bool ShowsNextCam => Decks.Count > 0 && _studio.ProgramAutoSwitcher is not null;

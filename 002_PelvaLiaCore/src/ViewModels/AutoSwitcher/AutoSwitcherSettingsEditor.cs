@@ -213,7 +213,7 @@ public sealed class AutoSwitcherSettingsEditor
     // The minimum-dwell row shows only at the Intermediate level or above and
     // while zone, gap or music awareness is on.
     public bool ShowsDwellRow(ControlLevel level) =>
-        level >= ControlLevel.Intermediate && (Settings.FaceAwareSwitchingEnabled || Settings.SpeechPauseEnabled || Settings.ConcertModeEnabled);
+        level >= ControlLevel.More && (Settings.FaceAwareSwitchingEnabled || Settings.SpeechPauseEnabled || Settings.ConcertModeEnabled);
 
     // Pacing's minimum-dwell floor, in quarter-second steps.
     public double Dwell

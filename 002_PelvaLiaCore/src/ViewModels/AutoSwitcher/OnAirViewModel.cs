@@ -89,7 +89,7 @@ public sealed class OnAirViewModel
     /// <summary>
     /// Compares enum values, so every level ordered at or above Simple shows the timeline.
     /// </summary>
-    public bool ShowsTimeline => (int)_level() >= (int)ControlLevel.Simple;
+    public bool ShowsTimeline => (int)_level() >= (int)ControlLevel.Basic;
 
     public static string Duration(double seconds)
     {

@@ -111,7 +111,7 @@ public sealed class RecordingPaneViewModel : IDisposable
     /// <summary>
     /// Relies on ControlLevel values being ordered from least to most access.
     /// </summary>
-    public bool ShowFolderControls => _level() >= ControlLevel.Standard;
+    public bool ShowFolderControls => _level() >= ControlLevel.More;
     public bool ShowIsoRows => _level() >= ControlLevel.Full;
 
     // --- ISO rows (Full level only) ---
@@ -207,7 +207,7 @@ public sealed class RecordingPaneViewModel : IDisposable
         }
     }
 
-    public bool ShowSlate => _level() >= ControlLevel.Standard && _unlocked("cinematicMotion");
+    public bool ShowSlate => _level() >= ControlLevel.More && _unlocked("cinematicMotion");
 
     // --- Commands ---
 

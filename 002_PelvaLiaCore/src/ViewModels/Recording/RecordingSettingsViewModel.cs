@@ -373,7 +373,7 @@ public sealed class RecordingSettingsViewModel
 
     public static string AudioFormatName(SeparateAudioFormat f) => f switch
     {
-        SeparateAudioFormat.Alac => "ALAC",
+        SeparateAudioFormat.AppleLossless => "ALAC",
         SeparateAudioFormat.Wav => "WAV",
         _ => "AAC",
     };
@@ -384,7 +384,7 @@ public sealed class RecordingSettingsViewModel
     /// files (default)).</summary>
     public static string AudioFormatSubtitle(SeparateAudioFormat f) => L10n.Get(f switch
     {
-        SeparateAudioFormat.Alac => "Lossless, smaller than WAV",
+        SeparateAudioFormat.AppleLossless => "Lossless, smaller than WAV",
         SeparateAudioFormat.Wav => "Uncompressed, largest files",
         _ => "Compressed, smallest files (default)",
     });
@@ -471,5 +471,5 @@ public sealed class RecordingSettingsViewModel
     /// Mp3 as Aac.
     /// </summary>
     public static readonly System.Collections.Generic.IReadOnlyList<SeparateAudioFormat> AudioFormats =
-        [SeparateAudioFormat.Aac, SeparateAudioFormat.Alac, SeparateAudioFormat.Wav];
+        [SeparateAudioFormat.Aac, SeparateAudioFormat.AppleLossless, SeparateAudioFormat.Wav];
 }

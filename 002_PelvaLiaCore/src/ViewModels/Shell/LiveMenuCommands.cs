@@ -72,7 +72,7 @@ public static class LiveMenuCommands
         {
             var engine = studio.AudioEngine;
             // All three checks must pass. Otherwise the Input Device button has no menu content.
-            if (engine is null || engine.InputDevices.Count == 0 || shell.Level.Effective < ControlLevel.Standard) return null;
+            if (engine is null || engine.InputDevices.Count == 0 || shell.Level.Effective < ControlLevel.More) return null;
             return new DynamicMenuContent(DynamicMenuRegistry.Choices(
                 engine.InputDevices, dev => dev.Name, dev => engine.SelectedName == dev.Name,
                 dev => engine.SelectInputDevice(dev.Name, persist: true)));
@@ -108,7 +108,7 @@ public static class LiveMenuCommands
         b.Register("setup.ndiOutputSize", () =>
         {
             // This returns null below Pro, so the size picker has no rows.
-            if (shell.Level.Effective < ControlLevel.Pro) return null;
+            if (shell.Level.Effective < ControlLevel.Full) return null;
             return new DynamicMenuContent(DynamicMenuRegistry.Choices(
                 OutputsViewModel.Resolutions, OutputsViewModel.ResolutionName,
                 v => studio.Settings.NdiOutputResolution == v,
@@ -146,7 +146,7 @@ public static class LiveMenuCommands
         }, canExecute: null, isChecked: () => studio.Settings.PortraitBroadcastMode);
 
         // The quality-chip metric picker (Pro).
-        b.Register("view.display.qualityChip", () => shell.Level.Effective >= ControlLevel.Pro
+        b.Register("view.display.qualityChip", () => shell.Level.Effective >= ControlLevel.Full
             ? new DynamicMenuContent(DynamicMenuRegistry.Choices(
                 (QualityChipMetric[])Enum.GetValues(typeof(QualityChipMetric)), CameraPresentation.ChipDisplayName,
                 m => studio.Settings.QualityChipMetric == m,
@@ -259,7 +259,7 @@ public static class LiveMenuCommands
         Studio s, ShellViewModel shell, Func<AutoSwitcherOverlaySettings, IReadOnlyList<DynamicMenuItem>> rows)
     {
         // Returning null hides the submenu below Standard or when no auto-switcher overlay exists.
-        if (shell.Level.Effective < ControlLevel.Standard || MenuOverlay(s) is not { } overlay) return null;
+        if (shell.Level.Effective < ControlLevel.More || MenuOverlay(s) is not { } overlay) return null;
         // With no stored settings, the rows are judged against a default settings object, the same
         // one an edit would start from.
         return new DynamicMenuContent(rows(overlay.AutoSwitcherSettings ?? new()));
@@ -308,7 +308,7 @@ public static class LiveMenuCommands
     /// </summary>
     private static DynamicMenuContent? UnassignedSection(ShellViewModel shell)
     {
-        if (shell.Level.Effective < ControlLevel.Pro) return null;
+        if (shell.Level.Effective < ControlLevel.Full) return null;
         var s = shell.Studio;
         // Currently discovered NDI sources.
         var live = s.Sources?.NdiSources.Select(n => n.Id).ToHashSet() ?? [];

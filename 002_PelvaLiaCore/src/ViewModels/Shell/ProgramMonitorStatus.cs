@@ -85,7 +85,7 @@ public sealed record ProgramMonitorStatus
         {
             SourceNames = names,
             OverrideLayerName = overrideSource == null ? null : "Override-" + Name(studio.ResolveSourceId(overrideSource)),
-            ShowsCameraNames = level >= Settings.ControlLevel.Focused,
+            ShowsCameraNames = level >= Settings.ControlLevel.More,
             HasAutoSwitcher = engine != null,
             AutoSwitcherPaused = engine?.IsPaused ?? false,
             Countdown = engine is { HoldingForSpeechGap: false } ? engine.CountdownSeconds : 0,
@@ -180,7 +180,7 @@ public sealed record ProgramMonitorStatus
         if (outputs == null) return items;
         var screens = outputs.Screens();
         // "Full" here means Focused or higher.
-        bool full = level >= Settings.ControlLevel.Focused;
+        bool full = level >= Settings.ControlLevel.More;
         if (full)
             items.Add(new DynamicMenuItem(ViewModels.Streaming.OutputsViewModel.OpenInWindow,
                 outputs.OpenFloating));

@@ -105,7 +105,7 @@ public sealed class SportsScoreboardViewModel
     ///     (third-level control). At lower levels the screen still shows the readings and the
     ///     clock can always be corrected with the stepper.
     /// </summary>
-    public bool ShowsResumeAutomatic => _level() >= ControlLevel.FullWithSettings;
+    public bool ShowsResumeAutomatic => _level() >= ControlLevel.Full;
 
     /// <summary>
     ///     Whether the corner and style controls are shown. The scorebug is produced content

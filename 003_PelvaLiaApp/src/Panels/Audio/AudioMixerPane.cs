@@ -215,8 +215,8 @@ public sealed class AudioMixerPane : UserControl
         Col("INPUT", 0, HorizontalAlignment.Left);
         // These gates match the ones for the nodes in RowView, so a heading appears only when its
         // column can hold a node.
-        if (_shell.Level.IsVisible(ControlLevel.Expert)) Col("FX", 1, HorizontalAlignment.Center);
-        if (_shell.Level.IsVisible(ControlLevel.Pro)) Col("VOICE ADJUSTMENT", 2, HorizontalAlignment.Left, span: 2);
+        if (_shell.Level.IsVisible(ControlLevel.Full)) Col("FX", 1, HorizontalAlignment.Center);
+        if (_shell.Level.IsVisible(ControlLevel.Full)) Col("VOICE ADJUSTMENT", 2, HorizontalAlignment.Left, span: 2);
         return g;
         void Col(string text, int col, HorizontalAlignment align, int span = 1)
         {
@@ -268,8 +268,8 @@ public sealed class AudioMixerPane : UserControl
         var chain = ChainFor(row);
         // The voice node requires the FX node, so a row without an effect chain gets neither,
         // whatever the control level.
-        bool hasFx = chain is not null && _shell.Level.IsVisible(ControlLevel.Expert);
-        bool hasPerson = hasFx && _shell.Level.IsVisible(ControlLevel.Pro);
+        bool hasFx = chain is not null && _shell.Level.IsVisible(ControlLevel.Full);
+        bool hasPerson = hasFx && _shell.Level.IsVisible(ControlLevel.Full);
         // 28 and 56 are shared by the card, the FX node, the voice node and its placeholder so a
         // row's columns line up; the mix card uses the same 56.
         int h = condensed ? 28 : 56;
@@ -490,7 +490,7 @@ public sealed class AudioMixerPane : UserControl
     private FrameworkElement MixSection()
     {
         var diagram = new StackPanel { Spacing = 10 };
-        bool hasFx = _shell.Level.IsVisible(ControlLevel.Expert);
+        bool hasFx = _shell.Level.IsVisible(ControlLevel.Full);
         var g = new Grid();
         g.ColumnDefinitions.Add(new() { Width = new GridLength(1, GridUnitType.Star) });
         g.ColumnDefinitions.Add(new() { Width = new GridLength(18) });
@@ -716,7 +716,7 @@ public sealed class AudioMixerPane : UserControl
         monitorDb.Opacity = _vm.MonitorMuted ? 0.4 : 1;
         col.Children.Add(monitorDb);
 
-        if (_shell.Level.IsVisible(ControlLevel.Expert))
+        if (_shell.Level.IsVisible(ControlLevel.Full))
         {
             var outRow = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10 };
             outRow.Children.Add(Kit.Text(L10n.Get("Plays Out Of"), 12, false, "InkBrush"));
@@ -752,7 +752,7 @@ public sealed class AudioMixerPane : UserControl
             col.Children.Add(Kit.Card(safety, "WarningBrush", "FieldBrush", 10, 8));
         }
 
-        if (_shell.Level.IsVisible(ControlLevel.Expert))
+        if (_shell.Level.IsVisible(ControlLevel.Full))
         {
             col.Children.Add(Kit.ToggleRow(L10n.Get("Also save this mix as its own audio file"),
                 _vm.SeparateAudioEnabled, on => { _vm.SeparateAudioEnabled = on; Rebuild(); }));
@@ -761,10 +761,10 @@ public sealed class AudioMixerPane : UserControl
                 var fmt = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10 };
                 fmt.Children.Add(Kit.Text(L10n.Get("Format"), 12, false, "InkBrush"));
                 var combo = new ComboBox { Width = 96 };
-                var formats = new[] { SeparateAudioFormat.AAC, SeparateAudioFormat.ALAC, SeparateAudioFormat.WAV };
+                var formats = new[] { SeparateAudioFormat.Aac, SeparateAudioFormat.AppleLossless, SeparateAudioFormat.Wav };
                 foreach (var f in formats) combo.Items.Add(f switch
                 {
-                    SeparateAudioFormat.AAC => "AAC", SeparateAudioFormat.ALAC => "ALAC", _ => "WAV",
+                    SeparateAudioFormat.Aac => "AAC", SeparateAudioFormat.AppleLossless => "ALAC", _ => "WAV",
                 });
                 // A stored format not in the array gives -1, clamped to 0, so the box shows AAC.
                 // The handler is attached afterwards, so this does not store AAC.
@@ -795,14 +795,14 @@ public sealed class AudioMixerPane : UserControl
     {
         var all = new StackPanel { Spacing = 10 };
 
-        if (_shell.Level.IsVisible(ControlLevel.Expert))
+        if (_shell.Level.IsVisible(ControlLevel.Full))
         {
             // Built afresh on every Rebuild, like everything else below the map.
             var vm = new StreamSyncViewModel(_shell.Studio, AudioHub.StreamHold);
             all.Children.Add(StreamSyncSection.Build(vm));
         }
 
-        if (_shell.Level.IsVisible(ControlLevel.Pro))
+        if (_shell.Level.IsVisible(ControlLevel.Full))
             all.Children.Add(AdvancedAudioSection.Build(new AudioAdvancedViewModel(_shell.Studio)));
         return all;
     }

@@ -524,7 +524,7 @@ internal sealed class DeckView : UserControl
             stack.Children.Add(AutoKit.Pill(L10n.Get("Reset"), () => { e.ResetZoneMix(); Rebuild(); }));
 
         // The per-zone mix is shown only at Power level and above.
-        if (Level >= ControlLevel.Power)
+        if (Level >= ControlLevel.More)
         {
             var panel = new StackPanel { Spacing = 6 };
             var header = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
@@ -558,7 +558,7 @@ internal sealed class DeckView : UserControl
         stack.Children.Add(AutoKit.ToggleRow(L10n.Get("Wait for a Pause to Cut"), e.DeferEnabled,
             on => { e.DeferEnabled = on; Rebuild(); }, e.DeferExplanation));
         // The pause sub-settings need Power level and deferral turned on.
-        if (Level >= ControlLevel.Power && e.DeferEnabled)
+        if (Level >= ControlLevel.More && e.DeferEnabled)
         {
             stack.Children.Add(AutoKit.ToggleRow(L10n.Get("Cut on Sentence End"), e.DeferSentenceEnd,
                 on => e.DeferSentenceEnd = on,

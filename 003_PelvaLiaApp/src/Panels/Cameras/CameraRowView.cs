@@ -223,7 +223,7 @@ public sealed class CameraRowView : UserControl
         _updating = true;
         _chevron.Glyph = _row.IsExpanded ? "\uE70D" : "\uE76C"; // ChevronDown / ChevronRight
         _count.Text = _row.CountText;
-        var operatorLevel = _shell.Level.IsVisible(ControlLevel.Operator);
+        var operatorLevel = _shell.Level.IsVisible(ControlLevel.More);
         _sliderHost.Visibility = _row.ShowsControls ? Visibility.Visible : Visibility.Collapsed;
         PlaceTick();
         // The size is clamped so a stored value outside the slider's range cannot desynchronise
@@ -334,7 +334,7 @@ public sealed class CameraRowView : UserControl
     private MenuFlyout BuildOptions()
     {
         var menu = new MenuFlyout();
-        if (_shell.Level.IsVisible(ControlLevel.Advanced))
+        if (_shell.Level.IsVisible(ControlLevel.Full))
         {
             menu.Items.Add(new MenuFlyoutItem { Text = L10n.Get("Preview Throttle"), IsEnabled = false });
             foreach (var (mode, label) in CameraStripViewModel.ThrottleItems)

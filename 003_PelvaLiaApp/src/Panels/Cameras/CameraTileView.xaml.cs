@@ -420,7 +420,7 @@ public sealed partial class CameraTileView : UserControl
         // The dial is taken down when the feature is off, when the level is below Pro, when the
         // picture is too short for this many dishes, or when nothing resolved.
         if (!settings.CameraSpeedDialEnabled
-            || !_shell.Level.IsVisible(ControlLevel.Pro)
+            || !_shell.Level.IsVisible(ControlLevel.Full)
             || !CameraSpeedDial.FitsHeight(Picture.Height, actions.Count, CameraSpeedDialView.ButtonSize, CameraSpeedDialView.Spacing)
             || actions.Count == 0)
         {
@@ -613,7 +613,7 @@ public sealed partial class CameraTileView : UserControl
     {
         // This is only reached from the right-tap handler, which returns early while _vm is null.
         var vm = _vm!;
-        bool editable = _shell is not null && _shell.Level.IsVisible(ControlLevel.Pro);
+        bool editable = _shell is not null && _shell.Level.IsVisible(ControlLevel.Full);
 
         var menu = new MenuFlyout();
 
@@ -725,7 +725,7 @@ public sealed partial class CameraTileView : UserControl
     private void AddCalibrationItem(MenuFlyout menu, CameraTileViewModel vm)
     {
         // This needs Control level and a PTZ service; otherwise no item is added.
-        if (_shell is not { } shell || !shell.Level.IsVisible(ControlLevel.Control) ||
+        if (_shell is not { } shell || !shell.Level.IsVisible(ControlLevel.More) ||
             shell.Studio.Ptz is not { } ptz) return;
         var calibration = PtzHub.Calibration(ptz, vm.Id, () => vm.Caption);
         var item = new MenuFlyoutItem

@@ -48,7 +48,7 @@ public sealed class CompanionPhoneTab : CompanionPaneBase
         var brush = PanelBrushes.Static("TintCamerasBrush");
         // Modes, capture policy, the commands row and Download Later appear only at Advanced
         // level. Ready, Phone and Status always appear.
-        bool advanced = Shell.Level.IsVisible(ControlLevel.Advanced);
+        bool advanced = Shell.Level.IsVisible(ControlLevel.Full);
         Host.Children.Add(ReadyRow(vm));
         if (advanced && vm.ShowsCommandsRow) Host.Children.Add(CommandsRow(vm));
         if (advanced) Host.Children.Add(PanelCards.Card(L10n.Get("Modes"), body: ModesBody(vm), tint: brush));
@@ -117,7 +117,7 @@ public sealed class CompanionPhoneTab : CompanionPaneBase
         }
         // Forgetting the device requires Pro level as well as vm.CanForget, and it still goes
         // through a confirmation dialog.
-        if (Shell.Level.IsVisible(ControlLevel.Pro))
+        if (Shell.Level.IsVisible(ControlLevel.Full))
         {
             var forget = CompanionUi.Btn(
                 L10n.Get("Forget this device"), () => ForgetConfirmed(vm),

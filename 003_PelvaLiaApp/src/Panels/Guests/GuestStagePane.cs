@@ -51,7 +51,7 @@ public sealed class GuestStagePane : UserControl
         header.ColumnDefinitions.Add(new() { Width = GridLength.Auto });
         header.Children.Add(VStack(1, Label(GuestStagePanelViewModel.Title, 14, true, 1),
             Caption(GuestStagePanelViewModel.Subtitle, 10, 0.7)));
-        if (Level(ControlLevel.Reactions))
+        if (Level(ControlLevel.More))
         {
             var on = Toggle("", section.IsEnabled, _vm.SetEnabled, _vm.EnabledTooltip);
             Grid.SetColumn(on, 1);
@@ -69,11 +69,11 @@ public sealed class GuestStagePane : UserControl
         }
 
         _host.Children.Add(Card(L10n.Get("Preview"), PreviewCard(section)));
-        if (Level(ControlLevel.Reactions)) _host.Children.Add(Card(L10n.Get("Template"), TemplateCard(section)));
+        if (Level(ControlLevel.More)) _host.Children.Add(Card(L10n.Get("Template"), TemplateCard(section)));
         _host.Children.Add(Card(L10n.Get("On the stage"), OnStageCard(section)));
-        if (Level(ControlLevel.Reactions)) _host.Children.Add(Card(L10n.Get("Layout"), LayoutCard(section)));
-        if (Level(ControlLevel.Reactions)) _host.Children.Add(Card(L10n.Get("Background"), BackgroundCard(section)));
-        if (Level(ControlLevel.Reactions)) _host.Children.Add(Card(L10n.Get("Borders"), BordersCard(section)));
+        if (Level(ControlLevel.More)) _host.Children.Add(Card(L10n.Get("Layout"), LayoutCard(section)));
+        if (Level(ControlLevel.More)) _host.Children.Add(Card(L10n.Get("Background"), BackgroundCard(section)));
+        if (Level(ControlLevel.More)) _host.Children.Add(Card(L10n.Get("Borders"), BordersCard(section)));
     }
 
     /// <summary>
@@ -240,7 +240,7 @@ public sealed class GuestStagePane : UserControl
             row.Children.Add(name);
 
             // The Anchor box is offered only for guests already on stage.
-            if (on && Level(ControlLevel.Reactions))
+            if (on && Level(ControlLevel.More))
             {
                 var anchor = Check(L10n.Get("Anchor"), section.AnchorSlotId == s.Id,
                     v => { _vm.SetAnchor(s.Id, v); Rebuild(); });
@@ -271,7 +271,7 @@ public sealed class GuestStagePane : UserControl
         stack.Children.Add(Row(L10n.Get("Waiting shape"),
             Segmented(Enum.GetValues<GuestTileShape>(), _vm.WaitingShape, s => GuestStageNames.Name(s), s => _vm.SetWaitingShape(s)),
             110));
-        if (Level(ControlLevel.Deep))
+        if (Level(ControlLevel.Full))
         {
             stack.Children.Add(Tip(SliderRow(L10n.Get("Waiting size"), 0.2, 0.8, 0.01, o.WaitingRelativeHeight,
                 _vm.SetWaitingRelativeHeight, GuestStagePanelViewModel.Percent),
@@ -365,7 +365,7 @@ public sealed class GuestStagePane : UserControl
         stack.Children.Add(ColourRow(L10n.Get("Talking now"), GuestTileRole.Speaking, bo.Speaking));
         stack.Children.Add(ColourRow(L10n.Get("Second speaker"), GuestTileRole.CoSpeaking, bo.CoSpeaking));
         stack.Children.Add(ColourRow(L10n.Get("Waiting"), GuestTileRole.Waiting, bo.Waiting));
-        if (Level(ControlLevel.Deep))
+        if (Level(ControlLevel.Full))
         {
             stack.Children.Add(Row(L10n.Get("Animation"),
                 Segmented(Enum.GetValues<GuestBorderAnimation>(), bo.Animation, a => GuestStageNames.Name(a), a => { _vm.SetBorderAnimation(a); Rebuild(); }),

@@ -21,7 +21,7 @@ public sealed class GuestsSection : GuestsViewBase
         // The section shows only at control level L2 and when either the remoteGuests or sports
         // module is unlocked. When hidden it returns before building anything, so no tiles or
         // buttons exist.
-        var show = Shell.Level.IsVisible(ControlLevel.L2)
+        var show = Shell.Level.IsVisible(ControlLevel.More)
                     && (Shell.ModuleUnlocked("remoteGuests") || Shell.ModuleUnlocked("sports"));
         Visibility = show ? Visibility.Visible : Visibility.Collapsed;
         if (!show) return;

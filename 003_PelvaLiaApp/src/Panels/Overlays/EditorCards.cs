@@ -78,7 +78,7 @@ internal static class EditorCards
             toggles.Children.Add(rotateBtn);
             toggles.Children.Add(Kit.Check(L10n.Get("Masking / Green Screen"), fx.GreenScreenEnabled,
                 v => { vm.EditEffects(f => f.GreenScreenEnabled = v); Build(); }));
-            if (shell.Level.IsVisible(ControlLevel.Advanced))
+            if (shell.Level.IsVisible(ControlLevel.Full))
             {
                 Button resetBtn = Kit.TextButton(L10n.Get("Reset All"),
                     () => { vm.EditEffects(f => f.ResetAll()); Build(); }, false, L10n.Get("Reset all visual effects"));
@@ -93,13 +93,13 @@ internal static class EditorCards
 
             host.Children.Add(Blend(vm));
 
-            if (shell.Level.IsVisible(ControlLevel.Advanced))
+            if (shell.Level.IsVisible(ControlLevel.Full))
             {
                 CheckBox invertCheck = Kit.Check(EffectsEditing.InvertLabel, fx.Invert, v => vm.EditEffects(f => f.Invert = v));
                 ToolTipService.SetToolTip(invertCheck, EffectsEditing.InvertHelp);
                 host.Children.Add(invertCheck);
             }
-            if (shell.Level.IsVisible(ControlLevel.Advanced))
+            if (shell.Level.IsVisible(ControlLevel.Full))
             {
                 foreach (EffectSlider spec in EffectsEditing.Sliders)
                 {
@@ -144,7 +144,7 @@ internal static class EditorCards
             ToolTipService.SetToolTip(color, L10n.Get("Choose the exact color to remove. The color window includes an eyedropper."));
             col.Children.Add(color);
         }
-        if (shell.Level.IsVisible(ControlLevel.Advanced))
+        if (shell.Level.IsVisible(ControlLevel.Full))
         {
             // Fade is a 0–1 fraction shown as a truncated percent. For example, 0.557 shows as
             // "55%".
@@ -184,7 +184,7 @@ internal static class EditorCards
             col.Children.Add(imageRow);
         }
 
-        if (shell.Level.IsVisible(ControlLevel.Advanced))
+        if (shell.Level.IsVisible(ControlLevel.Full))
         {
             col.Children.Add(Kit.Toggle(L10n.Get("Blur BG"), fx.GreenScreenBlurBackground,
                 v => vm.EditEffects(f => f.GreenScreenBlurBackground = v)));

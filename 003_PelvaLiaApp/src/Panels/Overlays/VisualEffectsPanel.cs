@@ -31,7 +31,7 @@ internal static class VisualEffectsPanel
         {
             // Clearing first means a rebuild replaces every row instead of adding a second copy.
             host.Children.Clear();
-            var advanced = shell.Level.IsVisible(ControlLevel.Advanced);
+            var advanced = shell.Level.IsVisible(ControlLevel.Full);
 
             // Flips, rotation and the key switch are the everyday gestures, wherever you are.
             var quick = new WrapFlow { HorizontalSpacing = 8, VerticalSpacing = 6 };

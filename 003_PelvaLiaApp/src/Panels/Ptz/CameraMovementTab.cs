@@ -43,7 +43,7 @@ public sealed class CameraMovementTab : UserControl
             new PtzControlPanel(_shell, _id), true, PtzUi.TryRes("TintCamerasBrush")));
 
         // The connection card shows only at the developer level.
-        if (_shell.Level.IsVisible(ControlLevel.Developer))
+        if (_shell.Level.IsVisible(ControlLevel.Full))
         {
             _root.Children.Add(PtzUi.Card(PtzText.Get("PTZ Connection"),
                 PtzText.Get("How PelvaLia reaches the camera's motors"), null,

@@ -52,7 +52,7 @@ public sealed class CinematicMotionView : UserControl
         // Every rebuild throws away all controls and creates them again from the view model.
         // Nothing typed or toggled survives unless the view model holds it.
         _root.Children.Clear();
-        var adv = _shell.Level.IsVisible(ControlLevel.Advanced);
+        var adv = _shell.Level.IsVisible(ControlLevel.Full);
 
         var title = PtzUi.Row(6, PtzUi.Icon("\uE8B2", 13), PtzUi.Text(PtzText.Get("Cinematic Motion"), 13, true));
         // The running dot needs the motion running, enabled, and the warning brush resolving. A

@@ -69,7 +69,7 @@ namespace PelvaLia.App.Panels.Ptz
             if (vm is null || presets is null) return;
             // Everything is recreated here, including the columns field and the lens label map.
             root.Children.Clear();
-            var advanced = shell.Level.IsVisible(ControlLevel.Advanced);
+            var advanced = shell.Level.IsVisible(ControlLevel.Full);
 
             if (vm.IsCapable)
             {

@@ -88,7 +88,7 @@ public sealed class PtzPadView : UserControl
         _vm = new Core.ViewModels.Ptz.PtzPadViewModel(shell.Studio, controller, cameraId);
         _presets = new Core.ViewModels.Ptz.PtzPresetsViewModel(shell.Studio, controller, cameraId);
 
-        bool advanced = shell.Level.IsVisible(Core.Settings.ControlLevel.Advanced);
+        bool advanced = shell.Level.IsVisible(Core.Settings.ControlLevel.Full);
 
         // The Motor/Digital choice appears only at Advanced level and only when the view model
         // offers it.

@@ -206,7 +206,7 @@ public sealed class Win2DTemplateRenderer : PelvaLia.Core.Scenes.Templates.ITemp
             FontFamily = FontFamily(t.Font), FontSize = (float)s,
             FontWeight = t.Heavy ? FontWeights.Black : FontWeights.SemiBold,
             WordWrapping = CanvasWordWrapping.NoWrap,
-            HorizontalAlignment = t.Align == TextAlign.Center ? CanvasHorizontalAlignment.Center : t.Align == TextAlign.Right ? CanvasHorizontalAlignment.Right : CanvasHorizontalAlignment.Left,
+            HorizontalAlignment = t.Align == TextAlign.Center ? CanvasHorizontalAlignment.Center : t.Align == TextAlign.Trailing ? CanvasHorizontalAlignment.Right : CanvasHorizontalAlignment.Left,
             VerticalAlignment = CanvasVerticalAlignment.Center,
         };
         // Shrink-to-fit on width only; the box height and Y stay fixed.

@@ -43,7 +43,7 @@ internal static class DirectUpdateSection
     internal static void Init()
     {
         GeneralSettingsHub.Add(new GeneralSettingsHub.Section("updates", 300,
-            Core.Settings.ControlLevel.Free,
+            Core.Settings.ControlLevel.Basic,
             shell => Build(new DirectUpdateSettingsViewModel(Service(shell.Studio.Preferences)))));
 
         // At launch — wired off the shell's ready signal, not the process:

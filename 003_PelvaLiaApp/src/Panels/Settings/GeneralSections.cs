@@ -33,31 +33,31 @@ internal static class GeneralSections
     internal static void Init()
     {
         GeneralSettingsHub.Add(new GeneralSettingsHub.Section(
-            "lowerThirdText", Order: 210, ControlLevel.Power,
+            "lowerThirdText", Order: 210, ControlLevel.More,
             shell => Host(shell, LowerThird)));
 
         GeneralSettingsHub.Add(new GeneralSettingsHub.Section(
-            "transitions", Order: 220, ControlLevel.Guided,
+            "transitions", Order: 220, ControlLevel.Basic,
             shell => Host(shell, Transitions)));
 
         GeneralSettingsHub.Add(new GeneralSettingsHub.Section(
-            "media", Order: 230, ControlLevel.Expert,
+            "media", Order: 230, ControlLevel.Full,
             shell => Host(shell, Media)));
 
         GeneralSettingsHub.Add(new GeneralSettingsHub.Section(
-            "cameraTile", Order: 240, ControlLevel.Guided,
+            "cameraTile", Order: 240, ControlLevel.Basic,
             shell => Host(shell, CameraTile)));
 
         GeneralSettingsHub.Add(new GeneralSettingsHub.Section(
-            "rememberedCameras", Order: 250, ControlLevel.Expert,
+            "rememberedCameras", Order: 250, ControlLevel.Full,
             shell => Host(shell, Remembered)));
 
         GeneralSettingsHub.Add(new GeneralSettingsHub.Section(
-            "fieldPerformance", Order: 260, ControlLevel.Power,
+            "fieldPerformance", Order: 260, ControlLevel.More,
             shell => Host(shell, FieldPerformance)));
 
         GeneralSettingsHub.Add(new GeneralSettingsHub.Section(
-            "controlAPI", Order: 270, ControlLevel.Expert,
+            "controlAPI", Order: 270, ControlLevel.Full,
             shell => Host(shell, ControlApi)));
     }
 
@@ -122,7 +122,7 @@ internal static class GeneralSections
     private static UIElement CameraTile(ShellViewModel shell, GeneralSectionsViewModel vm, Action rebuild)
     {
         // Everything under this flag is shown only at Expert level.
-        bool expert = shell.Level.IsVisible(ControlLevel.Expert);
+        bool expert = shell.Level.IsVisible(ControlLevel.Full);
         var rows = new List<UIElement>();
 
         if (expert)

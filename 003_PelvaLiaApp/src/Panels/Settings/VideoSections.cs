@@ -27,17 +27,17 @@ internal static class VideoSections
     [ModuleInitializer]
     internal static void Init()
     {
-        VideoSettingsHub.Add(new("ptz", 30, ControlLevel.Advanced,
+        VideoSettingsHub.Add(new("ptz", 30, ControlLevel.Full,
             shell => new PtzControlSettingsSection(shell)));
 
-        VideoSettingsHub.Add(new("frameIntelligence", 200, ControlLevel.Simple,
+        VideoSettingsHub.Add(new("frameIntelligence", 200, ControlLevel.Basic,
             shell => Build(shell, vm => vm.FrameIntelligence())));
-        VideoSettingsHub.Add(new("virtualPtz", 210, ControlLevel.Simple,
+        VideoSettingsHub.Add(new("virtualPtz", 210, ControlLevel.Basic,
             shell => Build(shell, vm => vm.VirtualPtz())));
 
         // Effect timings isn't one section but many. Rebuilt when the user's level changes,
         // because levels decide which sliders a module contributes.
-        VideoSettingsHub.Add(new("effectTimings", 220, ControlLevel.Simple,
+        VideoSettingsHub.Add(new("effectTimings", 220, ControlLevel.Basic,
             shell => EffectTimings(shell)));
     }
 

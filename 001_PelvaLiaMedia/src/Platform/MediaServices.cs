@@ -228,7 +228,9 @@ namespace PelvaLia.Media.Platform
                     VideoDecoder = CompanionDecoder,
                     WalkieAudio = WalkieAudio is null ? null : new WalkieAudioAdapter(WalkieAudio),
                 },
-                Ptz = BuildPtz(studio)
+                Ptz = BuildPtz(studio),
+                // The control sessions' audit lines go to the app's log on disk.
+                AuditSink = line => _log.Info("Control", line),
             };
         }
 

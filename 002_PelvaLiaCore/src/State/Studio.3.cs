@@ -336,6 +336,7 @@ public partial class Studio : ObservableObject, IDisposable
         ApplySettingsToEngines();
         // Frame sizes come from the engine's own sources, companions and guests unless a host set its own view.
         ProgramSources ??= new ProviderSourceView(this);
+        DefaultScreenLayers ??= DefaultScreenPicture;
     }
 
     /// <summary>

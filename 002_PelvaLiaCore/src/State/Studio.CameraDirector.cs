@@ -1,3 +1,4 @@
+using PelvaLia.Core.Models;
 using PelvaLia.Core.Sports;
 
 namespace PelvaLia.Core.State;
@@ -9,6 +10,15 @@ public partial class Studio
     /// <summary>The sports camera director over this studio; StudioHost ticks it.</summary>
     public SportsCameraDirector SportsCameraDirector
         => _sportsCameraDirector ??= new SportsCameraDirector(new CameraDirectorHost(this));
+
+    /// <summary>Whether the sports camera director's cut preference lets the switcher pick this
+    /// camera now; a camera outside the preferred groups stays reachable when none of them is usable.</summary>
+    private bool SportsCameraAllows(Guid id)
+    {
+        if (_sportsCameraDirector is not { Decision: { Kind: SportsCutKind.Prefer, Groups: { } groups } } director) return true;
+        bool anyPreferred = CameraPool().Any(p => groups.Contains(Settings.GroupFor(p).Letter()) && IsSourceUsable(p));
+        return director.Allows(Settings.GroupFor(id).Letter(), anyPreferred);
+    }
 
     /// <summary>The live studio behind <see cref="ICameraDirectorHost"/>: the sports settings and
     /// board, the game flow, the replay's action start, the program switcher, OBSBOT tracking and

@@ -238,7 +238,8 @@ public partial class Studio
         inputs.GetAllSourceIds = CameraPool;
         inputs.IsSourceMuted = IsSourceMuted;
         inputs.IsLiveSourceId = id => OnAirSourceIds().Contains(id);
-        inputs.IsSourceAvailable = id => IsSourceUsable(id) ? (FilterReason?)null : FilterReason.NoFrames;
+        inputs.IsSourceAvailable = id => !IsSourceUsable(id) ? FilterReason.NoFrames
+            : SportsCameraAllows(id) ? null : FilterReason.SportsRule;
         inputs.GetAudioLevel = () => _audioEngine is { IsRunning: true } e
             ? Math.Max(e.Mixer.ProcessedLeft, e.Mixer.ProcessedRight)
             : null;

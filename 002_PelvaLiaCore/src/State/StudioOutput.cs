@@ -95,6 +95,7 @@ public partial class Studio
                     CanvasHeight = size.Height,
                     Layers = DefaultScreenLayers?.Invoke(target) ?? Array.Empty<RenderLayer>(),
                 };
+            StopDefaultScreenVideo();
             // Any action other than SendLive returns null, so the outputs keep what they last
             // showed.
             if (decision.Action != FallbackAction.RenderScene) return null;

@@ -176,6 +176,20 @@ public partial class Studio : ObservableObject, IDisposable
             CinematicSlate.Tick();
             c(CinematicSlate.Requested == CinematicSlateMode.Off ? "Slate off" : "Cinematic slate"); }, _ => CinematicSlateSettingsLive.Enabled);
         Add("message", (arg, c) => ShowMessage(arg, 10, () => c("Message shown")));
+        // The effect cards act on the camera on program, as the control API's effect verbs do; only a
+        // refusal is reported back.
+        void OnLive(Action<string> c, Action<Guid> act) { if (ProgramSourceId is { } id) act(id); else c("No camera is live."); }
+        Add("punchIn", (_, c) => OnLive(c, id => Effects.TriggerPunchIn(id, FaceBottomLeft(id), EffectsNow)));
+        Add("crashZoom", (_, c) => OnLive(c, id => Effects.TriggerCrashZoom(id, FaceBottomLeft(id), EffectsNow)));
+        Add("heroShot", (_, c) => OnLive(c, id => Effects.TriggerHeroShot(id, EffectsNow)));
+        Add("lightLeak", (_, c) => OnLive(c, id => Effects.TriggerLightLeak(id, null, EffectsNow)));
+        Add("dollyZoom", (_, c) => OnLive(c, id => { if (FireCinematicDollyZoom(id) is { } refusal) c(refusal); }));
+        Add("speedRamp", (_, c) => OnLive(c, async id => { if (await FireSpeedRampAsync(id) is { } refusal) c(refusal); }));
+        Add("freezeFrame", (_, _) => ToggleCinematicFreeze(), _ => CinematicFreezeIsActive);
+        Add("impactFlash", (_, _) => Effects.Impact.Hit(Compositing.Effects.ImpactKind.Flash, EffectsNow));
+        Add("impactShake", (_, _) => Effects.Impact.Hit(Compositing.Effects.ImpactKind.Shake, EffectsNow));
+        Add("impactFreeze", (_, _) => Effects.Impact.Hit(Compositing.Effects.ImpactKind.Freeze, EffectsNow),
+            _ => Effects.Impact.IsOn(Compositing.Effects.ImpactKind.Freeze));
         // The same countdown and timer actions are registered under both prefixes. Each closure
         // keeps its own p, so the messages name the right prefix.
         foreach (var p in new[] { "creators", "ministry" })

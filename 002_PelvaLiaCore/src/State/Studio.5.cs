@@ -348,6 +348,13 @@ public partial class Studio : ObservableObject, IDisposable
         r.Register("sports.multiStrip", MultiStripAction, MultiStripActionAccepts);
         r.Register("sports.officialReview", OfficialReviewAction, OfficialReviewActionAccepts);
         r.Register("sports.talkback", TalkbackAction, TalkbackActionAccepts);
+        // The pad card names its pad by key; the player reports why it could not start.
+        r.Register("sports.soundPad", (key, done) =>
+        {
+            if (SportsAudio.Pads.FirstOrDefault(p => p.Key == key) is not { } pad || SoundPads is not { } player)
+                done(Localization.L10n.Get("That sound pad is not available."));
+            else if (player.Toggle(pad) is { } problem) done(problem);
+        }, key => SoundPads?.IsPlaying(key) == true);
     }
 
     private Creators.PackActionRegistry BuildPackActionRegistry()

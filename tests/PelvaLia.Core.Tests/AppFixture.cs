@@ -32,12 +32,13 @@ public sealed class AppFixture : IAsyncDisposable
     public ShellViewModel Shell { get; }
     private string? _token;
 
-    public AppFixture()
+    /// <summary>A test that drives time hands in the clock and timers; <paramref name="ptz"/> is the PTZ host, as a platform with one passes it.</summary>
+    public AppFixture(IClock? clock = null, ITimerFactory? timers = null, Studio.PtzPlatform? ptz = null)
     {
         Paths = new AppPaths(Dir);
         Directory.CreateDirectory(Paths.AppDataDirectory);
         Preferences = new JsonFilePreferences(Path.Combine(Paths.AppDataDirectory, "preferences.json"));
-        Studio = new Studio(Paths, Preferences, Log, dispatcher: ImmediateDispatcher.Instance,
+        Studio = new Studio(Paths, Preferences, Log, clock, timers, dispatcher: ImmediateDispatcher.Instance,
             notifier: NullNotifier.Instance, secrets: Secrets);
         License = new LicenseService(Preferences, secrets: Secrets);
         Unlocked = PackCatalog.Resolver(License.IsModuleUnlocked);
@@ -45,6 +46,7 @@ public sealed class AppFixture : IAsyncDisposable
         Studio.Start();
         Host = new StudioHost(Studio, new StudioPlatform
         {
+            Ptz = ptz,
             Companion = new CompanionPlatform { ControlOptions = () => new CompanionControlServerOptions { ControlPort = 0, TlsPort = 0 } },
         });
         Shell = new ShellViewModel(Studio) { ModuleUnlocked = Unlocked };

@@ -9,6 +9,7 @@ using PelvaLia.Core.Audio;
 using PelvaLia.Core.Cameras;
 using PelvaLia.Core.Cameras.Network;
 using PelvaLia.Core.Compositing;
+using PelvaLia.Core.Compositing.Effects;
 using PelvaLia.Core.Creators;
 using PelvaLia.Core.Diagnostics;
 using PelvaLia.Core.Guests;
@@ -158,24 +159,22 @@ public partial class Studio : ObservableObject, IDisposable
         Add("teleprompter", (arg, c) => { var s = (arg ?? "").Trim();
             var script = s.Length == 0 ? null : TeleprompterScripts.Script(s);
             if (script == null) { PelvaLia.Core.Platform.LogExtensions.Warn(Log, Category, $"Cue: teleprompter script \"{s}\" is not in the script library."); c("Missing script"); return; }
-            LoadTeleprompterScript(script); SettingsChanged(); c("Teleprompter on"); }, arg => TeleprompterScripts.Script((arg ?? "").Trim()) != null);
+            LoadTeleprompterScript(script); SettingsChanged(); }, arg => TeleprompterScripts.Script((arg ?? "").Trim()) != null);
         // Each press moves the offset by 0.10, and Changed both saves settings and autosaves.
-        // After three presses the offset is 0.30, shown as "+30% of set".
-        Add("prompterFaster", (id, c) => { Teleprompter.Opts.SpeedOffset += 0.10; Changed(); c(Teleprompter.Opts.SpeedOffset == 0 ? "Prompter speed restored to set" : $"Prompter speed {(Teleprompter.Opts.SpeedOffset > 0 ? "+" : "-")}{Math.Round(Math.Abs(Teleprompter.Opts.SpeedOffset) * 100)}% of set"); });
-        Add("prompterSlower", (id, c) => { Teleprompter.Opts.SpeedOffset -= 0.10; Changed(); c(Teleprompter.Opts.SpeedOffset == 0 ? "Prompter speed restored to set" : $"Prompter speed {(Teleprompter.Opts.SpeedOffset > 0 ? "+" : "-")}{Math.Round(Math.Abs(Teleprompter.Opts.SpeedOffset) * 100)}% of set"); });
+        // After three presses the offset is 0.30.
+        Add("prompterFaster", (id, c) => { Teleprompter.Opts.SpeedOffset += 0.10; Changed(); });
+        Add("prompterSlower", (id, c) => { Teleprompter.Opts.SpeedOffset -= 0.10; Changed(); });
         // Ready only when the host has supplied a MarkTake delegate.
-        Add("markTake", (id, c) => TeleprompterTake.MarkTake(result => c(result switch
+        Add("markTake", (id, c) => TeleprompterTake.MarkTake(result => { if (result != TeleprompterTakeResult.Marked) c(result switch
         {
-            TeleprompterTakeResult.Marked => "Take marked",
             TeleprompterTakeResult.Duplicate => "Already marked",
             _ => "Not rolling",
-        })), c => TeleprompterTakeHost.MarkTake != null);
+        }); }), c => TeleprompterTakeHost.MarkTake != null);
         // Toggles between Preview and Off; any other requested mode goes to Preview. Tick applies
         // the change at once.
         Add("slate", (id, c) => { CinematicSlate.Requested = CinematicSlate.Requested == CinematicSlateMode.Preview ? CinematicSlateMode.Off : CinematicSlateMode.Preview;
-            CinematicSlate.Tick();
-            c(CinematicSlate.Requested == CinematicSlateMode.Off ? "Slate off" : "Cinematic slate"); }, _ => CinematicSlateSettingsLive.Enabled);
-        Add("message", (arg, c) => ShowMessage(arg, 10, () => c("Message shown")));
+            CinematicSlate.Tick(); }, _ => CinematicSlateSettingsLive.Enabled);
+        Add("message", (arg, c) => ShowMessage(arg, 10, () => { }));
         // The effect cards act on the camera on program, as the control API's effect verbs do; only a
         // refusal is reported back.
         void OnLive(Action<string> c, Action<Guid> act) { if (ProgramSourceId is { } id) act(id); else c("No camera is live."); }
@@ -190,16 +189,40 @@ public partial class Studio : ObservableObject, IDisposable
         Add("impactShake", (_, _) => Effects.Impact.Hit(Compositing.Effects.ImpactKind.Shake, EffectsNow));
         Add("impactFreeze", (_, _) => Effects.Impact.Hit(Compositing.Effects.ImpactKind.Freeze, EffectsNow),
             _ => Effects.Impact.IsOn(Compositing.Effects.ImpactKind.Freeze));
+        // The background and title cards change the live camera's creator effects, as the Creator
+        // Effects module does for the camera it has picked; a second press turns the card's mode off.
+        void Backdrop(string key, Func<CreatorBackgroundMode, bool> isOn, Func<ViewModels.Creators.CreatorEffectsViewModel, CreatorBackgroundMode> on) =>
+            Add(key, (_, c) => OnLive(c, id => { var fx = LiveCreatorEffects(id); fx.Background = isOn(fx.Background) ? CreatorBackgroundMode.Off : on(fx); }),
+                _ => ProgramSourceId is { } id && isOn(LiveCreatorEffects(id).Background));
+        Backdrop("portraitBlur", m => m == CreatorBackgroundMode.Bokeh, _ => CreatorBackgroundMode.Bokeh);
+        Backdrop("colorPop", m => m == CreatorBackgroundMode.ColorPop, _ => CreatorBackgroundMode.ColorPop);
+        // Replacing puts the chosen picture behind the person, or the solid color when no picture is chosen.
+        Backdrop("backgroundReplace", m => m is CreatorBackgroundMode.Color or CreatorBackgroundMode.Gradient or CreatorBackgroundMode.Image,
+            fx => fx.BackgroundImagePath is null ? CreatorBackgroundMode.Color : CreatorBackgroundMode.Image);
+        Add("textBehind", (_, c) => OnLive(c, id => { var fx = LiveCreatorEffects(id);
+            if (!fx.BehindTextOn && string.IsNullOrWhiteSpace(fx.BehindText)) c("Type the title behind the person first."); else fx.BehindTextOn = !fx.BehindTextOn; }),
+            _ => ProgramSourceId is { } id && LiveCreatorEffects(id).BehindTextOn);
+        // The Creators break is the game flow's commercial break, as on the Creators rail's Breaks card.
+        Add("commercialBreak", CommercialBreakAction, CommercialBreakActionAccepts);
+        // ISO recording is the record-each-camera setting the control API's recording_iso_feeds sets.
+        Add("isoRecord", (_, _) => { Settings.RecordIndividualFeeds = !Settings.RecordIndividualFeeds; SettingsChanged(); }, _ => Settings.RecordIndividualFeeds);
+        // The movement runs on the live camera as the control API's movement_run runs it, unforced.
+        Add("movement", (arg, c) => OnLive(c, async id =>
+        {
+            if (Ptz is not { } ptz || Movements.Get(arg) is not { } mov) { c("That movement is not available."); return; }
+            var result = await ptz.RunMovementAsync(Movements.On(mov, id)!, id, false, true);
+            if (result.IsRefused) c(result.Reason ?? "That movement was refused.");
+        }));
         // The same countdown and timer actions are registered under both prefixes. Each closure
         // keeps its own p, so the messages name the right prefix.
         foreach (var p in new[] { "creators", "ministry" })
         {
             // The countdown is clamped to 1–3600 s. For example, "7200" starts a one-hour
             // countdown.
-            r.Register($"{p}.countdown", (arg, c) => { Countdown.Start(Math.Clamp(Seconds(arg), 1, 3600)); c($"{p} countdown started"); }, arg => Seconds(arg) > 0);
-            // Ready only while a studio timer exists.
-            r.Register($"{p}.timerStartStop", (id, c) => { if (StudioTimer.Running) StudioTimer.Stop(); else StudioTimer.Start(); c($"{p} timer {(StudioTimer.Running ? "started" : "stopped")}"); }, _ => StudioTimer != null);
-            r.Register($"{p}.timerReset", (id, c) => { StudioTimer.Reset(); c($"{p} timer reset"); }, null);
+            r.Register($"{p}.countdown", (arg, c) => { Countdown.Start(Math.Clamp(Seconds(arg), 1, 3600)); }, arg => Seconds(arg) > 0);
+            // On while the scene's timer runs; with no Clock & Timer in the scene the press is refused.
+            r.Register($"{p}.timerStartStop", (id, c) => { if (StudioTimer is not { } t) c("No Clock & Timer overlay is in this scene."); else if (t.Running) t.Stop(); else t.Start(); }, _ => StudioTimer?.Running == true);
+            r.Register($"{p}.timerReset", (id, c) => { if (StudioTimer is { } t) t.Reset(); else c("No Clock & Timer overlay is in this scene."); }, null);
         }
         // Each registration captures its own slot, so the switch selects that slot's handler.
         // Ready requires a non-blank argument.
@@ -208,15 +231,33 @@ public partial class Studio : ObservableObject, IDisposable
             {
                 switch (slot)
                 {
-                    case "ministry.speakerName": QuickShowSpeaker(arg, () => c("Speaker name shown")); break;
-                    case "ministry.giving": FillMinistrySlot(arg, c, "giving", OverlayPlaceholders.GivingTemplateName, v => OverlayEnv.Giving.Instruction = v, "Giving instruction shown"); break;
-                    case "ministry.announcements": FillMinistrySlot(arg, c, "announcements", OverlayPlaceholders.AnnouncementsTemplateName, v => OverlayEnv.Announcements.Items = v, "Announcements shown", lines: true); break;
-                    case "ministry.prayerRequest": FillMinistrySlot(arg, c, "prayer request", OverlayPlaceholders.PrayerRequestTemplateName, v => OverlayEnv.PrayerRequest.Text = v, "Prayer request shown"); break;
+                    case "ministry.speakerName": QuickShowSpeaker(arg, () => { }); break;
+                    case "ministry.giving": FillMinistrySlot(arg, c, "giving", OverlayPlaceholders.GivingTemplateName, v => OverlayEnv.Giving.Instruction = v); break;
+                    case "ministry.announcements": FillMinistrySlot(arg, c, "announcements", OverlayPlaceholders.AnnouncementsTemplateName, v => OverlayEnv.Announcements.Items = v, lines: true); break;
+                    case "ministry.prayerRequest": FillMinistrySlot(arg, c, "prayer request", OverlayPlaceholders.PrayerRequestTemplateName, v => OverlayEnv.PrayerRequest.Text = v); break;
                     default: c($"Not a ministry slot: {slot}"); break;
                 }
             }, arg => !string.IsNullOrWhiteSpace(arg));
         // The clip is a Clip marker in the recording; with nothing recording the action says so.
-        r.Register("ministry.markClip", (arg, c) => { if (Movie.Mark(PelvaLia.Core.Recording.MarkerKind.Clip, string.IsNullOrWhiteSpace(arg) ? "Sermon clip" : arg.Trim(), null) is not null) c("Clip marked"); else c("Not recording"); }, null);
+        // Auto-detect is the saved setting, applied to the detector by SettingsChanged, as scripture_auto_detect sets it.
+        r.Register("ministry.scriptureAutoDetect", (_, _) => { Settings.ScriptureAutoDetectEnabled = !Settings.ScriptureAutoDetectEnabled; SettingsChanged(); },
+            _ => Settings.ScriptureAutoDetectEnabled);
+        // Lyrics go to air through the SnapPresenter bridge's switch; with no bridge running the saved
+        // switch is flipped, as the SnapPresenter settings page does.
+        r.Register("ministry.lyrics", (_, _) => { var on = !Preferences.GetBool(SnapPresenterEvents.LyricsToProgramKey, false);
+            if (ViewModels.SettingsViews.SnapPresenterHub.Events is { } e) e.LyricsToProgram = on; else Preferences.SetBool(SnapPresenterEvents.LyricsToProgramKey, on); },
+            _ => Preferences.GetBool(SnapPresenterEvents.LyricsToProgramKey, false));
+        // The first Live Captions overlay, shown or hidden as overlay_visibility shows it.
+        Overlay? Captions() => Overlays.FirstOrDefault(o => o.Type == OverlayType.LiveCaptions);
+        r.Register("ministry.liveCaptions", (_, c) => { if (Captions() is { } o) SetOverlayVisible(o, !IsOverlayVisible(o)); else c("Add a Live Captions overlay first."); },
+            _ => Captions() is { } o && IsOverlayVisible(o));
+        // The param is the companion's device id; a press talks to it, a second press stops.
+        r.Register("ministry.walkie", (arg, c) =>
+        {
+            if (Companion?.Walkie is not { } walkie || !Guid.TryParse(arg, out var device)) { c("The walkie-talkie is not available."); return; }
+            if (walkie.TransmittingTo == device) walkie.StopTransmitting(); else walkie.StartTransmitting(device);
+        }, arg => Guid.TryParse(arg, out var device) && Companion?.Walkie?.TransmittingTo == device);
+        r.Register("ministry.markClip", (arg, c) => { if (Movie.Mark(PelvaLia.Core.Recording.MarkerKind.Clip, string.IsNullOrWhiteSpace(arg) ? "Sermon clip" : arg.Trim(), null) is null) c("Not recording"); }, null);
     }
 
     /// <summary>

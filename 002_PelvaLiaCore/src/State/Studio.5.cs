@@ -348,6 +348,7 @@ public partial class Studio : ObservableObject, IDisposable
         r.Register("sports.multiStrip", MultiStripAction, MultiStripActionAccepts);
         r.Register("sports.officialReview", OfficialReviewAction, OfficialReviewActionAccepts);
         r.Register("sports.talkback", TalkbackAction, TalkbackActionAccepts);
+        r.Register("sports.ticker", TickerAction, TickerActionAccepts);
         // The pad card names its pad by key; the player reports why it could not start.
         r.Register("sports.soundPad", (key, done) =>
         {

@@ -54,6 +54,9 @@ public partial class Studio
         }
     }
 
+    /// <summary>The Creator Effects module's settings, aimed at one camera.</summary>
+    private ViewModels.Creators.CreatorEffectsViewModel LiveCreatorEffects(Guid id) => new(this) { SourceId = id };
+
     /// <summary>Puts the speaker's name up as the quick lower third.</summary>
     private void QuickShowSpeaker(string? name, Action shown)
     {
@@ -66,7 +69,7 @@ public partial class Studio
     /// written into the overlay named after the slot's template, which is then shown.
     /// <paramref name="lines"/> splits "|"-separated items onto lines.</summary>
     private void FillMinistrySlot(string? arg, Action<string> done, string what, string templateName,
-        Action<string> apply, string shownMessage, bool lines = false)
+        Action<string> apply, bool lines = false)
     {
         var text = (arg ?? "").Trim();
         if (text.Length == 0) { done($"Type the {what} first"); return; }
@@ -78,6 +81,5 @@ public partial class Studio
         overlay.PrimaryText = text;
         SetOverlayVisible(overlay, true);
         TriggerAutosave();
-        done(shownMessage);
     }
 }

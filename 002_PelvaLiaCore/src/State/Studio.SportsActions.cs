@@ -5,7 +5,7 @@ namespace PelvaLia.Core.State;
 
 /// <summary>The sports pack actions a companion's Command Deck or the pack sheet runs: replay,
 /// score, clock and scorebug, the game-flow cards, breaks, player graphics, the held frame,
-/// Multi-View, the official review and talkback. Each reports what it did, or why it could not.</summary>
+/// Multi-View, the official review and talkback. Each reports only why it could not, through its callback.</summary>
 public partial class Studio
 {
     // ---- replay ----
@@ -82,7 +82,6 @@ public partial class Studio
             return;
         }
         SportsTeams.Credit(side, "", points);
-        if (SportsTeams.LastMessage is { Length: > 0 } note) done(note);
     }
 
     private static ScoreSide? ActionSide(string? arg) => arg switch
@@ -191,6 +190,16 @@ public partial class Studio
     }
 
     private bool TalkbackActionAccepts(string arg) => SportsCommentary?.IsTalking == true;
+
+    /// <summary>Slides the selected score ticker onto program, or off, as the Score Ticker card does.</summary>
+    private void TickerAction(string arg, Action<string> done)
+    {
+        var ticker = new ViewModels.Sports.SportsTickerViewModel(this, id => ModuleUnlocked(id));
+        if (!ticker.HasTicker) { done(L10n.Get("Create a score ticker first.")); return; }
+        ticker.ToggleOnProgram();
+    }
+
+    private bool TickerActionAccepts(string arg) => new ViewModels.Sports.SportsTickerViewModel(this, id => ModuleUnlocked(id)).IsOnProgram;
 
     // ---- the graphics snapshots one sports frame is built from ----
 

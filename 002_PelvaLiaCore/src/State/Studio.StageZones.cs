@@ -18,6 +18,9 @@ public partial class Studio
             {
                 var detector = _stageZoneDetector = new StageZoneDetector(vision, () => Clock.Monotonic.TotalSeconds);
                 detector.WireInto(AutoSwitcher.Inputs, Settings.AutoSwitcherZoneRecentlyOccupiedSeconds);
+                // Engines already running took their own copy of the inputs when they were made.
+                foreach (var engine in AutoSwitcher.Instances.Values)
+                    detector.WireInto(engine.Inputs, Settings.AutoSwitcherZoneRecentlyOccupiedSeconds);
                 // The cue host's live occupancy reading.
                 CueZoneOccupied ??= id => detector.Occupancy.TryGetValue(id, out var occupied) ? occupied : null;
             }

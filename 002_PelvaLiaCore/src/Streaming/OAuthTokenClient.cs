@@ -81,7 +81,7 @@ public sealed class OAuthTokenClient
     {
         try
         {
-            // isGoogle is true only for the exact name "Google", which the refresh path passes.
+            // authorized is true only for the exact name "Google", which the refresh path passes.
             var body = await _api.SendAsync(HttpMethod.Post, url, null, name,
                 authorized: name == "Google", ApiClient.Form(fields), ct);
             var access = body?["access_token"]?.GetValue<string>();

@@ -33,8 +33,8 @@ public sealed class SnapPresenterClient : IDisposable
         _log = log ?? (_ => { });
     }
 
-    /// <summary>Whether the SnapPresenter module is unlocked; the bridge stays down while it is not.</summary>
-    public Func<bool> IsModuleUnlocked { get; init; } = () => true;
+    /// <summary>Whether the SnapPresenter module is unlocked; the bridge stays down while it is not (locked unless set).</summary>
+    public Func<bool> IsModuleUnlocked { get; init; } = () => false;
     /// <summary>What the studio does with each presenter action.</summary>
     public ISnapPresenterHandler? Handler { get; init; }
     /// <summary>Runs the cues a song file sends.</summary>

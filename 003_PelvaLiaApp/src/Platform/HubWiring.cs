@@ -251,6 +251,10 @@ public static partial class HubWiring
         Links = new SuiteLinks(studio, options, client, tlsStatus, log, relay,
             new SnapPresenterPairing(preferences, secrets));
 
+        // Live › Scenes › Purge Pushed Dynamic Scenes…, while the show holds any.
+        Shell.ShellSlots.WhenReady(shell => shell.Router.Register("live.scenes.purgePushed",
+            () => relay.PurgePushedDynamicScenes(), () => relay.PushedDynamicSceneCount > 0));
+
         // Scripture display announcements go out to the paired lobby.
         studio.ScriptureAnnounce = (kind, id, reference) =>
         {

@@ -1,9 +1,8 @@
 using PelvaLia.Core.Creators;
 using PelvaLia.Core.Localization;
 using PelvaLia.Core.Overlays;
-using PelvaLia.Core.Recording;
 using PelvaLia.Core.State;
-using PelvaLia.Core.ViewModels.SettingsViews;
+using PelvaLia.Core.ViewModels.Creators;
 
 namespace PelvaLia.Core.ViewModels.Overlays;
 
@@ -14,22 +13,15 @@ namespace PelvaLia.Core.ViewModels.Overlays;
 /// </summary>
 public sealed class SlateOverlayViewModel
 {
-    private readonly Studio _studio;
-    private readonly Func<string, bool> _unlocked;
+    private readonly SlateTakesViewModel _slate;
 
-    public SlateOverlayViewModel(Studio studio, Func<string, bool>? moduleUnlocked = null)
-    {
-        _studio = studio;
-        _unlocked = moduleUnlocked ?? PackCatalog.Resolver(id => studio.ModuleUnlocked(id));
-    }
+    public SlateOverlayViewModel(Studio studio, Func<string, bool>? moduleUnlocked = null) =>
+        _slate = new SlateTakesViewModel(studio, moduleUnlocked);
 
     public event Action? Changed;
 
-    private SlateController Slate => _studio.Slate;
-    private CinematicSlateSettings Recording => _studio.CinematicSlateSettingsLive;
-
     /// <summary>Either Movie Pack module unlocks the slate.</summary>
-    public bool IsUnlocked => _unlocked("takeReview") || _unlocked("cinematicMotion");
+    public bool IsUnlocked => _slate.Unlocked;
 
     // Details
 
@@ -38,31 +30,31 @@ public sealed class SlateOverlayViewModel
     public static string RollPrompt => L10n.Get("Roll, e.g. A001");
     public static string NotePrompt => L10n.Get("Note");
 
-    public string Production { get => Slate.Fields.Production; set => Fields(Slate.Fields with { Production = value }); }
-    public string Scene { get => Slate.Fields.Scene; set => Fields(Slate.Fields with { Scene = value }); }
-    public string Roll { get => Slate.Fields.Roll; set => Fields(Slate.Fields with { Roll = value }); }
-    public string Note { get => Slate.Fields.Note; set => Fields(Slate.Fields with { Note = value }); }
+    public string Production { get => _slate.Production; set => Then(() => _slate.Production = value); }
+    public string Scene { get => _slate.Scene; set => Then(() => _slate.Scene = value); }
+    public string Roll { get => _slate.Roll; set => Then(() => _slate.Roll = value); }
+    public string Note { get => _slate.Note; set => Then(() => _slate.Note = value); }
 
     /// <summary>The take comes from the recording's take log, counting up with each take.</summary>
-    public string TakeText => L10n.Get("Take %lld", TakeLog.NextTakeNumber(_studio.Movie.Markers()));
+    public string TakeText => L10n.Get("Take %lld", _slate.NextTake);
 
     // Clapper
 
     /// <summary>The line the clapperboard reads.</summary>
-    public string Headline => Slate.Fields.Headline;
+    public string Headline => _slate.Headline;
 
-    public string ShowLabel => Slate.Phase == SlatePhase.Hidden ? L10n.Get("Show Slate") : L10n.Get("Next Take on Slate");
+    public string ShowLabel => _slate.ShowButton;
     public string ShowHelp => L10n.Get("Puts the clapperboard on program, open, with the details above");
     public string ClapHelp => L10n.Get("Closes the clapper and marks the sync point in the recording");
 
-    public bool CanClap => Slate.Phase == SlatePhase.Open;
-    public bool CanHide => Slate.Phase != SlatePhase.Hidden;
+    public bool CanClap => _slate.CanClap;
+    public bool CanHide => _slate.CanHide;
 
-    public void Show() { Slate.Show(); Changed?.Invoke(); }
-    public void Clap() { Slate.Clap(); Changed?.Invoke(); }
-    public void Hide() { Slate.Hide(); Changed?.Invoke(); }
+    public void Show() => Then(_slate.Show);
+    public void Clap() => Then(_slate.Clap);
+    public void Hide() => Then(_slate.Hide);
 
-    public string ClapperCaption => Slate.Phase switch
+    public string ClapperCaption => _slate.Phase switch
     {
         SlatePhase.Open => L10n.Get("On program, open. Clap to mark the sync point."),
         SlatePhase.Hidden => L10n.Get("Off program."),
@@ -71,24 +63,17 @@ public sealed class SlateOverlayViewModel
 
     // Recording
 
-    public bool SlateEachRecording { get => Recording.IsOn; set => Edit(() => Recording.IsOn = value); }
-    public bool SlateEachTake { get => Recording.OnEachTake; set => Edit(() => Recording.OnEachTake = value); }
-    public bool TailSlate { get => Recording.TailSlate; set => Edit(() => Recording.TailSlate = value); }
+    public bool SlateEachRecording { get => _slate.SlateOnRecord; set => Then(() => _slate.SlateOnRecord = value); }
+    public bool SlateEachTake { get => _slate.EachTake; set => Then(() => _slate.EachTake = value); }
+    public bool TailSlate { get => _slate.TailSlate; set => Then(() => _slate.TailSlate = value); }
 
     public string RecordingCaption => L10n.Get(
         "A slate recorded on its own opens each recording (or each take), with an upside-down one at the end when chosen.");
 
-    private void Fields(SlateFields fields)
-    {
-        Slate.Fields = fields;
-        Changed?.Invoke();
-    }
-
-    /// <summary>The change runs first, so the settings notice already sees the new value.</summary>
-    private void Edit(Action change)
+    /// <summary>The change runs first (the take view model saves settings edits), then <see cref="Changed"/> fires.</summary>
+    private void Then(Action change)
     {
         change();
-        _studio.SettingsChanged();
         Changed?.Invoke();
     }
 }

@@ -23,5 +23,11 @@ internal static class Registration
         TrayPanelRegistry.Register(TraySurfaceKind.CoachVideo,
             shell => new CoachVideoPane(shell, CoachVideoPane.ChapterFromSurfaceId(shell.Tray.Current?.Id)),
             title: "Coach Video");
+        // Help › Show Onboarding Again › Restart Coach: the walk-through from its first step.
+        ShellSlots.WhenReady(shell => shell.Router.Register("help.onboarding.coach", () =>
+        {
+            CoachHub.Session(shell).Restart();
+            shell.Tray.Present(TraySurface.LearnHub());
+        }));
     }
 }

@@ -13,8 +13,19 @@ internal static class Registration
     /// passed, not null.
     /// </summary>
     [ModuleInitializer]
-    internal static void Init() =>
+    internal static void Init()
+    {
         TrayPanelRegistry.Register(TraySurfaceKind.Help,
             shell => new HelpPane(HelpViewModel.TopicFromSurfaceId(shell.Tray.Current?.Id ?? "")),
             "PelvaLia Help", false, null);
+
+        // Help menu items that open a topic by its surface name ("help.troubleshooting", "help.faq",
+        // "help.onboarding"; HelpLibrary maps each to its topic).
+        ShellSlots.WhenReady(shell =>
+        {
+            shell.Router.Register("help.troubleshooting", () => shell.Tray.Present(TraySurface.Help("troubleshooting")));
+            shell.Router.Register("help.faq", () => shell.Tray.Present(TraySurface.Help("faq")));
+            shell.Router.Register("help.onboarding.replay", () => shell.Tray.Present(TraySurface.Help("onboarding")));
+        });
+    }
 }

@@ -23,6 +23,14 @@ internal static class Registration
                 // subscriber yet, MediaHub latches it.
                 App.Main?.DispatcherQueue.TryEnqueue(MediaHub.RequestImport);
             }, null, null);
+
+            // Create › Media › Capture Still and the palette's Capture Program Still: the program
+            // into the media library, while the snapshot hook is wired.
+            var studio = shell.Studio;
+            Action capture = () => studio.CaptureProgramToMedia();
+            Func<bool> canCapture = () => studio.CaptureProgramSnapshotHook is not null;
+            shell.Router.Register("create.media.captureStill", capture, canCapture);
+            shell.Router.Register("palette." + PaletteAction.CaptureStill, capture, canCapture);
         });
     }
 }

@@ -134,7 +134,7 @@ namespace PelvaLia.App.Panels.Ptz
         {
             var msg = PtzUi.Caption(PtzText.RestrictionBanner, 11, 1.0); msg.FontWeight = Microsoft.UI.Text.FontWeights.Medium;
             var fix = new HyperlinkButton { Content = PtzText.AdjustSettings, Padding = new Thickness(4, 0, 4, 0) };
-            fix.Click += (_, _) => shell.Tray.Present(TraySurface.Settings("autoswitcher"));
+            fix.Click += (_, _) => shell.Tray.Present(TraySurface.Settings("autoSwitcher"));
             // The row holds only the icon for now. Its title is appended next through Children[0],
             // so the row must stay the first child of the column.
             var body = PtzUi.Column(4, PtzUi.Row(6, PtzUi.Icon("\uE72E", 12)), msg, fix);

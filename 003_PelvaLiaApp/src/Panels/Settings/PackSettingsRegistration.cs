@@ -22,6 +22,11 @@ internal static class PackSettingsRegistration
         SettingsPaneRegistry.Register("autoSwitcher", shell => new AutoSwitcherSettingsPane(shell));
         SettingsPaneRegistry.Register("modules", shell => new FeaturePacksSettingsPane(shell));
         SettingsPaneRegistry.Register("subscription", shell => new SubscriptionSettingsPane(shell));
+
+        // Suite › SnapPresenter Integration Settings… lands on the pane registered above.
+        ShellSlots.WhenReady(shell => shell.Router.Register("suite.snapPresenterSettings",
+            () => shell.Tray.Present(PelvaLia.Core.ViewModels.Shell.TraySurface.Settings("snapPresenter")),
+            () => shell.ModuleUnlocked("snapPresenter")));
     }
 
 }

@@ -175,11 +175,7 @@ public sealed class AppHost
         var studio = new Core.State.Studio(paths, preferences, log,
             dispatcher: new WinDispatcher(queue), notifier: notifier, secrets: media.Secrets);
 
-        var license = new Core.Licensing.LicenseService(preferences, secrets: media.Secrets)
-        {
-            // A testing switch; it is never written to the settings file.
-            UnlockAll = args.Contains("--unlock-all", System.StringComparer.OrdinalIgnoreCase),
-        };
+        var license = new Core.Licensing.LicenseService(preferences, secrets: media.Secrets);
         // One resolver for which modules are unlocked, shared by the studio and the shell.
         var unlocked = Core.ViewModels.SettingsViews.PackCatalog.Resolver(license.IsModuleUnlocked);
         studio.ModuleUnlocked = unlocked;

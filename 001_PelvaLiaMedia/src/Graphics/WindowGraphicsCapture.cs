@@ -103,7 +103,7 @@ public sealed partial class WindowGraphicsCapture : IVideoSource, IDisposable
     private readonly object _gate = new();
     private readonly FrameGraveyard _graveyard = new();
     /// <summary>
-    /// The status stays Failed until the first frame is published.
+    /// The status stays Disconnected until the first frame is published.
     /// </summary>
     private SourceStatus _status = SourceStatus.Disconnected;
 
@@ -126,7 +126,7 @@ public sealed partial class WindowGraphicsCapture : IVideoSource, IDisposable
 
     public void Start()
     {
-        // Starting twice is a no-op. On systems without WGC support the status stays Failed.
+        // Starting twice is a no-op. On systems without WGC support the status stays Disconnected.
         if (IsRunning || !GraphicsCaptureSession.IsSupported()) return;
         try
         {
@@ -144,7 +144,7 @@ public sealed partial class WindowGraphicsCapture : IVideoSource, IDisposable
             _pool.FrameArrived += OnFrame;
             _session = _pool.CreateCaptureSession(_item);
             _session.IsCursorCaptureEnabled = false;
-            // When the window closes, capture stops and the source reports Failed.
+            // When the window closes, capture stops and the source reports Disconnected.
             _item.Closed += (_, _) => { Stop(); SetStatus(SourceStatus.Disconnected); };
             _session.StartCapture();
             // IsRunning is set only after StartCapture succeeds. Any listed failure before that

@@ -47,7 +47,7 @@ public sealed unsafe partial class FfmpegSrtPublisher
             audio->codecpar->sample_rate = encoder.SampleRate;
             av_channel_layout_default(&audio->codecpar->ch_layout, encoder.Channels);
             // AAC-LC AudioSpecificConfig, so the muxer can frame the raw access units as ADTS.
-            var config = AudioSpecificConfig(encoder.SampleRate, encoder.Channels);
+            var config = PelvaLia.Core.Streaming.FlvTags.AudioSpecificConfig(encoder.SampleRate, encoder.Channels);
             audio->codecpar->extradata = (byte*)av_mallocz((ulong)(config.Length + AV_INPUT_BUFFER_PADDING_SIZE));
             for (int i = 0; i < config.Length; i++) audio->codecpar->extradata[i] = config[i];
             audio->codecpar->extradata_size = config.Length;
@@ -69,16 +69,6 @@ public sealed unsafe partial class FfmpegSrtPublisher
         _thread = new Thread(Run) { IsBackground = true, Name = "SRT publisher" };
         _thread.Start();
         _log.Info("Streaming", "SRT connected.");
-    }
-
-    /// <summary>Two bytes: object type 2 (LC), the sampling-frequency index and the channel count.</summary>
-    private static byte[] AudioSpecificConfig(int sampleRate, int channels)
-    {
-        int[] rates = [96000, 88200, 64000, 48000, 44100, 32000, 24000, 22050, 16000, 12000, 11025, 8000, 7350];
-        int index = Array.IndexOf(rates, sampleRate);
-        if (index < 0) index = 3;
-        int bits = (2 << 11) | (index << 7) | (Math.Clamp(channels, 1, 7) << 3);
-        return [(byte)(bits >> 8), (byte)bits];
     }
 
     private void Run()

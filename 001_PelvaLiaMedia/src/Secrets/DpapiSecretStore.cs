@@ -54,7 +54,7 @@ namespace PelvaLia.Media.Secrets
 
         /// <summary>
         /// Unlike the string stores, this keeps the three outcomes apart. An unreadable vault maps
-        /// to Unavailable, so a caller can avoid treating it as "no secret".
+        /// to Unreadable, so a caller can avoid treating it as "no secret".
         /// </summary>
         public SecretLookup TryGet(string service, string account, out byte[]? value) =>
             vault.TryGet(DpapiVault.Name(service, account), out value) switch

@@ -15,18 +15,11 @@ public static class ProducerCrypto
     private const string SecretInfo = "pelvalia-producer-secret";
     private const string SealInfo = "pelvalia-producer-seal-";
 
-    public static string Base64UrlEncode(byte[] bytes) =>
-        Convert.ToBase64String(bytes).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+    public static string Base64UrlEncode(byte[] bytes) => Licensing.LicenseVerifier.Base64UrlEncode(bytes);
 
     /// <summary>Null for null or malformed text; accepts padded or unpadded input.</summary>
-    public static byte[]? Base64UrlDecode(string? text)
-    {
-        if (string.IsNullOrEmpty(text)) return null;
-        var s = text.Trim().Replace('-', '+').Replace('_', '/');
-        s = s.PadRight(s.Length + (4 - s.Length % 4) % 4, '=');
-        try { return Convert.FromBase64String(s); }
-        catch (FormatException) { return null; }
-    }
+    public static byte[]? Base64UrlDecode(string? text) =>
+        string.IsNullOrEmpty(text) ? null : Licensing.LicenseVerifier.Base64UrlDecode(text.Trim());
 
     /// <summary>A fresh random secret (32 bytes, base64url), used for media keys.</summary>
     public static string RandomSecret() => Base64UrlEncode(RandomNumberGenerator.GetBytes(32));

@@ -11,7 +11,7 @@ namespace PelvaLia.Core.Recording;
 /// </summary>
 public static class DownloadLaterPolicy
 {
-    /// <summary>Pure — the "off" sibling is `KeepOnCamera`.</summary>
+    /// <summary>Pure — the "off" sibling is `HighResOnDemand`.</summary>
     public static CompanionCapturePolicy Rewrite(CompanionCapturePolicy policy, bool on) =>
         policy with { Storage = on ? CompanionCaptureStoragePolicy.LiveAndHighResLater : CompanionCaptureStoragePolicy.HighResOnDemand };
 

@@ -24,6 +24,11 @@ public static partial class HubWiring
                 ? new CameraActionsPane(shell, camera)
                 : new PlaceholderPane(id);
         });
+        // The Action Schedule section of the shell.
+        ShellSlots.WhenReady(shell =>
+        {
+            if (ShellSlots.ActionSchedule is { } slot) slot.Content = new ActionScheduleBar(shell);
+        });
     }
 
     /// <summary>The control API's checklist verbs and the stills-folder re-check, on the UI thread.</summary>

@@ -83,6 +83,14 @@ internal sealed class ControlSessionBanners
             "live.autoSwitcher.endAiSession",
             () => Sessions?.EndSessionNow("the operator ended it"),
             () => Monitor?.HasActiveSession(DateTimeOffset.UtcNow) == true);
+        // Live › AutoSwitcher › AI Control arms the next instruction's session; May Go On Air is
+        // what that armed session is allowed.
+        shell.Router.Register("live.autoSwitcher.aiControl",
+            () => { if (Sessions is { } s) s.SetArmed(!s.IsArmed); }, () => Sessions is not null,
+            () => Sessions?.IsArmed == true);
+        shell.Router.Register("live.autoSwitcher.aiMayGoOnAir",
+            () => { if (Sessions is { } s) s.ArmedAllowsOnAir = !s.ArmedAllowsOnAir; }, () => Sessions is not null,
+            () => Sessions?.ArmedAllowsOnAir == true);
 
         // The Auto-Switch panel asks this whether an AI session is active. Set before the
         // first Refresh.

@@ -13,7 +13,7 @@ namespace PelvaLia.Core.ViewModels.Audio;
 //
 // This class IS that chain. It decides which effects exist, what their controls say, whether
 // the row's node reads active, bypassed or empty, and how many stages are set up. "Level"
-// decides only HOW much of it is shown: Simple shows the chips and the Chain switch; Full
+// decides only HOW much of it is shown: Basic shows the chips and the Chain switch; Full
 // adds each stage's own parameters.
 //
 // The things that genuinely differ between surfaces live behind IChainTarget (what to read,
@@ -159,10 +159,10 @@ public sealed class EffectChainViewModel
 
     // ---- Level and gating ------------------------------------------------------
 
-    /// <summary>Full shows each enabled effect's own values. Simple shows only the chips.</summary>
+    /// <summary>Full shows each enabled effect's own values. Basic shows only the chips.</summary>
     public bool ShowsParameters(ChainEffect e) => _level() >= ControlLevel.Full && IsOn(e);
 
-    /// <summary>Whether the FX column appears at all. Simple and Full both show it.</summary>
+    /// <summary>Whether the FX column appears at all. Basic and Full both show it.</summary>
     public bool ShowsFxColumn => _level() >= ControlLevel.Basic;
 
     /// <summary>"Set it for me" is offered only on primary surfaces.</summary>

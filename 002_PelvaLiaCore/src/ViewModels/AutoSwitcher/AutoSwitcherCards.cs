@@ -47,10 +47,10 @@ public static class AutoSwitcherCards
     public static bool IsNarrow(double width) => width < NarrowWidth;
 
     /// <summary>The cards THIS layer shows for THIS overlay, top to bottom (DECK-007/008):
-    /// On Air and Director Style always; Director while a context is attached, at Advanced
+    /// On Air and Director Style always; Director while a context is attached, at Full
     /// and up or while a control session is active; Timing, Group Mix, Zone Awareness and Gap
     /// Awareness at Basic and up; Camera Reviews while a context is attached; and, with a
-    /// context at Advanced and up, Current Thoughts, Decision History, Live Metrics and — only
+    /// context at Full and up, Current Thoughts, Decision History, Live Metrics and — only
     /// when the camera can read a zone — Zone Read Distribution.
     /// Cards carry deck-unique ids but titles a person can read.</summary>
     public static IReadOnlyList<AutoSwitcherCardInfo> Visible(
@@ -58,7 +58,7 @@ public static class AutoSwitcherCards
         bool zoneAware, bool zoneOn, bool gapOn, bool styleSet,
         string idSuffix = "")
     {
-        // These comparisons rely on ControlLevel's numeric order. Advanced and up is a subset of
+        // These comparisons rely on ControlLevel's numeric order. Full and up is a subset of
         // Basic and up.
         var basicAndUp = level >= ControlLevel.Basic;
         var advancedAndUp = level >= ControlLevel.Full;
@@ -73,7 +73,7 @@ public static class AutoSwitcherCards
                 L10n.Get("What's live, what's next, and why"), "\uE774"),
         };
 
-        // Below Advanced this card exists only because a session is active, which is why the
+        // Below Full this card exists only because a session is active, which is why the
         // subtitle then describes the session instead of the chat.
         if (hasContext && (advancedAndUp || controlSessionActive))
             cards.Add(new(FullId(Director, idSuffix), L10n.Get("Director"),

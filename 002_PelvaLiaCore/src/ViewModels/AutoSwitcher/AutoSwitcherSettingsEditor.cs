@@ -210,7 +210,7 @@ public sealed class AutoSwitcherSettingsEditor
 
     // MARK: Awareness
 
-    // The minimum-dwell row shows only at the Intermediate level or above and
+    // The minimum-dwell row shows only at the More level or above and
     // while zone, gap or music awareness is on.
     public bool ShowsDwellRow(ControlLevel level) =>
         level >= ControlLevel.More && (Settings.FaceAwareSwitchingEnabled || Settings.SpeechPauseEnabled || Settings.ConcertModeEnabled);

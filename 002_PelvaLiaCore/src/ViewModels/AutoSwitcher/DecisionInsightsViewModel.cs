@@ -207,7 +207,7 @@ public sealed class DecisionInsightsViewModel
         if (engine?.EffectiveSettings.FaceAwareSwitchingEnabled == true && pool.Count > 0)
         {
             // Face is counted along with Person because the comparison uses the enum's ordering. A
-            // source with no tier delegate counts as Fallback and so is not in zone.
+            // source with no tier delegate counts as Unknown and so is not in zone.
             int inZone = pool.Count(id =>
                 (engine.Inputs.ZoneTier?.Invoke(id) ?? ZoneTier.Unknown) >= ZoneTier.Person);
             // Math.Round uses banker's rounding by default, so 1 of 8 (12.5) shows 12% and 3 of 8
@@ -354,12 +354,12 @@ public sealed class DecisionInsightsViewModel
         }
         var engine = _engine();
         // With no engine or no current shot, no sample is recorded, so such seconds leave gaps in
-        // the buffer rather than Fallback entries.
+        // the buffer rather than Unknown entries.
         if (engine?.CurrentSourceId is not { } id)
         {
             return;
         }
-        // A missing zone delegate is recorded as Fallback.
+        // A missing zone delegate is recorded as Unknown.
         _zone.Add(_now(), engine.Inputs.ZoneTier?.Invoke(id) ?? ZoneTier.Unknown);
     }
 

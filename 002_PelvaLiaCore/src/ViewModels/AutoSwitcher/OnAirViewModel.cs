@@ -87,7 +87,7 @@ public sealed class OnAirViewModel
     public void SkipToNext() => _commands.SkipToNext();
 
     /// <summary>
-    /// Compares enum values, so every level ordered at or above Simple shows the timeline.
+    /// Compares enum values, so every level ordered at or above Basic shows the timeline.
     /// </summary>
     public bool ShowsTimeline => (int)_level() >= (int)ControlLevel.Basic;
 

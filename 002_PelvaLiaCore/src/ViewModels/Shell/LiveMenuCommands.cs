@@ -67,7 +67,7 @@ public static class LiveMenuCommands
                 new DynamicMenuItem(L10n.Get("Revoke Master Mode (%@)", name), manager.Revoke)], HandlesKeys: true);
         });
 
-        // The Audio header's Input Device button: empty below Standard and with no detected inputs.
+        // The Audio header's Input Device button: empty below More and with no detected inputs.
         b.Register("live.audio.inputDevice", () =>
         {
             var engine = studio.AudioEngine;
@@ -182,7 +182,7 @@ public static class LiveMenuCommands
             ("spotlight", ImpactKind.Spotlight), ("spotlightBw", ImpactKind.SpotlightMono),
         };
         // Each foreach iteration gets its own `name` and `kind`, so every lambda fires the impact
-        // it was registered for. Only toggle kinds get an `isOn`; the rest show no check mark.
+        // it was registered for. Only toggle kinds get an `isChecked`; the rest show no check mark.
         foreach (var (name, kind) in kinds)
             shell.Router.Register("live.effects." + name,
                 () => studio.Effects.Impact.Hit(kind, Studio.EffectsNow),
@@ -254,11 +254,11 @@ public static class LiveMenuCommands
                 a => EditAutoSwitcher(s, x => x.NoGoodCameraAction = AutoSwitcherNoGoodCameraActionInfo.Raw(a)))));
     }
 
-    /// <summary>Shared shape of the choice sub-menus: Standard+, a switcher on the canvas, rows from its settings.</summary>
+    /// <summary>Shared shape of the choice sub-menus: More+, a switcher on the canvas, rows from its settings.</summary>
     private static DynamicMenuContent? AutoSwitcherRows(
         Studio s, ShellViewModel shell, Func<AutoSwitcherOverlaySettings, IReadOnlyList<DynamicMenuItem>> rows)
     {
-        // Returning null hides the submenu below Standard or when no auto-switcher overlay exists.
+        // Returning null hides the submenu below More or when no auto-switcher overlay exists.
         if (shell.Level.Effective < ControlLevel.More || MenuOverlay(s) is not { } overlay) return null;
         // With no stored settings, the rows are judged against a default settings object, the same
         // one an edit would start from.

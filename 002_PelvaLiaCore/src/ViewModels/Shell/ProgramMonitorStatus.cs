@@ -179,14 +179,14 @@ public sealed record ProgramMonitorStatus
         // A null outputs yields an empty menu.
         if (outputs == null) return items;
         var screens = outputs.Screens();
-        // "Full" here means Focused or higher.
+        // "Full" here means More or higher.
         bool full = level >= Settings.ControlLevel.More;
         if (full)
             items.Add(new DynamicMenuItem(ViewModels.Streaming.OutputsViewModel.OpenInWindow,
                 outputs.OpenFloating));
         if (screens.Count == 0)
             return items;
-        // Below Focused, a connected screen only adds Stop All External, with no per-screen
+        // Below More, a connected screen only adds Stop All External, with no per-screen
         // entries.
         if (!full)
         {

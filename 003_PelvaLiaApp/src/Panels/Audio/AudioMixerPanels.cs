@@ -128,14 +128,18 @@ internal static class Registration
         ShellSlots.WhenReady(shell =>
         {
             var studio = shell.Studio;
+            // The master fader column beside the program output.
+            if (ShellSlots.AudioColumn is { } column) column.Content = new AudioMeterColumnView(shell);
 
-            // The six filters, pinned: the Live > Audio > Filters menu toggles.
+            // The eight filters, pinned: the Live > Audio > Filters menu toggles.
             RegisterFilter(shell, "live.audio.noiseGate", ChainEffect.NoiseGate);
             RegisterFilter(shell, "live.audio.deEsser", ChainEffect.DeEsser);
             RegisterFilter(shell, "live.audio.compressor", ChainEffect.Compressor);
             RegisterFilter(shell, "live.audio.echoCancellation", ChainEffect.EchoCancel);
             RegisterFilter(shell, "live.audio.lowCut", ChainEffect.LowCut);
             RegisterFilter(shell, "live.audio.presenceEq", ChainEffect.Presence);
+            RegisterFilter(shell, "live.audio.limiter", ChainEffect.Limiter);
+            RegisterFilter(shell, "live.audio.reverb", ChainEffect.Reverb);
 
             RegisterPalette(shell, PaletteAction.ToggleLowCut, ChainEffect.LowCut);
             shell.Router.Register("palette.ToggleMicMute", () => studio.ToggleMenuMute(), null, () => studio.MasterVolume <= 0f);

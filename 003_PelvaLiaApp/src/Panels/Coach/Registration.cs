@@ -23,6 +23,10 @@ internal static class Registration
         TrayPanelRegistry.Register(TraySurfaceKind.CoachVideo,
             shell => new CoachVideoPane(shell, CoachVideoPane.ChapterFromSurfaceId(shell.Tray.Current?.Id)),
             title: "Coach Video");
+        // Help › PelvaLia Coach switches the coach on and off.
+        ShellSlots.WhenReady(shell => shell.Router.Register("help.coach",
+            () => { var coach = CoachHub.Session(shell); coach.Enabled = !coach.Enabled; },
+            null, () => CoachHub.Session(shell).Enabled));
         // Help › Show Onboarding Again › Restart Coach: the walk-through from its first step.
         ShellSlots.WhenReady(shell => shell.Router.Register("help.onboarding.coach", () =>
         {

@@ -150,30 +150,22 @@ public partial class Studio : ObservableObject, IDisposable
     private void RegisterCreatorPackActions(PackActionRegistry r)
     {
         void Add(string key, Action<string, Action<string>> run, Func<string, bool>? ready = null) => r.Register("creators." + key, run, ready);
-        // Invariant culture makes "2.5" parse the same in every locale. Null or unparsable text
-        // becomes 10 s, so the ready check passes for it.
-        static double Seconds(string? text) =>
-            double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out var s) ? s : 10;
-
-        // An empty argument skips the library lookup and reports the missing script.
+        // The card takes no param: a bare press plays or pauses the loaded script; a named script is loaded and played.
         Add("teleprompter", (arg, c) => { var s = (arg ?? "").Trim();
+            if (s.Length == 0 && Teleprompter.Script is not null) { if (Teleprompter.IsRunning) Teleprompter.Stop(); else Teleprompter.Start(); return; }
             var script = s.Length == 0 ? null : TeleprompterScripts.Script(s);
             if (script == null) { PelvaLia.Core.Platform.LogExtensions.Warn(Log, Category, $"Cue: teleprompter script \"{s}\" is not in the script library."); c("Missing script"); return; }
-            LoadTeleprompterScript(script); SettingsChanged(); }, arg => TeleprompterScripts.Script((arg ?? "").Trim()) != null);
+            LoadTeleprompterScript(script); SettingsChanged(); }, _ => Teleprompter.IsRunning);
         // Each press moves the offset by 0.10, and Changed both saves settings and autosaves.
         // After three presses the offset is 0.30.
         Add("prompterFaster", (id, c) => { Teleprompter.Opts.SpeedOffset += 0.10; Changed(); });
         Add("prompterSlower", (id, c) => { Teleprompter.Opts.SpeedOffset -= 0.10; Changed(); });
-        // Ready only when the host has supplied a MarkTake delegate.
-        Add("markTake", (id, c) => TeleprompterTake.MarkTake(result => { if (result != TeleprompterTakeResult.Marked) c(result switch
-        {
-            TeleprompterTakeResult.Duplicate => "Already marked",
-            _ => "Not rolling",
-        }); }), c => TeleprompterTakeHost.MarkTake != null);
+        // Starts a take, or ends the one rolling, as the take log's controls do; on while a take rolls.
+        Add("markTake", (id, c) => Takes.ToggleTake(), c => Takes.IsTakeRolling);
         // Toggles between Preview and Off; any other requested mode goes to Preview. Tick applies
         // the change at once.
         Add("slate", (id, c) => { CinematicSlate.Requested = CinematicSlate.Requested == CinematicSlateMode.Preview ? CinematicSlateMode.Off : CinematicSlateMode.Preview;
-            CinematicSlate.Tick(); }, _ => CinematicSlateSettingsLive.Enabled);
+            CinematicSlate.Tick(); }, _ => CinematicSlate.Requested == CinematicSlateMode.Preview);
         Add("message", (arg, c) => ShowMessage(arg, 10, () => { }));
         // The effect cards act on the camera on program, as the control API's effect verbs do; only a
         // refusal is reported back.
@@ -217,27 +209,17 @@ public partial class Studio : ObservableObject, IDisposable
         // keeps its own p, so the messages name the right prefix.
         foreach (var p in new[] { "creators", "ministry" })
         {
-            // The countdown is clamped to 1–3600 s. For example, "7200" starts a one-hour
-            // countdown.
-            r.Register($"{p}.countdown", (arg, c) => { Countdown.Start(Math.Clamp(Seconds(arg), 1, 3600)); }, arg => Seconds(arg) > 0);
-            // On while the scene's timer runs; with no Clock & Timer in the scene the press is refused.
-            r.Register($"{p}.timerStartStop", (id, c) => { if (StudioTimer is not { } t) c("No Clock & Timer overlay is in this scene."); else if (t.Running) t.Stop(); else t.Start(); }, _ => StudioTimer?.Running == true);
-            r.Register($"{p}.timerReset", (id, c) => { if (StudioTimer is { } t) t.Reset(); else c("No Clock & Timer overlay is in this scene."); }, null);
+            // The param is the chosen Clock & Timer overlay: shown with its timer started, or hidden; on while shown.
+            r.Register($"{p}.countdown", (arg, c) => { if (ClockOverlay(arg) is not { } o) c("That Clock & Timer overlay is gone."); else if (IsOverlayVisible(o)) SetOverlayVisible(o, false); else Countdown.Start(o); },
+                arg => ClockOverlay(arg) is { } o && IsOverlayVisible(o));
+            // On while the chosen overlay's timer runs.
+            r.Register($"{p}.timerStartStop", (arg, c) => { if (StudioTimer(arg) is not { } t) c("That Clock & Timer overlay is gone."); else if (t.Running) t.Stop(); else t.Start(); }, arg => StudioTimer(arg)?.Running == true);
+            r.Register($"{p}.timerReset", (arg, c) => { if (StudioTimer(arg) is { } t) t.Reset(); else c("That Clock & Timer overlay is gone."); }, null);
         }
-        // Each registration captures its own slot, so the switch selects that slot's handler.
-        // Ready requires a non-blank argument.
+        // The param is the overlay the phone picked: a press shows it, a second hides it; on while shown.
         foreach (var slot in new[] { "ministry.speakerName", "ministry.giving", "ministry.announcements", "ministry.prayerRequest" })
-            r.Register(slot, (arg, c) =>
-            {
-                switch (slot)
-                {
-                    case "ministry.speakerName": QuickShowSpeaker(arg, () => { }); break;
-                    case "ministry.giving": FillMinistrySlot(arg, c, "giving", OverlayPlaceholders.GivingTemplateName, v => OverlayEnv.Giving.Instruction = v); break;
-                    case "ministry.announcements": FillMinistrySlot(arg, c, "announcements", OverlayPlaceholders.AnnouncementsTemplateName, v => OverlayEnv.Announcements.Items = v, lines: true); break;
-                    case "ministry.prayerRequest": FillMinistrySlot(arg, c, "prayer request", OverlayPlaceholders.PrayerRequestTemplateName, v => OverlayEnv.PrayerRequest.Text = v); break;
-                    default: c($"Not a ministry slot: {slot}"); break;
-                }
-            }, arg => !string.IsNullOrWhiteSpace(arg));
+            r.Register(slot, (arg, c) => { if (PackOverlay(arg) is { } o) SetOverlayVisible(o, !IsOverlayVisible(o)); else c("That overlay is gone."); },
+                arg => PackOverlay(arg) is { } o && IsOverlayVisible(o));
         // The clip is a Clip marker in the recording; with nothing recording the action says so.
         // Auto-detect is the saved setting, applied to the detector by SettingsChanged, as scripture_auto_detect sets it.
         r.Register("ministry.scriptureAutoDetect", (_, _) => { Settings.ScriptureAutoDetectEnabled = !Settings.ScriptureAutoDetectEnabled; SettingsChanged(); },

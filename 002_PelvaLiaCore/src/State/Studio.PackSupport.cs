@@ -4,7 +4,7 @@ using PelvaLia.Core.Overlays;
 namespace PelvaLia.Core.State;
 
 /// <summary>What the Creators and Ministry pack actions drive: the on-screen message, the
-/// Clock &amp; Timer overlay's countdown and timer, the speaker lower third and the ministry text slots.</summary>
+/// Clock &amp; Timer overlays a card chose, and the overlays the ministry cards show or hide.</summary>
 public partial class Studio
 {
     /// <summary>Shows a short message on the studio screen; a blank message shows nothing.</summary>
@@ -15,18 +15,18 @@ public partial class Studio
         shown();
     }
 
-    /// <summary>The active scene's first Clock &amp; Timer overlay, or null when it has none.</summary>
-    private Overlay? SceneClockOverlay() =>
-        ActiveScene?.Overlays.Select(p => OverlayById(p.OverlayId))
-            .FirstOrDefault(o => o?.Type == OverlayType.Countdown);
+    /// <summary>The overlay a card's param names by id, or null when it is gone.</summary>
+    private Overlay? PackOverlay(string? id) => Guid.TryParse(id, out var g) ? OverlayById(g) : null;
 
-    /// <summary>The active scene's Clock &amp; Timer as a countdown.</summary>
+    /// <summary>The Clock &amp; Timer overlay a card's param names, or null when it is gone.</summary>
+    private Overlay? ClockOverlay(string? id) => PackOverlay(id) is { Type: OverlayType.Countdown } o ? o : null;
+
+    /// <summary>Shows a Clock &amp; Timer overlay with its timer started.</summary>
     private ClockCountdown Countdown => new(this);
 
-    /// <summary>The running timer of the active scene's Clock &amp; Timer overlay, or null when
-    /// the scene has none.</summary>
-    private ClockTimerControl? StudioTimer =>
-        SceneClockOverlay() is { } clock ? new ClockTimerControl(OverlayEngine.ClockFor(clock.Id).Run, () => OverlayEnv.Now()) : null;
+    /// <summary>The timer of the Clock &amp; Timer overlay a card's param names, or null when it is gone.</summary>
+    private ClockTimerControl? StudioTimer(string? id) =>
+        ClockOverlay(id) is { } clock ? new ClockTimerControl(OverlayEngine.ClockFor(clock.Id).Run, () => OverlayEnv.Now()) : null;
 
     /// <summary>Starts and stops one Clock &amp; Timer overlay's run.</summary>
     private sealed class ClockTimerControl(ClockTimerRun run, Func<double> now)
@@ -37,16 +37,11 @@ public partial class Studio
         public void Reset() => run.Reset();
     }
 
-    /// <summary>Counts the active scene's Clock &amp; Timer overlay down from a number of
-    /// seconds, shown on the scene.</summary>
+    /// <summary>Starts a Clock &amp; Timer overlay's timer from the start, with its own settings, and shows it.</summary>
     private sealed class ClockCountdown(Studio studio)
     {
-        public void Start(double seconds)
+        public void Start(Overlay clock)
         {
-            if (studio.SceneClockOverlay() is not { } clock) return;
-            var settings = clock.CountdownSettings ??= new CountdownSettings();
-            settings.Mode = "duration";
-            settings.DurationSeconds = seconds;
             var run = studio.OverlayEngine.ClockFor(clock.Id).Run;
             run.Reset();
             run.Start(studio.OverlayEnv.Now());
@@ -56,30 +51,4 @@ public partial class Studio
 
     /// <summary>The Creator Effects module's settings, aimed at one camera.</summary>
     private ViewModels.Creators.CreatorEffectsViewModel LiveCreatorEffects(Guid id) => new(this) { SourceId = id };
-
-    /// <summary>Puts the speaker's name up as the quick lower third.</summary>
-    private void QuickShowSpeaker(string? name, Action shown)
-    {
-        if (string.IsNullOrWhiteSpace(name)) return;
-        ShowQuickLowerThird(name.Trim(), null, default, default);
-        shown();
-    }
-
-    /// <summary>Writes a ministry text slot: the value is kept for the overlay environment and
-    /// written into the overlay named after the slot's template, which is then shown.
-    /// <paramref name="lines"/> splits "|"-separated items onto lines.</summary>
-    private void FillMinistrySlot(string? arg, Action<string> done, string what, string templateName,
-        Action<string> apply, bool lines = false)
-    {
-        var text = (arg ?? "").Trim();
-        if (text.Length == 0) { done($"Type the {what} first"); return; }
-        if (lines)
-            text = string.Join("\n", text.Split(['|', '\n'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries));
-        apply(text);
-        var overlay = Overlays.FirstOrDefault(o => string.Equals(o.Name, templateName, StringComparison.OrdinalIgnoreCase));
-        if (overlay is null) { done($"Add a \"{templateName}\" overlay to show the {what}"); return; }
-        overlay.PrimaryText = text;
-        SetOverlayVisible(overlay, true);
-        TriggerAutosave();
-    }
 }

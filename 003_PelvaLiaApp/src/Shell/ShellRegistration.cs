@@ -23,5 +23,21 @@ internal static class ShellRegistration
         // The slot is null until the XAML shell sets it, so it is filled through WhenReady, which
         // runs now if the shell is already up.
         ShellSlots.WhenReady(shell => ShellSlots.BasicFixIt.Content = new BasicFixItCard(shell));
+
+        // Command palette actions that the menus already run under their own ids.
+        ShellSlots.WhenReady(shell =>
+        {
+            foreach (var (action, menuId) in new (PaletteAction, string)[]
+            {
+                (PaletteAction.OpenSettings, "app.settings"), (PaletteAction.OpenProfiles, "setup.manageProfiles"),
+                (PaletteAction.OpenGetReadyChecklist, "setup.getReady"), (PaletteAction.SuiteMeshPairing, "setup.suiteMesh"),
+                (PaletteAction.LearnPelvaLia, "help.learn"), (PaletteAction.RefreshNDISources, "setup.refreshNdi"),
+                (PaletteAction.ToggleNDIOutput, "live.outputs.ndi"), (PaletteAction.ToggleVirtualCamera, "live.outputs.virtualCamera"),
+                (PaletteAction.PunchIn, "live.effects.punchIn"), (PaletteAction.ImpactFlash, "live.effects.flash"),
+                (PaletteAction.ImpactShake, "live.effects.hit"), (PaletteAction.ImpactFreeze, "live.effects.freeze"),
+                (PaletteAction.ToggleEchoCancellation, "live.audio.echoCancellation"),
+            })
+                shell.Router.Register("palette." + action, () => shell.Router.Execute(menuId), () => shell.Router.CanExecute(menuId));
+        });
     }
 }

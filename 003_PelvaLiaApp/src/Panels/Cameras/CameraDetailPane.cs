@@ -21,7 +21,14 @@ public sealed class CameraDetailPane : UserControl
     {
         _shell = shell;
         _vm = new CameraDetailViewModel(shell.Studio, CameraHub.Live, CameraHub.Commands, cameraId);
-        Content = new ScrollViewer { Content = _body, HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled };
+        // The camera's movement (pan, tilt, zoom, presets) sits under the page, built once.
+        var movement = new PelvaLia.App.Panels.Ptz.CameraMovementTab(shell, cameraId) { Margin = new Thickness(12, 0, 12, 12) };
+        // The camera's Look (color, exposure, image adjustments), saved to the camera's settings entry.
+        var picture = new CameraPictureViewModel(shell.Studio, cameraId, shell.ModuleUnlocked);
+        var look = Kit.VStack(8, Kit.Label(CameraPictureViewModel.LookTitle, 13, bold: true), Kit.Caption(CameraPictureViewModel.LookSubtitle),
+            picture.IsUnlocked ? VisualEffectsPanel.Build(picture.Effects, picture.Edit, shell) : Kit.Caption(CameraPictureViewModel.LockedText));
+        look.Margin = new Thickness(12, 0, 12, 12);
+        Content = new ScrollViewer { Content = new StackPanel { Children = { _body, look, movement } }, HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled };
         _vm.PropertyChanged += (_, _) => DispatcherQueue?.TryEnqueue(Build);
         Build();
     }

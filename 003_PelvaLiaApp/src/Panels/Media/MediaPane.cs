@@ -95,7 +95,10 @@ public sealed class MediaPane : UserControl
     /// <summary>The selected item: where it came from, and for a video its trim points and a restart.</summary>
     private UIElement Details(MediaItem item, Microsoft.UI.Xaml.Media.Brush tint)
     {
-        var body = Kit.VStack(6,
+        // The item's picture, decoded at the card's width.
+        var thumb = new Image { MaxHeight = 135, Stretch = Microsoft.UI.Xaml.Media.Stretch.Uniform, HorizontalAlignment = HorizontalAlignment.Left };
+        _ = MediaThumbs.Load(item, thumb, 240);
+        var body = Kit.VStack(6, thumb,
             Kit.Caption(MediaPaneViewModel.SourceText(item)),
             Kit.Caption(MediaPaneViewModel.AddedText(item)));
         if (item.IsVideo)

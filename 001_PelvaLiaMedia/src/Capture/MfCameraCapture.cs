@@ -13,17 +13,13 @@ public sealed class MfCameraCapture : IVideoSource
 {
     private readonly MfCameraInfo _info;
     private readonly object _gate = new();
-    private readonly FrameGraveyard _graveyard = new();
+    private readonly LatestFrameSlot _frames = new();
     private IMFMediaSource? _source;
     private IMFSourceReader? _reader;
     private Thread? _thread;
     private volatile bool _stop;
     private bool _runtimeHeld;
-    private CpuVideoFrame? _latest;
-    private long _sequence;
     private SourceStatus _status = SourceStatus.Disconnected;
-    private double _fpsWindowStart;
-    private int _fpsFrames;
 
     public MfCameraCapture(MfCameraInfo info) => _info = info;
 
@@ -33,8 +29,8 @@ public sealed class MfCameraCapture : IVideoSource
     public SourceStatus Status { get { lock (_gate) return _status; } }
     public bool IsRunning => _thread is not null;
     public bool HasEverReceivedFrame { get; private set; }
-    public double CurrentFps { get; private set; }
-    public IVideoFrame? LatestFrame { get { lock (_gate) return _latest; } }
+    public double CurrentFps => _frames.CurrentFps;
+    public IVideoFrame? LatestFrame => _frames.Latest;
 
     /// <summary>The camera's UVC pan, tilt, zoom and focus controls; null while stopped or when
     /// the device has none.</summary>
@@ -137,23 +133,8 @@ public sealed class MfCameraCapture : IVideoSource
 
     private void Publish(byte[] bgra, int width, int height)
     {
-        double now = HostClock.Now;
-        var frame = new CpuVideoFrame(bgra, width, height, now, Interlocked.Increment(ref _sequence));
-        CpuVideoFrame? previous;
-        lock (_gate)
-        {
-            previous = _latest;
-            _latest = frame;
-            _fpsFrames++;
-            if (now - _fpsWindowStart >= 1)
-            {
-                CurrentFps = _fpsFrames / (now - _fpsWindowStart);
-                _fpsWindowStart = now;
-                _fpsFrames = 0;
-            }
-        }
+        var frame = _frames.Publish(bgra, width, height);
         HasEverReceivedFrame = true;
-        _graveyard.Bury(previous);
         FrameArrived?.Invoke(frame);
         SetStatus(SourceStatus.Active);
     }
@@ -170,8 +151,7 @@ public sealed class MfCameraCapture : IVideoSource
         _thread?.Join();
         _thread = null;
         Close();
-        lock (_gate) _latest = null;
-        _graveyard.Flush();
+        _frames.Clear();
     }
 
     private void Close()

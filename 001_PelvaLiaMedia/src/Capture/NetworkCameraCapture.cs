@@ -16,12 +16,8 @@ public sealed class NetworkCameraCapture : IVideoSource
     private readonly NetworkCameraEntry _entry;
     private readonly RtspCameraSession _session;
     private readonly object _gate = new();
-    private readonly FrameGraveyard _graveyard = new();
-    private CpuVideoFrame? _latest;
-    private long _sequence;
+    private readonly LatestFrameSlot _frames = new();
     private SourceStatus _status = SourceStatus.Disconnected;
-    private double _fpsWindowStart;
-    private int _fpsFrames;
 
     public NetworkCameraCapture(NetworkCameraEntry entry, Func<double> reconnectSeconds, Func<double> timeoutSeconds, ILog? log = null)
     {
@@ -41,8 +37,8 @@ public sealed class NetworkCameraCapture : IVideoSource
     public SourceStatus Status { get { lock (_gate) return _status; } }
     public bool IsRunning => _session.IsRunning;
     public bool HasEverReceivedFrame { get; private set; }
-    public double CurrentFps { get; private set; }
-    public IVideoFrame? LatestFrame { get { lock (_gate) return _latest; } }
+    public double CurrentFps => _frames.CurrentFps;
+    public IVideoFrame? LatestFrame => _frames.Latest;
     public NetworkCameraStatus NetworkStatus => _session.Status;
 
     public event Action<IVideoFrame>? FrameArrived;
@@ -56,33 +52,15 @@ public sealed class NetworkCameraCapture : IVideoSource
     public void Stop()
     {
         _session.Stop();
-        lock (_gate) _latest = null;
-        _graveyard.Flush();
+        _frames.Clear();
     }
 
     /// <summary>A decoded picture: pooled BGRA, tightly packed.</summary>
     private void OnFrame(byte[] bgra, int width, int height)
     {
-        double now = HostClock.Now;
-        var frame = new CpuVideoFrame(bgra, width, height, now, Interlocked.Increment(ref _sequence));
-        CpuVideoFrame? previous;
-        lock (_gate)
-        {
-            previous = _latest;
-            _latest = frame;
-            // Frames per second over one-second windows.
-            _fpsFrames++;
-            if (now - _fpsWindowStart >= 1)
-            {
-                CurrentFps = _fpsFrames / (now - _fpsWindowStart);
-                _fpsWindowStart = now;
-                _fpsFrames = 0;
-            }
-        }
+        var frame = _frames.Publish(bgra, width, height);
         HasEverReceivedFrame = true;
         _session.FrameDelivered(width, height);
-        // Readers may still hold the replaced frame from LatestFrame.
-        _graveyard.Bury(previous);
         FrameArrived?.Invoke(frame);
     }
 

@@ -659,10 +659,7 @@ namespace PelvaLia.Media.Platform
         bool SaveCameraSnapshot(Guid id)
         {
             if (FrameOf(id)?.ReadCpuCopy() is not { Order: PixelOrder.Bgra } src || src.Width == 0) return false;
-            // Row padding is stripped into tight BGRA, as for thumbnails.
-            var tight = new byte[src.Width * src.Height * 4];
-            for (int y = 0; y < src.Height; y++)
-                src.Data.Slice(y * src.Stride, src.Width * 4).CopyTo(tight.AsMemory(y * src.Width * 4));
+            var tight = PelvaLia.Media.Producers.ProducerMedia.Repack(src);
             var name = string.Concat((_studio?.Settings.CameraDisplayName(id) ?? "Camera").Split(System.IO.Path.GetInvalidFileNameChars()));
             var file = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyPictures),
                 $"PelvaLia {name} {DateTime.Now:yyyy-MM-dd HH-mm-ss}.png");

@@ -26,7 +26,7 @@ public static class ProducerMedia
         };
     }
 
-    private static byte[] Repack(BgraFrame f)
+    internal static byte[] Repack(BgraFrame f)
     {
         var tight = new byte[f.Width * f.Height * 4];
         for (var y = 0; y < f.Height; y++)

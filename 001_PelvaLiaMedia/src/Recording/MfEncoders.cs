@@ -34,7 +34,7 @@ public static class MfEncoders
         MfRuntime.Acquire();
         try
         {
-            // Every codec except H265 is probed as H.264.
+            // Every codec except Hevc is probed as H.264.
             var output = new RegisterTypeInfo
             {
                 GuidMajorType = MediaTypeGuids.Video,

@@ -1121,7 +1121,7 @@ internal static class ControlCommandTable
                         return ControlResult.Fail("unknown_camera", "No matching camera is available for a snapshot.");
                     // cameraTarget: true is a named argument in its own position, followed by the
                     // positional camera. Only an exact target of "camera" takes this path. Any
-                    // other target, or none at all, takes a snapshot with camera false and a null
+                    // other target, or none at all, takes a snapshot with cameraTarget false and a null
                     // camera.
                     return await ctx.Studio.Snapshot(call, cameraTarget: true, camera);
                 }

@@ -1,5 +1,4 @@
 using PelvaLia.Core.Audio;
-using PelvaLia.Core.Localization;
 using PelvaLia.Core.Platform;
 
 namespace PelvaLia.Core.State;
@@ -28,9 +27,6 @@ public partial class Studio
         _audioEngine = engine;
         ApplyAudioSettingsToMixer();
     }
-
-    /// <summary>The mixer's key for a camera's audio source.</summary>
-    private static string AudioKey(Guid id) => id.ToString("D").ToUpperInvariant();
 
     // ---- master and monitor ----
 
@@ -108,14 +104,12 @@ public partial class Studio
         SettingsChanged();
     }
 
-    /// <summary>Lifts the main input gain by the headroom it has left, up to 3 dB; false when
-    /// there is no room.</summary>
+    /// <summary>Lifts the main input gain one <see cref="InputLift"/> step toward its ceiling;
+    /// false when there is no room.</summary>
     public bool RaiseMainInput()
     {
-        var headroom = InputLift.HeadroomDb(Settings.InputGain);
-        if (headroom <= 0.1) return false;
-        var lift = Math.Min(3.0, headroom);
-        Settings.InputGain = (float)(Settings.InputGain * Math.Pow(10, lift / 20));
+        if (!InputLift.CanLift(Settings.InputGain)) return false;
+        Settings.InputGain = InputLift.Lift(Settings.InputGain);
         _audioEngine?.RefreshInputChain();
         SettingsChanged();
         return true;
@@ -146,7 +140,7 @@ public partial class Studio
         {
             Settings.SourceVolumes[id] = before;
         }
-        if (_audioEngine?.Mixer.Source(AudioKey(id)) is { } src)
+        if (_audioEngine?.Mixer.Source(ContentKey(id)) is { } src)
         {
             src.Muted = muted;
             if (!muted && Settings.SourceVolumes.TryGetValue(id, out var level)) src.Volume = level;
@@ -157,7 +151,7 @@ public partial class Studio
     public void SetSourceVolume(Guid id, float volume)
     {
         Settings.SourceVolumes[id] = volume;
-        if (_audioEngine?.Mixer.Source(AudioKey(id)) is { } src) src.Volume = volume;
+        if (_audioEngine?.Mixer.Source(ContentKey(id)) is { } src) src.Volume = volume;
         SettingsChanged();
     }
 
@@ -166,7 +160,7 @@ public partial class Studio
     {
         Settings.CameraFiltersEnabled[id] = enabled;
         if (profile is not null) Settings.AudioProfilesByCamera[id] = profile.ToJson();
-        if (_audioEngine?.Mixer.Source(AudioKey(id)) is { } src) src.UseChain = enabled;
+        if (_audioEngine?.Mixer.Source(ContentKey(id)) is { } src) src.UseChain = enabled;
         SettingsChanged();
     }
 
@@ -238,7 +232,7 @@ public partial class Studio
 
     /// <summary>Watches the program for silence once a second: after
     /// <c>NoAudioWarningSeconds</c> without sound from a running engine the operator alarm
-    /// goes up and the program monitor warns; any sound clears both.</summary>
+    /// goes up; any sound clears it.</summary>
     public void StartAudioSilenceWatch()
     {
         _silenceTimer ??= Timers.Create(() => Dispatcher.Post(EvaluateAudioSilence));
@@ -273,7 +267,6 @@ public partial class Studio
             _noAudio.Tick(BroadcastMuted, !e.IsRunning, MasterVolume, hasSignal, Clock.Monotonic, Settings.NoAudioWarningSeconds);
             silent = _noAudio.TooLong;
         }
-        AudioHealthWarning = silent ? L10n.Get("No audio is reaching the program.") : null;
         if (silent == AudioSilentTooLong) return;
         AudioSilentTooLong = silent;
         OperatorAlarmsChanged?.Invoke();
@@ -311,7 +304,7 @@ public partial class Studio
     {
         if (on) Settings.LocalCameraAudioEnabled.Remove(cameraId);
         else Settings.LocalCameraAudioEnabled[cameraId] = false;
-        if (_audioEngine?.Mixer.Source(AudioKey(cameraId)) is { } src) src.Muted = !on || IsSourceMuted(cameraId);
+        if (_audioEngine?.Mixer.Source(ContentKey(cameraId)) is { } src) src.Muted = !on || IsSourceMuted(cameraId);
         SettingsChanged();
     }
 

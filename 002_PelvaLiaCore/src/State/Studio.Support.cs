@@ -109,11 +109,24 @@ public partial class Studio
             ? ptz.RunMovementAsync(Movements.On(movement, camera), camera)
             : Task.FromResult(MovementResult.Refused("No PTZ controller is running."));
         h.ResumeAutoSwitcher = () => AutoSwitcherResume();
-        h.TakeCamera = (camera, _, _, _) => AutoSwitcherCutTo(camera);
+        h.TakeCamera = (camera, wait, pause, note) =>
+        {
+            void Take() { AutoSwitcherCutTo(camera); if (pause) AutoSwitcherPause(); if (note is not null) ShowTransientMessage(note, 3); }
+            if (wait is not { } limit || Ptz is not { } ptz) { Take(); return; }
+            // A zone cut waits for the camera's move to settle, at most the given seconds.
+            _ = Task.Run(async () =>
+            {
+                var end = Clock.Monotonic.TotalSeconds + limit;
+                while (Clock.Monotonic.TotalSeconds < end && (ptz.IsMotionActive(camera) || ptz.IsRunningMovement(camera)))
+                    await Task.Delay(100);
+                Dispatcher.Post(Take);
+            });
+        };
         h.CameraReference = id => Settings.CameraDisplayName(id);
         h.CameraDisplayName = id => Settings.CameraDisplayName(id);
         h.ZoneName = (camera, zone) => StageZoneLabel?.Invoke(camera, zone);
         h.TransientMessage = (text, seconds) => ShowTransientMessage(text, seconds);
+        h.MarkChapter = (title, detail) => Movie.Mark(PelvaLia.Core.Recording.MarkerKind.Chapter, title, detail);
         return new ActionScheduleController(Clock, Timers, h);
     }
 

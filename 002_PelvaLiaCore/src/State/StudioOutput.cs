@@ -96,7 +96,7 @@ public partial class Studio
                     Layers = DefaultScreenLayers?.Invoke(target) ?? Array.Empty<RenderLayer>(),
                 };
             StopDefaultScreenVideo();
-            // Any action other than SendLive returns null, so the outputs keep what they last
+            // Any action other than RenderScene returns null, so the outputs keep what they last
             // showed.
             if (decision.Action != FallbackAction.RenderScene) return null;
         }

@@ -109,7 +109,7 @@ public sealed class NotifyIcon : IDisposable
             }
             GetCursorPos(out var pt);
             // The window must be foreground, or the menu does not close when the user clicks elsewhere.
-            SetForegroundWindow(_hwnd);
+            NativeMethods.SetForegroundWindow(_hwnd);
             int chosen = TrackPopupMenuEx(menu, TPM_RETURNCMD | TPM_RIGHTBUTTON, pt.X, pt.Y, _hwnd, 0);
             if (chosen > 0 && chosen <= actions.Count) _run(actions[chosen - 1].Id);
         }
@@ -174,9 +174,6 @@ public sealed class NotifyIcon : IDisposable
 
     [DllImport("user32.dll")]
     private static extern bool GetCursorPos(out POINT point);
-
-    [DllImport("user32.dll")]
-    private static extern bool SetForegroundWindow(nint hwnd);
 
     [DllImport("comctl32.dll")]
     private static extern bool SetWindowSubclass(nint hWnd, SubclassProc proc, nuint id, nuint data);

@@ -199,7 +199,7 @@ public sealed class ProgramToolsColumn : StackPanel
             });
         ToolTipService.SetToolTip(_gauge,
             L10n.Get("Program Output FPS — %@", L10n.Get(PreviewPowerModes.DisplayName(gaugeMode))));
-        // The gauge shows only at Editor level. Level.Changed triggers Refresh, so it appears and
+        // The gauge shows only at More level. Level.Changed triggers Refresh, so it appears and
         // hides with the level.
         _gauge.Visibility = _host.Shell.Level.IsVisible(ControlLevel.More)
             ? Visibility.Visible : Visibility.Collapsed;

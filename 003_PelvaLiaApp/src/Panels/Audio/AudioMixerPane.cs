@@ -575,7 +575,7 @@ public sealed class AudioMixerPane : UserControl
             fxNode.Content = box;
             Kit.Tip(fxNode, fxChain.FxNodeTooltip);
             // Opens the same "mix" panel as the chip. That panel holds the mix's FX chain under
-            // the same Expert gate that shows this node.
+            // the same Full gate that shows this node.
             fxNode.Click += (_, _) => { _vm.ToggleNode("mix"); Rebuild(); };
             Grid.SetColumn(fxNode, 2);
             g.Children.Add(fxNode);
@@ -780,7 +780,7 @@ public sealed class AudioMixerPane : UserControl
             }
 
             var chain = EffectChainViewModel.ForMainMix(_shell.Studio, () => _shell.Level.Effective);
-            // The chain's gain link opens the main mic's input panel; with no MainMic row,
+            // The chain's gain link opens the main mic's input panel; with no HardwareInput row,
             // OpenGain gets null and does nothing.
             col.Children.Add(new FxPanelView(chain, Rebuild, () => OpenGain(_vm.Rows.FirstOrDefault(r => r.Kind == AudioRowKind.HardwareInput))));
         }

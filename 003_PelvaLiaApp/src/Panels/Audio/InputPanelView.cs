@@ -94,8 +94,8 @@ internal sealed class InputPanelView : UserControl
         // left out when the matrix has nothing to show.
         if (_row.Kind == AudioRowKind.HardwareInput || _row.Kind == AudioRowKind.NamedInput)
         {
-            // Only an AudioOnly row whose key parses as a Guid passes that Guid. Hardware rows,
-            // and AudioOnly rows with any other key, pass null.
+            // Only a NamedInput row whose key parses as a Guid passes that Guid. Hardware rows,
+            // and NamedInput rows with any other key, pass null.
             var row = _row.Kind == AudioRowKind.NamedInput && Guid.TryParse(_row.Key, out var only)
                 ? only
                 : (Guid?)null;

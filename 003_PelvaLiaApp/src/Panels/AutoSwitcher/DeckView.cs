@@ -44,7 +44,7 @@ internal sealed class DeckView : UserControl
     }
 
     /// <summary>
-    /// Gates the Power-only rows in Timing, Zone and Gap.
+    /// Gates the More-level rows in Timing, Zone and Gap.
     /// </summary>
     private ControlLevel Level => _shell.Level.Effective;
 
@@ -523,7 +523,7 @@ internal sealed class DeckView : UserControl
         if (e.ZoneMixDiffersFromPreset && e.Style is not null)
             stack.Children.Add(AutoKit.Pill(L10n.Get("Reset"), () => { e.ResetZoneMix(); Rebuild(); }));
 
-        // The per-zone mix is shown only at Power level and above.
+        // The per-zone mix is shown only at More level and above.
         if (Level >= ControlLevel.More)
         {
             var panel = new StackPanel { Spacing = 6 };
@@ -557,7 +557,7 @@ internal sealed class DeckView : UserControl
             v => $"{(int)v}s", v => e.GapCooldown = v, labelWidth: 130));
         stack.Children.Add(AutoKit.ToggleRow(L10n.Get("Wait for a Pause to Cut"), e.DeferEnabled,
             on => { e.DeferEnabled = on; Rebuild(); }, e.DeferExplanation));
-        // The pause sub-settings need Power level and deferral turned on.
+        // The pause sub-settings need More level and deferral turned on.
         if (Level >= ControlLevel.More && e.DeferEnabled)
         {
             stack.Children.Add(AutoKit.ToggleRow(L10n.Get("Cut on Sentence End"), e.DeferSentenceEnd,

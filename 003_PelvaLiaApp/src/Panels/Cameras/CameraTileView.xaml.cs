@@ -262,8 +262,8 @@ public sealed partial class CameraTileView : UserControl
                 StatePill.Background = PanelBrushes.Hex("#000000", 217);
                 StatePill.BorderBrush = PanelBrushes.Static("StatusLiveBrush");
                 break;
-            // StateDot's fill is set here for Idle as well, but the dot only shows for Frozen.
-            default: // Frozen / Idle
+            // StateDot's fill is set here for Idle as well, but the dot only shows for Override.
+            default: // Override / Normal
                 StatePill.Background = PanelBrushes.Hex("#000000", 217);
                 StatePill.BorderBrush = PanelBrushes.Static("StatusWarningBrush");
                 StateDot.Fill = PanelBrushes.Static("StatusWarningBrush");
@@ -288,7 +288,7 @@ public sealed partial class CameraTileView : UserControl
         int w = (int)(_width * scale);
         int h = (int)(Picture.Height * scale);
 
-        // Under ForceOff the surface is always dropped, even for the same camera, so no decoder
+        // Under Off the surface is always dropped, even for the same camera, so no decoder
         // stays open while the preview is off.
         if (_strip?.PreviewThrottle == PreviewPowerMode.Off)
         {
@@ -417,7 +417,7 @@ public sealed partial class CameraTileView : UserControl
             HasReceiver: source.HasFrame);
         var actions = CameraSpeedDial.Resolve(settings, context);
 
-        // The dial is taken down when the feature is off, when the level is below Pro, when the
+        // The dial is taken down when the feature is off, when the level is below Full, when the
         // picture is too short for this many dishes, or when nothing resolved.
         if (!settings.CameraSpeedDialEnabled
             || !_shell.Level.IsVisible(ControlLevel.Full)
@@ -625,10 +625,10 @@ public sealed partial class CameraTileView : UserControl
         };
         onAir.Click += (_, _) => _strip.ToggleOverride(vm.Id);
         menu.Items.Add(onAir);
-        // Below Pro level the menu holds only the on-air toggle.
+        // Below Full level the menu holds only the on-air toggle.
         if (!editable) return menu;
 
-        // Pro level (CK-9010 Track 3). Options live in the one shell tray window.
+        // Full level (CK-9010 Track 3). Options live in the one shell tray window.
         menu.Items.Add(new MenuFlyoutSeparator());
         var tray = new MenuFlyoutItem { Text = L10n.Get("Camera Settings") };
         tray.Click += (_, _) => _shell?.Tray.Present(TraySurface.CameraSettings(vm.Id));
@@ -724,7 +724,7 @@ public sealed partial class CameraTileView : UserControl
     /// lifecycle). Level-2 controls only.</summary>
     private void AddCalibrationItem(MenuFlyout menu, CameraTileViewModel vm)
     {
-        // This needs Control level and a PTZ service; otherwise no item is added.
+        // This needs More level and a PTZ service; otherwise no item is added.
         if (_shell is not { } shell || !shell.Level.IsVisible(ControlLevel.More) ||
             shell.Studio.Ptz is not { } ptz) return;
         var calibration = PtzHub.Calibration(ptz, vm.Id, () => vm.Caption);

@@ -318,7 +318,7 @@ public sealed class CompanionDevicesPane(ShellViewModel shell) : CompanionPaneBa
         // When ClockSummary is null the whole clock line, icon included, is left out of the card.
         if (row.ClockSummary is { } clock)
         {
-            // Unmeasured readings use the default colour and are dimmed to 0.8. High confidence is
+            // Unknown readings use the default colour and are dimmed to 0.8. Tight confidence is
             // green, and every other confidence level falls through to the warning colour.
             var clockText = CompanionUi.Text(clock, 11, false,
                 row.ClockConfidence == ClockConfidence.Unknown ? 0.8 : 1,

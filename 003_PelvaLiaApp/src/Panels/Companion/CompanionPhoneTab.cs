@@ -46,7 +46,7 @@ public sealed class CompanionPhoneTab : CompanionPaneBase
             return;
         }
         var brush = PanelBrushes.Static("TintCamerasBrush");
-        // Modes, capture policy, the commands row and Download Later appear only at Advanced
+        // Modes, capture policy, the commands row and Download Later appear only at Full
         // level. Ready, Phone and Status always appear.
         bool advanced = Shell.Level.IsVisible(ControlLevel.Full);
         Host.Children.Add(ReadyRow(vm));
@@ -115,7 +115,7 @@ public sealed class CompanionPhoneTab : CompanionPaneBase
                 stack.Children.Add(CompanionUi.Text(L10n.Get("Waiting"), 11, true, 1, CompanionUi.Warning));
             panel.Children.Add(stack);
         }
-        // Forgetting the device requires Pro level as well as vm.CanForget, and it still goes
+        // Forgetting the device requires Full level as well as vm.CanForget, and it still goes
         // through a confirmation dialog.
         if (Shell.Level.IsVisible(ControlLevel.Full))
         {
@@ -260,7 +260,7 @@ public sealed class CompanionPhoneTab : CompanionPaneBase
         {
             case CompanionRemoteSettingKind.Bool:
             {
-                // Toggle values travel as the strings "true" and "false". Any other value shows as
+                // Bool values travel as the strings "true" and "false". Any other value shows as
                 // off.
                 var toggle = new ToggleSwitch { Header = s.Label, IsOn = s.Value == "true",
                     IsEnabled = row.IsEditable };

@@ -173,7 +173,7 @@ public sealed class GetReadyPane : UserControl
 
     private IEnumerable<UIElement> InlineActions(GetReadyStepId id)
     {
-        // Captions gets a single Start action. Every other special step gets the record and
+        // ScriptureAutoDisplay gets a single Start action. Every other special step gets the record and
         // broadcast pair.
         if (id == GetReadyStepId.ScriptureAutoDisplay)
             yield return Small(L10n.Get("Start"), "\uE736", () => { _vm.ToggleScriptureAutoDisplay(); Refresh(); }, L10n.Get("Start Scripture Auto Display"));
@@ -281,7 +281,7 @@ public sealed class GetReadyPane : UserControl
     {
         var g = new Grid { ColumnSpacing = 8 };
         // The fixed 90-wide title column lines up the values when a drawer stacks two locations,
-        // as Output does.
+        // as RecordingLocation does.
         g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(90) });
         g.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
         g.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });

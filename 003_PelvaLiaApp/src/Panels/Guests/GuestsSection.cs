@@ -11,14 +11,14 @@ using PelvaLia.Core.ViewModels.Shell;
 
 namespace PelvaLia.App.Panels.Guests;
 
-// L2: each guest as a small video tile in the row.
+// More level: each guest as a small video tile in the row.
 public sealed class GuestsSection : GuestsViewBase
 {
     public GuestsSection(ShellViewModel shell) : base(shell, false) { }
 
     protected override void Rebuild()
     {
-        // The section shows only at control level L2 and when either the remoteGuests or sports
+        // The section shows only at control level More and when either the remoteGuests or sports
         // module is unlocked. When hidden it returns before building anything, so no tiles or
         // buttons exist.
         var show = Shell.Level.IsVisible(ControlLevel.More)

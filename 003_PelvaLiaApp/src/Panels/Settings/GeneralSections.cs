@@ -121,7 +121,7 @@ internal static class GeneralSections
 
     private static UIElement CameraTile(ShellViewModel shell, GeneralSectionsViewModel vm, Action rebuild)
     {
-        // Everything under this flag is shown only at Expert level.
+        // Everything under this flag is shown only at Full level.
         bool expert = shell.Level.IsVisible(ControlLevel.Full);
         var rows = new List<UIElement>();
 
@@ -156,7 +156,7 @@ internal static class GeneralSections
             rebuild();
         }));
         rows.Add(Kit.Caption(L10n.Get("One button on each preview; your most-used camera actions arc out of it. The set is learned from what you actually run — pin a fixed set from a tile's right-click menu under Speed Dial.")));
-        // Slot and timing controls need both the dial enabled and Expert level.
+        // Slot and timing controls need both the dial enabled and Full level.
         if (vm.SpeedDial && expert)
         {
             var slots = new NumberBox

@@ -154,6 +154,7 @@ namespace PelvaLia.Media.Platform
             Audio = Try("Audio engine", () => Own(new WasapiAudioEngine(studio.Settings, studio.SettingsChanged, studio.Clock, studio.Engine.Audio, Rate)));
             if (Audio is not null)
             {
+                Audio.CameraBackupChanged += (_, engaged) => studio.Dispatcher.Post(() => studio.CameraBackupEngaged = engaged);
                 CameraAudio = Try("Camera audio", () => Own(new CameraAudioFeeds(
                     Audio.Mixer,
                     isRunning: () => Audio.IsRunning,
@@ -457,6 +458,9 @@ namespace PelvaLia.Media.Platform
                 StreamingHub.SnapSplash = SnapSplash;
                 var rtmp = new FfmpegStreamEncoderFactory();
                 var broadcast = new BroadcastService(rtmp, null, studio.Clock, studio.Timers, _log, null, new FfmpegStreamPublisherFactory(() => studio.Protocols.Settings.SrtLatencyMilliseconds, _log));
+                // The stream-only mute: the recording's tap below keeps its sound.
+                broadcast.IsAudioMuted = studio.Settings.StreamAudioMuted;
+                studio.EngineSettingsChanged += _ => broadcast.IsAudioMuted = studio.Settings.StreamAudioMuted;
                 _coordinator = new BroadcastCoordinator(broadcast, service, () => studio.Settings,
                     // One book for every surface: the module, the landing's readiness check and the coordinator
                     // all get the same list instance the screen renders, enables and edits.

@@ -1,5 +1,6 @@
 using System.Runtime.CompilerServices;
 using PelvaLia.App.Views;
+using PelvaLia.Core.Localization;
 using PelvaLia.Core.ViewModels.Shell;
 
 namespace PelvaLia.App.Shell;
@@ -36,8 +37,41 @@ internal static class ShellRegistration
                 (PaletteAction.PunchIn, "live.effects.punchIn"), (PaletteAction.ImpactFlash, "live.effects.flash"),
                 (PaletteAction.ImpactShake, "live.effects.hit"), (PaletteAction.ImpactFreeze, "live.effects.freeze"),
                 (PaletteAction.ToggleEchoCancellation, "live.audio.echoCancellation"),
+                (PaletteAction.ToggleBibleLayer, "pack.ministry.bibleLayer"), (PaletteAction.SaveCurrentProfile, "file.saveProfile"),
             })
                 shell.Router.Register("palette." + action, () => shell.Router.Execute(menuId), () => shell.Router.CanExecute(menuId));
+
+            // The camera effects run as the Creators pack cards do, on the live camera, behind the
+            // same unlocks; a refusal (such as no camera live) shows as a notice.
+            var packs = shell.Studio.PackActionKeys;
+            foreach (var (action, key) in new (PaletteAction, string)[]
+            {
+                (PaletteAction.CrashZoom, "creators.crashZoom"), (PaletteAction.HeroShot, "creators.heroShot"),
+                (PaletteAction.LightLeak, "creators.lightLeak"), (PaletteAction.SpeedRamp, "creators.speedRamp"),
+                (PaletteAction.CinematicFreeze, "creators.freezeFrame"), (PaletteAction.DollyZoomCard, "creators.dollyZoom"),
+            })
+                shell.Router.Register("palette." + action, () => packs.Run(key, reason => shell.ShowTransient(L10n.Get(reason))),
+                    () => packs.IsAvailable(key));
+
+            // The rest do what the control API's verb of the same name does.
+            var studio = shell.Studio;
+            shell.Router.Register("palette." + PaletteAction.ClearCameraOverride, () => studio.CommandOverrideSourceId = null);
+            shell.Router.Register("palette." + PaletteAction.ClearStillOverride, () => studio.StillOverrideSourceId = null);
+            shell.Router.Register("palette." + PaletteAction.CameraDiscovery, studio.RefreshSources);
+            shell.Router.Register("palette." + PaletteAction.CancelPTZCapabilityTest, () => studio.Ptz?.CancelCapabilityProbe());
+            shell.Router.Register("palette." + PaletteAction.ToggleCompanionServer, () =>
+            {
+                if (studio.Companion?.Server is { } server) _ = server.IsRunning ? server.StopAsync() : server.StartAsync();
+            }, () => studio.Companion is not null, () => studio.Companion?.Server.IsRunning == true);
+            shell.Router.Register("palette." + PaletteAction.TogglePerformanceMode, () =>
+            {
+                studio.Settings.PerformanceMode = !studio.Settings.PerformanceMode;
+                studio.SettingsChanged();
+            }, null, () => studio.Settings.PerformanceMode);
+            // The platform's purge, handed to the control API's commands at start.
+            shell.Router.Register("palette." + PaletteAction.PurgeDisposableCaches,
+                () => AppHost.Instance?.Services.Commands.PurgeCaches?.Invoke(),
+                () => AppHost.Instance?.Services.Commands.PurgeCaches is not null);
         });
     }
 }

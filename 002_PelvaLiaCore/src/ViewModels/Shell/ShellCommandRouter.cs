@@ -63,7 +63,7 @@ public sealed class ShellCommandRouter
     /// </summary>
     public IEnumerable<string> Unimplemented() =>
         MenuModel.Flatten().Where(e => e.Kind is
-                MenuKind.Item or MenuKind.Command or MenuKind.Checkbox
+                MenuKind.Item or MenuKind.Command or MenuKind.Toggle or MenuKind.Checkbox
                 && !IsRegistered(e.Id))
             .Select(e => e.Id);
 

@@ -151,8 +151,9 @@ internal static class Registration
             shell.Router.Register("palette." + PaletteAction.VolumeUp, () => studio.SetMasterVolume(Math.Min(4f, studio.MasterVolume + 0.1f)));
             shell.Router.Register("palette." + PaletteAction.VolumeDown, () => studio.SetMasterVolume(Math.Max(0f, studio.MasterVolume - 0.1f)));
 
-            // Clears the walkie messages.
+            // Clears the walkie messages, and releases the air.
             shell.Router.Register("palette." + PaletteAction.ClearWalkieMessages, () => AudioHub.Walkie?.ClearMessages(null));
+            shell.Router.Register("palette." + PaletteAction.StopWalkieTalkie, () => AudioHub.Walkie?.StopTalking());
         });
     }
 

@@ -51,6 +51,8 @@ public sealed class StudioHost : IAsyncDisposable
         studio.CaptureProgramSnapshotHook = path => Commands.CaptureProgramSnapshot?.Invoke(path) == true;
         studio.StageZoneNames = Commands.ZoneNames;
         studio.StageZoneLabel = (camera, zone) => Commands.ZoneNames(camera).FirstOrDefault(z => z.Id == zone).Name;
+        // A scheduled zone cut moves the camera to the zone's preset before the take.
+        studio.ScheduleHost.PrepareZoneCut = (zone, camera) => Commands.RecallStageZoneById(camera, zone);
     }
 
     public Studio Studio { get; }

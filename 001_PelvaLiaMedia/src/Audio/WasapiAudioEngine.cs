@@ -224,6 +224,7 @@ public sealed class WasapiAudioEngine : PelvaLia.Core.Audio.IAudioEngineControl,
                 if (decision.Kind == AudioHealth.FailoverKind.GiveUp)
                 {
                     CloseCapture();
+                    UpdateFallbackState();
                     Resilience.ApplyFallbackOrSilence(name);
                     ExecuteActions(Resilience.Drain());
                     return false;
@@ -350,9 +351,20 @@ public sealed class WasapiAudioEngine : PelvaLia.Core.Audio.IAudioEngineControl,
         // Guards against overlapping ticks. If one tick is still running when the timer fires
         // again, the new callback returns at once instead of queueing behind it.
         if (Interlocked.Exchange(ref _tickBusy, 1) == 1) return;
-        try { ExecuteActions(Resilience.Tick()); RunHealth(); }
+        try { UpdateFallbackState(); ExecuteActions(Resilience.Tick()); RunHealth(); }
         catch (Exception ex) { EngineStartError = ex.Message; } // NEVER propagate from the tick thread: an escaped exception kills the process
         finally { Volatile.Write(ref _tickBusy, 0); }
+    }
+
+    /// <summary>Hands the saved backup choice, and whether the backup camera's audio is playing in
+    /// the mix, to the resilience controller's view of the host.</summary>
+    private void UpdateFallbackState()
+    {
+        var state = Resilience.State;
+        state.FallbackDeviceName = _settings.AudioFallbackDeviceName;
+        state.FallbackCameraId = _settings.AudioFallbackCameraId;
+        state.CameraHasLivePlayer = _settings.AudioFallbackCameraId is { } camera
+            && Mixer.Source(PelvaLia.Core.State.Studio.ContentKey(camera)) is not null;
     }
 
     /// <summary>Renders the controller's ordered action list. No decision logic lives in

@@ -18,7 +18,7 @@ public partial class Studio
 
     /// <summary>True while a camera carries the program audio in place of the main input;
     /// reported by the audio platform.</summary>
-    public bool CameraBackupEngaged { get; set; }
+    public bool CameraBackupEngaged { get; set { field = value; ApplyBackupStandby(); } }
 
     /// <summary>Adopts the audio engine and applies the saved levels; the platform opens the
     /// device once the window is up.</summary>
@@ -121,6 +121,7 @@ public partial class Studio
     {
         Settings.AudioFallbackDeviceName = camera is null ? device : null;
         Settings.AudioFallbackCameraId = camera;
+        ApplyBackupStandby();
         SettingsChanged();
     }
 
@@ -227,6 +228,7 @@ public partial class Studio
             if (Settings.SourceVolumes.TryGetValue(id, out var v)) src.Volume = v;
             src.Muted = Settings.MutedAudioSources.Contains(id);
             if (Settings.CameraFiltersEnabled.TryGetValue(id, out var chain)) src.UseChain = chain;
+            src.StandbyGain = BackupStandbyGain(id);
         }
     }
 
@@ -296,6 +298,7 @@ public partial class Studio
     public void SetAudioBackupStandbyLevel(float level)
     {
         Settings.AudioBackupStandbyLevel = Math.Clamp(level, 0f, 1f);
+        ApplyBackupStandby();
         SettingsChanged();
     }
 
@@ -314,5 +317,18 @@ public partial class Studio
         if (Settings.SourceVolumes.TryGetValue(cameraId, out var v)) source.Volume = v;
         source.Muted = IsSourceMuted(cameraId) || Settings.LocalCameraAudioEnabled.GetValueOrDefault(cameraId, true) == false;
         if (Settings.CameraFiltersEnabled.TryGetValue(cameraId, out var chain)) source.UseChain = chain;
+        source.StandbyGain = BackupStandbyGain(cameraId);
+    }
+
+    /// <summary>The standby level for the configured backup camera while it waits; full for every other source.</summary>
+    private float BackupStandbyGain(Guid id) =>
+        ChainResolver.BackupStandbyGain(Settings.AudioFallbackCameraId == id, CameraBackupEngaged, Settings.AudioBackupStandbyLevel);
+
+    /// <summary>Re-applies the standby level to every camera source once the backup, its level or its engagement changes.</summary>
+    private void ApplyBackupStandby()
+    {
+        if (_audioEngine is null) return;
+        foreach (var src in _audioEngine.Mixer.Sources)
+            if (Guid.TryParse(src.Key, out var id)) src.StandbyGain = BackupStandbyGain(id);
     }
 }

@@ -228,6 +228,12 @@ namespace PelvaLia.Media.Platform
                     ReadyStore = new JsonCompanionReadyStore(new JsonStringFile(System.IO.Path.Combine(_paths.AppDataDirectory, "companion-ready.json"))),
                     VideoDecoder = CompanionDecoder,
                     WalkieAudio = WalkieAudio is null ? null : new WalkieAudioAdapter(WalkieAudio),
+                    // Phones find the studio by the companion link's mDNS advert.
+                    ControlOptions = () => new CompanionControlServerOptions
+                    {
+                        AdvertiserFactory = (_, name, port, txt) => new PelvaLia.Core.Net.MdnsAdvertiser(
+                            PelvaLia.Core.Companion.Policy.CompanionTlsWire.ServiceType, name, port, txt),
+                    },
                 },
                 Ptz = BuildPtz(studio),
                 // The control sessions' audit lines go to the app's log on disk.

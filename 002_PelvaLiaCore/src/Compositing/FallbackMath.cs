@@ -15,12 +15,17 @@ public sealed class FallbackStateMachine
     /// </summary>
     private Double _since;
 
+    /// <summary>The operator raised the default screen: only the operator or a cut takes it down.</summary>
+    private Boolean _held;
+
     public FallbackPhase Phase { get; private set; }
     public Double Since => _since;
 
     public void ShowFallbackScreen(Boolean hasLastGoodFrame, Double now,
-                                   Boolean immediate = false)
+                                   Boolean immediate = false, Boolean held = false)
     {
+        // A fallback started from Live is held only when the operator asked for it.
+        _held = held || (_held && Phase != FallbackPhase.Live);
         // Immediate jumps to DefaultScreen from any phase, including Live and mid-crossfade.
         if (immediate) { Phase = FallbackPhase.DefaultScreen; return; }
         if (Phase != FallbackPhase.Live) return;              // idempotent if already degraded
@@ -46,12 +51,13 @@ public sealed class FallbackStateMachine
         else Phase = FallbackPhase.DefaultScreen;
     }
 
-    public void SetLive() => Phase = FallbackPhase.Live;
+    public void SetLive() { Phase = FallbackPhase.Live; _held = false; }
 
-    /// <summary>A real frame is content again while DEFAULT_SCREEN still holds.</summary>
+    /// <summary>A real frame is content again while DEFAULT_SCREEN still holds; one the operator
+    /// raised stays up.</summary>
     public void LiveContentReturned()
     {
-        if (Phase == FallbackPhase.DefaultScreen) Phase = FallbackPhase.Live;
+        if (Phase == FallbackPhase.DefaultScreen && !_held) Phase = FallbackPhase.Live;
     }
 
     /// <summary>One output vsync's decision — the clock calls this before composing.</summary>

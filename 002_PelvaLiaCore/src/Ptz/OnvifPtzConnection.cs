@@ -53,8 +53,9 @@ public sealed class OnvifPtzConnection : IDisposable
         // catches their zero cases. A null op means the command has no ONVIF call.
         var op = command switch
         {
+            // ONVIF's +x pans right, the command's +pan left, so the pan is negated.
             PtzCommand.PanTilt pt when pt.Pan != 0 || pt.Tilt != 0 => new Func<Task>(() =>
-                _client.ContinuousMove(_profile, pt.Pan, pt.Tilt, null, ct)),
+                _client.ContinuousMove(_profile, -pt.Pan, pt.Tilt, null, ct)),
 
             // ONVIF's zoom axis is signed, so Wide is just a negative Speed.
             PtzCommand.Zoom z when z.Speed != 0 => () =>

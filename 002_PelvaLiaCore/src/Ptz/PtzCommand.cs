@@ -38,7 +38,7 @@ public abstract record PtzCommand
         || (this is Zoom z && z.Speed != 0f)
         || (this is Focus f && f.Speed != 0f);
 
-    /// <summary>Continuous pan / tilt.  Sign convention: Pan +1 = "look right",
+    /// <summary>Continuous pan / tilt.  Sign convention: Pan +1 = "look left",
     /// Tilt +1 = "look up" (standard FOV orientation).</summary>
     public sealed record PanTilt(float Pan, float Tilt) : PtzCommand;
 

@@ -43,6 +43,9 @@ public partial class Studio
         _sourcesAttachedAt = Clock.Monotonic.TotalSeconds;
         sources.SourcesChanged += _ => Dispatcher.Post(OnSourcesChanged);
         sources.StartNdiDiscovery();
+        // The saved network cameras and the local cameras are listed, so both start with the rest.
+        SyncNetworkCameras();
+        (sources as ISourceRefresh)?.RefreshLocalCameras();
         RefreshSources();
     }
 
@@ -51,13 +54,16 @@ public partial class Studio
         if (_sources is not { } catalog) return;
         var remembered = Settings.RememberedCameraIds();
         var result = _newCameras.Detect(
-            catalog.NdiSources.Select(n => n.Id),
-            id => Settings.RemovedNDISourceIds.Contains(id),
+            catalog.NdiSources.Select(n => n.Id).Concat(catalog.LocalCameras.Select(c => c.Id)),
+            id => Settings.RemovedNDISourceIds.Contains(id) || Settings.HiddenLocalCameraIds.Contains(id),
             remembered.Contains,
             Clock.Monotonic.TotalSeconds - _sourcesAttachedAt);
         // A camera known from an earlier session comes back on by itself.
         foreach (var id in result.AutoStart)
-            if (!Settings.ActiveNDISources.Contains(id)) Settings.ActiveNDISources.Add(id);
+        {
+            var active = catalog.LocalCameras.Any(c => c.Id == id) ? Settings.ActiveLocalCameraIds : Settings.ActiveNDISources;
+            if (!active.Contains(id)) active.Add(id);
+        }
         if (result.AutoStart.Count > 0) SettingsChanged();
         RefreshSources();
         // A new source is offered to the operator once.
@@ -120,6 +126,14 @@ public partial class Studio
     {
         if (!Settings.ActiveNDISources.Contains(id)) Settings.ActiveNDISources.Add(id);
         Settings.RemovedNDISourceIds.Remove(id);
+        StartActiveSources();
+        SettingsChanged();
+    }
+
+    /// <summary>Keeps a local camera among the active ones and starts it.</summary>
+    public void MarkLocalCameraActive(Guid id)
+    {
+        if (!Settings.ActiveLocalCameraIds.Contains(id)) Settings.ActiveLocalCameraIds.Add(id);
         StartActiveSources();
         SettingsChanged();
     }
@@ -237,7 +251,7 @@ public partial class Studio
         inputs.GetFps = SourceFps;
         inputs.GetAllSourceIds = CameraPool;
         inputs.IsSourceMuted = IsSourceMuted;
-        inputs.IsLiveSourceId = id => OnAirSourceIds().Contains(id);
+        inputs.IsLiveSourceId = IsSourceUsable;
         inputs.IsSourceAvailable = id => !IsSourceUsable(id) ? FilterReason.NoFrames
             : SportsCameraAllows(id) ? null : FilterReason.SportsRule;
         inputs.GetAudioLevel = () => _audioEngine is { IsRunning: true } e

@@ -371,6 +371,9 @@ public partial class Studio : ObservableObject, IDisposable
     {
         if (ProgramAutoSwitcherOverlay() is not { } overlay) return false;
         if (overlay.AutoSwitcherSettings is not { } settings) return false;
+        // The scene's snapshot override is merged over the overlay in PushOverlaySettings, so the
+        // flags it pins are written there too, as ApplyDirectorStyle does.
+        var overrides = this.ActiveScene?.Overlays.FirstOrDefault(po => po.OverlayId == overlay.Id)?.AutoSwitcherOverrides;
 
         switch (kind)
         {
@@ -379,13 +382,16 @@ public partial class Studio : ObservableObject, IDisposable
                 break;
             case AwarenessKind.Gap:
                 settings.SpeechPauseEnabled = enabled;
+                overrides?.SpeechPauseEnabled = enabled;
                 break;
             // Every kind other than Zone and Gap lands here.
             default:
                 settings.ConcertModeEnabled = enabled;
+                overrides?.ConcertModeEnabled = enabled;
                 // Enabling concert mode also turns random mode and speech pause off. Disabling it
                 // leaves them as they are.
                 if (enabled) { settings.IsRandomMode = false; settings.SpeechPauseEnabled = false; }
+                if (enabled) { overrides?.IsRandomMode = false; overrides?.SpeechPauseEnabled = false; }
                 break;
         }
 

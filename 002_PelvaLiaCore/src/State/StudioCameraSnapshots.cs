@@ -67,16 +67,17 @@ public static class StudioCameraSnapshots
     }
 
     /// <summary>
-    /// Sources that showed up on the network but were not removed and are not in a group — the input to the
+    /// Sources that showed up on the network or as local cameras but were not removed and are not in a group — the input to the
     /// Review Other Sources arrival nudges (spec 4.8).
     /// </summary>
     public static IEnumerable<(Guid Id, string Name)> PendingNew(Studio s)
     {
         var settings = s.Settings;
-        // No source provider gives an empty result.
-        return (s.Sources?.NdiSources ?? Array.Empty<DiscoveredNdiSource>())
+        // No source provider gives an empty result. Local cameras the operator hid are not offered.
+        return (s.Sources?.NdiSources ?? Array.Empty<DiscoveredNdiSource>()).Select(n => (n.Id, n.Name))
+            .Concat((s.Sources?.LocalCameras ?? Array.Empty<DiscoveredLocalCamera>())
+                .Where(c => !settings.HiddenLocalCameraIds.Contains(c.Id)).Select(c => (c.Id, c.Name)))
             .Where(n => !settings.SourceGroups.ContainsKey(n.Id) && !settings.RemovedNDISourceIds.Contains(n.Id))
-            .Select(n => (n.Id, n.Name))
             .ToList();
     }
 }

@@ -209,7 +209,8 @@ public sealed partial class StudioCommands : IStudioCommands
         // sides are upper-cased, so "b" finds group B.
         var cameraGroup = CameraGroupExtensions.Assigned.Cast<CameraGroup?>().FirstOrDefault(x => x!.Value.Letter().ToUpperInvariant() == raw);
         if (cameraGroup is null) return Task.FromResult(ControlResult.Fail("bad_group", "group must be A, B, C or D."));
-        S.AutoSwitcherCutToGroup(cameraGroup.Value);
+        if (!S.AutoSwitcherCutToGroup(cameraGroup.Value))
+            return Task.FromResult(ControlResult.Fail("no_camera", $"No other camera in group {cameraGroup.Value.Letter()} can go on air."));
         call.Note("Cut to camera group " + cameraGroup.Value.Letter());
         return Task.FromResult(ControlResult.Ok(("group", cameraGroup.Value.Letter())));
     }
@@ -228,7 +229,8 @@ public sealed partial class StudioCommands : IStudioCommands
 
     public Task<ControlResult> NextCamera(ControlCall call)
     {
-        S.AutoSwitcherNext();
+        if (!S.AutoSwitcherNext())
+            return Task.FromResult(ControlResult.Fail("no_autoswitcher", "This scene has no AutoSwitcher overlay."));
         call.Note("Advanced to the next camera");
         return Task.FromResult(ControlResult.Ok(("advanced", true)));
     }
@@ -256,7 +258,7 @@ public sealed partial class StudioCommands : IStudioCommands
     public Task<ControlResult> DefaultScreen(ControlCall call, bool visible, bool crossfade)
     {
         // A crossfade is requested by passing false as the immediate argument.
-        if (visible) S.Fallback.ShowFallbackScreen(S.HasProducedFrame, S.Clock.Monotonic.TotalSeconds, !crossfade);
+        if (visible) S.Fallback.ShowFallbackScreen(S.HasProducedFrame, S.Clock.Monotonic.TotalSeconds, !crossfade, held: true);
         else S.Fallback.SetLive();
         call.Note(visible ? "Raised the Default Screen" : "Lowered the Default Screen");
         return Task.FromResult(ControlResult.Ok(("defaultScreenVisible", visible)));
@@ -264,7 +266,7 @@ public sealed partial class StudioCommands : IStudioCommands
 
     public Task<ControlResult> FallbackNow(ControlCall call, bool immediate)
     {
-        S.Fallback.ShowFallbackScreen(S.HasProducedFrame, S.Clock.Monotonic.TotalSeconds, immediate);
+        S.Fallback.ShowFallbackScreen(S.HasProducedFrame, S.Clock.Monotonic.TotalSeconds, immediate, held: true);
         call.Note("Went to the fallback screen");
         return Task.FromResult(ControlResult.Ok(("fallback", true)));
     }

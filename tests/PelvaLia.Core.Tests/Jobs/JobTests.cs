@@ -117,6 +117,9 @@ public class JobTests
     public async Task Job07_cut_to_a_group_and_go_to_the_fallback_screen()
     {
         await using var app = await StartedAsync();
+        var camera = Guid.NewGuid();
+        app.Studio.AssignCamera(camera, CameraGroup.GroupB);
+        app.Studio.Settings.AlwaysAvailableSources[camera] = true;
         Assert.Equal("B", (string?)Result(await app.Call("cut_to_group", P(("group", "b"))), "group"));
 
         Assert.True(Ok(await app.Call("fallback_now", P(("immediate", true)))));

@@ -578,5 +578,5 @@ public sealed class AutoSwitcherSettingsEditor
 
     // MARK: Concert tuning (direct app settings)
 
-    public ConcertModeEditor? Concert => _app is null ? null : new ConcertModeEditor(_app, () => _saveApp?.Invoke());
+    public ConcertModeEditor? Concert => _app is null ? null : new ConcertModeEditor(_app, () => _saveApp?.Invoke(), this);
 }

@@ -12,14 +12,16 @@ public sealed class ConcertModeEditor
 
     private readonly AppSettings _s;
     private readonly Action _changed;
-    public ConcertModeEditor(AppSettings settings, Action changed) { _s = settings; _changed = changed; }
+    private readonly AutoSwitcherSettingsEditor? _director;
+    public ConcertModeEditor(AppSettings settings, Action changed, AutoSwitcherSettingsEditor? director = null) { _s = settings; _changed = changed; _director = director; }
 
     /// <summary>
     /// Every setter notifies after writing, even when the value did not change.
     /// </summary>
     private void Set(Action a) { a(); _changed(); }
 
-    public bool Enabled { get => _s.ConcertModeEnabled; set => Set(() => _s.ConcertModeEnabled = value); }
+    /// <summary>The switch is the Auto-Switcher's music awareness, the flag its engine reads.</summary>
+    public bool Enabled { get => _director?.Settings.ConcertModeEnabled ?? _s.ConcertModeEnabled; set => Set(() => { _s.ConcertModeEnabled = value; _director?.SetMusicAwareness(value); }); }
 
     public static string BeatsLabel(int beats) => beats == 1 ? L10n.Get("1 beat") : L10n.Get("%lld beats", beats);
 

@@ -146,7 +146,8 @@ public sealed class NewCameraDetectedViewModel : ObservableObject
         {
             var s = _studio.Settings;
             _studio.NoteCameraSeen(card.Id, card.Name);
-            _studio.MarkNdiSourceActive(card.Id);
+            if (_studio.Sources?.LocalCameras.Any(c => c.Id == card.Id) == true) _studio.MarkLocalCameraActive(card.Id);
+            else _studio.MarkNdiSourceActive(card.Id);
 
             // A camera already in a group keeps its group and number.
             if (!s.GroupFor(card.Id).IsAssigned())
@@ -185,6 +186,9 @@ public sealed class NewCameraDetectedViewModel : ObservableObject
 
                     scene.AddSourceToAutoScene(card.Id);
                     s.PoolRemovedCameraIds.Remove(card.Id);
+                    // A row of its own, as the control API's scene_add_source gives, holds the camera's stage zones.
+                    if (scene.Sources.All(x => x.SourceId != card.Id))
+                        scene.Sources.Add(new SceneSource { SourceId = card.Id, ZIndex = scene.Sources.Count == 0 ? 0 : scene.Sources.Max(x => x.ZIndex) + 1 });
                 }
                 else if (!scene.Sources.Any(x => x.SourceId == card.Id))
                 {

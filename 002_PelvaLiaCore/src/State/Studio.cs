@@ -371,9 +371,7 @@ public partial class Studio : ObservableObject, IDisposable
     {
         if (ProgramAutoSwitcherOverlay() is not { } overlay) return false;
         if (overlay.AutoSwitcherSettings is not { } settings) return false;
-        // The scene's snapshot override is merged over the overlay in PushOverlaySettings, so the
-        // flags it pins are written there too, as ApplyDirectorStyle does.
-        var overrides = this.ActiveScene?.Overlays.FirstOrDefault(po => po.OverlayId == overlay.Id)?.AutoSwitcherOverrides;
+        SetSceneAwarenessOverride(overlay, kind, enabled);
 
         switch (kind)
         {
@@ -382,21 +380,32 @@ public partial class Studio : ObservableObject, IDisposable
                 break;
             case AwarenessKind.Gap:
                 settings.SpeechPauseEnabled = enabled;
-                overrides?.SpeechPauseEnabled = enabled;
                 break;
             // Every kind other than Zone and Gap lands here.
             default:
                 settings.ConcertModeEnabled = enabled;
-                overrides?.ConcertModeEnabled = enabled;
                 // Enabling concert mode also turns random mode and speech pause off. Disabling it
                 // leaves them as they are.
                 if (enabled) { settings.IsRandomMode = false; settings.SpeechPauseEnabled = false; }
-                if (enabled) { overrides?.IsRandomMode = false; overrides?.SpeechPauseEnabled = false; }
                 break;
         }
 
         PushOverlaySettings(overlay, settings);
         return true;
+    }
+
+    /// <summary>Writes an awareness switch into the active scene's snapshot override of the
+    /// overlay, which PushOverlaySettings merges over the overlay's own settings, as
+    /// ApplyDirectorStyle does for the concert flag. Zone awareness is not pinned there.</summary>
+    public void SetSceneAwarenessOverride(Overlay overlay, AwarenessKind kind, bool enabled)
+    {
+        if (this.ActiveScene?.Overlays.FirstOrDefault(po => po.OverlayId == overlay.Id)?.AutoSwitcherOverrides is not { } overrides) return;
+        if (kind == AwarenessKind.Gap) overrides.SpeechPauseEnabled = enabled;
+        else if (kind != AwarenessKind.Zone)
+        {
+            overrides.ConcertModeEnabled = enabled;
+            if (enabled) { overrides.IsRandomMode = false; overrides.SpeechPauseEnabled = false; }
+        }
     }
 
     public bool SetGroupMix(CameraGroup group, int percentage)

@@ -4,37 +4,38 @@ using PelvaLia.Core.Cameras.Network;
 using PelvaLia.Core.Compositing;
 using PelvaLia.Core.Models;
 using PelvaLia.Core.State;
+using PelvaLia.Core.ViewModels.AutoSwitcher;
 using PelvaLia.Core.ViewModels.Cameras;
 using static PelvaLia.Core.Tests.AppFixture;
 
 namespace PelvaLia.Core.Tests.State;
 
 /// <summary>Cameras from the source provider to the program: what starts when the sources are
-/// attached, which cameras the switcher may cut to, and how long the operator's default screen holds.</summary>
+/// attached, which cameras the switcher may cut to, how long the operator's default screen holds,
+/// and the concert switch.</summary>
 public class CameraSwitchingRuleTests
 {
     static readonly DiscoveredNdiSource Left = new("STAGE (Stage Left)", ""), Right = new("STAGE (Stage Right)", ""), Pulpit = new("STAGE (Pulpit)", "");
 
-    /// <summary>Started as the App starts, with the NDI sources on the network; the sources are
-    /// attached as StudioHost.StartAsync attaches a platform's.</summary>
-    static async Task<(AppFixture App, FakeSources Sources)> Start()
+    /// <summary>Started as the App starts, with the NDI sources on the network, attached as
+    /// StudioHost.StartAsync attaches a platform's. Stage Left and Right run; the Pulpit is placed
+    /// in group A too but was never switched on.</summary>
+    static async Task<AppFixture> Start()
     {
         var app = await StartedAsync();
-        var sources = new FakeSources { NdiSources = [Left, Right, Pulpit] };
-        app.Studio.AttachSources(sources);
-        return (app, sources);
+        var s = app.Studio;
+        s.AttachSources(new FakeSources { NdiSources = [Left, Right, Pulpit] });
+        s.MarkNdiSourceActive(Left.Id);
+        s.MarkNdiSourceActive(Right.Id);
+        foreach (var n in new[] { Left, Right, Pulpit }) s.AssignCamera(n.Id, CameraGroup.GroupA);
+        return app;
     }
 
     [Fact]
     public async Task The_switcher_rotates_between_running_cameras_off_air_and_never_cuts_to_one_without_a_picture()
     {
-        var (app, _) = await Start();
-        await using var _app = app;
+        await using var app = await Start();
         var s = app.Studio;
-        // Stage Left and Right run; the Pulpit is placed in the group but was never switched on.
-        s.MarkNdiSourceActive(Left.Id);
-        s.MarkNdiSourceActive(Right.Id);
-        foreach (var n in new[] { Left, Right, Pulpit }) s.AssignCamera(n.Id, CameraGroup.GroupA);
         var engine = s.ProgramAutoSwitcher!;
 
         Assert.True(Ok(await app.Call("next_camera")));
@@ -82,15 +83,10 @@ public class CameraSwitchingRuleTests
     }
 
     [Fact]
-    public async Task The_operators_default_screen_holds_through_camera_frames_until_lowered_or_cut_while_a_lost_cameras_returns()
+    public async Task The_operators_default_screen_holds_through_camera_frames_until_lowered_or_cut_while_the_studios_own_leaves_on_a_picture()
     {
-        var (app, _) = await Start();
-        await using var _app = app;
+        await using var app = await Start();
         var s = app.Studio;
-        s.MarkNdiSourceActive(Left.Id);
-        s.MarkNdiSourceActive(Right.Id);
-        s.AssignCamera(Left.Id, CameraGroup.GroupA);
-        s.AssignCamera(Right.Id, CameraGroup.GroupA);
         s.ProgramAutoSwitcher!.CutTo(Left.Id);
         double now = 0;
         FallbackPhase Frame() { s.BuildProgramRenderList(ProgrammeTarget.Landscape, now += 1); return s.Fallback.Phase; }
@@ -109,6 +105,24 @@ public class CameraSwitchingRuleTests
         // A default screen the studio went to by itself leaves once the camera has a picture again.
         s.Fallback.ShowFallbackScreen(false, now);
         Assert.Equal(FallbackPhase.Live, Frame());
+    }
+
+    [Fact]
+    public async Task Concert_mode_from_the_panel_and_the_control_api_reaches_the_switcher_through_the_scenes_snapshot()
+    {
+        await using var app = await StartedAsync();
+        var s = app.Studio;
+        var overlay = s.ProgramAutoSwitcherOverlay()!;
+        s.ActiveScene!.Overlays.First(po => po.OverlayId == overlay.Id).AutoSwitcherOverrides = overlay.AutoSwitcherSettings!.AsSceneOverrides();
+        var concert = AutoSwitcherSettingsEditor.ForProgram(s)!.Concert!;
+
+        concert.Enabled = true;
+        Assert.True(s.ProgramAutoSwitcher!.MusicAwarenessActive);
+        concert.Enabled = false;
+        Assert.False(s.ProgramAutoSwitcher!.MusicAwarenessActive);
+        Assert.True(Ok(await app.Call("awareness", new JsonObject { ["kind"] = "music", ["enabled"] = true })));
+        Assert.True(s.ProgramAutoSwitcher!.MusicAwarenessActive);
+        Assert.True(concert.Enabled);
     }
 
     /// <summary>A source provider that behaves as the Windows one: it lists its webcams on

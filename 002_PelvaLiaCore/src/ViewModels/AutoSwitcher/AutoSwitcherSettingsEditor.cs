@@ -29,10 +29,11 @@ public sealed class AutoSwitcherSettingsEditor
     private readonly Action<AutoSwitcherOverlaySettings> _push;
     private readonly AppSettings? _app;   // direct app settings (concert tuning, handoff)
     private readonly Action? _saveApp;
+    private readonly Action<AwarenessKind, bool>? _sceneAwareness;   // writes an awareness switch where the scene pins it
 
-    public AutoSwitcherSettingsEditor(Func<AutoSwitcherOverlaySettings> get, Action<AutoSwitcherOverlaySettings> push, AppSettings? app = null, Action? saveApp = null)
+    public AutoSwitcherSettingsEditor(Func<AutoSwitcherOverlaySettings> get, Action<AutoSwitcherOverlaySettings> push, AppSettings? app = null, Action? saveApp = null, Action<AwarenessKind, bool>? sceneAwareness = null)
     {
-        _get = get; _push = push; _app = app; _saveApp = saveApp;
+        _get = get; _push = push; _app = app; _saveApp = saveApp; _sceneAwareness = sceneAwareness;
     }
 
     // Studio-backed factories; null when there is no program Auto-Switcher.
@@ -50,7 +51,8 @@ public sealed class AutoSwitcherSettingsEditor
         () => overlay.AutoSwitcherSettings ??= new AutoSwitcherOverlaySettings(),
         value => studio.PushOverlaySettings(overlay, value),
         studio.Settings,
-        () => { studio.ApplyAutoSwitcherSettings(); studio.SettingsChanged(); });
+        () => { studio.ApplyAutoSwitcherSettings(); studio.SettingsChanged(); },
+        (kind, on) => studio.SetSceneAwarenessOverride(overlay, kind, on));
 
     public AutoSwitcherOverlaySettings Settings => _get();
 
@@ -447,6 +449,7 @@ public sealed class AutoSwitcherSettingsEditor
     public void SetGapAwareness(bool on) => Edit(s => s.SpeechPauseEnabled = on);
     public void SetMusicAwareness(bool on) => Edit(s =>
     {
+        _sceneAwareness?.Invoke(AwarenessKind.Music, on);
         s.ConcertModeEnabled = on;
         // Turning music on clears random timing and speech pause. Turning it off restores neither.
         if (on) { s.IsRandomMode = false; s.SpeechPauseEnabled = false; }

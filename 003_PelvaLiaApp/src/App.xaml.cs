@@ -139,6 +139,7 @@ public partial class App : Application, IXamlMetadataProvider
 public sealed class AppHost
 {
     public const string LanguagePreference = "appLanguage";
+    public const string DebugLogPreference = "debugLogEnabled";
 
     public required Core.Platform.IAppPaths Paths { get; init; }
     public required Core.Platform.IPreferences Preferences { get; init; }
@@ -162,6 +163,8 @@ public sealed class AppHost
         System.IO.Directory.CreateDirectory(paths.AppDataDirectory);
         var preferences = new Core.Platform.JsonFilePreferences(System.IO.Path.Combine(paths.AppDataDirectory, "preferences.json"));
         var log = new FileLog(paths.LogsDirectory);
+        // Setup › Debug Logging's saved choice; a factory reset clears it, which turns it off.
+        FileLog.DebugEnabled = preferences.GetBool(DebugLogPreference);
 
         var language = preferences.GetString(LanguagePreference);
         // The locale is set before the studio and shell exist, so their first strings load in the
@@ -210,6 +213,11 @@ public sealed class AppHost
         { log.Error("Startup", "The panel hubs could not be wired", ex); }
 
         var shell = new ShellViewModel(studio) { ModuleUnlocked = unlocked };
+        shell.Router.Register("setup.debugLogging", () =>
+        {
+            FileLog.DebugEnabled = !FileLog.DebugEnabled;
+            preferences.SetBool(DebugLogPreference, FileLog.DebugEnabled);
+        }, isChecked: () => FileLog.DebugEnabled);
         // Changed may arrive on any thread, so the shell is notified on the UI queue.
         license.Changed += () => queue.TryEnqueue(shell.NotifyEntitlementsChanged);
 

@@ -31,6 +31,10 @@ public static class LiveMenuCommands
         var b = shell.DynamicMenus;
         RegisterEffects(shell);
         RegisterAutoSwitcher(shell);
+        // The palette's scene, camera and overlay rows act through the verbs the panels use.
+        shell.PaletteSceneActivated += id => studio.ActivateScene(id);
+        shell.PaletteCameraToggled += new StudioCameraCommands(studio).ToggleOverride;
+        shell.PaletteOverlayToggled += id => { if (studio.OverlayById(id) is { } o) studio.ToggleOverlayInActiveScene(o); };
 
         // The Scenes menu: the project's scenes, the active one selected; the first nine are numbered.
         b.Register("live.scenes.list", () => studio.Scenes.Count > 0
@@ -119,6 +123,8 @@ public static class LiveMenuCommands
 
         // The Cameras menu's discovery actions, available while a source provider exists.
         r.Register("setup.refreshNdi", studio.RefreshNdiSources, () => studio.Sources is not null);
+        // The Fix-It card's Retry now is the same refresh.
+        r.Register("live.cameras.refresh", studio.RefreshNdiSources, () => studio.Sources is not null);
         // Like Refresh, reset is offered only while a source provider exists.
         r.Register("setup.resetCameraConnections", studio.ResetCameraConnections, () => studio.Sources is not null);
 

@@ -119,7 +119,8 @@ namespace PelvaLia.Core.ViewModels.Shell
 
             // Record and broadcast keys follow one pattern on R and G: ⌘ starts, ⌥⌘ pauses, ⌃⌘
             // resumes, ⇧⌘ stops. The camera effects use ⌃⌥ plus a letter. Shortcuts() does not
-            // check for collisions, so a new key has to avoid all of these by hand.
+            // check for collisions, so a new key has to avoid all of these by hand. ⌘ and ⌃ are
+            // both Ctrl on Windows, so an entry whose chord lands on another's carries a win chord.
             bar.Add(Sub("menu.live", "Live", B,
                 Sub("live.cameras", "Cameras", B,
                     I("live.cameras.showPanel", "Show Cameras Panel", M, "⌥⌘C"),
@@ -188,7 +189,7 @@ namespace PelvaLia.Core.ViewModels.Shell
                     I("live.effects.freeze",    "Freeze Frame",            M, "⌃⌥Z"),
                     I("live.effects.pulse",     "Pulse",                   M, "⌃⌥U"),
                     I("live.effects.strobe",    "Strobe",                  M, "⌃⌥T"),
-                    I("live.effects.dip",       "Dip to Black",            M, "⌃⌥D"),
+                    I("live.effects.dip",       "Dip to Black",            M, "⌃⌥D", "⌃⌥X"),
                     I("live.effects.glitch",    "Glitch",                  M, "⌃⌥J"),
                     I("live.effects.blackWhite","Black & White",           M, "⌃⌥B"),
                     I("live.effects.spotlight", "Spotlight",               M, "⌃⌥O"),
@@ -205,11 +206,11 @@ namespace PelvaLia.Core.ViewModels.Shell
                 H("Recording & Broadcast", B),
                 I("live.record.start",  "Start Recording",     B, "⌘R"),
                 I("live.record.pause",  "Pause Recording",     B, "⌥⌘R"),
-                I("live.record.resume", "Resume Recording",    B, "⌃⌘R"),
+                I("live.record.resume", "Resume Recording",    B, "⌃⌘R", "⇧⌘U"),
                 I("live.record.stop",   "Stop Recording",      B, "⇧⌘R"),
                 I("live.broadcast.start",  "Start Broadcast",  B, "⌘G"),
                 I("live.broadcast.pause",  "Pause Broadcast",  B, "⌥⌘G"),
-                I("live.broadcast.resume", "Resume Broadcast", B, "⌃⌘G"),
+                I("live.broadcast.resume", "Resume Broadcast", B, "⌃⌘G", "⇧⌘B"),
                 I("live.broadcast.stop",   "Stop Broadcast",   B, "⇧⌘G"),
                 S(B),
                 H("Outputs", B),
@@ -222,7 +223,7 @@ namespace PelvaLia.Core.ViewModels.Shell
 
             // ── Create ───────────────────────────────────────────────────────────────────────────
             bar.Add(Sub("menu.create", "Create", M,
-                I("create.showOverlays",   "Show Overlays Panel", M, "⌥⌘O"),
+                I("create.showOverlays",   "Show Overlays Panel", M, "⌥⌘O", "⇧⌘O"),
                 D("create.lowerThirds",    "Lower Thirds", M),
                 D("create.scripture",      "Scripture", M),
                 D("create.images",         "Images", M),
@@ -287,14 +288,14 @@ namespace PelvaLia.Core.ViewModels.Shell
                     I("pack.movie.hideSlate",       "Hide Slate",       M),
                     I("pack.movie.includes",        "What the %@ Includes…", M)),
                 Sub("pack.sports", "Sports", M,
-                    I("pack.sports.replayEnd",      "Replay End",          M, "⌃⌥R"),
+                    I("pack.sports.replayEnd",      "Replay End",          M, "⌃⌥R", "⌃⌥Y"),
                     I("pack.sports.replayStart",    "Replay Start",        M, "⌃⌥⇧R"),
-                    T("pack.sports.slowMotion",     "Replay in Slow Motion", M, "⌃⌥S", "⌃⌥S"),
+                    T("pack.sports.slowMotion",     "Replay in Slow Motion", M, "⌃⌥S", "⌃⌥⇧M"),
                     T("pack.sports.angles",         "Replay from Several Angles", M, "⌃⌥A"),
                     I("pack.sports.stopReplay",     "Stop Replay",         M),
                     I("pack.sports.photoFinish",    "Photo Finish",        M, "⌃⌥H"),
-                    I("pack.sports.freezeSpotlight","Freeze Spotlight",    M, "⌃⌥L"),
-                    I("pack.sports.markStart",      "Mark Start",          M, "⌃⌥G"),
+                    I("pack.sports.freezeSpotlight","Freeze Spotlight",    M, "⌃⌥L", "⌃⌥⇧F"),
+                    I("pack.sports.markStart",      "Mark Start",          M, "⌃⌥G", "⌃⌥W"),
                     I("pack.sports.markStartNoCut", "Mark Start Without Cutting", M, "⌃⌥⇧G"),
                     I("pack.sports.markEnd",        "Mark End",            M, "⌃⌥E"),
                     D("pack.sports.savedReplays",   "Play a Saved Replay", M),

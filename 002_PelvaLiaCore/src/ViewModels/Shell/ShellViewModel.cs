@@ -261,8 +261,8 @@ public sealed partial class ShellViewModel : ObservableObject, IDisposable
         }
         // Escape dismisses the tray only while no Command Bar is open over it.
         Router.Register("key.escape", () => Tray.Dismiss(), () => Tray.IsOpen && !IsPaletteOpen);
-        // The route exists with a no-op action and a state that is always false.
-        Router.Register("setup.showTooltips", () => { }, isChecked: () => false);   // disabled
+        // The route exists with a no-op action and can never run, so the item shows disabled.
+        Router.Register("setup.showTooltips", () => { }, () => false);   // disabled
     }
 
     private void Panel(string id, PanelType p)
@@ -337,7 +337,9 @@ public sealed partial class ShellViewModel : ObservableObject, IDisposable
             Studio.Scenes.Select(s => new PaletteScene(s.Id, s.Name ?? "", s.IsAutoScene)),
             Studio.Cameras.Select(c => new PaletteCamera(c.Id, c.DisplayName, c.Name)),
             Studio.Overlays.Select(o => new PaletteOverlay(o.Id, o.Name ?? "")),
-            actionVisible: a => Router.IsRegistered("palette." + a));
+            actionVisible: a => Router.IsRegistered("palette." + a),
+            settingsHits: q => PelvaLia.Core.ViewModels.SettingsViews.SettingsSearchIndex.Search(q, Level.Effective)
+                .Entries.Select(e => (e.Target, e.PaneId)));
 
     /// <summary>
     /// The timer is the only resource released here.

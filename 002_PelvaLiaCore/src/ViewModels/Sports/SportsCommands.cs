@@ -45,6 +45,9 @@ public static class SportsCommands
         Pack("markStart", () => replay.MarkStart(true), always);
         Pack("markStartNoCut", () => replay.MarkStart(false), always);
         Pack("markEnd", replay.MarkEnd, always);
+        // The bare [ and ] keys mark as the menu does.
+        r.Register("key.markStart", () => replay.MarkStart(true), always);
+        r.Register("key.markEnd", replay.MarkEnd, always);
         Pack("showReplaysFolder", () =>
         {
             // The host's folder is used first and the view model's path second. If the path is

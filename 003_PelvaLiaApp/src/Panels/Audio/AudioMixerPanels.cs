@@ -142,7 +142,7 @@ internal static class Registration
             RegisterFilter(shell, "live.audio.reverb", ChainEffect.Reverb);
 
             RegisterPalette(shell, PaletteAction.ToggleLowCut, ChainEffect.LowCut);
-            shell.Router.Register("palette.ToggleMicMute", () => studio.ToggleMenuMute(), null, () => studio.MasterVolume <= 0f);
+            shell.Router.Register("live.audio.mute", () => studio.ToggleMenuMute(), null, () => studio.MasterVolume <= 0f);
             shell.Router.Register("palette." + PaletteAction.ToggleBroadcastMute, () => studio.SetBroadcastMuted(!studio.BroadcastMuted),
                 null, () => studio.BroadcastMuted);
             // Volume moves in steps of 0.1 and is held to 0..4. Stepping up from 3.95 gives 4, and

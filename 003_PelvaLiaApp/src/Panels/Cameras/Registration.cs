@@ -103,11 +103,35 @@ internal static class Registration
                 var key = n;   // a loop's iteration variable is one closure, shared by every handler
                 cmd.Register("key.digit." + n, () => AppHost.Instance?.Services.Commands.ActivateShortcut(key));
                 cmd.Register("key.cameraMute." + n, () => AppHost.Instance?.Services.Commands.MuteShortcut(key));
+                // The notification menu's Cut to N names the camera's number.
+                cmd.Register("live.cameras.cut." + n, () => CutToNumber(studio, key));
+                // Alt+1–9: a still of the camera that number drives.
+                if (n <= 9) cmd.Register("key.still." + n, () =>
+                {
+                    if (AppHost.Instance?.Services.Commands is { } c && UnifiedShortcuts.TargetFor(
+                            ShortcutKey.FromOrdinal(key), c.ShortcutAssignments()) is { Type: ShortcutTargetType.Camera } target)
+                        CameraHub.CaptureStill?.Invoke(target.Id);
+                });
             }
+            cmd.Register("live.cameras.defaultScreen",
+                () => AppHost.Instance?.Services.Commands.DefaultScreen(MenuCall("default_screen"), true, true));
             cmd.Register("live.cameras.resetMemory",
                 () => _ = Confirm(CamerasPaneViewModel.ResetMemoryTitle,
                     CamerasPaneViewModel.ResetMemoryMessage, L10n.Get("Reset"), _commands.ResetCameraMemory));
         });
+    }
+
+    /// <summary>A call from the notification menu: the operator at this machine, on air allowed.</summary>
+    private static Core.Control.ControlCall MenuCall(string method) => new(method,
+        new Core.Control.ControlGrant("", "Notification menu", "Notification menu",
+            DateTimeOffset.MinValue, DateTimeOffset.MaxValue, true), _ => { });
+
+    /// <summary>Cuts to the first camera with that number, as the control API's switch_camera does.</summary>
+    private static void CutToNumber(Studio studio, int number)
+    {
+        if (AppHost.Instance?.Services.Commands is not { } c
+            || studio.Cameras.FirstOrDefault(e => e.Number == number) is not { } entry) return;
+        _ = c.SwitchCamera(MenuCall("switch_camera"), new Core.Control.ControlCamera(entry.Id, c.CameraLabel(entry.Id), entry.Name));
     }
 
     private static void WireShellHooks(ShellViewModel shell)

@@ -31,6 +31,8 @@ internal static class Registration
             Func<bool> canCapture = () => studio.CaptureProgramSnapshotHook is not null;
             shell.Router.Register("create.media.captureStill", capture, canCapture);
             shell.Router.Register("palette." + PaletteAction.CaptureStill, capture, canCapture);
+            // Ctrl+0 takes the same program still.
+            shell.Router.Register("key.stillProgram", capture, canCapture);
         });
     }
 }

@@ -64,6 +64,21 @@ public class MenuPaletteRuleTests
     }
 
     [Fact]
+    public async Task Every_help_menu_topic_opens_the_topic_of_its_title()
+    {
+        await using var app = new AppFixture();
+        var topics = MenuModel.Flatten().Where(e => e.Id.StartsWith("help.topic.", StringComparison.Ordinal)).ToList();
+        Assert.NotEmpty(topics);
+        foreach (var entry in topics)
+        {
+            Assert.True(app.Shell.Router.Execute(entry.Id));
+            var help = new PelvaLia.Core.ViewModels.Help.HelpViewModel(
+                PelvaLia.Core.ViewModels.Help.HelpViewModel.TopicFromSurfaceId(app.Shell.Tray.Current!.Id));
+            Assert.Equal(entry.Title, help.Selected!.Title);
+        }
+    }
+
+    [Fact]
     public void No_two_menu_entries_share_a_windows_chord()
     {
         var shared = MenuModel.Shortcuts().GroupBy(e => e.Shortcut)

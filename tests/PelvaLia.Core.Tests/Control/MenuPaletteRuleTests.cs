@@ -57,8 +57,10 @@ public class MenuPaletteRuleTests
         Assert.Equal(0f, s.MasterVolume);
         Assert.True(app.Shell.Router.IsChecked("live.audio.mute"));
 
-        var card = BasicProblems.List(new BasicProblemInputs(AudioMuted: s.BroadcastMuted, OutputRunning: true)).Single();
-        Assert.True(app.Shell.Router.Execute(card.FixCommand!));
+        // The Fix-It card while recording: its fix runs the same mute.
+        using var card = new BasicFixItViewModel(app.Shell, () => BasicProblems.Read(s) with { OutputRunning = true });
+        card.Refresh();
+        card.Fix();
         Assert.False(s.BroadcastMuted);
         Assert.Equal(0.8f, s.MasterVolume);
     }

@@ -1,6 +1,8 @@
 // Stand-in for Vortice.DirectWrite (DirectWrite, the Windows text shaping and layout API): the types
-// and members that 001_PelvaLiaMedia calls, in the real namespace. Creating a factory throws
-// PlatformNotSupportedException, so no instance of these wrappers exists in this build.
+// and members that 001_PelvaLiaMedia calls, in the real namespace. No font file is read: the system font
+// collection is empty, and a text layout's metrics are estimated from the text and the font size (an
+// average advance of 0.55 em, 0.6 em from bold up, lines 1.25 em high with the baseline 1 em down), as
+// the Win2D stand-in estimates its text. Nothing wraps; lines break only at '\n'.
 using SharpGen.Runtime;
 
 namespace Vortice.DirectWrite;
@@ -64,28 +66,28 @@ public struct TextMetrics
 public static class DWrite
 {
     public static T DWriteCreateFactory<T>(FactoryType factoryType = FactoryType.Shared) where T : IDWriteFactory =>
-        throw Native.Missing("DWriteCreateFactory");
+        (T)new IDWriteFactory(0);
 }
 
 public class IDWriteFactory : ComObject
 {
     public IDWriteFactory(nint nativePtr) : base(nativePtr) { }
-    public IDWriteFontCollection GetSystemFontCollection(bool checkForUpdates) =>
-        throw Native.Missing(nameof(GetSystemFontCollection));
+    public IDWriteFontCollection GetSystemFontCollection(bool checkForUpdates) => new(0);
     public IDWriteTextFormat CreateTextFormat(string fontFamilyName, IDWriteFontCollection? fontCollection,
         FontWeight fontWeight, FontStyle fontStyle, FontStretch fontStretch, float fontSize, string localeName) =>
-        throw Native.Missing(nameof(CreateTextFormat));
+        new(0) { FontWeight = fontWeight, FontSize = fontSize };
     public IDWriteTextLayout CreateTextLayout(string text, IDWriteTextFormat format, float maxWidth, float maxHeight) =>
-        throw Native.Missing(nameof(CreateTextLayout));
-    public IDWriteTypography CreateTypography() => throw Native.Missing(nameof(CreateTypography));
+        new IDWriteTextLayout1(0, text, format, maxWidth, maxHeight);
+    public IDWriteTypography CreateTypography() => new(0);
 }
 
 public class IDWriteFontCollection : ComObject
 {
     public IDWriteFontCollection(nint nativePtr) : base(nativePtr) { }
-    public uint FontFamilyCount => throw Native.Missing(nameof(FontFamilyCount));
-    public bool FindFamilyName(string familyName, out uint index) => throw Native.Missing(nameof(FindFamilyName));
-    public IDWriteFontFamily GetFontFamily(uint index) => throw Native.Missing(nameof(GetFontFamily));
+    /// <summary>No font is read here, so the collection is empty and every family is missing.</summary>
+    public uint FontFamilyCount => 0;
+    public bool FindFamilyName(string familyName, out uint index) { index = uint.MaxValue; return false; }
+    public IDWriteFontFamily GetFontFamily(uint index) => throw new ArgumentOutOfRangeException(nameof(index));
 }
 
 public class IDWriteFontFamily : ComObject
@@ -104,31 +106,79 @@ public class IDWriteLocalizedStrings : ComObject
 public class IDWriteTypography : ComObject
 {
     public IDWriteTypography(nint nativePtr) : base(nativePtr) { }
-    public void AddFontFeature(FontFeature fontFeature) => throw Native.Missing(nameof(AddFontFeature));
+    private readonly List<FontFeature> _features = new();
+    public void AddFontFeature(FontFeature fontFeature) => _features.Add(fontFeature);
 }
 
 public class IDWriteTextFormat : ComObject
 {
     public IDWriteTextFormat(nint nativePtr) : base(nativePtr) { }
-    public WordWrapping WordWrapping
-    {
-        get => throw Native.Missing(nameof(WordWrapping));
-        set => throw Native.Missing(nameof(WordWrapping));
-    }
+    public WordWrapping WordWrapping { get; set; }
+    public FontWeight FontWeight { get; init; } = FontWeight.Normal;
+    public float FontSize { get; init; }
 }
 
 public class IDWriteTextLayout : IDWriteTextFormat
 {
-    public IDWriteTextLayout(nint nativePtr) : base(nativePtr) { }
-    public TextMetrics Metrics => throw Native.Missing(nameof(Metrics));
-    public void SetUnderline(bool hasUnderline, TextRange textRange) => throw Native.Missing(nameof(SetUnderline));
-    public void SetTypography(IDWriteTypography typography, TextRange textRange) => throw Native.Missing(nameof(SetTypography));
-    public void GetLineMetrics(LineMetrics[] lineMetrics, out uint actualLineCount) => throw Native.Missing(nameof(GetLineMetrics));
+    private readonly string _text;
+    private readonly float _maxWidth, _maxHeight;
+    /// <summary>Extra advance per character, set by <see cref="IDWriteTextLayout1.SetCharacterSpacing"/>.</summary>
+    protected float Spacing;
+
+    public IDWriteTextLayout(nint nativePtr, string text, IDWriteTextFormat format, float maxWidth, float maxHeight)
+        : base(nativePtr)
+    {
+        _text = text;
+        _maxWidth = maxWidth;
+        _maxHeight = maxHeight;
+        FontSize = format.FontSize;
+        FontWeight = format.FontWeight;
+        WordWrapping = format.WordWrapping;
+    }
+
+    private float Advance => FontSize * (FontWeight >= FontWeight.Bold ? 0.6f : 0.55f) + Spacing;
+    private string[] Lines => _text.Split('\n');
+
+    public TextMetrics Metrics => new()
+    {
+        Width = Lines.Max(l => l.TrimEnd().Length) * Advance,
+        WidthIncludingTrailingWhitespace = Lines.Max(l => l.Length) * Advance,
+        Height = Lines.Length * FontSize * 1.25f,
+        LayoutWidth = _maxWidth,
+        LayoutHeight = _maxHeight,
+        LineCount = (uint)Lines.Length,
+    };
+
+    /// <summary>An underline or a typography changes no metric here.</summary>
+    public void SetUnderline(bool hasUnderline, TextRange textRange) { }
+    public void SetTypography(IDWriteTypography typography, TextRange textRange) { }
+
+    public void GetLineMetrics(LineMetrics[] lineMetrics, out uint actualLineCount)
+    {
+        var lines = Lines;
+        actualLineCount = (uint)lines.Length;
+        for (int i = 0; i < lines.Length && i < lineMetrics.Length; i++)
+        {
+            uint newline = i < lines.Length - 1 ? 1u : 0u;
+            lineMetrics[i] = new LineMetrics
+            {
+                Length = (uint)lines[i].Length + newline,
+                TrailingWhitespaceLength = (uint)(lines[i].Length - lines[i].TrimEnd().Length) + newline,
+                NewlineLength = newline,
+                Height = FontSize * 1.25f,
+                Baseline = FontSize,
+            };
+        }
+    }
+
+    /// <summary>Every layout made here is an <see cref="IDWriteTextLayout1"/>, so the query answers this object.</summary>
+    public new T? QueryInterfaceOrNull<T>() where T : ComObject => this as T;
 }
 
 public class IDWriteTextLayout1 : IDWriteTextLayout
 {
-    public IDWriteTextLayout1(nint nativePtr) : base(nativePtr) { }
+    public IDWriteTextLayout1(nint nativePtr, string text, IDWriteTextFormat format, float maxWidth, float maxHeight)
+        : base(nativePtr, text, format, maxWidth, maxHeight) { }
     public void SetCharacterSpacing(float leadingSpacing, float trailingSpacing, float minimumAdvanceWidth, TextRange textRange) =>
-        throw Native.Missing(nameof(SetCharacterSpacing));
+        Spacing = leadingSpacing + trailingSpacing;
 }

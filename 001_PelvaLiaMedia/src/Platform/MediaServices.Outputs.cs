@@ -134,6 +134,7 @@ public sealed partial class MediaServices
             && (VirtualCameraRegistration.IsDllRegistered(null)
                 || await VirtualCameraRegistration.RegisterDllAsync(null, false).ConfigureAwait(false));
         OutputsHub.SetVirtualCamera = SetVirtualCameraAsync;
+        OutputsHub.VirtualCameraMissing = () => File.Exists(VirtualCameraIds.DefaultDllPath) ? null : Path.GetFileName(VirtualCameraIds.DefaultDllPath);
         OutputsHub.VirtualCameraName = () => "PelvaLia Output";
     }
 }

@@ -58,6 +58,7 @@ namespace PelvaLia.Media.Platform
         HttpClient _http;
         BroadcastCoordinator _coordinator;
         StreamSyncHost _sync;
+        DWriteTextMeasurer _overlayText;
         ProgramRecordingSink _recordingSink;
         ProgramRecordingSink _verticalSink;
         BroadcastProgramSink _broadcastLandscape;
@@ -176,6 +177,10 @@ namespace PelvaLia.Media.Platform
                 }
             }
 
+            // Overlay layouts measure text whether or not the GPU compositor comes up.
+            _overlayText = Try("Text measurer", () => Own(new DWriteTextMeasurer()));
+            studio.OverlayEnv.Measurer = _overlayText;
+
             // Order matters. Recording, broadcast, outputs, RTSP and sports all read Compositor.
             // The programme audio tap and the clean recording sink need Recording. Sports needs
             // VideoOverlays. WireCreators hooks events on Speech.
@@ -293,6 +298,8 @@ namespace PelvaLia.Media.Platform
             // The studio keeps the moment its readback was taken and asks afterwards for the matching image.
             studio.CaptureProgramSnapshot = compositor.CaptureSnapshot;
             studio.ReleaseProgramSnapshot = compositor.ReleaseSnapshot;
+            // The health charts' frame rate is the rendered ticks over each sample.
+            studio.Metrics.Sources.FramesRendered = () => compositor.TicksRendered;
 
             SourceTextures = new SourceTextureResolver(() => compositor.Device, HeldFrameOf);
             // May be null. The resolver at the end of this method then falls back to an empty
@@ -300,7 +307,7 @@ namespace PelvaLia.Media.Platform
             var rasterizer = Try("Overlay rendering", () =>
             {
                 var overlayImages = Own(new ImageStore());
-                var overlayText = Own(new DWriteTextMeasurer());
+                var overlayText = _overlayText ?? Own(new DWriteTextMeasurer());
                 VideoOverlays = Try("Video overlays", () => Own(new MfVideoOverlayHost(studio.OverlayAudioOutput)));
                 OverlayFeeds = Try("NDI and window overlays", () => Own(new OverlayFeedHost(OpenNdi, CloseNdi)));
                 var liveOverlays = new List<ILiveTextureSource>();

@@ -61,7 +61,7 @@ public sealed class OverlayControlCommands
                 ["id"] = o.Id.ToString().ToUpperInvariant(),
                 ["name"] = o.Name,
                 ["type"] = TypeRaw(o.Type),
-                ["isVisible"] = o.IsVisible,
+                ["isVisible"] = _studio.IsOverlayVisible(o),
                 ["shortcut"] = o.KeyboardShortcut ?? "",
             });
         }

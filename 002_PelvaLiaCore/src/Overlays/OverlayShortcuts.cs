@@ -29,14 +29,14 @@ public static class OverlayShortcuts
         return overlays.FirstOrDefault(o => !ReferenceEquals(o, except) && Normalize(o.KeyboardShortcut) == k)?.Name;
     }
 
-    /// <summary>The first key no scene or overlay uses (digits first, then letters); null when all are taken.</summary>
+    /// <summary>The first key no scene or overlay uses and a profile load keeps (digits first, then letters); null when all are taken.</summary>
     public static string? NextFree(IEnumerable<StudioScene> scenes, IEnumerable<Overlay> overlays)
     {
         var used = new HashSet<string>(StringComparer.Ordinal);
         foreach (var s in scenes) if (Normalize(s.KeyboardShortcut) is { } k) used.Add(k);
         foreach (var o in overlays) if (Normalize(o.KeyboardShortcut) is { } k) used.Add(k);
         foreach (var c in Order)
-            if (!used.Contains(c.ToString())) return c.ToString();
+            if (!used.Contains(c.ToString()) && !Profiles.ProfileLoader.ReservedShortcuts.Contains(c.ToString())) return c.ToString();
         return null;
     }
 }

@@ -104,6 +104,10 @@ public partial class Studio
     {
         var item = MediaOnProgram;
         if (item is null) return null;
+        // Trim out: a playing video is held at its end point, as a clip that ends of itself holds its last frame.
+        if (item.IsVideo && item.VideoEndTime is { } end && VideoOverlays.State(item.Id) is { IsPlaying: true } state
+            && state.PositionSeconds >= end)
+            VideoOverlays.TogglePause(item.Id);
 
         // Videos are keyed by id; images by path plus selection stamp.
         string key = item.IsVideo ? IVideoOverlayHost.Key(item.Id)
@@ -371,6 +375,8 @@ public partial class Studio
         // The environment hooks are set before the engine is built from them.
         OverlayEnv.ExtraActiveSlots = ExtraActiveSlots;
         OverlayEnv.StreamFps = () => Settings.StreamFrameRate.Fps();
+        OverlayEnv.Slate = _ => Slate.OverlayState;
+        OverlayEnv.IsModuleUnlocked = id => ModuleUnlocked(id);
         // OverlayTimings builds a new object on each read, so the engine sees changed settings.
         var engine = new OverlayEngine(OverlayEnv, OverlayRasterizer, VideoOverlays,
                                        OverlaySources, CreditsMusic, () => OverlayTimings)

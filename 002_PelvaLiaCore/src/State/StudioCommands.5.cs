@@ -132,11 +132,10 @@ public sealed partial class StudioCommands : IStudioCommands
     public async Task<ControlResult> VirtualCamera(ControlCall call, bool start)
     {
         if (SetVirtualCamera == null) return Unavailable("The virtual camera");
-        await SetVirtualCamera(start);
-        // The reply echoes the requested state. The current state is available from
-        // VirtualCameraState.
+        var started = await SetVirtualCamera(start);
+        // The reply is what the platform did: a start that failed answers false.
         call.Note($"{(start ? "Started" : "Stopped")} virtual camera");
-        return ControlResult.Ok(("started", (object)start));
+        return ControlResult.Ok(("started", (object)started));
     }
 
 

@@ -117,7 +117,7 @@ public sealed partial class StudioCommands : IStudioCommands
         var sc = ResolveScene(scene);
         if (sc is null) return Task.FromResult(NoScene("No scene matches that name or id."));
         // With force set, the picture check is skipped entirely.
-        if (!force && ActivationBlock(sc) is { } why)
+        if (!force && ActivationBlock(S, sc) is { } why)
             return Task.FromResult(ControlResult.Fail("scene_blocked", why));
         S.ActivateScene(sc.Id);
         call.Note($"Activated scene {sc.Name}");
@@ -133,7 +133,7 @@ public sealed partial class StudioCommands : IStudioCommands
     /// too, so a scene with nothing wired into it never announces a
     /// blackout.
     /// </summary>
-    private string? ActivationBlock(StudioScene scene)
+    internal static string? ActivationBlock(Studio S, StudioScene scene)
     {
         // The AutoScene and scenes with no sources are never blocked.
         if (scene.IsAutoScene || scene.Sources.Count == 0) return null;
@@ -155,7 +155,7 @@ public sealed partial class StudioCommands : IStudioCommands
     {
         var sc = ResolveScene(scene);
         if (sc is null) return Task.FromResult(NoScene("No scene matches that."));
-        var why = ActivationBlock(sc);
+        var why = ActivationBlock(S, sc);
         return Task.FromResult(ControlResult.Ok(("scene", sc.Name), ("canActivate", why is null), ("reason", why ?? "")));
     }
 
@@ -206,6 +206,8 @@ public sealed partial class StudioCommands : IStudioCommands
             if (owner is not null)
                 return Task.FromResult(ControlResult.Fail("shortcut_taken",
                     $"{shortcut} is already used by {owner}."));
+            if (Profiles.ProfileLoader.ReservedShortcuts.Contains(key))
+                return Task.FromResult(ControlResult.Fail("shortcut_taken", $"{shortcut} is reserved; loading a profile clears it."));
             // The normalized form is stored, not the text as sent.
             sc.KeyboardShortcut = key;
         }

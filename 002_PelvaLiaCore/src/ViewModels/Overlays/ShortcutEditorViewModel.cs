@@ -48,10 +48,10 @@ public sealed class ShortcutEditorViewModel
     /// <summary>True once a key was chosen, so the dialog's Clear does not undo it.</summary>
     public bool ShouldClose { get; private set; }
 
-    /// <summary>Assigns a free key; a key held by another scene or overlay is refused.</summary>
+    /// <summary>Assigns a free key; a key held by another scene or overlay, or one a profile load clears, is refused.</summary>
     public bool Press(string key)
     {
-        if (OverlayShortcuts.Normalize(key) is not { } k || OwnerOf(k) is not null) return false;
+        if (OverlayShortcuts.Normalize(key) is not { } k || OwnerOf(k) is not null || Profiles.ProfileLoader.ReservedShortcuts.Contains(k)) return false;
         if (OverlayShortcuts.Normalize(_get()) != k)
         {
             _set(k);

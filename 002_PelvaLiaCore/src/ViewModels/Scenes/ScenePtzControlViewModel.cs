@@ -291,9 +291,9 @@ public sealed class ScenePtzControlViewModel
 public sealed class StudioSceneActivation(Studio studio) : ISceneActivation
 {
     /// <summary>
-    /// Never gives a reason, so activation is never reported as refused in advance.
+    /// The control API's picture check: the reason when none of the scene's cameras has a picture.
     /// </summary>
-    public string FailureReason(StudioScene scene) => null;
+    public string FailureReason(StudioScene scene) => StudioCommands.ActivationBlock(studio, scene);
 
     public bool TryActivate(Guid sceneId, bool force)
     {

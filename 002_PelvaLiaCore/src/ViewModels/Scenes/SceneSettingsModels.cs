@@ -5,6 +5,7 @@ using System.Linq;
 using CommunityToolkit.Mvvm.ComponentModel;
 using PelvaLia.Core.Compositing;
 using PelvaLia.Core.Localization;
+using PelvaLia.Core.Overlays;
 using PelvaLia.Core.State;
 
 namespace PelvaLia.Core.ViewModels.Scenes;
@@ -99,7 +100,7 @@ public sealed class SceneSettingsViewModel : ObservableObject
         return overlay != null ? L10n.Get("Taken: %@", overlay.Name) : null;
     }
 
-    /// <summary>Assigns the shortcut (empty → none). False-with-no-change when taken.</summary>
+    /// <summary>Assigns the shortcut (empty → none). False-with-no-change when taken or reserved.</summary>
     public bool SetShortcut(string? shortcut)
     {
         // Whitespace-only input is stored as null, not empty. Other input is stored trimmed, with
@@ -107,7 +108,7 @@ public sealed class SceneSettingsViewModel : ObservableObject
         var trimmed = string.IsNullOrWhiteSpace(shortcut) ? null : shortcut.Trim();
         // The conflict check runs before any write, so a refused key leaves the scene untouched
         // and triggers no autosave.
-        if (ConflictFor(trimmed) != null)
+        if (ConflictFor(trimmed) != null || (OverlayShortcuts.Normalize(trimmed) is { } key && Profiles.ProfileLoader.ReservedShortcuts.Contains(key)))
         {
             return false;
         }

@@ -27,9 +27,9 @@ public sealed record SceneSlot(
 /// </summary>
 public sealed class SceneSlotsViewModel : ObservableObject, IDisposable
 {
-    /// <summary>The digits-then-A-Z pool auto-assigned shortcuts are taken from, in order.</summary>
+    /// <summary>The digits-then-A-Z pool auto-assigned shortcuts are taken from, in order, less the keys a profile load clears.</summary>
     public static readonly string[] ShortcutPool =
-        "1234567890ABCDEFGHIJKLMNOPQRSTUVWXYZ".Select(c => c.ToString()).ToArray();
+        "1234567890ABCDEFGHIJKLMNOPQRSTUVWXYZ".Select(c => c.ToString()).Where(k => !Profiles.ProfileLoader.ReservedShortcuts.Contains(k)).ToArray();
 
     /// <summary>The most slots the column holds — the trailing "+" row counts as one.</summary>
     public const int MaxSlots = 26;
@@ -121,7 +121,7 @@ public sealed class SceneSlotsViewModel : ObservableObject, IDisposable
         // The name counts scenes, so with three the new one is "Scene 4", whatever the existing
         // ones are called.
         var scene = _studio.AddScene($"Scene {_studio.Scenes.Count + 1}");
-        // This is null when all 36 pool keys are taken by scenes or overlays, leaving the new
+        // This is null when all pool keys are taken by scenes or overlays, leaving the new
         // scene without a key.
         scene.KeyboardShortcut = NextFreeShortcut();
         _studio.SelectedSceneId = scene.Id;

@@ -336,6 +336,8 @@ using PelvaLia.Core.Localization;
         public static Func<bool> VirtualCameraSupported { get; set; } = null!;
         public static Func<bool> VirtualCameraInstalled { get; set; } = null!;
         public static Func<Task<bool>> InstallVirtualCamera { get; set; } = null!;
+        /// <summary>The camera-source DLL's file name when it is not on disk, else null.</summary>
+        public static Func<string?> VirtualCameraMissing { get; set; } = null!;
         public static Func<bool, Task<bool>> SetVirtualCamera { get; set; } = null!;
         public static Func<string?> VirtualCameraName { get; set; } = null!;
         public static ExternalOutputs External { get; set; } = null!;

@@ -143,7 +143,7 @@ public sealed class OutputsViewModel
 		if (install is null) return;
 		await Run(async () =>
 		{
-			if (!await install()) Problem = L10n.Get("The camera driver was not registered. Approve the administrator prompt and try again.");
+			if (!await install()) Problem = MissingCamera() ?? L10n.Get("The camera driver was not registered. Approve the administrator prompt and try again.");
 		});
 	}
 
@@ -160,9 +160,12 @@ public sealed class OutputsViewModel
 			// Only a failed start leaves a message; if the camera will not stop, Problem stays
 			// null as Run left it.
 			if (await set(want) != want)
-				Problem = want ? L10n.Get("The virtual camera could not start.") : null;
+				Problem = want ? MissingCamera() ?? L10n.Get("The virtual camera could not start.") : null;
 		});
 	}
+
+	private static string? MissingCamera() =>
+		OutputsHub.VirtualCameraMissing?.Invoke() is { } dll ? L10n.Get("The camera driver %@ is missing from this installation.", dll) : null;
 
 	/// <summary>
 	/// Clears the old message and marks the page busy before the work, so the buttons can be

@@ -1,7 +1,9 @@
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using PelvaLia.App.Panels.Cameras;
+using PelvaLia.App.Panels.GetReady;
 using PelvaLia.App.Panels.Overlays;
+using PelvaLia.App.Panels.Recording;
 using PelvaLia.Core.Localization;
 using PelvaLia.Core.Media;
 using PelvaLia.Core.Settings;
@@ -17,11 +19,13 @@ namespace PelvaLia.App.Panels.Media;
 public sealed class MediaPane : UserControl
 {
     private readonly MediaPaneViewModel _vm;
+    private readonly ShellViewModel _shell;
     private readonly StackPanel _body = new() { Spacing = 8, Padding = new Thickness(8) };
 
     public MediaPane(ShellViewModel shell)
     {
         _vm = new MediaPaneViewModel(shell.Studio, () => shell.Level.IsVisible(ControlLevel.More));
+        _shell = shell;
         Content = new ScrollViewer { Content = _body, HorizontalScrollBarVisibility = ScrollBarVisibility.Disabled };
         shell.Studio.PropertyChanged += OnStudioChanged;
         Loaded += (_, _) =>
@@ -104,9 +108,9 @@ public sealed class MediaPane : UserControl
         if (item.IsVideo)
         {
             body.Children.Add(Kit.Row(L10n.Get("Start"), Kit.Field(MediaPaneViewModel.TimecodePrompt(true),
-                MediaPaneViewModel.TrimStartText(item), t => _vm.SetTrim(item.Id, true, t))));
+                item.VideoStartTime?.ToString(System.Globalization.CultureInfo.CurrentCulture) ?? "", t => _vm.SetTrim(item.Id, true, t))));
             body.Children.Add(Kit.Row(L10n.Get("End"), Kit.Field(MediaPaneViewModel.TimecodePrompt(false),
-                MediaPaneViewModel.TrimEndText(item), t => _vm.SetTrim(item.Id, false, t))));
+                item.VideoEndTime?.ToString(System.Globalization.CultureInfo.CurrentCulture) ?? "", t => _vm.SetTrim(item.Id, false, t))));
             body.Children.Add(Kit.TextButton(L10n.Get("Restart Video"), () => _vm.RestartVideo(item.Id)));
         }
         return PanelCards.Card(_vm.SelectedSummary, body: body, expanded: true, tint: tint);
@@ -120,7 +124,15 @@ public sealed class MediaPane : UserControl
             WinRT.Interop.InitializeWithWindow.Initialize(picker, WinRT.Interop.WindowNative.GetWindowHandle(window));
         var files = await picker.PickMultipleFilesAsync();
         if (files is null || files.Count == 0) return;
-        _vm.Import(files.Select(f => f.Path));
+        var paths = files.Select(f => f.Path).ToList();
+        // With no folder to copy into nothing is added: the stills folder is asked for, as Get Ready asks it, and the
+        // import runs again.
+        if (_vm.Import(paths) == 0 && string.IsNullOrWhiteSpace(_vm.StillsFolder)
+            && await RecordingUi.PickFolder(L10n.Get("Select Folder")) is { } folder)
+        {
+            GetReadyHub.ViewModel(_shell).SetStillsFolder(folder);
+            _vm.Import(paths);
+        }
         Build();
     }
 }

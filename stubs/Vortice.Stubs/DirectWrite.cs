@@ -171,7 +171,8 @@ public class IDWriteTextLayout : IDWriteTextFormat
         }
     }
 
-    /// <summary>Every layout made here is an <see cref="IDWriteTextLayout1"/>, so the query answers this object.</summary>
+    /// <summary>Every layout made here is an <see cref="IDWriteTextLayout1"/>, so the query answers this object;
+    /// disposing it frees nothing here, so the layout stays usable.</summary>
     public new T? QueryInterfaceOrNull<T>() where T : ComObject => this as T;
 }
 

@@ -180,6 +180,9 @@ public sealed class ScriptureAutoDetector
         }
     }
 
+    /// <summary>The KJV match index once it is built; null before then or when it failed.</summary>
+    public KJVMatchIndex? Index => _index;
+
     public bool NeedsIndexBuild => IndexState == ScriptureIndexState.Building && _index == null;
 
     public void ArmFromCallout(BibleBook book, int chapter, int verse, double dwellSeconds, string? calloutApp = null)

@@ -217,6 +217,10 @@ public partial class Studio
                 ScriptureSettings.AutoDwellSeconds, ScriptureSettings.StickyCallOuts,
                 ScriptureSettings.AutoDisplayEnabled),
             PendingSegmentWords = () => detector.SegmentMaxWords,
+            // Reports are analysed against the detector's index and the verses it was built from;
+            // until that index is ready a finished session has no lookup and is not written.
+            MakeLookup = _ => detector.Index is { } index
+                ? ScriptureMetricsLookup.FromIndex(index, Bibles.LoadVerses("KJV")) : null,
         };
         detector.Metrics = ScriptureMetrics;
 

@@ -269,9 +269,10 @@ public sealed class TeleprompterViewModel
     /// not be read, with <see cref="LastError"/> saying why.</summary>
     public bool LoadFile(string path, IDocumentTextExtractor? extractor = null)
     {
-        // Only ScriptImportException becomes LastError; any other exception reaches the caller.
+        // A file with no words, and one that is missing, locked or not readable, becomes LastError.
         try { Load(TeleprompterImport.Script(path, extractor ?? DocumentTextExtractor.Default)); return true; }
-        catch (ScriptImportException error) { LastError = error.Message; Changed?.Invoke(); return false; }
+        catch (Exception error) when (error is ScriptImportException or IOException or UnauthorizedAccessException)
+        { LastError = error.Message; Changed?.Invoke(); return false; }
     }
 
     /// <summary>Pastes clipboard text into a script. False when there is nothing usable, with a

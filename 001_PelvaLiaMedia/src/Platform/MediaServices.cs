@@ -695,6 +695,23 @@ namespace PelvaLia.Media.Platform
             finally { frame.Release(); }
         }
 
+        /// <summary>The text on the latest landscape programme frame, one word per recognised line in
+        /// reading order, for the highlighter to snap to. Empty without a frame or text recognition.</summary>
+        public IReadOnlyList<PelvaLia.Core.Creators.HighlightWord> ProgramWords()
+        {
+            var compositor = Compositor;
+            if (compositor is null || _studio?.SportsBoardOcr is not { } ocr) return [];
+            var frame = _latest?.Take();
+            if (frame is null) return [];
+            try
+            {
+                var image = new BgraFrame(compositor.ReadBack(frame, null), frame.Width, frame.Height, frame.Width * 4);
+                return ocr.Recognize(image, null).Select((line, i) => new PelvaLia.Core.Creators.HighlightWord(
+                    line.Candidates.FirstOrDefault().value ?? "", line.Box, i)).ToList();
+            }
+            finally { frame.Release(); }
+        }
+
         /// <summary>The virtual camera's actual state, for the status readout.</summary>
         public bool VirtualCameraOn => VirtualCamera?.IsRunning == true;
 

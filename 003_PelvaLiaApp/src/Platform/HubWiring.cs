@@ -218,8 +218,8 @@ public static partial class HubWiring
         // With the in-memory fallback, pairing secrets last only as long as the process.
         var secrets = media.SuiteSecrets ?? new InMemorySuiteSecretStore();
         CompanionHub.SuiteOptions = options;
-        CompanionHub.SuiteMesh = new SuiteMeshPairingClient(
-            new SuiteMeshPairingStore(preferences, secrets), options);
+        var meshPairings = new SuiteMeshPairingStore(preferences, secrets);
+        CompanionHub.SuiteMesh = new SuiteMeshPairingClient(meshPairings, options);
 
         // The trust store behind the Studio Connect TLS prompt.
         var tlsStatus = new StudioConnectTlsStatus
@@ -247,9 +247,20 @@ public static partial class HubWiring
             deviceName: () => Environment.MachineName,
             log: line => log.Debug("StudioConnect", line));
         CompanionHub.StudioConnect = client;
+        // Scripture called out or cleared over the studio link reaches the call-outs on the studio's thread.
+        client.ScriptureAnnouncementReceived += callout => studio.Dispatcher.Post(() => studio.ScriptureCallouts.HandleCallout(callout));
+        client.ScriptureCleared += source => studio.Dispatcher.Post(() => studio.ScriptureCallouts.HandleRemoteClear(source));
 
         Links = new SuiteLinks(studio, options, client, tlsStatus, log, relay,
             new SnapPresenterPairing(preferences, secrets));
+        // The mesh pairs through the pairing client, and dials and accepts TLS with the secrets it stored.
+        if (Links.Mesh is { } mesh)
+        {
+            mesh.PairingSecretProvider = name => meshPairings.PairingFor(name)?.Secret;
+            mesh.AllPairingsProvider = () => meshPairings.PairedPeerNames.Select(meshPairings.PairingFor)
+                .OfType<SuitePairing>().Select(p => (p.PeerIdentifier, p.Secret)).ToList();
+            CompanionHub.SuiteMesh.Attach(mesh);
+        }
 
         // Live › Scenes › Purge Pushed Dynamic Scenes…, while the show holds any.
         Shell.ShellSlots.WhenReady(shell => shell.Router.Register("live.scenes.purgePushed",
@@ -258,9 +269,10 @@ public static partial class HubWiring
         // Scripture display announcements go out to the paired lobby.
         studio.ScriptureAnnounce = (kind, id, reference) =>
         {
-            // Any other kind is ignored.
+            // A clear goes to the mesh; any other kind is ignored.
             if (kind == "displayed") client.AnnounceScriptureDisplayed(id, reference);
             else if (kind == "faded") client.AnnounceScriptureFaded(id, reference);
+            else if (kind.StartsWith("clear:")) Links?.Mesh?.Clear(id.ToString().ToUpperInvariant());
         };
 
         // Verses heard go out through the suite links; nothing happens without them.

@@ -45,7 +45,22 @@ public sealed class SuiteLinks
         _connect = connect;
         _log = log;
         Relay = relay;
-        Events = new SnapPresenterEvents(studio, SnapPresenterHub.State, relay);
+        Events = new SnapPresenterEvents(studio, SnapPresenterHub.State, relay)
+        {
+            // A camera asked on takes program and one asked off gives it back, each only when it
+            // does not already stand so.
+            CameraRequested = (camera, on) =>
+            {
+                if (Guid.TryParse(camera, out var id) && (studio.CommandOverrideSourceId == id) != on)
+                    PelvaLia.App.Panels.Cameras.CameraHub.Commands?.ToggleOverride(id);
+            },
+            // Companions hear it once the companion link has started.
+            CompanionBroadcast = (type, payload) =>
+            {
+                if (studio.Companion is { Server: var server })
+                    server.Broadcast(PelvaLia.Core.Companion.Wire.NetworkMessage.Create(type, server.LaunchId, payload));
+            },
+        };
         // Events is set on the hub before the client is built, so the hub has it even if the
         // bridge fails to construct.
         SnapPresenterHub.Events = Events;

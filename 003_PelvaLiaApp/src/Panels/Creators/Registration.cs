@@ -52,6 +52,8 @@ internal static class Registration
                 _placement.Activate();
             };
             CreatorsCommands.Register(shell);
+            // A highlighter drag snaps to the text the program render shows.
+            shell.Studio.Highlights.FindWords = () => Task.Run(() => AppHost.Instance?.Media.ProgramWords() ?? []);
             DesktopSignals.Attach(shell.Studio);                       // the props free-on-desktop real-Windows signals (cursor / key-or-click / foreground app)
             // If the host isn't up yet, Attach is retried once on the UI queue and still returns
             // silently if the host is missing. Off a UI thread nothing is queued.

@@ -32,6 +32,8 @@ internal static class Registration
         {
             var service = Service(shell);
             ScriptureCommands.Register(shell, service);
+            // A verse shown here goes on to the scripture mesh and SnapPresenter.
+            service.Shown += shown => PelvaLia.App.Platform.HubWiring.Links?.Mirror(shown);
             ProgramKeyCommands.Register(shell, service);
             if (ShellSlots.ScriptureStrip is { } strip) strip.Content = new ScriptureStripView(shell, service);
         });

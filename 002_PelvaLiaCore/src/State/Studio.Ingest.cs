@@ -245,11 +245,12 @@ public partial class Studio
 
     public void AttachScriptureTranscript(IScriptureTranscriptSource source)
     {
-        // The transcript is attached before the enabled state and index are applied, and ticking
-        // starts last.
+        // The transcript is attached first and ticking starts last. The index build starts before
+        // the enabled state is applied: with auto-detect on, applying it marks the index as
+        // building, and a build starts only from idle.
         ScriptureDetector.Attach(source);
-        ScriptureDetector.ApplyEnabledState(ModuleUnlocked.Invoke("ministry"));
         ScriptureDetector.EnsureIndexAsync(Bibles);
+        ScriptureDetector.ApplyEnabledState(ModuleUnlocked.Invoke("ministry"));
         StartScriptureTimer();
     }
 

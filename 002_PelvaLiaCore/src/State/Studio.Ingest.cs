@@ -217,6 +217,10 @@ public partial class Studio
                 ScriptureSettings.AutoDwellSeconds, ScriptureSettings.StickyCallOuts,
                 ScriptureSettings.AutoDisplayEnabled),
             PendingSegmentWords = () => detector.SegmentMaxWords,
+            // Reports are analysed against the detector's index and the verses it was built from;
+            // until that index is ready a finished session has no lookup and is not written.
+            MakeLookup = _ => detector.Index is { } index
+                ? ScriptureMetricsLookup.FromIndex(index, Bibles.LoadVerses("KJV")) : null,
         };
         detector.Metrics = ScriptureMetrics;
 
@@ -241,11 +245,12 @@ public partial class Studio
 
     public void AttachScriptureTranscript(IScriptureTranscriptSource source)
     {
-        // The transcript is attached before the enabled state and index are applied, and ticking
-        // starts last.
+        // The transcript is attached first and ticking starts last. The index build starts before
+        // the enabled state is applied: with auto-detect on, applying it marks the index as
+        // building, and a build starts only from idle.
         ScriptureDetector.Attach(source);
-        ScriptureDetector.ApplyEnabledState(ModuleUnlocked.Invoke("ministry"));
         ScriptureDetector.EnsureIndexAsync(Bibles);
+        ScriptureDetector.ApplyEnabledState(ModuleUnlocked.Invoke("ministry"));
         StartScriptureTimer();
     }
 

@@ -124,15 +124,19 @@ public sealed class MediaPane : UserControl
             WinRT.Interop.InitializeWithWindow.Initialize(picker, WinRT.Interop.WindowNative.GetWindowHandle(window));
         var files = await picker.PickMultipleFilesAsync();
         if (files is null || files.Count == 0) return;
-        var paths = files.Select(f => f.Path).ToList();
-        // With no folder to copy into nothing is added: the stills folder is asked for, as Get Ready asks it, and the
-        // import runs again.
-        if (_vm.Import(paths) == 0 && string.IsNullOrWhiteSpace(_vm.StillsFolder)
-            && await RecordingUi.PickFolder(L10n.Get("Select Folder")) is { } folder)
-        {
-            GetReadyHub.ViewModel(_shell).SetStillsFolder(folder);
-            _vm.Import(paths);
-        }
+        // With no folder to copy into nothing would be added: the stills folder is asked for first.
+        if (string.IsNullOrWhiteSpace(_vm.StillsFolder) && string.IsNullOrWhiteSpace(_shell.Studio.Settings.RecordingDirectory)
+            && await AskStillsFolder(_shell) is null) return;
+        _vm.Import(files.Select(f => f.Path));
         Build();
+    }
+
+    /// <summary>The stills folder chooser, as Get Ready asks it: the recording pane's folder picker, then
+    /// SetStillsFolder. Null when the operator cancels.</summary>
+    internal static async Task<string?> AskStillsFolder(ShellViewModel shell)
+    {
+        if (await RecordingUi.PickFolder(L10n.Get("Select Folder")) is not { } folder) return null;
+        GetReadyHub.ViewModel(shell).SetStillsFolder(folder);
+        return folder;
     }
 }

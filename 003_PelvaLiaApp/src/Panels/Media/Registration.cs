@@ -27,6 +27,8 @@ internal static class Registration
             // Create › Media › Capture Still and the palette's Capture Program Still: the program
             // into the media library, while the snapshot hook is wired.
             var studio = shell.Studio;
+            // A still with no folder opens the chooser; that capture finds none, the next one files into the folder picked.
+            studio.PickStillsFolder = () => { App.Main?.DispatcherQueue.TryEnqueue(() => _ = MediaPane.AskStillsFolder(shell)); return null; };
             Action capture = () => studio.CaptureProgramToMedia();
             Func<bool> canCapture = () => studio.CaptureProgramSnapshotHook is not null;
             shell.Router.Register("create.media.captureStill", capture, canCapture);

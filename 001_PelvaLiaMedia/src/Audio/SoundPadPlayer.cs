@@ -36,7 +36,7 @@ public sealed class SoundPadPlayer : IDisposable
     }
 
     /// <summary>Starts the pad, or stops it when it sounds. Returns the error to show, or null.</summary>
-    public string? Toggle(SoundPad pad, Func<SoundPad, string> resolvePath)
+    public string? Toggle(SoundPad pad, Func<SoundPad, string?> resolvePath)
     {
         try
         {
@@ -51,11 +51,11 @@ public sealed class SoundPadPlayer : IDisposable
         }
     }
 
-    private float[][] Load(string path)
+    private float[][] Load(string? path)
     {
         lock (_cache)
-            if (_cache.TryGetValue(path, out var cached)) return cached;
-        if (!File.Exists(path)) throw new FileNotFoundException("The sound file is missing.", path);
+            if (path is not null && _cache.TryGetValue(path, out var cached)) return cached;
+        if (path is null || !File.Exists(path)) throw new FileNotFoundException("The sound file is missing.", path);
         using var reader = new AudioFileReader(path);
         ISampleProvider samples = reader;
         if (samples.WaveFormat.Channels == 1) samples = new MonoToStereoSampleProvider(samples);

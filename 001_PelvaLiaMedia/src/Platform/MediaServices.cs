@@ -576,8 +576,9 @@ namespace PelvaLia.Media.Platform
             Speech = Try("Speech recognition", () => Own(new WhisperSpeechEngine(Models, null, null, "en")));
             var speech = Speech;
             if (speech is null) return;
-            // Captions count as running only while the engine is Listening.
+            // Captions count as running only while the engine is Listening; a failed start is logged with its cause.
             speech.StateChanged += (state, _) => studio.CaptionsRunning = state == SpeechEngineState.Listening;
+            speech.StateChanged += (state, _) => { if (state == SpeechEngineState.Failed) _log.Warn("Captions", "Speech recognition could not start: " + speech.Failure?.Message, speech.Failure); };
             // The auto-slate holds until its speaker goes quiet.
             studio.SecondsSinceAudibleSpeech = () => speech.SecondsSinceAudible;
             Audio?.Mixer.AddTap(speech.Tap);
@@ -597,8 +598,8 @@ namespace PelvaLia.Media.Platform
             if (!studio.Settings.ScriptureAutoDisplayEnabled
                 && studio.Teleprompter is not { IsRunning: true, SpeechAdvanceEnabled: true }
                 && !studio.Overlays.Any(o => o.Type == OverlayType.LiveCaptions && o.IsVisible)) return;
-            // The awaited result is also where a missing model or a missing device surfaces —
-            // catching it here is what stops a faulted task from going unobserved.
+            // A missing model or runtime is logged from the engine's Failed state (BuildSpeech); what the engine
+            // does not catch surfaces here, which stops a faulted task from going unobserved.
             engine.StartAsync(default).ContinueWith(t =>
             {
                 if (t.Exception is { } failure)

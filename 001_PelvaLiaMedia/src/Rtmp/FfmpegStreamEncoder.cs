@@ -46,7 +46,7 @@ public sealed class FfmpegStreamEncoder : IStreamEncoderSession
     private FfmpegVideoEncoder OpenVideo(int bitrate) =>
         // GOP follows the configured keyframe interval; bitrate is set by the controller.
         FfmpegVideoEncoder.Open(new VideoEncoderParams(
-            VideoCodec.Hevc, _cfg.Width, _cfg.Height, _cfg.Fps,
+            VideoCodec.H264, _cfg.Width, _cfg.Height, _cfg.Fps,
             new RateControlPlan.AverageBitrate(bitrate), (int)Math.Round(_cfg.KeyframeIntervalSeconds * _cfg.Fps),
             false, true, false, true, 3, 90000, false), null);
 

@@ -167,16 +167,12 @@ public partial class Studio
 
     // ---- the main mix profile and voices ----
 
-    /// <summary>The selected input device's saved profile, or the empty one.</summary>
-    public DeviceAudioProfile MainMixProfile =>
-        (_audioEngine?.SelectedName ?? Settings.SelectedAudioDeviceName) is { } name
-            ? DeviceAudioProfile.Get(Settings, name) ?? DeviceAudioProfile.Empty
-            : DeviceAudioProfile.Empty;
+    /// <summary>The main mix's saved profile, or the empty one.</summary>
+    public DeviceAudioProfile MainMixProfile => DeviceAudioProfile.FromJson(Settings.MainMixProfile);
 
     public void ApplyMainMixProfile(DeviceAudioProfile profile)
     {
-        if ((_audioEngine?.SelectedName ?? Settings.SelectedAudioDeviceName) is { } name)
-            DeviceAudioProfile.Set(Settings, name, profile);
+        Settings.MainMixProfile = profile.ToJson();
         _audioEngine?.ApplyMixProfile();
         SettingsChanged();
     }

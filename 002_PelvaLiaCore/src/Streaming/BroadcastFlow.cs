@@ -54,15 +54,15 @@ public static class BroadcastFlow
             return "No streaming destination is enabled. Open Settings ▸ Streaming, enable a "
                 + "destination, and add its stream key.";
 
-        // Checks run in a fixed order: a misplaced server address, then a blank key, then a blank
-        // URL. A server address pasted into the key field is not blank, so it must be caught
+        // Checks run in a fixed order: a misplaced server address, then a blank key (SRT and WHIP
+        // need none), then a blank URL. A server address pasted into the key field is not blank, so it must be caught
         // first. Only the first enabled destination matching each check is named.
         var keyWhereTheUrlBelongs = enabled.FirstOrDefault(d => d.StreamKeyIsAServerAddress);
         if (keyWhereTheUrlBelongs is not null)
             return $"“{keyWhereTheUrlBelongs.Name}” has the server address in its Stream Key field. "
                 + $"Paste the stream key from {StreamingPlatforms.Raw(keyWhereTheUrlBelongs.Platform)} there instead, in Settings ▸ Streaming.";
 
-        var missingKey = enabled.FirstOrDefault(d => string.IsNullOrWhiteSpace(d.StreamKey));
+        var missingKey = enabled.FirstOrDefault(d => d.Platform.RequiresStreamKey() && string.IsNullOrWhiteSpace(d.StreamKey));
         if (missingKey is not null)
             return $"“{missingKey.Name}” has no stream key. Add it in Settings ▸ Streaming ({StreamingPlatforms.Raw(missingKey.Platform)}).";
 

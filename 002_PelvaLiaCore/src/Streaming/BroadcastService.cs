@@ -129,8 +129,8 @@ public sealed class BroadcastService
 
     private async Task<bool> OpenSessionAsync(StreamingDestination dest, CancellationToken ct, int? attempts = null)
     {
-        // SRT/RIST: each protocol has its own publisher instead of the RTMP handshake.
-        if (StreamTransport.From(dest.RtmpUrl) is StreamTransportKind.Srt or StreamTransportKind.Rist)
+        // SRT/RIST/WHIP: each protocol has its own publisher instead of the RTMP handshake.
+        if (StreamTransport.From(dest.RtmpUrl) is StreamTransportKind.Srt or StreamTransportKind.Rist or StreamTransportKind.Whip)
             return await OpenPublisherAsync(dest, ct);
         var url = RtmpUrl.TryParse(dest.RtmpUrl);
         if (url is null) { SetError(dest, "Invalid RTMP URL — check the server address."); return false; }
@@ -205,7 +205,7 @@ public sealed class BroadcastService
     /// Everything above it (encoder, adaptive bitrate) is unchanged.</summary>
     private async Task<bool> OpenPublisherAsync(StreamingDestination dest, CancellationToken ct)
     {
-        // Never null here: this method is only reached when From returned SRT or RIST.
+        // Never null here: this method is only reached when From returned SRT, RIST or WHIP.
         var kind = StreamTransport.From(dest.RtmpUrl)!.Value;
         var cfg = _cfg;
         var (w, h) = CanvasSize(dest);

@@ -370,8 +370,8 @@ public sealed class StreamingService
     public async Task<ConnectionTestOutcome> TestConnectionAsync(StreamingDestination d, CancellationToken ct = default)
     {
         // Every handled result goes through here and replaces the previous outcome for this
-        // destination id. Exceptions other than RtmpException, such as cancellation, propagate and
-        // leave the previous outcome in place.
+        // destination id. Exceptions other than RtmpException and network errors (a refused or dropped
+        // connection), such as cancellation, propagate and leave the previous outcome in place.
         ConnectionTestOutcome Record(bool ok, string msg)
         {
             var o = new ConnectionTestOutcome(ok, msg, _clock.UtcNow);
@@ -391,7 +391,7 @@ public sealed class StreamingService
             await client.ConnectAsync(url, ct);
             return Record(true, $"RTMP destination accepted ({url.Host}, port {url.Port}, path {url.Path}).");
         }
-        catch (RtmpException ex)
+        catch (Exception ex) when (ex is RtmpException or System.Net.Sockets.SocketException or IOException)
         {
             return Record(false, $"Could not connect to RTMP destination {url.Host}:{url.Port}{url.Path}. {ex.Message}");
         }

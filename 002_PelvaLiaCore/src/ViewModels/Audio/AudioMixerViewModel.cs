@@ -425,6 +425,7 @@ public sealed partial class AudioMixerViewModel : ObservableObject
     {
         // The app fader spans -40 to 0 dB; -50 is stored as -40.
         _studio.Settings.AppAudioVolume = MeterDisplay.SliderDbToGain(System.Math.Clamp(db, -40f, 0f));
+        if (_studio.AudioEngine?.Mixer.Source("app") is { } app) app.Volume = _studio.Settings.AppAudioVolume;
         _studio.SettingsChanged();
     }
     public void SetRole(AudioRowViewModel row, AudioSourceRole? role)

@@ -21,13 +21,15 @@ public sealed partial class MediaServices
     LiveCaptionFeed _captionFeed;
     int _visionPreparing;
 
-    /// <summary>Wires the Core's caption feed (its captions overlay reads this) to the recognizer.</summary>
+    /// <summary>Wires the Core's caption feed (its captions overlay reads this) and the recording's transcript to the recognizer.</summary>
     void WireCaptions(StudioModel studio, WhisperSpeechEngine speech)
     {
         // The same clock the program timestamps itself on.
         var feed = _captionFeed = new LiveCaptionFeed(() => PelvaLia.Media.Capture.HostClock.Now, 1920);
         speech.Progress += feed.OnProgress;
         speech.Final += feed.OnFinal;
+        // A final line also becomes a row of the running recording's transcript, when its setting is on.
+        speech.Final += studio.WriteTranscriptLine;
         studio.OverlayEnv.CaptionLines = feed.Lines;
         // Pushes the vocabulary that holds at startup.
         PushVocabulary(studio, studio.Settings.LiveCaptionsGlobalVocabulary);

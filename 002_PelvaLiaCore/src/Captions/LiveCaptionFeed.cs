@@ -6,13 +6,15 @@ namespace PelvaLia.Core.Captions;
 /// <summary>
 /// Speech recognition events become visible captions here. Finalized sentences roll up
 /// to the caption size, the in-progress words follow, and the tail fades after the
-/// configured silence.
+/// configured silence. The recogniser's text passes through <see cref="CaptionsEngineCore"/>
+/// first, under the last painted overlay's settings (profanity filter, stabilisation delay).
 /// </summary>
 public sealed class LiveCaptionFeed
 {
     readonly Func<double> _now;
     readonly object _gate = new();
     readonly List<string> _finals = [];
+    readonly CaptionsEngineCore _engine = new();
     string _partial = "";
     /// <summary>
     /// Starting at negative infinity makes a positive fade setting hide captions until something
@@ -30,9 +32,12 @@ public sealed class LiveCaptionFeed
     {
         lock (_gate)
         {
-            // Each progress event replaces the in-progress words rather than adding to them.
-            _partial = text.Trim();
-            _lastHeard = _now();
+            // Each progress event replaces the in-progress words rather than adding to them; one
+            // inside the stabilisation delay leaves the shown words as they are.
+            var now = _now();
+            _engine.OnRecognition(_engine.SessionGeneration, text.Trim(), null, false, now);
+            if (_engine.LastEmitAt == now) _partial = _engine.RecognizerFullText;
+            _lastHeard = now;
         }
     }
 
@@ -40,6 +45,7 @@ public sealed class LiveCaptionFeed
     {
         lock (_gate)
         {
+            text = _engine.OnRecognition(_engine.SessionGeneration, text.Trim(), null, true, _now()).FullText;
             // Blank finals are not stored, yet still end the partial and restart the silence
             // timer.
             if (text.Trim().Length > 0) _finals.Add(text.Trim());
@@ -57,6 +63,7 @@ public sealed class LiveCaptionFeed
             _finals.Clear();
             _partial = "";
             _lastHeard = double.NegativeInfinity;
+            _engine.Reset();
         }
     }
 
@@ -68,6 +75,7 @@ public sealed class LiveCaptionFeed
         string caption;
         lock (_gate)
         {
+            _engine.Settings = settings;
             // A fade setting of zero or less turns fading off.
             if (settings.AutoFadeAfterSilenceSeconds > 0
                 && _now() - _lastHeard > settings.AutoFadeAfterSilenceSeconds)

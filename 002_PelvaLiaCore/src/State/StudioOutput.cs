@@ -455,6 +455,31 @@ public partial class Studio
         };
     }
 
+    /// <summary>
+    /// A final recognised line. While a recording runs and a shown Live Captions overlay saves its
+    /// transcript, it becomes a row of the session folder's Transcript-{program}.txt, the first row
+    /// after the file's header; a row is stamped with the recording's own elapsed time.
+    /// </summary>
+    public void WriteTranscriptLine(string text)
+    {
+        if (Recording is not { IsRecording: true, SessionFolder: { } folder, ProgramPath: { } program } recording
+            || text.Trim().Length == 0
+            || !Overlays.Any(o => o.Type == OverlayType.LiveCaptions && o.IsVisible && o.LiveCaptionsSettings is { } json
+                && PelvaLia.Core.Captions.LiveCaptionsSettings.FromJson(json.GetRawText()).SaveTranscriptToDisk))
+            return;
+        var path = System.IO.Path.Combine(folder, RecordingNaming.Transcript(System.IO.Path.GetFileNameWithoutExtension(program)));
+        var row = PelvaLia.Core.Captions.TranscriptRecorder.Row(recording.Duration.TotalSeconds, text.Trim());
+        try
+        {
+            System.IO.File.AppendAllText(path, System.IO.File.Exists(path) ? row
+                : PelvaLia.Core.Captions.TranscriptRecorder.Header(System.IO.Path.GetFileName(program), recording.StartTime.ToLocalTime()) + row);
+        }
+        catch (Exception e) when (e is System.IO.IOException or UnauthorizedAccessException)
+        {
+            Log.Warn("Captions", "The transcript could not be written: " + e.Message);
+        }
+    }
+
     /// <summary>True when the carried settings resolve to a recording folder.</summary>
     public bool HasRecordingDirectory =>
         RecordingConfigFactory.ResolveDirectory(Settings) != null;

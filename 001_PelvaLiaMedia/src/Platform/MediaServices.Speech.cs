@@ -28,8 +28,9 @@ public sealed partial class MediaServices
         var feed = _captionFeed = new LiveCaptionFeed(() => PelvaLia.Media.Capture.HostClock.Now, 1920);
         speech.Progress += feed.OnProgress;
         speech.Final += feed.OnFinal;
-        // A final line also becomes a row of the running recording's transcript, when its setting is on.
-        speech.Final += studio.WriteTranscriptLine;
+        // A final line also becomes a row of the running recording's transcript, when its setting is on; on the UI
+        // thread, which owns the overlay list it reads.
+        speech.Final += text => studio.Dispatcher.Post(() => studio.WriteTranscriptLine(text));
         studio.OverlayEnv.CaptionLines = feed.Lines;
         // Pushes the vocabulary that holds at startup.
         PushVocabulary(studio, studio.Settings.LiveCaptionsGlobalVocabulary);

@@ -36,7 +36,7 @@ public sealed class SoundPadPlayer : IDisposable
     }
 
     /// <summary>Starts the pad, or stops it when it sounds. Returns the error to show, or null.</summary>
-    public string? Toggle(SoundPad pad, Func<SoundPad, string?> resolvePath)
+    public string? Toggle(SoundPad pad, Func<SoundPad, string> resolvePath)
     {
         try
         {

@@ -467,14 +467,14 @@ public partial class Studio
             || !Overlays.Any(o => o.Type == OverlayType.LiveCaptions && o.IsVisible && o.LiveCaptionsSettings is { } json
                 && PelvaLia.Core.Captions.LiveCaptionsSettings.FromJson(json.GetRawText()).SaveTranscriptToDisk))
             return;
-        var path = System.IO.Path.Combine(folder, RecordingNaming.Transcript(System.IO.Path.GetFileNameWithoutExtension(program)));
+        var path = Path.Combine(folder, RecordingNaming.Transcript(Path.GetFileNameWithoutExtension(program)));
         var row = PelvaLia.Core.Captions.TranscriptRecorder.Row(recording.Duration.TotalSeconds, text.Trim());
         try
         {
-            System.IO.File.AppendAllText(path, System.IO.File.Exists(path) ? row
-                : PelvaLia.Core.Captions.TranscriptRecorder.Header(System.IO.Path.GetFileName(program), recording.StartTime.ToLocalTime()) + row);
+            File.AppendAllText(path, File.Exists(path) ? row
+                : PelvaLia.Core.Captions.TranscriptRecorder.Header(Path.GetFileName(program), recording.StartTime.ToLocalTime()) + row);
         }
-        catch (Exception e) when (e is System.IO.IOException or UnauthorizedAccessException)
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {
             Log.Warn("Captions", "The transcript could not be written: " + e.Message);
         }

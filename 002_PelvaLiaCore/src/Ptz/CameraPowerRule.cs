@@ -45,9 +45,9 @@ namespace PelvaLia.Core.Ptz
     [JsonPropertyName("wakes")]
     public bool Wakes { get; init; }
 
-    /// <summary>The cameras the rule covers, by their stable identities.</summary>
+    /// <summary>The cameras the rule covers, by their stable identities; null covers every camera.</summary>
     [JsonPropertyName("cameraIds")]
-    public IReadOnlyList<Guid> CameraIds { get; init; } = Array.Empty<Guid>();
+    public IReadOnlyList<Guid>? CameraIds { get; init; }
 
     /// <summary>Rules are equal when every field matches and the camera lists hold the same cameras in order.</summary>
     public bool Equals(CameraPowerRule? other) =>

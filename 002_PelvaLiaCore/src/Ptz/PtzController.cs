@@ -438,6 +438,8 @@ public sealed partial class PtzController : IDisposable
         // A manual configuration marks the camera capable, which IsPtzCapable then honours
         // whatever the NDI answer was.
         lock (_gate) _capabilities[sourceId] = true;
+        // The camera's source name keys its capability profile, so it can be calibrated.
+        if (_o.SourceName(sourceId) is { } name) SetCapabilitySourceName(sourceId, name);
         // Always reset the connections, so the new settings take effect on the next command.
         ResetConnections(sourceId);
     }
@@ -496,6 +498,8 @@ public sealed partial class PtzController : IDisposable
                 // _capabilities is only added to here, never cleared, so a camera marked capable
                 // earlier stays capable.
                 if (c.Connection.IsPtzCapable) _capabilities[c.SourceId] = true;
+                // A restored connection keys its profile by source name, as ApplyConfig does.
+                if (c.Connection.IsPtzCapable && _o.SourceName(c.SourceId) is { } name) _capabilitySourceNames[c.SourceId] = name;
             }
         }
 

@@ -303,6 +303,8 @@ namespace PelvaLia.Core.State
             var server = new CompanionControlServer(opts, settings, manager, keys, tls: tls,
                 log: line => Log.Debug("Companion", line));
             var bridge = new CompanionBridge(this, manager);
+            // Registration asks the bridge which modes the licence offers.
+            manager.ModuleGate = bridge;
             DeckStudio = bridge;
             // The shooting-modes service.
             var modesStore = new AppSettingsModeStore(() => Settings, SettingsChanged);
@@ -315,6 +317,8 @@ namespace PelvaLia.Core.State
             decks.Changed += () => { CommandDeckPersistence.Save(decks, Settings); SettingsChanged(); };
             var deckBuilder = new CommandDeckBuilder(bridge, decks, bridge);
             var master = new MasterModeController(manager, server, bridge, bridge, settings, bridge, deckBuilder);
+            // An edited deck reaches its phone while that phone holds Master Mode.
+            decks.DeckChanged += id => master.SendCommandDeck(id, onlyIfChanged: true);
             CompanionVideoReceiver video = null;
             // The retry ceiling and the unencrypted switch are read on every use. The handshake
             // timeout is read once here, so changing it takes effect only when the link is started
@@ -401,7 +405,7 @@ namespace PelvaLia.Core.State
         private void WireManagerHooks(CompanionCameraManager m)
         {
             m.IdentityProvider = (id, _) =>
-                (Settings.GroupFor(id).Raw(), Settings.SourceCameraNumbers.GetValueOrDefault(id));
+                (Settings.GroupFor(id).Letter(), Settings.SourceCameraNumbers.GetValueOrDefault(id));
             m.AssignGroup = (id, deviceName, groupLetter) => {
                 // Record the friendly name for the camera list.
                 Settings.CompanionDeviceNames[id] = deviceName;

@@ -199,6 +199,8 @@ public partial class Studio : ObservableObject, IDisposable
         {
             if (coordinator.IsBroadcasting == wasLive) return;
             wasLive = coordinator.IsBroadcasting;
+            // Scheduled items anchored to going live count from this moment.
+            if (wasLive) Schedule.BroadcastDidStart(); else Schedule.BroadcastDidStop();
             RaiseClocksChanged();
         };
     }

@@ -92,6 +92,8 @@ public partial class Studio
             if (catalog.GetSource(id) is not null) continue;
             if (catalog.NdiSources.FirstOrDefault(n => n.Id == id) is not { } ndi) continue;
             TryStart(() => catalog.StartNdiReceiver(ndi.Name, ndi.UrlAddress, Settings.SourceLowBandwidth.GetValueOrDefault(id)), ndi.Name);
+            // A receiver just started has no PTZ answer from its camera yet, so the source name decides.
+            if (catalog.GetSource(id) is not null) _ptz?.DetectCapability(id, ndi.Name, ndi.UrlAddress ?? "", receiverReportsPtz: false);
         }
         foreach (var id in Settings.ActiveLocalCameraIds.ToList())
         {

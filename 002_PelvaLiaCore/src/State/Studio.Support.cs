@@ -127,7 +127,14 @@ public partial class Studio
         h.ZoneName = (camera, zone) => StageZoneLabel?.Invoke(camera, zone);
         h.TransientMessage = (text, seconds) => ShowTransientMessage(text, seconds);
         h.MarkChapter = (title, detail) => Movie.Mark(PelvaLia.Core.Recording.MarkerKind.Chapter, title, detail);
-        return new ActionScheduleController(Clock, Timers, h);
+        var schedule = new ActionScheduleController(Clock, Timers, h);
+        // The schedule is kept in the current profile as it changes.
+        schedule.Changed += () =>
+        {
+            ActionSchedule = ScheduleCodec.Encode(schedule.Items);
+            Profiles.StoreActionSchedule(ActionSchedule);
+        };
+        return schedule;
     }
 
     /// <summary>Translates live captions; the engine is handed in by the platform.</summary>

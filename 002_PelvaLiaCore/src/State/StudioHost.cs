@@ -94,6 +94,8 @@ public sealed class StudioHost : IAsyncDisposable
         }
         s.StartMusicAwareness();
         if (_platform.Ptz is { } ptz) s.CreatePtz(ptz);
+        // The profile's saved action schedule is armed again; items that came due while away are dropped.
+        s.Schedule.Restore(PelvaLia.Core.ActionSchedule.ScheduleCodec.Decode(s.ActionSchedule));
         if (_platform.Transcript is { } transcript) s.AttachScriptureTranscript(transcript);
 
         // The companion must be started before pack actions are enabled and before the sports

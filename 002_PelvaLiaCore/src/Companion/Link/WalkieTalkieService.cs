@@ -137,7 +137,12 @@ public sealed class WalkieTalkieService
             _audio.Play(deviceId, sampleRate, samples);
         }
         // Raised after the lock is released, so handlers never run while _gate is held.
-        if (started) StartedReceiving?.Invoke(deviceId);
+        if (!started) return;
+        // A phone that starts talking leaves an incoming message, which counts as unread.
+        var name = _manager.Camera(deviceId)?.AssignedName;
+        AddMessage(WalkieTalkieMessage.Create("Companion " + name + " is talking",
+            isOutgoing: false, senderName: "Companion " + name, deviceId, at: _time.GetUtcNow()));
+        StartedReceiving?.Invoke(deviceId);
     }
 
     /// <summary>Handles an incoming stop (or a local reset).</summary>

@@ -58,6 +58,9 @@ public sealed partial class CameraTileView : UserControl
         Picture.Tapped += OnPictureTapped;
         Picture.DoubleTapped += OnPictureDoubleTapped;
         Picture.RightTapped += OnPictureRightTapped;
+        // The picture drags the camera's id, which the action schedule's drop reads as a cut.
+        Picture.CanDrag = true;
+        Picture.DragStarting += (_, e) => e.Data.SetText(CameraId.ToString());
         Pill.RightTapped += OnPillRightTapped;
         // The chip sits inside Picture, so an unhandled tap would bubble up and also run the
         // tile-click override.

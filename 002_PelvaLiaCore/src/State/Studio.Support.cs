@@ -128,12 +128,12 @@ public partial class Studio
         h.TransientMessage = (text, seconds) => ShowTransientMessage(text, seconds);
         h.MarkChapter = (title, detail) => Movie.Mark(PelvaLia.Core.Recording.MarkerKind.Chapter, title, detail);
         var schedule = new ActionScheduleController(Clock, Timers, h);
-        // The schedule is kept in the current profile as it changes.
-        schedule.Changed += () =>
+        // The schedule is kept in the current profile as it changes; a fired item changes it on a timer thread.
+        schedule.Changed += () => Dispatcher.Post(() =>
         {
             ActionSchedule = ScheduleCodec.Encode(schedule.Items);
             Profiles.StoreActionSchedule(ActionSchedule);
-        };
+        });
         return schedule;
     }
 

@@ -36,10 +36,10 @@ public sealed class TcpServer : IAsyncDisposable
     public static bool IsAddressInUse(Exception e) =>
         e is SocketException se && se.SocketErrorCode == SocketError.AddressAlreadyInUse;
 
-    /// Starts the listener in the background and returns once the first bind has succeeded or been given up.
+    /// Starts the listener in the background and returns once the first bind has succeeded or failed.
     public async Task StartAsync()
     {
-        // The loop completes this on the first bind, on giving up, or on stop, so StartAsync never
+        // The loop completes this on the first bind, on a failed bind, or on stop, so StartAsync never
         // waits past one of those.
         var ready = new TaskCompletionSource();
         _loop = Task.Run(() => RunAsync(ready));
@@ -47,7 +47,7 @@ public sealed class TcpServer : IAsyncDisposable
     }
 
     /// The listener recovers by itself: bind, then accept until that socket fails, waiting (per the
-    /// options) between attempts, until cancelled. `ready` is signalled on the FIRST outcome only - bound or given up -
+    /// options) between attempts, until cancelled. `ready` is signalled on the FIRST outcome only - bound or failed -
     /// and `Port` holds the effective port from then. A later successful rebind updates `Port` too.
     private async Task RunAsync(TaskCompletionSource ready)
     {
@@ -84,7 +84,9 @@ public sealed class TcpServer : IAsyncDisposable
                 var delay = _options.RetryDelay?.Invoke(RestartAttempts, IsAddressInUse(e));
                 _log?.Invoke($"Listener on {_requestedPort} failed ({e.Message}); " +
                     (delay is { } d ? $"retry {RestartAttempts} in {d.TotalSeconds:0.#}s" : "not retrying"));
-                if (delay is null) { ready.TrySetResult(); break; }
+                // The first failed bind releases StartAsync too; the retries go on in the background.
+                ready.TrySetResult();
+                if (delay is null) break;
 
                 try { await Task.Delay(delay.Value, _cts.Token).ConfigureAwait(false); }
                 catch (OperationCanceledException) { break; }

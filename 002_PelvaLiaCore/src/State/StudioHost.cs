@@ -316,6 +316,8 @@ public sealed class StudioHost : IAsyncDisposable
         // Does nothing unless started. Clearing _started lets a later StartAsync run again.
         if (!_started) return;
         _started = false;
+        // An edit still waiting for its profile autosave is saved before anything is torn down.
+        if (Studio.Profiles.AutosavePending) Studio.SaveProfile();
         // Timers stop first so their callbacks don't fire into services being torn down.
         _sportsTimer?.Stop();
         _talkerTimer?.Stop();

@@ -52,8 +52,11 @@ public static class FactoryResetModel
     /// <summary>The cancel button.</summary>
     public static string CancelLabel => L10n.Get("Cancel");
 
+    /// <summary>The saved streaming destinations, as the studio's destination store keeps them.</summary>
+    private static string DestinationsFile(IAppPaths paths) => Path.Combine(paths.AppDataDirectory, "broadcast-destinations.json");
+
     /// <summary>
-    /// Copies the settings file, the preferences file and profiles to a dated backup directory
+    /// Copies the settings file, the preferences file, the streaming destinations and profiles to a dated backup directory
     /// (item 1396) before the reset removes them. Returns the backup directory, or null when
     /// there was nothing to back up.
     /// </summary>
@@ -66,6 +69,7 @@ public static class FactoryResetModel
         // The preferences file path is built here from the AppData folder, not taken from paths.
         var prefsFile = Path.Combine(paths.AppDataDirectory, "preferences.json");
         if (File.Exists(prefsFile)) sources.Add(prefsFile);
+        if (File.Exists(DestinationsFile(paths))) sources.Add(DestinationsFile(paths));
         var hasProfiles = Directory.Exists(paths.ProfilesDirectory);
         // When nothing exists, this returns null and creates no backup folder at all.
         if (sources.Count == 0 && !hasProfiles) return null;
@@ -93,7 +97,7 @@ public static class FactoryResetModel
     }
 
     /// <summary>
-    /// Performs the reset: back up, delete the settings file, clear the preference keys, then
+    /// Performs the reset: back up, delete the settings and destinations files, clear the preference keys, then
     /// create the named empty profile. The caller quits. Returns the backup directory.
     /// </summary>
     public static string? Run(IAppPaths paths, IPreferences prefs, DateTime now, ILog? log = null)
@@ -103,6 +107,8 @@ public static class FactoryResetModel
 
         if (File.Exists(paths.SettingsFile))
             File.Delete(paths.SettingsFile);
+        // The streaming destinations load as the defaults once their file is gone.
+        File.Delete(DestinationsFile(paths));
 
         // Only the listed keys are touched; all other preferences keep their values.
         foreach (var key in PreferenceKeys)

@@ -1,0 +1,57 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text.Json.Nodes;
+using PelvaLia.Core.Companion.Link;
+using PelvaLia.Core.Profiles;
+using PelvaLia.Core.State;
+using PelvaLia.Core.ViewModels.Shell;
+using static PelvaLia.Core.Tests.AppFixture;
+
+namespace PelvaLia.Core.Tests.State;
+
+/// <summary>The start with its companion port taken, and the quit and factory reset that must keep or clear what the user set.</summary>
+public class StartQuitRuleTests
+{
+    [Fact]
+    public async Task A_taken_companion_port_does_not_hold_up_the_start_and_the_control_server_still_comes_up()
+    {
+        var taken = new TcpListener(IPAddress.Loopback, 0);
+        taken.Start();
+        try
+        {
+            await using var app = new AppFixture();
+            app.Studio.Settings.ControlServerPort = 0;
+            var port = ((IPEndPoint)taken.LocalEndpoint).Port;
+            await using var host = new StudioHost(app.Studio, new StudioPlatform
+            {
+                Companion = new CompanionPlatform { ControlOptions = () => new CompanionControlServerOptions { ControlPort = port, TlsPort = 0 } },
+            });
+
+            await host.StartAsync().WaitAsync(TimeSpan.FromSeconds(30));
+            Assert.False(app.Studio.Companion.Server.IsRunning);
+            Assert.True(host.Control!.IsListening);
+        }
+        finally { taken.Stop(); }
+    }
+
+    [Fact]
+    public async Task A_quit_before_the_autosave_fires_keeps_the_edit_and_a_factory_reset_clears_the_destinations()
+    {
+        await using var app = new AppFixture(new ManualClock(), new ManualTimers());
+        await app.StartAsync();
+        app.Studio.AddScene("Interview");
+        app.Studio.AddScene("Wide");
+        Assert.Equal("bad_params", Error(await app.Call("scene_rename", new JsonObject { ["scene"] = "Nowhere", ["name"] = "Panel" })));
+        Assert.True(Ok(await app.Call("scene_rename", new JsonObject { ["scene"] = "Interview", ["name"] = "Panel" })));
+        Assert.True(app.Studio.Profiles.AutosavePending);
+
+        await app.Host.DisposeAsync();
+        var saved = new ProfileStore(app.Paths, app.Preferences);
+        saved.LoadProfiles();
+        Assert.Contains(saved.ResolveInitialProfile().Scenes, s => s.Name == "Panel");
+
+        app.Studio.SaveDestinations([new PelvaLia.Core.Streaming.StreamingDestination { Name = "Church", RtmpUrl = "rtmp://localhost/live" }]);
+        FactoryResetModel.Run(app.Paths, app.Preferences, DateTime.Now);
+        Assert.DoesNotContain(app.Studio.LoadDestinations(), d => d.Name == "Church");
+    }
+}

@@ -580,6 +580,9 @@ public sealed partial class MainWindow : Window
                 case nameof(ShellViewModel.IsPaletteOpen):
                     SetPalette(Vm.IsPaletteOpen);
                     break;
+                case nameof(ShellViewModel.GetReadyNeedsAttention):
+                    if (Vm.GetReadyNeedsAttention) _attention.GetReadyNeedsAttention();
+                    break;
             }
         });
     }

@@ -760,8 +760,8 @@ public static class CoachCatalog
                 "Press Link with a Producer and swap numbers once. After that they reconnect by themselves.",
                 "Turn on Connect when PelvaLia opens so the producers can do the rest."],
             Actions = [
-                new CoachTopicAction("Open Control Room Settings", "settings:remoteOps", primary: true),
-                new CoachTopicAction("Open Control Room", "tray:controlRoom")],
+                new CoachTopicAction("Open Control Room Settings", "settings:general", primary: true),
+                new CoachTopicAction("Open Control Room", "controlRoom")],
             Footnote = "The Control Room button on the rail is where you message your producers with text and pictures.",
             HasCheck = true,
         },
@@ -777,7 +777,7 @@ public static class CoachCatalog
                 "Use the bar at the top to switch between This Studio and the other one.",
                 "Right-click the other studio's button for Disconnect and Forget This Studio."],
             Actions = [
-                new CoachTopicAction("Open Control Settings", "settings:remoteOps", primary: true)],
+                new CoachTopicAction("Open Control Settings", "settings:general", primary: true)],
             Footnote = "While the other studio shows, your own studio's keys don't cut or mute here.",
             HasCheck = true,
         },

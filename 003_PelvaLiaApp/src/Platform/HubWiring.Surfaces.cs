@@ -36,7 +36,10 @@ public static partial class HubWiring
     {
         Action evaluate = () => studio.Dispatcher.Post(() =>
         {
-            if (ShellSlots.Shell is { } shell) GetReadyHub.ViewModel(shell).Recompute();
+            if (ShellSlots.Shell is not { } shell) return;
+            var checklist = GetReadyHub.ViewModel(shell);
+            checklist.Recompute();
+            shell.GetReadyNeedsAttention = checklist.NeedsAttention;
         });
         commands.EvaluateChecklist = evaluate;
         studio.EvaluateChecklistHook = evaluate;

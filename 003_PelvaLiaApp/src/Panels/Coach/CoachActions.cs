@@ -118,5 +118,6 @@ internal static class CoachActions
         ["cameraPlacement"] = "pack.creators.placementMap",
         ["aiDirector"] = "setup.aiDirector",
         ["sponsors"] = "pack.sports.sponsors",
+        ["controlRoom"] = "window.controlRoom",
     };
 }

@@ -26,7 +26,7 @@ internal static class CoachHub
         // shell's studio even when a later call passes another shell.
         return _session ??= new CoachSession(
             shell.Studio.Preferences,
-            () => CoachFacts.From(shell.Studio, false, false),
+            () => CoachFacts.From(shell.Studio, false, Core.ViewModels.SettingsViews.SnapPresenterHub.State.IsConnected),
             shell.ModuleUnlocked,
             () => shell.Studio.Settings.ProductionKind,
             k =>

@@ -73,6 +73,7 @@ public sealed class GetReadyPane : UserControl
     private void Refresh()
     {
         _vm.Recompute();
+        _shell.GetReadyNeedsAttention = _vm.NeedsAttention;
         _headerText.Text = _vm.HeaderText;
         _rows.Children.Clear();
         foreach (var step in _vm.Steps) _rows.Children.Add(Row(step));

@@ -54,11 +54,12 @@ public partial class App : Application, IXamlMetadataProvider
 
     protected override async void OnLaunched(LaunchActivatedEventArgs args)
     {
-        // Single instance: if another copy already holds the registered key and this launch carries verbs,
+        // Single instance: if another copy already holds the registered key and this launch carries verbs or a link,
         // hand the launch's arguments to it and bow out before any window is built.
         var key = AppInstance.FindOrRegisterForKey(InstanceKey);
-        // A launch that carries verbs is forwarded to the holder without asking.
-        if (!key.IsCurrent && ShortcutActivation.Verbs(AppInstance.GetCurrent().GetActivatedEventArgs()).Count > 0)
+        // A pelvalia:// link, or a launch that carries verbs, is forwarded to the holder without asking.
+        var activation = AppInstance.GetCurrent().GetActivatedEventArgs();
+        if (!key.IsCurrent && (activation.Kind == ExtendedActivationKind.Protocol || ShortcutActivation.Verbs(activation).Count > 0))
         {
             await key.RedirectActivationToAsync(AppInstance.GetCurrent().GetActivatedEventArgs());
             // Exit ends the process here, so nothing after the redirect runs.
@@ -104,6 +105,9 @@ public partial class App : Application, IXamlMetadataProvider
         var queue = DispatcherQueue.GetForCurrentThread();
 
         var host = AppHost.Create(queue, Environment.GetCommandLineArgs());
+        // pelvalia:// links (sign-in returns, shortcut links) open as protocol activations of this exe.
+        try { ActivationRegistrationManager.RegisterForProtocolActivation("pelvalia", Environment.ProcessPath + ",0", "PelvaLia", Environment.ProcessPath); }
+        catch (Exception ex) { host.Log.Warn("App", "The pelvalia: link scheme could not be registered", ex); }
         Main = new MainWindow(host);
 
         // A launch while the app is already running arrives through this event rather than through OnLaunched;
@@ -125,8 +129,8 @@ public partial class App : Application, IXamlMetadataProvider
         Main.Activate();
         await host.StartPlatformAsync(queue);
 
-        // Anything passed at launch goes through the same handler a running instance uses.
-        ShortcutActivation.Run(ShortcutVerbs.FromArguments(Environment.GetCommandLineArgs()));
+        // Anything passed at launch, a link included, goes through the same handler a running instance uses.
+        ShortcutActivation.Run(ShortcutActivation.Verbs(activation));
 
         // The machine must not sleep while the studio is running.
         PowerManager.PreventSleep();

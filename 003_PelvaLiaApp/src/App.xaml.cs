@@ -109,6 +109,7 @@ public partial class App : Application, IXamlMetadataProvider
         try { ActivationRegistrationManager.RegisterForProtocolActivation("pelvalia", Environment.ProcessPath + ",0", "PelvaLia", Environment.ProcessPath); }
         catch (Exception ex) { host.Log.Warn("App", "The pelvalia: link scheme could not be registered", ex); }
         Main = new MainWindow(host);
+        AppHost.ApplyFlowDirection();
 
         // A launch while the app is already running arrives through this event rather than through OnLaunched;
         // both deliver the same command vocabulary, so both paths call the same handler.
@@ -279,10 +280,19 @@ public sealed class AppHost
         // string.
         Preferences.SetString(LanguagePreference, string.IsNullOrEmpty(code) ? null : code);
         Core.Localization.L10n.SetLocale(code);
+        ApplyFlowDirection();
         // Invalidating the router rebuilds views, so their text picks up the new locale.
         Shell.Router.Invalidate();
     }
 
     /// <summary>The explicit override, or null when the device locale is in use.</summary>
     public string? CurrentLanguage => Preferences.GetString(LanguagePreference);
+
+    /// <summary>The main window lays out right to left while Arabic or Hebrew is in effect.</summary>
+    public static void ApplyFlowDirection()
+    {
+        if (App.Main?.Content is FrameworkElement root)
+            root.FlowDirection = Core.Localization.AppLanguages.IsRightToLeft(Core.Localization.L10n.Locale)
+                ? FlowDirection.RightToLeft : FlowDirection.LeftToRight;
+    }
 }

@@ -165,16 +165,16 @@ public sealed partial class ShellViewModel : ObservableObject, IDisposable
     }
 
     /// <summary>Transient notice with auto-clear on the injected timer (default
-    /// shell.transientMessageSeconds, 2s; typed preference edits land on the next show). Assignment
+    /// shell.transientMessageSeconds, else the Confirmations setting; edits land on the next show). Assignment
     /// goes through this single API (AVM narrowing); the clear is a one-shot FIRE per show.</summary>
     public void ShowTransient(string text, double? seconds = null)
     {
         // The text is set before the timer starts, so a zero delay still shows it once before the
         // clear.
         TransientMessage = text;
-        // The preference is read on every show, so an edited value takes effect at the next
-        // notice. An explicit argument overrides it.
-        double s = seconds ?? Studio.Preferences.GetDouble(TransientSecondsKey, 2.0);
+        // The preference, or without it the Confirmations setting, is read on every show, so an
+        // edited value takes effect at the next notice. An explicit argument overrides both.
+        double s = seconds ?? Studio.Preferences.GetDouble(TransientSecondsKey, Studio.Settings.ConfirmationSeconds);
         // Negative durations are clamped to zero rather than passed to the timer. For example, -3
         // clears on the next tick.
         _transientTimer.Start(System.TimeSpan.FromSeconds(System.Math.Max(0, s)));

@@ -4,12 +4,13 @@ using System.Text.Json.Nodes;
 using PelvaLia.Core.Companion.Link;
 using PelvaLia.Core.Profiles;
 using PelvaLia.Core.State;
+using PelvaLia.Core.ViewModels.SettingsViews;
 using PelvaLia.Core.ViewModels.Shell;
 using static PelvaLia.Core.Tests.AppFixture;
 
 namespace PelvaLia.Core.Tests.State;
 
-/// <summary>The start with its companion port taken, and the quit and factory reset that must keep or clear what the user set.</summary>
+/// <summary>The start with its companion port taken, the quit and factory reset that must keep or clear what the user set, and a saved setting that must act.</summary>
 public class StartQuitRuleTests
 {
     [Fact]
@@ -53,5 +54,17 @@ public class StartQuitRuleTests
         app.Studio.SaveDestinations([new PelvaLia.Core.Streaming.StreamingDestination { Name = "Church", RtmpUrl = "rtmp://localhost/live" }]);
         FactoryResetModel.Run(app.Paths, app.Preferences, DateTime.Now);
         Assert.DoesNotContain(app.Studio.LoadDestinations(), d => d.Name == "Church");
+    }
+
+    [Fact]
+    public async Task A_notice_stays_on_screen_for_the_Confirmations_setting()
+    {
+        await using var app = await StartedAsync();
+        new GeneralSettingsViewModel(app.Studio, app.Shell.Level).ConfirmationSeconds = 0.5;
+        app.Shell.ShowTransient("Saved");
+        Assert.Equal("Saved", app.Shell.TransientMessage);
+
+        await Task.Delay(TimeSpan.FromSeconds(1.2));
+        Assert.Equal("", app.Shell.TransientMessage);
     }
 }

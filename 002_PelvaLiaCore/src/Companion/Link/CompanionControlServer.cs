@@ -83,8 +83,9 @@ public sealed class CompanionControlServer : ICompanionLinks, ICompanionSender, 
     public async Task StartAsync()
     {
         // Section 5.2's documented behaviour: retry on a rising backoff until there is
-        // a listener, then advertise — unless the bind fails for good (section 5.1,
-        // chunk 1 #355: AddressInUse backs off and retries rather than dying).
+        // a listener (section 5.1, chunk 1 #355: AddressInUse backs off and retries
+        // rather than dying). The start goes on after the first bind, failed or not, and
+        // advertises only when that bind succeeded.
         var material = _tls?.Material();
         Func<int, bool, TimeSpan?> delay = (attempt, addressInUse) =>
         {

@@ -97,6 +97,8 @@ public sealed partial class StudioCommands : IStudioCommands
         // `!= true` covers both a missing AutoSwitcher and a refused cut. Either way the camera is
         // recorded as the manual auto-scene source instead.
         if (S.ProgramAutoSwitcher?.CutTo(camera.Id) != true) S.ManualAutoSceneSourceId = camera.Id;
+        // A cut takes down a default screen the operator raised, with or without a switcher.
+        S.Fallback.SetLive();
         call.Note($"Cut to {Label(camera.Id)}");
         return Task.FromResult(ControlResult.Ok(("switchedTo", Label(camera.Id))));
     }

@@ -89,6 +89,8 @@ public sealed partial class MainWindow : Window
         ShellSlots.Shell = Vm;
         // The lambda reads Settings at each call rather than keeping the object from construction.
         _attention = new AttentionService(_hwnd, () => _host.Studio.Settings);
+        // Capturing means recording or broadcasting, read at each alert.
+        _attention.IsCapturing = () => _host.Studio.Recording?.IsRecording == true || _host.Studio.Broadcast?.IsBroadcasting == true;
         _host.Notifier.Target = _attention;
         Activated += OnActivated;
 

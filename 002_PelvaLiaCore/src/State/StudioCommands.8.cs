@@ -133,21 +133,21 @@ public sealed partial class StudioCommands : IStudioCommands
     /// too, so a scene with nothing wired into it never announces a
     /// blackout.
     /// </summary>
-    internal static string? ActivationBlock(Studio S, StudioScene scene)
+    internal static string? ActivationBlock(Studio studio, StudioScene scene)
     {
         // The AutoScene and scenes with no sources are never blocked.
         if (scene.IsAutoScene || scene.Sources.Count == 0) return null;
 
         var visible = scene.Sources
             .Where(s => s.IsVisible)
-            .Select(S.ResolveSourceId)
+            .Select(studio.ResolveSourceId)
             .ToList();
         // A scene whose sources are all hidden is not blocked either. A single usable visible
         // source is enough to let it through.
-        if (visible.Count == 0 || visible.Any(S.IsSourceUsable)) return null;
+        if (visible.Count == 0 || visible.Any(studio.IsSourceUsable)) return null;
         // The block applies only while some scene is already active. With nothing active, the
         // switch always goes ahead.
-        if (S.ActiveScene is null) return null;
+        if (studio.ActiveScene is null) return null;
         return "None of that scene's cameras has a picture right now.";
     }
 

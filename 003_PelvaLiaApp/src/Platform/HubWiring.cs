@@ -272,7 +272,7 @@ public static partial class HubWiring
             // A clear goes to the mesh; any other kind is ignored.
             if (kind == "displayed") client.AnnounceScriptureDisplayed(id, reference);
             else if (kind == "faded") client.AnnounceScriptureFaded(id, reference);
-            else if (kind.StartsWith("clear:")) Links?.Mesh?.Clear(id.ToString().ToUpperInvariant());
+            else if (kind.StartsWith("clear:", StringComparison.Ordinal)) Links?.Mesh?.Clear(id.ToString().ToUpperInvariant());
         };
 
         // Verses heard go out through the suite links; nothing happens without them.

@@ -11,9 +11,9 @@ public static class StudioStatusInputs
     public static MenuBarInputs Read(Studio studio)
     {
         Guid? live = studio.ProgramSourceId;
-        // Cameras are designated by their production number, the number a cut command names.
-        var cameras = studio.Cameras
-            .Select(c => new StatusCamera(c.Number.ToString(System.Globalization.CultureInfo.InvariantCulture), c.Id == live))
+        // Cameras are designated by their position in production order, the number switch_camera names.
+        var cameras = (AppHost.Instance?.Services.Commands.OrderedCameras() ?? [])
+            .Select((c, i) => new StatusCamera((i + 1).ToString(System.Globalization.CultureInfo.InvariantCulture), c.Id == live))
             .ToList();
         return new MenuBarInputs(
             cameras,

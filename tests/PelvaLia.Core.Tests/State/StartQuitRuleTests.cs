@@ -57,6 +57,19 @@ public class StartQuitRuleTests
     }
 
     [Fact]
+    public async Task A_factory_reset_at_a_first_launch_with_no_data_folder_yet_completes()
+    {
+        await using var app = new AppFixture();
+        var paths = new PelvaLia.Core.Platform.AppPaths(Path.Combine(app.Dir, "first"));
+        var prefs = new PelvaLia.Core.Platform.JsonFilePreferences(Path.Combine(paths.AppDataDirectory, "preferences.json"));
+
+        Assert.Null(FactoryResetModel.Run(paths, prefs, DateTime.Now));
+        var store = new ProfileStore(paths, prefs);
+        store.LoadProfiles();
+        Assert.Equal(FactoryResetModel.ProfileName, store.ResolveInitialProfile().Name);
+    }
+
+    [Fact]
     public async Task A_notice_stays_on_screen_for_the_Confirmations_setting()
     {
         await using var app = await StartedAsync();

@@ -108,7 +108,8 @@ public static class FactoryResetModel
         if (File.Exists(paths.SettingsFile))
             File.Delete(paths.SettingsFile);
         // The streaming destinations load as the defaults once their file is gone.
-        File.Delete(DestinationsFile(paths));
+        if (File.Exists(DestinationsFile(paths)))
+            File.Delete(DestinationsFile(paths));
 
         // Only the listed keys are touched; all other preferences keep their values.
         foreach (var key in PreferenceKeys)

@@ -59,7 +59,7 @@ public sealed class SportsReplayViewModel
             ? L10n.Get("Fence!")
             : L10n.Get("Mark Start");
     public string MarkStartHelp => L10n.Get(
-        "Mark Start: the play begins now, and program cuts to the start shot. Option-click marks without cutting. [ or ⌃⌥G");
+        "Mark Start: the play begins now, and program cuts to the start shot. Option-click marks without cutting. [ or ⌃⌥W");
     public string MarkEndHelp => L10n.Get(
         "Mark End: the play ends now — or this is the moment to see. Press it any time; the newest End counts. Never changes program. ] or ⌃⌥E");
     public string StopRecordingHelp => L10n.Get(
@@ -92,7 +92,7 @@ public sealed class SportsReplayViewModel
     public string ReplayStartHelp => L10n.Get(
         "Replay Start: the latest saved replay from its beginning. Press again to start it over. ⌃⌥⇧R");
     public string ReplayEndHelp => L10n.Get(
-        "Replay End: the latest saved replay from a few seconds before its End (Settings › Sports › Replay Seconds › Before the End). With none saved yet, the last few seconds. Press again to start it over. ⌃⌥R");
+        "Replay End: the latest saved replay from a few seconds before its End (Settings › Sports › Replay Seconds › Before the End). With none saved yet, the last few seconds. Press again to start it over. ⌃⌥Y");
 
     /// <summary>Cut program to the next camera on a playing replay.</summary>
     public bool ShowsNextAngle => ShowsMore && IsPlaying;
@@ -130,7 +130,7 @@ public sealed class SportsReplayViewModel
     public void ResetTrim() => Replay?.ResetTrim();
 
     public string SlowHelp => L10n.Get(
-        "Slow: slow motion. Changes the replay on program at once. ⌃⌥S");
+        "Slow: slow motion. Changes the replay on program at once. ⌃⌥⇧M");
     public string AnglesHelp => L10n.Get(
         "Angles: the other cameras after the live one. Adds or drops them from the replay on program at once. ⌃⌥A");
 

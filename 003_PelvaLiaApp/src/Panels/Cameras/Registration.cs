@@ -103,8 +103,8 @@ internal static class Registration
                 var key = n;   // a loop's iteration variable is one closure, shared by every handler
                 cmd.Register("key.digit." + n, () => AppHost.Instance?.Services.Commands.ActivateShortcut(key));
                 cmd.Register("key.cameraMute." + n, () => AppHost.Instance?.Services.Commands.MuteShortcut(key));
-                // The notification menu's Cut to N names the camera's number.
-                cmd.Register("live.cameras.cut." + n, () => CutToNumber(studio, key));
+                // The notification menu's Cut to N names the camera's position in production order.
+                cmd.Register("live.cameras.cut." + n, () => CutToNumber(key));
                 // Alt+1–9: a still of the camera that number drives.
                 if (n <= 9) cmd.Register("key.still." + n, () =>
                 {
@@ -126,12 +126,12 @@ internal static class Registration
         new Core.Control.ControlGrant("", "Notification menu", "Notification menu",
             DateTimeOffset.MinValue, DateTimeOffset.MaxValue, true), _ => { });
 
-    /// <summary>Cuts to the first camera with that number, as the control API's switch_camera does.</summary>
-    private static void CutToNumber(Studio studio, int number)
+    /// <summary>Cuts to the camera at that position in production order, as the control API's switch_camera does.</summary>
+    private static void CutToNumber(int number)
     {
         if (AppHost.Instance?.Services.Commands is not { } c
-            || studio.Cameras.FirstOrDefault(e => e.Number == number) is not { } entry) return;
-        _ = c.SwitchCamera(MenuCall("switch_camera"), new Core.Control.ControlCamera(entry.Id, c.CameraLabel(entry.Id), entry.Name));
+            || c.OrderedCameras().ElementAtOrDefault(number - 1) is not { } entry) return;
+        _ = c.SwitchCamera(MenuCall("switch_camera"), entry);
     }
 
     private static void WireShellHooks(ShellViewModel shell)

@@ -160,7 +160,7 @@ public sealed class SportsPane : UserControl
         var banner = SportsUi.Banner(_vm.BannerEyebrow, title, detail, state, tap, tools, "BrandGreenBrush");
         // The Replay End tooltip is added only when the banner has a state to show.
         if (_vm.Shape == SportEventShape.HeadToHead && state is not null)
-            ToolTipService.SetToolTip(banner, L10n.Get("Replay End: the latest saved replay from a few seconds before its End · ⌃⌥R"));
+            ToolTipService.SetToolTip(banner, L10n.Get("Replay End: the latest saved replay from a few seconds before its End · ⌃⌥Y"));
         return banner;
     }
 

@@ -1049,9 +1049,9 @@ public static class CoachCatalog
         {
             Says = ["Mark a play as it happens, then play it back on program in a moment. Everything is in the Sports Pack menu, and it has keys."],
             Steps = [
-                "When the play starts, click Mark Start or press ⌃⌥G. Option-click, or ⌃⌥⇧G, marks without cutting.",
+                "When the play starts, click Mark Start or press ⌃⌥W. Option-click, or ⌃⌥⇧G, marks without cutting.",
                 "When it ends, click Mark End or press ⌃⌥E.",
-                "Click Replay End or press ⌃⌥R to play from a few seconds before the End. Replay Start, ⌃⌥⇧R, plays from the beginning."],
+                "Click Replay End or press ⌃⌥Y to play from a few seconds before the End. Replay Start, ⌃⌥⇧R, plays from the beginning."],
             Actions = [
                 new CoachTopicAction("Open Sports", "tray:sports", primary: true)],
             Footnote = "In fencing, the Mark Start button reads Fence!",

@@ -76,7 +76,7 @@ public sealed class SportsReplayViewModel
     public void MarkEnd() => Replay?.MarkEndFromDesk();
     public void StopRecording() => Replay?.StopRecording(GameEventSource.OperatorDesk);
 
-    /// <summary>Replay (<c>⌃⌥R</c>): the latest saved replay from its End; Start (<c>⌃⌥⇧R</c>): from its Start. A no-op while a frame is held.</summary>
+    /// <summary>Replay (<c>⌃⌥Y</c>): the latest saved replay from its End; Start (<c>⌃⌥⇧R</c>): from its Start. A no-op while a frame is held.</summary>
     public Task ReplayStartAsync() => CanReplay
         ? Replay!.ReplayAsync(ReplayWhich.Start)
         : Task.CompletedTask;

@@ -42,7 +42,7 @@ public sealed partial class MediaServices
     {
         if (Speech is not { } engine) return;
         var perOverlay = string.Join("\n", studio.Overlays
-            .Where(o => o.Type == OverlayType.LiveCaptions && o.IsVisible)
+            .Where(o => o.Type == OverlayType.LiveCaptions && studio.IsOverlayVisible(o))
             .Select(LiveCaptionVocabulary));
         // The prompt length comes from preferences, with a default of 600 characters.
         engine.SetVocabulary(CaptionVocabulary.Terms(globalVocabulary, perOverlay, 100),

@@ -610,7 +610,7 @@ namespace PelvaLia.Media.Platform
             // caption overlay is actually using it.
             if (!studio.Settings.ScriptureAutoDisplayEnabled
                 && studio.Teleprompter is not { IsRunning: true, SpeechAdvanceEnabled: true }
-                && !studio.Overlays.Any(o => o.Type == OverlayType.LiveCaptions && o.IsVisible)) return;
+                && !studio.Overlays.Any(o => o.Type == OverlayType.LiveCaptions && studio.IsOverlayVisible(o))) return;
             // A missing model or runtime is logged from the engine's Failed state (BuildSpeech); what the engine
             // does not catch surfaces here, which stops a faulted task from going unobserved.
             engine.StartAsync(default).ContinueWith(t =>

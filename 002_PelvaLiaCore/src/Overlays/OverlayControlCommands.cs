@@ -133,6 +133,8 @@ public sealed class OverlayControlCommands
             // Any reported owner rejects the key and leaves the current shortcut untouched.
             if (owner is not null)
                 return ControlResult.Fail("shortcut_taken", normalized + " is already used by " + owner + ".");
+            if (Profiles.ProfileLoader.ReservedShortcuts.Contains(normalized))
+                return ControlResult.Fail("shortcut_taken", normalized + " is reserved; loading a profile clears it.");
             o.KeyboardShortcut = normalized;
         }
         _studio.TriggerAutosave();

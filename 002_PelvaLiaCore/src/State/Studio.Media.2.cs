@@ -377,6 +377,13 @@ public partial class Studio
         OverlayEnv.StreamFps = () => Settings.StreamFrameRate.Fps();
         OverlayEnv.Slate = _ => Slate.OverlayState;
         OverlayEnv.IsModuleUnlocked = id => ModuleUnlocked(id);
+        // A ticker's score and sponsor lines: the scoreboard's score, period and clock, and the
+        // sponsors that are on. The engine adds each only while its pack is unlocked.
+        OverlayEnv.ScoreLine = () => SportsScoreboard.Snapshot(SportsNow, sportsScoreboardUnlocked: true, ignoringVisibility: true) is { } s
+            ? TickerEngine.ScoreLine(s.FirstLabel, s.FirstScore, s.SecondLabel, s.SecondScore, $"{s.PeriodText} {s.ClockText}".Trim())
+            : null;
+        OverlayEnv.SponsorLines = () => SportsFlow?.Sponsors.Sponsors.Where(s => s.IsActive)
+            .Select(s => TickerEngine.SponsorLine(s.Name, s.Tagline)).ToList() ?? [];
         // OverlayTimings builds a new object on each read, so the engine sees changed settings.
         var engine = new OverlayEngine(OverlayEnv, OverlayRasterizer, VideoOverlays,
                                        OverlaySources, CreditsMusic, () => OverlayTimings)

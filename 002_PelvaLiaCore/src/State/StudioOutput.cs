@@ -464,7 +464,7 @@ public partial class Studio
     {
         if (Recording is not { IsRecording: true, SessionFolder: { } folder, ProgramPath: { } program } recording
             || text.Trim().Length == 0
-            || !Overlays.Any(o => o.Type == OverlayType.LiveCaptions && o.IsVisible && o.LiveCaptionsSettings is { } json
+            || !Overlays.Any(o => o.Type == OverlayType.LiveCaptions && IsOverlayVisible(o) && o.LiveCaptionsSettings is { } json
                 && PelvaLia.Core.Captions.LiveCaptionsSettings.FromJson(json.GetRawText()).SaveTranscriptToDisk))
             return;
         var path = Path.Combine(folder, RecordingNaming.Transcript(Path.GetFileNameWithoutExtension(program)));

@@ -3,6 +3,7 @@ using PelvaLia.Core.Models;
 using PelvaLia.Core.Recording;
 using PelvaLia.Core.ViewModels.Audio;
 using PelvaLia.Core.ViewModels.Captions;
+using PelvaLia.Core.ViewModels.Overlays;
 
 namespace PelvaLia.Core.Tests.State;
 
@@ -54,6 +55,28 @@ public class TranscriptRuleTests
         var entry = Assert.Single(RecordingArchiveIndex.Scan(root));
         Assert.Equal(program, entry.Name);
         Assert.Equal(["welcome", "everyone", "begin"], entry.Words.Where(w => w is "welcome" or "everyone" or "begin" or "benediction"));
+    }
+
+    [Fact]
+    public async Task A_captions_overlay_shown_and_hidden_in_its_scene_from_the_overlays_pane_starts_and_stops_the_transcript()
+    {
+        await using var app = new AppFixture();
+        var s = app.Studio;
+        var root = Recorder(app);
+        var captions = s.AddOverlay(OverlayFactory.LiveCaptions());
+        new LiveCaptionsEditorViewModel(app.Shell, captions).SaveTranscriptToDisk = true;
+        s.AddOverlayToScene(s.ActiveScene!, captions, visible: false);
+        using var pane = new OverlaysPanelViewModel(app.Shell);
+        Assert.True(s.StartRecording(skipDiskCheck: true));
+
+        Assert.True(pane.ToggleVisible(captions.Id).IsVisible);
+        s.WriteTranscriptLine("Welcome everyone.");
+        Assert.False(pane.ToggleVisible(captions.Id).IsVisible);
+        s.WriteTranscriptLine("Benediction.");
+        s.StopRecording();
+
+        var entry = Assert.Single(RecordingArchiveIndex.Scan(root));
+        Assert.Equal(["welcome", "everyone"], entry.Words.Where(w => w is "welcome" or "everyone" or "benediction"));
     }
 
     [Fact]

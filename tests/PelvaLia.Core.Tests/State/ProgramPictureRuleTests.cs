@@ -1,7 +1,10 @@
 using System.Text.Json.Nodes;
 using PelvaLia.Core.Models;
+using PelvaLia.Core.Overlays;
 using PelvaLia.Core.Profiles;
+using PelvaLia.Core.Sports;
 using PelvaLia.Core.ViewModels.Scenes;
+using PelvaLia.Core.ViewModels.Sports;
 using static PelvaLia.Core.Tests.AppFixture;
 
 namespace PelvaLia.Core.Tests.State;
@@ -22,6 +25,19 @@ public class ProgramPictureRuleTests
         var keys = app.Studio.BuildOverlayLayers(scene, 1920, 1080, 1).Scene.SelectMany(z => z.Layers).Select(l => l.ContentKey).ToList();
         Assert.Contains(keys, k => k.Contains(lower.Id.ToString("N")));
         Assert.DoesNotContain(keys, k => k.Contains(verse.Id.ToString("N")));
+    }
+
+    [Fact]
+    public async Task A_score_ticker_carries_the_line_of_the_studios_scoreboard()
+    {
+        await using var app = new AppFixture();
+        var ticker = new SportsTickerViewModel(app.Studio).Create();
+        new SportsScoreboardViewModel(app.Studio).Add(ScoreSide.First, 3);
+        app.Studio.BuildOverlayLayers(app.Studio.ActiveScene, 1920, 1080, 1);
+
+        // What the engine reads for a ticker; in the trial its pack check then leaves the score out.
+        var env = app.Studio.OverlayEnv;
+        Assert.Equal(["HOME 3 – AWAY 0 · Quarter 1"], TickerEngine.Texts(ticker.TickerSettings!, env.ScoreLine(), env.SponsorLines()));
     }
 
     [Fact]

@@ -7,7 +7,8 @@ namespace PelvaLia.Core.ViewModels.Overlays;
 
 /// <summary>
 /// The keyboard picker for one scene's or overlay's shortcut: its own key is shown pressed, keys
-/// that another scene or overlay holds are shown gone, and pressing a free key assigns it.
+/// that another scene or overlay holds or a profile load clears are shown gone, and pressing a free
+/// key assigns it.
 /// </summary>
 public sealed class ShortcutEditorViewModel
 {
@@ -102,6 +103,8 @@ public sealed class ShortcutEditorViewModel
             if (key == mine) return new KeyCap(key, KeyWidth, KeyCapState.Pressed, L10n.Get("The current shortcut"));
             return OwnerOf(key) is { } owner
                 ? new KeyCap(key, KeyWidth, KeyCapState.Gone, L10n.Get("Used by %@", owner))
+                : Profiles.ProfileLoader.ReservedShortcuts.Contains(key)
+                ? new KeyCap(key, KeyWidth, KeyCapState.Gone, L10n.Get("Reserved: loading a profile clears it"))
                 : new KeyCap(key, KeyWidth, KeyCapState.Normal, null!);
         }).ToList()).ToList();
     }

@@ -16,12 +16,15 @@ public sealed class TcpServer : IAsyncDisposable
     private readonly CancellationTokenSource _cts = new();
     private TcpListener? _listener;
     private Task? _loop;
+    private readonly TaskCompletionSource _bound = new(TaskCreationOptions.RunContinuationsAsynchronously);
 
     public int Port { get; private set; }
     public bool IsListening { get; private set; }
     /// Consecutive failed bind/accept rounds since the last successful one.
     /// Protocols surface retries.
     public int RestartAttempts { get; private set; }
+    /// Completes when the listener first binds, at the start or on a later retry.
+    public Task Bound => _bound.Task;
 
     public TcpServer(int port, Func<AcceptedLink, Task> onLink, TcpServerOptions? options = null,
                      Action<string>? log = null)
@@ -60,6 +63,7 @@ public sealed class TcpServer : IAsyncDisposable
                 Port = ((IPEndPoint)_listener.LocalEndpoint).Port;
                 IsListening = true;
                 attempt = 0;
+                _bound.TrySetResult();
                 ready.TrySetResult();
 
                 while (!_cts.IsCancellationRequested)

@@ -7,7 +7,7 @@ namespace PelvaLia.Core.Suite;
 /// <summary>
 /// BouncyCastle's blocking TLS protocol over a stream, for the PSK profile: the handshake runs
 /// in <see cref="Connect"/> / <see cref="Accept"/>, and the returned stream carries application
-/// data.
+/// data, with a read and a write able to run at once.
 /// </summary>
 public static class TlsPskStream
 {
@@ -15,14 +15,43 @@ public static class TlsPskStream
     {
         var protocol = new TlsClientProtocol(transport);
         protocol.Connect(client);
-        return protocol.Stream;
+        return new Duplex(protocol.Stream);
     }
 
     public static Stream Accept(Stream transport, Org.BouncyCastle.Tls.TlsServer server)
     {
         var protocol = new TlsServerProtocol(transport);
         protocol.Accept(server);
-        return protocol.Stream;
+        return new Duplex(protocol.Stream);
+    }
+
+    /// <summary>Runs each async read, write and flush as the protocol's blocking call on the thread
+    /// pool. The protocol reads and writes on separate paths, so a write goes out while a read
+    /// waits; Stream's own async methods would run the two one after the other.</summary>
+    private sealed class Duplex(Stream inner) : Stream
+    {
+        public override bool CanRead => true;
+        public override bool CanSeek => false;
+        public override bool CanWrite => true;
+        public override long Length => throw new NotSupportedException();
+        public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
+        public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
+        public override void SetLength(long value) => throw new NotSupportedException();
+        public override int Read(byte[] buffer, int offset, int count) => inner.Read(buffer, offset, count);
+        public override void Write(byte[] buffer, int offset, int count) => inner.Write(buffer, offset, count);
+        public override void Flush() => inner.Flush();
+
+        public override Task<int> ReadAsync(byte[] buffer, int offset, int count, CancellationToken ct) =>
+            Task.Run(() => inner.Read(buffer, offset, count), ct);
+        public override Task WriteAsync(byte[] buffer, int offset, int count, CancellationToken ct) =>
+            Task.Run(() => inner.Write(buffer, offset, count), ct);
+        public override Task FlushAsync(CancellationToken ct) => Task.Run(inner.Flush, ct);
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing) inner.Dispose();
+            base.Dispose(disposing);
+        }
     }
 }
 

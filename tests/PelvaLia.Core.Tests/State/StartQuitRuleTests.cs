@@ -14,7 +14,7 @@ namespace PelvaLia.Core.Tests.State;
 public class StartQuitRuleTests
 {
     [Fact]
-    public async Task A_taken_companion_port_does_not_hold_up_the_start_and_the_control_server_still_comes_up()
+    public async Task A_taken_companion_port_does_not_hold_up_the_start_and_the_companion_server_is_advertised_once_the_port_frees()
     {
         var taken = new TcpListener(IPAddress.Loopback, 0);
         taken.Start();
@@ -22,15 +22,27 @@ public class StartQuitRuleTests
         {
             await using var app = new AppFixture();
             app.Studio.Settings.ControlServerPort = 0;
+            app.Studio.Settings.CompanionControlRetryAddressInUseStepSeconds = 0.05;
             var port = ((IPEndPoint)taken.LocalEndpoint).Port;
+            var advertised = new List<int>();
             await using var host = new StudioHost(app.Studio, new StudioPlatform
             {
-                Companion = new CompanionPlatform { ControlOptions = () => new CompanionControlServerOptions { ControlPort = port, TlsPort = 0 } },
+                Companion = new CompanionPlatform { ControlOptions = () => new CompanionControlServerOptions
+                {
+                    ControlPort = port, TlsPort = 0,
+                    AdvertiserFactory = (_, _, advertisedPort, _) => { advertised.Add(advertisedPort); return null!; },
+                } },
             });
 
             await host.StartAsync().WaitAsync(TimeSpan.FromSeconds(30));
             Assert.False(app.Studio.Companion.Server.IsRunning);
             Assert.True(host.Control!.IsListening);
+            Assert.Empty(advertised);
+
+            taken.Stop();
+            for (var i = 0; i < 200 && advertised.Count == 0; i++) await Task.Delay(25);
+            Assert.True(app.Studio.Companion.Server.IsRunning);
+            Assert.Equal([port], advertised);
         }
         finally { taken.Stop(); }
     }

@@ -84,8 +84,8 @@ public sealed class CompanionControlServer : ICompanionLinks, ICompanionSender, 
     {
         // Section 5.2's documented behaviour: retry on a rising backoff until there is
         // a listener (section 5.1, chunk 1 #355: AddressInUse backs off and retries
-        // rather than dying). The start goes on after the first bind, failed or not, and
-        // advertises only when that bind succeeded.
+        // rather than dying). The start goes on after the first bind, failed or not; the
+        // liveness check and the advertisement start when the plaintext listener first binds.
         var material = _tls?.Material();
         Func<int, bool, TimeSpan?> delay = (attempt, addressInUse) =>
         {
@@ -106,7 +106,6 @@ public sealed class CompanionControlServer : ICompanionLinks, ICompanionSender, 
         _plain = new TcpServer(_options.ControlPort, l => HandleLinkAsync(l),
             new TcpServerOptions { RetryDelay = delay }, _log);
         await _plain.StartAsync().ConfigureAwait(false);
-        if (_plain.IsListening) ScheduleLivenessCheck();
         // Section 5.1: encrypted sibling port. No Studio identity → plaintext only.
         if (material is not null && _tls?.Server() is { } secure)
         {
@@ -124,9 +123,19 @@ public sealed class CompanionControlServer : ICompanionLinks, ICompanionSender, 
             await _secure.StartAsync().ConfigureAwait(false);
         }
         else _log?.Invoke("No Studio TLS identity available; encrypted companion links are off");
-        // Advertise only once the plaintext listener is up; the TXT record is added
-        // only when a Studio identity exists.
-        if (_options.AdvertiserFactory is not { } factory || !_plain.IsListening) return;
+        // Bound completes once, so this runs once: now, or when a retry binds the port later.
+        var plain = _plain;
+        if (plain.Bound.IsCompleted) Listening(plain, material);
+        else _ = plain.Bound.ContinueWith(_ => Listening(plain, material), TaskScheduler.Default);
+    }
+
+    /// <summary>Starts the liveness check and advertises once the plaintext listener is up; the
+    /// TXT record is added only when a Studio identity exists.</summary>
+    private void Listening(TcpServer plain, SelfSignedCert.Material? material)
+    {
+        if (!plain.IsListening) return;
+        ScheduleLivenessCheck();
+        if (_options.AdvertiserFactory is not { } factory) return;
         var txt = material is not null
             ? CompanionTlsWire.TxtRecord(PlainPort, _keys.StudioId)
             : null;

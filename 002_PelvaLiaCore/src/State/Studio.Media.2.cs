@@ -305,6 +305,7 @@ public partial class Studio
         var id = camera.SourceId;
         // The camera becomes active, with no duplicate ids.
         if (!s.ActiveLocalCameraIds.Contains(id)) s.ActiveLocalCameraIds.Add(id);
+        AddAutoSceneRow(id);
         SettingsChanged();
         // Restart the feed so it picks up the change.
         _sources?.Stop(id);

@@ -182,10 +182,20 @@ public partial class Studio
             Settings.SourceGroups[id] = group;
             Settings.SourceCameraNumbers[id] = number
                 ?? (current > 0 && !used.Contains(current) ? current : CameraNumbering.FirstFreePickerNumber(used));
+            AddAutoSceneRow(id);
         }
         Settings.SourceLastSeen.TryAdd(id, DateTime.UtcNow);
         RebuildCameras();
         SettingsChanged();
+    }
+
+    /// <summary>Gives a camera a row of its own in the active auto scene, as the New Camera pane
+    /// does, to hold its stage zones.</summary>
+    private void AddAutoSceneRow(Guid id)
+    {
+        if (ActiveScene is not { IsAutoScene: true } scene || scene.Sources.Any(x => x.SourceId == id)) return;
+        scene.Sources.Add(new SceneSource { SourceId = id, ZIndex = scene.Sources.Count == 0 ? 0 : scene.Sources.Max(x => x.ZIndex) + 1 });
+        TriggerAutosave();
     }
 
     /// <summary>Stamps a camera as seen now and remembers the name it reported.</summary>

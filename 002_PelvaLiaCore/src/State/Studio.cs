@@ -14,6 +14,7 @@ using System.Reflection;
 using System.Text.Json.Nodes;
 using CommunityToolkit.Mvvm.ComponentModel;
 using PelvaLia.Core.Settings;
+using PelvaLia.Core.ViewModels.AutoSwitcher;
 
 /// <summary>The central application state: settings, scenes, overlays, recording, output and
 /// remote control. One instance for the whole app.</summary>
@@ -411,39 +412,41 @@ public partial class Studio : ObservableObject, IDisposable
     public bool SetGroupMix(CameraGroup group, int percentage)
     {
         if (ProgramAutoSwitcherOverlay() is not { } overlay) return false;
-        if (overlay.AutoSwitcherSettings is not { } settings) return false;
+        if (overlay.AutoSwitcherSettings is null) return false;
         // An unassigned group is rejected before any setting is touched.
         if (!group.IsAssigned()) return false;
 
         // Out-of-range values are pinned, e.g. 130 becomes 100 and -5 becomes 0.
         percentage = Math.Clamp(percentage, 0, 100);
-        switch (group)
+        // The mix is written where the engine reads it: the scene's snapshot when the scene pins one.
+        AutoSwitcherSettingsEditor.ForActiveScene(this, overlay).Edit(settings =>
         {
-            case CameraGroup.GroupA:
-                settings.GroupAPercentage = percentage;
-                AutoSwitcherSettingsOps.RebalancePercentages(settings, PercentageGroup.GroupA);
-                break;
-            case CameraGroup.GroupB:
-                settings.GroupBPercentage = percentage;
-                AutoSwitcherSettingsOps.RebalancePercentages(settings, PercentageGroup.GroupB);
-                break;
-            case CameraGroup.GroupD:
-                settings.GroupDPercentage = percentage;
-                AutoSwitcherSettingsOps.RebalancePercentages(settings, PercentageGroup.GroupD);
-                break;
-            default:
-                settings.GroupCPercentage = percentage;
-                break;
-        }
-
-        PushOverlaySettings(overlay, settings);
+            switch (group)
+            {
+                case CameraGroup.GroupA:
+                    settings.GroupAPercentage = percentage;
+                    AutoSwitcherSettingsOps.RebalancePercentages(settings, PercentageGroup.GroupA);
+                    break;
+                case CameraGroup.GroupB:
+                    settings.GroupBPercentage = percentage;
+                    AutoSwitcherSettingsOps.RebalancePercentages(settings, PercentageGroup.GroupB);
+                    break;
+                case CameraGroup.GroupD:
+                    settings.GroupDPercentage = percentage;
+                    AutoSwitcherSettingsOps.RebalancePercentages(settings, PercentageGroup.GroupD);
+                    break;
+                default:
+                    settings.GroupCPercentage = percentage;
+                    break;
+            }
+        });
         return true;
     }
 
     public bool NudgeGroupMix(CameraGroup group, int delta)
     {
-        if (ProgramAutoSwitcherOverlay()?.AutoSwitcherSettings is not { } settings) return false;
-        var current = AutoSwitcherSettingsOps.PercentageFor(settings, group);
+        if (ProgramAutoSwitcherOverlay() is not { AutoSwitcherSettings: not null } overlay) return false;
+        var current = AutoSwitcherSettingsOps.PercentageFor(AutoSwitcherSettingsEditor.ForActiveScene(this, overlay).Settings, group);
         // The nudged value is clamped and then goes through SetGroupMix, so rebalancing applies.
         // For example, 95 plus 10 is set as 100.
         return SetGroupMix(group, Math.Clamp(current + delta, 0, 100));

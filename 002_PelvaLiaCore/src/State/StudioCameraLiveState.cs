@@ -227,6 +227,8 @@ public sealed class StudioCameraCommands : ICameraCommands
         // Toggling the current override clears it; any other id replaces it, so at most one
         // override exists.
         _s.CommandOverrideSourceId = _s.CommandOverrideSourceId == id ? null : id;
+        // A cut takes down a default screen the operator raised, as switch_camera does.
+        _s.Fallback.SetLive();
         _s.Changed();
     }
 

@@ -231,8 +231,12 @@ public sealed partial class StudioCommands : IStudioCommands
 
     public Task<ControlResult> NextCamera(ControlCall call)
     {
+        var before = S.ProgramAutoSwitcher?.CurrentSourceId;
         if (!S.AutoSwitcherNext())
             return Task.FromResult(ControlResult.Fail("no_autoswitcher", "This scene has no AutoSwitcher overlay."));
+        // The switcher stays on its camera when it has no other to go to; a cut held for motion still goes.
+        if (S.ProgramAutoSwitcher is { HoldingForMotionReady: false } engine && engine.CurrentSourceId == before)
+            return Task.FromResult(ControlResult.Fail("no_camera", "No other camera can go on air."));
         call.Note("Advanced to the next camera");
         return Task.FromResult(ControlResult.Ok(("advanced", true)));
     }

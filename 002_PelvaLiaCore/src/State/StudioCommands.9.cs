@@ -165,9 +165,11 @@ public sealed partial class StudioCommands
         switch (target.Type)
         {
             case ShortcutTargetType.Camera:
-                // Cutting the overriding shot a second time steps back.
+                // Cutting the overriding shot a second time steps back. Either cut takes down a
+                // default screen the operator raised, as switch_camera does.
                 S.CommandOverrideSourceId = S.CommandOverrideSourceId == target.Id
                     ? null : target.Id;
+                S.Fallback.SetLive();
                 S.Changed();
                 return true;
 

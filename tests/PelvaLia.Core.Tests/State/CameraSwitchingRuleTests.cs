@@ -105,6 +105,30 @@ public class CameraSwitchingRuleTests
         // A default screen the studio went to by itself leaves once the camera has a picture again.
         s.Fallback.ShowFallbackScreen(false, now);
         Assert.Equal(FallbackPhase.Live, Frame());
+
+        // The operator's tile click (as the palette's camera row) and digit key cut too; a key with nothing on it does not.
+        Assert.True(Ok(await app.Call("default_screen", new JsonObject { ["crossfade"] = false })));
+        new StudioCameraCommands(s).ToggleOverride(Left.Id);
+        Assert.Equal((FallbackPhase.Live, (Guid?)Left.Id), (Frame(), s.ProgramSourceId));
+        Assert.True(Ok(await app.Call("default_screen", new JsonObject { ["crossfade"] = false })));
+        Assert.Equal("unassigned", Error(await app.Call("shortcut_key", new JsonObject { ["digit"] = 9 })));
+        Assert.Equal(FallbackPhase.DefaultScreen, Frame());
+        Assert.True(Ok(await app.Call("shortcut_key", new JsonObject { ["digit"] = 2 })));
+        Assert.Equal((FallbackPhase.Live, (Guid?)Right.Id), (Frame(), s.ProgramSourceId));
+    }
+
+    [Fact]
+    public async Task The_decks_timing_and_group_mix_and_the_group_mix_command_reach_the_switcher_through_the_scenes_snapshot()
+    {
+        await using var app = await Start();
+        var deck = new AutoSwitcherPaneViewModel(app.Studio).Decks[0].Editor;
+
+        deck.SetFixedInterval(7);   // Cut every 30s
+        deck.SetGroup(CameraGroup.GroupA, 40);
+        Assert.True(Ok(await app.Call("group_mix", new JsonObject { ["group"] = "B", ["percentage"] = 30 })));
+        Assert.Equal("bad_params", Error(await app.Call("group_mix", new JsonObject { ["group"] = "E", ["percentage"] = 30 })));
+        var engine = app.Studio.ProgramAutoSwitcher!.EffectiveSettings;
+        Assert.Equal(("30", 40, 30), (engine.IntervalRawValue, engine.GroupAPercentage, engine.GroupBPercentage));
     }
 
     [Fact]

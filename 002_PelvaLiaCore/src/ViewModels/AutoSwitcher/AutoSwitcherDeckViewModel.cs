@@ -34,7 +34,7 @@ public sealed class AutoSwitcherDeckViewModel
         // Without a session source, the deck behaves as if no control session is ever active.
         _session = controlSessionActive ?? (() => false);
 
-        Editor = AutoSwitcherSettingsEditor.For(studio, overlay);
+        Editor = AutoSwitcherSettingsEditor.ForActiveScene(studio, overlay);
         Style = new DirectorStyleViewModel(Editor);
         // Resolved on every call, so the cards read the current engine for this overlay id, not
         // one captured at construction.

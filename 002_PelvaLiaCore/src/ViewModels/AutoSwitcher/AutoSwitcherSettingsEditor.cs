@@ -58,7 +58,7 @@ public sealed class AutoSwitcherSettingsEditor
 
     // Edit the stored settings and push — the single place every mutator goes
     // through, so settings and UI can never drift apart.
-    private void Edit(Action<AutoSwitcherOverlaySettings> change)
+    public void Edit(Action<AutoSwitcherOverlaySettings> change)
     {
         var s = _get();
         change(s);
@@ -81,6 +81,12 @@ public sealed class AutoSwitcherSettingsEditor
         },
         studio.Settings,
         () => { studio.ApplyAutoSwitcherSettings(); studio.SettingsChanged(); });
+
+    // The editor for the settings the active scene runs the overlay with: the scene's snapshot
+    // where its placement pins one, else the overlay's own settings.
+    public static AutoSwitcherSettingsEditor ForActiveScene(Studio studio, Overlay overlay) =>
+        studio.ActiveScene?.Overlays.FirstOrDefault(po => po.OverlayId == overlay.Id) is { AutoSwitcherOverrides: not null } placement
+            ? ForScene(studio, overlay, placement) : For(studio, overlay);
 
     // MARK: Director style (VC-1261)
 

@@ -145,6 +145,8 @@ public sealed partial class StudioCommands : IStudioCommands
         // than cancel and toggle pins the camera.
         if (action == "cancel") { S.CommandOverrideSourceId = null; call.Note("Canceled camera override"); return Task.FromResult(ControlResult.Ok(("active", false))); }
         if (camera is null) return Task.FromResult(ControlResult.Fail("unknown_camera", "No camera matches that."));
+        // A pin or toggle takes down a default screen the operator raised, as switch_camera does.
+        S.Fallback.SetLive();
         if (action == "toggle")
         {
             // Pressing the pinned camera clears the pin. Any other camera, or no pin at all, pins

@@ -183,6 +183,8 @@ public sealed partial class StudioCommands : IStudioCommands
 		// Asking for the camera that is already locked clears the lock. Changed() then reports the
 		// new override.
 		S.CommandOverrideSourceId = S.CommandOverrideSourceId == cameraID ? null : cameraID;
+		// The cut takes down a default screen the operator raised, as switch_camera does.
+		S.Fallback.SetLive();
 		S.Changed();
 		return true;
 	}

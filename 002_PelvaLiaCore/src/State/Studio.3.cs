@@ -266,6 +266,7 @@ public partial class Studio : ObservableObject, IDisposable
     private readonly HashSet<Guid> _offeredNdiSources = new HashSet<Guid>();
     private readonly HashSet<string> _stageSlots = new HashSet<string>();
     private IVirtualPtz _ptzVirtual = new NoVirtualPtz();
+    private INdiPtzChannelProvider? _ptzNdi;
 
     /// <summary>
     /// Every module counts as unlocked until a host replaces this.

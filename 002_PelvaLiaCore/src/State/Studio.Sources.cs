@@ -98,8 +98,7 @@ public partial class Studio
             if (catalog.GetSource(id) is not null) continue;
             if (catalog.NdiSources.FirstOrDefault(n => n.Id == id) is not { } ndi) continue;
             TryStart(() => catalog.StartNdiReceiver(ndi.Name, ndi.UrlAddress, Settings.SourceLowBandwidth.GetValueOrDefault(id)), ndi.Name);
-            // A receiver just started has no PTZ answer from its camera yet, so the source name decides.
-            if (catalog.GetSource(id) is not null) _ptz?.DetectCapability(id, ndi.Name, ndi.UrlAddress ?? "", receiverReportsPtz: false);
+            if (catalog.GetSource(id) is not null) DetectPtz(ndi);
         }
         foreach (var id in Settings.ActiveLocalCameraIds.ToList())
         {
@@ -112,6 +111,11 @@ public partial class Studio
             if (catalog.Displays.Any(d => d.Id == id)) TryStart(() => catalog.StartDisplay(id), id.ToString());
         }
     }
+
+    /// <summary>Tells PTZ about a running NDI receiver, with the receiver's own PTZ answer where the
+    /// platform has one; without one nothing is decided yet.</summary>
+    private void DetectPtz(DiscoveredNdiSource ndi) =>
+        _ptz?.DetectCapability(ndi.Id, ndi.Name, ndi.UrlAddress ?? "", _ptzNdi?.ChannelFor(ndi.Id)?.IsSupported);
 
     private void TryStart(Func<IVideoSource> start, string name)
     {

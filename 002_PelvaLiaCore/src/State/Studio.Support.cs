@@ -134,6 +134,8 @@ public partial class Studio
             ActionSchedule = ScheduleCodec.Encode(schedule.Items);
             Profiles.StoreActionSchedule(ActionSchedule);
         });
+        // Each profile loaded later brings its own schedule; the host's start restores the first.
+        ProfileLoaded += loaded => schedule.Restore(ScheduleCodec.Decode(loaded.ActionSchedule));
         return schedule;
     }
 

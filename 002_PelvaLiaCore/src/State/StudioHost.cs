@@ -165,6 +165,8 @@ public sealed class StudioHost : IAsyncDisposable
             live = live.Where(id => id != held);
         s.Ptz?.LiveLock.Restrict(live);
         s.Companion?.Manager.UpdateOnAirStatus(s.ProgramSourceId);
+        // A queued capability probe runs on this poll once the controller finds its camera idle.
+        _ = s.Ptz?.RunPendingCapabilityProbeIfIdleAsync();
     }
 
     /// <summary>

@@ -374,6 +374,7 @@ public partial class Studio
             SettingsChanged();
         };
         _ptz = ptz;
+        _ptzNdi = platform.Ndi;
         // CreatePtz may run more than once, so only the first build hooks the
         // profile loader; later builds keep that one subscription.
         if (!_ptzProfileHooked)
@@ -384,6 +385,9 @@ public partial class Studio
         // Applies the profile that is already loaded; the subscription above covers profiles
         // loaded later.
         RestorePtzFromProfile();
+        // Receivers started before this controller existed are detected now.
+        if (_sources is { } catalog)
+            foreach (var ndi in catalog.NdiSources.Where(n => catalog.GetSource(n.Id) is not null)) DetectPtz(ndi);
         return ptz;
     }
 

@@ -162,6 +162,25 @@ public class StartPathRuleTests
         Assert.Equal(SportsCutKind.Normal, t.S.SportsCameraDirector.Decision.Kind);
     }
 
+    [Fact]
+    public async Task A_queued_capability_probe_runs_on_the_program_poll_and_waits_while_its_camera_is_on_air()
+    {
+        await using var t = await Start();
+        var live = t.Camera(CameraGroup.GroupA);
+        var idle = t.Camera(CameraGroup.GroupB);
+        t.Engine.CutTo(live);
+        t.S.Ptz.NoteCameraForCapabilityTest(live, "Live Cam");
+        t.S.Ptz.NoteCameraForCapabilityTest(idle, "Idle Cam");
+
+        // No head answers here, so the probe that runs is refused and leaves the queue.
+        t.Tick(0.1);
+        Assert.Equal([live], t.S.Ptz.PendingCapabilityProbes);
+        Assert.Contains(t.App.Log.Lines, l => l.Contains("probe failed for Idle Cam"));
+        t.Engine.CutTo(idle);
+        t.Tick(0.1);
+        Assert.Empty(t.S.Ptz.PendingCapabilityProbes);
+    }
+
     // The detector is made on the first stage-zone pass, after the program switcher took its copy
     // of the inputs at start.
     [Fact]

@@ -50,6 +50,23 @@ public class StudioRuleTests
     }
 
     [Fact]
+    public async Task Each_loaded_profile_brings_its_own_action_schedule()
+    {
+        await using var app = await AppFixture.StartedAsync();
+        var s = app.Studio;
+        var first = s.ActiveProfile!.Id;
+        s.Schedule.ScheduleCut(Guid.NewGuid(), DateTime.UtcNow.AddHours(1));
+        s.Schedule.ScheduleCut(Guid.NewGuid(), DateTime.UtcNow.AddHours(2));
+
+        s.CreateBlankProfile();
+        Assert.Empty(s.Schedule.Items);
+        s.Schedule.ScheduleCut(Guid.NewGuid(), DateTime.UtcNow.AddHours(1));
+        Assert.Single(s.ActionSchedule);
+        Assert.True(s.SwitchToProfile(first));
+        Assert.Equal(2, s.Schedule.Items.Count);
+    }
+
+    [Fact]
     public async Task A_profile_without_an_auto_scene_is_given_one_on_load()
     {
         await using var app = new AppFixture();

@@ -3,6 +3,7 @@ using System.Net.Sockets;
 using System.Text.Json;
 using CommunityToolkit.Mvvm.ComponentModel;
 using PelvaLia.Core.AutoSwitcher;
+using PelvaLia.Core.ViewModels.AutoSwitcher;
 using PelvaLia.Core.Audio;
 using PelvaLia.Core.Cameras;
 using PelvaLia.Core.Compositing;
@@ -322,7 +323,9 @@ public partial class Studio : ObservableObject, IDisposable
             var fields = new Dictionary<string, string>();
             // With no program auto-switcher overlay, none of the zone, gap, music or group-mix
             // keys are present. Only the speech-pause pair and the score fields follow.
-            var settings = studio.ProgramAutoSwitcherOverlay()?.AutoSwitcherSettings;
+            // Read where the engine reads them: the scene's snapshot when the scene pins one.
+            var settings = studio.ProgramAutoSwitcherOverlay() is { AutoSwitcherSettings: not null } overlay
+                ? AutoSwitcherSettingsEditor.ForActiveScene(studio, overlay).Settings : null;
             if (settings != null)
             {
                 fields["zoneAwareness"] = Bool(settings.FaceAwareSwitchingEnabled);

@@ -1,5 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using PelvaLia.Core.AutoSwitcher;
+using PelvaLia.Core.ViewModels.AutoSwitcher;
 using PelvaLia.Core.Companion.Master;
 using PelvaLia.Core.Localization;
 using PelvaLia.Core.Models;
@@ -125,7 +126,8 @@ public partial class Studio : ObservableObject, IDisposable
         {
             // Null until an auto-switcher is programmed, so callers can tell "no mix" apart from
             // an all-zero mix.
-            if (smg.ProgramAutoSwitcherOverlay()?.AutoSwitcherSettings is not { } s) return null;
+            if (smg.ProgramAutoSwitcherOverlay() is not { AutoSwitcherSettings: not null } overlay) return null;
+            var s = AutoSwitcherSettingsEditor.ForActiveScene(smg, overlay).Settings;
             // Order is always A, B, C, D, matching the group letters that SetGroupMix and
             // NudgeGroupMix accept.
             IReadOnlyList<int> mix = new[] { s.GroupAPercentage, s.GroupBPercentage, s.GroupCPercentage, s.GroupDPercentage };

@@ -1,6 +1,7 @@
 using System.Diagnostics.CodeAnalysis;
 using CommunityToolkit.Mvvm.ComponentModel;
 using PelvaLia.Core.AutoSwitcher;
+using PelvaLia.Core.ViewModels.AutoSwitcher;
 using PelvaLia.Core.Cameras;
 using PelvaLia.Core.Companion;
 using PelvaLia.Core.Companion.Link;
@@ -265,7 +266,8 @@ public sealed partial class StudioCommands : IStudioCommands
         System.Text.Json.Nodes.JsonObject autoSwitcher = new() { ["running"] = false };
         // Full details are reported only when the switcher, its overlay and that overlay's
         // settings are all present. Otherwise the object holds only running = false.
-        if (ap is { } apAp && S.ProgramAutoSwitcherOverlay() is { } apOverlay && apOverlay.AutoSwitcherSettings is { } apS)
+        if (ap is { } apAp && S.ProgramAutoSwitcherOverlay() is { AutoSwitcherSettings: not null } apOverlay
+            && AutoSwitcherSettingsEditor.ForActiveScene(S, apOverlay).Settings is { } apS)
             autoSwitcher = new System.Text.Json.Nodes.JsonObject
             {
                 ["running"] = true, ["paused"] = ap.IsPaused,

@@ -129,6 +129,9 @@ public class CameraSwitchingRuleTests
         Assert.Equal("bad_params", Error(await app.Call("group_mix", new JsonObject { ["group"] = "E", ["percentage"] = 30 })));
         var engine = app.Studio.ProgramAutoSwitcher!.EffectiveSettings;
         Assert.Equal(("30", 40, 30), (engine.IntervalRawValue, engine.GroupAPercentage, engine.GroupBPercentage));
+        // The status and the companion deck read back what the switcher runs.
+        Assert.Equal(40, (int)(await app.Call("status"))["result"]!["autoSwitcher"]!["groupMix"]!["A"]!);
+        Assert.Equal(30, app.Studio.DeckStudio.GroupMix()[1]);
     }
 
     [Fact]

@@ -59,15 +59,18 @@ public sealed class SponsorCommercial : ITolerant
 /// </summary>
 public sealed class Sponsor : ITolerant
 {
-    public Guid Id { get; set; }
-    public string Name { get; set; }
+    /// <summary>
+    /// A sponsor added by hand, or read from JSON without an Id, gets a unique one.
+    /// </summary>
+    public Guid Id { get; set; } = Guid.NewGuid();
+    public string Name { get; set; } = "";
     public string? LogoFilename { get; set; }
     public string? Tagline { get; set; }
     public int GuaranteedPerGame { get; set; }
     public double Weight { get; set; }
-    public HashSet<SponsorPlacement> Placements { get; set; }
+    public HashSet<SponsorPlacement> Placements { get; set; } = new();
     public bool IsActive { get; set; }
-    public List<SponsorCommercial> Commercials { get; set; }
+    public List<SponsorCommercial> Commercials { get; set; } = new();
 
     /// <summary>
     /// JSON properties this type does not declare are kept here, so they survive a load and save.

@@ -650,9 +650,10 @@ namespace PelvaLia.Media.Platform
                 }
             }
 
-            // Re-checked on every engine-settings change, plus once now for the settings loaded at
-            // startup.
+            // Re-checked on every engine-settings change and every edit (a caption overlay shown from any pane, key or
+            // command autosaves), plus once now for the settings loaded at startup.
             studio.EngineSettingsChanged += _ => EnsureSpeech();
+            studio.AutosaveTriggered += EnsureSpeech;
             EnsureSpeech();
         }
 

@@ -442,7 +442,14 @@ public partial class Studio : ObservableObject, IDisposable
         return saved;
     }
 
-    public void TriggerAutosave() => Profiles.TriggerAutosave();
+    /// <summary>Raised on every edit the profile autosave picks up, an overlay shown or hidden among them.</summary>
+    public event Action? AutosaveTriggered;
+
+    public void TriggerAutosave()
+    {
+        Profiles.TriggerAutosave();
+        AutosaveTriggered?.Invoke();
+    }
 
     /// <summary>
     /// Sports settings are flushed before the save request so it carries them. Engines are updated

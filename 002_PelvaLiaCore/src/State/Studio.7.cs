@@ -3,7 +3,6 @@ using System.Net.Sockets;
 using System.Text.Json;
 using CommunityToolkit.Mvvm.ComponentModel;
 using PelvaLia.Core.AutoSwitcher;
-using PelvaLia.Core.ViewModels.AutoSwitcher;
 using PelvaLia.Core.Audio;
 using PelvaLia.Core.Cameras;
 using PelvaLia.Core.Compositing;
@@ -17,6 +16,7 @@ using PelvaLia.Core.Streaming;
 using PelvaLia.Core.Scripture;
 using PelvaLia.Core.Settings;
 using PelvaLia.Core.Updates;
+using PelvaLia.Core.ViewModels.AutoSwitcher;
 using PelvaLia.Core.Guests;
 using PelvaLia.Core.Overlays;
 using PelvaLia.Core.Profiles;
@@ -368,8 +368,12 @@ public partial class Studio : ObservableObject, IDisposable
         }
 
         // Per-device override (the Deck half) — set and cleared by stable camera id.
-        public void SetMasterModeOverride(Guid stableSourceId) =>
+        public void SetMasterModeOverride(Guid stableSourceId)
+        {
             studio.CommandOverrideSourceId = stableSourceId;
+            // A cut takes down a default screen the operator raised, as switch_camera does.
+            studio.Fallback.SetLive();
+        }
 
         /// <summary>
         /// Compare before clearing, so an override set since by another device is left in place.
@@ -391,6 +395,7 @@ public partial class Studio : ObservableObject, IDisposable
         {
             // Sending the current override id clears it; any other id replaces it.
             studio.CommandOverrideSourceId = studio.CommandOverrideSourceId == sourceId ? null : sourceId;
+            studio.Fallback.SetLive();
         }
 
         public void PauseAutoSwitchers() => studio.AutoSwitcherPause();

@@ -1,11 +1,11 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using PelvaLia.Core.AutoSwitcher;
-using PelvaLia.Core.ViewModels.AutoSwitcher;
 using PelvaLia.Core.Companion.Master;
 using PelvaLia.Core.Localization;
 using PelvaLia.Core.Models;
 using PelvaLia.Core.Ptz;
 using PelvaLia.Core.Sports;
+using PelvaLia.Core.ViewModels.AutoSwitcher;
 using System.Text.Json;
 
 namespace PelvaLia.Core.State;

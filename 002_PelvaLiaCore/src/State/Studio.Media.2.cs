@@ -380,7 +380,7 @@ public partial class Studio
         OverlayEnv.IsModuleUnlocked = id => ModuleUnlocked(id);
         // A ticker's score and sponsor lines: the scoreboard's score, period and clock, and the
         // sponsors that are on. The engine adds each only while its pack is unlocked.
-        OverlayEnv.ScoreLine = () => SportsScoreboard.Snapshot(SportsNow, sportsScoreboardUnlocked: true, ignoringVisibility: true) is { } s
+        OverlayEnv.ScoreLine = () => SportsScoreboard.Snapshot(SportsNow, ModuleUnlocked("sportsScoreboard"), ignoringVisibility: true) is { } s
             ? TickerEngine.ScoreLine(s.FirstLabel, s.FirstScore, s.SecondLabel, s.SecondScore, $"{s.PeriodText} {s.ClockText}".Trim())
             : null;
         OverlayEnv.SponsorLines = () => SportsFlow?.Sponsors.Sponsors.Where(s => s.IsActive)

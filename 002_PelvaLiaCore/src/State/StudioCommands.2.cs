@@ -1,7 +1,6 @@
 using System.Diagnostics.CodeAnalysis;
 using CommunityToolkit.Mvvm.ComponentModel;
 using PelvaLia.Core.AutoSwitcher;
-using PelvaLia.Core.ViewModels.AutoSwitcher;
 using PelvaLia.Core.Cameras;
 using PelvaLia.Core.Companion;
 using PelvaLia.Core.Companion.Link;
@@ -11,6 +10,7 @@ using PelvaLia.Core.Media;
 using PelvaLia.Core.Models;
 using PelvaLia.Core.Ptz;
 using PelvaLia.Core.Scripture;
+using PelvaLia.Core.ViewModels.AutoSwitcher;
 
 namespace PelvaLia.Core.State;
 

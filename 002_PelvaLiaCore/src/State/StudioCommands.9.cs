@@ -293,6 +293,8 @@ public sealed partial class StudioCommands
             && guests.Promote(guestId) is { } refusal)
         { S.ShowTransientMessage(refusal.Explanation, S.Preferences.GetDouble("guests.noticeSeconds", 3)); return true; }
         S.CommandOverrideSourceId = slotId;
+        // A cut takes down a default screen the operator raised, as switch_camera does.
+        S.Fallback.SetLive();
         S.Changed();
         return true;
     }

@@ -1,6 +1,7 @@
 using System.Text.Json.Nodes;
 using PelvaLia.Core.Cameras;
 using PelvaLia.Core.Cameras.Network;
+using PelvaLia.Core.Companion.Master;
 using PelvaLia.Core.Compositing;
 using PelvaLia.Core.Models;
 using PelvaLia.Core.State;
@@ -115,6 +116,10 @@ public class CameraSwitchingRuleTests
         Assert.Equal(FallbackPhase.DefaultScreen, Frame());
         Assert.True(Ok(await app.Call("shortcut_key", new JsonObject { ["digit"] = 2 })));
         Assert.Equal((FallbackPhase.Live, (Guid?)Right.Id), (Frame(), s.ProgramSourceId));
+        // A phone's cut in Master Mode as well.
+        Assert.True(Ok(await app.Call("default_screen", new JsonObject { ["crossfade"] = false })));
+        ((IMasterModeStudio)s.DeckStudio).SetMasterModeOverride(Left.Id);
+        Assert.Equal((FallbackPhase.Live, (Guid?)Left.Id), (Frame(), s.ProgramSourceId));
     }
 
     [Fact]

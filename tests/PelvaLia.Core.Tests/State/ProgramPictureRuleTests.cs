@@ -28,16 +28,17 @@ public class ProgramPictureRuleTests
     }
 
     [Fact]
-    public async Task A_score_ticker_carries_the_line_of_the_studios_scoreboard()
+    public async Task In_the_trial_a_score_ticker_carries_no_line_of_the_studios_scoreboard()
     {
         await using var app = new AppFixture();
         var ticker = new SportsTickerViewModel(app.Studio).Create();
         new SportsScoreboardViewModel(app.Studio).Add(ScoreSide.First, 3);
         app.Studio.BuildOverlayLayers(app.Studio.ActiveScene, 1920, 1080, 1);
 
-        // What the engine reads for a ticker; in the trial its pack check then leaves the score out.
+        // What the engine reads for a ticker: the scoreboard's pack is locked in the trial, so no score line.
         var env = app.Studio.OverlayEnv;
-        Assert.Equal(["HOME 3 – AWAY 0 · Quarter 1"], TickerEngine.Texts(ticker.TickerSettings!, env.ScoreLine(), env.SponsorLines()));
+        Assert.Null(env.ScoreLine());
+        Assert.Empty(TickerEngine.Texts(ticker.TickerSettings!, env.ScoreLine(), env.SponsorLines()));
     }
 
     [Fact]

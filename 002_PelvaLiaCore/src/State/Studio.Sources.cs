@@ -117,6 +117,14 @@ public partial class Studio
     private void DetectPtz(DiscoveredNdiSource ndi) =>
         _ptz?.DetectCapability(ndi.Id, ndi.Name, ndi.UrlAddress ?? "", _ptzNdi?.ChannelFor(ndi.Id)?.IsSupported);
 
+    /// <summary>Tells PTZ about every running NDI receiver again: a receiver's PTZ answer comes with
+    /// the connection's metadata, after it starts, and PTZ's own throttle decides when it is asked.</summary>
+    public void DetectRunningNdiPtz()
+    {
+        if (_sources is { } catalog)
+            foreach (var ndi in catalog.NdiSources.Where(n => catalog.GetSource(n.Id) is not null)) DetectPtz(ndi);
+    }
+
     private void TryStart(Func<IVideoSource> start, string name)
     {
         // One source failing to open must not keep the others from starting.

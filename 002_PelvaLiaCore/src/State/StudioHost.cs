@@ -167,6 +167,8 @@ public sealed class StudioHost : IAsyncDisposable
         s.Companion?.Manager.UpdateOnAirStatus(s.ProgramSourceId);
         // A queued capability probe runs on this poll once the controller finds its camera idle.
         _ = s.Ptz?.RunPendingCapabilityProbeIfIdleAsync();
+        // A receiver's PTZ answer can come after it starts, so the running receivers are asked again.
+        s.DetectRunningNdiPtz();
     }
 
     /// <summary>

@@ -386,8 +386,7 @@ public partial class Studio
         // loaded later.
         RestorePtzFromProfile();
         // Receivers started before this controller existed are detected now.
-        if (_sources is { } catalog)
-            foreach (var ndi in catalog.NdiSources.Where(n => catalog.GetSource(n.Id) is not null)) DetectPtz(ndi);
+        DetectRunningNdiPtz();
         return ptz;
     }
 

@@ -155,7 +155,7 @@ public class CameraSwitchingRuleTests
     /// <summary>A source provider that behaves as the Windows one: it lists its webcams on
     /// RefreshLocalCameras, the network cameras it is handed after them, and each source it starts
     /// runs with a picture.</summary>
-    sealed class FakeSources : IVideoSourceProvider, INetworkCameraHost, ISourceRefresh
+    internal sealed class FakeSources : IVideoSourceProvider, INetworkCameraHost, ISourceRefresh
     {
         private readonly Dictionary<Guid, IVideoSource> _running = new();
         private IReadOnlyList<DiscoveredLocalCamera> _listed = [];

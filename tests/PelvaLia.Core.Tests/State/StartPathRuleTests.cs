@@ -66,11 +66,11 @@ public class StartPathRuleTests
         public ValueTask DisposeAsync() => App.DisposeAsync();
     }
 
-    static async Task<Started> Start()
+    static async Task<Started> Start(Studio.PtzPlatform? ptz = null)
     {
         var clock = new ManualClock();
         var timers = new ManualTimers();
-        var app = new AppFixture(clock, timers, new Studio.PtzPlatform());
+        var app = new AppFixture(clock, timers, ptz ?? new Studio.PtzPlatform());
         await app.StartAsync();
         return new Started(app, clock, timers);
     }
@@ -179,6 +179,42 @@ public class StartPathRuleTests
         t.Engine.CutTo(idle);
         t.Tick(0.1);
         Assert.Empty(t.S.Ptz.PendingCapabilityProbes);
+    }
+
+    [Fact]
+    public async Task An_NDI_head_whose_PTZ_answer_comes_after_its_receiver_starts_is_found_capable_on_a_later_poll()
+    {
+        var head = new NdiHead();
+        await using var t = await Start(new Studio.PtzPlatform { Ndi = head });
+        var ndi = new DiscoveredNdiSource("STAGE (Pulpit)", "");
+        t.S.AttachSources(new CameraSwitchingRuleTests.FakeSources { NdiSources = [ndi] });
+        t.S.MarkNdiSourceActive(ndi.Id);
+        Assert.False(t.S.Ptz.IsPtzCapable(ndi.Id));
+
+        // The answer arrives with the connection's metadata; it is taken once the reprobe wait
+        // (on the PTZ engine's own clock) is over.
+        head.IsSupported = true;
+        t.Tick(0.1);
+        Assert.False(t.S.Ptz.IsPtzCapable(ndi.Id));
+        t.S.Settings.PtzCapabilityReprobeSeconds = 0;
+        t.S.SettingsChanged();
+        t.Tick(0.1);
+        Assert.True(t.S.Ptz.IsPtzCapable(ndi.Id));
+    }
+
+    /// <summary>An NDI receiver's PTZ channel whose answer the test sets.</summary>
+    sealed class NdiHead : INdiPtzChannelProvider, PelvaLia.Core.Ptz.INdiPtzChannel
+    {
+        public bool IsSupported { get; set; }
+        public PelvaLia.Core.Ptz.INdiPtzChannel? ChannelFor(Guid sourceId) => this;
+        public void PanTiltSpeed(float pan, float tilt) { }
+        public void ZoomSpeed(float speed) { }
+        public void FocusSpeed(float speed) { }
+        public void AutoFocus() { }
+        public void StorePreset(int index) { }
+        public void RecallPreset(int index, float speed) { }
+        public void ExposureAuto() { }
+        public void WhiteBalanceAuto() { }
     }
 
     // The detector is made on the first stage-zone pass, after the program switcher took its copy

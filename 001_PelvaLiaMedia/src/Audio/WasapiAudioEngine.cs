@@ -94,6 +94,7 @@ public sealed class WasapiAudioEngine : PelvaLia.Core.Audio.IAudioEngineControl,
         Resilience.State.ShouldBeRunning = true;
         ApplySavedLevels();
         // Without a monitor the predicate reports false.
+        _mixClock?.Dispose();
         _mixClock = new MixClock(Mixer, BlockFrames, () => _monitor?.IsDriving(BlockFrames) ?? false);
         _mixClock.Start();
         StartMonitor();
@@ -136,8 +137,14 @@ public sealed class WasapiAudioEngine : PelvaLia.Core.Audio.IAudioEngineControl,
         try
         {
             _monitor?.Dispose();
-            _monitor = new WasapiMonitorOutput(Mixer);
-            _monitor.Faulted += message => ThreadPool.QueueUserWorkItem(_ => { });
+            var monitor = new WasapiMonitorOutput(Mixer);
+            _monitor = monitor;
+            _monitor.Faulted += message => ThreadPool.QueueUserWorkItem(_ =>
+            {
+                if (_monitor != monitor) return;
+                EngineStartError = "Output: " + message;
+                if (_shouldBeRunning) StartMonitor();
+            });
             var id = _devices.FindOutputIdByName(_settings.SelectedOutputDeviceName);
             _monitor.Start(id); // null -> default output
         }
@@ -237,6 +244,7 @@ public sealed class WasapiAudioEngine : PelvaLia.Core.Audio.IAudioEngineControl,
     private bool TryOpen(AudioDeviceInfo info, out string? error)
     {
         error = null;
+        IAudioCaptureDevice? capture = null;
         // At most one capture is open. The previous one is closed before a new device is tried,
         // even if the new open then fails.
         CloseCapture();
@@ -257,7 +265,7 @@ public sealed class WasapiAudioEngine : PelvaLia.Core.Audio.IAudioEngineControl,
                         AudioHealth.EchoStrength(_settings.EchoCancellationAuto,
                             _settings.EchoCancellationStrength, _settings.MasterVolume))
                     : null);
-            var capture = _captureFactory.Open(info.Id, options, Pipeline);
+            capture = _captureFactory.Open(info.Id, options, Pipeline);
             // ORDERING: subscribe Faulted, Start(), THEN publish _capture, then profiles.
             capture.Faulted += OnCaptureFaulted;
             capture.Start();
@@ -267,7 +275,13 @@ public sealed class WasapiAudioEngine : PelvaLia.Core.Audio.IAudioEngineControl,
             ApplyInputProfile(info.Name);
             return true;
         }
-        catch (Exception ex) { error = ex.Message; CloseCapture(); return false; }
+        catch (Exception ex)
+        {
+            error = ex.Message;
+            if (capture != null && capture != _capture) { capture.Faulted -= OnCaptureFaulted; capture.Dispose(); }
+            CloseCapture();
+            return false;
+        }
     }
 
     private InputChannelRouting RoutingFor(AudioDeviceInfo info)

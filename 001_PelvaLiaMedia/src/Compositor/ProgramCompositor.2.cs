@@ -291,7 +291,15 @@ public sealed class ProgramCompositor : IDisposable
         output.Target = frame.Target;
         output.Timestamp = frame.Timestamp;
         output.Sequence = frame.Sequence;
-        _renderer!.Decorate(frame, output, decor);
+        try
+        {
+            _renderer!.Decorate(frame, output, decor);
+        }
+        catch
+        {
+            output.Release();
+            throw;
+        }
         return output;
     }
 
@@ -345,23 +353,31 @@ public sealed class ProgramCompositor : IDisposable
         frame.Timestamp = now;
         frame.Sequence = ++_sequence;
 
-        var list = _provider.BuildRenderList(ProgramTarget.Landscape, now);
-        // A null list holds the previous picture by copying it. If there is no previous frame yet,
-        // an empty canvas of the landscape size is rendered instead.
-        if (list == null && _last != null)
+        try
         {
-            _ctx!.CopyResource(frame.Texture, _last.Texture);
-        }
-        else
-        {
-            list ??= new RenderList { CanvasWidth = _options.LandscapeWidth, CanvasHeight = _options.LandscapeHeight };
-            // A held frame leaves _lastLandscapeList unchanged, so the second passes keep using
-            // the last real list.
-            _lastLandscapeList = list;
-            _renderer!.Render(list, frame);
-        }
+            var list = _provider.BuildRenderList(ProgramTarget.Landscape, now);
+            // A null list holds the previous picture by copying it. If there is no previous frame yet,
+            // an empty canvas of the landscape size is rendered instead.
+            if (list == null && _last != null)
+            {
+                _ctx!.CopyResource(frame.Texture, _last.Texture);
+            }
+            else
+            {
+                list ??= new RenderList { CanvasWidth = _options.LandscapeWidth, CanvasHeight = _options.LandscapeHeight };
+                // A held frame leaves _lastLandscapeList unchanged, so the second passes keep using
+                // the last real list.
+                _lastLandscapeList = list;
+                _renderer!.Render(list, frame);
+            }
 
-        FanOut(frame, _landscape);
+            FanOut(frame, _landscape);
+        }
+        catch
+        {
+            frame.Release();
+            throw;
+        }
         // The previous frame is released only after the new one has been fanned out. _last keeps
         // one reference for holds and snapshots.
         _last?.Release();
@@ -401,11 +417,17 @@ public sealed class ProgramCompositor : IDisposable
         // The sequence is not incremented, so second-pass frames carry the same number as that
         // tick's landscape frame.
         frame.Sequence = _sequence;
-        _renderer!.Render(list, frame);
-        FanOut(frame, pool);
-        // This drops the render thread's reference. The texture returns to the pool once every
-        // sink that AddRef'd has released.
-        frame.Release();
+        try
+        {
+            _renderer!.Render(list, frame);
+            FanOut(frame, pool);
+        }
+        finally
+        {
+            // This drops the render thread's reference. The texture returns to the pool once every
+            // sink that AddRef'd has released.
+            frame.Release();
+        }
 
         // The time for this pass alone is charged against the frame interval for the gate's
         // budget.

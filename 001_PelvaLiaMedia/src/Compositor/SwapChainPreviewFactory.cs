@@ -116,12 +116,14 @@ public sealed partial class SwapChainPreviewFactory :
         // The pump is joined before surfaces are disposed, so no Update is running while their
         // swap chains are released.
         _pump?.Join();
+        List<Surface> surfaces;
         lock (_gate)
         {
-            foreach (Surface surface in _surfaces.ToList())
-            {
-                surface.Dispose();
-            }
+            surfaces = _surfaces.ToList();
+        }
+        foreach (Surface surface in surfaces)
+        {
+            surface.Dispose();
         }
     }
 
@@ -201,14 +203,14 @@ public sealed partial class SwapChainPreviewFactory :
                     // Format.Unknown keeps the existing buffer format; only the size changes.
                     _swap.ResizeBuffers(2, (uint)width, (uint)height, Format.Unknown, SwapChainFlags.None);
                 }
+                _width = width;
+                _height = height;
+                // The staging array is tightly packed BGRA, e.g. 640x360 is 921,600 bytes. Resetting
+                // the sequence makes the next Update refit the current frame to the new size even if
+                // the camera has not advanced.
+                _pixels = new byte[width * height * 4];
+                _lastSequence = -1;
             }
-            _width = width;
-            _height = height;
-            // The staging array is tightly packed BGRA, e.g. 640x360 is 921,600 bytes. Resetting
-            // the sequence makes the next Update refit the current frame to the new size even if
-            // the camera has not advanced.
-            _pixels = new byte[width * height * 4];
-            _lastSequence = -1;
             if (!_hasFrame)
             {
                 // No latest frame to repaint: the pane would keep the contents of whatever it last
@@ -275,7 +277,6 @@ public sealed partial class SwapChainPreviewFactory :
             // The sequence was read before the frame, so a newer frame can be shown under an older
             // number; that costs at most one redundant redraw.
             _lastSequence = sequence;
-            Fit(frame);
             // PixelSize reports the source frame size, not the pane size.
             _size = (frame.Width, frame.Height);
             _hasFrame = true;
@@ -288,6 +289,7 @@ public sealed partial class SwapChainPreviewFactory :
                 {
                     return;
                 }
+                Fit(frame);
                 using ID3D11Texture2D backBuffer = _swap.GetBuffer<ID3D11Texture2D>(0);
                 fixed (byte* data = _pixels)
                 {

@@ -442,9 +442,10 @@ public sealed class DrawListRenderer : IDisposable
         {
             _ctx.Transform = savedTransform;
             // pops counts pushed layers in ones and the axis-aligned clip in thousands; a group
-            // pushes at most one such clip, so this loop runs zero or one time.
+            // pushes at most one such clip, so the clip loop runs zero or one time. Layers pushed
+            // after the clip are popped first.
+            for (int i = 0; i < pops % 1000; i++) _ctx.PopLayer();
             for (; pops >= 1000; pops -= 1000) _ctx.PopAxisAlignedClip();
-            for (int i = 0; i < pops; i++) _ctx.PopLayer();
             // Mask geometry and brush are released only after the layers that reference them have
             // been popped.
             geometryMask?.Dispose();

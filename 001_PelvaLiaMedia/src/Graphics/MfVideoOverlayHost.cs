@@ -292,6 +292,7 @@ public sealed class MfVideoOverlayHost : IVideoOverlayHost, ILiveTextureSource, 
                     // A seek while paused becomes the new pause position, and the cleared held
                     // frame makes the paused branch decode and show a frame from there.
                     pausedAt = _playing ? -1 : seek;
+                    lock (_lock) _position = seek;
                     next?.Dispose(); next = null; nextPassVideo = null;
                 }
 
@@ -301,6 +302,7 @@ public sealed class MfVideoOverlayHost : IVideoOverlayHost, ILiveTextureSource, 
                     // Content position is taken before the rate changes: the paused position if
                     // paused, otherwise elapsed clock time times the old rate.
                     double positionBeforeRateChange = pausedAt >= 0 ? pausedAt : (_clock.Elapsed.TotalSeconds - playbackStart) * playRate;
+                    bool wasNormalRate = playRate == 1.0;
                     playRate = Rate;
                     // Moves playbackStart so the new rate continues from the same content time.
                     // For example, at 6 s of content going from rate 1 to 2, playbackStart becomes
@@ -310,6 +312,9 @@ public sealed class MfVideoOverlayHost : IVideoOverlayHost, ILiveTextureSource, 
                     // Preserve content time. A speed change never skips source frames or replays
                     // old audio samples at the new pitch.
                     fedAudioTime = positionBeforeRateChange;
+                    // Audio was not read at the other rate, so the reader is repositioned to drop
+                    // the samples left behind.
+                    if (playRate == 1.0 && !wasNormalRate) { current.Seek(positionBeforeRateChange); heldVideo = null; heldVideoTime = -1; }
                 }
 
                 if (!_playing)
@@ -474,8 +479,9 @@ public sealed class MfVideoOverlayHost : IVideoOverlayHost, ILiveTextureSource, 
                     new ReadOnlySpan<float>((void*)source, frames * 2).CopyTo(r);
                     // Apply sets _filters to null, so the filter chain is rebuilt here with the
                     // new spec's settings.
-                    _filters ??= new(Filters(spec), rate, 2);
-                    if (Filters(spec).Any) _filters.Process(r);
+                    VideoAudioFilters filters;
+                    lock (_lock) filters = _filters ??= new(Filters(_spec), rate, 2);
+                    if (Filters(spec).Any) filters.Process(r);
                     var left = new float[frames]; var right = new float[frames];
                     for (int i = 0; i < frames; i++) { left[i] = (float)(r[2 * i] * volume); right[i] = (float)(r[2 * i + 1] * volume); }
                     output.Write(spec.Id, left, right);

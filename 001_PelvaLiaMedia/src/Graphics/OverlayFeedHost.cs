@@ -70,26 +70,30 @@ public sealed class OverlayFeedHost : IOverlaySourceHost, ILiveTextureSource, ID
     public bool TryResolve(ID3D11Device device, string key, out SourceTexture texture)
     {
         texture = default;
-        // The lock covers only the dictionary lookup. The upload below runs outside it.
+        // The gate lock covers only the dictionary lookup. The upload below runs under the feed's own lock.
         Feed? feed; lock (_gate) _feeds.TryGetValue(key, out feed);
         if (feed is null) return false;
-        var frame = feed.Source.LatestFrame;
-        if (frame is null) return false;
-        // The texture is uploaded only when the frame sequence changed or no texture exists yet.
-        // LastSequence starts at -1, so the first frame always uploads.
-        if (frame.Sequence != feed.LastSequence || feed.Texture is null)
+        lock (feed)
         {
-            var cpu = frame.ReadCpuCopy();
-            // When no CPU copy is available, the last uploaded texture is returned if it still has
-            // a view. Otherwise the lookup fails.
-            if (cpu is null) return feed.Texture?.Current is SourceTexture cur ? (texture = cur, cur.View is not null).Item2 : false;
-            feed.Texture ??= new BgraTexture(device);   // created by FEED so the renderer's retention of "ov:" slots doesn't nuke it
-            feed.Texture.Update(cpu.Value.Data.Span, cpu.Value.Width, cpu.Value.Height, cpu.Value.Stride);
-            feed.LastSequence = frame.Sequence;
+            if (feed.Disposed) return false;
+            var frame = feed.Source.LatestFrame;
+            if (frame is null) return false;
+            // The texture is uploaded only when the frame sequence changed or no texture exists yet.
+            // LastSequence starts at -1, so the first frame always uploads.
+            if (frame.Sequence != feed.LastSequence || feed.Texture is null)
+            {
+                var cpu = frame.ReadCpuCopy();
+                // When no CPU copy is available, the last uploaded texture is returned if it still has
+                // a view. Otherwise the lookup fails.
+                if (cpu is null) return feed.Texture?.Current is SourceTexture cur ? (texture = cur, cur.View is not null).Item2 : false;
+                feed.Texture ??= new BgraTexture(device);   // created by FEED so the renderer's retention of "ov:" slots doesn't nuke it
+                feed.Texture.Update(cpu.Value.Data.Span, cpu.Value.Width, cpu.Value.Height, cpu.Value.Stride);
+                feed.LastSequence = frame.Sequence;
+            }
+            if (feed.Texture.Current is not { } s) return false;
+            texture = s;
+            return true;
         }
-        if (feed.Texture.Current is not { } s) return false;
-        texture = s;
-        return true;
     }
 
     /// <summary>
@@ -107,6 +111,7 @@ public sealed class OverlayFeedHost : IOverlaySourceHost, ILiveTextureSource, ID
         public readonly IVideoSource Source = source;
         public BgraTexture? Texture;
         public long LastSequence = -1;
-        public void Dispose() { Texture?.Dispose(); if (owned) ((IDisposable)Source).Dispose(); }
+        public bool Disposed;
+        public void Dispose() { lock (this) { Disposed = true; Texture?.Dispose(); if (owned) ((IDisposable)Source).Dispose(); } }
     }
 }

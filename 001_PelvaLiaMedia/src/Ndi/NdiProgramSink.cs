@@ -79,11 +79,12 @@ public sealed class NdiProgramSink : IProgramFrameSink, IDisposable
     public static (int Numerator, int Denominator) Rate(double fps)
     {
         int nominal = (int)Math.Round(fps);
-        // Only a rate that rounds to 25 or 30 is sent as an integer. 29.97 goes out as 30/1, and
-        // every other rate, such as 50 or 59.94, goes out as 30000/1001.
-        if (nominal is not (25 or 30))
-            return (30000, 1001);
-        return ((int)Math.Round(fps), 1);
+        // A rate nearer its 1000/1001 fractional form than its integer goes out as a fraction,
+        // so 29.97 becomes 30000/1001 and 59.94 becomes 60000/1001. Every other rate, such as
+        // 24, 50 or 60, goes out as an integer over 1.
+        if (Math.Abs(fps - nominal * 1000.0 / 1001) < Math.Abs(fps - nominal))
+            return (nominal * 1000, 1001);
+        return (nominal, 1);
     }
 
     public NdiProgramSink(ProgramCompositor compositor, Func<int> outputHeight, Func<double> fps)

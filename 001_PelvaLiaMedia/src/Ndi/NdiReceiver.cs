@@ -12,6 +12,7 @@ public sealed class NdiReceiver : IVideoSource, IDisposable
 {
     private readonly object _handleLock = new();
     private readonly object _stateLock = new();
+    private readonly object _lifecycleLock = new();
     private readonly FrameGraveyard _graveyard = new();
     private readonly NdiTimings _t;
     private readonly JitterBuffer<IVideoFrame> _jitter;
@@ -168,7 +169,8 @@ public sealed class NdiReceiver : IVideoSource, IDisposable
     {
         // Cleared first so a reconnect already queued does not start the receiver again.
         _wanted = false;
-        StopReceiving();
+        lock (_lifecycleLock)
+            StopReceiving();
         _jitter.Stop();
         lock (_stateLock)
         {
@@ -186,12 +188,15 @@ public sealed class NdiReceiver : IVideoSource, IDisposable
         _log.Info(Category, $"'{Name}' restart requested ({(lowBandwidth ? "lowest" : "highest")} bandwidth)");
         _lowBandwidth = lowBandwidth;
         _wanted = true;
-        StopReceiving();
-        // Drops frames queued at the previous bandwidth so they are not paced out after the
-        // switch.
-        _jitter.ClearQueue();
-        if (NdiRuntime.Acquire())
-            StartReceiving();
+        lock (_lifecycleLock)
+        {
+            StopReceiving();
+            // Drops frames queued at the previous bandwidth so they are not paced out after the
+            // switch.
+            _jitter.ClearQueue();
+            if (NdiRuntime.Acquire())
+                StartReceiving();
+        }
     }
 
     /// <summary>The finder rediscoverd this source.</summary>
@@ -476,9 +481,12 @@ public sealed class NdiReceiver : IVideoSource, IDisposable
         // can be slow.
         _ = Task.Run(() =>
         {
-            StopReceiving();
-            if (_wanted && !_disposed && NdiRuntime.Acquire())
-                StartReceiving();
+            lock (_lifecycleLock)
+            {
+                StopReceiving();
+                if (_wanted && !_disposed && NdiRuntime.Acquire())
+                    StartReceiving();
+            }
             _reconnect.Completed(HostClock.Now);
             // The start time is taken from the policy after Completed has updated it.
             _receiverStart = _reconnect.ReceiverStartTime;

@@ -61,8 +61,11 @@ public sealed class LiveKitProducerRoom : IProducerRoom
             if (e.Participant.Identity != "pelvalia-host") return;
             if (e.Track is RemoteVideoTrack video) StartReading(video);
         };
-        // Any unsubscribe stops the current reader, whichever track it was.
-        _room.TrackUnsubscribed += (_, _) => StopReading();
+        // Only an unsubscribed host video track stops the current reader.
+        _room.TrackUnsubscribed += (_, e) =>
+        {
+            if (e.Participant.Identity == "pelvalia-host" && e.Track is RemoteVideoTrack) StopReading();
+        };
         _room.Disconnected += (_, _) => Disconnected?.Invoke(null);
 
         // E2EE from the same media key the transport uses. Key exchange stays

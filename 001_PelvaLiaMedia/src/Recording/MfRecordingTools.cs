@@ -88,6 +88,7 @@ public sealed class MfRecordingTools : IRecordingTools
                     var stop = clip.Start + clip.Duration;
                     while (source.NextVideo(stop, ct) is { } frame)
                     {
+                        if (frame.Time < clip.Start) continue;
                         // Clip frames are moved onto the output timeline. If earlier clips total 3
                         // s, a frame at 41.5 s in a clip starting at 40 s is written at 4.5 s.
                         sink.AddVideo(frame.Bgra, source.Width, source.Height, stamp + frame.Time - clip.Start, null);
@@ -716,7 +717,9 @@ public sealed class MfRecordingTools : IRecordingTools
                 throw new IOException(_writer.Error ?? "The file could not be finished.");
         }
 
-        public void Dispose() { }
+        // A sink left before Finish (canceled or failed) still finishes its writer, which closes
+        // the encoder and the output file.
+        public void Dispose() { if (_writer.Status != WriterStatus.Finished) _writer.Finish(_finishTimeout); }
     }
 
     private sealed class BufferFrame : Encode.IMediaFrame, IVideoFrameHandle, Encode.IRetainedFrame, IDisposable

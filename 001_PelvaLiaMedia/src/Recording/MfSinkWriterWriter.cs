@@ -41,6 +41,7 @@ public sealed class MfSinkWriterWriter : IRecordingFileWriter
     private int _videoQueued;
     private volatile WriterStatus _status;
     private string? _error;
+    private int _disposed;
 
     public MfSinkWriterWriter(WriterSpec spec, ProgramCompositor compositor, int maxVideoQueue = 6, int textureRing = 4)
     {
@@ -194,7 +195,15 @@ public sealed class MfSinkWriterWriter : IRecordingFileWriter
             Interlocked.Decrement(ref _videoQueued);
             return false;
         }
-        _queue.Add(new VideoWork(retainable.Retain(), pts90k));
+        var retained = retainable.Retain();
+        try { _queue.Add(new VideoWork(retained, pts90k)); }
+        catch (InvalidOperationException)
+        {
+            // Adding is already complete while the writer finishes; the frame is not taken.
+            retained.Dispose();
+            Interlocked.Decrement(ref _videoQueued);
+            return false;
+        }
         return true;
     }
 
@@ -202,7 +211,8 @@ public sealed class MfSinkWriterWriter : IRecordingFileWriter
     {
         if (_status != WriterStatus.Healthy || _audioStream < 0) return;
         // The buffer is borrowed; the queue keeps a copy.
-        _queue.Add(new AudioWork(buffer.Samples.ToArray(), ptsSamples));
+        try { _queue.Add(new AudioWork(buffer.Samples.ToArray(), ptsSamples)); }
+        catch (InvalidOperationException) { }  // adding is already complete while the writer finishes
     }
 
     private void Run()
@@ -333,6 +343,7 @@ public sealed class MfSinkWriterWriter : IRecordingFileWriter
 
     private void Dispose()
     {
+        if (Interlocked.Exchange(ref _disposed, 1) != 0) return;
         _writer?.Dispose();
         _writer = null;
         _manager?.Dispose();

@@ -48,15 +48,19 @@ public static class StillImages
         }
 
         // Scale so the source covers a 1280×720 box on both axes, then crop the overflow.
-        var scale = Math.Max((double)ThumbnailWidth / decoder.PixelWidth, (double)ThumbnailHeight / decoder.PixelHeight);
+        var scale = Math.Max((double)ThumbnailWidth / decoder.OrientedPixelWidth, (double)ThumbnailHeight / decoder.OrientedPixelHeight);
         // Example: a 4000×3000 source gives scale max(0.32, 0.24) = 0.32, so 1280×960, cropped at
         // Y = 120. Math.Max keeps the unsigned crop offsets from wrapping if rounding lands one
         // pixel short.
-        var scaledWidth = (uint)Math.Max(ThumbnailWidth, Math.Ceiling(decoder.PixelWidth * scale));
-        var scaledHeight = (uint)Math.Max(ThumbnailHeight, Math.Ceiling(decoder.PixelHeight * scale));
+        var scaledWidth = (uint)Math.Max(ThumbnailWidth, Math.Ceiling(decoder.OrientedPixelWidth * scale));
+        var scaledHeight = (uint)Math.Max(ThumbnailHeight, Math.Ceiling(decoder.OrientedPixelHeight * scale));
+        // The scale applies before EXIF rotation, so for a quarter turn its width and height swap;
+        // the crop bounds are in the rotated image.
+        var turned = decoder.OrientedPixelWidth != decoder.PixelWidth;
         var transform = new BitmapTransform
         {
-            ScaledWidth = scaledWidth, ScaledHeight = scaledHeight, InterpolationMode = BitmapInterpolationMode.Fant,
+            ScaledWidth = turned ? scaledHeight : scaledWidth, ScaledHeight = turned ? scaledWidth : scaledHeight,
+            InterpolationMode = BitmapInterpolationMode.Fant,
             Bounds = new BitmapBounds
             {
                 X = (scaledWidth - (uint)ThumbnailWidth) / 2, Y = (scaledHeight - (uint)ThumbnailHeight) / 2,

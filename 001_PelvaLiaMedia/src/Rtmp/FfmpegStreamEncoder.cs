@@ -27,6 +27,7 @@ public sealed class FfmpegStreamEncoder : IStreamEncoderSession
     private double? _audioBase;
     private long _audioSamples;
     private volatile bool _stopped;
+    private int _encodersReleased;
 
     public FfmpegStreamEncoder(StreamEncoderConfig cfg, IEncodedPacketSink sink, int maxVideoQueue = 4)
     {
@@ -109,7 +110,15 @@ public sealed class FfmpegStreamEncoder : IStreamEncoderSession
         finally
         {
             while (_queue.TryTake(out var w)) if (w is VideoWork v) v.Frame.Dispose();
+            if (_queue.IsAddingCompleted) ReleaseEncoders();
         }
+    }
+
+    private void ReleaseEncoders()
+    {
+        if (Interlocked.Exchange(ref _encodersReleased, 1) != 0) return;
+        _video.Dispose();
+        _audio.Dispose();
     }
 
     // Runs only on the encoder thread, before each video frame; the old
@@ -152,9 +161,8 @@ public sealed class FfmpegStreamEncoder : IStreamEncoderSession
         _stopped = true;
         _queue.CompleteAdding();
         // The join is bounded, so Dispose never waits more than 3 s for the thread.
-        _thread.Join(TimeSpan.FromSeconds(3));
-        _video.Dispose();
-        _audio.Dispose();
+        // If the thread is still running, it releases the encoders itself when it ends.
+        if (_thread.Join(TimeSpan.FromSeconds(3))) ReleaseEncoders();
     }
 
     private abstract record Work;

@@ -22,6 +22,7 @@ namespace PelvaLia.Media.Secrets
         private readonly string _path;
         private readonly object _gate = new();
         private Dictionary<string, string>? _items;
+        private bool _notJson;
 
         public DpapiVault(string? path = null)
         {
@@ -58,9 +59,10 @@ namespace PelvaLia.Media.Secrets
         {
             lock (_gate)
             {
-                // When the file can't be read, the next successful Save replaces it with a map
-                // holding only this entry.
-                Load(out var items);   // unreadable file → start fresh rather than strand
+                // When the file can't be read, nothing is written and Set returns false, so
+                // the other stored entries are kept. A file that reads but isn't a map is
+                // replaced by one holding only this entry.
+                if (!Load(out var items) && !_notJson) return false;   // locked file → keep it; corrupt → start fresh
                 items ??= new Dictionary<string, string>();
                 try
                 {
@@ -101,7 +103,7 @@ namespace PelvaLia.Media.Secrets
                 return true;
             }
             catch (Exception ex) when (ex is JsonException or IOException or UnauthorizedAccessException)
-            { return false; }
+            { _notJson = ex is JsonException; return false; }
         }
 
         // Atomic replace: write a sibling temp file, then move over the real

@@ -92,6 +92,12 @@ public sealed class WhisperSpeechEngine : IScriptureTranscriptSource, IDisposabl
             Interlocked.Exchange(ref _started, 0);
             SetState(SpeechEngineState.Failed, 0);
         }
+        catch (OperationCanceledException)
+        {
+            // Cleared so a later StartAsync can try again; the cancellation still propagates.
+            Interlocked.Exchange(ref _started, 0);
+            throw;
+        }
     }
 
     /// <summary>
@@ -117,8 +123,8 @@ public sealed class WhisperSpeechEngine : IScriptureTranscriptSource, IDisposabl
 
         if (_backend is null)
         {
-            // Never got as far as loading the model (still downloading, or it failed).
-            Interlocked.Exchange(ref _started, 0);
+            // Never got as far as loading the model (still downloading, or it failed). A startup still
+            // in progress carries on; StartAsync returns at once for it.
             await StartAsync(ct).ConfigureAwait(false);
             return;
         }
@@ -297,15 +303,15 @@ public sealed class WhisperSpeechEngine : IScriptureTranscriptSource, IDisposabl
         // collapse into a single step.
         while (WaitHandle.WaitAny(handles) == 0)
         {
-            if (_flushRequested)
-            {
-                // Cleared before flushing, so a request arriving during the flush triggers another
-                // one.
-                _flushRequested = false;
-                transcriber.Flush();
-            }
             try
             {
+                if (_flushRequested)
+                {
+                    // Cleared before flushing, so a request arriving during the flush triggers another
+                    // one.
+                    _flushRequested = false;
+                    transcriber.Flush();
+                }
                 transcriber.Step();
             }
             catch (Exception ex)

@@ -67,7 +67,10 @@ public static class PlayReviewMedia
     /// Blocks until the write ends. Success also requires the file to exist.
     /// </summary>
     public static bool SavePng(string path, byte[] bgra, int width, int height)
-        => Task.Run(() => StillImages.WritePngAsync(path, bgra, width, height)).Wait(-1) && File.Exists(path);
+    {
+        Task.Run(() => StillImages.WritePngAsync(path, bgra, width, height)).GetAwaiter().GetResult();
+        return File.Exists(path);
+    }
 
     /// <summary>A readable frame whose pixels are already on the CPU — BGRA, tightly packed.</summary>
     private sealed class BufferFrame : IMediaFrame, IVideoFrameHandle, IRetainedFrame

@@ -130,10 +130,13 @@ public sealed class ReplayLayerPlayer : IReplayPlayer, IDisposable
                         if (state.IsPlaying) _host.TogglePause(id);
                         return;
                     }
-                    // Sleeps until the expected end: at position 3.2 and end 5, that is 1.8 s. The
+                    // Sleeps until the expected end: at position 3.2 and end 5, that is 1.8 s at
+                    // normal speed and less at a faster rate. The
                     // loop checks again on waking, so a slower rate only adds more waits. The
                     // shortest wait is 5 ms.
-                    await Task.Delay(TimeSpan.FromSeconds(Math.Max(0.005, end - state.PositionSeconds)), cts.Token);
+                    double remaining = end - state.PositionSeconds;
+                    if (Rate(id) is { } r && r > 1) remaining /= r;
+                    await Task.Delay(TimeSpan.FromSeconds(Math.Max(0.005, remaining)), cts.Token);
                 }
             } catch (OperationCanceledException) {
             }

@@ -48,6 +48,7 @@ public sealed partial class WasapiBoothAudio : IBoothAudio
         var mic = new BufferedWaveProvider(format, TimeSpan.FromSeconds(1))
         {
             DiscardOnBufferOverflow = true,
+            ReadFully = false,
         };
         // Bring it up to the booth's format once, here, rather than per buffer — resampling has a filter to keep.
         ISampleProvider voice = mic.ToSampleProvider();

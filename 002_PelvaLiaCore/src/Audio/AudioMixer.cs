@@ -179,6 +179,7 @@ public sealed class AudioMixer
     private volatile float _masterPeakL, _masterPeakR;
     private volatile bool _feedbackDetected;
     private int _readingSeq;                             // SeqLock over the reading below
+    private volatile bool _loudnessResetRequested;
 
     // Master fade state. Written by the control thread, read by the render
     // thread — the same accepted races as _masterVolume.
@@ -428,11 +429,8 @@ public sealed class AudioMixer
 
     public void ResetLoudness()
     {
-        _loudness.Reset();
-        // Odd = stale, until the next even publish (SeqLock protocol).
-        Interlocked.Increment(ref _readingSeq);
-        _reading = _loudness.Reading;
-        Interlocked.Increment(ref _readingSeq);
+        // Only records the request; the render thread resets and publishes on its next block.
+        _loudnessResetRequested = true;
     }
 
     /// <summary>The crowd ducker's current gain.</summary>
@@ -508,6 +506,11 @@ public sealed class AudioMixer
         }
 
         // Loudness is measured after the guest return joins and before master attenuation.
+        if (_loudnessResetRequested)
+        {
+            _loudnessResetRequested = false;
+            _loudness.Reset();
+        }
         _loudness.Process(mixL, mixR);
         Interlocked.Increment(ref _readingSeq);                // now odd: stale
         _reading = _loudness.Reading;

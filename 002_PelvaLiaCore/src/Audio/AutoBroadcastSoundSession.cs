@@ -177,7 +177,7 @@ public sealed class AutoBroadcastSoundSession : IInputTap
     /// </summary>
     public void Apply(IAudioProfileChain chain)
     {
-        if (Phase is not AutoSoundPhase.Finished finished)
+        if (Phase is not AutoSoundPhase.Finished finished || DidApply)
         {
             return;
         }

@@ -237,6 +237,8 @@ public sealed class NamedInputSet
     public InputChannelRouting CombinedRouting(int channelCount)
     {
         var modes = new InputChannelRouting();
+        // Channels 1 and 2 start explicitly Off so Mode's Left/Right fallback does not apply to them.
+        for (var c = 1; c <= Math.Min(channelCount, 2); c++) modes.Modes[c] = InputChannelMode.Off;
         // Muted inputs contribute nothing. Where two inputs share a channel, the later one in list
         // order wins.
         foreach (var input in Inputs.Where(i => !i.IsMuted))

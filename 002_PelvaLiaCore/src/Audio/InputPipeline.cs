@@ -16,6 +16,7 @@ public sealed class InputPipeline
     private readonly AudioTimings _timings;
     private IIsoAudioSink? _iso;
     private MixerSource? _main;
+    private float? _mainVolumeBeforeNamed;
     private TimeSpan _clock;
     /// <summary>
     /// volatile so NamedInputsActive reads see the latest Configure result without a lock.
@@ -105,8 +106,9 @@ public sealed class InputPipeline
         // The legacy "main" source is ALWAYS registered so its state persists
         // across configs. Muted while named inputs own the chain.
         _main ??= _mixer.AddSource("main", SourceKind.HardwareInput);
-        // Zeroed while named inputs are active. Otherwise the existing volume is left untouched.
-        _main.Volume = _namedActive ? 0f : _main.Volume;
+        // Zeroed while named inputs are active. Otherwise the volume held before that is restored.
+        if (_namedActive) { _mainVolumeBeforeNamed ??= _main.Volume; _main.Volume = 0f; }
+        else if (_mainVolumeBeforeNamed is { } prior) { _main.Volume = prior; _mainVolumeBeforeNamed = null; }
     }
 
     /// <summary>Push a named-input edit (gain/mute/chain/downmix) without a full reconfigure.</summary>

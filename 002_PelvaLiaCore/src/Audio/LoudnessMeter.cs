@@ -69,7 +69,7 @@ public sealed class LoudnessMeter
     private double _accL, _accR;
 
     private double _truePeak;
-    private float _prevL, _prevR;
+    private float _prevL, _prevR, _prev2L, _prev2R, _prev3L, _prev3R;
     private bool _hasPrev;
 
     public LoudnessReading Reading { get; private set; } = LoudnessReading.Silent;
@@ -165,24 +165,30 @@ public sealed class LoudnessMeter
             _accR += kr * kr;
             _accFrames++;
 
-            // ── True peak: sample peak + linearly interpolated points in between ──
+            // ── True peak: sample peak + cubic-interpolated points in between ──
             var al = Math.Abs(l);
             var ar = Math.Abs(r);
             if (al > _truePeak) _truePeak = al;
             if (ar > _truePeak) _truePeak = ar;
-            if (_hasPrev)
+            if (!_hasPrev)
             {
-                // k = 1..3 adds points at a quarter, half and three quarters of the way to the
-                // previous sample, giving four points per sample interval.
-                for (var k = 1; k < 4; k++)
-                {
-                    var f = k / 4.0;
-                    var vl = Math.Abs(_prevL + (l - _prevL) * f);
-                    var vr = Math.Abs(_prevR + (r - _prevR) * f);
-                    if (vl > _truePeak) _truePeak = vl;
-                    if (vr > _truePeak) _truePeak = vr;
-                }
+                _prevL = _prev2L = _prev3L = l;
+                _prevR = _prev2R = _prev3R = r;
             }
+            // k = 1..3 adds points at a quarter, half and three quarters of the way between the
+            // two previous samples, giving four points per sample interval.
+            for (var k = 1; k < 4; k++)
+            {
+                var f = k / 4.0;
+                var vl = Math.Abs(CatmullRom(_prev3L, _prev2L, _prevL, l, f));
+                var vr = Math.Abs(CatmullRom(_prev3R, _prev2R, _prevR, r, f));
+                if (vl > _truePeak) _truePeak = vl;
+                if (vr > _truePeak) _truePeak = vr;
+            }
+            _prev3L = _prev2L;
+            _prev3R = _prev2R;
+            _prev2L = _prevL;
+            _prev2R = _prevR;
             _prevL = l;
             _prevR = r;
             _hasPrev = true;
@@ -192,6 +198,10 @@ public sealed class LoudnessMeter
             if (_accFrames >= _stepFrames) PushStep();
         }
     }
+
+    private static double CatmullRom(double p0, double p1, double p2, double p3, double t)
+        => 0.5 * (2 * p1 + (p2 - p0) * t + (2 * p0 - 5 * p1 + 4 * p2 - p3) * t * t
+                  + (3 * (p1 - p2) + p3 - p0) * t * t * t);
 
     private void PushStep()
     {

@@ -65,11 +65,10 @@ public struct PeakHoldTracker
         // Decay starts on the first update after HoldSeconds has fully passed.
         if (_heldFor <= HoldSeconds) return;
 
-        // This is the decay factor for one update: 20 dB/s over 0.05 s gives 10^(−0.05) ≈ 0.891 of
-        // the peak.
-        var falloff = (float)Math.Pow(10.0, -FallDbPerSecond * elapsed / 20.0);
+        // This is the decay for one update in dB: 20 dB/s over 0.05 s lowers the peak by 1 dB.
+        var falloff = (float)(FallDbPerSecond * elapsed);
         // The peak never decays below the current level.
-        Peak = MathF.Max(level, Peak * falloff);
+        Peak = MathF.Max(level, DbfsScale.NormalizedFromDb(DbfsScale.Dbfs(Peak) - falloff));
     }
 
     public void Reset()

@@ -78,6 +78,7 @@ public sealed class IsoAudioRecorder(
     private readonly Dictionary<string, IAudioFileSink?> _open = [];
     private readonly HashSet<string> _failed = [];
     private readonly object _lock = new();
+    private bool _disposed;
 
     /// <summary>Kbit/s for each file.</summary>
     public int BitrateKbps { get; set; } = 192;
@@ -91,6 +92,7 @@ public sealed class IsoAudioRecorder(
         if (!_names.TryGetValue(key, out var name)) return;
         lock (_lock)
         {
+            if (_disposed) return;
             if (_failed.Contains(key)) return;                       // do not reopen what failed
             if (!_open.TryGetValue(key, out var file))
             {
@@ -123,6 +125,7 @@ public sealed class IsoAudioRecorder(
             // Disposing under the lock means no Submit is mid-write on these files.
             foreach (var f in _open.Values) f?.Dispose();
             _open.Clear();
+            _disposed = true;
         }
     }
 }

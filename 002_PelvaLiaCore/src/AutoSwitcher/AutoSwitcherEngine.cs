@@ -1060,13 +1060,13 @@ public sealed class AutoSwitcherEngine
 
             // When Zone Mix weights are set but no camera matches a wanted tier, the live camera
             // is returned, which keeps the shot. ZoneMixHoldMessage explains this on deck.
-            if (AnyZoneMixWeightSet)
+            if (AnyZoneMixWeightSet && currentId.HasValue)
             {
                 return currentId;
             }
 
-            // With no Zone Mix weights set, cameras on the Empty tier are taken before the
-            // best-tier rule below.
+            // With no Zone Mix weights set, or nothing on program, cameras on the Empty tier are
+            // taken before the best-tier rule below.
             List<Guid> emptyStage = pool.Where(i => getTier(i) == ZoneTier.Empty).ToList();
             if (emptyStage.Count > 0)
             {

@@ -160,7 +160,7 @@ public static class DirectorCommandParser
     {
         // "all cam" also covers "all camera(s)". It is checked first, so "all cameras" wins over
         // any camera number in the same text.
-        if (text.Contains("all camera") || text.Contains("every camera") || text.Contains("all cam")) return "all";
+        if (Regex.IsMatch(text, @"\b(?:all camera|every camera|all cam)")) return "all";
         return CameraIn(text);
     }
     private static Match? PtzMatch(string text)

@@ -144,8 +144,16 @@ public sealed class StageZoneDetector
         // Frontality is the expensive, face-specific pass. Only run it when motion or occupancy
         // already report something in this zone.
         if (personTurn && n % Settings.FaceFrontInterval == 0)
+        {
             if (MotionPresent.GetValueOrDefault(sourceId) || Occupancy.GetValueOrDefault(sourceId))
                 RunFaces(frame, zone, sourceId);
+            else
+            {
+                // Nothing in the zone counts as a face miss, so the face flags can still clear.
+                ApplyFaceRectHysteresis(false, sourceId);
+                ApplyFaceFrontHysteresis(false, sourceId);
+            }
+        }
     }
 
     /// <summary>Forget a source's zone and history, e.g. after its zone is edited or the source is removed.</summary>

@@ -216,7 +216,7 @@ public sealed class TalkerFollow
             // Arm per zone, not per input: a later input sent to the zone already armed
             // waits on that send instead of sending again.
             _pending = null;
-            if (_armedZone == zone) return;
+            if (_armedZone == zone) { _pending = (input.Id, shot); return; }
             _armedZone = zone;
             var who = input.Id;
             _host.FollowToZone(shot.CameraId, zone,

@@ -69,7 +69,7 @@ namespace PelvaLia.Core.Cameras
             var minHealCount = overdue.Min(n => _episode[n].HealCount);
 
             // Reparationerna uttömda.
-            if (minHealCount >= t.HealsBeforeBackoff)
+            if (minHealCount >= t.HealsBeforeBackoff + t.MaxBackoffDoublings)
             {
                 // When heals are exhausted and the status check has not failed, the caller is
                 // asked to check permission instead.

@@ -24,7 +24,7 @@ public static class StaleMemoryHorizon
 
     /// <summary>Whether a last-seen stamp has outlived the horizon. -1 = never stale.</summary>
     public static bool IsStale(double? lastSeenSeconds, double nowSeconds, double days) =>
-        days > 0 && lastSeenSeconds is double last && last < nowSeconds - days * 86400;
+        days >= 0 && lastSeenSeconds is double last && last < nowSeconds - days * 86400;
 }
 
 /// <summary>Pixel-format normalisation to tightly packed BGRA: padded row pitches, BGRX

@@ -48,7 +48,7 @@ public sealed class CaptionTranslator
         // Bumping the generation makes any availability check or translation still in flight
         // discard its result.
         _generation++;
-        _cache.Clear();
+        lock (_cache) _cache.Clear();
         _latest = "";
         TranslatedText = "";
         if (target is null)
@@ -132,7 +132,9 @@ public sealed class CaptionTranslator
         }
         // Non-empty lines are ignored unless Ready, leaving the previous translation in place.
         if (Status.Kind != CaptionTranslationStatusKind.Ready || _engine is null || _target is not { } target) return;
-        if (_cache.TryGetValue(trimmed, out var cached))
+        string? cached;
+        lock (_cache) _cache.TryGetValue(trimmed, out cached);
+        if (cached is not null)
         {
             TranslatedText = cached;
             Changed?.Invoke();
@@ -144,9 +146,12 @@ public sealed class CaptionTranslator
             var translated = await _engine.TranslateAsync(trimmed, _source, target).ConfigureAwait(false);
             // The result belongs to the old pairing, so it is neither cached nor shown.
             if (generation != _generation) return;
-            _cache[trimmed] = translated;
-            // Past 200 entries the whole cache is emptied, including the line just stored.
-            if (_cache.Count > 200) _cache.Clear();
+            lock (_cache)
+            {
+                _cache[trimmed] = translated;
+                // Past 200 entries the whole cache is emptied, including the line just stored.
+                if (_cache.Count > 200) _cache.Clear();
+            }
             // The translation stays cached even when a newer line has arrived, so a repeat of this
             // line skips the engine.
             if (trimmed != _latest) return;

@@ -61,6 +61,7 @@ public sealed class CoachVideoManifest
         // rejected.
         if (e.ValueKind != JsonValueKind.Object
             || !e.TryGetProperty("url", out var u)
+            || u.ValueKind != JsonValueKind.String
             || u.GetString() is not { Length: > 0 } url
             || !Uri.TryCreate(url, UriKind.Absolute, out _)) return null;
         return new CoachClip(url, Seconds("start"), Seconds("end"));

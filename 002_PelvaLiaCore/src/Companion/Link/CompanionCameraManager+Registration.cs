@@ -454,7 +454,7 @@ public sealed partial class CompanionCameraManager
             state.SignalStalled = false;
             state.LatestFrame = null;
             state.LastFrameTime = null;
-            state.IsMonitorOnly = state.IsMonitorOnly;
+            state.IsShooting = false;
             VideoReceiver?.StopReceiving(state.DeviceId);
             RefreshClockSyncMembership();
             RefreshActivity();
@@ -588,7 +588,8 @@ public sealed partial class CompanionCameraManager
             {
                 // The chain stops once the ack cleared PendingReadyAck, or once a newer message
                 // replaced it.
-                if (!_cameras.TryGetValue(cameraId, out var c) || c.PendingReadyAck != messageId) return;
+                if (!_cameras.TryGetValue(cameraId, out var c) || c.PendingReadyAck != messageId
+                    || c.ConnectionId != linkId) return;
                 SendReadyStatus(linkId, isReady, messageId);
                 StartReadyRetry(cameraId, linkId, isReady, messageId, retryCount + 1);
             }

@@ -357,7 +357,7 @@ public sealed class CompanionControlServer : ICompanionLinks, ICompanionSender, 
         if (bound is null) return Task.CompletedTask;
         // A payload that is not a string dictionary is sent as an empty one.
         var values = payload as IReadOnlyDictionary<string, string> ?? new Dictionary<string, string>();
-        Send(bound.Value, NetworkMessage.Create(type, Guid.NewGuid(), values));
+        Send(bound.Value, NetworkMessage.Create(type, LaunchId, values));
         return Task.CompletedTask;
     }
 

@@ -278,6 +278,13 @@ namespace PelvaLia.Core.Companion.Link
                 {
                     previousEntry.DeviceId = null;
                 }
+                if (entry.DeviceId is { } oldDevice
+                    && oldDevice != deviceId
+                    && _clientByDevice.TryGetValue(oldDevice, out var oldClient)
+                    && oldClient == clientId)
+                {
+                    _clientByDevice.Remove(oldDevice);
+                }
                 entry.DeviceId = deviceId;
                 entry.MonitorOnly = monitorOnly;
                 // Only video history restarts; VideoAdmitted, Paused, Stalled and heartbeat

@@ -192,7 +192,7 @@ public sealed class MasterModeController : IMasterControl, ICompanionMasterHost,
             // Control needs an active, connected device. Multi-view only needs a connected one.
             if (control is null || !control.IsConnected || control.Status != CompanionCameraStatus.Active) return;
             // The old holder is revoked before the new one is set. RevokeFromDevice clears
-            // MasterModeDeviceId and stops the updates, so doing it afterwards would wipe the new
+            // MasterModeDeviceId and can stop the updates, so doing it afterwards would wipe the new
             // holder.
             if (MasterModeDeviceId is { } previous && previous != request.DeviceId)
                 RevokeFromDevice(previous);
@@ -311,7 +311,8 @@ public sealed class MasterModeController : IMasterControl, ICompanionMasterHost,
             if (_manager.Camera(deviceId)?.ConnectionId is not null)
                 Send(deviceId, "companionMasterModeRevoked");
             MasterModeDeviceId = null;
-            StopUpdates();
+            if (_multiView.Count == 0)
+                StopUpdates();
         }
     }
 
@@ -368,7 +369,7 @@ public sealed class MasterModeController : IMasterControl, ICompanionMasterHost,
 
     // ---- disconnect and reconnect -------------------------------------------------------------
 
-    /// <summary>A dropped connection keeps its claim for the reconnect. Master Mode's updates stop while disconnected.</summary>
+    /// <summary>A dropped connection keeps its claim for the reconnect. Master Mode's updates stop while disconnected unless multi-view watchers remain.</summary>
     public void DeviceDisconnected(Guid deviceId)
     {
         lock (_gate)
@@ -378,7 +379,8 @@ public sealed class MasterModeController : IMasterControl, ICompanionMasterHost,
                 // The claim is kept for TryRestoreOnReconnect. The mode grant is not touched.
                 _previousHolders.Add(deviceId);
                 MasterModeDeviceId = null;
-                StopUpdates();
+                if (_multiView.Count == 0)
+                    StopUpdates();
             }
 
             // Multi-view is not kept on a disconnect: the watcher has to ask again after
@@ -401,6 +403,8 @@ public sealed class MasterModeController : IMasterControl, ICompanionMasterHost,
             // can still use it.
             if (!_manager.Modes.IsModeGranted(CompanionMode.MasterMode, deviceId)) return false;
             _previousHolders.Remove(deviceId);
+            // Control given to another device meanwhile stays with it; the claim is used up.
+            if (MasterModeDeviceId is { } current && current != deviceId) return false;
             MasterModeDeviceId = deviceId;
             SendGranted(deviceId);
             StartUpdates();

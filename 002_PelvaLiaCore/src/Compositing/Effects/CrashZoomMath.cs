@@ -42,8 +42,8 @@ public static class CrashZoomMath
         // No face, or a rect of zero or negative size, aims at the centre.
         if (faceBottomLeft is not { } f || f.Width <= 0 || f.Height <= 0)
             return (0.5, 0.5);
-        // Y moves by 0.3 of the face height toward smaller Y. A face at MidY 0.5 with height 0.2
-        // gives 0.44.
-        return (f.MidX, f.MidY - f.Height * 0.3);
+        // Y moves by 0.3 of the face height toward larger Y. A face at MidY 0.5 with height 0.2
+        // gives 0.56.
+        return (f.MidX, f.MidY + f.Height * 0.3);
     }
 }

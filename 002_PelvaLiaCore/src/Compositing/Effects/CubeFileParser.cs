@@ -126,7 +126,8 @@ public static class CubeFileParser
             {
                 // Each channel reads its own column with linear interpolation. With m=1024 and
                 // x=0.5, rows 511 and 512 are blended equally.
-                double xi = Math.Min(1, Math.Max(0, x)) * (m - 1);
+                double xi = Math.Min(1, Math.Max(0,
+                    (x - domainMin[ch]) / (domainMax[ch] - domainMin[ch]))) * (m - 1);
                 int i0 = Math.Min(m - 2, (int)xi), i1 = i0 + 1;
                 double f = xi - i0;
                 return rows[i0][ch] * (1 - f) + rows[i1][ch] * f;

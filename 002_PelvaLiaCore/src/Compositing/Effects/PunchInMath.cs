@@ -83,18 +83,18 @@ public static class PunchInMath
 
     /// <summary>
     /// Where the camera points, as fractions of the picture with the origin at
-    /// the <b>top</b> left (the tracking model's own convention): centred on the
+    /// the <b>bottom</b> left (the convention the effects controller reads): centred on the
     /// subject, not the frame — a talking head sits low and off-centre. No face
-    /// means the middle, a little below centre.
+    /// means the middle, a little above centre.
     /// </summary>
     public static (double X, double Y) FocusPoint(RectD? faceBottomLeft)
     {
         // Rejects both a null box and one of zero or negative size.
         if (faceBottomLeft is not { Width: > 0, Height: > 0 } face)
             return (0.5, 0.6);
-        // Bottom-left UV of the box, flipped: aim at its middle, pulled up a
+        // Bottom-left UV of the box: aim at its middle, pulled up a
         // little — a point above the nose reads as centred on the person.
-        return (face.MidX, face.MidY - face.Height * 0.3);
+        return (face.MidX, face.MidY + face.Height * 0.3);
     }
 
     /// <summary>

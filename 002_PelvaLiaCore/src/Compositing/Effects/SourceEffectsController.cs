@@ -363,7 +363,8 @@ public sealed class SourceEffectsController : ISourceEffectsHost
                 needsFrames |= creator.ActiveLooks.Any(l => CreatorLookInfo.IsAnimated(l));
             }
             // Punch state is only evaluated and cleared while the creators pack is owned. Crash
-            // zoom below is gated the same way, even though its timings come from the look tuning.
+            // zoom below is gated the same way, even though its timings come from the look tuning;
+            // without the pack a triggered zoom is dropped, so it never stays running.
             if (creators && s?.Punch is { } punch)
             {
                 if (PunchInMath.Amount(
@@ -409,6 +410,7 @@ public sealed class SourceEffectsController : ISourceEffectsHost
                     else s.Hero = null;
                 }
             }
+            if (!creators && s != null) s.Crash = null;
             if (creators && s?.Crash is { } crash)
             {
                 var env = CinematicEnvelope.Evaluate(

@@ -194,7 +194,7 @@ public static class TransitionReference
             {
                 var black = new Rgba(0, 0, 0, 1);
                 return p < 0.5
-                    ? Rgba.Mix(from(x, y), black, p * 0.5)
+                    ? Rgba.Mix(from(x, y), black, p * 2)
                     : Rgba.Mix(black, to(x, y), (p - 0.5) * 2);
             }
             case ProgramTransitionType.Mosaic:

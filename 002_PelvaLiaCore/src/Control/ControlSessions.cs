@@ -365,6 +365,7 @@ public sealed class ControlSessions : IDisposable
         bool wouldGrant;
         bool allowOnAir;
         PendingEntry pending;
+        ControlGrant? armedGrant = null;
 
         lock (_gate)
         {
@@ -377,8 +378,22 @@ public sealed class ControlSessions : IDisposable
             wouldGrant = _armed;
             allowOnAir = _armedAllowsOnAir;
             pending = new PendingEntry { Request = new PendingControlRequest(client, reason, grantable, Now) };
-            // On the armed path nothing is queued, so no prompt is shown to the operator.
+            // On the armed path nothing is queued, so no prompt is shown to the operator. The grant is
+            // taken under the same lock, so a concurrent request sees it and a disarm ends it.
             if (!wouldGrant) _pending = pending;
+            else
+            {
+                var now = Now;
+                armedGrant = new ControlGrant(FreshToken(), client, reason, now, now + Clamp(grantable), allowOnAir, null);
+                _grant = armedGrant;
+                _expiryTimer?.Dispose();
+                _expiryTimer = _time.CreateTimer(_ =>
+                {
+                    ControlGrant? current;
+                    lock (_gate) current = _grant;
+                    if (current is not null && current.IsExpired(Now)) EndSession("the 4-hour limit ran out");
+                }, state: null, dueTime: _options.ExpiryCheckInterval, period: _options.ExpiryCheckInterval);
+            }
         }
 
         Note($"Control requested by {client} — {reason}");
@@ -387,8 +402,10 @@ public sealed class ControlSessions : IDisposable
         {
             // The armed path uses the requested duration and the armed on-air flag, and leaves the
             // armed state as it is.
-            var grant = IssueGrant(client, reason, grantable, allowOnAir);
-            return GrantResult(grant, "AI Control was already armed in the AutoSwitcher menu");
+            var d = armedGrant!.ExpiresAt - armedGrant.GrantedAt;
+            Note($"Session approved for {client} — {(int)(d.TotalSeconds / 60)} min, on-air {(allowOnAir ? "allowed" : "blocked")}");
+            _host.SessionChanged(armedGrant);
+            return GrantResult(armedGrant, "AI Control was already armed in the AutoSwitcher menu");
         }
 
         _host.ControlRequestArrived(pending.Request);

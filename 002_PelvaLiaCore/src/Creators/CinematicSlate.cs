@@ -245,9 +245,9 @@ namespace PelvaLia.Core.Creators
         public void RecordingStarted()
         {
             if (!Active) return;
-            // The history is deliberately ignored here: the head card shows the typed field as it
-            // stands, floored at 1. Any slate already running is replaced.
-            Replace(new Run { Kind = CinematicSlateKind.Head, Take = SlateMath.Take(_settings().Take, 0), WritesMarker = true });
+            // The history is counted here as in TakeNumber, so the head card matches the header.
+            // Any slate already running is replaced.
+            Replace(new Run { Kind = CinematicSlateKind.Head, Take = SlateMath.Take(_settings().Take, TakesStarted()), WritesMarker = true });
         }
 
         /// <summary>A follow-up take of a recording already on the air: a fresh

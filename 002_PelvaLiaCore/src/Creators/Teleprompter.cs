@@ -222,6 +222,7 @@ public sealed class TeleprompterTake
     private Task<string?>? _prep;
     private bool _wasHeld;
     private bool _cancelled;
+    private bool _finishing;
 
     public TeleprompterTake(TeleprompterEngine engine, TeleprompterTakeHost host, ITimerFactory timers)
     {
@@ -252,6 +253,7 @@ public sealed class TeleprompterTake
         // already held.
         _wasHeld = _engine.IsHeld;
         _cancelled = false;
+        _finishing = false;
         _engine.Hold();
         _host.SetWarmingUp(true);
         // Zero or less still counts down one second. With 3, the ticks show 2 and 1, and the third
@@ -296,6 +298,8 @@ public sealed class TeleprompterTake
 
     private void Finish()
     {
+        if (_finishing) return;
+        _finishing = true;
         // This runs once the preparation settles, which may be after the countdown has ended.
         // Remaining stays set until then, so IsCountingDown stays true while capture is still
         // opening.
@@ -519,11 +523,10 @@ public sealed class TeleprompterEngine : IDisposable
         // Loading counts as an advance. It bumps the generation so views redraw, and it feeds the
         // time since the last advance into the glide estimate.
         BumpPosition();
-        // Loading does not change IsRunning, so a running prompter goes straight to Listening on
-        // the new script.
-        Advance = script is null
-            ? PrompterAdvance.Idle
-            : IsRunning ? PrompterAdvance.Listening : PrompterAdvance.Idle;
+        // Loading does not change IsRunning, so a running prompter goes straight to Listening, or
+        // Manual with its scroll running, on the new script.
+        RefreshAdvanceState();
+        RestartManualScrollIfNeeded();
         Changed?.Invoke();
     }
 

@@ -312,13 +312,13 @@ public static class GuestStageEngine
 
         var strip = GuestStageNames.IsHorizontal(edge) ? 0.34 : 0.42;
         // For a side edge the strip takes whichever is larger: the width left over by a featured
-        // row at full stage height, or 56% of the width.
+        // row at full stage height, or 42% of the width.
         var stripThickness = GuestStageNames.IsHorizontal(edge)
             ? stage.Height * strip
-            : Math.Max(stage.Width - featuredWidth - gutter, stage.Width * (1 - strip - 0.02));
+            : Math.Max(stage.Width - featuredWidth - gutter, stage.Width * strip);
 
-        // Caps the strip at 60% of the stage on that axis. Together with the 56% floor, a side
-        // strip ends up between 0.56 and 0.6 of the stage width.
+        // Caps the strip at 60% of the stage on that axis. Together with the 42% floor, a side
+        // strip ends up between 0.42 and 0.6 of the stage width.
         var (stripArea, featuredArea) = Split(stage, edge, Math.Min(stripThickness,
             GuestStageNames.IsHorizontal(edge) ? stage.Height * 0.6 : stage.Width * 0.6), gutter);
 

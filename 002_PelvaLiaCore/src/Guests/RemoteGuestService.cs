@@ -222,6 +222,7 @@ public sealed class RemoteGuestService : IDisposable
         }
         catch (GuestBrokerException e) { LastError = e.Text; DropRoom(); }
         catch (Exception e) when (e is not OperationCanceledException) { LastError = e.Message; DropRoom(); }
+        catch (OperationCanceledException) { DropRoom(); throw; }
         finally { IsConnecting = false; Raise(); }
     }
 
@@ -234,7 +235,7 @@ public sealed class RemoteGuestService : IDisposable
         foreach (var g in Directory.Guests) Voices?.Release(g.SourceId);
         if (room != null)
         {
-            try { await room.DisconnectAsync().ConfigureAwait(false); }
+            try { await room.DisconnectAsync().ConfigureAwait(true); }
             catch (Exception e) when (e is not OperationCanceledException) { }
         }
         DropRoom();

@@ -186,10 +186,10 @@ public sealed class TslUmdSender : IDisposable
             // send. Sends already queued on it then return without sending.
             _connection?.Dispose();
             _connection = null;
+            CurrentConfig = config;
         }
         _refreshTimer?.Dispose();
         _refreshTimer = null;
-        CurrentConfig = config;
 
         // The config is still recorded here, so a null config or empty host leaves the sender idle
         // with no timer.
@@ -230,6 +230,7 @@ public sealed class TslUmdSender : IDisposable
         {
             // A dead connection is replaced on the next send. This is how a restarted receiver is
             // picked up by the next change or refresh.
+            if (config != CurrentConfig) return;
             if (_connection is null || _connection.IsDead)
             {
                 _connection?.Dispose();

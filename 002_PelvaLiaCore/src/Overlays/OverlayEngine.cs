@@ -65,6 +65,8 @@ public sealed class OverlayEngine
     /// <summary>Effective visibility per placement, used to detect a false→true transition.</summary>
     private readonly HashSet<Guid> _visiblePlacements = new();
     private readonly HashSet<Guid> _visibleSceneWide = new();
+    /// <summary>The effective overlay last shown by each visible placement, so it can be told it left.</summary>
+    private readonly Dictionary<Guid, Overlay> _placedOverlays = new();
     private readonly Dictionary<Guid, double> _revealStart = new();     // key → program time it became visible
     private readonly Dictionary<Guid, (string Key, CreditsColumn Column)> _creditColumns = new();
     private readonly Dictionary<Guid, string> _tickerKeys = new();
@@ -176,7 +178,7 @@ public sealed class OverlayEngine
                     var entered = visible && _visiblePlacements.Add(p.Id);
                     if (!visible && _visiblePlacements.Remove(p.Id)) OnLeft(o, p.Id, now);
                     if (entered) OnEntered(o, p.Id, now, sceneChanged);
-                    if (visible) visibleNow.Add(p.Id);
+                    if (visible) { visibleNow.Add(p.Id); _placedOverlays[p.Id] = o; }
 
                     var mods = Transitions.Evaluate(p.Id, visible, p.Frame, now);
                     // A hidden placement is still built while its exit transition runs or still
@@ -202,9 +204,20 @@ public sealed class OverlayEngine
 
                 // A placement that vanished from the scene forgets its visibility history.
                 foreach (var id in _visiblePlacements.Where(id => !visibleNow.Contains(id)).ToList())
-                    if (scene.Overlays.All(p => p.Id != id)) _visiblePlacements.Remove(id);
+                    if (scene.Overlays.All(p => p.Id != id))
+                    {
+                        _visiblePlacements.Remove(id);
+                        if (_placedOverlays.Remove(id, out var left)
+                            && !scene.Overlays.Any(q => q.IsVisible && q.OverlayId == left.Id)) OnLeft(left, id, now);
+                    }
             }
-            else _visiblePlacements.Clear();
+            else
+            {
+                foreach (var id in _visiblePlacements)
+                    if (_placedOverlays.TryGetValue(id, out var left)) OnLeft(left, id, now);
+                _visiblePlacements.Clear();
+                _placedOverlays.Clear();
+            }
 
             // ---- the ticker ----
             RectD? pictureRect = null;

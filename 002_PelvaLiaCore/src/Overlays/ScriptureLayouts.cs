@@ -348,11 +348,12 @@ public static class ScriptureLayouts
 
         FontSpec Serif(double size, int weight = 400) => new("Georgia", size, weight);
         FontSpec Sans(double size, int weight) => new(null, size, weight);
-        // The header width is a fixed 1340, independent of the canvas width.
-        Frag Header(double size, int weight, OverlayColor color, double tracking = 1, int lines = 1) =>
+        // The header width defaults to a fixed 1340, independent of the canvas width.
+        Frag Header(double size, int weight, OverlayColor color, double tracking = 1, int lines = 1,
+            double maxW = 1340) =>
             TextBlock.Fit(m, c.Header.ToUpperInvariant(), Sans(size, weight), color, new TextBlock.Options
             {
-                MaxWidth = 1340, MaxLines = lines, MinScale = 0.5, Tracking = tracking,
+                MaxWidth = maxW, MaxLines = lines, MinScale = 0.5, Tracking = tracking,
             });
         // LineSpacing is a fraction of the font size, so 7.0 / size keeps about a 7 px gap between
         // lines. At size 48 that is 0.146, close to the 0.15 used elsewhere.
@@ -407,7 +408,7 @@ public static class ScriptureLayouts
             }
             case "logoSplitBand":
             {
-                var name = Header(28, 800, p.Background, tracking: 2, lines: 2);
+                var name = Header(28, 800, p.Background, tracking: 2, lines: 2, maxW: 340 - 30);
                 // The verse is padded 50 px on each side within the right section, which starts at
                 // 340. The band height comes from this fragment alone.
                 var verse = Verse(48, p.Verse, uw - 340 - 100).Pad(50, 28).MinSize(uw - 340, 224);

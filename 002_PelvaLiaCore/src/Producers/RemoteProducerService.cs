@@ -338,6 +338,7 @@ public sealed class RemoteProducerService : IDisposable
         try
         {
             var token = await PostAsync("/producer/host-token", new JsonObject(), true);
+            if (!_wantsConnection) return;
             if (Jn.Str(token, "url") is not { } url || Jn.Str(token, "token") is not { } accessToken)
                 throw new ProducerNetworkException(L10n.Get("The guest server returned a token that could not be read."));
             // A fresh media key for every connection. Producers receive it in their welcome.
@@ -350,6 +351,8 @@ public sealed class RemoteProducerService : IDisposable
             await room.ConnectAsync(url, accessToken,
                 new ProducerRoomOptions(_mediaKey, true, PreviewFramesPerSecond, PreviewBitrateKbps),
                 CancellationToken.None);
+            // A disconnect during the connect already tore down, or will tear down, this room.
+            if (!_wantsConnection) return;
             IsConnected = true;
             StartLoops();
             SyncApprovalsAsync();

@@ -95,7 +95,8 @@ public sealed record RemoteStudioPhase(RemoteStudioPhaseKind Kind, string Text =
                 RemoteStudioPhaseKind.Declined or RemoteStudioPhaseKind.Failed => Of(RemoteStudioPhaseKind.Registering),
             RemoteStudioEventKind.Registered when phase.Kind == RemoteStudioPhaseKind.Registering =>
                 Of(RemoteStudioPhaseKind.ShowNumber),
-            RemoteStudioEventKind.NumberExpired when phase.Kind != RemoteStudioPhaseKind.Controlling =>
+            RemoteStudioEventKind.NumberExpired when phase.Kind is RemoteStudioPhaseKind.ShowNumber or
+                RemoteStudioPhaseKind.WaitingForStudio =>
                 Of(RemoteStudioPhaseKind.Registering),
             RemoteStudioEventKind.StudioNumberPending when phase.Kind == RemoteStudioPhaseKind.ShowNumber =>
                 Of(RemoteStudioPhaseKind.WaitingForStudio),

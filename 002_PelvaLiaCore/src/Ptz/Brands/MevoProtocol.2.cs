@@ -35,7 +35,6 @@ public sealed class MevoTlsTransport : IMevoTransport
             {
                 TargetHost = target.Host,
                 EnabledSslProtocols = SslProtocols.Tls12 | SslProtocols.Tls13,
-                RemoteCertificateValidationCallback = (_, _, _, _) => true,
             }, ct).ConfigureAwait(false);
             return new Connection(client, ssl);
         }

@@ -73,13 +73,20 @@ public sealed partial class UdpOscTransport : IOscTransport
         {
             while (true)
             {
-                var result = await socket.ReceiveFromAsync(buffer, SocketFlags.None, any).ConfigureAwait(false);
-                if (result.ReceivedBytes <= 0 || result.RemoteEndPoint is not IPEndPoint sender)
-                    continue;
-                // Only datagrams from the resolved address are raised. Each one is copied out
-                // first, because the shared buffer is overwritten on the next receive.
-                if (sender.Address.Equals(expected))
-                    Packet?.Invoke(buffer.AsSpan(0, result.ReceivedBytes).ToArray());
+                try
+                {
+                    var result = await socket.ReceiveFromAsync(buffer, SocketFlags.None, any).ConfigureAwait(false);
+                    if (result.ReceivedBytes <= 0 || result.RemoteEndPoint is not IPEndPoint sender)
+                        continue;
+                    // Only datagrams from the resolved address are raised. Each one is copied out
+                    // first, because the shared buffer is overwritten on the next receive.
+                    if (sender.Address.Equals(expected))
+                        Packet?.Invoke(buffer.AsSpan(0, result.ReceivedBytes).ToArray());
+                }
+                catch (Exception ex) when (ex is not ObjectDisposedException && !_disposed && ReferenceEquals(socket, _socket))
+                {
+                    // A transient socket error or a throwing handler drops this datagram only.
+                }
             }
         }
         catch

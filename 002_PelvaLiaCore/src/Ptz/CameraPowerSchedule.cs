@@ -84,6 +84,8 @@ public sealed class CameraPowerSchedule
     private readonly HashSet<Guid> _heldSleep = new();
 
     private ICameraPowerHost _host;
+    /// <summary>The host waiting for the calendar file to become readable; it is read again on the next tick.</summary>
+    private ICameraPowerHost _unreadHost;
     private DateTime _lastCheckedAt;
     /// <summary>The scheduled start the cameras were last woken for, so the wake ahead of one
     /// broadcast is sent only once. Saved, so a restart inside the lead does not repeat it.</summary>
@@ -117,10 +119,13 @@ public sealed class CameraPowerSchedule
     public void Start(ICameraPowerHost host)
     {
         _host = host;
+        _unreadHost = null;
         Stored stored = null;
         try { if (File.Exists(_file)) stored = JsonSerializer.Deserialize<Stored>(File.ReadAllText(_file), Json); }
-        catch (Exception ex) when (ex is JsonException or IOException or UnauthorizedAccessException)
+        catch (JsonException)
         { stored = null; }     // a damaged calendar is started afresh
+        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+        { _host = null; _unreadHost = host; return; }     // read again on the next tick
         if (stored is not null)
         {
             Rules = stored.Rules;
@@ -152,6 +157,7 @@ public sealed class CameraPowerSchedule
     /// rules that fell due and wakes the cameras ahead of a scheduled broadcast.</summary>
     public void Tick()
     {
+        if (_unreadHost is { } waiting) { Start(waiting); return; }
         if (_host is not { } host) return;
         bool broadcasting = host.IsBroadcasting;
         bool recording = host.IsRecording;
@@ -411,6 +417,7 @@ public sealed class CameraPowerSchedule
 
     private void Save()
     {
+        if (_unreadHost is not null) return;    // the calendar on disk has not been read yet
         // Taken from _lastCheckedAt rather than now, so saves made by settings also count toward
         // the once-a-minute limit.
         _lastSavedMinute = new DateTime(_lastCheckedAt.Year, _lastCheckedAt.Month, _lastCheckedAt.Day,

@@ -67,7 +67,11 @@ public sealed class CourtTrackingService
         var cts = new CancellationTokenSource();
         // The entry is registered before the loops run, so a Stop from this point on can find the
         // token and cancel both.
-        lock (_gate) _entries[id] = new Entry(id, session, cts, obsbot);
+        lock (_gate)
+        {
+            if (_entries.ContainsKey(id)) { cts.Dispose(); return null; }
+            _entries[id] = new Entry(id, session, cts, obsbot);
+        }
         // Listeners get the starting status before the first tick.
         StatusChanged?.Invoke(id, session.Status);
         // Both loops share one token; neither task is awaited.

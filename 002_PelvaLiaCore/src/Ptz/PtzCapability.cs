@@ -129,7 +129,7 @@ public sealed record PtzCapabilityProfile
             Ptz.PtzAxis.Pan => MinMovePanSpeed,
             Ptz.PtzAxis.Tilt => MinMoveTiltSpeed,
             Ptz.PtzAxis.Zoom => MinMoveZoomSpeed,
-            _ => Math.Max(MinMovePanSpeed, MinMoveZoomSpeed),
+            _ => Math.Max(Math.Max(MinMovePanSpeed, MinMoveTiltSpeed), MinMoveZoomSpeed),
         };
         if (req.MaxSpeed < stall)
             return (MovementAvailability.Unavailable,

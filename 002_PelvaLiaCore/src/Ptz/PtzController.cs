@@ -1768,7 +1768,7 @@ public sealed partial class PtzController : IDisposable
         else StartContinuousPanTiltCrawl(sourceId, pan, tilt);
         // A slow move always runs at least one second.
         try { await _o.Clock.DelayAsync(TimeSpan.FromSeconds(Math.Max(1, seconds)), ct).ConfigureAwait(false); }
-        catch (OperationCanceledException) { return true; }
+        catch (OperationCanceledException) { Halt(sourceId); return true; }
         Halt(sourceId);
         return true;
     }

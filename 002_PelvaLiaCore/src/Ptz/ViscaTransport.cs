@@ -137,6 +137,12 @@ public sealed class TcpViscaTransport : IViscaTransport
                 if (_connecting) return;
                 _connecting = true;
             }
+            else if (_connecting)
+            {
+                // While the queue is still being flushed, sends join it to keep their order.
+                _pending.Add(data);
+                return;
+            }
         }
         if (stream is not null) { await WriteAsync(stream, data, ct).ConfigureAwait(false); return; }
         await ConnectAndFlush(ct).ConfigureAwait(false);
@@ -155,11 +161,19 @@ public sealed class TcpViscaTransport : IViscaTransport
                 // A disposal that lands during the connect discards the new client instead of
                 // installing it.
                 if (_disposed) { client.Dispose(); return; }
-                _client = client; _stream = stream; _connecting = false;
+                _client = client; _stream = stream;
                 // The queue is copied under the lock and written outside it, keeping send order.
                 queued = [.. _pending]; _pending.Clear();
             }
-            foreach (var data in queued) await WriteAsync(stream, data, ct).ConfigureAwait(false);
+            while (true)
+            {
+                foreach (var data in queued) await WriteAsync(stream, data, ct).ConfigureAwait(false);
+                lock (_gate)
+                {
+                    if (_pending.Count == 0 || !ReferenceEquals(_stream, stream)) { _connecting = false; break; }
+                    queued = [.. _pending]; _pending.Clear();
+                }
+            }
         }
         catch
         {

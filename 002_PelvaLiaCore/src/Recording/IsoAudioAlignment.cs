@@ -60,7 +60,7 @@ public sealed class IsoAudioAlignment
             }
             // The next packet should end here if nothing was lost. Lateness is measured from this
             // point, so an on-time packet shows about its own length.
-            double timelineEnd = start + (Written + _heldFrames) / rate;
+            double timelineEnd = start + (Written + _heldFrames + _held.Sum(h => h.Silence)) / rate;
             _held.Add(new Held(id, frames, seconds, arrival - timelineEnd));
             _heldFrames += frames;
             _heldDuration += seconds;
@@ -123,10 +123,11 @@ public sealed class IsoAudioAlignment
 
         // The smallest lateness from the first late packet on is owed as silence before it, and
         // the packets from there on are no longer late by that much.
-        _held[first].Silence += (long)System.Math.Round(rest.Min(h => h.Lateness) * rate);
+        double owed = rest.Min(h => h.Lateness);
+        _held[first].Silence += (long)System.Math.Round(owed * rate);
         for (int i = first; i < _held.Count; i++)
         {
-            _held[i].Lateness -= rest.Min(h => h.Lateness);
+            _held[i].Lateness -= owed;
         }
     }
 

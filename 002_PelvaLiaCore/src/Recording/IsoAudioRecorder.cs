@@ -199,12 +199,18 @@ public sealed class IsoAudioRecorder
         try
         {
             // If the drain timed out, the worker may still be using the alignment, so the flush is
-            // skipped. The file is finished either way.
+            // skipped. The file is finished either way, once the worker has ended.
             if (drained && !_closed)
             {
                 WriteReleases(_alignment.Flush());
             }
             _closed = true;
+            if (!drained)
+            {
+                _worker.ContinueWith(_ => FinishWave(), CancellationToken.None,
+                    TaskContinuationOptions.None, TaskScheduler.Default);
+                return false;
+            }
             _wave.Finish();
             return drained;
         }
@@ -213,6 +219,19 @@ public sealed class IsoAudioRecorder
             _log?.Error(LogCategory.Recording,
                 $"IsoAudioRecorder: finish failed for {System.IO.Path.GetFileName(Path)}: {ex.Message}");
             return false;
+        }
+    }
+
+    private void FinishWave()
+    {
+        try
+        {
+            _wave.Finish();
+        }
+        catch (Exception ex)
+        {
+            _log?.Error(LogCategory.Recording,
+                $"IsoAudioRecorder: finish failed for {System.IO.Path.GetFileName(Path)}: {ex.Message}");
         }
     }
 

@@ -85,6 +85,7 @@ public sealed partial class RecordingService
         public void Refresh()
         {
             if (State == IsoFeedState.OnPhone) return;
+            if (Failed) { State = IsoFeedState.Failed; return; }
             var w = Writer;
             if (w != null && w.Status == WriterStatus.Failed)
             {

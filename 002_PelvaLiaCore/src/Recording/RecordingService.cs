@@ -147,7 +147,11 @@ public sealed partial class RecordingService
         {
             if (State is RecordingState.Preparing or RecordingState.Error
                 || (State == RecordingState.Recording && _program == null))
+            {
+                foreach (var w in new[] { _program, _vertical, _clean, _separate })
+                    FinishOne(w, TimeSpan.Zero, required: false);
                 ResetToIdle();                            // previous run ended on a fault
+            }
             // Preparing a second time while recording or paused is refused rather than replacing
             // live writers.
             if (State != RecordingState.Idle) throw new RecordingException("Recording is already in progress");

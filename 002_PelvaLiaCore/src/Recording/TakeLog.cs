@@ -62,7 +62,8 @@ public static class TakeLog
                 case MarkerKind.TakeStart:
                     // A new take start while one is still open: close it implicitly.
                     if (pendingStart is { } open)
-                        takes.Add(new LoggedTake(++number, open.Frame, open.Timecode, null, null, false, open.Label));
+                        takes.Add(new LoggedTake(++number, open.Frame, open.Timecode, null, null,
+                            circledFrames.Any(c => c >= open.Frame && c < m.Frame), open.Label));
                     pendingStart = m;
                     break;
                 // A TakeEnd with no open take matches no case and is ignored. Numbers are assigned

@@ -119,6 +119,10 @@ public sealed partial class BibleLoader
             if (folder == null) continue;
             var path = Path.Combine(folder, versionId + ".txt");
             if (File.Exists(path)) return path;
+            // A file named in other casing is found too, as on a case-insensitive file system.
+            if (Directory.Exists(folder) && Directory.EnumerateFiles(folder, "*.txt").FirstOrDefault(f =>
+                    string.Equals(Path.GetFileNameWithoutExtension(f), versionId, StringComparison.OrdinalIgnoreCase)) is { } other)
+                return other;
         }
         return null;
     }

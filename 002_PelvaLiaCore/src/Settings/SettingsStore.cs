@@ -65,7 +65,7 @@ public sealed class SettingsStore : IDisposable
 
         byte[] bytes;
         try { bytes = File.ReadAllBytes(path); }
-        catch (IOException io)
+        catch (Exception io) when (io is IOException or UnauthorizedAccessException)
         {
             // An unreadable file is the one case where it must NOT be rewritten over.
             _log.Error(Category, $"Cannot read {path}; using defaults and not saving over it.", io);
@@ -124,7 +124,9 @@ public sealed class SettingsStore : IDisposable
         if (settings.SanitizeCameraMemory() > 0)
         {
             _log.Info(Category, "Camera-memory repairs applied at load.");
-            WriteAtomic(settings.Encode());
+            try { WriteAtomic(settings.Encode()); }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            { _log.Warn(Category, "Could not write the repaired settings.", ex); }
         }
     }
 

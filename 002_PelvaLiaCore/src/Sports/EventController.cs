@@ -14,6 +14,8 @@ public sealed class EventController
     /// measured from that time.
     /// </summary>
     private readonly Dictionary<SportsEventGraphic, double> _onAir = [];
+    /// <summary>Matches whose score the operator has adjusted; these read from the match, not the machine.</summary>
+    private readonly HashSet<Guid> _adjustedMatches = [];
 
     public EventController(IEventHost host)
     {
@@ -746,6 +748,7 @@ public sealed class EventController
             if (side == ScoreSide.First) m.ScoreA = Math.Max(0, (live.A ?? 0) + points);
             else m.ScoreB = Math.Max(0, (live.B ?? 0) + points);
         });
+        _adjustedMatches.Add(bout.MatchID);
         EditBout(stripId, b => b.IsCalled = false);
     }
 
@@ -783,14 +786,15 @@ public sealed class EventController
 
     /// <summary>
     /// What the strip is on — from the machine while one is wired to the strip, because the
-    /// machine is what the viewer is watching, else from the match.
+    /// machine is what the viewer is watching, unless the operator has adjusted the match; else
+    /// from the match.
     /// </summary>
     public (int? A, int? B) LiveScores(TournamentLiveBout bout)
     {
         var match = Settings.Tournament.MatchOf(bout)?.Item3;
         // A strip with a machine reports the machine's scores even when the stored match has
-        // different ones.
-        if (MachineBoard(bout.StripID) is { } m)
+        // different ones, until the operator adjusts the match.
+        if (!_adjustedMatches.Contains(bout.MatchID) && MachineBoard(bout.StripID) is { } m)
         {
             return (m.First.Score, m.Second.Score);
         }

@@ -164,7 +164,8 @@ public sealed class GameFlowController
         _gameNumber = number;
         List<SponsorExposure>? saved = null;
         try { saved = Store.LoadLog(GameName); }
-        catch (Exception error) when (error is IOException or System.Text.Json.JsonException) { }
+        // An unreadable saved log is kept; this game goes on under the next free number.
+        catch (Exception error) when (error is IOException or System.Text.Json.JsonException) { _gameNumber = number + 1; }
         if (saved is not { Count: > 0 }) return;
         _log = saved;
         ExposureCount = saved.Count;
@@ -198,6 +199,8 @@ public sealed class GameFlowController
     /// <summary>Saves the current log and starts a fresh game of the given sport.</summary>
     public void NewGame(SportKind sport)
     {
+        // A commercial on air and its queue end with the old game.
+        EndBreakVisuals();
         CloseAll(_host.Now);
         // An empty log is never saved, so a game with no postings does not claim a game number.
         if (Log.Count > 0) TrySaveLog();

@@ -289,7 +289,12 @@ public sealed partial class PlayReviewController
         {
             byte[] data;
             try { data = _host.ReadFile(path); }
-            catch (IOException) { return; }
+            catch (IOException)
+            {
+                // An unreadable proxy is not offered to this connection again.
+                reviewer?.AnglesSent.Add(angle);
+                return;
+            }
             var ranges = PlayReviewChunks.Ranges(data.Length, chunkBytes);
             for (var n = 0; n < ranges.Count; n++)
             {

@@ -280,6 +280,8 @@ namespace PelvaLia.Core.Sports
                 Host.Player.SetPlaybackEnd(take.OutPoint, current.Id);
             }
             ReplaceTake(take);
+            // Queued angles are rebuilt so they start from the take's new points.
+            RebuildTakeQueue();
             return true;
         }
 

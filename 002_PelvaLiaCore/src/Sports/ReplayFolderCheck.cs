@@ -67,7 +67,16 @@ public static class ReplayFolderCheck
         try
         {
             // The path is made absolute first, so a relative folder resolves to its volume's root.
-            string? root = Path.GetPathRoot(Path.GetFullPath(folder));
+            string full = WithSeparator(Path.GetFullPath(folder));
+            // The deepest mount point holding the path is its volume (e.g. a mounted disk on macOS).
+            DriveInfo? drive = DriveInfo.GetDrives()
+                .Where(d => full.StartsWith(WithSeparator(d.RootDirectory.FullName), StringComparison.Ordinal))
+                .MaxBy(d => d.RootDirectory.FullName.Length);
+            if (drive is not null)
+            {
+                return drive.AvailableFreeSpace;
+            }
+            string? root = Path.GetPathRoot(full);
             return root is null ? null : new DriveInfo(root).AvailableFreeSpace;
         }
         catch (Exception)
@@ -77,4 +86,7 @@ public static class ReplayFolderCheck
             return null;
         }
     }
+
+    private static string WithSeparator(string path) =>
+        Path.EndsInDirectorySeparator(path) ? path : path + Path.DirectorySeparatorChar;
 }

@@ -122,7 +122,7 @@ public static class SportsCompanionWire
         payload["isHoldingFrame"] = B(isHoldingFrame);
         // A null list sends an empty string.
         payload["litMarks"] = string.Join(",", litMarks ?? Array.Empty<string>());
-        payload["replayAll"] = "false";
+        payload["replayAll"] = B(pills.All);
         payload["replaySlow"] = B(pills.Slow);
         payload["replayAngles"] = B(pills.Angles);
         payload["replayPreparing"] = B(isPreparingReplay);

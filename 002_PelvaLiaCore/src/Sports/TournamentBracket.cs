@@ -208,6 +208,8 @@ public static class TournamentBracket
     {
         if (Locate(matchId, rounds) is not { } loc) return AdvanceProblem.NoSuchMatch;
         var (r, i) = loc;
+        // A bye has nothing to referee, so Advance could never decide it again.
+        if (rounds[r].Matches[i].Result == BoutResult.Bye) return AdvanceProblem.NotReady;
         // The final has no next round to clear.
         if (r + 1 < rounds.Count)
         {

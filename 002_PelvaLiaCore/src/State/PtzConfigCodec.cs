@@ -16,8 +16,8 @@ public static class PtzConfigCodec
         string Str(string k, string d) => json.TryGetProperty(k, out var v) && v.ValueKind == JsonValueKind.String
             ? v.GetString()!
             : d;
-        int Int(string k, int d) => json.TryGetProperty(k, out var v) && v.TryGetInt32(out var i) ? i : d;
-        float Flt(string k, float d) => json.TryGetProperty(k, out var v) && v.TryGetSingle(out var f)
+        int Int(string k, int d) => json.TryGetProperty(k, out var v) && v.ValueKind == JsonValueKind.Number && v.TryGetInt32(out var i) ? i : d;
+        float Flt(string k, float d) => json.TryGetProperty(k, out var v) && v.ValueKind == JsonValueKind.Number && v.TryGetSingle(out var f)
             ? f
             : d;
         bool Bool(string k, bool d) =>
@@ -63,11 +63,11 @@ public static class PtzConfigCodec
                 // A UVC slot needs integer pan and tilt, or the slot is dropped. A missing zoom
                 // becomes 0.
                 if (v.ValueKind != JsonValueKind.Object ||
-                    !v.TryGetProperty("pan", out var pp) || !pp.TryGetInt32(out var pan) ||
-                    !v.TryGetProperty("tilt", out var tt) || !tt.TryGetInt32(out var tilt))
+                    !v.TryGetProperty("pan", out var pp) || pp.ValueKind != JsonValueKind.Number || !pp.TryGetInt32(out var pan) ||
+                    !v.TryGetProperty("tilt", out var tt) || tt.ValueKind != JsonValueKind.Number || !tt.TryGetInt32(out var tilt))
                     return null;
                 return new UvcPosition(pan, tilt,
-                    v.TryGetProperty("zoom", out var zz) && zz.TryGetInt32(out var zoom) ? zoom : 0);
+                    v.TryGetProperty("zoom", out var zz) && zz.ValueKind == JsonValueKind.Number && zz.TryGetInt32(out var zoom) ? zoom : 0);
             })
         };
 
@@ -83,8 +83,8 @@ public static class PtzConfigCodec
                     pid,
                     el.TryGetProperty("name", out var n) && n.ValueKind == JsonValueKind.String
                         ? n.GetString()! : "Preset",
-                    el.TryGetProperty("presetIndex", out var pi) && pi.TryGetInt32(out var idx) ? idx : 0,
-                    el.TryGetProperty("recallSpeed", out var rs) && rs.TryGetSingle(out var sp) ? sp : 0.5f,
+                    el.TryGetProperty("presetIndex", out var pi) && pi.ValueKind == JsonValueKind.Number && pi.TryGetInt32(out var idx) ? idx : 0,
+                    el.TryGetProperty("recallSpeed", out var rs) && rs.ValueKind == JsonValueKind.Number && rs.TryGetSingle(out var sp) ? sp : 0.5f,
                     el.TryGetProperty("thumbnailData", out var td) && td.ValueKind == JsonValueKind.String
                         ? TryBase64(td.GetString()) : null));
             }
@@ -97,14 +97,14 @@ public static class PtzConfigCodec
                 Enabled = cin.TryGetProperty("enabled", out var en) && en.ValueKind == JsonValueKind.True,
                 StartPresetId = Id(cin, "startPresetId"),
                 EndPresetId = Id(cin, "endPresetId"),
-                PreRollSeconds = cin.TryGetProperty("preRollSeconds", out var pr) && pr.TryGetDouble(out var p) ? p : 3,
-                MotionDurationSeconds = cin.TryGetProperty("motionDurationSeconds", out var md) && md.TryGetDouble(out var d)
+                PreRollSeconds = cin.TryGetProperty("preRollSeconds", out var pr) && pr.ValueKind == JsonValueKind.Number && pr.TryGetDouble(out var p) ? p : 3,
+                MotionDurationSeconds = cin.TryGetProperty("motionDurationSeconds", out var md) && md.ValueKind == JsonValueKind.Number && md.TryGetDouble(out var d)
                     ? d : 10,
                 CompletionBehavior = CinematicCompletionInfo.FromRawValue(
                     cin.TryGetProperty("completionBehavior", out var cb) && cb.ValueKind == JsonValueKind.String
                         ? cb.GetString() : null),
                 EaseDurationSeconds = cin.TryGetProperty("easeDurationSeconds", out var ed)
-                    && ed.TryGetDouble(out var e) ? e : 5,
+                    && ed.ValueKind == JsonValueKind.Number && ed.TryGetDouble(out var e) ? e : 5,
             };
         }
 
@@ -116,8 +116,8 @@ public static class PtzConfigCodec
                 // Keys are kept exactly as written. If the same name appears twice, the later
                 // entry wins.
                 s.TripTimings[p.Name] = new CinematicTripTiming(
-                    p.Value.TryGetProperty("speed", out var ts) && ts.TryGetSingle(out var spd) ? spd : 0.5f,
-                    p.Value.TryGetProperty("seconds", out var tsec) && tsec.TryGetDouble(out var sec) ? sec : 0);
+                    p.Value.TryGetProperty("speed", out var ts) && ts.ValueKind == JsonValueKind.Number && ts.TryGetSingle(out var spd) ? spd : 0.5f,
+                    p.Value.TryGetProperty("seconds", out var tsec) && tsec.ValueKind == JsonValueKind.Number && tsec.TryGetDouble(out var sec) ? sec : 0);
             }
         }
 
@@ -158,7 +158,7 @@ public static class PtzConfigCodec
             // partner and is ignored.
             for (var i = 0; i + 1 < items.Count; i += 2)
             {
-                if (!items[i].TryGetInt32(out var slot)) continue;
+                if (items[i].ValueKind != JsonValueKind.Number || !items[i].TryGetInt32(out var slot)) continue;
                 var v = read(items[i + 1]);
                 if (v != null) dict[slot] = v;
             }

@@ -23,7 +23,7 @@ public sealed class StudioCameraLiveState : ICameraLiveState, IDisposable
         _s = studio;
 
         _s.PropertyChanged += OnStudioChanged;
-        _s.Cameras.CollectionChanged += (_, _) => Changed?.Invoke();
+        _s.Cameras.CollectionChanged += OnCamerasChanged;
 
         // Connection, frame rate and frame size do not raise anything, so poll on the engine's own cadence
         // — the same one that sweeps it, so an NDI source that goes quiet shows up without anyone pressing
@@ -43,6 +43,8 @@ public sealed class StudioCameraLiveState : ICameraLiveState, IDisposable
     /// Any studio property change, whatever its name, rebuilds every row.
     /// </summary>
     private void OnStudioChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs e) => Changed?.Invoke();
+
+    private void OnCamerasChanged(object? sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs e) => Changed?.Invoke();
 
     /// <summary>
     /// What kind of device <paramref name="id"/> is, as the row reports it. A companion link wins, then the
@@ -208,6 +210,7 @@ public sealed class StudioCameraLiveState : ICameraLiveState, IDisposable
     public void Dispose()
     {
         _s.PropertyChanged -= OnStudioChanged;
+        _s.Cameras.CollectionChanged -= OnCamerasChanged;
         _timer.Stop();
     }
 }

@@ -16,6 +16,7 @@ public sealed partial class StudioCommands : IStudioCommands
     public Task<ControlResult> SportsClock(ControlCall call, string action, double? seconds)
     {
         if (SportsLocked("sportsScoreboard")) return Done(Locked("The scoreboard"));
+        if (!call.AllowsOnAir) return Done(ControlResult.Fail("not_permitted", NotOnAir));
         var board = S.SportsScoreboard; var settings = S.SportsScoreboardSettings;
         // The action is lowercased, so shotFull and shotfull both match the cases below.
         switch (action.ToLowerInvariant())
@@ -164,7 +165,7 @@ public sealed partial class StudioCommands : IStudioCommands
             case "take":
                 if (!call.AllowsOnAir) return Done(ControlResult.Fail("not_permitted", NotOnAir));
                 if (flow.Preview == null) return Done(ControlResult.Fail("no_preview", "Nothing is in the preview."));
-                if (graphic == "final" && !confirm)
+                if ((graphic == "final" || Equals(flow.Preview, GameFlowPreview.FromApiName("final"))) && !confirm)
                     return Done(ControlResult.Fail("confirm_required", "Taking the final card needs confirm: true."));
                 flow.TakePreview();
                 call.Note("Took the preview to program");

@@ -271,7 +271,7 @@ public sealed partial class StudioCommands : IStudioCommands
 
         MutateZones(camera.Id, list =>
         {
-            list.First(z => z.Id == target.Id).Aliases = aliases;
+            if (list.FirstOrDefault(z => z.Id == target.Id) is { } match) match.Aliases = aliases;
             return list;
         });
         call.Note($"{(action == "remove" ? "Removed" : "Added")} the name {alias} on {Label(camera.Id)}");

@@ -31,6 +31,7 @@ public sealed partial class StudioCommands
         // Ok.
         if (list.Count > 0)
         {
+            if (OnAirRefusal(camera.Id, call) is { } blocked) return Task.FromResult(blocked);
             S.Settings.ActiveStageZoneIdsBySource.TryGetValue(camera.Id, out var active);
             var index = list.FindIndex(z => z.Id == active);
             // If no active zone is recorded, or it is not in the list, index is -1. Forward then
@@ -179,6 +180,7 @@ public sealed partial class StudioCommands
     public Task<ControlResult> CameraCenter(ControlCall call, ControlCamera camera)
     {
         if (NoPtz() is { } noPtz) return Task.FromResult(noPtz);
+        if (OnAirRefusal(camera.Id, call) is { } blocked) return Task.FromResult(blocked);
         // Centering needs an action window on the virtual PTZ. Without one there is no full shot
         // to return to.
         if (!S.Ptz.VirtualPtz.HasActionWindow(camera.Id)) return Task.FromResult(ControlResult.Fail("no_center",

@@ -148,7 +148,7 @@ public sealed class StudioHost : IAsyncDisposable
         s.TalkerFollow = follow;
         // ??= reuses the timer across restarts instead of creating a second one. Due time and
         // period are both 0.1 s, so about ten polls a second.
-        _talkerTimer ??= s.Timers.Create(() => follow.Update(s.Clock.Monotonic.TotalSeconds));
+        _talkerTimer ??= s.Timers.Create(() => s.TalkerFollow?.Update(s.Clock.Monotonic.TotalSeconds));
         _talkerTimer.Start(TimeSpan.FromSeconds(0.1), TimeSpan.FromSeconds(0.1));
     }
 

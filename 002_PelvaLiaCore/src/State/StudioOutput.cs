@@ -146,8 +146,10 @@ public partial class Studio
                     hasLive = true;
                 }
             }
-            // Sources exist but none has a frame yet: hold the last good frame.
-            if (visible.Count > 0 && !hasLive && _hasLastGoodFrame && !_mediaOnProgramId.HasValue)
+            // Sources exist but none has a frame yet: hold the last good frame, unless an override
+            // with a frame can show instead.
+            if (visible.Count > 0 && !hasLive && _hasLastGoodFrame && !_mediaOnProgramId.HasValue
+                && !(CommandOverrideSourceId is { } held && HasFrame(held)))
                 return null;
         }
 

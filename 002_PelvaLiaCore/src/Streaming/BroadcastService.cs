@@ -17,7 +17,7 @@ public sealed class BroadcastService
     private readonly System.Collections.Generic.HashSet<Guid> _accepted = [];
     private readonly System.Collections.Generic.Dictionary<Guid, string> _errors = [];
     private readonly System.Collections.Generic.List<BitrateReading> _readings = [];
-    private readonly CancellationTokenSource _cts = new();
+    private CancellationTokenSource _cts = new();
     private BroadcastConfig _cfg = new();
     private readonly IStreamEncoderFactory _encoders;
     private readonly Func<IRtmpTransport> _transport;
@@ -81,6 +81,7 @@ public sealed class BroadcastService
     public async Task<bool> StartAsync(BroadcastConfig config, IEnumerable<StreamingDestination> destinations)
     {
         IReadOnlyList<StreamingDestination> targets;
+        CancellationToken ct;
         lock (_gate)
         {
             // A second start while connecting or live is refused; Offline and Error both allow a
@@ -93,6 +94,8 @@ public sealed class BroadcastService
             _ingest = new IngestVerifier(config.Timings.IngestVerifySeconds);
             _streamSeconds = _sinceReading = 0;
             _lastBytes = 0;
+            _cts = new CancellationTokenSource();
+            ct = _cts.Token;
         }
         // Raised outside the lock so handlers never run while holding _gate.
         StateChanged?.Invoke(BroadcastState.Connecting);
@@ -102,8 +105,14 @@ public sealed class BroadcastService
             return Fail("No destinations configured");
         // Destinations open one after another, and each may use its full retry budget. One failure
         // only records that destination's error.
-        foreach (var dest in targets)
-            await OpenSessionAsync(dest, _cts.Token);
+        try
+        {
+            foreach (var dest in targets)
+                await OpenSessionAsync(dest, ct);
+        }
+        catch (OperationCanceledException) { }
+        lock (_gate)
+            if (State != BroadcastState.Connecting) return false;
         // Start succeeds if any destination is live; the others keep their errors in
         // DestinationErrors.
         if (LiveDestinationIds.Count == 0)
@@ -111,6 +120,7 @@ public sealed class BroadcastService
 
         lock (_gate)
         {
+            if (State != BroadcastState.Connecting) return false;
             State = BroadcastState.Broadcasting;
             _timer = _timers.Create(Tick);
             // The first tick comes one interval after start, then one every interval.
@@ -122,7 +132,7 @@ public sealed class BroadcastService
 
     private bool Fail(string message)
     {
-        lock (_gate) { State = BroadcastState.Error; ErrorMessage = message; }
+        lock (_gate) { State = BroadcastState.Error; ErrorMessage = message; _timer?.Dispose(); _timer = null; }
         StateChanged?.Invoke(BroadcastState.Error);
         return false;
     }
@@ -396,6 +406,7 @@ public sealed class BroadcastService
     public void Stop()
     {
         List<Session> sessions;
+        CancellationTokenSource cts;
         lock (_gate)
         {
             // Stop is idempotent, and it also moves an errored broadcast to Offline.
@@ -405,7 +416,9 @@ public sealed class BroadcastService
             _sessions.Clear();
             State = BroadcastState.Offline;
             _timer?.Dispose(); _timer = null;
+            cts = _cts;
         }
+        cts.Cancel();
         foreach (var s in sessions)
         {
             s.Lost = true;  // first, so the dying connections' callbacks don't loop back into re-dials

@@ -66,7 +66,7 @@ public sealed class OAuthTokenClient
             if (tok.ExpiresIn is { } e) d.TokenExpiry = nowUtc.AddSeconds(e);
             return tok;
         }
-        catch (StreamingApiException)
+        catch (StreamingApiException ex) when (ex.Status != 429 && ex.Status < 500)
         {
             // Revoked/expired: clear the dead credentials and surface a clean
             // reconnect hint instead of a generic exchange failure.

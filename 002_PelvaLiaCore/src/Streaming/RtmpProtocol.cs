@@ -60,10 +60,10 @@ public sealed class RtmpClient : IAsyncDisposable
     public long QueueBytes => Interlocked.Read(ref _queueBytes);
     public long BytesAcked => Interlocked.Read(ref _bytesAcked);
     /// <summary>
-    /// The result is clamped at zero because the server's ack is a wrapped 32-bit count, while
-    /// BytesSent is not.
+    /// The difference is taken in 32 bits because the server's ack is a wrapped 32-bit count, while
+    /// BytesSent is not. The result is clamped at zero.
     /// </summary>
-    public long UnackedBytes => Math.Max(0, BytesSent - BytesAcked);
+    public long UnackedBytes => Math.Max(0, unchecked((int)(BytesSent - BytesAcked)));
     public long PendingVideoFrames => Interlocked.Read(ref _pendingVideo);
     public bool IsConnected { get; private set; }
     public bool IsPublishing { get; private set; }
@@ -211,7 +211,7 @@ public sealed class RtmpClient : IAsyncDisposable
             _pending[txn] = tcs;
         try
         {
-            if (name == "connect") SendCommand(csid, streamId, name, txn, arg);
+            if (name == "connect") SendCommand(csid, streamId, name, txn, arg as object?[] ?? new object?[] { arg });
             else SendCommand(csid, streamId, name, txn, new object?[] { null });
             return await tcs.Task.WaitAsync(ct);
         }
@@ -461,6 +461,7 @@ public sealed class RtmpMediaSink : IEncodedPacketSink
     private readonly StreamEncoderConfig _cfg;
     private readonly object _gate = new();
     private byte[]? _sps, _pps;
+    private bool _videoHeaderSent;
     private bool _audioHeaderSent;
     private bool _metaSent;
     private double? _base;
@@ -496,11 +497,14 @@ public sealed class RtmpMediaSink : IEncodedPacketSink
                         _cfg.VideoBitrate, _cfg.AudioBitrate, _cfg.SampleRate, _cfg.Channels));
                     _metaSent = true;
                 }
-                // Sequence headers are sent at timestamp 0, outside the monotonic media clock.
-                _client.SendVideo(FlvTags.AvcSequenceHeader(sps, pps), 0);
+                _videoHeaderSent = false;
             }
 
             if (_sps is null) return;   // can't emit AVCC frames before the config record
+            // Sequence headers are sent at timestamp 0, outside the monotonic media clock.
+            if (!_videoHeaderSent)
+                _videoHeaderSent = _client.SendVideo(FlvTags.AvcSequenceHeader(_sps, _pps!), 0);
+            if (!_videoHeaderSent) return;
 
             // The first video DTS after configuration becomes time zero for both tracks. For
             // example, a base of 12.000 s and a DTS of 12.040 s give ts 40.
@@ -528,8 +532,7 @@ public sealed class RtmpMediaSink : IEncodedPacketSink
 
             if (!_audioHeaderSent)
             {
-                _client.SendAudio(FlvTags.AacSequenceHeader(_cfg.SampleRate, _cfg.Channels), 0);
-                _audioHeaderSent = true;
+                _audioHeaderSent = _client.SendAudio(FlvTags.AacSequenceHeader(_cfg.SampleRate, _cfg.Channels), 0);
             }
 
             uint ts = Math.Max(Millis(a.PtsSeconds), _lastAudio);

@@ -237,13 +237,15 @@ public sealed class RtspOutputService : IEncodedPacketSink, IDisposable
     /// <summary>Called from the compositor's private thread — never from the recording encoders.</summary>
     public void SubmitVideo(IVideoFrameHandle frame, double hostTime)
     {
-        IStreamEncoderSession encoder;
+        IStreamEncoderSession? encoder;
+        IStreamEncoderSession? stale = null;
         lock (_gate)
         {
             if (!_wantsFrames || _server == null) return;
             // The encoder is created for a fixed size, so a new frame size needs a new encoder.
+            // The old one is disposed after the lock is released, since its reader thread calls OnVideo.
             if (_encoder != null && _encoderSize != (frame.Width, frame.Height))
-            { _encoder.Dispose(); _encoder = null; }
+            { stale = _encoder; _encoder = null; }
             if (_encoder == null)
             {
                 try
@@ -261,13 +263,13 @@ public sealed class RtspOutputService : IEncodedPacketSink, IDisposable
                     // Remember why once — the frame loop calls this every frame and must not raise
                     // Changed each time the encoder fails.
                     if (EncoderError == null) { EncoderError = ex.Message; Changed?.Invoke(); }
-                    return;
                 }
             }
             encoder = _encoder;
         }
+        stale?.Dispose();
         // Pushed outside the lock because the encoder calls back into OnVideo, which takes _gate.
-        encoder.PushVideo(frame, hostTime);
+        encoder?.PushVideo(frame, hostTime);
     }
 
     /// <summary>Why the encoder would not start — real viewers must not silently see a black stream.</summary>

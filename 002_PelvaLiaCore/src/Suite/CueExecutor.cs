@@ -449,8 +449,10 @@ return CueOutcome.Done(result);
         _s.CuePreview = id;
         var detail = $"{_s.Label(id)} ready ({res.Kind}).";
 
-        // A previewed name that is also a position moves the camera there.
-        var named = SendToPosition(name, id);
+        // A previewed name that is also a position moves the camera there. A bare number only
+        // picks the camera.
+        var named = int.TryParse(name, NumberStyles.Integer, CultureInfo.InvariantCulture, out _)
+            ? null : SendToPosition(name, id);
         if (named is not null) detail += $" Moved to {named}.";
 
         return CueOutcome.Done(detail);
@@ -459,18 +461,20 @@ return CueOutcome.Done(result);
     /// <summary>Hold automatic switching until the next cue or for a number of seconds.</summary>
     private CueOutcome Hold(CueCommand command)
     {
-        _s.PauseAutoSwitching();
-
         // "HOLD UNTIL NEXT" starts no timer. Switching stays paused until some later cue resumes
         // it.
         if (command.Arguments.SequenceEqual(["UNTIL", "NEXT"]))
+        {
+            _s.PauseAutoSwitching();
             return CueOutcome.Done("Holding until the next cue.");
+        }
 
         if (!double.TryParse(command.First, NumberStyles.Float, CultureInfo.InvariantCulture, out var seconds) || seconds <= 0)
             return CueOutcome.Failed($"{command.First} is not a number of seconds.");
 
         // The timer resumes switching after the given seconds whatever else has happened since.
         // "HOLD 2.9" is reported as 2s.
+        _s.PauseAutoSwitching();
         _s.After(TimeSpan.FromSeconds(seconds), _s.ResumeAutoSwitching);
         return CueOutcome.Done($"Holding for {(int)seconds}s.");
     }

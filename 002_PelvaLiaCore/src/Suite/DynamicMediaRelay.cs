@@ -201,7 +201,7 @@ public sealed class DynamicMediaRelay
     public void Hide()
     {
         var overlay = Existing;
-        if (overlay is null || !IsShown(overlay))
+        if (overlay is null || (!IsShown(overlay) && _replacement is null))
         {
             return;
         }

@@ -744,6 +744,12 @@ public sealed class ScriptureMesh : IDisposable
                 // A repeated hello with the same name raises no events. ChallengeLink ignores a
                 // repeat once a challenge is pending or the link is verified.
                 var changed = conn.PeerName != name;
+                if (changed && conn.Accepted && conn.Tls && conn.PeerName is not null)
+                {
+                    RejectLink(conn, name, "it claimed a different name after its first hello");
+                    return;
+                }
+
                 conn.PeerName = name;
                 if (conn.Accepted && conn.Tls)
                 {

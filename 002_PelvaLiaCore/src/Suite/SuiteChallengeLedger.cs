@@ -9,7 +9,7 @@ namespace PelvaLia.Core.Suite
     ///
     /// <para>
     /// Every issued challenge may be redeemed exactly once, so a captured answer is worthless. Redeemed
-    /// nonces are remembered so a second attempt is reported as a replay.
+    /// nonces are remembered for the challenge lifetime so a second attempt is reported as a replay.
     /// </para>
     /// </summary>
     public sealed class SuiteChallengeLedger
@@ -17,6 +17,7 @@ namespace PelvaLia.Core.Suite
         private readonly TimeSpan _lifetime;
         private readonly Dictionary<string, SuiteHandshake.Challenge> _outstanding = [];
         private readonly HashSet<string> _spent = [];
+        private readonly Dictionary<string, DateTimeOffset> _spentIssuedAt = [];
 
         /// <param name="lifetime">How long an issued challenge may wait for its answer. An unanswered
         /// challenge is forgotten rather than accumulating.</param>
@@ -59,6 +60,7 @@ namespace PelvaLia.Core.Suite
                 if (!_outstanding.Remove(key, out var challenge))
                     return SuiteHandshakeResult.Fail(SuiteFailureKind.ChallengeExpired);
                 _spent.Add(key);
+                _spentIssuedAt[key] = challenge.IssuedAt;
                 return SuiteHandshake.Verify(answer, challenge, pairing, now, _lifetime);
             }
         }
@@ -71,6 +73,14 @@ namespace PelvaLia.Core.Suite
                 if (challenge.IssuedAt < stale)
                 {
                     _outstanding.Remove(key);
+                    _spent.Remove(key);
+                }
+            }
+            foreach (var (key, issuedAt) in _spentIssuedAt.ToArray())
+            {
+                if (issuedAt < stale)
+                {
+                    _spentIssuedAt.Remove(key);
                     _spent.Remove(key);
                 }
             }

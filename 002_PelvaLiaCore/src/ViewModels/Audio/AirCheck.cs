@@ -40,7 +40,7 @@ public static class AirCheck
                     state,
                     L10n.Get("SILENT — %@", SilenceReason(i)),
                     L10n.Get("Nothing is reaching the recording, the stream or the captions."),
-                    i.EngineStopped && !i.MixMuted ? AirCheckAction.Restart : AirCheckAction.UnmuteMix,
+                    i.MixMuted ? AirCheckAction.UnmuteMix : i.EngineStopped ? AirCheckAction.Restart : AirCheckAction.BringItUp,
                     button, "");
             }
             case AudioOutputState.Low:

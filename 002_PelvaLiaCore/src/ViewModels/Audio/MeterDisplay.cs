@@ -320,11 +320,11 @@ public sealed class RoutingMatrixViewModel
     /// <summary>Only a named input can be removed, and only if more than one exists.</summary>
     public bool CanRemove => _inputId.HasValue && InputCount > 1;
 
-    /// <summary>The first channel owned by no input, or, without a set, the
+    /// <summary>The first channel owned by no input, or, without a set or its inputs, the
     /// first channel the device routing leaves off. Null when none is free.</summary>
     public int? FreeChannel()
     {
-        var owners = Set?.Owners(ChannelCount);
+        var owners = Set is { } s && s.Inputs.Count > 0 ? s.Owners(ChannelCount) : null;
         if (owners is null)
         {
             var routing = DeviceRouting();

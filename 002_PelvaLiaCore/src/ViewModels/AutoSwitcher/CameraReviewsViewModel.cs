@@ -165,9 +165,7 @@ public sealed class CameraReviewsViewModel
             state = ReviewState.NotEligible;
             reason = L10n.Get("Skipping — no motion detected");
         }
-        var staticPromptable = isStatic
-            && !overridden
-            && (reason == "Frozen frame" || reason == "Excessive motion");
+        var staticPromptable = isStatic && !overridden;
         return new CameraReviewRow(c.Id, name, g, TypeLabel(c), c.Fps, state, reason, c.IsGraphicContent, staticPromptable, overridden);
     }
 

@@ -36,7 +36,7 @@ public sealed class DecisionInsightsViewModel
 
     /// <summary>
     /// Converts a decision's monotonic timestamp to wall-clock time for
-    /// display; by default it returns the current time.
+    /// display; by default it offsets the current time by the timestamp's age.
     /// </summary>
     public Func<double, DateTime> WallClock { get; set; } =
         _ => DateTime.Now;
@@ -63,6 +63,7 @@ public sealed class DecisionInsightsViewModel
         _decisions = decisions;
         _nameOf = nameOf;
         _now = now;
+        WallClock = t => DateTime.Now.AddSeconds(t - _now());
         _zone = zone;
         _health = health;
         // The default returns null, which makes the Music Tempo tile show a dash.

@@ -52,8 +52,14 @@ public sealed class ActionScheduleViewModel : ObservableObject
     public ActionScheduleViewModel(Studio studio)
     {
         _studio = studio;
-        // Rows is rebuilt on every read, so raising it is enough to redraw the queue.
-        studio.Schedule.Changed += () => OnPropertyChanged(nameof(Rows));
+        // Rows is rebuilt on every read; the counts and the clear heading read the same queue, so they are raised with it.
+        studio.Schedule.Changed += () =>
+        {
+            OnPropertyChanged(nameof(Rows));
+            OnPropertyChanged(nameof(CollapsedCount));
+            OnPropertyChanged(nameof(Count));
+            OnPropertyChanged(nameof(ClearHeading));
+        };
     }
 
     /// <summary>

@@ -114,6 +114,11 @@ public sealed class NetworkCamerasViewModel
         try
         {
             var profiles = await client.Profiles().ConfigureAwait(false);
+            if (!ReferenceEquals(Chosen, camera))
+            {
+                return;
+            }
+
             Profiles = profiles;
             // Prefers the default profile, then the first one. With no profiles the token is
             // empty, so AddOnvif finds no match and does nothing.

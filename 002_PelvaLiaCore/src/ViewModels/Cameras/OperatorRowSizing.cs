@@ -34,12 +34,13 @@ public static class OperatorRowSizing
         _ => "operatorGuestRowSize",
     };
 
-    /// <summary>Rows other than Fixed and Active PTZ share the companion key.</summary>
+    /// <summary>Each row keeps its line count under its own key, as with SizeKey.</summary>
     public static string LinesKey(OperatorCameraRow row) => row switch
     {
         OperatorCameraRow.Fixed => "operatorFixedRowLines",
         OperatorCameraRow.ActivePtz => "operatorPTZRowLines",
-        _ => "operatorCompanionRowLines",
+        OperatorCameraRow.Companion => "operatorCompanionRowLines",
+        _ => "operatorGuestRowLines",
     };
 
     /// <summary>

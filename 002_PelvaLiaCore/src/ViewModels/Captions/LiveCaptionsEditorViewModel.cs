@@ -86,7 +86,7 @@ public sealed class LiveCaptionsEditorViewModel : ObservableObject
         get => CaptionTranslationLanguage.WithId(S.TranslateTarget);
         // Set runs before SyncTranslator so the translator reads the new target. A null value
         // removes the key, which turns translation off.
-        set { Set("translateTarget", value?.Id); SyncTranslator(); }
+        set { Set("translateTarget", value?.Id); OnPropertyChanged(nameof(IsTranslating)); SyncTranslator(); }
     }
 
     public bool IsTranslating => S.TranslateTarget != null;
@@ -200,6 +200,8 @@ public sealed class LiveCaptionsEditorViewModel : ObservableObject
         // These are computed from LayoutPreset and get no notice of their own otherwise.
         OnPropertyChanged(nameof(HasPreset));
         OnPropertyChanged(nameof(ShowsClassicControls));
+        OnPropertyChanged(nameof(ShowsOutline));
+        OnPropertyChanged(nameof(ShowsCard));
     }
 
     public static readonly (string Raw, string Label)[] Presets =
@@ -351,6 +353,10 @@ public sealed class LiveCaptionsEditorViewModel : ObservableObject
         // Changed still fires so the readability check can re-measure.
         Editor.SetFrame(Clamp(frame));
         OnPropertyChanged(nameof(Frame));
+        OnPropertyChanged(nameof(MaxX));
+        OnPropertyChanged(nameof(MaxY));
+        OnPropertyChanged(nameof(ShowsXSlider));
+        OnPropertyChanged(nameof(ShowsYSlider));
         Changed?.Invoke();
     }
     private RectD Clamp(RectD f)

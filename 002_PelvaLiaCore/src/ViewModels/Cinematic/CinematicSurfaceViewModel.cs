@@ -100,12 +100,13 @@ public sealed class CinematicSurfaceViewModel
     public CinematicChoice? Choice(CinematicCard card, CinematicControl control)
     {
         var stored = JsonSettingPath.Get(Blob(StoreOf(card, control)), control.Path);
-        // A stored string or bool must match a choice of the same kind. A missing value, or one of
-        // another kind, selects the ChoiceDefault choice. If nothing matches, the default choice
-        // is used.
+        // A stored bool or number must match a choice of the same kind, and a stored string must
+        // match the string form of any other choice. A missing value, or one of another kind,
+        // selects the ChoiceDefault choice. If nothing matches, the default choice is used.
         return control.Choices?.FirstOrDefault(c => stored switch
             {
-                { ValueKind: JsonValueKind.String } s => c.Value is string text && text == s.GetString(),
+                { ValueKind: JsonValueKind.String } s => c.Value is not bool and not double && c.Value?.ToString() == s.GetString(),
+                { ValueKind: JsonValueKind.Number } n => c.Value is double d && d == n.GetDouble(),
                 { ValueKind: JsonValueKind.True or JsonValueKind.False } b => c.Value is bool flag && flag == b.GetBoolean(),
                 _ => Equals(c.Value, control.ChoiceDefault)
             })

@@ -101,13 +101,13 @@ public sealed partial class CommandDeckEditorViewModel : ObservableObject, IDisp
     public void Dispose() => _store.DeckChanged -= OnDeck;
 
     // A different device or orientation is a different deck: re-read everything.
-    partial void OnIsTabletChanged(bool value) => OnPropertyChanged(string.Empty);
+    partial void OnIsTabletChanged(bool value) { OnPropertyChanged(string.Empty); Changed?.Invoke(); }
 
     /// <summary>
     /// Orientation, like device, changes Key, and Columns, ScreenRows, Buttons and the reset text
     /// are all read through Key.
     /// </summary>
-    partial void OnIsLandscapeChanged(bool value) => OnPropertyChanged(string.Empty);
+    partial void OnIsLandscapeChanged(bool value) { OnPropertyChanged(string.Empty); Changed?.Invoke(); }
 
     // ---- variant --------------------------------------------------------------
 

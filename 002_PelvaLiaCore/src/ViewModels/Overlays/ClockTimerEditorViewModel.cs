@@ -60,7 +60,9 @@ namespace PelvaLia.Core.ViewModels.Overlays
                 // or bound controls keep showing the previous mode's state.
                 foreach (var p in new[] { "CurrentMode", "ModeLabel", "IsClock", "IsTimer",
                                           "IsLength", "IsDateTime", "IsTimeToday", "IsScheduled",
-                                          "IsCountdown", "ShowsControls", "ShowsFormat" })
+                                          "IsCountdown", "ShowsControls", "ShowsFormat",
+                                          "ShowsZeroMessage", "ShowsZeroScene", "ShowsOvertimeColor",
+                                          "IsInPast" })
                     OnPropertyChanged(p);
             }
         }

@@ -73,7 +73,11 @@ public sealed class NetworkLogoEditorViewModel(Studio studio, Overlay overlay)
     {
         get => Settings.Opacity;
         // For example, 0.05 is stored as 0.1 and 0.456 as 0.46.
-        set => Write(s => s.Opacity = Math.Round(Math.Clamp(value, 0.1, 1.0), 2), nameof(Opacity));
+        set
+        {
+            Write(s => s.Opacity = Math.Round(Math.Clamp(value, 0.1, 1.0), 2), nameof(Opacity));
+            OnPropertyChanged(nameof(OpacityText));
+        }
     }
 
     /// <summary>The opacity as a percentage — "90%".</summary>

@@ -131,6 +131,7 @@ public sealed class OverlayEditorViewModel : ObservableObject
         var (crop, frame) = Position.ResizeCrop(CropRect, Frame, edge, dx, dy);
         if (Placement is not null) { Placement.Frame = frame; Placement.CropRect = crop; }
         else { Overlay.Frame = frame; Overlay.LastUsedFrame = frame; Overlay.CropRect = crop; }
+        Position = new PositionCanvasModel(frame, Canvas, crop);
         OnPropertyChanged(nameof(Frame));
         OnPropertyChanged(nameof(CropRect));
         Commit();
@@ -377,7 +378,7 @@ public sealed class OverlayEditorViewModel : ObservableObject
         "sideScreen" => side == "left" ? new RectD(0, 0, 960, 1080) : new RectD(960, 0, 960, 1080),
         _ => OverlayFactory.CanvasFrame,
     };
-    public string DynamicMediaSide { get => Overlay.DynamicMediaSide; set => EditIdentity(o => o.DynamicMediaSide = value, nameof(DynamicMediaSide)); }
+    public string DynamicMediaSide { get => Overlay.DynamicMediaSide; set { EditIdentity(o => o.DynamicMediaSide = value, nameof(DynamicMediaSide)); if (DynamicMediaSideEnabled) DynamicMediaPlacement = Overlay.DynamicMediaPlacement; } }
     public string DynamicMediaDesign { get => Overlay.DynamicMediaDesign; set => EditIdentity(o => o.DynamicMediaDesign = value, nameof(DynamicMediaDesign)); }
 
     // ---- Edit routing (grouped vs scene-edit) ------------------------------

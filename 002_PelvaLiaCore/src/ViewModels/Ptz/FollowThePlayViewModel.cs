@@ -174,5 +174,7 @@ public sealed partial class FollowThePlayViewModel : ObservableObject
         OnPropertyChanged(nameof(FpsText));
         OnPropertyChanged(nameof(IsPaused));
         OnPropertyChanged(nameof(IsFollowing));
+        OnPropertyChanged(nameof(Detections));
+        OnPropertyChanged(nameof(Crop));
     }
 }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
@@ -21,7 +22,8 @@ public sealed class SonyPanelViewModel : BrandPanelViewModel
     /// "no answer" (false) and "answered but empty" (true).
     /// </summary>
     private bool? _answered;
-    private readonly Dictionary<string, string> _values = new();
+    // The polling loop merges reads on a pool thread while edits write on the UI thread.
+    private readonly ConcurrentDictionary<string, string> _values = new();
 
     public SonyPanelViewModel(BrandContext ctx) : base(ctx.SourceId) { _ctx = ctx; Build(); }
 

@@ -144,7 +144,9 @@ public sealed partial class ScenesPaneViewModel : ObservableObject, IDisposable
     readonly ICameraLiveState _live;
 
     [ObservableProperty] private PanelViewMode _viewMode;
-    [ObservableProperty] private double _previewSize;
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(ThumbHeight))]
+    private double _previewSize;
     [ObservableProperty] private SceneSettingsViewModel? _settings;
     [ObservableProperty] private string _activationMessage = "";
 

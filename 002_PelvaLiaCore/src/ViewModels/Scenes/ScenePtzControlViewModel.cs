@@ -217,7 +217,7 @@ public sealed class ScenePtzControlViewModel
     /// <summary>
     /// Shows "0s" when there is no camera state.
     /// </summary>
-    public string CinematicDuration => L10n.Get("Duration: %@ — starts once the start shot settles", Seconds(State?.CinematicMotion.MotionDurationSeconds ?? 0));
+    public string CinematicDuration => L10n.Get("Duration: %@ — starts once the start shot settles", Seconds(State?.CinematicMotion?.MotionDurationSeconds ?? 0));
 
     public static string CinematicMissingText => L10n.Get("Cinematic not configured on this camera.\nOpen Camera Detail → PTZ → Cinematic Motion.");
 
@@ -257,7 +257,7 @@ public sealed class ScenePtzControlViewModel
                     };
                     // Without an end preset the camera holds the start shot, so there is no drift
                     // or timed switch-away.
-                    if (State?.CinematicMotion.EndPresetId != null)
+                    if (State?.CinematicMotion?.EndPresetId != null)
                     {
                         lines.Add(L10n.Get("Camera begins moving to end position"));
                         lines.Add(L10n.Get("Switches away after %@", Seconds(State.CinematicMotion.MotionDurationSeconds)));

@@ -215,9 +215,10 @@ public sealed class ScriptureService
         var start = overlay.ScriptureStartVerse ?? 1;
         var end = overlay.ScriptureEndVerse ?? start;
         overlay.ScriptureVersion = version;
-        // Index 0 shows the whole range; after stepping, only the current verse, matching
+        // An unstepped range shows the whole range; after stepping, only the current verse, matching
         // Navigate.
         overlay.ScriptureText = overlay.ScriptureCurrentVerseIndex == 0
+            && overlay.ScriptureReference == Reference(book, chapter, start, end)
             ? Bible.GetVerseTextRange(book, chapter, start, end, version)
             : Bible.GetVerseText(book, chapter, start + overlay.ScriptureCurrentVerseIndex, version);
         _studio.TriggerAutosave();

@@ -342,9 +342,13 @@ public sealed class ScriptureStripViewModel : ObservableObject, IDisposable
                 Commit();
             }
         }
+        else if (State == StripState.IntegratedCallout)
+        {
+            Callouts.DismissActiveCallout();
+        }
         else
         {
-            // This runs in every state but Recognized, including IntegratedCallout and Waiting.
+            // This runs in every state but Recognized and IntegratedCallout, including Waiting.
             Detector.DismissDisplayedVerse();
         }
         Refresh();

@@ -141,7 +141,7 @@ public sealed class ControlApiSettingsViewModel
     /// Replaces the key now, so one that ended up somewhere it should not
     /// works for nothing. Returns the new key, null while the bridge is off.
     /// </summary>
-    public string? RegeneratePanelKey() => _sessions?.RegeneratePanelKey();
+    public string? RegeneratePanelKey() => PanelEnabled ? _sessions?.RegeneratePanelKey() : null;
 
     /// <summary>A field's display for a key, however much of it there is.</summary>
     public static string Masked(string key) => new('•', 24);

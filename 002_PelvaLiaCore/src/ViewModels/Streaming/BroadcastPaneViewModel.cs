@@ -29,6 +29,7 @@ public sealed class BroadcastPaneViewModel : IDisposable
     readonly Func<ControlLevel> _level;
     readonly StreamingPreferences _prefs;
     BroadcastCoordinator _watched;
+    bool _disposed;
     DateTime? _liveSince;   // When this session saw the broadcast go live; the clock counts from it.
 
     public BroadcastPaneViewModel(Studio studio, Func<ControlLevel> level = null)
@@ -59,18 +60,26 @@ public sealed class BroadcastPaneViewModel : IDisposable
 
     /// <summary>
     /// Read from the studio on every access, so properties follow the studio's current coordinator
-    /// while the Changed subscription stays on _watched.
+    /// and the Changed subscription moves to it on that access.
     /// </summary>
-    BroadcastCoordinator Coordinator => _studio.Broadcast;
+    BroadcastCoordinator Coordinator
+    {
+        get
+        {
+            Attach();
+            return _studio.Broadcast;
+        }
+    }
 
     void Attach()
     {
         // Detaching before subscribing keeps the handler on exactly one coordinator. Checking for
         // the same coordinator prevents a second subscription to it.
-        if (Coordinator == null || Coordinator == _watched) return;
+        var current = _studio.Broadcast;
+        if (_disposed || current == null || current == _watched) return;
 
         Detach();
-        _watched = Coordinator;
+        _watched = current;
         _watched.Changed += OnChanged;
     }
 
@@ -100,7 +109,11 @@ public sealed class BroadcastPaneViewModel : IDisposable
     /// <summary>
     /// Unsubscribes from the coordinator so it no longer calls back into a disposed pane.
     /// </summary>
-    public void Dispose() => Detach();
+    public void Dispose()
+    {
+        _disposed = true;
+        Detach();
+    }
 
     ControlLevel Level => _level();
 

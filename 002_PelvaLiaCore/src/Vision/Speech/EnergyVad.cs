@@ -40,7 +40,7 @@ public sealed class EnergyVad
         {
             _floor = rms; // a quieter frame pulls the floor down at once
         }
-        else if (!speech)
+        else
         {
             // The fraction is capped at 1, and a rise time under 1 ms counts as 1 ms. For example,
             // 0.03 / 3 = 0.01 of the gap per frame.

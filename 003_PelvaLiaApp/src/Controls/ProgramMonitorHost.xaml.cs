@@ -78,6 +78,7 @@ public sealed partial class ProgramMonitorHost : UserControl, IProgramMonitorSur
             // Assigned only after AddSink succeeds, so a failure leaves _presenter null and a
             // later Loaded tries again.
             _presenter = presenter;
+            _gpuProblem = null;
             presenter.AspectRatio = _aspect;
             PixelSizeChanged += OnPixelSize;
             XamlRoot!.Changed += OnXamlRootChanged;

@@ -386,7 +386,7 @@ public sealed partial class MainWindow : Window
 
     private void RefreshRibbon()
     {
-        Ribbon.Visibility = Visibility.Collapsed;
+        Ribbon.Visibility = Visibility.Visible;
         RefreshAlarm();
         StudioScene? scene = _host.Studio.ActiveScene;
         OnAirText.Text = scene?.Name is { Length: > 0 } n ? n : L10n.Get("Nothing on air");

@@ -686,6 +686,9 @@ public sealed class AudioMixerPane : UserControl
         col.Children.Add(Kit.Text(L10n.Get("FINAL MIX"), 10, true, "LinkBrush"));
 
         var lufsRow = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
+        // _lufs and _verdict live for the pane's whole life, so they leave the previous row first.
+        UiTree.Detach(_lufs);
+        UiTree.Detach(_verdict);
         lufsRow.Children.Add(_lufs);
         lufsRow.Children.Add(Kit.Text("LUFS", 10, false, "InkTertiaryBrush"));
         lufsRow.Children.Add(_verdict);

@@ -51,7 +51,7 @@ internal sealed class VolumeKnobView : UserControl
     {
         var brush = Kit.B(_vm.ArcColor switch { KnobArcColor.Warning => "WarningBrush", KnobArcColor.Live => "LiveBrush", _ => "SuccessBrush" });
         _arc.Stroke = brush;
-        if (_vm.RingIsRed) _track.Stroke = Kit.B("LiveBrush");
+        _track.Stroke = Kit.B(_vm.RingIsRed ? "LiveBrush" : "InkTertiaryBrush");
         var f = Math.Clamp(_vm.Fraction, 0f, 1f);
         // A near-empty level clears the arc, but the notch angle is still applied.
         if (f <= 0.001f) { _arc.Data = null; _rotate.Angle = _vm.NotchAngle; return; }

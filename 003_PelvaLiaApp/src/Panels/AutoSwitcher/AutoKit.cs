@@ -31,7 +31,7 @@ internal static class AutoKit
     }
 
     /// <summary>Ink that reads on a picked color of any luminance (for readout text lying on a swatch fill).</summary>
-    public static SolidColorBrush Ink(string hex) => new(Contrast.ForTheme(Hex(hex).Color));
+    public static SolidColorBrush Ink(string hex) => new(Contrast.InkOn(Hex(hex).Color));
 
     /// <summary>
     /// Unlike B, these have no fallback, so the resource must exist and be a FontFamily.

@@ -50,7 +50,7 @@ public sealed class AutoSwitcherPane : UserControl
         // resumes.
         Loaded += (_, _) => { Rebuild(); _poll.Start(); };
         Unloaded += (_, _) => _poll.Stop();
-        shell.Level.Changed += OnLevelChanged;
+        Loaded += (_, _) => shell.Level.Changed += OnLevelChanged;
         Unloaded += (_, _) => shell.Level.Changed -= OnLevelChanged;
         Rebuild();
     }

@@ -282,10 +282,10 @@ public sealed class LiveCaptionsEditorPane : UserControl
         var f = _vm.Frame;
         // Width and Height rebuild the stage card so the X and Y ranges and the slider visibility
         // follow the new size. The next edit then starts from the updated frame.
-        Row(L10n.Get("Width"), 320, 1920, 10, f.Width, true, v => { _vm.SetFrame(f with { Width = v }); Build("stage"); });
-        Row(L10n.Get("Height"), 80, 1080, 10, f.Height, true, v => { _vm.SetFrame(f with { Height = v }); Build("stage"); });
-        Row("X", 0, _vm.MaxX, 10, f.X, _vm.ShowsXSlider, v => _vm.SetFrame(f with { X = v }));
-        Row("Y", 0, _vm.MaxY, 10, f.Y, _vm.ShowsYSlider, v => _vm.SetFrame(f with { Y = v }));
+        Row(L10n.Get("Width"), 320, 1920, 10, f.Width, true, v => { _vm.SetFrame(_vm.Frame with { Width = v }); Build("stage"); });
+        Row(L10n.Get("Height"), 80, 1080, 10, f.Height, true, v => { _vm.SetFrame(_vm.Frame with { Height = v }); Build("stage"); });
+        Row("X", 0, _vm.MaxX, 10, f.X, _vm.ShowsXSlider, v => _vm.SetFrame(_vm.Frame with { X = v }));
+        Row("Y", 0, _vm.MaxY, 10, f.Y, _vm.ShowsYSlider, v => _vm.SetFrame(_vm.Frame with { Y = v }));
     }
 
     private void Row(string label, double min, double max, double step, double value, bool slider, Action<double> set)

@@ -95,6 +95,7 @@ public sealed class CameraPlacementWindow : Window
     {
         // Moves over the empty plan do nothing unless a drag is under way.
         if (_dragging is null) return;
+        if (!e.Pointer.IsInContact) { _dragging = null; Side(); return; }
         var (x, y) = ToMeters(e.GetCurrentPoint(_plan).Position);
         if (_dragging == "presenter") _vm.MovePresenter(x, y);
         else _vm.Place(_dragging, x, y);

@@ -308,7 +308,8 @@ internal sealed class BreaksCard : SignatureCard
     public BreaksCard(SportsGameFlowViewModel vm) => _vm = vm;
 
     protected override int Signature() =>
-        HashCode.Combine(_vm.InBreak, _vm.IsPlayingCommercial, _vm.ShowsLiveAfterThis, _vm.Preview?.DisplayName, _vm.CanToggleBreak);
+        HashCode.Combine(_vm.InBreak, _vm.IsPlayingCommercial, _vm.ShowsLiveAfterThis, _vm.Preview?.DisplayName, _vm.CanToggleBreak,
+            _vm.Preview != null, _vm.IsAttached);
 
     protected override UIElement Build()
     {

@@ -148,9 +148,9 @@ public sealed class TeleprompterWindow : Window
 
         // These events are marshalled through the queue, so Refresh always runs on this window's
         // thread.
-        _vm.Changed += () => _queue.TryEnqueue(Refresh);
-        _studio.Teleprompter.Changed += () => _queue.TryEnqueue(Refresh);
-        _studio.TeleprompterTake.Changed += () => _queue.TryEnqueue(Refresh);
+        _vm.Changed += OnSourceChanged;
+        _studio.Teleprompter.Changed += OnSourceChanged;
+        _studio.TeleprompterTake.Changed += OnSourceChanged;
         _badgeTimer = _queue.CreateTimer();
         _badgeTimer.IsRepeating = true;
         // The interval is read once here, so later changes to BadgeTickSeconds don't reach this
@@ -164,11 +164,19 @@ public sealed class TeleprompterWindow : Window
         _badgeTimer.Start();
         // Stopping the timer keeps Tick from driving the teleprompter and refreshing after the
         // window has closed.
-        Closed += (_, _) => _badgeTimer.Stop();
+        Closed += (_, _) =>
+        {
+            _badgeTimer.Stop();
+            _vm.Changed -= OnSourceChanged;
+            _studio.Teleprompter.Changed -= OnSourceChanged;
+            _studio.TeleprompterTake.Changed -= OnSourceChanged;
+        };
 
         Refresh();
         ApplyFloat();
     }
+
+    private void OnSourceChanged() => _queue.TryEnqueue(Refresh);
 
     // ---- refresh ------------------------------------------------------------
 

@@ -202,7 +202,7 @@ public sealed class CreditsEditorPane : UserControl
         };
         if (await dialog.ShowAsync() != ContentDialogResult.Primary) return;
         if (CreditsEditorViewModel.IsGroup(e))
-            _vm.UpdateEntry(e.Id, nameBox.Text, "", textBox.Text.Split('\n', StringSplitOptions.RemoveEmptyEntries));
+            _vm.UpdateEntry(e.Id, nameBox.Text, "", textBox.Text.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries));
         else
             _vm.UpdateEntry(e.Id, nameBox.Text, textBox.Text);
         Build("list");

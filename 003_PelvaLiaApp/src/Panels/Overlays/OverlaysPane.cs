@@ -135,6 +135,7 @@ public sealed partial class OverlaysPane : UserControl
             SelectionMode = ListViewSelectionMode.None,
             CanReorderItems = _vm.CanReorder,
             AllowDrop = _vm.CanReorder,
+            CanDragItems = _vm.CanReorder,
             IsItemClickEnabled = false,
         };
         foreach (var row in _vm.Rows) list.Items.Add(ListRow(row));

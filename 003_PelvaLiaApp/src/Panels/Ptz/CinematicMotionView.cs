@@ -18,6 +18,7 @@ public sealed class CinematicMotionView : UserControl
     private readonly CinematicMotionViewModel _vm;
     private readonly MonitorAidsViewModel _aids;
     private readonly StackPanel _root = new() { Spacing = 8 };
+    private bool _livePreview;
 
     public CinematicMotionView(ShellViewModel shell, Guid cameraId)
     {
@@ -282,10 +283,11 @@ public sealed class CinematicMotionView : UserControl
     {
         _root.Children.Add(PtzUi.Divider());
         var holder = new Border { Height = 160, CornerRadius = new CornerRadius(6), Background = PtzUi.Res("RecessBrush") };
-        // The switch always starts off. Any rebuild, including the timed one during a running
-        // motion, therefore hides the preview again.
-        var toggle = PtzUi.Switch(false, on =>
+        // The switch keeps its last state, so any rebuild, including the timed one during a
+        // running motion, shows the preview again while it is on.
+        var toggle = PtzUi.Switch(_livePreview, on =>
         {
+            _livePreview = on;
             holder.Visibility = on ? Visibility.Visible : Visibility.Collapsed;
             // When no preview factory is set, or it returns null, "No signal" is shown instead.
             // Turning the switch off drops the preview element.
@@ -293,8 +295,9 @@ public sealed class CinematicMotionView : UserControl
                 ? PtzHub.LivePreview?.Invoke(_vm.SourceId) ?? PtzUi.Text(PtzText.Get("No signal"), 12, false, 0.6)
                 : null;
         });
-        // The holder starts collapsed to match the switch, which starts off.
-        holder.Visibility = Visibility.Collapsed;
+        // The holder starts in step with the switch.
+        holder.Visibility = _livePreview ? Visibility.Visible : Visibility.Collapsed;
+        if (_livePreview) holder.Child = PtzHub.LivePreview?.Invoke(_vm.SourceId) ?? PtzUi.Text(PtzText.Get("No signal"), 12, false, 0.6);
         _root.Children.Add(PtzUi.Row(8, PtzUi.Text(PtzText.Get("Live Preview"), 11, true), toggle));
         _root.Children.Add(holder);
     }

@@ -94,6 +94,9 @@ public sealed partial class SceneBuilderPane : UserControl
             // The 12 subtracted matches the slot's 6 + 6 side margins. With a width of 400 and a
             // 16:9 aspect, the height is 388 / 1.777 ≈ 218; it is never less than 120.
             _canvasSlot.Height = Math.Max(120, (_width - 12) / _vm.SlotAspect);
+            // Tile rows depend on the width, so the Layers tiles are laid out again when it changes.
+            if (e.PreviousSize.Width != e.NewSize.Width && _vm.Tab == BuilderTab.Layers && _vm.LayersViewMode != PanelViewMode.List)
+                RebuildPanel();
         };
         // After unloading, this pane stops rebuilding when the level changes.
         Unloaded += (_, _) => _shell.Level.Changed -= BuildAll;
@@ -1081,14 +1084,15 @@ public sealed partial class SceneBuilderPane : UserControl
             chooseBox.Children.Add(PanelCards.Caption(Core.ViewModels.Scenes.ScenePtzControlViewModel.Hint));
         var cameras = ptz.Cameras;
         var picker = new ComboBox { MinWidth = 200, ItemsSource = cameras.Select(c => c.Label).ToList() };
-        // Falls back to the first camera when the selected one is not in the list; the handler is
-        // attached afterwards, so this initial selection selects nothing.
-        picker.SelectedIndex = System.Math.Max(0, cameras.ToList().FindIndex(c => c.Id == ptz.SelectedCamera));
+        // Shows no camera until one is assigned; otherwise falls back to the first camera when the
+        // selected one is not in the list. The handler is attached afterwards, so this initial
+        // selection selects nothing.
+        picker.SelectedIndex = ptz.HasAssignment ? System.Math.Max(0, cameras.ToList().FindIndex(c => c.Id == ptz.SelectedCamera)) : -1;
         picker.SelectionChanged += (_, _) =>
         {
             // Re-selecting the same camera does not rebuild; only a different camera triggers
             // SelectCamera and a rebuild.
-            if (picker.SelectedIndex >= 0 && cameras[picker.SelectedIndex].Id != ptz.SelectedCamera)
+            if (picker.SelectedIndex >= 0 && (!ptz.HasAssignment || cameras[picker.SelectedIndex].Id != ptz.SelectedCamera))
             {
                 ptz.SelectCamera(cameras[picker.SelectedIndex].Id);
                 RebuildPanel();

@@ -17,11 +17,12 @@ namespace PelvaLia.App.Panels.Scenes;
 /// <summary>
 /// The right rail's scene board. Slots are offered at the density the rail
 /// affords, top down, but never fewer than the occupied ones, plus the first
-/// vacant slot. In the compact layout occupied slots come before the vacant ones.
+/// vacant slot. In the compact layout occupied slots come before the vacant one.
 /// </summary>
 public sealed class SceneSlotsView : UserControl
 {
-    private readonly SceneSlotsViewModel _vm;
+    private SceneSlotsViewModel _vm;
+    private bool _vmDisposed;
     private readonly ShellViewModel _shell;
     private bool _pending;
 
@@ -32,8 +33,17 @@ public sealed class SceneSlotsView : UserControl
         shell.Tray.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(TraySurfaceCoordinator.IsOpen)) Schedule(); };
         ThemeApplier.Changed += Schedule;
         SizeChanged += (_, _) => Schedule();
-        Loaded += (_, _) => Schedule();
-        Unloaded += (_, _) => _vm.Dispose();
+        Loaded += (_, _) =>
+        {
+            if (_vmDisposed)
+            {
+                _vm = new SceneSlotsViewModel(shell.Studio);
+                _vm.PropertyChanged += (_, _) => Schedule();
+                _vmDisposed = false;
+            }
+            Schedule();
+        };
+        Unloaded += (_, _) => { _vm.Dispose(); _vmDisposed = true; };
         _vm.PropertyChanged += (_, _) => Schedule();
         Build();
     }
@@ -49,6 +59,7 @@ public sealed class SceneSlotsView : UserControl
 
     private void Build()
     {
+        if (_vmDisposed) return;
         bool compact = RailKey.IsCompact;
         var slots = _vm.Slots;
         // Before the control is attached, XamlRoot is null and a 900-pixel rail height is assumed,
@@ -61,7 +72,7 @@ public sealed class SceneSlotsView : UserControl
         // If the only free slot lies past that prefix, it is appended so a new scene can still be
         // created.
         if (vacant != null && !offered.Contains(vacant)) offered.Add(vacant);
-        if (compact) offered = offered.Where(s => !s.IsEmpty).Concat(Enumerable.Repeat(vacant, vacant != null ? 3 : 0).OfType<SceneSlot>()).ToList();
+        if (compact) offered = offered.Where(s => !s.IsEmpty).Concat(Enumerable.Repeat(vacant, vacant != null ? 1 : 0).OfType<SceneSlot>()).ToList();
 
         Content = RailKey.Layout(offered.Select(SlotButton).ToList(), compact);
     }

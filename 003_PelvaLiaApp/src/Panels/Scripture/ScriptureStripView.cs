@@ -118,6 +118,8 @@ public sealed class ScriptureStripView : UserControl
         }
         // Recent call-outs add a second line under the row; otherwise the row is the frame's only
         // child.
+        _frame.Child = null;
+        if (_row.Parent is Panel previousStack) previousStack.Children.Remove(_row);
         _frame.Child = _vm.ShowsRecentCallouts ? GlyphIcon.VStack(4, _row, RecentRow()) : _row;
         // The timer is rearmed after every render, so it always follows the latest hold state.
         ArmHoldTimer();

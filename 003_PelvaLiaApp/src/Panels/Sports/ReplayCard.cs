@@ -138,9 +138,10 @@ internal sealed class ReplayCard : UserControl
             _scrub = scrub;
             ToolTipService.SetToolTip(_scrub, _vm.ScrubHelp);
             // _scrubbing is true only between press and capture loss. Values set by Refresh
-            // therefore never seek.
-            _scrub.PointerPressed += (_, _) => _scrubbing = true;
-            _scrub.PointerCaptureLost += (_, _) => _scrubbing = false;
+            // therefore never seek. A click moves the thumb before the press reaches these
+            // handlers, so the release seeks to where the thumb was let go.
+            _scrub.AddHandler(UIElement.PointerPressedEvent, new PointerEventHandler((_, _) => _scrubbing = true), true);
+            _scrub.AddHandler(UIElement.PointerCaptureLostEvent, new PointerEventHandler((_, _) => { if (_scrubbing) _vm.Seek(scrub.Value / 100); _scrubbing = false; }), true);
             // Converts back to a fraction, so 50 seeks to 0.5.
             _scrub.ValueChanged += (_, e) => { if (_scrubbing) _vm.Seek(e.NewValue / 100); };
             stack.Children.Add(_scrub);

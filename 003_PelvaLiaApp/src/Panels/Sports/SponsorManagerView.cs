@@ -55,7 +55,7 @@ sealed class SponsorManagerView : UserControl
     /// </summary>
     XamlRoot? Root => XamlRoot ?? App.Main?.Content?.XamlRoot;
 
-    static string Sec1(double v) => string.Format(CultureInfo.InvariantCulture, L10n.Get("%.1f sec"), v);
+    static string Sec1(double v) => L10n.Get("%.1f sec", v);
 
     static UIElement Card(string title, string? lead, params UIElement[] rows)
     {

@@ -37,6 +37,8 @@ public sealed class SportsPane : UserControl
     /// always builds.
     /// </summary>
     private string _builtFor = "";
+    /// <summary>Banner contents and preparing flag shown by the current strip.</summary>
+    private object? _bannerShown;
 
     public SportsPane(ShellViewModel shell)
     {
@@ -104,6 +106,11 @@ public sealed class SportsPane : UserControl
         }
 
         foreach (var (_, refresh) in _live) refresh();
+        if (!Equals(_bannerShown, (_vm.Banner, _vm.Replay.IsPreparing)))
+        {
+            _bannerShown = (_vm.Banner, _vm.Replay.IsPreparing);
+            _pane.Strip = _vm.ShowsShapeStrip ? K.VStack(0, Header(), ShapeStrip()) : Header();
+        }
     }
 
     private void OpenSettings() => _shell.Tray.Present(TraySurface.Settings("sports"));
@@ -121,6 +128,7 @@ public sealed class SportsPane : UserControl
         _live.Clear();
         _pane.Clear();
 
+        _bannerShown = (_vm.Banner, _vm.Replay.IsPreparing);
         _pane.Strip = _vm.ShowsShapeStrip ? K.VStack(0, Header(), ShapeStrip()) : Header();
 
         var prefs = _shell.Studio.Preferences;

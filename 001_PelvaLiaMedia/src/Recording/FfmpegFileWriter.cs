@@ -78,7 +78,15 @@ public sealed unsafe partial class FfmpegFileWriter : IRecordingFileWriter
             return false;
         }
         // The retained frame is released on the writer thread, which also frees its queue slot.
-        _queue.Add(new VideoWork(media.Retain(), pts90k));
+        var retained = media.Retain();
+        try { _queue.Add(new VideoWork(retained, pts90k)); }
+        catch (InvalidOperationException)
+        {
+            // Adding is already complete while the writer finishes; the frame is not taken.
+            retained.Dispose();
+            Interlocked.Decrement(ref _videoQueued);
+            return false;
+        }
         return true;
     }
 
@@ -87,7 +95,8 @@ public sealed unsafe partial class FfmpegFileWriter : IRecordingFileWriter
         if (_status != WriterStatus.Healthy || _audio == null) return;
         // Samples are copied so the queued work does not refer to the caller's buffer.
         var samples = buffer.Samples.ToArray();
-        _queue.Add(new AudioWork(samples, ptsSamples));
+        try { _queue.Add(new AudioWork(samples, ptsSamples)); }
+        catch (InvalidOperationException) { }  // adding is already complete while the writer finishes
     }
 
     void Run()

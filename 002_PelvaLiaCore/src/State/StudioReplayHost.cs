@@ -404,7 +404,8 @@ namespace PelvaLia.Core.State
             if (pixels is null) return null;
 
             var path = Path.Combine(folder, "Review " + stamp + " final frame.png");
-            return save(path, pixels, width, height) ? path : null;
+            try { return save(path, pixels, width, height) ? path : null; }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException) { return null; }
         }
 
         /// <summary>

@@ -224,7 +224,7 @@ float4 PSTransition(VSOut i) : SV_Target
     if (type == 25)                                                               // BlurDissolve (sides pre-blurred)
     {
         float4 black = float4(0.0, 0.0, 0.0, 1.0);
-        return p < 0.5 ? lerp(from, black, p * 0.5) : lerp(black, to, (p - 0.5) * 2.0);
+        return p < 0.5 ? lerp(from, black, p * 2.0) : lerp(black, to, (p - 0.5) * 2.0);
     }
     if (type == 26)                                                               // Mosaic
     {

@@ -35,4 +35,25 @@ public class CameraPowerRuleTests
         power.RunNow(Assert.Single(power.Rules));
         Assert.StartsWith("Woke 1 camera(s)", power.LastResult);
     }
+
+    [Fact]
+    public async Task A_calendar_locked_at_start_is_read_on_a_later_tick_and_never_overwritten()
+    {
+        await using var app = new AppFixture();
+        var file = Path.Combine(app.Paths.AppDataDirectory, "CameraPowerSchedule.json");
+        File.WriteAllText(file, new JsonObject
+        {
+            ["lastCheckedAt"] = DateTimeOffset.Now.ToString("O"),
+            ["rules"] = new JsonArray(),
+            ["cameras"] = new JsonArray(new JsonObject { ["id"] = Guid.NewGuid().ToString(), ["name"] = "Left", ["host"] = "" }),
+        }.ToJsonString());
+        // Another program holds the calendar while the studio starts.
+        using (new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.None))
+            app.Studio.StartCameraPowerSchedule();
+        Assert.Contains("Left", File.ReadAllText(file));
+
+        app.Studio.CameraPowerClockChanged();
+        Assert.Equal("Left", Assert.Single(app.Studio.CameraPower.Cameras).Name);
+        Assert.Empty(app.Studio.CameraPower.Rules);
+    }
 }

@@ -1,3 +1,8 @@
+using System.Net;
+using System.Net.Security;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text.Json.Nodes;
 using PelvaLia.Core.Recording;
 using PelvaLia.Core.ViewModels.Help;
@@ -216,6 +221,32 @@ public class PelcoDRuleTests
         Assert.Equal(1, PelvaLia.Core.Ptz.PelcoD.SpeedByte(0.005f));
         Assert.Equal(32, PelvaLia.Core.Ptz.PelcoD.SpeedByte(-0.5f));
         Assert.Equal(63, PelvaLia.Core.Ptz.PelcoD.SpeedByte(2));
+    }
+}
+
+/// <summary>PTZ: the TLS link to a Mevo camera, which presents a self-signed certificate.</summary>
+public class MevoRuleTests
+{
+    [Fact]
+    public async Task A_camera_with_a_self_signed_certificate_is_connected()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        using var key = RSA.Create(2048);
+        using var cert = new CertificateRequest("CN=Mevo", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
+            .CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1));
+        var camera = Task.Run(async () =>
+        {
+            using var tcp = await listener.AcceptTcpClientAsync();
+            using var tls = new SslStream(tcp.GetStream());
+            await tls.AuthenticateAsServerAsync(cert);
+            await tls.WriteAsync(new byte[] { 7 });
+        });
+        var target = new PelvaLia.Core.Ptz.Brands.MevoTarget("localhost", ((IPEndPoint)listener.LocalEndpoint).Port);
+        using var link = await new PelvaLia.Core.Ptz.Brands.MevoTlsTransport().OpenAsync(target, CancellationToken.None);
+        Assert.Equal(new byte[] { 7 }, await link.ReceiveAsync(CancellationToken.None));
+        await camera;
+        listener.Stop();
     }
 }
 

@@ -139,9 +139,9 @@ public sealed class SportsSettingsPane : UserControl
         _content.Children.Add(RecordingUi.Group(title, rows));
     }
 
-    private static string Sec(double v) => string.Format(CultureInfo.InvariantCulture, L10n.Get("%.0f sec"), v);
-    private static string Sec1(double v) => string.Format(CultureInfo.InvariantCulture, L10n.Get("%.1f sec"), v);
-    private static string Sec2(double v) => string.Format(CultureInfo.InvariantCulture, L10n.Get("%.2f sec"), v);
+    private static string Sec(double v) => L10n.Get("%.0f sec", v);
+    private static string Sec1(double v) => L10n.Get("%.1f sec", v);
+    private static string Sec2(double v) => L10n.Get("%.2f sec", v);
     /// <summary>
     /// Shares are stored as fractions from 0 to 1 and shown as percentages, so 0.35 shows as 35%.
     /// These formats use the invariant culture, so the decimal separator does not follow the system

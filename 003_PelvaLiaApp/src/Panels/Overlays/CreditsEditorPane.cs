@@ -98,9 +98,9 @@ public sealed class CreditsEditorPane : UserControl
         }
         else
         {
-            // CanReorderItems and AllowDrop are both needed for drag reordering in a ListView.
-            // MaxHeight makes long lists scroll inside the card.
-            var list = new ListView { SelectionMode = ListViewSelectionMode.None, CanReorderItems = true, AllowDrop = true, MaxHeight = 260 };
+            // CanReorderItems and AllowDrop are both needed for drag reordering in a ListView, and
+            // CanDragItems for DragItemsCompleted. MaxHeight makes long lists scroll inside the card.
+            var list = new ListView { SelectionMode = ListViewSelectionMode.None, CanReorderItems = true, AllowDrop = true, CanDragItems = true, MaxHeight = 260 };
             foreach (var e in _vm.Entries) list.Items.Add(EntryRow(e));
             list.DragItemsCompleted += (_, _) =>
             {

@@ -10,7 +10,8 @@ using static PelvaLia.Core.Tests.AppFixture;
 
 namespace PelvaLia.Core.Tests.Parts;
 
-/// <summary>Recording: the disk limit a take starts and stops by.</summary>
+/// <summary>Recording: the disk limit a take starts and stops by, where a feed's audio lands, and a
+/// restarted delayed start.</summary>
 public class RecordingRuleTests
 {
     [Fact]
@@ -22,6 +23,55 @@ public class RecordingRuleTests
         Assert.Equal(0, DiskSpacePolicy.BytesToFree(new DiskInfo(100, 90), 90));
         Assert.Equal(0, DiskSpacePolicy.UsagePercent(new DiskInfo(0, 0)));
         Assert.Contains("65 GB", DiskSpacePolicy.StartFailureMessage(95, 90, DiskSpacePolicy.BytesToFree(disk, 90)));
+    }
+
+    [Fact]
+    public void A_gap_in_a_feeds_audio_is_filled_with_silence_once()
+    {
+        // 10 ms packets arrive on time, five are lost, then the rest arrive on time again.
+        var alignment = new IsoAudioAlignment(48000, 0);
+        var releases = Enumerable.Range(1, 40).Where(n => n is < 4 or > 8)
+            .SelectMany((n, id) => alignment.Add(id, 480, n / 100.0)).ToList();
+        releases.AddRange(alignment.Flush());
+        Assert.Single(releases, r => r.Silence > 0);
+    }
+
+    [Fact]
+    public async Task Preparing_again_finishes_the_files_the_waiting_prepare_opened()
+    {
+        await using var app = new AppFixture();
+        var writers = new Writers();
+        var service = new RecordingService(writers, new RoomyDisk(), app.Studio.Clock, app.Studio.Timers, app.Log);
+        var config = RecordingConfigFactory.From(app.Studio.Settings, Path.Combine(app.Dir, "Takes"), false, false, false,
+            new Dictionary<string, string>(), [], new Dictionary<string, string>());
+        service.Prepare(config, skipDiskCheck: true);
+        var first = writers.Opened.Single();
+        service.Prepare(config, skipDiskCheck: true);
+        Assert.True(first.Finished);
+    }
+
+    private sealed class Writers : IRecordingWriterFactory
+    {
+        public List<Writer> Opened { get; } = [];
+        public IRecordingFileWriter Create(WriterSpec spec) { var w = new Writer(spec.Path); Opened.Add(w); return w; }
+        public bool IsCodecAvailable(VideoCodec codec, int width, int height) => true;
+    }
+
+    private sealed class Writer(string path) : IRecordingFileWriter
+    {
+        public bool Finished { get; private set; }
+        public string Path => path;
+        public WriterStatus Status => WriterStatus.Healthy;
+        public string? Error => null;
+        public bool AppendVideo(IVideoFrameHandle frame, long pts90k) => true;
+        public void AppendAudio(AudioBuffer buffer, long ptsSamples) { }
+        public bool Finish(TimeSpan timeout) => Finished = true;
+    }
+
+    private sealed class RoomyDisk : IDiskInfo
+    {
+        public DiskInfo Query(string path) => new(1L << 40, 1L << 39);
+        public bool IsExternal(string path) => false;
     }
 }
 

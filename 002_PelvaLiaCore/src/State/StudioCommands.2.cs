@@ -88,8 +88,13 @@ public sealed partial class StudioCommands : IStudioCommands
         // the start verse.
         var start = overlay.ScriptureStartVerse ?? 1;
         var end = overlay.ScriptureEndVerse ?? start;
+        // A stepped overlay's reference names only its current verse, and only that verse is
+        // shown, as Navigate shows it.
+        var stepped = BibleData.BookByAbbreviation(abbr) is { } book
+            && overlay.ScriptureReference != ViewModels.Scripture.ScriptureService.Reference(book, chapter, start, end);
+        var (first, count) = stepped ? (start + overlay.ScriptureCurrentVerseIndex, 1) : (start, end - start + 1);
         var verses = S.Bibles.LoadVerses(raw);
-        var text = string.Join(" ", Enumerable.Range(start, end - start + 1)
+        var text = string.Join(" ", Enumerable.Range(first, count)
             .Select(n => verses.TryGetValue($"{abbr} {chapter}:{n}", out var v) ? v.Text : "")
             .Where(t => t.Length > 0));
         if (text.Length == 0)

@@ -200,7 +200,7 @@ public class CaptionRuleTests
     }
 }
 
-/// <summary>Cameras: the one label a camera answers to, number clashes and stale memory.</summary>
+/// <summary>Cameras: the one label a camera answers to, number clashes, stale memory and a network camera's profiles.</summary>
 public class CameraRuleTests
 {
     [Fact]
@@ -248,6 +248,33 @@ public class CameraRuleTests
         Assert.Equal((old, 9), (stale.Id, stale.DaysUnseen));
         s.StaleCameraMemoryDays = -1;
         Assert.Empty(s.StaleCameraMemoryCandidates(null, now));
+    }
+
+    [Fact]
+    public async Task Profiles_that_arrive_after_another_camera_is_chosen_are_dropped()
+    {
+        await using var app = new AppFixture();
+        var answer = new TaskCompletionSource();
+        var vm = new PelvaLia.Core.ViewModels.Cameras.NetworkCamerasViewModel(app.Studio, makeClient: (cam, _, _, _) =>
+            new PelvaLia.Core.Ptz.OnvifClient(cam.Host, cam.Port, null, TimeSpan.FromSeconds(5), new SoapReply(answer.Task)));
+        static PelvaLia.Core.Cameras.Network.OnvifDiscoveredCamera Camera(string host) => new([], [], host, "", host, 80, "");
+
+        vm.Choose(Camera("front"));
+        var read = vm.ReadProfiles();
+        vm.Choose(Camera("back"));
+        answer.SetResult();
+        await read;
+        Assert.Empty(vm.Profiles);
+    }
+
+    /// <summary>Answers every ONVIF call, once let through, with one profile.</summary>
+    sealed class SoapReply(Task letThrough) : HttpMessageHandler
+    {
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            await letThrough;
+            return new(System.Net.HttpStatusCode.OK) { Content = new StringContent("<Envelope><Body><Profiles token=\"front-main\"><Name>Main</Name></Profiles></Body></Envelope>") };
+        }
     }
 }
 
@@ -390,6 +417,25 @@ public class SpokenReferenceRuleTests
         Assert.Equal((1, 3), (jude.Chapter, jude.Verse));
         Assert.Null(Heard("psalm 200"));
         Assert.Equal("Romans", Heard("john 3:16 and then romans 8:28")!.Book.Name);
+    }
+}
+
+/// <summary>Scripture display: a stepped verse through a change of translation.</summary>
+public class ScriptureDisplayRuleTests
+{
+    [Fact]
+    public async Task A_translation_change_after_stepping_shows_only_the_current_verse()
+    {
+        await using var app = await StartedAsync();
+        var bibles = Directory.CreateDirectory(Path.Combine(app.Dir, "Bibles")).FullName;
+        File.WriteAllText(Path.Combine(bibles, "KJV.txt"), "Joh 3:15|k15\nJoh 3:16|k16\nJoh 3:17|k17\n");
+        File.WriteAllText(Path.Combine(bibles, "YLT.txt"), "Joh 3:15|y15\nJoh 3:16|y16\nJoh 3:17|y17\n");
+        var john = PelvaLia.Core.Scripture.BibleData.BookByAbbreviation("Joh")!;
+        Assert.True(new PelvaLia.Core.ViewModels.Scripture.ScriptureService(app.Studio, app.Studio.Bibles).ShowNow(john, 3, 16, 17, "KJV", null));
+
+        Assert.True(Ok(await app.Call("scripture_previous")));
+        Assert.True(Ok(await app.Call("scripture_version", new JsonObject { ["version"] = "ylt" })));
+        Assert.Equal("y15", app.Studio.PlacedScriptureOverlay()!.Value.Overlay.ScriptureText);
     }
 }
 

@@ -13,9 +13,8 @@ public sealed partial class StudioCommands
         if (found == null) return Task.FromResult(ControlResult.Fail("unknown_zone", $"No stage zone matches {zone}."));
         MutateZones(camera.Id, list =>
         {
-            // First throws if the zone is missing. The zone was found by FindZone just above,
-            // before the list is changed.
-            list.First(x => x.Id == found.Id).Name = name;
+            // A source sharing the camera id need not hold the zone FindZone found above.
+            if (list.FirstOrDefault(x => x.Id == found.Id) is { } match) match.Name = name;
             return list;
         });
         return Task.FromResult(ControlResult.Ok(("camera", Label(camera.Id)), ("zone", name)));

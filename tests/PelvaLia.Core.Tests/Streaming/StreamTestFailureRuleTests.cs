@@ -55,6 +55,26 @@ public class StreamTestFailureRuleTests
         Assert.Contains(lines, l => l.StartsWith("“Browser”") && l.EndsWith("WHIP streaming is not available in this build."));
     }
 
+    [Fact]
+    public async Task Stop_while_a_destination_is_still_connecting_ends_the_start_offline()
+    {
+        // The server takes the connection and never answers the handshake.
+        var silent = new TcpListener(IPAddress.Loopback, 0);
+        silent.Start();
+        try
+        {
+            var broadcast = new BroadcastService(null!, delay: (_, _) => Task.CompletedTask);
+            var start = broadcast.StartAsync(new BroadcastConfig(),
+                [new("Hall", StreamingPlatform.Custom, $"rtmp://127.0.0.1:{((IPEndPoint)silent.LocalEndpoint).Port}/live", "hall")]);
+
+            broadcast.Stop();
+
+            Assert.False(await start.WaitAsync(TimeSpan.FromSeconds(10)));
+            Assert.Equal(BroadcastState.Offline, broadcast.State);
+        }
+        finally { silent.Stop(); }
+    }
+
     private static int FreePort()
     {
         var probe = new TcpListener(IPAddress.Loopback, 0);

@@ -520,10 +520,11 @@ public sealed class AudioMixer
         _peakL.HoldSeconds = _peakR.HoldSeconds = _peakHold;
         _peakL.FallDbPerSecond = _peakR.FallDbPerSecond = _peakFall;
         // Master peaks are taken before master attenuation, unlike the processed RMS below.
-        _peakL.Update(LevelMath.SamplePeak(mixL), blockSeconds);
-        _peakR.Update(LevelMath.SamplePeak(mixR), blockSeconds);
-        _masterPeakL = _peakL.Peak;
-        _masterPeakR = _peakR.Peak;
+        // The trackers hold the normalized meter value; the published peaks stay linear.
+        _peakL.Update(DbfsScale.Normalized(LevelMath.SamplePeak(mixL)), blockSeconds);
+        _peakR.Update(DbfsScale.Normalized(LevelMath.SamplePeak(mixR)), blockSeconds);
+        _masterPeakL = _peakL.Peak > 0 ? DbfsScale.DbToLinear(DbfsScale.Dbfs(_peakL.Peak)) : 0f;
+        _masterPeakR = _peakR.Peak > 0 ? DbfsScale.DbToLinear(DbfsScale.Dbfs(_peakR.Peak)) : 0f;
         _processedL = DbfsScale.Normalized(LevelMath.Rms(mixL)) * masterAttenuation;
         _processedR = DbfsScale.Normalized(LevelMath.Rms(mixR)) * masterAttenuation;
 

@@ -366,6 +366,13 @@ public class DirectorCommandRuleTests
         Assert.Null(PelvaLia.Core.AutoSwitcher.DirectorCommandParser.Parse("camera 2 is nice"));
         Assert.Null(PelvaLia.Core.AutoSwitcher.DirectorCommandParser.Parse("?!"));
     }
+
+    [Fact]
+    public void A_preset_recall_on_one_camera_moves_that_camera_only()
+    {
+        var recall = PelvaLia.Core.AutoSwitcher.DirectorCommandParser.Parse("Recall camera 2 preset 3")!;
+        Assert.Equal(("ptz", "preset", "2"), (recall.Method, recall.Parameters["action"], recall.Parameters["camera"]));
+    }
 }
 
 /// <summary>Switching: the fallback decision the compositor is handed on each output tick.</summary>

@@ -234,6 +234,23 @@ public class StartPathRuleTests
     }
 
     [Fact]
+    public async Task A_face_whose_person_left_the_zone_is_dropped_so_the_zone_reads_empty()
+    {
+        await using var t = await Start();
+        t.S.AutoFrameVision = () => new BlindVision();
+        var camera = t.Camera(CameraGroup.GroupA);
+        Assert.Equal(1, t.Timers.Fire("Studio.SweepStageZones", 0.5));
+        var detector = t.S.StageZoneDetector!;
+        for (var i = 0; i < 2; i++) { detector.ApplyFaceRectHysteresis(true, camera); detector.ApplyFaceFrontHysteresis(true, camera); }
+        Assert.Equal(ZoneTier.Face, t.Engine.Inputs.ZoneTier?.Invoke(camera));
+        detector.CommitOccupancy(false, camera);
+
+        var zone = new StageZone([new(0, 0), new(1, 0), new(1, 1)]);
+        for (var i = 0; i < 4; i++) detector.Analyze(camera, BgraFrame.Solid(8, 8, 0, 0, 0), zone, usePersonDetection: true);
+        Assert.Equal(ZoneTier.Empty, t.Engine.Inputs.ZoneTier?.Invoke(camera));
+    }
+
+    [Fact]
     public async Task Pack_cards_from_a_phone_are_refused_in_the_trial_before_any_handler_runs()
     {
         await using var t = await Start();

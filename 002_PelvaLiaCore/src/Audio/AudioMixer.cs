@@ -179,6 +179,7 @@ public sealed class AudioMixer
     private volatile float _masterPeakL, _masterPeakR;
     private volatile bool _feedbackDetected;
     private int _readingSeq;                             // SeqLock over the reading below
+    private volatile bool _loudnessResetRequested;
 
     // Master fade state. Written by the control thread, read by the render
     // thread — the same accepted races as _masterVolume.
@@ -428,11 +429,8 @@ public sealed class AudioMixer
 
     public void ResetLoudness()
     {
-        _loudness.Reset();
-        // Odd = stale, until the next even publish (SeqLock protocol).
-        Interlocked.Increment(ref _readingSeq);
-        _reading = _loudness.Reading;
-        Interlocked.Increment(ref _readingSeq);
+        // Only records the request; the render thread resets and publishes on its next block.
+        _loudnessResetRequested = true;
     }
 
     /// <summary>The crowd ducker's current gain.</summary>
@@ -508,6 +506,11 @@ public sealed class AudioMixer
         }
 
         // Loudness is measured after the guest return joins and before master attenuation.
+        if (_loudnessResetRequested)
+        {
+            _loudnessResetRequested = false;
+            _loudness.Reset();
+        }
         _loudness.Process(mixL, mixR);
         Interlocked.Increment(ref _readingSeq);                // now odd: stale
         _reading = _loudness.Reading;
@@ -517,10 +520,11 @@ public sealed class AudioMixer
         _peakL.HoldSeconds = _peakR.HoldSeconds = _peakHold;
         _peakL.FallDbPerSecond = _peakR.FallDbPerSecond = _peakFall;
         // Master peaks are taken before master attenuation, unlike the processed RMS below.
-        _peakL.Update(LevelMath.SamplePeak(mixL), blockSeconds);
-        _peakR.Update(LevelMath.SamplePeak(mixR), blockSeconds);
-        _masterPeakL = _peakL.Peak;
-        _masterPeakR = _peakR.Peak;
+        // The trackers hold the normalized meter value; the published peaks stay linear.
+        _peakL.Update(DbfsScale.Normalized(LevelMath.SamplePeak(mixL)), blockSeconds);
+        _peakR.Update(DbfsScale.Normalized(LevelMath.SamplePeak(mixR)), blockSeconds);
+        _masterPeakL = _peakL.Peak > 0 ? DbfsScale.DbToLinear(DbfsScale.Dbfs(_peakL.Peak)) : 0f;
+        _masterPeakR = _peakR.Peak > 0 ? DbfsScale.DbToLinear(DbfsScale.Dbfs(_peakR.Peak)) : 0f;
         _processedL = DbfsScale.Normalized(LevelMath.Rms(mixL)) * masterAttenuation;
         _processedR = DbfsScale.Normalized(LevelMath.Rms(mixR)) * masterAttenuation;
 

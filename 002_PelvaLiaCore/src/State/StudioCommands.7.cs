@@ -13,9 +13,8 @@ public sealed partial class StudioCommands
         if (found == null) return Task.FromResult(ControlResult.Fail("unknown_zone", $"No stage zone matches {zone}."));
         MutateZones(camera.Id, list =>
         {
-            // First throws if the zone is missing. The zone was found by FindZone just above,
-            // before the list is changed.
-            list.First(x => x.Id == found.Id).Name = name;
+            // A source sharing the camera id need not hold the zone FindZone found above.
+            if (list.FirstOrDefault(x => x.Id == found.Id) is { } match) match.Name = name;
             return list;
         });
         return Task.FromResult(ControlResult.Ok(("camera", Label(camera.Id)), ("zone", name)));
@@ -31,6 +30,7 @@ public sealed partial class StudioCommands
         // Ok.
         if (list.Count > 0)
         {
+            if (OnAirRefusal(camera.Id, call) is { } blocked) return Task.FromResult(blocked);
             S.Settings.ActiveStageZoneIdsBySource.TryGetValue(camera.Id, out var active);
             var index = list.FindIndex(z => z.Id == active);
             // If no active zone is recorded, or it is not in the list, index is -1. Forward then
@@ -179,6 +179,7 @@ public sealed partial class StudioCommands
     public Task<ControlResult> CameraCenter(ControlCall call, ControlCamera camera)
     {
         if (NoPtz() is { } noPtz) return Task.FromResult(noPtz);
+        if (OnAirRefusal(camera.Id, call) is { } blocked) return Task.FromResult(blocked);
         // Centering needs an action window on the virtual PTZ. Without one there is no full shot
         // to return to.
         if (!S.Ptz.VirtualPtz.HasActionWindow(camera.Id)) return Task.FromResult(ControlResult.Fail("no_center",

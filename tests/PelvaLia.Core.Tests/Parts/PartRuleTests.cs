@@ -1,3 +1,8 @@
+using System.Net;
+using System.Net.Security;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text.Json.Nodes;
 using PelvaLia.Core.Recording;
 using PelvaLia.Core.ViewModels.Help;
@@ -5,7 +10,8 @@ using static PelvaLia.Core.Tests.AppFixture;
 
 namespace PelvaLia.Core.Tests.Parts;
 
-/// <summary>Recording: the disk limit a take starts and stops by.</summary>
+/// <summary>Recording: the disk limit a take starts and stops by, where a feed's audio lands, and a
+/// restarted delayed start.</summary>
 public class RecordingRuleTests
 {
     [Fact]
@@ -17,6 +23,55 @@ public class RecordingRuleTests
         Assert.Equal(0, DiskSpacePolicy.BytesToFree(new DiskInfo(100, 90), 90));
         Assert.Equal(0, DiskSpacePolicy.UsagePercent(new DiskInfo(0, 0)));
         Assert.Contains("65 GB", DiskSpacePolicy.StartFailureMessage(95, 90, DiskSpacePolicy.BytesToFree(disk, 90)));
+    }
+
+    [Fact]
+    public void A_gap_in_a_feeds_audio_is_filled_with_silence_once()
+    {
+        // 10 ms packets arrive on time, five are lost, then the rest arrive on time again.
+        var alignment = new IsoAudioAlignment(48000, 0);
+        var releases = Enumerable.Range(1, 40).Where(n => n is < 4 or > 8)
+            .SelectMany((n, id) => alignment.Add(id, 480, n / 100.0)).ToList();
+        releases.AddRange(alignment.Flush());
+        Assert.Single(releases, r => r.Silence > 0);
+    }
+
+    [Fact]
+    public async Task Preparing_again_finishes_the_files_the_waiting_prepare_opened()
+    {
+        await using var app = new AppFixture();
+        var writers = new Writers();
+        var service = new RecordingService(writers, new RoomyDisk(), app.Studio.Clock, app.Studio.Timers, app.Log);
+        var config = RecordingConfigFactory.From(app.Studio.Settings, Path.Combine(app.Dir, "Takes"), false, false, false,
+            new Dictionary<string, string>(), [], new Dictionary<string, string>());
+        service.Prepare(config, skipDiskCheck: true);
+        var first = writers.Opened.Single();
+        service.Prepare(config, skipDiskCheck: true);
+        Assert.True(first.Finished);
+    }
+
+    private sealed class Writers : IRecordingWriterFactory
+    {
+        public List<Writer> Opened { get; } = [];
+        public IRecordingFileWriter Create(WriterSpec spec) { var w = new Writer(spec.Path); Opened.Add(w); return w; }
+        public bool IsCodecAvailable(VideoCodec codec, int width, int height) => true;
+    }
+
+    private sealed class Writer(string path) : IRecordingFileWriter
+    {
+        public bool Finished { get; private set; }
+        public string Path => path;
+        public WriterStatus Status => WriterStatus.Healthy;
+        public string? Error => null;
+        public bool AppendVideo(IVideoFrameHandle frame, long pts90k) => true;
+        public void AppendAudio(AudioBuffer buffer, long ptsSamples) { }
+        public bool Finish(TimeSpan timeout) => Finished = true;
+    }
+
+    private sealed class RoomyDisk : IDiskInfo
+    {
+        public DiskInfo Query(string path) => new(1L << 40, 1L << 39);
+        public bool IsExternal(string path) => false;
     }
 }
 
@@ -145,7 +200,7 @@ public class CaptionRuleTests
     }
 }
 
-/// <summary>Cameras: the one label a camera answers to, number clashes and stale memory.</summary>
+/// <summary>Cameras: the one label a camera answers to, number clashes, stale memory and a network camera's profiles.</summary>
 public class CameraRuleTests
 {
     [Fact]
@@ -194,6 +249,33 @@ public class CameraRuleTests
         s.StaleCameraMemoryDays = -1;
         Assert.Empty(s.StaleCameraMemoryCandidates(null, now));
     }
+
+    [Fact]
+    public async Task Profiles_that_arrive_after_another_camera_is_chosen_are_dropped()
+    {
+        await using var app = new AppFixture();
+        var answer = new TaskCompletionSource();
+        var vm = new PelvaLia.Core.ViewModels.Cameras.NetworkCamerasViewModel(app.Studio, makeClient: (cam, _, _, _) =>
+            new PelvaLia.Core.Ptz.OnvifClient(cam.Host, cam.Port, null, TimeSpan.FromSeconds(5), new SoapReply(answer.Task)));
+        static PelvaLia.Core.Cameras.Network.OnvifDiscoveredCamera Camera(string host) => new([], [], host, "", host, 80, "");
+
+        vm.Choose(Camera("front"));
+        var read = vm.ReadProfiles();
+        vm.Choose(Camera("back"));
+        answer.SetResult();
+        await read;
+        Assert.Empty(vm.Profiles);
+    }
+
+    /// <summary>Answers every ONVIF call, once let through, with one profile.</summary>
+    sealed class SoapReply(Task letThrough) : HttpMessageHandler
+    {
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            await letThrough;
+            return new(System.Net.HttpStatusCode.OK) { Content = new StringContent("<Envelope><Body><Profiles token=\"front-main\"><Name>Main</Name></Profiles></Body></Envelope>") };
+        }
+    }
 }
 
 /// <summary>PTZ: the Pelco-D bytes a brand protocol sends a camera.</summary>
@@ -216,6 +298,32 @@ public class PelcoDRuleTests
         Assert.Equal(1, PelvaLia.Core.Ptz.PelcoD.SpeedByte(0.005f));
         Assert.Equal(32, PelvaLia.Core.Ptz.PelcoD.SpeedByte(-0.5f));
         Assert.Equal(63, PelvaLia.Core.Ptz.PelcoD.SpeedByte(2));
+    }
+}
+
+/// <summary>PTZ: the TLS link to a Mevo camera, which presents a self-signed certificate.</summary>
+public class MevoRuleTests
+{
+    [Fact]
+    public async Task A_camera_with_a_self_signed_certificate_is_connected()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        using var key = RSA.Create(2048);
+        using var cert = new CertificateRequest("CN=Mevo", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
+            .CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1));
+        var camera = Task.Run(async () =>
+        {
+            using var tcp = await listener.AcceptTcpClientAsync();
+            using var tls = new SslStream(tcp.GetStream());
+            await tls.AuthenticateAsServerAsync(cert);
+            await tls.WriteAsync(new byte[] { 7 });
+        });
+        var target = new PelvaLia.Core.Ptz.Brands.MevoTarget("localhost", ((IPEndPoint)listener.LocalEndpoint).Port);
+        using var link = await new PelvaLia.Core.Ptz.Brands.MevoTlsTransport().OpenAsync(target, CancellationToken.None);
+        Assert.Equal(new byte[] { 7 }, await link.ReceiveAsync(CancellationToken.None));
+        await camera;
+        listener.Stop();
     }
 }
 
@@ -257,6 +365,13 @@ public class DirectorCommandRuleTests
         Assert.Equal("pause", PelvaLia.Core.AutoSwitcher.DirectorCommandParser.Parse("stay right there")!.Parameters["action"]);
         Assert.Null(PelvaLia.Core.AutoSwitcher.DirectorCommandParser.Parse("camera 2 is nice"));
         Assert.Null(PelvaLia.Core.AutoSwitcher.DirectorCommandParser.Parse("?!"));
+    }
+
+    [Fact]
+    public void A_preset_recall_on_one_camera_moves_that_camera_only()
+    {
+        var recall = PelvaLia.Core.AutoSwitcher.DirectorCommandParser.Parse("Recall camera 2 preset 3")!;
+        Assert.Equal(("ptz", "preset", "2"), (recall.Method, recall.Parameters["action"], recall.Parameters["camera"]));
     }
 }
 
@@ -309,6 +424,25 @@ public class SpokenReferenceRuleTests
         Assert.Equal((1, 3), (jude.Chapter, jude.Verse));
         Assert.Null(Heard("psalm 200"));
         Assert.Equal("Romans", Heard("john 3:16 and then romans 8:28")!.Book.Name);
+    }
+}
+
+/// <summary>Scripture display: a stepped verse through a change of translation.</summary>
+public class ScriptureDisplayRuleTests
+{
+    [Fact]
+    public async Task A_translation_change_after_stepping_shows_only_the_current_verse()
+    {
+        await using var app = await StartedAsync();
+        var bibles = Directory.CreateDirectory(Path.Combine(app.Dir, "Bibles")).FullName;
+        File.WriteAllText(Path.Combine(bibles, "KJV.txt"), "Joh 3:15|k15\nJoh 3:16|k16\nJoh 3:17|k17\n");
+        File.WriteAllText(Path.Combine(bibles, "YLT.txt"), "Joh 3:15|y15\nJoh 3:16|y16\nJoh 3:17|y17\n");
+        var john = PelvaLia.Core.Scripture.BibleData.BookByAbbreviation("Joh")!;
+        Assert.True(new PelvaLia.Core.ViewModels.Scripture.ScriptureService(app.Studio, app.Studio.Bibles).ShowNow(john, 3, 16, 17, "KJV", null));
+
+        Assert.True(Ok(await app.Call("scripture_previous")));
+        Assert.True(Ok(await app.Call("scripture_version", new JsonObject { ["version"] = "ylt" })));
+        Assert.Equal("y15", app.Studio.PlacedScriptureOverlay()!.Value.Overlay.ScriptureText);
     }
 }
 

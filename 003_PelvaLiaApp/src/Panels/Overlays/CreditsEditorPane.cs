@@ -98,9 +98,9 @@ public sealed class CreditsEditorPane : UserControl
         }
         else
         {
-            // CanReorderItems and AllowDrop are both needed for drag reordering in a ListView.
-            // MaxHeight makes long lists scroll inside the card.
-            var list = new ListView { SelectionMode = ListViewSelectionMode.None, CanReorderItems = true, AllowDrop = true, MaxHeight = 260 };
+            // CanReorderItems and AllowDrop are both needed for drag reordering in a ListView, and
+            // CanDragItems for DragItemsCompleted. MaxHeight makes long lists scroll inside the card.
+            var list = new ListView { SelectionMode = ListViewSelectionMode.None, CanReorderItems = true, AllowDrop = true, CanDragItems = true, MaxHeight = 260 };
             foreach (var e in _vm.Entries) list.Items.Add(EntryRow(e));
             list.DragItemsCompleted += (_, _) =>
             {
@@ -202,7 +202,7 @@ public sealed class CreditsEditorPane : UserControl
         };
         if (await dialog.ShowAsync() != ContentDialogResult.Primary) return;
         if (CreditsEditorViewModel.IsGroup(e))
-            _vm.UpdateEntry(e.Id, nameBox.Text, "", textBox.Text.Split('\n', StringSplitOptions.RemoveEmptyEntries));
+            _vm.UpdateEntry(e.Id, nameBox.Text, "", textBox.Text.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries));
         else
             _vm.UpdateEntry(e.Id, nameBox.Text, textBox.Text);
         Build("list");

@@ -271,7 +271,7 @@ public sealed partial class StudioCommands : IStudioCommands
         System.Text.Json.Nodes.JsonObject autoSwitcher = new() { ["running"] = false };
         // Full details are reported only when the switcher, its overlay and that overlay's
         // settings are all present. Otherwise the object holds only running = false.
-        if (ap is { } apAp && S.ProgramAutoSwitcherOverlay() is { AutoSwitcherSettings: not null } apOverlay
+        if (ap is not null && S.ProgramAutoSwitcherOverlay() is { AutoSwitcherSettings: not null } apOverlay
             && AutoSwitcherSettingsEditor.ForActiveScene(S, apOverlay).Settings is { } apS)
             autoSwitcher = new System.Text.Json.Nodes.JsonObject
             {

@@ -55,7 +55,6 @@ public static class ReplayBadgeDraw
 
     private static (double W, double H, FontSpec Font, string Text) TextMetrics(ITextMeasurer m, ReplayIndicatorSnapshot s, double canvasW) {
         double width = canvasW * s.WidthFraction;
-        double borderWidth = width * 0.01;
         var font = SportsPaint.SystemFont(width * 0.20, weight: 900);
         // Text must fit the width minus 8% padding on each side, so a width of 200 leaves 168.
         var fit = SportsPaint.Line(m, s.Text, font, width - 2 * width * 0.08, minScale: 0.4);

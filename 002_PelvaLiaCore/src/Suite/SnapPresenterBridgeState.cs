@@ -10,7 +10,7 @@ public sealed class SnapPresenterBridgeState
     public bool AutoLowerThird { get; set; } = true;
     public bool AutoPtz { get; set; } = true;
     public bool AutoScene { get; set; } = true;
-    public double ReconnectSeconds { get; set; } = 5;
+    public double ReconnectSeconds { get; set; } = DefaultReconnectSeconds;
     public const double DefaultReconnectSeconds = 5;
     public Guid? PtzSourceId { get; set; }
 

@@ -491,7 +491,7 @@ public sealed partial class AudioMixerViewModel : ObservableObject
     // ─── Program fader: gain and mute, kept apart ───────────────────────────
     // While the broadcast is muted the fader reads its bottom stop.
     public float ProgramFaderDb => _studio.BroadcastMuted
-        ? -60f
+        ? ProgramFaderMinDb
         : (float)System.Math.Clamp(20 * System.Math.Log10(System.Math.Max(_studio.MasterVolume, 0.000001)), ProgramFaderMinDb, InputGainMaxDb);
 
     public string ProgramFaderText => ProgramMuteModel.FaderText(ProgramFaderDb);
@@ -511,7 +511,7 @@ public sealed partial class AudioMixerViewModel : ObservableObject
     // ─── Monitor fader — outbound safety ────────────────────────────────────
     public float MonitorFaderDb
         => _studio.AudioEngine?.Mixer.MonitorMuted == true
-            ? -60f
+            ? MonitorFaderMinDb
             : (float)System.Math.Clamp(20 * System.Math.Log10(System.Math.Max(_studio.Settings.MonitorVolume, 0.000001)), MonitorFaderMinDb, MonitorFaderMaxDb);
 
     public void SetMonitorFaderDb(float db)

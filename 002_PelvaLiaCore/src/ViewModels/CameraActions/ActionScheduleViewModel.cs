@@ -291,7 +291,7 @@ public sealed class ActionScheduleViewModel : ObservableObject
         double left = XFor(row.FireAt, origin, viewWidth, floating) + dx;
         // A block is never drawn narrower than 44 px, so a zero-length cut or resume still has a
         // right edge 44 px past its left.
-        double right = left + Math.Max(44, BlockSeconds(row) * pps);
+        double right = left + Math.Max(BlockMinWidth, BlockSeconds(row) * pps);
         double snap = dx;
         // The threshold is in pixels. Only edges within SnapPoints (10 px) snap; beyond that the
         // raw dx stands.
@@ -299,7 +299,7 @@ public sealed class ActionScheduleViewModel : ObservableObject
         foreach (var other in Rows.Where(r => r.Item.Id != row.Item.Id))
         {
             double otherLeft = XFor(other.FireAt, origin, viewWidth, floating);
-            double otherRight = otherLeft + Math.Max(44, BlockSeconds(other) * pps);
+            double otherRight = otherLeft + Math.Max(BlockMinWidth, BlockSeconds(other) * pps);
             // Each edge is matched against the opposite edge of its neighbour, my left to their
             // right and my right to their left, so snapping butts blocks end to end rather than
             // aligning them. For example, if my left lands at 205 px and a neighbour ends at 200

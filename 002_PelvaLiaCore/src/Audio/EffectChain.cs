@@ -3,7 +3,7 @@ using System;
 namespace PelvaLia.Core.Audio;
 
 /// <summary>
-/// Phase 11 §9.1: ordered chain low-cut → de-esser → presence → gate → compressor
+/// Ordered chain low-cut → de-esser → presence → gate → compressor
 /// → reverb → soft limiter.
 ///
 /// Pending parameters are applied on the process thread at block start only, so
@@ -51,7 +51,7 @@ public sealed class EffectChain
         _limiter = new Limiter(sampleRate, t.LimiterLookaheadSeconds, t.LimiterDecaySeconds);
     }
 
-    /// <summary>Phase 11 §11.2 LA: added delay when the limiter is in the chain.</summary>
+    /// <summary>Added delay when the limiter is in the chain.</summary>
     public int LatencySamples => _active.Limiter ? _limiter.LatencySamples : 0;
 
     /// <summary>

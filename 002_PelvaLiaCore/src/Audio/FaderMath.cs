@@ -3,7 +3,7 @@ using System;
 namespace PelvaLia.Core.Audio;
 
 /// <summary>
-/// Phase 15 §B1 / R6.2: the fader never uses slider-notch arithmetic. Up to
+/// The fader never uses slider-notch arithmetic. Up to
 /// MaxValue 1 it is the clamped 0..1 range. Above 1 the fader is piecewise:
 /// the first three quarters of its travel are 0..unity and the top quarter is
 /// unity..MaxValue, so Unity is an exact detent at 75 %. Conversions are

@@ -4,7 +4,7 @@ using System.Globalization;
 namespace PelvaLia.Core.Audio;
 
 /// <summary>
-/// Phase 15 §B2: one gain-staging vocabulary. The source settings
+/// One gain-staging vocabulary. The source settings
 /// (Mic/Line1 Volume, Mic/Line1 Input) are a fader scaled by a Gain
 /// Boost; source × ducks × standby × mute is the one effective fader the
 /// meters, the recorded peaks and the block-peak substitute all use (a strip
@@ -63,14 +63,14 @@ public static class GainStaging
     public static float MasterAttenuation(float masterVolume) => Math.Min(1f, Math.Max(0f, masterVolume));
 
     /// <summary>
-    /// Phase 15 §B2: the ONE monitor gain written to the monitor engine:
+    /// The ONE monitor gain written to the monitor engine:
     /// Master's attenuation times the monitor volume, or silence when muted.
     /// </summary>
     public static float MonitorGain(float masterVolume, float monitorVolume, bool monitorMuted) =>
         monitorMuted ? 0f : MasterAttenuation(masterVolume) * Math.Clamp(monitorVolume, 0f, 1f);
 
     /// <summary>
-    /// Phase 15 §B2: how the main branch's per-source attenuation is applied.
+    /// How the main branch's per-source attenuation is applied.
     /// When the backup deck carries the audio, the main branch applies neither
     /// fader nor boost. Otherwise the main engine owns the whole gain.
     /// </summary>

@@ -3,7 +3,7 @@ using System;
 namespace PelvaLia.Core.Audio;
 
 /// <summary>
-/// Phase 22 T70: the automatic gain-boost lift. It raises the input gain
+/// The automatic gain-boost lift. It raises the input gain
 /// towards a +12 dB ceiling, never adding more than one step per settled
 /// recording, so the boost stays a user-owned decision (R14.3).
 /// </summary>

@@ -3,7 +3,7 @@ using System;
 namespace PelvaLia.Core.Audio;
 
 /// <summary>
-/// Phase 15 §B1: the manual lip-sync offset applied to both streams' delays —
+/// The manual lip-sync offset applied to both streams' delays —
 /// the same millisecond figure on live monitoring and the recorded file.
 /// </summary>
 public static class LipSync
@@ -25,7 +25,7 @@ public static class LipSync
 }
 
 /// <summary>
-/// Phase 15 §B1: DSP timing constants (gate/compressor ballistics, the limiter
+/// DSP timing constants (gate/compressor ballistics, the limiter
 /// look-ahead and decay) as one record the engines consume instead of private
 /// literals.
 /// </summary>

@@ -6,7 +6,7 @@ namespace PelvaLia.Core.Settings;
 
 public sealed partial class AppSettings
 {
-    // MARK: health engine + telemetry persistence (contracts H8.5). The heartbeat
+    // MARK: health engine + telemetry persistence. The heartbeat
     // tolerance knobs are retuning-conscious numbers: conservative now (fewer
     // lost windows than the best-in-class target), single point to loosen once
     // field data proves the races around explicit stops are covered.
@@ -42,12 +42,11 @@ public sealed partial class AppSettings
         k.Add(Key.Of("zoneSettleSampleIntervalSeconds", (AppSettings s) => s.ZoneSettleSampleIntervalSeconds, (s, v) => s.ZoneSettleSampleIntervalSeconds = v));
         k.Add(Key.Of("liveZoneCallBehavior", (AppSettings s) => s.LiveZoneCallBehavior, (s, v) => s.LiveZoneCallBehavior = v));
         k.Add(Key.Of("liveZoneSlowMoveSpeed", (AppSettings s) => s.LiveZoneSlowMoveSpeed, (s, v) => s.LiveZoneSlowMoveSpeed = v));
-        // Safe default (contracts L8.5): a switcher-fired push-in is a
+        // Safe default: a switcher-fired push-in is a
         // mid-show, AI-initiated crop change. Off = AI motions are
-        // suggestion-only. M7.5 flips the default once the
-        // live-zone-during-broadcast item is promoted (still not Verified).
+        // suggestion-only.
         k.Add(Key.Of("autoSwitcherRunsCinematicMotions", (AppSettings s) => s.AutoSwitcherRunsCinematicMotions, (s, v) => s.AutoSwitcherRunsCinematicMotions = v));
-        // Customized shortcut assignments (schema 20, contracts T8.5) —
+        // Customized shortcut assignments (schema 20) —
         // the newer-build-written union survives a rollback via the
         // UnknownFields rail in AppSettingsJson.
         k.Add(Key.Of("shortcutAssignmentOverrides", (AppSettings s) => s.ShortcutAssignmentOverrides, (s, v) => s.ShortcutAssignmentOverrides = v));
@@ -205,8 +204,8 @@ public sealed partial class AppSettings
     public bool CameraPreviewsUseTwoRows { get; set; }
 
     /// <summary>
-    /// Which headline metric leads the camera-tile quality chip
-    /// (contracts: streaming-telemetry detail). VMAF by default — the
+    /// Which headline metric leads the camera-tile quality chip.
+    /// VMAF by default — the
     /// visual-quality number operators already read as PQ; the
     /// per-source choice (header double-click) overrides without
     /// touching this default.
@@ -216,32 +215,32 @@ public sealed partial class AppSettings
     public bool RequireRecordingForGroupCD { get; set; }
 
     /// <summary>
-    /// Program-out quality critic (contracts: streaming-telemetry, quality
-    /// critic slice). Default set: PO5 — on by default, including -36 LKFS.
+    /// Program-out quality critic.
+    /// On by default, including -36 LKFS.
     /// Detection is gated to the program source in StreamingPipeline.
     /// </summary>
     public bool ProgramFrameCriticEnabled { get; set; } = true;
 
     /// <summary>
-    /// Eagle-follow trigger feel (contracts EY4.1). Default set: PO5 —
+    /// Eagle-follow trigger feel. Default set:
     /// careful. The Plan's Q means QUICK, so only the UI relabels.
     /// </summary>
     public AutoFrameResponsiveness AutoFrameResponsiveness { get; set; } =
         AutoFrameResponsiveness.Lazy;
 
     /// <summary>
-    /// Cinematic look tuning override (contracts F10, schema 10): the image
+    /// Cinematic look tuning override (schema 10): the image
     /// design — FPS, shutter, noise — as one Lab tuning bag for every
     /// camera. null = ship defaults. Written to both file keys across the
     /// schema-9/10 window; reading falls back so an ignorant schema-9 read
-    /// keeps the values (A2: prefer over migrate).
+    /// keeps the values (prefer over migrate).
     /// </summary>
     public JsonElement? CinematicLookTuning { get; set; }
 
     /// <summary>
-    /// Cinematic stamp survey output (contracts F10): the timeline-order
+    /// Cinematic stamp survey output: the timeline-order
     /// recorded-master set. Cleared by any project replace (teardown);
-    /// named in the restore receipt when restored (F9 priority 2 L4).
+    /// named in the restore receipt when restored.
     /// </summary>
     public JsonElement? CinematicStage { get; set; }
 
@@ -251,7 +250,7 @@ public sealed partial class AppSettings
     /// </summary>
     public JsonElement? CinematicStageTuning { get; set; }
 
-    /// <summary>Media Library tile size (stays M3.D).</summary>
+    /// <summary>Media Library tile size.</summary>
     public MediaLibraryTileSize MediaLibraryTileSize { get; set; } =
         MediaLibraryTileSize.Medium;
 
@@ -263,7 +262,7 @@ public sealed partial class AppSettings
     /// Sharp export grade, optional creator stinger material. The user's
     /// legal/claim attestation is a SEPARATE managed sibling file
     /// (CreatorEffectsSettingsStore), never riding this shared-file schema
-    /// seam — a narrower checkbox grant than GitHub/Cloud/Sync (PO8).
+    /// seam — a narrower checkbox grant than GitHub/Cloud/Sync.
     /// </summary>
     public JsonElement? CreatorEffectsTuning { get; set; }
 

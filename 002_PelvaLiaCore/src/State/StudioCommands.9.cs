@@ -39,7 +39,7 @@ public sealed partial class StudioCommands
 
     /// <summary>Every guest slot, in display order — empty slots included, so a
     /// shortcut or key can be reserved for a guest who is not in the room yet.
-    /// Gated on the module for the same reason the tiles are (PLAN 134/375).</summary>
+    /// Gated on the module for the same reason the tiles are.</summary>
     private IEnumerable<GuestSlot> GuestSlotsInOrder()
     {
         if (S.GuestsIfCreated is not { } guests || !S.ModuleUnlocked("remoteGuests"))
@@ -317,7 +317,7 @@ public sealed partial class StudioCommands
         return true;
     }
 
-    // ---- Sports packs (PLAN 151 slice 5/6) ------------------------------------
+    // ---- Sports packs ------------------------------------
 
     private static ControlResult Locked(string pack) =>
         ControlResult.Fail("locked", $"{pack} is not unlocked.");

@@ -6,7 +6,7 @@ using PelvaLia.Core.Recording;
 namespace PelvaLia.Core.Streaming;
 
 /// <summary>Drives a live broadcast: one protocol client per enabled destination, a periodic
-/// monitor (congestion-driven bitrate), and retry with back-off (feature #3).
+/// monitor (congestion-driven bitrate), and retry with back-off.
 /// The IRtmpTransport seam lets tests run against an in-memory socket.</summary>
 public sealed class BroadcastService
 {
@@ -48,19 +48,19 @@ public sealed class BroadcastService
     public BroadcastState State { get; private set; }
     public string? ErrorMessage { get; private set; }
     public event Action<BroadcastState>? StateChanged;
-    public event Action<AdaptiveBitrateEvent>? Adaptive;   // feature #4: surfaced to the UI
+    public event Action<AdaptiveBitrateEvent>? Adaptive;   // surfaced to the UI
     public event Action<StreamingDestination, string>? ConnectionLost;
     public event Action<StreamingDestination>? Reconnected;
     public event Action<StreamingDestination>? ReconnectGaveUp;
 
-    /// <summary>Feature #21: mute transmits silence (the toggle is read on every audio buffer,
+    /// <summary>Mute transmits silence (the toggle is read on every audio buffer,
     /// so it both silences the stream and unmutes it seamlessly).</summary>
     public bool IsAudioMuted { get; set; }
     /// <summary>Video frames dropped because an encoder fell behind.</summary>
     public long DroppedFrames => Interlocked.Read(ref _dropped);
-    /// <summary>Feature #20: whether the ingest confirmed it's receiving frames.</summary>
+    /// <summary>Whether the ingest confirmed it's receiving frames.</summary>
     public bool IsIngestVerified => _ingest.IsVerified;
-    public int CurrentBitrateKbps { get; private set; }  // feature #26 telemetry
+    public int CurrentBitrateKbps { get; private set; }  // telemetry
     /// <summary>
     /// Each accessor returns a copy made under the lock, so callers can enumerate it freely.
     /// </summary>
@@ -77,7 +77,7 @@ public sealed class BroadcastService
     public (int Width, int Height) CanvasSize(StreamingDestination d) =>
         d.Programme == ProgrammeTarget.Portrait ? (1080, 1920) : (1920, 1080);
 
-    /// <summary>Feature #3's state machine: start → per destination open + retry → monitor → stop.</summary>
+    /// <summary>The state machine: start → per destination open + retry → monitor → stop.</summary>
     public async Task<bool> StartAsync(BroadcastConfig config, IEnumerable<StreamingDestination> destinations)
     {
         IReadOnlyList<StreamingDestination> targets;
@@ -254,8 +254,8 @@ public sealed class BroadcastService
         }
     }
 
-    /// <summary>Feature #24: the compositor feeds frames here — one encode per enabled destination.</summary>
-    /// <param name="target">Feature #26: each programme canvas feeds only the destinations that want it.</param>
+    /// <summary>The compositor feeds frames here — one encode per enabled destination.</summary>
+    /// <param name="target">Each programme canvas feeds only the destinations that want it.</param>
     public void SubmitVideo(IVideoFrameHandle frame, double hostTime, ProgrammeTarget target = ProgrammeTarget.Landscape)
     {
         List<Session> sessions;
@@ -270,7 +270,7 @@ public sealed class BroadcastService
         {
             if (s.Client is null && s.Publisher is null) continue;
             if (s.Encoder is null) continue;
-            // Feature #29: drop for this viewer only when this encoder has fallen too far behind.
+            // Drop for this viewer only when this encoder has fallen too far behind.
             if (s.Client is not null && FrameBacklog.ShouldDrop((int)s.Client.PendingVideoFrames, _cfg.FrameBacklogLimit)) { Interlocked.Increment(ref _dropped); continue; }
             if (!s.Encoder.PushVideo(frame, hostTime)) Interlocked.Increment(ref _dropped);
         }
@@ -281,7 +281,7 @@ public sealed class BroadcastService
         List<Session> sessions;
         // Audio goes to every live session whatever its canvas.
         lock (_gate) sessions = [.. _sessions.Values.Where(s => !s.Lost)];
-        // Feature #21: mute transmits silence — the toggle is read every buffer, so
+        // Mute transmits silence — the toggle is read every buffer, so
         // toggling it both silences the stream and unmutes it without re-buffering.
         var outBuffer = IsAudioMuted
             ? buffer with { Samples = new float[buffer.Samples.Length] }
@@ -289,7 +289,7 @@ public sealed class BroadcastService
         foreach (var s in sessions) s.Encoder?.PushAudio(outBuffer);
     }
 
-    /// <summary>Feature #4's periodic monitor, also the #26 sampling source: feeds every live
+    /// <summary>The periodic monitor, also the bitrate sampling source: feeds every live
     /// destination's queue depth into the congestion window, and the combined send rate
     /// into the adaptive-bitrate strategy (live-only, never the saved settings).</summary>
     public void Tick()
@@ -306,7 +306,7 @@ public sealed class BroadcastService
             totalNow += s.Client.BytesSent;
             s.Strategy?.Handle(s.Monitor.Tick(s.Client.BytesSent, s.Client.QueueBytes, seconds));
         }
-        // Feature #20: the ingest confirms only while bits also enter our queue — the
+        // The ingest confirms only while bits also enter our queue — the
         // publish-accepted flag stands in for a per-packet marker.
         var ingestNow = _ingest.Tick(totalNow);
         // Set after this tick's reading, so the verifier first sees the flag on the next tick.
@@ -326,11 +326,11 @@ public sealed class BroadcastService
         }
     }
 
-    /// <summary>Feature #26: the measured bitrate sample for the chosen stream size.</summary>
+    /// <summary>The measured bitrate sample for the chosen stream size.</summary>
     public VenueBitrateSample MeasurementSample(StreamSize chosen)
         => BroadcastBitrateLog.Sample(Readings, chosen, _clock.UtcNow);
 
-    // ─── Retry with back-off (feature #3) ────────────────────────────────────
+    // ─── Retry with back-off ────────────────────────────────────
     // A dropped destination re-dials on its own schedule within the reconnect
     // window — one unreachable server must not stop the others broadcasting.
     // Reconnect simply reissues the same open-session call.

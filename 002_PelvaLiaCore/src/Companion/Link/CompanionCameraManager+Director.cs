@@ -26,7 +26,7 @@ public sealed partial class CompanionCameraManager
         }
     }
 
-    // ── T20 Settings: a phone's supported control settings (v8) ─────────────
+    // ── Settings: a phone's supported control settings (v8) ─────────────
 
     public void SetRemoteSetting(Guid cameraId, string key, string value)
     {
@@ -116,7 +116,7 @@ public sealed partial class CompanionCameraManager
         }
     }
 
-    // ── On-air + studio status relay (T14 control parity) ───────────────────
+    // ── On-air + studio status relay (control parity) ───────────────────
 
     /// <summary>One device's on-air badge.</summary>
     public void SendOnAirStatus(Guid deviceId, bool isOnAir) =>

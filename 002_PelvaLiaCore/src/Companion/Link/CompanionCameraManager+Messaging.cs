@@ -93,7 +93,7 @@ public sealed partial class CompanionCameraManager
                     SetShooting(camera, false);
                     break;
                 case "companionActiveLenses":
-                    // T15 - the phone's own announcement of its active and inactive lenses.
+                    // The phone's own announcement of its active and inactive lenses.
                     HandleActiveLenses(
                         camera, Ids(p, "activeDeviceIds"), Ids(p, "inactiveDeviceIds"));
                     break;
@@ -102,7 +102,7 @@ public sealed partial class CompanionCameraManager
                     HandleRemoveCamera(camera,
                         Guid.TryParse(p.GetValueOrDefault("deviceId"), out var c) ? c : (Guid?)null);
                     break;
-                case "companionMotionAlert": // T20 #11 - shaky camera
+                case "companionMotionAlert": // Shaky camera
                     // An unparsable severity is ignored entirely.
                     if (SwiftFormat.TryDouble(p.GetValueOrDefault("severity"), out var severity))
                     {
@@ -111,7 +111,7 @@ public sealed partial class CompanionCameraManager
                     }
                     break;
                 case var t when SportsTypes.Contains(t):
-                    // T21 #18 - applied or refused by the director's controller.
+                    // Applied or refused by the director's controller.
                     SportsMessage?.Invoke(message, camera);
                     break;
                 case "companionStatusAck":
@@ -164,7 +164,7 @@ public sealed partial class CompanionCameraManager
                 case "companionOfflineVideoData":
                     HandleOfflineData(camera, p);
                     break;
-                case "companionMasterModeRequest": // T20 #7: one door per type
+                case "companionMasterModeRequest": // One door per type
                     Master?.HandleMasterModeRequest(camera.DeviceId);
                     break;
                 case "companionMultiViewRequest":

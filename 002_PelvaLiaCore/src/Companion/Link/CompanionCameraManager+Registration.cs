@@ -31,7 +31,7 @@ public sealed partial class CompanionCameraManager
             IReadOnlyList<CompanionMode> requested = r.RequestedModes ?? (r.IsMonitorOnly
                 ? new[] { CompanionMode.Tally } : new[] { CompanionMode.Camera });
 
-            // T20 #6 - a recorded companion link: file the lens back under its phone.
+            // A recorded companion link: file the lens back under its phone.
             if (r.ParentDeviceId is { } partner) LinkCompanionFamily?.Invoke(r.DeviceId, partner);
 
             // The label is kept only for a non-empty lens name. A missing base device name is
@@ -51,7 +51,7 @@ public sealed partial class CompanionCameraManager
                 modes.SetStoredModes(stored, r.DeviceId, false);
             }
 
-            // T20 #6 - a lens on the same device as an approved, connected phone is granted
+            // A lens on the same device as an approved, connected phone is granted
             // the camera mode before the answer below goes out.
             var partnerLink = r.ParentDeviceId is { } l ? l : (Guid?)null;
             // True only with a parent id that differs from the lens, a connected parent holding
@@ -161,7 +161,7 @@ public sealed partial class CompanionCameraManager
     public ICompanionModuleGate ModuleGate { set => _moduleGate = value; }
 
     /// <summary>
-    /// T20 #5 - a phone that was granted before is accepted back silently: old connection
+    /// A phone that was granted before is accepted back silently: old connection
     /// closed, state reattached, nothing for the operator to answer.
     /// </summary>
     private void SilentReconnect(
@@ -284,7 +284,7 @@ public sealed partial class CompanionCameraManager
             // Replaces any earlier state for this device, so counters and flags from a previous
             // registration start fresh.
             _cameras[pending.DeviceId] = state;
-            // Re-apply the lens label when it arrived with the registration request (T20 #16).
+            // Re-apply the lens label when it arrived with the registration request.
             if (LensLabels.TryGetValue(pending.DeviceId, out var heldLabel)) state.LensLabel = heldLabel;
             SendRegistrationAccepted(pending.LinkId, state.AssignedName);
             SendCapturePolicy(state);
@@ -494,7 +494,7 @@ public sealed partial class CompanionCameraManager
         }
     }
 
-    /// <summary>The host app removed the seat (T15 eligibility eviction).</summary>
+    /// <summary>The host app removed the seat (eligibility eviction).</summary>
     public void RemoveCamera(Guid deviceId)
     {
         lock (_gate)
@@ -520,7 +520,7 @@ public sealed partial class CompanionCameraManager
         }
     }
 
-    // ── Same-device lenses (T20 #6) ─────────────────────────────────────────
+    // ── Same-device lenses ─────────────────────────────────────────
 
     /// <summary>Two control connections come from the same host address.</summary>
     public static bool LensIsOnSameDevice(string? lensHost, string? phoneHost) =>

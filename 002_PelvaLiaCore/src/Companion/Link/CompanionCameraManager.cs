@@ -141,20 +141,20 @@ public sealed partial class CompanionCameraManager : ICompanionLinkHandler, ICom
     /// <summary>The host-clock time current programme timecode counts from.</summary>
     public Func<double?>? ProgrammeStartTime { get; set; }
 
-    /// <summary>T20 #6 – is this phone the registered companion of that lens?</summary>
+    /// <summary>Is this phone the registered companion of that lens?</summary>
     public Func<Guid, Guid, bool>? IsCompanionChild { get; set; }
 
-    /// <summary>T20 #6 – the phone this lens registered under, when it did so earlier.</summary>
+    /// <summary>The phone this lens registered under, when it did so earlier.</summary>
     public Func<Guid, Guid?>? CompanionParent { get; set; }
 
-    /// <summary>T20 #6 – the companions this phone has offered and still holds.</summary>
+    /// <summary>The companions this phone has offered and still holds.</summary>
     public Func<Guid, IReadOnlyList<Guid>>? CompanionChildren { get; set; }
 
-    /// <summary>T20 #6 – file a lens away under its phone.</summary>
+    /// <summary>File a lens away under its phone.</summary>
     public Action<Guid, Guid>? LinkCompanionFamily { get; set; }
 
     /// <summary>
-    /// Tell the operator a Companion link changed while their attention is elsewhere (T17). A no-op
+    /// Tell the operator a Companion link changed while their attention is elsewhere. A no-op
     /// when the director has not wired it.
     /// </summary>
     public Action<string, string, string>? AlertOperatorHook { get; set; }
@@ -179,7 +179,7 @@ public sealed partial class CompanionCameraManager : ICompanionLinkHandler, ICom
     public event Action<CompanionCameraState>? CapturePolicyAcknowledged;
     /// <summary>A phone changed its zoom range.</summary>
     public event Action<CompanionCameraState>? ZoomStateChanged;
-    /// <summary>A lens flipped between current and late (T18). The director's host bridge
+    /// <summary>A lens flipped between current and late. The director's host bridge
     /// re-pushes the source list when <see cref="CompanionCameraState.IsRunningLate"/> changes.</summary>
     public event Action<CompanionCameraState>? LateFramesChanged;
     /// <summary>The phone's shoot signal flipped. The Director's host bridge re-pushes the
@@ -208,9 +208,9 @@ public sealed partial class CompanionCameraManager : ICompanionLinkHandler, ICom
     public event Action<Guid>? WalkieStarted;
     public event Action<Guid>? WalkieStopped;
     public event Action<byte[], Guid>? WalkieAudioReceived;
-    /// <summary>A phone moved its prompter position (T20 #17).</summary>
+    /// <summary>A phone moved its prompter position.</summary>
     public event Action<Guid, IReadOnlyDictionary<string, string>>? PrompterSeekRequested;
-    // ── Sports mode (T21 #18) ───────────────────────────────────────────────
+    // ── Sports mode ───────────────────────────────────────────────
 
     /// <summary>One sports payload type arrived from an approved phone - the director feeds it
     /// to its sports controller.</summary>
@@ -219,7 +219,7 @@ public sealed partial class CompanionCameraManager : ICompanionLinkHandler, ICom
     /// <summary>The activity plan was recomputed (watchdog, program preview, prompter presence).</summary>
     public event Action<CompanionActivityPlan>? ActivityPlanChanged;
 
-    /// <summary>A registered phone's motion sensor crossed its sensitivity (T20 #11).</summary>
+    /// <summary>A registered phone's motion sensor crossed its sensitivity.</summary>
     public event Action<Guid, double>? MotionAlert;
 
     /// <summary>Every camera has been removed.</summary>
@@ -323,7 +323,7 @@ public sealed partial class CompanionCameraManager : ICompanionLinkHandler, ICom
     /// <summary>Slowest recent host-vs-device round-trip for a registered phone.</summary>
     public double? SlowestRecentRoundTrip(Guid deviceId) => ClockSync.SlowestRecentRoundTrip(deviceId);
 
-    // ── One offer (T20 #1) ──────────────────────────────────────────────────
+    // ── One offer ──────────────────────────────────────────────────
 
     /// <summary>
     /// The current offered set for the Settings dictionary.
@@ -338,7 +338,7 @@ public sealed partial class CompanionCameraManager : ICompanionLinkHandler, ICom
     }
 
     /// <summary>
-    /// Switch a registered phone between monitor-only and camera (T20 #7b). This drops the
+    /// Switch a registered phone between monitor-only and camera. This drops the
     /// held/cached frame, which belonged to the other mode.
     /// </summary>
     public void ApplyMonitorOnly(Guid deviceId, bool monitorOnly)
@@ -357,11 +357,11 @@ public sealed partial class CompanionCameraManager : ICompanionLinkHandler, ICom
         }
     }
 
-    /// <summary>Forget the device's bind key (T15 – the admin "Forget phone" control).</summary>
+    /// <summary>Forget the device's bind key (the admin "Forget phone" control).</summary>
     public void DeleteDeviceKey(Guid deviceId) => _keys.DeleteKey(deviceId);
 
     /// <summary>
-    /// Operator attention to the Companion surface (T17), through the director's alert hook.
+    /// Operator attention to the Companion surface, through the director's alert hook.
     /// </summary>
     public void AlertOperator(string key, string title, string body) =>
         AlertOperatorHook?.Invoke(key, title, body);

@@ -83,7 +83,7 @@ public sealed class CompanionControlServer : ICompanionLinks, ICompanionSender, 
     public async Task StartAsync()
     {
         // Section 5.2's documented behaviour: retry on a rising backoff until there is
-        // a listener (section 5.1, chunk 1 #355: AddressInUse backs off and retries
+        // a listener (section 5.1: AddressInUse backs off and retries
         // rather than dying). The start goes on after the first bind, failed or not; the
         // liveness check and the advertisement start when the plaintext listener first binds.
         var material = _tls?.Material();
@@ -316,7 +316,7 @@ public sealed class CompanionControlServer : ICompanionLinks, ICompanionSender, 
 
     /// <summary>True while the socket is open (registered or not) — the publisher's
     /// stamp-refresh gate. Keyed on actual link presence, not device-registry
-    /// understanding of this peer (chunk 3 F12).</summary>
+    /// understanding of this peer.</summary>
     public bool IsOpen(Guid linkId) { lock (_gate) return _links.ContainsKey(linkId); }
 
     /// <summary>Send a frame to one link — the shared sender. Returns whether the
@@ -328,7 +328,7 @@ public sealed class CompanionControlServer : ICompanionLinks, ICompanionSender, 
         lock (_gate) _links.TryGetValue(linkId, out link);
         if (link is null) { completion?.Invoke(false); return false; }
         // A message that reconfigures the device's video ends the pass until the
-        // next companionVideoStarted says otherwise (chunk 3 #215)
+        // next companionVideoStarted says otherwise
         if (VideoReconfiguring.Contains(message.Type))
             if (Liveness.Snapshot().TryGetValue(linkId, out var current) && current.DeviceId is { } pass)
                 Liveness.SuspendVideo(pass);
@@ -436,7 +436,7 @@ public sealed class CompanionControlServer : ICompanionLinks, ICompanionSender, 
                 break;
             case "companionOrientationChanged":
                 // The phone rotated, so the pass captured for the old layout is
-                // answering a question Studio has stopped asking (chunk 3 #215)
+                // answering a question Studio has stopped asking
                 if (Liveness.Snapshot().TryGetValue(link.Id, out var current) && current.DeviceId is { } changed)
                     Liveness.SuspendVideo(changed);
                 _handler.HandleMessage(message, link.Id);
@@ -647,7 +647,7 @@ public sealed class CompanionControlServer : ICompanionLinks, ICompanionSender, 
         // out the old interval.
         ScheduleLivenessCheck(); // re-arm at the tightened cadence if any device is leased
         var model = message["deviceModel"] ?? "";
-        // One level only: a lens names its physical base (chunk 1 #334),
+        // One level only: a lens names its physical base,
         // a base names nothing
         Guid? parent =
             Guid.TryParse(message["parentDeviceId"], out var p) && p != deviceId ? p : null;
@@ -657,7 +657,7 @@ public sealed class CompanionControlServer : ICompanionLinks, ICompanionSender, 
         // baseName exists only alongside a lens. A missing baseDeviceName becomes an empty string.
         string? baseName =
             lens is not null ? message["baseDeviceName"] ?? "" : null;
-        // Absent → modes unknown, legacy all-capable (chunk 1 #334); never
+        // Absent → modes unknown, legacy all-capable; never
         // coerced to the V1 trio.
         var requested = message["requestedModes"] is { } text
             ? CompanionModes.Parse(text) : null;
@@ -684,7 +684,7 @@ public sealed class CompanionControlServer : ICompanionLinks, ICompanionSender, 
     /// tightens (section 7.7.2). The per-client window is the contract's adaptive
     /// formula over either the receiver's heartbeat EWMA or, before one exists, the
     /// cadence the client advertised at registration
-    /// (<see cref="CompanionLossMath.ControlWindow"/>, chunk 4 #273).
+    /// (<see cref="CompanionLossMath.ControlWindow"/>).
     /// Public for deterministic tests.</summary>
     public double RunLivenessCheck()
     {
@@ -760,7 +760,7 @@ public sealed class CompanionControlServer : ICompanionLinks, ICompanionSender, 
 
     // ---------------- internals ----------------
     /// <summary>Traffic that reconfigures the device's video: it ends the delivered
-    /// pass until the next start names the pass it begins (chunk 3 #215)</summary>
+    /// pass until the next start names the pass it begins</summary>
     private static readonly IReadOnlySet<string> VideoReconfiguring =
         new HashSet<string> { "companionVideoStalled", "companionCapturePolicy", "companionSetSetting" };
 

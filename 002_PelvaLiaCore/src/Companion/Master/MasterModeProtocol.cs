@@ -51,7 +51,7 @@ public sealed record MasterModeStudioState {
     public required string? OnDeckCameraId { get; init; }
     /// Live countdown remaining seconds.
     public required int CountdownSeconds { get; init; }
-    /// Phone's Preview Studio selection confirmation (Phase 7A). Informational
+    /// Phone's Preview Studio selection confirmation. Informational
     /// only — `PreviewCameraSwitchTarget` stays authoritative on the host.
     public required string? ActiveCameraName { get; init; }
     /// <summary>
@@ -93,7 +93,7 @@ public sealed record MasterModeStudioState {
     /// Empty when idle.
     public IReadOnlyList<string> ActiveCameraNames { get; init; } = [];
 
-    /// Scripture live program (Phase 8C) — display metadata for LAN session viewers.
+    /// Scripture live program — display metadata for LAN session viewers.
     /// `ScriptureVisible` is the independent "Scripture Mode Visible" flag. `null` /
     /// `false` when nothing is presenting in Scripture Mode.
     public string? ActiveScriptureReference { get; init; }

@@ -33,7 +33,7 @@ public static class OverlayPresentation
     /// <summary>The width of the icon fallback tile, in points.</summary>
     public const double IconTileWidth = 92;
 
-    /// <summary>An overlay type's glyph. Every type has one, so no overlay is ever a blank tile (GL7).</summary>
+    /// <summary>An overlay type's glyph. Every type has one, so no overlay is ever a blank tile.</summary>
     public static string Icon(OverlayType t) => t switch
     {
         OverlayType.Image => "\uEB9F",         // image         (NSImage "photo")
@@ -97,7 +97,7 @@ public static class OverlayPresentation
             : L10n.Get("%lld overlays · %lld on the program", count, onProgram);
 
     /// <summary>
-    /// What is on the scene in place of the overlays alone: keys bind to placements (FL4), so the scene's own
+    /// What is on the scene in place of the overlays alone: keys bind to placements, so the scene's own
     /// items can be on the programme while no overlay is. Each voice keeps its own wording, as everywhere else
     /// the scene is named.
     /// </summary>
@@ -220,7 +220,7 @@ public sealed class OverlaySlotsViewModel
     public IReadOnlyList<OverlaySlot> Slots(int count) => _studio.Overlays.Take(Math.Max(0, count)).Select(o =>
     {
         // On the programme anywhere in the scene, answered by the same function that decides whether the
-        // composite is off the air (G20): a placement the operator hid is not on the programme, and must not
+        // composite is off the air: a placement the operator hid is not on the programme, and must not
         // glow as though it were.
         bool inScene = Studio.IsSceneWideOverlay(o) || _studio.ActivePlacements(o).Any();
         // IsOn needs both inScene and IsOverlayVisible, so an overlay with no active placement
@@ -242,7 +242,7 @@ public sealed class OverlaySlotsViewModel
         // An id that no longer resolves gets the same empty result as an out-of-scene overlay,
         // rather than throwing.
         if (overlay is null) return new OverlayToggleResult(null, false);
-        // Flips through the studio's command (L29). An overlay with no placement in the active scene, and not
+        // Flips through the studio's command. An overlay with no placement in the active scene, and not
         // scene-wide, is left alone.
         if (!Studio.IsSceneWideOverlay(overlay)
             && !_studio.ActivePlacements(overlay).Any())
@@ -260,8 +260,8 @@ public sealed class OverlaySlotsViewModel
 public sealed record DismissItem(Guid PlacementId, Overlay Overlay, double X, double Y, string Help);
 
 /// <summary>
-/// The programme view's dismiss control (PO2), the run-of-show's insurance against a source failing over on
-/// air (GL30). The control tears a placement off the air only - it never deletes. The operator turns it back
+/// The programme view's dismiss control, the run-of-show's insurance against a source failing over on
+/// air. The control tears a placement off the air only - it never deletes. The operator turns it back
 /// on from the Overlays panel or his shortcut, and the undo says so.
 /// </summary>
 public sealed class ProgramDismissViewModel
@@ -297,7 +297,7 @@ public sealed class ProgramDismissViewModel
             .ToList();
     }
 
-    /// <summary>Tear this placement off the air, through the studio's command so the undo steps (L29).</summary>
+    /// <summary>Tear this placement off the air, through the studio's command so the undo steps.</summary>
     public void Dismiss(Guid placementId)
     {
         // The placement is looked up again in the scene active now. An id from an earlier Items

@@ -7,7 +7,7 @@ using PelvaLia.Core.ViewModels.Shell;
 namespace PelvaLia.Core.ViewModels.Scripture;
 
 /// <summary>
-/// The Quick Scripture quick-entry tray (#457): type a reference with abbreviations ("Jn", "Rom",
+/// The Quick Scripture quick-entry tray: type a reference with abbreviations ("Jn", "Rom",
 /// "Ps", ...), see it autocorrect and preview the text, then Show it now or Prepare it for later.
 /// </summary>
 public sealed partial class QuickScriptureViewModel : ObservableObject
@@ -22,7 +22,7 @@ public sealed partial class QuickScriptureViewModel : ObservableObject
         // The backing fields are assigned directly, so the On…Changed handlers do not run.
         // Building the tray therefore never writes back to the store.
         _version = service.Store.QuickVersion;
-        // A target must point at a scene that still exists; none otherwise (#457).
+        // A target must point at a scene that still exists; none otherwise.
         _displaySceneId = service.Store.DisplaySceneId is { } id && shell.Studio.SceneById(id) != null
             ? id : null;
     }
@@ -121,13 +121,13 @@ public sealed partial class QuickScriptureViewModel : ObservableObject
     public IReadOnlyList<ScriptureReference> Prepared => _service.Store.Prepared;
     public IReadOnlyList<ScriptureReference> Recents => _service.Store.Recents;
 
-    /// <summary>The scenes a prepared entry can be shown on, plus "overlay only" (#457).</summary>
+    /// <summary>The scenes a prepared entry can be shown on, plus "overlay only".</summary>
     public IReadOnlyList<(Guid? Id, string Label)> DisplayTargets =>
         new (Guid? Id, string Label)[] { (null, L10n.Get("as Overlay Only")) }
             .Concat(_shell.Studio.Scenes.Select(s => ((Guid?)s.Id, L10n.Get("in %@", s.Name))))
             .ToList();
 
-    /// <summary>Reload a recent reference's text and version into the field (#457).</summary>
+    /// <summary>Reload a recent reference's text and version into the field.</summary>
     public void Load(ScriptureReference r)
     {
         // Version is set first, so the Preview raised by the Input change already uses the loaded
@@ -155,7 +155,7 @@ public sealed partial class QuickScriptureViewModel : ObservableObject
     /// <summary>Whether Show and Prepare have a reference to act on.</summary>
     public bool CanShow => Target is not null;
 
-    /// <summary>Show now: display it on program output and close the tray (#457).</summary>
+    /// <summary>Show now: display it on program output and close the tray.</summary>
     public bool ShowNow()
     {
         if (Target is not { } t) return false;
@@ -165,7 +165,7 @@ public sealed partial class QuickScriptureViewModel : ObservableObject
         return true;
     }
 
-    /// <summary>Prepare: keep it for later without displaying it (#457).</summary>
+    /// <summary>Prepare: keep it for later without displaying it.</summary>
     public bool Prepare()
     {
         if (Target is not { } t) return false;

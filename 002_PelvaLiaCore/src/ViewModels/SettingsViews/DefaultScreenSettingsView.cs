@@ -9,7 +9,7 @@ namespace PelvaLia.Core.ViewModels.SettingsViews;
 
 /// <summary>
 /// What the Program shows when no camera is worth showing — a custom image or video, the automatic
-/// switching quality gates, and the companion-camera lag limits (#450).
+/// switching quality gates, and the companion-camera lag limits.
 /// </summary>
 public sealed class DefaultScreenSettingsViewModel
 {
@@ -49,7 +49,7 @@ public sealed class DefaultScreenSettingsViewModel
     public bool HasMedia => MediaPath is not null;
     public bool IsVideo => MediaType == DefaultScreenMediaType.Video;
 
-    /// <summary>True when no media type is configured (#450).</summary>
+    /// <summary>True when no media type is configured.</summary>
     public bool NeedsSetup => MediaType == DefaultScreenMediaType.None;
 
     public string FileName => MediaPath is { } p ? Path.GetFileName(p) : L10n.Get("No file selected");
@@ -115,7 +115,7 @@ public sealed class DefaultScreenSettingsViewModel
 
     /// <summary>
     /// Cameras reporting less than this frame rate are passed over for automatic switching in
-    /// favour of the next eligible camera, then the Default Screen (#450).
+    /// favour of the next eligible camera, then the Default Screen.
     /// </summary>
     public double MinimumFps
     {
@@ -136,7 +136,7 @@ public sealed class DefaultScreenSettingsViewModel
 
     /// <summary>
     /// A companion camera whose picture reaches the Studio later than this, after the phone took
-    /// it, is behind the room (#451). Once the picture has been later than this for
+    /// it, is behind the room. Once the picture has been later than this for
     /// <see cref="LateFor"/> the AutoSwitcher stops using that camera, and cuts away if it is on air.
     /// </summary>
     public double MaxDelay
@@ -155,7 +155,7 @@ public sealed class DefaultScreenSettingsViewModel
 
     /// <summary>
     /// How long the picture may stay this late before the camera is no longer used at all — 0 s cuts
-    /// away the moment it crosses the limit, a few seconds waits out a momentary jump (#451).
+    /// away the moment it crosses the limit, a few seconds waits out a momentary jump.
     /// </summary>
     public double LateFor
     {
@@ -169,7 +169,7 @@ public sealed class DefaultScreenSettingsViewModel
 
     /// <summary>
     /// How long the picture must stay at or under <see cref="MaxDelay"/> before a camera that has
-    /// been late is used again — so one good frame does not switch back (#451).
+    /// been late is used again — so one good frame does not switch back.
     /// </summary>
     public double CaughtUpFor
     {
@@ -183,7 +183,7 @@ public sealed class DefaultScreenSettingsViewModel
     public string DelayCaption => L10n.Get(
         "A companion camera whose picture reaches the Studio more than this long after the phone captured it is behind the room, however smooth it looks. Once it has been late for Late For, the AutoSwitcher stops using it and cuts away if it is on air; it comes back after staying under the limit for Caught Up For. A camera dropped for falling below Minimum FPS also waits Caught Up For at its minimum before it is used again. Measured on every frame from companion apps that stamp their capture time. Default: 1 s, 2 s, 10 s");
 
-    // ── Groups C/D recording requirements (#446) ────────────────────
+    // ── Groups C/D recording requirements ────────────────────
 
     /// <summary>
     /// When on, cameras in Groups C and D must be recording to be eligible for automatic switching.
@@ -199,7 +199,7 @@ public sealed class DefaultScreenSettingsViewModel
 }
 
 /// <summary>
-/// Video output shape and quality — Portrait mode, letterboxing and MetalFX upscaling (#450).
+/// Video output shape and quality — Portrait mode, letterboxing and MetalFX upscaling.
 /// </summary>
 public sealed class VideoSettingsViewModel
 {
@@ -246,7 +246,7 @@ public sealed class VideoSettingsViewModel
         set { S.LetterboxStyle = value; Save(); }
     }
 
-    /// <summary>The portrait crop preview: the output canvas shape at a fixed thumbnail size (#450).</summary>
+    /// <summary>The portrait crop preview: the output canvas shape at a fixed thumbnail size.</summary>
     public (double Width, double Height) PreviewSize => Portrait ? (80, 120) : (120, 80);
 
     public bool Upscale

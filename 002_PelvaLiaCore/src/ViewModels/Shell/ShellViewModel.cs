@@ -86,7 +86,7 @@ public sealed partial class ShellViewModel : ObservableObject, IDisposable
     /// <summary>Effective tray width for the platform to bind (CFTEW/CFTWSW/CFTOVW): proportional
     /// 66% ceiling under the 1400pt reference window (width as a bound PROPERTY, no refresh
     /// dependency), extended by the dynamic minimum and the open tray's content floor (fluid
-    /// extension, R9 constraint #5 option a), hiding the scene strip with it (CFTHSS).</summary>
+    /// extension), hiding the scene strip with it (CFTHSS).</summary>
     public double TrayEffectiveWidth => TrayWidths.Effective(
         Tray.IsOpen, Studio.Settings.TrayWidth, System.Math.Max(0, WindowWidth - 30),
         Tray.Current?.PreferredMinWidth ?? 0, DynamicMinimumWidth);

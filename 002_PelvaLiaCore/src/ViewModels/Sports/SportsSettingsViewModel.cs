@@ -58,7 +58,7 @@ public sealed class SportsSettingsViewModel
         _ => "\uE9A9",
     };
 
-    /// <summary>The section kept from the last launch (#441).</summary>
+    /// <summary>The section kept from the last launch.</summary>
     public SportsSettingsGroup Selected
     {
         // A missing or unrecognised stored name falls back to Instant Replay. Enum.TryParse also
@@ -211,7 +211,7 @@ public sealed class SportsSettingsViewModel
 
     /// <summary>
     /// Which sport the window panel is editing, kept apart from the settings so
-    /// tapping between fencing and soccer does not first change the project (#444).
+    /// tapping between fencing and soccer does not first change the project.
     /// Starts on the current sport, moves to match the next scorebug the operator picks.
     /// </summary>
     public SportKind WindowSport { get; set; }
@@ -262,7 +262,7 @@ public sealed class SportsSettingsViewModel
     /// </summary>
     public void ResetWindow() => Edit(() => Replay.SetMarkWindow(ReplayMarkWindow.Defaults(WindowSport), WindowSport));
 
-    // -- How the operator tells it is a replay (#435) -------------------------
+    // -- How the operator tells it is a replay -------------------------
 
     public ReplayIndicatorMode IndicatorMode
     {
@@ -319,7 +319,7 @@ public sealed class SportsSettingsViewModel
     }
 
     // -- SCOREBOARD -----------------------------------------------------------
-    // The Sports tab point #440: the sport, the team colours, and where the bug sits.
+    // The Sports tab: the sport, the team colours, and where the bug sits.
 
     public IReadOnlyList<SportKind> Sports => SportDefinition.AllSports;
 
@@ -338,7 +338,7 @@ public sealed class SportsSettingsViewModel
         {
             Board.Style = value;
             // Picking a style by hand clears any custom design, so the chosen style is what shows.
-            Board.CustomDesignID = null; // (#445) — a hand change leaves any custom design
+            Board.CustomDesignID = null; // A hand change leaves any custom design
         });
     }
 
@@ -402,7 +402,7 @@ public sealed class SportsSettingsViewModel
             SportsScoreboardSettings.FadeRange.Min, SportsScoreboardSettings.FadeRange.Max));
     }
 
-    /// <summary>The matches for the running sport, in the order the operator set them (#442).</summary>
+    /// <summary>The matches for the running sport, in the order the operator set them.</summary>
     public IReadOnlyList<SportsTeam> Teams =>
         _studio.SportsTeams.Library.Teams.Where(t => t.Sport == Board.Sport).ToList();
 
@@ -415,7 +415,7 @@ public sealed class SportsSettingsViewModel
     public void AssignTeam(ScoreSide side, Guid? id)
         => Edit(() => _studio.SportsTeams.Assign(id, side));
 
-    /// <summary>Trimmed, then made upper case to suit the bug and the match feed (#442).</summary>
+    /// <summary>Trimmed, then made upper case to suit the bug and the match feed.</summary>
     public string FirstShortName
     {
         get => Board.FirstShortName;
@@ -453,7 +453,7 @@ public sealed class SportsSettingsViewModel
     }
 
     // -- MULTI-VIEW -----------------------------------------------------------
-    // Sports tab point #441: the tiles of the grid and the delay behind each angle.
+    // Sports tab: the tiles of the grid and the delay behind each angle.
 
     public IReadOnlyList<SportsStrip> Views => Strips.Strips;
 
@@ -499,14 +499,14 @@ public sealed class SportsSettingsViewModel
             SportsMultiStripSettings.ZoomRange.Min, SportsMultiStripSettings.ZoomRange.Max));
     }
 
-    /// <summary>Each tile taken from its own scorebug draw rather than one geometric layout (#439).</summary>
+    /// <summary>Each tile taken from its own scorebug draw rather than one geometric layout.</summary>
     public bool TileScorebugs
     {
         get => Strips.ShowTileScorebugs;
         set => Edit(() => Strips.ShowTileScorebugs = value);
     }
 
-    /// <summary>On, the voices follow the tile under the operator's pointer; off, they follow the sport (#439).</summary>
+    /// <summary>On, the voices follow the tile under the operator's pointer; off, they follow the sport.</summary>
     public bool AudioFollowsTile
     {
         get => Strips.AudioFollowsTile;
@@ -535,7 +535,7 @@ public sealed class SportsSettingsViewModel
         : L10n.Get("Measured once the grid is first on program.");
 
     // -- GAME FLOW ------------------------------------------------------------
-    // Generated timeout cards and two-part sport timing (#438).
+    // Generated timeout cards and two-part sport timing.
 
     public double TimeoutCardSeconds
     {
@@ -569,10 +569,10 @@ public sealed class SportsSettingsViewModel
         set => Edit(() => Flow.PreviewBeforeTake = value);
     }
 
-    /// <summary>The DSJ pucks, driven from here as well as the board editor (#438).</summary>
+    /// <summary>The DSJ pucks, driven from here as well as the board editor.</summary>
     public SportsGameFlowViewModel Timing => new(_studio, null, null);
 
-    // --- COMMENTARY — INSTANT REPLAY (#114) ---------------------------------
+    // --- COMMENTARY — INSTANT REPLAY ---------------------------------
 
     public bool GuestVoicesInProgram
     {
@@ -629,7 +629,7 @@ public sealed class SportsSettingsViewModel
 
     /// <summary>
     /// The audio for the commentators, with no overlays, for a separate remote commentary wall
-    /// at another site — #120.
+    /// at another site.
     /// </summary>
     public bool CleanNdi
     {
@@ -647,7 +647,7 @@ public sealed class SportsSettingsViewModel
 
     /// <summary>
     /// Records every clean feed to its own file as it arrives, independent of the project,
-    /// which a commentator's machine is not running — #120.
+    /// which a commentator's machine is not running.
     /// </summary>
     public bool CleanRecord
     {
@@ -655,7 +655,7 @@ public sealed class SportsSettingsViewModel
         set => Edit(() => Clean.RecordEnabled = value);
     }
 
-    // --- PLAY REVIEW (#446, #447) ------------------------------------------
+    // --- PLAY REVIEW ------------------------------------------
 
     private PlayReviewSettings Review => _studio.SportsReviewSettings;
 
@@ -669,7 +669,7 @@ public sealed class SportsSettingsViewModel
 
     /// <summary>
     /// The choice's name, naming what Automatic would follow — this sport's own
-    /// rules are what #447 was written about, so the grouping has to say so to the
+    /// rules are the point, so the grouping has to say so to the
     /// person reading it (task.md, Sports, Play Review).
     /// </summary>
     public string RuleSetName(PlayReviewRuleSet set) => set == PlayReviewRuleSet.Automatic
@@ -749,7 +749,7 @@ public sealed class SportsSettingsViewModel
     public void AddRuling() => Edit(() => Review.Custom.Rulings.Add(
         new PlayReviewRuling(Guid.NewGuid().ToString().ToUpperInvariant(), L10n.Get("New Ruling"), PlayReviewOutcome.Upheld)));
 
-    // -- THE OFFICIAL'S SCREEN (#453) ---------------------------------------
+    // -- THE OFFICIAL'S SCREEN ---------------------------------------
 
     public bool ReviewClockOnAir
     {
@@ -763,7 +763,7 @@ public sealed class SportsSettingsViewModel
         set => Edit(() => Review.BugText = value);
     }
 
-    /// <summary>Rounded to the 15 seconds a review is run on, clamped to what is allowed (#453).</summary>
+    /// <summary>Rounded to the 15 seconds a review is run on, clamped to what is allowed.</summary>
     public double ReviewClockSeconds
     {
         get => Review.ClockSeconds;
@@ -776,7 +776,7 @@ public sealed class SportsSettingsViewModel
     /// <summary>Minutes and seconds, so the setting reads as a clock rather than a count of seconds.</summary>
     public static string ClockText(double seconds) => PlayReviewClock.Text(seconds);
 
-    /// <summary>How long the ruling holds the screen before the normal going-live (#866).</summary>
+    /// <summary>How long the ruling holds the screen before the normal going-live.</summary>
     public double RulingOnAirSeconds
     {
         get => Review.RulingOnAirSeconds;
@@ -819,7 +819,7 @@ public sealed class SportsSettingsViewModel
     /// </summary>
     public static string PictureSizeName(int size) => L10n.Get($"{size} wide");
 
-    /// <summary>Divided, not multiplied, the way the bytes are counted (#453).</summary>
+    /// <summary>Divided, not multiplied, the way the bytes are counted.</summary>
     public double ProxyBudgetMB
     {
         get => Review.ProxyBudgetMB;
@@ -857,11 +857,11 @@ public sealed class SportsSettingsViewModel
             PlayReviewSettings.QuietRange.Min, PlayReviewSettings.QuietRange.Max));
     }
 
-    // -- recognition (#124, #855) ------------------------------------------
+    // -- recognition ------------------------------------------
 
     /// <summary>
     /// Whether the scoring machine's stream drives the clock and lamps any more. Started only
-    /// when this is on, so a fencing venue running no machine opens nothing — #124.
+    /// when this is on, so a fencing venue running no machine opens nothing.
     /// </summary>
     public bool MachineEnabled
     {
@@ -890,7 +890,7 @@ public sealed class SportsSettingsViewModel
         set => Edit(() => Board.CyranoPort = Math.Clamp(value, 1, 65535));
     }
 
-    /// <summary>A PING is guessed if no REPONSE arrives in this long, #124.</summary>
+    /// <summary>A PING is guessed if no REPONSE arrives in this long.</summary>
     public double HelloSeconds
     {
         get => Board.CyranoHelloSeconds;
@@ -925,7 +925,7 @@ public sealed class SportsSettingsViewModel
     }
 
     /// <summary>
-    /// Connects to the port above and captures to a file — #855. Everything between here and the
+    /// Connects to the port above and captures to a file. Everything between here and the
     /// file already exists: the reassembler cuts the stream at each frame, the decoders decide
     /// on every one, and the controller drives the clock. What was missing was anything that
     /// read the port, which is all this is.
@@ -934,13 +934,13 @@ public sealed class SportsSettingsViewModel
     public void StopCapture() => _studio.SportsMachines.StopSerialCapture();
     public string SerialStatus => _studio.SportsMachines.SerialStatus;
 
-    // --- BOARD READERS (#111) -------------------------------------------------
+    // --- BOARD READERS -------------------------------------------------
 
     private SportsBoardReaderSettings Reader => _studio.SportsBoardReaderSettings;
 
     /// <summary>
     /// Off by default, because a venue the camera is not aimed at should not notice. The
-    /// grid is also running through a sport with no scoreboard (#111).
+    /// grid is also running through a sport with no scoreboard.
     /// </summary>
     public bool ReaderEnabled
     {
@@ -955,7 +955,7 @@ public sealed class SportsSettingsViewModel
 
     /// <summary>
     /// Nothing is picked by Auto-Detect, so the one in use is bound to the venue the
-    /// operator is standing at, not whatever the search found first (#111).
+    /// operator is standing at, not whatever the search found first.
     /// </summary>
     public void AddVenue() => Edit(() =>
     {
@@ -968,7 +968,7 @@ public sealed class SportsSettingsViewModel
 
     /// <summary>
     /// Removing the last venue leaves the project with none, and an empty library binds to
-    /// nothing — #111's reset.
+    /// nothing.
     /// </summary>
     public void RemoveVenue() => Edit(() =>
     {
@@ -981,7 +981,7 @@ public sealed class SportsSettingsViewModel
         Reader.ActiveVenueID = Reader.Venues.FirstOrDefault()?.Id;
     });
 
-    /// <summary>The name is what the venue is chosen by (#111).</summary>
+    /// <summary>The name is what the venue is chosen by.</summary>
     public void RenameVenue(string name) => Edit(() =>
     {
         var venue = Reader.ActiveVenue;
@@ -989,7 +989,7 @@ public sealed class SportsSettingsViewModel
         if (venue != null) venue.Name = name;
     });
 
-    /// <summary>Remembered, so the next time the project is opened at this venue the same camera is already serving the grid (#111).</summary>
+    /// <summary>Remembered, so the next time the project is opened at this venue the same camera is already serving the grid.</summary>
     public void SetVenueCamera(Guid? camera) => Edit(() =>
     {
         var venue = Reader.ActiveVenue;
@@ -1002,7 +1002,7 @@ public sealed class SportsSettingsViewModel
     public string BoxesDrawn => L10n.Get("%lld boxes drawn", Reader.ActiveVenue?.Regions.Count ?? 0);
 
     /// <summary>
-    /// Read where the editor is opened and not held (#114, #107), so a reading changed by
+    /// Read where the editor is opened and not held, so a reading changed by
     /// the light and a zoom made later are both in the preview the operator works from.
     /// </summary>
     public BoardRegionEditorViewModel? OpenBoxEditor()
@@ -1023,7 +1023,7 @@ public sealed class SportsSettingsViewModel
 
     /// <summary>
     /// Putting a changed copy back is what the whole thing is for — the edits only become
-    /// a venue when the boxes in the project are the document they were made on (#111).
+    /// a venue when the boxes in the project are the document they were made on.
     /// </summary>
     public void SaveVenue(BoardVenue edited) => Edit(() =>
     {
@@ -1035,7 +1035,7 @@ public sealed class SportsSettingsViewModel
 
     /// <summary>
     /// Reads the lamps against what is in the boxes this moment and stops the Mac taking
-    /// them lit for the operator (#108). Under a Clock-Only box the Mac has no lamps, so
+    /// them lit for the operator. Under a Clock-Only box the Mac has no lamps, so
     /// asking it for a baseline is asking the wrong program.
     /// </summary>
     public string CalibrateLampsOff()
@@ -1077,9 +1077,9 @@ public sealed class SportsSettingsViewModel
         : L10n.Get("Highest score on the board: no limit");
     public string StableReadsText => L10n.Get("A score must read the same %lld times in a row", StableReads);
 
-    // -- WHEN THE VENUE HAS MOVED (#112) -------------------------------------
+    // -- WHEN THE VENUE HAS MOVED -------------------------------------
 
-    /// <summary>How often a check is taken — two a second, not every frame (#112).</summary>
+    /// <summary>How often a check is taken — two a second, not every frame.</summary>
     public double DriftCheckSeconds
     {
         get => Reader.DriftCheckSeconds;
@@ -1096,7 +1096,7 @@ public sealed class SportsSettingsViewModel
 
     public string DriftChecksText => L10n.Get("Warn after the board is off %lld checks in a row", DriftChecks);
 
-    /// <summary>Step the field in these jumps rather than letting it take any value (#112).</summary>
+    /// <summary>Step the field in these jumps rather than letting it take any value.</summary>
     public double DriftTolerance
     {
         get => Reader.DriftTolerance;
@@ -1130,7 +1130,7 @@ public sealed class SportsSettingsViewModel
 
     /// <summary>
     /// What the grid last read, shown in the board's own words and marked where it came
-    /// out unsure, so the operator can see the scoring is working (#115).
+    /// out unsure, so the operator can see the scoring is working.
     /// </summary>
     public IReadOnlyList<(string Name, string Reading, bool Unsure)> LatestReadings
     {
@@ -1163,7 +1163,7 @@ public sealed class SportsSettingsViewModel
         return r.Text is string t ? "“" + t + "”" : "—";
     }
 
-    // -- FOLLOW THE GAME (#113, #114, #115) -----------------------------------
+    // -- FOLLOW THE GAME -----------------------------------
 
     private SportsCameraSettings Cameras => _studio.SportsCameraSettings;
 
@@ -1172,7 +1172,7 @@ public sealed class SportsSettingsViewModel
     /// <summary>
     /// Off by default, because a venue that never set up a fencing clock should not
     /// notice the cameras. The other commands do different things at a fencing event,
-    /// so switching a camera during a bout would be the wrong move (#113).
+    /// so switching a camera during a bout would be the wrong move.
     /// </summary>
     public bool FollowTheGame
     {
@@ -1195,14 +1195,14 @@ public sealed class SportsSettingsViewModel
         if (on) Cameras.StoppageGroups.Add(letter); else Cameras.StoppageGroups.Remove(letter);
     });
 
-    /// <summary>Working a blade — fencing only, since it hangs off the reference lock (#114).</summary>
+    /// <summary>Working a blade — fencing only, since it hangs off the reference lock.</summary>
     public bool HoldFencing
     {
         get => Cameras.HoldDuringFencingAction;
         set => Edit(() => Cameras.HoldDuringFencingAction = value);
     }
 
-    /// <summary>The longest a hold lasts however the action reads — #114.</summary>
+    /// <summary>The longest a hold lasts however the action reads.</summary>
     public double FencingHoldMax
     {
         get => Cameras.FencingHoldMaxSeconds;
@@ -1220,7 +1220,7 @@ public sealed class SportsSettingsViewModel
         set => Edit(() => Cameras.ObsbotTrackDuringPlay = value);
     }
 
-    /// <summary>Any of it, show capture included — a title card can sit behind the field too (#113, #114).</summary>
+    /// <summary>Any of it, show capture included — a title card can sit behind the field too.</summary>
     public IReadOnlyList<(Guid Id, string Name)> CameraChoices =>
         _studio.Cameras.Where(c => c.Group.IsAssigned() && !c.IsGraphicContent)
             .Select(c => (c.Id, _studio.Settings.CameraDisplayName(c.Id))).ToList();
@@ -1232,7 +1232,7 @@ public sealed class SportsSettingsViewModel
         if (on) Cameras.FollowCropSourceIDs.Add(id); else Cameras.FollowCropSourceIDs.Remove(id);
     });
 
-    // --- START SHOT (#442) -----------------------------------------------------
+    // --- START SHOT -----------------------------------------------------
 
     /// <summary>The title bar names the sport the list is for, so Tab changes what it shows too.</summary>
     public string StartShotTitle => L10n.Get("Start Shot — %@", SportKindInfo.DisplayName(Board.Sport));
@@ -1298,7 +1298,7 @@ public sealed class SportsSettingsViewModel
     /// <summary>
     /// On at every fencing bout, off at a volleyball match — the same cameras are aimed
     /// at fencers and players, so turning this on by default would be Control Room
-    /// deciding for a venue it has never seen (#442).
+    /// deciding for a venue it has never seen.
     /// </summary>
     public bool StartShotOnMachineStart
     {
@@ -1306,9 +1306,9 @@ public sealed class SportsSettingsViewModel
         set => Edit(() => Cameras.StartShotOnMachineStart = value);
     }
 
-    // --- CROWD AND SOUND PADS (#167, #121) ------------------------------------
+    // --- CROWD AND SOUND PADS ------------------------------------
 
-    /// <summary>The studio's own copy, so the pads board shows what this same list holds (#121).</summary>
+    /// <summary>The studio's own copy, so the pads board shows what this same list holds.</summary>
     public SportsAudioSettings Audio => _studio.SportsAudio;
 
     /// <summary>
@@ -1323,7 +1323,7 @@ public sealed class SportsSettingsViewModel
         _studio.SaveSportsAudio(edited);
     }
 
-    // -- CROWD (#167) ---------------------------------------------------------
+    // -- CROWD ---------------------------------------------------------
 
     public bool DuckingEnabled
     {
@@ -1367,7 +1367,7 @@ public sealed class SportsSettingsViewModel
         set => EditAudio(a => a.ReleaseSeconds = Clamp(Math.Round(value / 0.1) * 0.1, 0.05, 6));
     }
 
-    // -- PADS (#121) ----------------------------------------------------------
+    // -- PADS ----------------------------------------------------------
 
     public double PadResponseSeconds
     {
@@ -1376,7 +1376,7 @@ public sealed class SportsSettingsViewModel
         set => EditAudio(a => a.PadResponseSeconds = Clamp(Math.Round(value / 0.01) * 0.01, 0.08, 1));
     }
 
-    /// <summary>No audio monitor yet, so a coach's Control Room never routes pads anywhere (#121).</summary>
+    /// <summary>No audio monitor yet, so a coach's Control Room never routes pads anywhere.</summary>
     public bool HearPads
     {
         get => Audio.HearPadsOnThisMac;

@@ -944,7 +944,7 @@ public sealed partial class CameraTileView : UserControl
                 Content = new TextBlock { Text = disconnect.Message, TextWrapping = TextWrapping.Wrap, MaxWidth = 420 },
                 PrimaryButtonText = CompanionDisconnect.KeepLabel,
                 SecondaryButtonText = CompanionDisconnect.ForgetLabel,
-                CloseButtonText = L10n.Get("Cancel"),    // no unkeyed literal reaches the UI (#102)
+                CloseButtonText = L10n.Get("Cancel"),    // no unkeyed literal reaches the UI
                 DefaultButton = ContentDialogButton.Primary,
             };
             var answer = await dialog.ShowAsync();

@@ -132,7 +132,7 @@ public sealed class ProgramCompositor : IDisposable
             mmcssHandle = Native.AvSetMmThreadCharacteristicsW(_options.MmcssTask, ref taskIndex);
             // The device and immediate context are created on the render thread, so Device returns
             // null-backed errors until Start has returned.
-            Result hr = D3D11.D3D11CreateDevice((IDXGIAdapter?)null, DriverType.Hardware, DeviceCreationFlags.BgraSupport,
+            Result hr = D3D11.D3D11CreateDevice(null, DriverType.Hardware, DeviceCreationFlags.BgraSupport,
                 new[] { FeatureLevel.Level_11_1, FeatureLevel.Level_11_0 }, out _device, out _ctx);
             if (hr.Failure)
             {

@@ -407,7 +407,7 @@ public sealed class ProgramRenderer : IDisposable
             toSrv = Blur(to, target.W, target.H, sigma, "trToA", "trToB").Srv;
         }
         var dip = TransitionMath.ParseDipColor(tr.DipColorHex);
-        Fullscreen(_psTransition, F((float)(int)tr.Type, (float)tr.Progress, (float)list.CanvasWidth, (float)list.CanvasHeight,
+        Fullscreen(_psTransition, F((int)tr.Type, (float)tr.Progress, (float)list.CanvasWidth, (float)list.CanvasHeight,
             (float)dip.Item1, (float)dip.Item2, (float)dip.Item3, (float)scale), target.Rtv, target.W, target.H, fromSrv, toSrv);
     }
 

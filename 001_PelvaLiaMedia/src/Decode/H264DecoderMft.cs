@@ -26,7 +26,7 @@ internal sealed class H264DecoderMft : IDisposable
 
     private const int NeedMoreInput = unchecked((int)0xC00D6D72);  // MF_E_TRANSFORM_NEED_MORE_INPUT
     private const int StreamChange = unchecked((int)0xC00D6D61);   // MF_E_TRANSFORM_STREAM_CHANGE
-    private const int ProvidesSamples = unchecked((int)0x300);    // MFT_OUTPUT_STREAM_PROVIDES_SAMPLES | MFT_OUTPUT_STREAM_CAN_PROVIDE_SAMPLES
+    private const int ProvidesSamples = unchecked(0x300);    // MFT_OUTPUT_STREAM_PROVIDES_SAMPLES | MFT_OUTPUT_STREAM_CAN_PROVIDE_SAMPLES
 
     // ask the decoder for low-latency output (MF_LOW_LATENCY).
     private static readonly Guid MfLowLatency = new("9C27891A-ED7A-40E1-88E8-B22727A024EE");

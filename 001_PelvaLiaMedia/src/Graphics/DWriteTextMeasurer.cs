@@ -147,7 +147,7 @@ public sealed class DWriteTextMeasurer : ITextMeasurer, IDisposable
         layout.GetLineMetrics(lines, out _);
         var m = lines[0];
         // descent = height − baseline.
-        var result = new FontMetricsPts((double)m.Baseline, (double)Math.Max(0, m.Height - m.Baseline), 0);
+        var result = new FontMetricsPts(m.Baseline, (double)Math.Max(0, m.Height - m.Baseline), 0);
         lock (_gate) _metrics[key] = result;
         return result;
     }

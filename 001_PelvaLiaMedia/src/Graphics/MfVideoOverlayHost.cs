@@ -474,7 +474,7 @@ public sealed class MfVideoOverlayHost : IVideoOverlayHost, ILiveTextureSource, 
                 {
                     // 8 bytes per frame: two 4-byte float channels, which matches the block
                     // alignment requested in Decoder.
-                    int frames = (int)(bytes / 8);
+                    int frames = bytes / 8;
                     var r = new float[frames * 2];
                     new ReadOnlySpan<float>((void*)source, frames * 2).CopyTo(r);
                     // Apply sets _filters to null, so the filter chain is rebuilt here with the

@@ -112,6 +112,6 @@ public sealed class OverlayFeedHost : IOverlaySourceHost, ILiveTextureSource, ID
         public BgraTexture? Texture;
         public long LastSequence = -1;
         public bool Disposed;
-        public void Dispose() { lock (this) { Disposed = true; Texture?.Dispose(); if (owned) ((IDisposable)Source).Dispose(); } }
+        public void Dispose() { lock (this) { Disposed = true; Texture?.Dispose(); if (owned) Source.Dispose(); } }
     }
 }

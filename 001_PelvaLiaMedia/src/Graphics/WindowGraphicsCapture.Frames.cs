@@ -12,7 +12,7 @@ internal static class CaptureDevice
 {
     private static readonly Lazy<ID3D11Device> Device = new(() =>
     {
-        D3D11.D3D11CreateDevice((Vortice.DXGI.IDXGIAdapter?)null, DriverType.Hardware, DeviceCreationFlags.BgraSupport,
+        D3D11.D3D11CreateDevice(null, DriverType.Hardware, DeviceCreationFlags.BgraSupport,
             [FeatureLevel.Level_11_1, FeatureLevel.Level_11_0], out ID3D11Device? device).CheckError();
         return device!;
     });

@@ -324,7 +324,7 @@ namespace PelvaLia.Media.Platform
                 var overlays = Own(new OverlayRasterizer(compositor.Device, overlayText, overlayImages, liveOverlays));
                 Rasterizer = overlays;
                 studio.OverlayRasterizer = overlays;
-                studio.SportsImageSize = path => overlayImages.Decode(path) is { } decoded ? ((double, double)?)(decoded.Width, decoded.Height) : null;
+                studio.SportsImageSize = path => overlayImages.Decode(path) is { } decoded ? (decoded.Width, decoded.Height) : null;
                 // Overlay video audio rides the master volume.
                 if (VideoOverlays is { } video)
                 {

@@ -25,7 +25,7 @@ public sealed class StreamSyncHost
     /// The cast selects the constructor for a null callback. Frames are pulled through Frame rather
     /// than pushed.
     /// </summary>
-    private readonly ProgramFrameSync<IVideoFrame> _frames = new((Action<IVideoFrame>?)null);
+    private readonly ProgramFrameSync<IVideoFrame> _frames = new(null);
     private readonly StreamAudioDelayLine _delay = new();
     private bool _session;
 

@@ -505,7 +505,7 @@ public sealed class MfRecordingTools : IRecordingTools
                 var size = current.GetUInt64(MediaTypeAttributeKeys.FrameSize);
                 var w = (int)(size >> 32);
                 var h = (int)(size & 0xFFFFFFFF);
-                var stride = (int)unchecked(w * 4);
+                var stride = unchecked(w * 4);
                 // A negative default stride marks a bottom-up image. The sign is kept as the flag
                 // and the magnitude as the stride.
                 try { stride = (int)current.GetUInt32(MediaTypeAttributeKeys.DefaultStride); }

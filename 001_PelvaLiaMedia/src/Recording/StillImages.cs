@@ -63,7 +63,7 @@ public static class StillImages
             InterpolationMode = BitmapInterpolationMode.Fant,
             Bounds = new BitmapBounds
             {
-                X = (scaledWidth - (uint)ThumbnailWidth) / 2, Y = (scaledHeight - (uint)ThumbnailHeight) / 2,
+                X = (scaledWidth - ThumbnailWidth) / 2, Y = (scaledHeight - ThumbnailHeight) / 2,
                 Width = ThumbnailWidth, Height = ThumbnailHeight,
             },
         };

@@ -27,7 +27,7 @@ public sealed class WicSponsorMedia : ISponsorMedia
                 var pixels = await decoder.GetPixelDataAsync(
                     BitmapPixelFormat.Bgra8, BitmapAlphaMode.Straight,
                     new BitmapTransform(), ExifOrientationMode.RespectExifOrientation, ColorManagementMode.DoNotColorManage);
-                return ((byte[])pixels.DetachPixelData(), (int)decoder.PixelWidth, (int)decoder.PixelHeight);
+                return (pixels.DetachPixelData(), (int)decoder.PixelWidth, (int)decoder.PixelHeight);
             }).GetAwaiter().GetResult();
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException or COMException or InvalidOperationException)

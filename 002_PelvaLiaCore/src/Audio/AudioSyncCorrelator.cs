@@ -17,7 +17,7 @@ public sealed record AudioEnvelope
     /// <summary>
     /// A non-positive rate reports zero duration instead of dividing by it.
     /// </summary>
-    public double DurationSeconds => SampleRate > 0 ? (double)Samples.Length / SampleRate : 0;
+    public double DurationSeconds => SampleRate > 0 ? Samples.Length / SampleRate : 0;
 
     public const double StandardRate = 100; // Hz — 10 ms per bin.
 

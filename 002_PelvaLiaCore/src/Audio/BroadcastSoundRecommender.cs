@@ -53,7 +53,7 @@ public static class BroadcastSoundRecommender
                 {
                     DeEsserEnabled = true,
                     DeEsserFrequency = (float)r.Frequency,
-                    DeEsserReduction = (float)(analysis.ResonanceExcessDB >= 6 ? -6 : -4),
+                    DeEsserReduction = analysis.ResonanceExcessDB >= 6 ? -6 : -4,
                 };
                 reasons.Add($"A ringing tone at {(int)r.Frequency} Hz is being pulled down.");
                 break;
@@ -62,7 +62,7 @@ public static class BroadcastSoundRecommender
                 {
                     DeEsserEnabled = true,
                     DeEsserFrequency = (float)s.Frequency,
-                    DeEsserReduction = (float)(analysis.Sibilance == Severity.High ? -6 : -4),
+                    DeEsserReduction = analysis.Sibilance == Severity.High ? -6 : -4,
                 };
                 reasons.Add($"Sharp S sounds: softened at {(int)s.Frequency} Hz.");
                 break;
@@ -71,7 +71,7 @@ public static class BroadcastSoundRecommender
                 {
                     DeEsserEnabled = true,
                     DeEsserFrequency = (float)h.Frequency,
-                    DeEsserReduction = (float)(analysis.Harshness == Severity.High ? -5 : -3),
+                    DeEsserReduction = analysis.Harshness == Severity.High ? -5 : -3,
                 };
                 reasons.Add($"A harsh tone around {(int)h.Frequency} Hz is being softened.");
                 break;
@@ -80,7 +80,7 @@ public static class BroadcastSoundRecommender
                 {
                     DeEsserEnabled = true,
                     DeEsserFrequency = (float)l.Frequency,
-                    DeEsserReduction = (float)(analysis.LowMid == Severity.High ? -5 : -3),
+                    DeEsserReduction = analysis.LowMid == Severity.High ? -5 : -3,
                 };
                 reasons.Add($"A boxy sound around {(int)l.Frequency} Hz is being thinned.");
                 break;

@@ -185,7 +185,7 @@ public sealed partial class MediaLibrary
         lock (_gate)
         {
             int i = _items.FindIndex(x => x.Id == id);
-            return i >= 0 ? i + 1 : (int?)null;
+            return i >= 0 ? i + 1 : null;
         }
     }
 

@@ -82,8 +82,8 @@ public static class GuestLowerThird
     {
         Schedule.OnceShort => (t.ShortSeconds, 0, false),
         Schedule.OnceLong => (t.LongSeconds, 0, false),
-        Schedule.RepeatingFrequent => ((double?)t.RepeatSeconds, t.RepeatPauseSeconds, true),
-        Schedule.RepeatingOccasional => ((double?)t.OccasionalSeconds, t.OccasionalPauseSeconds, true),
+        Schedule.RepeatingFrequent => (t.RepeatSeconds, t.RepeatPauseSeconds, true),
+        Schedule.RepeatingOccasional => (t.OccasionalSeconds, t.OccasionalPauseSeconds, true),
         _ => (null, 0, false),
     };
 

@@ -52,7 +52,7 @@ namespace PelvaLia.Core.Overlays
             {
                 "image" when !string.IsNullOrEmpty(o.LowerThirdBackgroundImagePath) => o.LowerThirdBackgroundImagePath,
                 "video" when !string.IsNullOrEmpty(o.LowerThirdBackgroundVideoPath) => "poster:" + o.LowerThirdBackgroundVideoPath,
-                _ => (string?)null,
+                _ => null,
             };
             return new LowerThirdContent
             {

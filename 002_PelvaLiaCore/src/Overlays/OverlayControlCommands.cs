@@ -161,7 +161,7 @@ public sealed class OverlayControlCommands
             "scripture" => OverlayType.Scripture,
             "lowerThird" => OverlayType.LowerThird,
             "captions" => OverlayType.LiveCaptions,
-            _ => (OverlayType?)null,
+            _ => null,
         };
         if (type is null)
             return ControlResult.Fail("bad_params", "kind must be scripture, lowerThird or captions.");

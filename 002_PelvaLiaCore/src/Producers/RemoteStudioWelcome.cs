@@ -29,7 +29,7 @@ public sealed record RemoteStudioWelcome(
             mediaKey,
             Jn.Str(json, "name") ?? "",
             Jn.Bool(json, "isLead"),
-            (IReadOnlySet<ProducerAbility>)ProducerAbilities.Migrated(abilities),
+            ProducerAbilities.Migrated(abilities),
             abilities.Contains("goLive"),
             Jn.Str(json, "role") ?? "",
             Jn.Str(json, "studio") ?? "PelvaLia",

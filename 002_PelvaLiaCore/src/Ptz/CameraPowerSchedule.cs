@@ -210,7 +210,7 @@ public sealed class CameraPowerSchedule
         => WakesBeforeBroadcast && _host?.ScheduledStart is { } at && at.LocalDateTime > _now()
            && _wokeForBroadcastAt != at
                ? at.LocalDateTime.AddMinutes(-WakeLeadMinutes)
-               : (DateTime?)null;
+               : null;
 
     private void CheckBroadcastWake()
     {

@@ -28,7 +28,7 @@ public static class BoardMatch
             || template.Count != tw * th || image.Count != iw * ih) return null;
         double n = tw * th;
         double tMean = template.Sum(p => (double)p) / n;
-        double[] t = template.Select(p => (double)p - tMean).ToArray();
+        double[] t = template.Select(p => p - tMean).ToArray();
         double tNorm = Math.Sqrt(t.Sum(v => v * v));
         // A flat template has no variance to correlate against.
         if (tNorm <= 0) return null;

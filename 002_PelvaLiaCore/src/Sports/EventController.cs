@@ -1027,7 +1027,7 @@ public sealed class EventController
                     TournamentCompetitor.Signed(c.Indicator), false)).ToList();
                 return new SportsEventGraphicContent.Board(new BoardContent(
                     division.Name.ToUpperInvariant(), L10n.Get("POOL RESULTS"), rows,
-                    L10n.Get("CUT · %lld OF %lld ADVANCE", (long)cut, (long)ranked.Count), cut >= 10 ? null : (int?)cut));
+                    L10n.Get("CUT · %lld OF %lld ADVANCE", (long)cut, (long)ranked.Count), cut >= 10 ? null : cut));
             }
             case SportsEventGraphic.TeamScores:
             {

@@ -110,7 +110,7 @@ public sealed class CrowdAudioChannel
         int outCount = Math.Max(1, (int)Math.Round(frames * targetRate / sampleRate));
         var resampled = new float[outCount];
         // The step counts input samples per output sample, 0.91875 for 44.1 kHz to 48 kHz.
-        double step = (double)sampleRate / targetRate;
+        double step = sampleRate / targetRate;
         for (int i = 0; i < outCount; i++)
         {
             double p = i * step;

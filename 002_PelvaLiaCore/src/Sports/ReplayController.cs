@@ -767,7 +767,7 @@ namespace PelvaLia.Core.Sports
             // On the outro there is no angle, so the next one follows the highest angle already
             // played.
             var watched = _current.Angle ?? (_current.Kind == ItemKind.Outro && _playedAngles.Count > 0
-                ? (int?)_playedAngles.Max() : null);
+                ? _playedAngles.Max() : null);
             if (ReplayPlayback.NextAngle(watched, take.Clips.Count) is not { } index) return;
             CutToAngle(index, take);
         }

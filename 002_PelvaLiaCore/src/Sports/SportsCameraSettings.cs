@@ -172,9 +172,9 @@ public static class StartShotResolver
             var entry = entries[i];
             Guid? target = entry.Kind switch
             {
-                StartShotKind.Camera => ready(entry.CameraId!.Value) ? entry.CameraId : (Guid?)null,
-                StartShotKind.Group => bestInGroup(entry.GroupLetter!) is { } gid && ready(gid) ? gid : (Guid?)null,
-                _ => bestAny() is { } aid && ready(aid) ? aid : (Guid?)null,
+                StartShotKind.Camera => ready(entry.CameraId!.Value) ? entry.CameraId : null,
+                StartShotKind.Group => bestInGroup(entry.GroupLetter!) is { } gid && ready(gid) ? gid : null,
+                _ => bestAny() is { } aid && ready(aid) ? aid : null,
             };
             if (target is { } t) return new StartShotResolution(t, i);
         }

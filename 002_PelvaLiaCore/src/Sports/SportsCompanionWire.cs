@@ -141,7 +141,7 @@ public static class SportsCompanionWire
         // and timeouts.
         var add = payload.TryGetValue("add", out var a) && int.TryParse(a, System.Globalization.NumberStyles.AllowLeadingSign, System.Globalization.CultureInfo.InvariantCulture, out var n) ? n : (int?)null;
         payload.TryGetValue("value", out var value);
-        int? ValueInt() => value != null && int.TryParse(value, System.Globalization.NumberStyles.AllowLeadingSign, System.Globalization.CultureInfo.InvariantCulture, out var parsed) ? parsed : (int?)null;
+        int? ValueInt() => value != null && int.TryParse(value, System.Globalization.NumberStyles.AllowLeadingSign, System.Globalization.CultureInfo.InvariantCulture, out var parsed) ? parsed : null;
         switch (field)
         {
             case "score":

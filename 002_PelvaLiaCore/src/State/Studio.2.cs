@@ -196,7 +196,7 @@ namespace PelvaLia.Core.State
             FrameSequence = id => DollyFrameSequence?.Invoke(id) ?? 0,
             FramePeriod = id => DollyFramePeriod?.Invoke(id) ?? 0,
             HasMatte = id => DollyMatteReady?.Invoke(id) ?? true,
-            LensFactor = id => Companion?.Manager.Camera(id)?.ZoomState is { IsSupported: true } z ? z.Factor : (double?)null,
+            LensFactor = id => Companion?.Manager.Camera(id)?.ZoomState is { IsSupported: true } z ? z.Factor : null,
             SetLens = (id, factor, seconds) => Companion?.Manager.SetZoom(id, factor, seconds),
             IsCompanion = id => Companion?.Manager.Camera(id) != null,
             HasOpticalZoomHead = id => _ptz is { } h && h.IsPtzCapable(id) && !_ptzVirtual.IsFixedActive(id),
@@ -428,7 +428,7 @@ namespace PelvaLia.Core.State
             m.ClipFrameRate = () => (int)Engine.ProgramFps;
             // Companion families: a child camera's parent is kept in the settings.
             m.IsCompanionChild = (child, parent) => Settings.CompanionParentIds.TryGetValue(child, out var p) && p == parent;
-            m.CompanionParent = id => Settings.CompanionParentIds.TryGetValue(id, out var p) ? p : (Guid?)null;
+            m.CompanionParent = id => Settings.CompanionParentIds.TryGetValue(id, out var p) ? p : null;
             m.CompanionChildren = id => Settings.CompanionParentIds.Where(p => p.Value == id).Select(p => p.Key).ToList();
             m.LinkCompanionFamily = (child, parent) =>
             {

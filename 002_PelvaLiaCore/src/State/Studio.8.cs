@@ -118,7 +118,7 @@ public partial class Studio : ObservableObject, IDisposable
         /// auto-switcher (<see cref="IMasterModeStudio.Awareness"/>).</summary>
         public bool? Awareness(string kind) => smg.ProgramAutoSwitcherOverlay()?.AutoSwitcherSettings is { } s
             ? kind switch { "zone" => s.FaceAwareSwitchingEnabled, "gap" => s.SpeechPauseEnabled, _ => s.ConcertModeEnabled }
-            : (bool?)null;
+            : null;
 
         /// <summary>The current four-camera group mix A/B/C/D, read off the live
         /// auto-switcher; null before one is programmed.</summary>

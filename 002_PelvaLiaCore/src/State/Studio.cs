@@ -228,7 +228,7 @@ public partial class Studio : ObservableObject, IDisposable
             this.Settings.PerCameraMinimumFPS.TryGetValue(id, out var fps) ? fps : this.Settings.MinimumFPS;
         // Null means no per-camera dwell override.
         manager.Inputs.MinimumDwellOverrideForSource = id =>
-            this.Settings.PerCameraMinimumDwell.TryGetValue(id, out var dwell) ? (double?)dwell : null;
+            this.Settings.PerCameraMinimumDwell.TryGetValue(id, out var dwell) ? dwell : null;
         // per-camera handoff timing — per-camera value wins, else the global timing.
         manager.Inputs.HandoffDwellForSource = id =>
             this.Settings.PerCameraHandoffDwell.TryGetValue(id, out var d) ? d : this.Settings.DefaultHandoffDwellSeconds;

@@ -20,13 +20,13 @@ public sealed partial class StudioCommands : IStudioCommands
         // disk happens separately through SettingsSave.
         S.Settings.RecordIndividualFeeds = enabled;
         S.SettingsChanged();
-        return Task.FromResult(ControlResult.Ok(("recordIndividualFeeds", (object)enabled)));
+        return Task.FromResult(ControlResult.Ok(("recordIndividualFeeds", enabled)));
     }
 
 
     public Task<ControlResult> DiskSpace(ControlCall call)
     {
-        return Task.FromResult(ControlResult.Ok(("available", (object)Disk().Available), ("maxUsagePercent", (object)S.Settings.MaxDiskUsagePercent)));
+        return Task.FromResult(ControlResult.Ok(("available", Disk().Available), ("maxUsagePercent", S.Settings.MaxDiskUsagePercent)));
     }
 
 
@@ -35,7 +35,7 @@ public sealed partial class StudioCommands : IStudioCommands
         if (S.Broadcast == null) return Unavailable("Streaming");
         call.Note("Starting the broadcast");
         await S.StartBroadcastAsync();
-        return ControlResult.Ok(("isBroadcasting", (object)S.Broadcast.IsBroadcasting));
+        return ControlResult.Ok(("isBroadcasting", S.Broadcast.IsBroadcasting));
     }
 
 
@@ -45,7 +45,7 @@ public sealed partial class StudioCommands : IStudioCommands
         await S.StopBroadcastAsync();
         // Stopping does not require a broadcast object. Without one the result reports not
         // broadcasting.
-        return ControlResult.Ok(("isBroadcasting", (object)(S.Broadcast?.IsBroadcasting ?? false)));
+        return ControlResult.Ok(("isBroadcasting", S.Broadcast?.IsBroadcasting ?? false));
     }
 
 
@@ -54,7 +54,7 @@ public sealed partial class StudioCommands : IStudioCommands
         if (S.Broadcast == null) return Task.FromResult(Unavailable("Streaming"));
         S.Broadcast.Pause();
         call.Note("Paused the broadcast");
-        return Task.FromResult(ControlResult.Ok(("isBroadcasting", (object)S.Broadcast.IsBroadcasting)));
+        return Task.FromResult(ControlResult.Ok(("isBroadcasting", S.Broadcast.IsBroadcasting)));
     }
 
 
@@ -63,7 +63,7 @@ public sealed partial class StudioCommands : IStudioCommands
         if (S.Broadcast == null) return Task.FromResult(Unavailable("Streaming"));
         S.Broadcast.Resume();
         call.Note("Resumed the broadcast");
-        return Task.FromResult(ControlResult.Ok(("isBroadcasting", (object)S.Broadcast.IsBroadcasting)));
+        return Task.FromResult(ControlResult.Ok(("isBroadcasting", S.Broadcast.IsBroadcasting)));
     }
 
 
@@ -71,7 +71,7 @@ public sealed partial class StudioCommands : IStudioCommands
     {
         call.Note("Stopping the broadcast with a fade to black");
         await S.StopBroadcastWithFadeAsync();
-        return ControlResult.Ok(("isBroadcasting", (object)(S.Broadcast?.IsBroadcasting ?? false)));
+        return ControlResult.Ok(("isBroadcasting", S.Broadcast?.IsBroadcasting ?? false));
     }
 
 
@@ -80,10 +80,10 @@ public sealed partial class StudioCommands : IStudioCommands
         var size = S.Settings.StreamSize;
         var (width, height) = size.Resolution();
         return Task.FromResult(ControlResult.Ok(
-            ("size", (object)size.Raw()),
-            ("resolution", (object)new JsonObject { ["width"] = width, ["height"] = height }),
-            ("frameRate", (object)S.Settings.StreamFrameRate.Raw()),
-            ("bitrateKbps", (object)size.VideoBitrateKbps())));
+            ("size", size.Raw()),
+            ("resolution", new JsonObject { ["width"] = width, ["height"] = height }),
+            ("frameRate", S.Settings.StreamFrameRate.Raw()),
+            ("bitrateKbps", size.VideoBitrateKbps())));
     }
 
 
@@ -94,7 +94,7 @@ public sealed partial class StudioCommands : IStudioCommands
             return Task.FromResult(BadParams("size must be Low, Med or High."));
         S.Settings.StreamSize = value;
         S.SettingsChanged();
-        return Task.FromResult(ControlResult.Ok(("size", (object)value.Raw())));
+        return Task.FromResult(ControlResult.Ok(("size", value.Raw())));
     }
 
 
@@ -104,7 +104,7 @@ public sealed partial class StudioCommands : IStudioCommands
             return Task.FromResult(BadParams("frameRate must be \"25 fps\" or \"30 fps\"."));
         S.Settings.StreamFrameRate = value;
         S.SettingsChanged();
-        return Task.FromResult(ControlResult.Ok(("frameRate", (object)value.Raw())));
+        return Task.FromResult(ControlResult.Ok(("frameRate", value.Raw())));
     }
 
 
@@ -115,7 +115,7 @@ public sealed partial class StudioCommands : IStudioCommands
         if (SetNdiOutput == null) return Task.FromResult(Unavailable("NDI output"));
         SetNdiOutput(action);
         call.Note($"NDI output: {(S.IsNdiOutputEnabled ? "on" : "off")}");
-        return Task.FromResult(ControlResult.Ok(("ndiOutputEnabled", (object)S.IsNdiOutputEnabled)));
+        return Task.FromResult(ControlResult.Ok(("ndiOutputEnabled", S.IsNdiOutputEnabled)));
     }
 
 
@@ -125,7 +125,7 @@ public sealed partial class StudioCommands : IStudioCommands
             return Task.FromResult(BadParams("resolution must be 720p or 1080p."));
         S.Settings.NdiOutputResolution = value;
         S.SettingsChanged();
-        return Task.FromResult(ControlResult.Ok(("ndiOutputResolution", (object)value.Raw())));
+        return Task.FromResult(ControlResult.Ok(("ndiOutputResolution", value.Raw())));
     }
 
 
@@ -135,13 +135,13 @@ public sealed partial class StudioCommands : IStudioCommands
         var started = await SetVirtualCamera(start);
         // The reply is what the platform did: a start that failed answers false.
         call.Note($"{(start ? "Started" : "Stopped")} virtual camera");
-        return ControlResult.Ok(("started", (object)started));
+        return ControlResult.Ok(("started", started));
     }
 
 
     public Task<ControlResult> VirtualCameraState(ControlCall call)
     {
-        return Task.FromResult(ControlResult.Ok(("enabled", (object)S.IsVirtualCameraEnabled)));
+        return Task.FromResult(ControlResult.Ok(("enabled", S.IsVirtualCameraEnabled)));
     }
 
 
@@ -157,9 +157,9 @@ public sealed partial class StudioCommands : IStudioCommands
         else S.Settings.PreviewPowerMode = parsed;
         S.SettingsChanged();
         return Task.FromResult(ControlResult.Ok(
-            ("target", (object)target),
-            ("mode", (object)parsed.Raw()),
-            ("fps", (object)parsed.FrameRate())));
+            ("target", target),
+            ("mode", parsed.Raw()),
+            ("fps", parsed.FrameRate())));
     }
 
 
@@ -173,14 +173,14 @@ public sealed partial class StudioCommands : IStudioCommands
             // true.
             var ok = CaptureCameraSnapshot?.Invoke(camera.Id) == true;
             return Task.FromResult(ok
-                ? ControlResult.Ok(("captured", (object)Label(camera.Id)))
+                ? ControlResult.Ok(("captured", Label(camera.Id)))
                 : ControlResult.Fail("capture_failed", "The camera snapshot failed."));
         }
         // The program snapshot is requested with a null argument. An unset delegate again reports
         // capture_failed.
         var programOk = CaptureProgramSnapshot?.Invoke(null!) == true;
         return Task.FromResult(programOk
-            ? ControlResult.Ok(("captured", (object)"program output"))
+            ? ControlResult.Ok(("captured", "program output"))
             : ControlResult.Fail("capture_failed", "The program snapshot failed."));
     }
 
@@ -189,32 +189,32 @@ public sealed partial class StudioCommands : IStudioCommands
     {
         var settings = S.Settings;
         return Task.FromResult(ControlResult.Ok(
-            ("previewPowerMode", (object)settings.PreviewPowerMode.Raw()),
-            ("cameraPowerMode", (object)settings.CameraPowerMode.Raw()),
-            ("minimumFPS", (object)settings.MinimumFPS),
-            ("crossfadeDuration", (object)settings.CrossfadeDuration),
-            ("streamSize", (object)settings.StreamSize.Raw()),
-            ("streamFrameRate", (object)settings.StreamFrameRate.Raw()),
-            ("ndiOutputResolution", (object)settings.NdiOutputResolution.Raw()),
-            ("programRecordingResolution", (object)settings.ProgramRecordingResolution.Raw()),
-            ("recordIndividualFeeds", (object)settings.RecordIndividualFeeds),
-            ("portraitBroadcastMode", (object)settings.PortraitBroadcastMode),
-            ("performanceMode", (object)settings.PerformanceMode),
-            ("scriptureAutoDetect", (object)settings.ScriptureAutoDetectEnabled)));
+            ("previewPowerMode", settings.PreviewPowerMode.Raw()),
+            ("cameraPowerMode", settings.CameraPowerMode.Raw()),
+            ("minimumFPS", settings.MinimumFPS),
+            ("crossfadeDuration", settings.CrossfadeDuration),
+            ("streamSize", settings.StreamSize.Raw()),
+            ("streamFrameRate", settings.StreamFrameRate.Raw()),
+            ("ndiOutputResolution", settings.NdiOutputResolution.Raw()),
+            ("programRecordingResolution", settings.ProgramRecordingResolution.Raw()),
+            ("recordIndividualFeeds", settings.RecordIndividualFeeds),
+            ("portraitBroadcastMode", settings.PortraitBroadcastMode),
+            ("performanceMode", settings.PerformanceMode),
+            ("scriptureAutoDetect", settings.ScriptureAutoDetectEnabled)));
     }
 
 
     public Task<ControlResult> SettingsSave(ControlCall call)
     {
         S.SettingsStore.Save();
-        return Task.FromResult(ControlResult.Ok(("saved", (object)true)));
+        return Task.FromResult(ControlResult.Ok(("saved", true)));
     }
 
 
     public Task<ControlResult> ProfileSave(ControlCall call)
     {
         S.SaveProfile();
-        return Task.FromResult(ControlResult.Ok(("saved", (object)true)));
+        return Task.FromResult(ControlResult.Ok(("saved", true)));
     }
 
 
@@ -223,7 +223,7 @@ public sealed partial class StudioCommands : IStudioCommands
         S.Settings.PerformanceMode = enabled;
         S.SettingsChanged();
         call.Note(enabled ? "Performance mode on" : "Performance mode off");
-        return Task.FromResult(ControlResult.Ok(("performanceMode", (object)enabled)));
+        return Task.FromResult(ControlResult.Ok(("performanceMode", enabled)));
     }
 
 
@@ -233,7 +233,7 @@ public sealed partial class StudioCommands : IStudioCommands
         // response echoes the stored, clamped value.
         S.Settings.MinimumFPS = Math.Clamp(fps, 1, 60);
         S.SettingsChanged();
-        return Task.FromResult(ControlResult.Ok(("minimumFPS", (object)S.Settings.MinimumFPS)));
+        return Task.FromResult(ControlResult.Ok(("minimumFPS", S.Settings.MinimumFPS)));
     }
 
 
@@ -241,7 +241,7 @@ public sealed partial class StudioCommands : IStudioCommands
     {
         if (EvaluateChecklist == null) return Task.FromResult(Unavailable("The Get Ready checklist"));
         EvaluateChecklist();
-        return Task.FromResult(ControlResult.Ok(("evaluated", (object)true)));
+        return Task.FromResult(ControlResult.Ok(("evaluated", true)));
     }
 
 
@@ -249,7 +249,7 @@ public sealed partial class StudioCommands : IStudioCommands
     {
         if (OpenChecklist == null) return Task.FromResult(Unavailable("The Get Ready checklist"));
         OpenChecklist();
-        return Task.FromResult(ControlResult.Ok(("opened", (object)true)));
+        return Task.FromResult(ControlResult.Ok(("opened", true)));
     }
 
 
@@ -260,21 +260,21 @@ public sealed partial class StudioCommands : IStudioCommands
         // The display time is clamped to between 0.5 and 10 seconds, so a request for 30 shows for
         // 10.
         S.ShowTransientMessage(text, Math.Clamp(seconds, 0.5, 10));
-        return Task.FromResult(ControlResult.Ok(("shown", (object)text)));
+        return Task.FromResult(ControlResult.Ok(("shown", text)));
     }
 
 
     public Task<ControlResult> CachesPurge(ControlCall call)
     {
         PurgeCaches?.Invoke();
-        return Task.FromResult(ControlResult.Ok(("purged", (object)true)));
+        return Task.FromResult(ControlResult.Ok(("purged", true)));
     }
 
 
     public Task<ControlResult> Autosave(ControlCall call)
     {
         S.TriggerAutosave();
-        return Task.FromResult(ControlResult.Ok(("saved", (object)true)));
+        return Task.FromResult(ControlResult.Ok(("saved", true)));
     }
 
 
@@ -287,7 +287,7 @@ public sealed partial class StudioCommands : IStudioCommands
         if (AutoSwitcherControl.ParseAwarenessKind(kind) is not { } awareness)
             return Task.FromResult(ControlResult.Fail("bad_action", "Unknown awareness type."));
         S.SetAwareness(awareness, enabled);
-        return Task.FromResult(ControlResult.Ok(("updated", (object)true)));
+        return Task.FromResult(ControlResult.Ok(("updated", true)));
     }
 
 
@@ -301,7 +301,7 @@ public sealed partial class StudioCommands : IStudioCommands
         // An unassigned letter and a rejected SetGroupMix both give the same group error.
         if (!letter.IsAssigned() || !S.SetGroupMix(letter, value))
             return Task.FromResult(BadParams("Camera group must be A, B, C, or D."));
-        return Task.FromResult(ControlResult.Ok(("updated", (object)true)));
+        return Task.FromResult(ControlResult.Ok(("updated", true)));
     }
 
     /// <summary>
@@ -326,7 +326,7 @@ public sealed partial class StudioCommands : IStudioCommands
         // above. An empty target list sends no moves and still returns Ok with an empty name list.
         foreach (var camera in targets) S.Ptz!.ApiMoveAsync(camera.Id, (float)pan, (float)tilt, 0, seconds);
         call.Note($"PTZ {NamesOf(targets)}: pan {pan:0.00} tilt {tilt:0.00} for {seconds:0.0}s");
-        return Task.FromResult(ControlResult.Ok(("moved", (object)NamesOf(targets)), ("seconds", (object)seconds)));
+        return Task.FromResult(ControlResult.Ok(("moved", NamesOf(targets)), ("seconds", seconds)));
     }
 
 
@@ -335,7 +335,7 @@ public sealed partial class StudioCommands : IStudioCommands
         if (NoPtz() is { } noPtz) return Task.FromResult(noPtz);
         foreach (var camera in targets) S.Ptz!.ApiMoveAsync(camera.Id, 0, 0, (float)speed, seconds);
         call.Note($"PTZ {NamesOf(targets)}: zoom {speed:0.00} for {seconds:0.0}s");
-        return Task.FromResult(ControlResult.Ok(("zoomed", (object)NamesOf(targets)), ("seconds", (object)seconds)));
+        return Task.FromResult(ControlResult.Ok(("zoomed", NamesOf(targets)), ("seconds", seconds)));
     }
 
 
@@ -347,7 +347,7 @@ public sealed partial class StudioCommands : IStudioCommands
         // The note truncates the duration, so 2.9 seconds reads "2s". The result carries the
         // unrounded value.
         call.Note($"PTZ {NamesOf(targets)}: slow pan {direction} for {(int)seconds}s");
-        return Task.FromResult(ControlResult.Ok(("slowPan", (object)direction), ("cameras", (object)NamesOf(targets)), ("seconds", (object)seconds)));
+        return Task.FromResult(ControlResult.Ok(("slowPan", direction), ("cameras", NamesOf(targets)), ("seconds", seconds)));
     }
 
 
@@ -358,7 +358,7 @@ public sealed partial class StudioCommands : IStudioCommands
         var kind = direction == "out" ? SlowMoveKind.ZoomOut : SlowMoveKind.ZoomIn;
         foreach (var camera in targets) S.Ptz!.SlowMoveAsync(camera.Id, kind, seconds);
         call.Note($"PTZ {NamesOf(targets)}: slow zoom {direction} for {(int)seconds}s");
-        return Task.FromResult(ControlResult.Ok(("slowZoom", (object)direction), ("cameras", (object)NamesOf(targets)), ("seconds", (object)seconds)));
+        return Task.FromResult(ControlResult.Ok(("slowZoom", direction), ("cameras", NamesOf(targets)), ("seconds", seconds)));
     }
 
 
@@ -368,6 +368,6 @@ public sealed partial class StudioCommands : IStudioCommands
         // The slot number is mapped through PresetIndex rather than passed directly to the camera.
         foreach (var camera in targets) S.Ptz!.RecallPreset(camera.Id, CameraMovement.PresetIndex(slot), 0.5f);
         call.Note($"PTZ {NamesOf(targets)}: recalled preset {slot}");
-        return Task.FromResult(ControlResult.Ok(("preset", (object)slot), ("cameras", (object)NamesOf(targets))));
+        return Task.FromResult(ControlResult.Ok(("preset", slot), ("cameras", NamesOf(targets))));
     }
 }

@@ -65,7 +65,7 @@ public sealed class YoloxObjectDetector
             var nms = DecodeClasses(candidates.Span, candidates.Length / 85, classes,
                 confidence, _settings.IouThreshold);
             var bounds = new PelvaLia.Core.Ptz.CourtTracking.CourtRect(0, 0, frame.Width, frame.Height);
-            return ((IEnumerable<PelvaLia.Core.Ptz.CourtTracking.CourtDecode.Candidate>)nms)
+            return nms
                 .Select(c =>
                 {
                     var rc = CourtDecode.FrameRect(c.Rect, lb,

@@ -100,7 +100,7 @@ public sealed partial class CompanionCameraManager
                 case "companionRemoveCamera":
                     // A missing or unparsable deviceId means the sender is removing itself.
                     HandleRemoveCamera(camera,
-                        Guid.TryParse(p.GetValueOrDefault("deviceId"), out var c) ? c : (Guid?)null);
+                        Guid.TryParse(p.GetValueOrDefault("deviceId"), out var c) ? c : null);
                     break;
                 case "companionMotionAlert": // T20 #11 - shaky camera
                     // An unparsable severity is ignored entirely.

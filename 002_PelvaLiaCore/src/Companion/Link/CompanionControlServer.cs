@@ -716,7 +716,7 @@ public sealed class CompanionControlServer : ICompanionLinks, ICompanionSender, 
             // receiver's own heartbeat statistics once two samples exist,
             // otherwise the interval in use for the window.
             var frameEstimate = entry.Heartbeat.Samples >= 2
-                ? (double?)entry.Heartbeat.Mean
+                ? entry.Heartbeat.Mean
                 : interval;
             var verdict = CompanionLossMath.Verdict(new FrameInput(
                 _settings.FrameSilenceEnabled && !entry.Stalled,

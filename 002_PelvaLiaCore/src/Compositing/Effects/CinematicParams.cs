@@ -150,7 +150,7 @@ public static class CinematicParams
     {
         // For non-negative frames, X repeats every 1021 frames and Y every 997. Both are prime, so
         // the pair repeats only after their product.
-        return (X: (double)(frame * 7919 % 1021) * 3.7, Y: (double)(frame * 104729 % 997) * 2.3);
+        return (X: frame * 7919 % 1021 * 3.7, Y: frame * 104729 % 997 * 2.3);
     }
 
     public static double GrainScale(double size, double h)

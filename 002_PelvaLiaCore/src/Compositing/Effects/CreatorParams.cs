@@ -104,7 +104,7 @@ public static class CreatorParams
     {
         // The random factor is clamped to [0.3, 1], so a split is never under 30% of its size. At
         // 1920 wide and amount 1 it peaks at 28.8 px.
-        return w * (0.003 + 0.012 * amount) * Math.Min(1.0, Math.Max(0.3, random01)) * (double)(negative ? (-1) : 1);
+        return w * (0.003 + 0.012 * amount) * Math.Min(1.0, Math.Max(0.3, random01)) * (negative ? (-1) : 1);
     }
 
     public static double WarmthKelvin(double amount)

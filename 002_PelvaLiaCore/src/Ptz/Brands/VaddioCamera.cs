@@ -40,11 +40,11 @@ public sealed record VaddioState
             var arg = words[1].ToLowerInvariant();
 
             // Null when the argument is neither on nor off, so the field keeps its earlier value.
-            bool? On = arg == "on" ? true : arg == "off" ? false : (bool?)null;
+            bool? On = arg == "on" ? true : arg == "off" ? false : null;
             // Invariant culture with a leading sign, e.g. "-3" gives -3. Text that does not parse
             // gives null and leaves the field unchanged.
             int? Num = int.TryParse(arg, NumberStyles.AllowLeadingSign,
-                CultureInfo.InvariantCulture, out var n) ? n : (int?)null;
+                CultureInfo.InvariantCulture, out var n) ? n : null;
             // Unknown keys are ignored.
             switch (key)
             {

@@ -224,7 +224,7 @@ public sealed partial class AudioMixerViewModel : ObservableObject
                     Subtitle = muted ? string.Concat(tail, " · ", L10n.Get("muted")) : string.Concat(tail, " · ", MeterDisplay.DbText(db)),
                     IsMuted = muted,
                     Gain = db,
-                    Role = _studio.Settings.AudioSourceRoles.TryGetValue(s.Id.ToString("D").ToUpperInvariant(), out var r) ? r : (AudioSourceRole?)null,
+                    Role = _studio.Settings.AudioSourceRoles.TryGetValue(s.Id.ToString("D").ToUpperInvariant(), out var r) ? r : null,
                 });
             }
         }

@@ -489,7 +489,7 @@ public static class BroadcastSoundChangeLog
         ChainEffect.DeEsser =>
         [
             new Parameter(L10n.Get("At"), p => AsDouble(p.DeEsserFrequency), null, Hz),
-            new Parameter(L10n.Get("Reduces by"), p => DeviceAudioProfile.NormalizedDeEsserCut(p.DeEsserReduction) is { } d ? (double?)Math.Abs(d) : null, null, Db, AlwaysNamed: true),
+            new Parameter(L10n.Get("Reduces by"), p => DeviceAudioProfile.NormalizedDeEsserCut(p.DeEsserReduction) is { } d ? Math.Abs(d) : null, null, Db, AlwaysNamed: true),
         ],
         ChainEffect.Presence =>
         [

@@ -37,7 +37,7 @@ public static class CreatorsCommands
         var ptz = studio.Ptz;
         if (ptz is null || !ptz.HasPtzControls(camera))
         {
-            shell.ShowTransient(L10n.Get("%@ has no pan, tilt or zoom control.", (object)name), 3);
+            shell.ShowTransient(L10n.Get("%@ has no pan, tilt or zoom control.", name), 3);
             return false;
         }
 
@@ -48,7 +48,7 @@ public static class CreatorsCommands
         _ = ptz.SlowMoveAsync(camera, kind, seconds);
         // %lld takes a long, hence the cast. The move name is localized here, so the table holds
         // the untranslated text.
-        shell.ShowTransient(L10n.Get("%@ — %@ for %llds.", (object)name, (object)L10n.Get(what), (object)(long)seconds), 2);
+        shell.ShowTransient(L10n.Get("%@ — %@ for %llds.", name, L10n.Get(what), (long)seconds), 2);
         return true;
     }
 

@@ -195,7 +195,7 @@ public sealed class GuestStagePanelViewModel
 
     /// <summary>The library's media, filtered to one kind.</summary>
     public System.Collections.Generic.IReadOnlyList<(System.Guid Id, string Name, bool IsVideo)> Media(bool video)
-        => [.. System.Linq.Enumerable.Where((System.Collections.Generic.IReadOnlyList<(System.Guid Id, string Name, bool IsVideo)>?)MediaLibrary?.Invoke() ?? System.Array.Empty<(System.Guid, string, bool)>(),
+        => [.. System.Linq.Enumerable.Where(MediaLibrary?.Invoke() ?? System.Array.Empty<(System.Guid, string, bool)>(),
             m => m.IsVideo == video)];
 
     /// <summary>

@@ -157,7 +157,7 @@ public sealed class SonyPanelViewModel : BrandPanelViewModel
                     i => $"{SonyCamera.GainDecibels(i)} dB"));
                 if (Get("ExposureIris") is not null)
                     controls.Add(Slider("imaging", "ExposureIris", PtzText.Get("Iris"), 0, 15,
-                        (Func<int, string>)SonyCamera.IrisLabel));
+                        SonyCamera.IrisLabel));
             }
             else
             {

@@ -128,7 +128,7 @@ namespace PelvaLia.Core.ViewModels.SettingsViews
                 // A metric missing from Grades gives a null grade, the same state as the
                 // placeholder tiles below.
                 ConnectionGrade? Grade(ConnectionMetric m)
-                    => g.TryGetValue(m, out var x) ? (ConnectionGrade?)x : null;
+                    => g.TryGetValue(m, out var x) ? x : null;
 
                 // Drops and stalls are always shown. "0.##" in invariant culture gives 2.333 as
                 // "2.33" and 0 as "0", with a dot separator whatever the locale.

@@ -18,7 +18,7 @@ internal static class ShellRegistration
     internal static void Init()
     {
         // Neither the settings tray nor the About tray owns its header.
-        TrayPanelRegistry.Register(TraySurfaceKind.Settings, s => new SettingsView((PelvaLia.Core.ViewModels.Shell.ShellViewModel)s));
+        TrayPanelRegistry.Register(TraySurfaceKind.Settings, s => new SettingsView(s));
         TrayPanelRegistry.Register(TraySurfaceKind.About, s => new AboutView(s));
 
         // The slot is null until the XAML shell sets it, so it is filled through WhenReady, which

@@ -57,7 +57,7 @@ public sealed class WalkieButtonView : UserControl
 
         PointerPressed += (_, e) =>
         {
-            ((UIElement)this).CapturePointer(e.Pointer);
+            this.CapturePointer(e.Pointer);
             // The pointer capture above keeps the release coming here even if the pointer slides
             // off the button.
             _vm.Press(_clock.Elapsed.TotalSeconds);
@@ -70,7 +70,7 @@ public sealed class WalkieButtonView : UserControl
         };
         PointerReleased += (_, e) =>
         {
-            ((UIElement)this).ReleasePointerCapture(e.Pointer);
+            this.ReleasePointerCapture(e.Pointer);
             // Stop first so a pending tick cannot run after the release has been handled.
             _timer.Stop();
             // True means the release opens the messages flyout, and the button is redrawn before

@@ -30,13 +30,13 @@ internal sealed class HitsCard : SignatureCard
     {
         Microsoft.UI.Xaml.Controls.StackPanel stackPanel = PelvaLia.App.Panels.Overlays.Kit.VStack(8d, System.Array.Empty<Microsoft.UI.Xaml.UIElement>());
         Microsoft.UI.Xaml.Controls.TextBlock note = PelvaLia.App.Panels.Overlays.Kit.Caption("", 11d, 0.7);
-        ((Panel)stackPanel).Children.Add(PelvaLia.App.Panels.Overlays.Kit.HStack(8d, PelvaLia.App.Panels.Sports.SportsUi.Pill(PelvaLia.Core.Localization.L10n.Get("Punch In"), delegate
+        stackPanel.Children.Add(PelvaLia.App.Panels.Overlays.Kit.HStack(8d, PelvaLia.App.Panels.Sports.SportsUi.Pill(PelvaLia.Core.Localization.L10n.Get("Punch In"), delegate
         {
             // A null result from PunchIn leaves the caption empty. Only the note text is set here;
             // the card is not rebuilt.
             note.Text = _vm.PunchIn() ?? "";
         }, lit: true, PelvaLia.Core.Localization.L10n.Get("Punch In on the camera chosen above, the live camera unless you pick another · ⌃⌥P. Press again while held to bring it back early."), true), PelvaLia.App.Panels.Overlays.Kit.Mono((!_vm.SourceId.HasValue) ? "⌃⌥P" : ("⌃⌥P · " + _vm.CameraName), 10d, 0.8)));
-        ((Panel)stackPanel).Children.Add(note);
+        stackPanel.Children.Add(note);
         PelvaLia.App.Panels.Overlays.WrapFlow wrapFlow = PelvaLia.App.Panels.Sports.SportsUi.Flow(System.Array.Empty<Microsoft.UI.Xaml.UIElement>());
         foreach (var (title, icon, kind, help) in CreatorEffectsViewModel.Hits)
         {
@@ -47,7 +47,7 @@ internal sealed class HitsCard : SignatureCard
                 Rebuild();
             }));
         }
-        ((Panel)stackPanel).Children.Add(wrapFlow);
+        stackPanel.Children.Add(wrapFlow);
         return stackPanel;
     }
 }
@@ -77,18 +77,18 @@ internal sealed class CameraEffectsCard : SignatureCard
         // Without a camera, only the hint is shown and none of the effect controls are built.
         if (!_vm.SourceId.HasValue)
         {
-            ((Panel)stackPanel).Children.Add(PelvaLia.App.Panels.Overlays.Kit.Caption(PelvaLia.Core.Localization.L10n.Get("Add a camera first — camera effects run on a camera."), 11d, 0.7));
+            stackPanel.Children.Add(PelvaLia.App.Panels.Overlays.Kit.Caption(PelvaLia.Core.Localization.L10n.Get("Add a camera first — camera effects run on a camera."), 11d, 0.7));
             return stackPanel;
         }
 
         CreatorBackgroundMode[] values = Enum.GetValues<CreatorBackgroundMode>();
-        ((Panel)stackPanel).Children.Add(PelvaLia.App.Panels.Overlays.Kit.Row(PelvaLia.Core.Localization.L10n.Get("Background"), PelvaLia.App.Panels.Overlays.Kit.Combo(values, _vm.Background, CreatorEffectsViewModel.Title, delegate(CreatorBackgroundMode m)
+        stackPanel.Children.Add(PelvaLia.App.Panels.Overlays.Kit.Row(PelvaLia.Core.Localization.L10n.Get("Background"), PelvaLia.App.Panels.Overlays.Kit.Combo(values, _vm.Background, CreatorEffectsViewModel.Title, delegate(CreatorBackgroundMode m)
         {
             // Rebuild because the switch below shows different fields for each background mode.
             _vm.Background = m;
             Rebuild();
         }, 150d), 90d));
-        ((Panel)stackPanel).Children.Add(PelvaLia.App.Panels.Overlays.Kit.Caption(PelvaLia.Core.Localization.L10n.Get("Works on the person the camera sees — no green screen needed."), 10d, 0.7));
+        stackPanel.Children.Add(PelvaLia.App.Panels.Overlays.Kit.Caption(PelvaLia.Core.Localization.L10n.Get("Works on the person the camera sees — no green screen needed."), 10d, 0.7));
         switch (_vm.Background)
         {
             case CreatorBackgroundMode.Bokeh:
@@ -96,7 +96,7 @@ internal sealed class CameraEffectsCard : SignatureCard
                 // and picture fields appear in both modes.
                 if (_full())
                 {
-                    ((Panel)stackPanel).Children.Add(PelvaLia.App.Panels.Overlays.Kit.SliderRow(PelvaLia.Core.Localization.L10n.Get("Blur"), 0.05, 1.0, 0.01, _vm.BokehStrength, delegate(double v)
+                    stackPanel.Children.Add(PelvaLia.App.Panels.Overlays.Kit.SliderRow(PelvaLia.Core.Localization.L10n.Get("Blur"), 0.05, 1.0, 0.01, _vm.BokehStrength, delegate(double v)
                     {
                         // Slider edits write straight to the view model without a rebuild, because
                         // no part of the layout depends on the value. The 0.05 floor keeps the
@@ -108,30 +108,30 @@ internal sealed class CameraEffectsCard : SignatureCard
             case CreatorBackgroundMode.ColorPop:
                 if (_full())
                 {
-                    ((Panel)stackPanel).Children.Add(PelvaLia.App.Panels.Overlays.Kit.SliderRow(PelvaLia.Core.Localization.L10n.Get("Room color"), 0.0, 0.6, 0.01, _vm.ColorPopSaturation, delegate(double v)
+                    stackPanel.Children.Add(PelvaLia.App.Panels.Overlays.Kit.SliderRow(PelvaLia.Core.Localization.L10n.Get("Room color"), 0.0, 0.6, 0.01, _vm.ColorPopSaturation, delegate(double v)
                     {
                         _vm.ColorPopSaturation = v;
                     }, CreatorsUi.Percent));
                 }
                 break;
             case CreatorBackgroundMode.Color:
-                ((Panel)stackPanel).Children.Add(PelvaLia.App.Panels.Overlays.Kit.ColorField(PelvaLia.Core.Localization.L10n.Get("Color"), _vm.BackgroundColorHex, delegate(string h)
+                stackPanel.Children.Add(PelvaLia.App.Panels.Overlays.Kit.ColorField(PelvaLia.Core.Localization.L10n.Get("Color"), _vm.BackgroundColorHex, delegate(string h)
                 {
                     _vm.BackgroundColorHex = h;
                 }));
                 break;
             case CreatorBackgroundMode.Gradient:
-                ((Panel)stackPanel).Children.Add(PelvaLia.App.Panels.Overlays.Kit.ColorField(PelvaLia.Core.Localization.L10n.Get("Top"), _vm.GradientTopHex, delegate(string h)
+                stackPanel.Children.Add(PelvaLia.App.Panels.Overlays.Kit.ColorField(PelvaLia.Core.Localization.L10n.Get("Top"), _vm.GradientTopHex, delegate(string h)
                 {
                     _vm.GradientTopHex = h;
                 }));
-                ((Panel)stackPanel).Children.Add(PelvaLia.App.Panels.Overlays.Kit.ColorField(PelvaLia.Core.Localization.L10n.Get("Bottom"), _vm.GradientBottomHex, delegate(string h)
+                stackPanel.Children.Add(PelvaLia.App.Panels.Overlays.Kit.ColorField(PelvaLia.Core.Localization.L10n.Get("Bottom"), _vm.GradientBottomHex, delegate(string h)
                 {
                     _vm.GradientBottomHex = h;
                 }));
                 break;
             case CreatorBackgroundMode.Image:
-                ((Panel)stackPanel).Children.Add(PelvaLia.App.Panels.Overlays.Kit.HStack(8d, PelvaLia.App.Panels.Overlays.Kit.TextButton(PelvaLia.Core.Localization.L10n.Get("Choose Picture…"), async delegate
+                stackPanel.Children.Add(PelvaLia.App.Panels.Overlays.Kit.HStack(8d, PelvaLia.App.Panels.Overlays.Kit.TextButton(PelvaLia.Core.Localization.L10n.Get("Choose Picture…"), async delegate
                 {
                     string text = await PelvaLia.App.Panels.Overlays.Kit.PickFile(PelvaLia.App.Panels.Overlays.Kit.ImageTypes);
                     // A null path leaves the previous picture in place, and nothing is rebuilt.
@@ -147,20 +147,20 @@ internal sealed class CameraEffectsCard : SignatureCard
         // Edge softness needs the effect spec to be active as well as full mode.
         if (_vm.Spec.IsActive && _full())
         {
-            ((Panel)stackPanel).Children.Add(PelvaLia.App.Panels.Overlays.Kit.SliderRow(PelvaLia.Core.Localization.L10n.Get("Edge"), 0.0, 1.0, 0.01, _vm.EdgeSoftness, delegate(double v)
+            stackPanel.Children.Add(PelvaLia.App.Panels.Overlays.Kit.SliderRow(PelvaLia.Core.Localization.L10n.Get("Edge"), 0.0, 1.0, 0.01, _vm.EdgeSoftness, delegate(double v)
             {
                 _vm.EdgeSoftness = v;
             }, CreatorsUi.Percent));
         }
 
-        ((Panel)stackPanel).Children.Add(PelvaLia.App.Panels.Overlays.Kit.Divider());
+        stackPanel.Children.Add(PelvaLia.App.Panels.Overlays.Kit.Divider());
         Group(stackPanel, PelvaLia.Core.Localization.L10n.Get("Around You"), PelvaLia.Core.Localization.L10n.Get("These find the person and change the room or the edge around them — no green screen needed."), CreatorEffectsViewModel.AroundYou);
         Group(stackPanel, PelvaLia.Core.Localization.L10n.Get("Whole Picture"), PelvaLia.Core.Localization.L10n.Get("These change the entire picture, person and room alike."), CreatorEffectsViewModel.WholePicture);
         // _open is the single look whose settings panel is shown under the groups.
         if (_open.HasValue)
         {
             CreatorLook value = _open.Value;
-            ((Panel)stackPanel).Children.Add(LookSettings(value));
+            stackPanel.Children.Add(LookSettings(value));
         }
 
         return stackPanel;
@@ -168,8 +168,8 @@ internal sealed class CameraEffectsCard : SignatureCard
 
     private void Group(Microsoft.UI.Xaml.Controls.StackPanel root, string title, string help, IReadOnlyList<CreatorLook> looks)
     {
-        ((Panel)root).Children.Add(PelvaLia.App.Panels.Overlays.Kit.Label(title, 12.0, bold: true));
-        ((Panel)root).Children.Add(PelvaLia.App.Panels.Overlays.Kit.Caption(help, 10.0, 0.7));
+        root.Children.Add(PelvaLia.App.Panels.Overlays.Kit.Label(title, 12.0, bold: true));
+        root.Children.Add(PelvaLia.App.Panels.Overlays.Kit.Caption(help, 10.0, 0.7));
         PelvaLia.App.Panels.Overlays.WrapFlow wrapFlow = PelvaLia.App.Panels.Sports.SportsUi.Flow(System.Array.Empty<Microsoft.UI.Xaml.UIElement>());
         foreach (CreatorLook look in looks)
         {
@@ -179,19 +179,19 @@ internal sealed class CameraEffectsCard : SignatureCard
                 // Turning a look on opens its settings. Turning it off closes the panel only if
                 // that look was the open one; another look's open panel stays. With Glow open,
                 // switching Vignette off keeps Glow open, and switching Glow off closes it.
-                _open = (_vm.IsOn(look) ? ((CreatorLook?)look) : ((_open != look) ? _open : ((CreatorLook?)null)));
+                _open = (_vm.IsOn(look) ? look : ((_open != look) ? _open : null));
                 Rebuild();
             });
             obj.RightTapped += delegate
             {
                 // A right-click switches the panel to this look, or closes it when this look is
                 // already open. At most one look's settings show at a time.
-                _open = ((_open != look) ? ((CreatorLook?)look) : ((CreatorLook?)null));
+                _open = ((_open != look) ? look : null);
                 Rebuild();
             };
             wrapFlow.Children.Add(obj);
         }
-        ((Panel)root).Children.Add(wrapFlow);
+        root.Children.Add(wrapFlow);
     }
 
     private UIElement LookSettings(CreatorLook look)
@@ -203,13 +203,13 @@ internal sealed class CameraEffectsCard : SignatureCard
         })));
         // Each look has its own Amount range, so the slider limits change with the look.
         var (min, max) = CreatorLookInfo.AmountRange(look);
-        ((Panel)stackPanel).Children.Add(PelvaLia.App.Panels.Overlays.Kit.SliderRow(PelvaLia.Core.Localization.L10n.Get("Amount"), min, max, 0.01, _vm.Amount(look), delegate(double v)
+        stackPanel.Children.Add(PelvaLia.App.Panels.Overlays.Kit.SliderRow(PelvaLia.Core.Localization.L10n.Get("Amount"), min, max, 0.01, _vm.Amount(look), delegate(double v)
         {
             _vm.SetAmount(look, v);
         }, CreatorsUi.Percent));
         foreach (var (label, key) in CreatorEffectsViewModel.ColorsOf(look))
         {
-            ((Panel)stackPanel).Children.Add(PelvaLia.App.Panels.Overlays.Kit.ColorField(PelvaLia.Core.Localization.L10n.Get(label), _vm.Color(key), delegate(string h)
+            stackPanel.Children.Add(PelvaLia.App.Panels.Overlays.Kit.ColorField(PelvaLia.Core.Localization.L10n.Get(label), _vm.Color(key), delegate(string h)
             {
                 _vm.SetColor(key, h);
             }));
@@ -219,7 +219,7 @@ internal sealed class CameraEffectsCard : SignatureCard
         // one value from 2 to 60 seconds.
         if (CreatorLookInfo.IsAnimated(look))
         {
-            ((Panel)stackPanel).Children.Add(PelvaLia.App.Panels.Overlays.Kit.SliderRow(PelvaLia.Core.Localization.L10n.Get("Motion Cycle"), 2.0, 60.0, 1.0, _vm.LookCycleSeconds, delegate(double v)
+            stackPanel.Children.Add(PelvaLia.App.Panels.Overlays.Kit.SliderRow(PelvaLia.Core.Localization.L10n.Get("Motion Cycle"), 2.0, 60.0, 1.0, _vm.LookCycleSeconds, delegate(double v)
             {
                 _vm.LookCycleSeconds = v;
             }, (double v) => $"{v:0} s"));
@@ -248,7 +248,7 @@ internal sealed class TextBehindCard : SignatureCard
         Microsoft.UI.Xaml.Controls.StackPanel stackPanel = PelvaLia.App.Panels.Overlays.Kit.VStack(8d, System.Array.Empty<Microsoft.UI.Xaml.UIElement>());
         if (!_vm.SourceId.HasValue)
         {
-            ((Panel)stackPanel).Children.Add(PelvaLia.App.Panels.Overlays.Kit.Caption(PelvaLia.Core.Localization.L10n.Get("Add a camera first — Text Behind You runs on a camera."), 11d, 0.7));
+            stackPanel.Children.Add(PelvaLia.App.Panels.Overlays.Kit.Caption(PelvaLia.Core.Localization.L10n.Get("Add a camera first — Text Behind You runs on a camera."), 11d, 0.7));
             return stackPanel;
         }
 
@@ -259,25 +259,25 @@ internal sealed class TextBehindCard : SignatureCard
         // Setting MinHeight to zero lets the multiline box shrink to fit its text instead of
         // keeping the theme's minimum height.
         textBox.MinHeight = 0.0;
-        ((Panel)stackPanel).Children.Add(PelvaLia.App.Panels.Overlays.Kit.HStack(8d, textBox, PelvaLia.App.Panels.Overlays.Kit.Toggle(PelvaLia.Core.Localization.L10n.Get("On Air"), _vm.BehindTextOn, delegate(bool on)
+        stackPanel.Children.Add(PelvaLia.App.Panels.Overlays.Kit.HStack(8d, textBox, PelvaLia.App.Panels.Overlays.Kit.Toggle(PelvaLia.Core.Localization.L10n.Get("On Air"), _vm.BehindTextOn, delegate(bool on)
         {
             // Rebuild because the height, size and color rows appear only while the title is on
             // air.
             _vm.BehindTextOn = on;
             Rebuild();
         }, PelvaLia.Core.Localization.L10n.Get("Show a title between the room and the person, so they stand in front of it"))));
-        ((Panel)stackPanel).Children.Add(PelvaLia.App.Panels.Overlays.Kit.Caption(PelvaLia.Core.Localization.L10n.Get("Enter starts a second line; two lines at most."), 10d, 0.7));
+        stackPanel.Children.Add(PelvaLia.App.Panels.Overlays.Kit.Caption(PelvaLia.Core.Localization.L10n.Get("Enter starts a second line; two lines at most."), 10d, 0.7));
         if (_vm.BehindTextOn)
         {
-            ((Panel)stackPanel).Children.Add(PelvaLia.App.Panels.Overlays.Kit.SliderRow(PelvaLia.Core.Localization.L10n.Get("Height"), 0.0, 1.0, 0.01, _vm.BehindTextPosition, delegate(double v)
+            stackPanel.Children.Add(PelvaLia.App.Panels.Overlays.Kit.SliderRow(PelvaLia.Core.Localization.L10n.Get("Height"), 0.0, 1.0, 0.01, _vm.BehindTextPosition, delegate(double v)
             {
                 _vm.BehindTextPosition = v;
             }, CreatorsUi.Percent));
-            ((Panel)stackPanel).Children.Add(PelvaLia.App.Panels.Overlays.Kit.SliderRow(PelvaLia.Core.Localization.L10n.Get("Size"), 0.03, 0.5, 0.01, _vm.BehindTextSize, delegate(double v)
+            stackPanel.Children.Add(PelvaLia.App.Panels.Overlays.Kit.SliderRow(PelvaLia.Core.Localization.L10n.Get("Size"), 0.03, 0.5, 0.01, _vm.BehindTextSize, delegate(double v)
             {
                 _vm.BehindTextSize = v;
             }, CreatorsUi.Percent));
-            ((Panel)stackPanel).Children.Add(PelvaLia.App.Panels.Overlays.Kit.ColorField(PelvaLia.Core.Localization.L10n.Get("Color"), _vm.BehindTextColorHex, delegate(string h)
+            stackPanel.Children.Add(PelvaLia.App.Panels.Overlays.Kit.ColorField(PelvaLia.Core.Localization.L10n.Get("Color"), _vm.BehindTextColorHex, delegate(string h)
             {
                 _vm.BehindTextColorHex = h;
             }));
@@ -314,15 +314,15 @@ internal sealed class VoiceEffectsCard : SignatureCard
                 Rebuild();
             }));
         }
-        ((Panel)stackPanel).Children.Add(wrapFlow);
-        ((Panel)stackPanel).Children.Add(PelvaLia.App.Panels.Overlays.Kit.SliderRow(PelvaLia.Core.Localization.L10n.Get("Strength"), 0.0, 1.0, 0.01, _vm.VoiceStrength, delegate(double v)
+        stackPanel.Children.Add(wrapFlow);
+        stackPanel.Children.Add(PelvaLia.App.Panels.Overlays.Kit.SliderRow(PelvaLia.Core.Localization.L10n.Get("Strength"), 0.0, 1.0, 0.01, _vm.VoiceStrength, delegate(double v)
         {
             // Strength writes without a rebuild, because the layout does not depend on it.
             _vm.VoiceStrength = v;
         }, CreatorsUi.Percent));
         if (VoiceEffectInfo.UsesEchoDelay(_vm.Voice))
         {
-            ((Panel)stackPanel).Children.Add(PelvaLia.App.Panels.Overlays.Kit.SliderRow(PelvaLia.Core.Localization.L10n.Get("Echo Delay"), 0.05, 1.5, 0.01, _vm.VoiceEchoSeconds, delegate(double v)
+            stackPanel.Children.Add(PelvaLia.App.Panels.Overlays.Kit.SliderRow(PelvaLia.Core.Localization.L10n.Get("Echo Delay"), 0.05, 1.5, 0.01, _vm.VoiceEchoSeconds, delegate(double v)
             {
                 _vm.VoiceEchoSeconds = v;
             }, (double v) => $"{v:0.00} sec"));
@@ -352,10 +352,10 @@ internal sealed class PlacementCard : SignatureCard
         Microsoft.UI.Xaml.Controls.StackPanel stackPanel = PelvaLia.App.Panels.Overlays.Kit.VStack(6d, System.Array.Empty<Microsoft.UI.Xaml.UIElement>());
         foreach (PlacedCamera camera in _vm.Cameras)
         {
-            ((Panel)stackPanel).Children.Add(PelvaLia.App.Panels.Overlays.Kit.HStack(8d, PelvaLia.App.Panels.Overlays.Kit.Label(camera.Label, 11d, bold: true), PelvaLia.App.Panels.Overlays.Kit.Caption((camera.Placement is { } placement) ? _vm.Cue(placement) : PelvaLia.Core.Localization.L10n.Get("Not on the plan"))));
+            stackPanel.Children.Add(PelvaLia.App.Panels.Overlays.Kit.HStack(8d, PelvaLia.App.Panels.Overlays.Kit.Label(camera.Label, 11d, bold: true), PelvaLia.App.Panels.Overlays.Kit.Caption((camera.Placement is { } placement) ? _vm.Cue(placement) : PelvaLia.Core.Localization.L10n.Get("Not on the plan"))));
         }
 
-        ((Panel)stackPanel).Children.Add(PelvaLia.App.Panels.Sports.SportsUi.Pill(PelvaLia.Core.Localization.L10n.Get("Camera Placement…"), delegate
+        stackPanel.Children.Add(PelvaLia.App.Panels.Sports.SportsUi.Pill(PelvaLia.Core.Localization.L10n.Get("Camera Placement…"), delegate
         {
             // OpenWindow can be null. The pill is disabled in that case, and the null-conditional
             // invoke does nothing if it is pressed anyway.

@@ -20,7 +20,7 @@ internal static class DesktopSignals
     public static void Attach(Studio studio)
     {
         // Yields null whenever the cursor position cannot be read.
-        studio.DesktopPointer = () => GetCursorPos(out var p) ? ((double)p.X, (double)p.Y) : null;
+        studio.DesktopPointer = () => GetCursorPos(out var p) ? (p.X, p.Y) : null;
         studio.ForegroundAppName = ForegroundApp;
         studio.DesktopKeyOrClick = KeyOrClick;
     }
@@ -52,7 +52,7 @@ internal static class DesktopSignals
         // fails.
         var li = new LASTINPUTINFO { cbSize = (uint)Marshal.SizeOf<LASTINPUTINFO>() };
         if (!GetLastInputInfo(ref li)) return false;
-        var pt = GetCursorPos(out var p) ? ((double)p.X, (double)p.Y) : ((double, double)?)null;
+        var pt = GetCursorPos(out var p) ? (p.X, p.Y) : ((double, double)?)null;
         // The first poll only records a baseline. After that, input counts only if the cursor sits
         // exactly where it was at the previous poll, so pointer motion alone never reports true.
         var fresh = _lastInput != 0 && li.dwTime != _lastInput && pt.Equals(_lastPointForKeys);

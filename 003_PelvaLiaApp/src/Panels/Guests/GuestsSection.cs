@@ -80,7 +80,7 @@ public sealed class GuestsSection : GuestsViewBase
         // placeholder is drawn.
         media.Children.Add(new Border
         {
-            Child = s.GuestId != null && s.HasVideo ? (UIElement)thumb.Picture : Placeholder(s),
+            Child = s.GuestId != null && s.HasVideo ? thumb.Picture : Placeholder(s),
             BorderThickness = new Thickness(s.IsOnAir ? 2 : 1),
             CornerRadius = new CornerRadius(4),
             BorderBrush = s.IsOnAir ? Kit.Static("StatusLiveBrush") : Kit.Hex("#808080", 100)

@@ -388,7 +388,7 @@ public sealed class CreditsEditorPane : UserControl
                 Background = sel ? Kit.Static("ActionBrush") : Kit.Hex("#808080", 0x1A),
                 Child = Kit.VStack(2,
                     Kit.HStack(8, Kit.Label(L10n.Get(title), 13, true, 1),
-                        sel ? Kit.Glyph("\uE73E", 12) : (UIElement)new Border()),
+                        sel ? Kit.Glyph("\uE73E", 12) : new Border()),
                     Kit.Caption(L10n.Get(desc), 11, 0.7)),
             };
             // Tapping a choice stores it and rebuilds the card. The scene picker below appears or

@@ -31,7 +31,7 @@ namespace PelvaLia.App.Panels.Ptz
             this.showConnection = showConnection;
             // The fallback looks the saved name up on every call rather than once, so a renamed
             // source shows its new name the next time it is read.
-            this.sourceName = sourceName ?? (Func<string>)(() => shell.Studio.Settings.SavedSourceNames.GetValueOrDefault(cameraId));
+            this.sourceName = sourceName ?? (() => shell.Studio.Settings.SavedSourceNames.GetValueOrDefault(cameraId));
             Content = root;
 
             var controller = shell.Studio.Ptz;

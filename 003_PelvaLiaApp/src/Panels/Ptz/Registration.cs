@@ -35,12 +35,12 @@ internal static class Registration
         TrayPanelRegistry.Register(TraySurfaceKind.PtzController,
             shell => SourceOf(shell, 1) is { } src
                 ? new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = new PtzControlPanel(shell, src) }
-                : (UIElement)new TextBlock { Text = PtzText.Get("PTZ Not Detected") },
+                : new TextBlock { Text = PtzText.Get("PTZ Not Detected") },
             "PTZ");
         TrayPanelRegistry.Register(TraySurfaceKind.Cinematic,
             shell => SourceOf(shell, 1) is { } src
                 ? new ScrollViewer { VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Content = new CinematicSurfaceView(shell, src) }
-                : (UIElement)new TextBlock { Text = PtzText.Get("PTZ Not Detected") },
+                : new TextBlock { Text = PtzText.Get("PTZ Not Detected") },
             "Cinematic");
 
         ShellSlots.WhenReady(shell =>

@@ -32,7 +32,7 @@ public sealed class Win2DTemplateRenderer : PelvaLia.Core.Scenes.Templates.ITemp
             // The design canvas is 1920x1080 units, so a scale of 0.5 gives 960x540 pixels. A
             // scale of zero or below still yields a 1x1 target.
             int Pw = Math.Max(1, (int)Math.Round(W * scale)), Ph = Math.Max(1, (int)Math.Round(H * scale));
-            using CanvasRenderTarget layerRt = new(device, (float)Pw, (float)Ph, 96);
+            using CanvasRenderTarget layerRt = new(device, Pw, Ph, 96);
             // The layer gets its own target so that Clear polygons in it erase only layer pixels
             // and let the under layer show through after compositing.
             using (CanvasDrawingSession c = layerRt.CreateDrawingSession())
@@ -42,7 +42,7 @@ public sealed class Win2DTemplateRenderer : PelvaLia.Core.Scenes.Templates.ITemp
                 Draw(device, c, picture.Layer);
             }
             // The under layer is drawn first, then the pre-rendered layer on top, onto one clear target.
-            using CanvasRenderTarget rt = new(device, (float)Pw, (float)Ph, 96);
+            using CanvasRenderTarget rt = new(device, Pw, Ph, 96);
             using (CanvasDrawingSession c = rt.CreateDrawingSession())
             {
                 c.Clear(Colors.Transparent);

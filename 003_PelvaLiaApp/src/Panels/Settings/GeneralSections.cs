@@ -347,7 +347,7 @@ internal static class GeneralSections
                 keyText.Text = revealed ? key : ControlApiSettingsViewModel.Masked(key);
                 // Text selection is allowed only while the real key is shown.
                 keyText.IsTextSelectionEnabled = revealed;
-                ((ContentControl)reveal).Content = L10n.Get(revealed ? "Hide" : "Reveal");
+                reveal.Content = L10n.Get(revealed ? "Hide" : "Reveal");
             });
             void Copy()
             {

@@ -394,7 +394,7 @@ public sealed class SportsSettingsPane : UserControl
             // The count moves one at a time with no bound checked here; any limit belongs to the
             // view model. Render redraws the label with the new number.
             rules.Add(G.HStack(8,
-                G.Label(L10n.Get("Challenges per team: %lld", (int)_vm.ChallengesPerTeam), 12),
+                G.Label(L10n.Get("Challenges per team: %lld", _vm.ChallengesPerTeam), 12),
                 G.IconButton("\uE738", "−", () => { _vm.ChallengesPerTeam--; Render(); }, 12),
                 G.IconButton("\uE710", "+", () => { _vm.ChallengesPerTeam++; Render(); }, 12)));
             rules.Add(G.Toggle(L10n.Get("A won challenge is kept"), _vm.KeepChallengeWhenWon,

@@ -140,7 +140,7 @@ internal sealed class TournamentOverviewCard : TournamentCard
     UIElement Chip(string title, bool done, bool current, Action? click)
     {
         var content = Kit.HStack(3, Kit.Label(title, 12, bold: true),
-                                 done ? Kit.Glyph("\uE73E", 9) : (UIElement)new Border());
+                                 done ? Kit.Glyph("\uE73E", 9) : new Border());
         var chip = new Button { Content = content };
         chip.Padding = new(10, 4, 10, 4);
         chip.CornerRadius = new(12);

@@ -240,7 +240,7 @@ public sealed partial class BroadcastPane : UserControl
             Kit.Glyph("\uE946", 11),
             Kit.Caption(L10n.Get("Need help?"), 11, 0.7),
             new HyperlinkButton { Content = Kit.Label(L10n.Get("Open Guide"), 11), Padding = new(0) });
-        ((HyperlinkButton)((StackPanel)help).Children[2]).Click += (_, _) =>
+        ((HyperlinkButton)help.Children[2]).Click += (_, _) =>
             _shell.Tray.Present(TraySurface.Help("Broadcast"));
 
         return Kit.VStack(4,

@@ -265,7 +265,7 @@ internal sealed class DestinationRowView : UserControl
             CornerRadius = new CornerRadius(11),
             Background = RecordingUi.Brush(done ? "SuccessBrush" : "RaisedBrush"),
             Child = done
-                ? (UIElement)Kit.Glyph("\uE73E", 11, RecordingUi.Brush("OnActionBrush"))
+                ? Kit.Glyph("\uE73E", 11, RecordingUi.Brush("OnActionBrush"))
                 : Kit.Label(number.ToString(), 11, bold: true),
         };
         ((FrameworkElement)marker.Child).HorizontalAlignment = HorizontalAlignment.Center;
@@ -421,8 +421,8 @@ internal sealed class DestinationRowView : UserControl
         // Sign-in is disabled while the view model is busy or when no streaming hub is registered.
         connect.IsEnabled = !_vm.IsBusy && StreamingHub.Service is not null;
         s.Children.Add(Kit.HStack(8, connect,
-            (UIElement)(_vm.IsBusy ? new ProgressRing { IsActive = true, Width = 16, Height = 16 }
-                                   : new Border())));
+            _vm.IsBusy ? new ProgressRing { IsActive = true, Width = 16, Height = 16 }
+                                   : new Border()));
     }
 
     /// <summary>The stream-key body for YouTube (StreamRowView.configureYouTubeStreamKeyCard):

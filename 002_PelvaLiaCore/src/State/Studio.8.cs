@@ -77,46 +77,43 @@ public partial class Studio : ObservableObject, IDisposable
     /// module-gate surfaces onto the live <see cref="Studio"/>.</summary>
     private sealed partial class CompanionBridge : IMasterModeStudio, IMasterModeActions, ICommandDeckStudio, IPackActionCatalog, ICompanionModuleGate
     {
-        /// <summary>The studio this bridge serves.</summary>
-        private Studio smg => studio;
-
         public void SetAwareness(string kind, bool? enabled)
         {
             // Any kind other than "zone" or "gap" is treated as music awareness.
             var a = kind switch { "zone" => AwarenessKind.Zone, "gap" => AwarenessKind.Gap, _ => AwarenessKind.Music };
             // With no programmed auto-switcher the current state counts as off, so a toggle
             // request turns the setting on.
-            var cur = smg.ProgramAutoSwitcherOverlay()?.AutoSwitcherSettings is { } s
+            var cur = studio.ProgramAutoSwitcherOverlay()?.AutoSwitcherSettings is { } s
                 ? a switch { AwarenessKind.Zone => s.FaceAwareSwitchingEnabled, AwarenessKind.Gap => s.SpeechPauseEnabled, _ => s.ConcertModeEnabled }
                 : false;
             // A null enabled flips the current state; a value sets it outright.
-            smg.SetAwareness(a, enabled ?? !cur);
+            studio.SetAwareness(a, enabled ?? !cur);
         }
 
         public void NudgeGroupMix(string group, int delta)
-            => smg.NudgeGroupMix(CameraGroupExtensions.FromLetter(group), delta);
+            => studio.NudgeGroupMix(CameraGroupExtensions.FromLetter(group), delta);
 
         public void RunPackAction(string actionId, Guid fromDeviceId, Action<string> fail)
         {
             // Reports failure when no runner is wired, as well as when the runner declines the
             // action.
-            if (smg.PackActionRunner?.Invoke(actionId, fromDeviceId) != true) fail("That action is not available yet.");
+            if (studio.PackActionRunner?.Invoke(actionId, fromDeviceId) != true) fail("That action is not available yet.");
         }
 
         public IReadOnlyList<(Guid Id, string Name)> Cameras() => CameraList();
 
         public IReadOnlyList<(Guid Id, string Name)> Scenes()
-            => smg.Scenes.Select(sc => (sc.Id, sc.Name)).ToList();
+            => studio.Scenes.Select(sc => (sc.Id, sc.Name)).ToList();
 
         public IReadOnlyList<(Guid Id, string Name)> Overlays()
-            => smg.Overlays.Select(o => (o.Id, o.Name)).ToList();
+            => studio.Overlays.Select(o => (o.Id, o.Name)).ToList();
 
-        public bool IsModuleUnlocked(string moduleId) => smg.ModuleUnlocked(moduleId);
-        public Guid? LiveSourceId => smg.ProgramSourceId;
-        public string ZoneLabel(Guid sourceId, Guid zoneId) => smg.StageZoneLabel?.Invoke(sourceId, zoneId);
+        public bool IsModuleUnlocked(string moduleId) => studio.ModuleUnlocked(moduleId);
+        public Guid? LiveSourceId => studio.ProgramSourceId;
+        public string ZoneLabel(Guid sourceId, Guid zoneId) => studio.StageZoneLabel?.Invoke(sourceId, zoneId);
         /// <summary>The current state of a toggle awareness setting, read off the live
         /// auto-switcher (<see cref="IMasterModeStudio.Awareness"/>).</summary>
-        public bool? Awareness(string kind) => smg.ProgramAutoSwitcherOverlay()?.AutoSwitcherSettings is { } s
+        public bool? Awareness(string kind) => studio.ProgramAutoSwitcherOverlay()?.AutoSwitcherSettings is { } s
             ? kind switch { "zone" => s.FaceAwareSwitchingEnabled, "gap" => s.SpeechPauseEnabled, _ => s.ConcertModeEnabled }
             : (bool?)null;
 
@@ -126,8 +123,8 @@ public partial class Studio : ObservableObject, IDisposable
         {
             // Null until an auto-switcher is programmed, so callers can tell "no mix" apart from
             // an all-zero mix.
-            if (smg.ProgramAutoSwitcherOverlay() is not { AutoSwitcherSettings: not null } overlay) return null;
-            var s = AutoSwitcherSettingsEditor.ForActiveScene(smg, overlay).Settings;
+            if (studio.ProgramAutoSwitcherOverlay() is not { AutoSwitcherSettings: not null } overlay) return null;
+            var s = AutoSwitcherSettingsEditor.ForActiveScene(studio, overlay).Settings;
             // Order is always A, B, C, D, matching the group letters that SetGroupMix and
             // NudgeGroupMix accept.
             IReadOnlyList<int> mix = new[] { s.GroupAPercentage, s.GroupBPercentage, s.GroupCPercentage, s.GroupDPercentage };
@@ -139,17 +136,17 @@ public partial class Studio : ObservableObject, IDisposable
         /// </summary>
         void ICommandDeckStudio.SetAwareness(string kind, bool enabled) => SetAwareness(kind, enabled);
         public void SetGroupMix(string group, int percentage)
-            => smg.SetGroupMix(CameraGroupExtensions.FromLetter(group), percentage);
+            => studio.SetGroupMix(CameraGroupExtensions.FromLetter(group), percentage);
 
         // IPackActionCatalog (MCP) — the Creator Pack Actions catalog/state, forwarded.
-        public PackActionInfo? Definition(string id) => smg.PackActions?.Definition(id);
+        public PackActionInfo? Definition(string id) => studio.PackActions?.Definition(id);
         /// <summary>
         /// With no pack-action catalog every action reports unavailable.
         /// </summary>
-        public bool IsAvailable(string id) => smg.PackActions?.IsAvailable(id) ?? false;
-        public string? Label(string id) => smg.PackActions?.Label(id);
-        public bool? State(string id) => smg.PackActions?.State(id);
+        public bool IsAvailable(string id) => studio.PackActions?.IsAvailable(id) ?? false;
+        public string? Label(string id) => studio.PackActions?.Label(id);
+        public bool? State(string id) => studio.PackActions?.State(id);
 
-        bool ICompanionModuleGate.IsUnlocked(string moduleId) => smg.ModuleUnlocked(moduleId);
+        bool ICompanionModuleGate.IsUnlocked(string moduleId) => studio.ModuleUnlocked(moduleId);
     }
 }

@@ -255,13 +255,13 @@ public sealed class MfVideoOverlayHost : IVideoOverlayHost, ILiveTextureSource, 
         private void Run()
         {
             MfRuntime.Acquire();
-            try { Play2(); }
+            try { PlaybackLoop(); }
             catch (Exception ex) when (ex is SharpGenException or COMException or IOException or UnauthorizedAccessException)
             { _failed = true; _playing = false; }
             finally { MfRuntime.Release(); }
         }
 
-        private void Play2()
+        private void PlaybackLoop()
         {
             // Audio is decoded at the mixer's rate so no resampling is needed downstream. 48000 is
             // used when there is no output.

@@ -397,12 +397,12 @@ public sealed partial class SceneCanvasView : UserControl
             return;
         }
         // The top-most layer under the pointer wins, unless the selected layer is in the stack there.
-        var hit2 = _vm.TopLayerAt(c);
+        var layerHit = _vm.TopLayerAt(c);
         // Clicking anywhere over the selected layer keeps it selected, even if another layer lies
-        // above it there. hit2 may be null when no layer is under the pointer.
-        if (_vm.SelectedLayerId is Guid sel && _vm.StackAt(c).Contains(sel)) hit2 = sel;
-        _vm.Select(hit2);
-        if (hit2 is Guid gid && _vm.BeginDrag(gid, DragMode.Move, additive, HandleCorner.TopLeft, HandleEdge.Top))
+        // above it there. layerHit may be null when no layer is under the pointer.
+        if (_vm.SelectedLayerId is Guid sel && _vm.StackAt(c).Contains(sel)) layerHit = sel;
+        _vm.Select(layerHit);
+        if (layerHit is Guid gid && _vm.BeginDrag(gid, DragMode.Move, additive, HandleCorner.TopLeft, HandleEdge.Top))
         {
             _dragging = true;
             _canvas.CapturePointer(e.Pointer);

@@ -231,9 +231,9 @@ public sealed partial class StudioCommands
         // permission and does nothing.
         if (!cut) return Done(ControlResult.Ok(("cut", false)));
         if (!call.AllowsOnAir) return Done(ControlResult.Fail("not_permitted", NotOnAir));
-        var cut2 = replay.Host.CutToStartShot();
+        var didCut = replay.Host.CutToStartShot();
         call.Note("Cut to the start shot");
-        return Done(ControlResult.Ok(("cut", cut2)));
+        return Done(ControlResult.Ok(("cut", didCut)));
     }
 
     // ---- Play review ---------------------------------------------------

@@ -883,7 +883,7 @@ public static class ScorebugDraw
             var dot = _u * 3;
             if (ShowLamps) ascent = Math.Max(ascent, dot);
 
-            // This width must match what Unit2 advances through: dot and gap, label, gap, and the
+            // This width must match what DrawUnit advances through: dot and gap, label, gap, and the
             // unpopped score. The first unit's width also fixes where the second unit and the
             // colour bars start.
             double Unit(string name, int score) => (ShowLamps ? dot + _u * 1.5 : 0)
@@ -906,7 +906,7 @@ public static class ScorebugDraw
             var x = (_w - gapW) / 2;
 
             var baseline = ascent;
-            void Unit2(double at, double width, string name, OverlayColor color,
+            void DrawUnit(double at, double width, string name, OverlayColor color,
                 int score, double flash, (bool Lit, OverlayColor Color)? lamp)
             {
                 if (lamp is { } l)
@@ -942,9 +942,9 @@ public static class ScorebugDraw
                     Shadow = shadow,
                 });
             }
-            Unit2(x, firstW, _s.FirstLabel, _first,
+            DrawUnit(x, firstW, _s.FirstLabel, _first,
                 _s.FirstScore, _s.FirstFlash, ShowLamps ? (_s.FirstLampLit, RedLamp) : null);
-            Unit2(x + firstW + _u * 3, secondW, _s.SecondLabel, _second,
+            DrawUnit(x + firstW + _u * 3, secondW, _s.SecondLabel, _second,
                 _s.SecondScore, _s.SecondFlash, ShowLamps ? (_s.SecondLampLit, GreenLamp) : null);
 
             // The colour bars sit 0.6u below the lowest descent, so they clear both names and

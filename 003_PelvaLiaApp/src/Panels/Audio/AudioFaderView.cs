@@ -116,9 +116,9 @@ public sealed class AudioFaderView : Grid
         // Align the center of the 2px fader cap line with the 4px slot center.
         _slot.Margin = new Thickness(left + width + 3, _capHeight / 2 - 1, 0, 0);
         _slot.CornerRadius = new CornerRadius(2);
-        _slot.Background = H3(Colors.Black, Color.FromArgb(255, 26, 26, 26), Colors.Black, true);
+        _slot.Background = ThreeStopGradient(Colors.Black, Color.FromArgb(255, 26, 26, 26), Colors.Black, true);
         _slot.BorderThickness = new Thickness(0.75);
-        _slot.BorderBrush = H3(Color.FromArgb(230, 0, 0, 0), Color.FromArgb(120, 128, 128, 128),
+        _slot.BorderBrush = ThreeStopGradient(Color.FromArgb(230, 0, 0, 0), Color.FromArgb(120, 128, 128, 128),
             Color.FromArgb(46, 255, 255, 255), true);
         _ticks.Children.Clear();
         // Scale marks live in their own Canvas layer.
@@ -349,7 +349,7 @@ public sealed class AudioFaderView : Grid
 
     // ---- 3-stop gradient, horizontal or vertical ----------------------
 
-    private static LinearGradientBrush H3(Color a, Color b, Color c, bool horizontal) =>
+    private static LinearGradientBrush ThreeStopGradient(Color a, Color b, Color c, bool horizontal) =>
         new()
         {
             StartPoint = horizontal ? new Point(0, 0.5) : new Point(0.5, 0),

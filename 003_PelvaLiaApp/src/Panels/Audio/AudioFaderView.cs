@@ -191,11 +191,11 @@ public sealed class AudioFaderView : Grid
             // below.
             double segY = h - (i + 1) * segPitch + inset / 2;
             double segH = Math.Max(0.5, segPitch - inset);
-            var dim1 = new Rectangle { Width = Math.Max(0, w - 1), Height = segH };
-            dim1.Fill = new SolidColorBrush(Color.FromArgb(36, col.R, col.G, col.B));
-            Microsoft.UI.Xaml.Controls.Canvas.SetLeft(dim1, 0.5);
-            Microsoft.UI.Xaml.Controls.Canvas.SetTop(dim1, segY);
-            dim.Children.Add(dim1);
+            var dimSegment = new Rectangle { Width = Math.Max(0, w - 1), Height = segH };
+            dimSegment.Fill = new SolidColorBrush(Color.FromArgb(36, col.R, col.G, col.B));
+            Microsoft.UI.Xaml.Controls.Canvas.SetLeft(dimSegment, 0.5);
+            Microsoft.UI.Xaml.Controls.Canvas.SetTop(dimSegment, segY);
+            dim.Children.Add(dimSegment);
             var live = new Rectangle { Width = Math.Max(0, w - 1), Height = segH };
             live.Fill = new SolidColorBrush(col);
             Microsoft.UI.Xaml.Controls.Canvas.SetLeft(live, 0.5);

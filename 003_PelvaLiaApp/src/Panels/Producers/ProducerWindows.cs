@@ -181,13 +181,13 @@ public static class ProducerWindows
             {
                 // Precedence is removed, then paused, then online, then offline; a removed
                 // producer never shows as online.
-                var status2 = producer.IsRevoked ? T("removed")
+                var producerStatus = producer.IsRevoked ? T("removed")
                     : producer.IsPaused ? T("disconnected for now")
                     : service.Online.ContainsKey(producer.Id) ? T("online")
                     : T("offline");
                 var items = new System.Collections.Generic.List<UIElement>
                 {
-                    Text($"{producer.Name} — {status2}. {producer.AbilitySummary}", 13),
+                    Text($"{producer.Name} — {producerStatus}. {producer.AbilitySummary}", 13),
                 };
                 if (!producer.IsRevoked)
                 {

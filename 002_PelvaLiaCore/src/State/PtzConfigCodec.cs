@@ -256,19 +256,19 @@ public static class PtzConfigCodec
 
         var cin = s.CinematicMotion;
         // Reuses the stored node so that its unmodelled keys survive.
-        var node2 = o["cinematicMotion"] as System.Text.Json.Nodes.JsonObject
+        var cinematicNode = o["cinematicMotion"] as System.Text.Json.Nodes.JsonObject
             ?? new System.Text.Json.Nodes.JsonObject();
-        node2["enabled"] = cin.Enabled;
+        cinematicNode["enabled"] = cin.Enabled;
         // A missing preset id is written as JSON null; the key itself is kept.
-        node2["startPresetId"] = cin.StartPresetId?.ToString("D").ToUpperInvariant();
-        node2["endPresetId"] = cin.EndPresetId?.ToString("D").ToUpperInvariant();
-        node2["preRollSeconds"] = cin.PreRollSeconds;
-        node2["motionDurationSeconds"] = cin.MotionDurationSeconds;
-        node2["completionBehavior"] = CinematicCompletionInfo.RawValue(cin.CompletionBehavior);
-        node2["easeDurationSeconds"] = cin.EaseDurationSeconds;
+        cinematicNode["startPresetId"] = cin.StartPresetId?.ToString("D").ToUpperInvariant();
+        cinematicNode["endPresetId"] = cin.EndPresetId?.ToString("D").ToUpperInvariant();
+        cinematicNode["preRollSeconds"] = cin.PreRollSeconds;
+        cinematicNode["motionDurationSeconds"] = cin.MotionDurationSeconds;
+        cinematicNode["completionBehavior"] = CinematicCompletionInfo.RawValue(cin.CompletionBehavior);
+        cinematicNode["easeDurationSeconds"] = cin.EaseDurationSeconds;
         // Filled in only when the key is absent or null, so a stored value is kept.
-        node2["cinematicZoomSpeed"] ??= 0.0;
-        o["cinematicMotion"] = node2;
+        cinematicNode["cinematicZoomSpeed"] ??= 0.0;
+        o["cinematicMotion"] = cinematicNode;
 
         // With no timings, the key is removed rather than written as an empty object.
         if (s.TripTimings.Count > 0)

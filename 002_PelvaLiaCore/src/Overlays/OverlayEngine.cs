@@ -715,11 +715,11 @@ public sealed class OverlayEngine
             var pad = o.ScriptureBackgroundMargins;
             // Margins scale with the content. For example, an 800-wide frame with 20 + 20 margins
             // at scale 1.5 gives width 740. The size never drops below 1.
-            var content2 = new RectD(frame.X + pad.Leading * scale, frame.Y + pad.Top * scale,
+            var contentRect = new RectD(frame.X + pad.Leading * scale, frame.Y + pad.Top * scale,
                 Math.Max(1, w - (pad.Leading + pad.Trailing) * scale), Math.Max(1, h - (pad.Top + pad.Bottom) * scale));
             var vbg = new VideoPlayerSpec(Derive(o.Id, 1), o.ScriptureBackgroundVideoPath!, VideoLoopMode.Infinite,
                 0, false, 0, false, 80, false, 12000, false, false, false, -40);
-            var videoLayers = VideoLayers(o, p, vbg, content2, mods, ctx, FitMode.Fill, LetterboxStyle.None,
+            var videoLayers = VideoLayers(o, p, vbg, contentRect, mods, ctx, FitMode.Fill, LetterboxStyle.None,
                 fx: null, opacity: o.ScriptureBackgroundOpacity ?? 1);
             // Inserted first, so the video sits behind the text.
             layers.InsertRange(0, videoLayers);

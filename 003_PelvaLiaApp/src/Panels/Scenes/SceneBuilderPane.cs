@@ -747,11 +747,11 @@ public sealed partial class SceneBuilderPane : UserControl
                 grid.Children.Add(badge);
             }
             // Adds this waiting camera directly, without opening the picker dialog.
-            var add2 = IconButton("\uE710", true, () => _vm.AddCamera(item.Id), 16);
-            ((FontIcon)add2.Content).Foreground = PanelBrushes.Ink("#30D158");
-            ToolTipService.SetToolTip(add2, L10n.Get("Add camera to scene"));
-            Grid.SetColumn(add2, 3);
-            grid.Children.Add(add2);
+            var addButton = IconButton("\uE710", true, () => _vm.AddCamera(item.Id), 16);
+            ((FontIcon)addButton.Content).Foreground = PanelBrushes.Ink("#30D158");
+            ToolTipService.SetToolTip(addButton, L10n.Get("Add camera to scene"));
+            Grid.SetColumn(addButton, 3);
+            grid.Children.Add(addButton);
             ToolTipService.SetToolTip(grid, item.Name);
             _panel.Children.Add(grid);
         }

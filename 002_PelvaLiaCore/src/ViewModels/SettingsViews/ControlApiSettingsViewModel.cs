@@ -98,12 +98,12 @@ public sealed class ControlApiSettingsViewModel
             int port = _server?.IsListening == true
                 ? _server.BoundPort
                 : _studio.ControlMonitor?.Port is > 0 and var p ? p : S.ControlServerPort;
-            var p2 = port.ToString(CultureInfo.InvariantCulture);
+            var portText = port.ToString(CultureInfo.InvariantCulture);
 
             // "Not listening" covers both a failed bind and having no server at all.
             return _server?.IsListening == true
-                ? L10n.Get("Listening on %@:%@.", host, p2)
-                : L10n.Get("Not listening on %@:%@ — another program may already have that port.", host, p2);
+                ? L10n.Get("Listening on %@:%@.", host, portText)
+                : L10n.Get("Not listening on %@:%@ — another program may already have that port.", host, portText);
         }
     }
 

@@ -660,8 +660,8 @@ public static class ScriptureLayouts
         {
             // The version is appended in parentheses and upper case, and only when it is
             // non-empty.
-            var ref1 = c.Reference + (c.Version.Length > 0 ? " (" + c.Version.ToUpperInvariant() + ")" : "");
-            reference = TextBlock.Fit(m, ref1, new FontSpec(null, o.FontSize * 0.5 * scale, 700),
+            var referenceText = c.Reference + (c.Version.Length > 0 ? " (" + c.Version.ToUpperInvariant() + ")" : "");
+            reference = TextBlock.Fit(m, referenceText, new FontSpec(null, o.FontSize * 0.5 * scale, 700),
                 o.TextColor.MultiplyAlpha(0.9),
                 new TextBlock.Options { MaxWidth = innerW, MaxLines = 1, MinScale = 0.5, Align = align, FillWidth = true });
         }

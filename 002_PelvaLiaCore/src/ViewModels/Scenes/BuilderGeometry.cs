@@ -204,9 +204,9 @@ public static class BuilderGeometry
             HandleEdge.Top => new RectD(frame.X, frame.Y + shift, frame.Width, frame.Height - shift),
             _ => frame with { Height = frame.Height + shift },
         };
-        var crop2 = new RectD(cx, cy, cw, ch);
+        var newCrop = new RectD(cx, cy, cw, ch);
         // Values within 1e-9 of the whole layer snap back to exactly 0,0,1,1.
-        return new CropResult(f, IsFullCrop(crop2) ? new RectD(0, 0, 1, 1) : crop2);
+        return new CropResult(f, IsFullCrop(newCrop) ? new RectD(0, 0, 1, 1) : newCrop);
     }
 
     /// <summary>True when a normalised-layer-space crop covers everything (null or the full frame).</summary>

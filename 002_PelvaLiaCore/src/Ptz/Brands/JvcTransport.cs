@@ -163,8 +163,8 @@ public sealed class JvcCamera(IJvcHttp http)
         string result    = BrandJson.AsString(response["Result"]) ?? "";
         // A missing Data becomes an empty object, so ParseStatus reads every member as null
         // instead of failing.
-        JsonObject data2 = response["Data"] as JsonObject ?? new JsonObject();
-        return new JvcResponse(requested, result, data2);
+        JsonObject responseData = response["Data"] as JsonObject ?? new JsonObject();
+        return new JvcResponse(requested, result, responseData);
     }
 
     /// <summary>

@@ -221,10 +221,10 @@ internal sealed class RoutingGridView : UserControl
                                   CornerRadius = new CornerRadius(6),
                                   Opacity = cell.OwnedByOtherInput ? 0.45 : 1.0 };
             Kit.Tip(b, cell.Tooltip);
-            int ch2 = cell.Channel;
+            int channel = cell.Channel;
             // Build replaces the whole Content, so the header counts and every cell show the
             // cycled state before the owner is told.
-            b.Click += (_, _) => { _vm.Cycle(ch2); Build(); _changed(); };
+            b.Click += (_, _) => { _vm.Cycle(channel); Build(); _changed(); };
             Grid.SetRow(b, i / 8); Grid.SetColumn(b, i % 8);
             grid.Children.Add(b);
         }

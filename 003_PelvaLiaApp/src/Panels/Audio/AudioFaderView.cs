@@ -116,9 +116,9 @@ public sealed class AudioFaderView : Grid
         // Align the center of the 2px fader cap line with the 4px slot center.
         _slot.Margin = new Thickness(left + width + 3, _capHeight / 2 - 1, 0, 0);
         _slot.CornerRadius = new CornerRadius(2);
-        _slot.Background = H3(Colors.Black, Color.FromArgb(255, 26, 26, 26), Colors.Black, true);
+        _slot.Background = ThreeStopGradient(Colors.Black, Color.FromArgb(255, 26, 26, 26), Colors.Black, true);
         _slot.BorderThickness = new Thickness(0.75);
-        _slot.BorderBrush = H3(Color.FromArgb(230, 0, 0, 0), Color.FromArgb(120, 128, 128, 128),
+        _slot.BorderBrush = ThreeStopGradient(Color.FromArgb(230, 0, 0, 0), Color.FromArgb(120, 128, 128, 128),
             Color.FromArgb(46, 255, 255, 255), true);
         _ticks.Children.Clear();
         // Scale marks live in their own Canvas layer.
@@ -191,11 +191,11 @@ public sealed class AudioFaderView : Grid
             // below.
             double segY = h - (i + 1) * segPitch + inset / 2;
             double segH = Math.Max(0.5, segPitch - inset);
-            var dim1 = new Rectangle { Width = Math.Max(0, w - 1), Height = segH };
-            dim1.Fill = new SolidColorBrush(Color.FromArgb(36, col.R, col.G, col.B));
-            Microsoft.UI.Xaml.Controls.Canvas.SetLeft(dim1, 0.5);
-            Microsoft.UI.Xaml.Controls.Canvas.SetTop(dim1, segY);
-            dim.Children.Add(dim1);
+            var dimSegment = new Rectangle { Width = Math.Max(0, w - 1), Height = segH };
+            dimSegment.Fill = new SolidColorBrush(Color.FromArgb(36, col.R, col.G, col.B));
+            Microsoft.UI.Xaml.Controls.Canvas.SetLeft(dimSegment, 0.5);
+            Microsoft.UI.Xaml.Controls.Canvas.SetTop(dimSegment, segY);
+            dim.Children.Add(dimSegment);
             var live = new Rectangle { Width = Math.Max(0, w - 1), Height = segH };
             live.Fill = new SolidColorBrush(col);
             Microsoft.UI.Xaml.Controls.Canvas.SetLeft(live, 0.5);
@@ -349,7 +349,7 @@ public sealed class AudioFaderView : Grid
 
     // ---- 3-stop gradient, horizontal or vertical ----------------------
 
-    private static LinearGradientBrush H3(Color a, Color b, Color c, bool horizontal) =>
+    private static LinearGradientBrush ThreeStopGradient(Color a, Color b, Color c, bool horizontal) =>
         new()
         {
             StartPoint = horizontal ? new Point(0, 0.5) : new Point(0.5, 0),

@@ -327,6 +327,18 @@ public class MevoRuleTests
     }
 }
 
+/// <summary>PTZ: a brand's readback request.</summary>
+public class PtzRuleTests
+{
+    [Fact]
+    public void A_telycam_readback_sends_func_and_the_image_fields_as_separate_query_parameters()
+    {
+        var query = PelvaLia.Core.Ptz.Brands.TelycamCamera.ReadbackPath().Split('?')[1].Split('&');
+        Assert.Equal("func=get", query[0]);
+        Assert.StartsWith("{\"image\":{\"WB_mode\":true,", Uri.UnescapeDataString(query[1]));
+    }
+}
+
 /// <summary>Audio: the fader's above-unity scale and the walkie wire format.</summary>
 public class AudioRuleTests
 {

@@ -159,9 +159,9 @@ public sealed class TelycamCamera
     public static string ReadbackPath()
     {
         // This produces {"image":{"WB_mode":true,...}}, with one field per key in ReadbackKeys
-        // order, and the whole JSON is percent-encoded.
+        // order, and the whole JSON is percent-encoded as its own query parameter after func.
         var fields = string.Join(",", ReadbackKeys.Select(k => $"\"{k}\":true"));
-        return "/cgi-bin/web.fcgi?func=get"
+        return "/cgi-bin/web.fcgi?func=get&"
             + EncodeUriComponent($"{{\"image\":{{{fields}}}}}");
     }
 

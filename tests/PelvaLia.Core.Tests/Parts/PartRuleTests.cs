@@ -327,7 +327,7 @@ public class MevoRuleTests
     }
 }
 
-/// <summary>PTZ: a brand's readback request.</summary>
+/// <summary>PTZ: a brand's readback request and a held button let go mid-repeat.</summary>
 public class PtzRuleTests
 {
     [Fact]
@@ -336,6 +336,28 @@ public class PtzRuleTests
         var query = PelvaLia.Core.Ptz.Brands.TelycamCamera.ReadbackPath().Split('?')[1].Split('&');
         Assert.Equal("func=get", query[0]);
         Assert.StartsWith("{\"image\":{\"WB_mode\":true,", Uri.UnescapeDataString(query[1]));
+    }
+
+    [Fact]
+    public async Task A_release_while_a_repeat_is_being_sent_stops_the_camera_after_that_repeat()
+    {
+        var clock = new PelvaLia.Core.Ptz.ManualPtzClock();
+        var hold = new PelvaLia.Core.ViewModels.Ptz.HoldRepeater(clock, new PelvaLia.Core.Ptz.StaticPtzSettings());
+        var sent = new List<string>();
+        using var repeating = new ManualResetEventSlim();
+        using var stopped = new ManualResetEventSlim();
+        int moves = 0;
+        // The repeat's move reaches the camera as its send returns, a moment after the button is let go.
+        hold.Press(() =>
+        {
+            if (++moves == 2) { repeating.Set(); stopped.Wait(TimeSpan.FromMilliseconds(500)); }
+            lock (sent) sent.Add("move");
+        }, () => { lock (sent) sent.Add("stop"); stopped.Set(); });
+        var repeat = Task.Run(() => clock.Advance(hold.Interval));
+        Assert.True(repeating.Wait(TimeSpan.FromSeconds(5)));
+        await Task.Run(hold.Release);
+        await repeat;
+        Assert.Equal(new[] { "move", "move", "stop" }, sent);
     }
 }
 

@@ -79,9 +79,10 @@ public sealed class HoldRepeater : IDisposable
         {
             if (!ReferenceEquals(_cts, cts)) return; // released while we waited our turn
             Sends++;
+            // send runs inside the lock, so a Release cannot run its stop between the check above
+            // and this send, and the stop always follows the last move.
+            send();
         }
-        // send runs outside the lock, so a slow transport does not hold up Press or Release.
-        send();
     }
 
     private async Task LoopAsync(Action send, CancellationTokenSource cts)

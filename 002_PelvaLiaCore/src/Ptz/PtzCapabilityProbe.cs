@@ -359,9 +359,10 @@ public sealed class PtzCapabilityProbe
             var t0 = Clock.Now;
 
             // A stop command, which cannot move the camera, timed until
-            // the response gap has passed.
+            // the camera's lane has sent it and had its answer, and never
+            // less than the response gap.
             _controller.SendCommand(new PtzCommand.Stop(), sourceId);
-            await Settle(P.ResponseGapSeconds).ConfigureAwait(false);
+            await Task.WhenAll(_controller.WhenIdle(sourceId), Settle(P.ResponseGapSeconds)).ConfigureAwait(false);
 
             samples.Add((Clock.Now - t0).TotalMilliseconds);
         }

@@ -327,7 +327,7 @@ public class MevoRuleTests
     }
 }
 
-/// <summary>PTZ: a brand's readback request and a held button let go mid-repeat.</summary>
+/// <summary>PTZ: a brand's readback request, a held button let go mid-repeat and the calibration's response time.</summary>
 public class PtzRuleTests
 {
     [Fact]
@@ -358,6 +358,40 @@ public class PtzRuleTests
         await Task.Run(hold.Release);
         await repeat;
         Assert.Equal(new[] { "move", "move", "stop" }, sent);
+    }
+
+    [Fact]
+    public async Task The_response_time_is_how_long_the_camera_takes_to_answer_a_stop()
+    {
+        var settings = new PelvaLia.Core.Ptz.StaticPtzSettings { Timing = new() { ZoneSettleTimeoutSeconds = 0.1, Probe = new() { ResponseSamples = 1, ScratchSettleSeconds = 0 } } };
+        using var ptz = new PelvaLia.Core.Ptz.PtzController(new()
+        {
+            Settings = settings,
+            Frames = new OneFrame(new PelvaLia.Core.Cameras.BgraFrame(new byte[16 * 16 * 4], 16, 16, 64)),
+            SinkFactory = _ => new SlowToStop(),
+        });
+        var camera = Guid.NewGuid();
+        ptz.ConfigureVisca(camera, "camera", 52381, PelvaLia.Core.Ptz.PtzProtocol.ViscaUdp);
+        var probe = new PelvaLia.Core.Ptz.PtzCapabilityProbe(ptz);
+        // The run is ended once the response time is shown.
+        ptz.CalibrationStepsChanged += () =>
+        {
+            if (ptz.CalibrationSteps is [{ Outcome: PelvaLia.Core.Ptz.CalibrationOutcome.Passed }, ..]) probe.Cancel();
+        };
+        await Assert.ThrowsAsync<PelvaLia.Core.Ptz.ProbeException>(() => probe.RunAsync(camera, "camera"));
+        Assert.True(int.Parse(ptz.CalibrationSteps[0].Detail.Split(' ')[0]) >= 300, ptz.CalibrationSteps[0].Detail);
+    }
+
+    sealed class OneFrame(PelvaLia.Core.Cameras.BgraFrame frame) : PelvaLia.Core.Ptz.IPtzFrameProvider
+    {
+        public PelvaLia.Core.Cameras.BgraFrame? RawFrame(Guid sourceId) => frame;
+    }
+
+    /// <summary>A camera that takes 300 ms to answer a stop and answers everything else at once.</summary>
+    sealed class SlowToStop : PelvaLia.Core.Ptz.IPtzCommandSink
+    {
+        public Task SendAsync(PelvaLia.Core.Ptz.PtzCommand command, CancellationToken ct = default)
+            => command is PelvaLia.Core.Ptz.PtzCommand.Stop ? Task.Delay(300, ct) : Task.CompletedTask;
     }
 }
 

@@ -216,10 +216,12 @@ public sealed class AIDirector
         if (local is not null && (!speechConfidence.HasValue ||
                                   speechConfidence.Value >= Settings.LocalParseMinimumConfidence))
         {
-            if (!await EnsureControlSessionAsync(text).ConfigureAwait(false)) return;
+            // Busy from before the grant is asked for, so a second instruction is dropped while the
+            // operator has not yet answered.
             IsWorking = true;
             try
             {
+                if (!await EnsureControlSessionAsync(text).ConfigureAwait(false)) return;
                 var input = new JsonObject();
                 // Every parameter goes in as a string first; the steps below replace only the ones
                 // that need a JSON number or boolean.
@@ -256,11 +258,11 @@ public sealed class AIDirector
                     : "") + "I couldn't match a built-in command, and no Anthropic API key is available for fallback.");
             return;
         }
-        if (!await EnsureControlSessionAsync(text).ConfigureAwait(false)) return;
         IsWorking = true;
         Changed?.Invoke();
         try
         {
+            if (!await EnsureControlSessionAsync(text).ConfigureAwait(false)) return;
             _conversation.Add(new JsonObject { ["role"] = "user", ["content"] = text });
             await RunLoopAsync().ConfigureAwait(false);
         }

@@ -1,4 +1,5 @@
 using System.Text.Json.Nodes;
+using PelvaLia.Core.AutoSwitcher;
 using PelvaLia.Core.Control;
 using static PelvaLia.Core.Tests.AppFixture;
 
@@ -43,6 +44,23 @@ public class ControlApiRuleTests
         var reply = await asking;
         Assert.Equal("denied", Error(reply));
         Assert.Equal("No thanks", (string?)reply["error"]!["message"]);
+    }
+
+    [Fact]
+    public async Task The_ai_director_is_busy_while_its_request_waits_so_a_second_instruction_is_dropped()
+    {
+        await using var app = await StartedAsync();
+        var director = app.Host.Director!;
+        var first = director.InstructAsync("next camera");
+        Assert.NotNull(app.Host.ControlSessions!.Pending);
+        Assert.True(director.IsWorking);
+        await director.InstructAsync("pause");
+
+        app.Host.ControlSessions.ApprovePending(TimeSpan.FromMinutes(10), allowOnAir: true);
+        await first;
+        Assert.False(director.IsWorking);
+        Assert.Equal(new[] { "next camera" }, director.Transcript.Where(t => t.Speaker == DirectorSpeaker.Operator).Select(t => t.Text));
+        Assert.Equal(2, director.Transcript.Count);
     }
 
     [Fact]

@@ -58,8 +58,14 @@ namespace PelvaLia.Core.Cameras
             {
                 return false;
             }
-            // The count rises on every call past the fast interval, even when the slow interval or
-            // an in-flight step then returns false.
+            // Checked before the count and address preference are updated, so neither advances
+            // while a step is still running.
+            if (InFlight)
+            {
+                return false;
+            }
+            // The count rises on every call past the fast interval, even when the slow interval
+            // then returns false.
             Attempts++;
             // Once MaxFastReconnectAttempts is exceeded, a step begins only after the longer
             // SlowReconnectIntervalSeconds since the last begin or completion.
@@ -70,12 +76,6 @@ namespace PelvaLia.Core.Cameras
             }
             PreferUrlAddress = NextPreferUrl(Attempts, t.UrlFallbackAfterAttempts,
                 hasUrl, PreferUrlAddress, lowBandwidth);
-            // Checked after the count and address preference are updated, so these advance even
-            // while a step is still running.
-            if (InFlight)
-            {
-                return false;
-            }
             InFlight = true;
             ReceiverStartTime = now;
             return true;

@@ -157,6 +157,22 @@ public class CameraSwitchingRuleTests
         Assert.True(concert.Enabled);
     }
 
+    [Fact]
+    public void An_ndi_reconnect_step_still_running_is_neither_counted_again_nor_moved_to_the_other_address()
+    {
+        var t = new NdiTimings();
+        var policy = new NdiReconnectPolicy();
+        Assert.True(policy.TryBegin(t, 4, hasUrl: true, lowBandwidth: false));
+        // The step hangs for a minute while the health sweep keeps asking every two seconds.
+        for (double now = 6; now <= 60; now += t.HealthSweepSeconds)
+            Assert.False(policy.TryBegin(t, now, hasUrl: true, lowBandwidth: false));
+        Assert.Equal((1, false), (policy.Attempts, policy.PreferUrlAddress));
+
+        policy.Completed(62);
+        Assert.True(policy.TryBegin(t, 66, hasUrl: true, lowBandwidth: false));
+        Assert.Equal((2, true), (policy.Attempts, policy.PreferUrlAddress));
+    }
+
     /// <summary>A source provider that behaves as the Windows one: it lists its webcams on
     /// RefreshLocalCameras, the network cameras it is handed after them, and each source it starts
     /// runs with a picture.</summary>

@@ -84,6 +84,23 @@ public class CameraSwitchingRuleTests
     }
 
     [Fact]
+    public async Task A_new_camera_added_to_an_auto_switcher_alone_joins_that_switchers_pool()
+    {
+        await using var app = await Start();
+        var s = app.Studio;
+        var overlay = s.ProgramAutoSwitcherOverlay()!;
+        var editor = AutoSwitcherSettingsEditor.ForActiveScene(s, overlay);
+        editor.AddToPool(Left.Id);
+        editor.AddToPool(Right.Id);
+
+        var offer = new NewCameraDetectedViewModel(s, [(Pulpit.Id, Pulpit.Name)]);
+        offer.SelectedSceneIds.Clear();
+        offer.SelectedAutoSwitcherIds.Add(overlay.Id);
+        Assert.True(offer.AddSelected());
+        Assert.Equal(new[] { Left.Id, Right.Id, Pulpit.Id }, s.ProgramAutoSwitcher!.EffectiveSettings.SourcePool);
+    }
+
+    [Fact]
     public async Task The_operators_default_screen_holds_through_camera_frames_until_lowered_or_cut_while_the_studios_own_leaves_on_a_picture()
     {
         await using var app = await Start();

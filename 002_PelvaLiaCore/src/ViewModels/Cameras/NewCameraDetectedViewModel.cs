@@ -5,6 +5,7 @@ using PelvaLia.Core.Json;
 using PelvaLia.Core.Localization;
 using PelvaLia.Core.Models;
 using PelvaLia.Core.State;
+using PelvaLia.Core.ViewModels.AutoSwitcher;
 
 namespace PelvaLia.Core.ViewModels.Cameras;
 
@@ -200,6 +201,23 @@ public sealed class NewCameraDetectedViewModel : ObservableObject
                         Frame = new RectD(0, 0, size.Width, size.Height),
                         ZIndex = scene.Sources.Count
                     });
+                }
+            }
+
+            foreach (var overlayId in SelectedAutoSwitcherIds)
+            {
+                if (_studio.OverlayById(overlayId) is not { Type: OverlayType.AutoSwitcher } overlay)
+                {
+                    continue;
+                }
+
+                s.PoolRemovedCameraIds.Remove(card.Id);
+                // An empty pool already cycles through every grouped camera, so only a chosen pool
+                // takes the camera by name.
+                var editor = AutoSwitcherSettingsEditor.ForActiveScene(_studio, overlay);
+                if (editor.Pool.Count > 0)
+                {
+                    editor.AddToPool(card.Id);
                 }
             }
         }

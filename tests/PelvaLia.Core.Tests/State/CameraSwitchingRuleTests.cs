@@ -84,6 +84,23 @@ public class CameraSwitchingRuleTests
     }
 
     [Fact]
+    public async Task A_new_camera_added_to_an_auto_switcher_alone_joins_that_switchers_pool()
+    {
+        await using var app = await Start();
+        var s = app.Studio;
+        var overlay = s.ProgramAutoSwitcherOverlay()!;
+        var editor = AutoSwitcherSettingsEditor.ForActiveScene(s, overlay);
+        editor.AddToPool(Left.Id);
+        editor.AddToPool(Right.Id);
+
+        var offer = new NewCameraDetectedViewModel(s, [(Pulpit.Id, Pulpit.Name)]);
+        offer.SelectedSceneIds.Clear();
+        offer.SelectedAutoSwitcherIds.Add(overlay.Id);
+        Assert.True(offer.AddSelected());
+        Assert.Equal(new[] { Left.Id, Right.Id, Pulpit.Id }, s.ProgramAutoSwitcher!.EffectiveSettings.SourcePool);
+    }
+
+    [Fact]
     public async Task The_operators_default_screen_holds_through_camera_frames_until_lowered_or_cut_while_the_studios_own_leaves_on_a_picture()
     {
         await using var app = await Start();
@@ -155,6 +172,22 @@ public class CameraSwitchingRuleTests
         Assert.True(Ok(await app.Call("awareness", new JsonObject { ["kind"] = "music", ["enabled"] = true })));
         Assert.True(s.ProgramAutoSwitcher!.MusicAwarenessActive);
         Assert.True(concert.Enabled);
+    }
+
+    [Fact]
+    public void An_ndi_reconnect_step_still_running_is_neither_counted_again_nor_moved_to_the_other_address()
+    {
+        var t = new NdiTimings();
+        var policy = new NdiReconnectPolicy();
+        Assert.True(policy.TryBegin(t, 4, hasUrl: true, lowBandwidth: false));
+        // The step hangs for a minute while the health sweep keeps asking every two seconds.
+        for (double now = 6; now <= 60; now += t.HealthSweepSeconds)
+            Assert.False(policy.TryBegin(t, now, hasUrl: true, lowBandwidth: false));
+        Assert.Equal((1, false), (policy.Attempts, policy.PreferUrlAddress));
+
+        policy.Completed(62);
+        Assert.True(policy.TryBegin(t, 66, hasUrl: true, lowBandwidth: false));
+        Assert.Equal((2, true), (policy.Attempts, policy.PreferUrlAddress));
     }
 
     /// <summary>A source provider that behaves as the Windows one: it lists its webcams on

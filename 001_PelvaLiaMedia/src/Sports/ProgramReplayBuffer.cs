@@ -26,6 +26,11 @@ public sealed partial class ProgramReplayBuffer : IReplayBuffer, IProgramFrameSi
     /// </summary>
     private readonly ReplayBufferCore<Packet> _core = new(new ReplayBufferConfig(0, 1, 0, new HashSet<string>()));
     private readonly object _gate = new();
+    /// <summary>
+    /// Held for a whole Arm or Disarm, so they run one at a time. The worker never takes it, so
+    /// Disarm may join the worker while holding it.
+    /// </summary>
+    private readonly object _armGate = new();
     private readonly AutoResetEvent _wake = new(false);
     private readonly Dictionary<Guid, Feed> _feeds = [];
     /// <summary>
@@ -116,47 +121,53 @@ public sealed partial class ProgramReplayBuffer : IReplayBuffer, IProgramFrameSi
 
     private void Arm()
     {
-        lock (_gate) {
-            // Arming twice is a no-op, so only one encoder thread ever runs.
-            if (_armed) return;
-            _armed = true;
-            // Cleared before the new worker starts, or it would see the previous Disarm's stop
-            // flag and exit on its first wake.
-            _stop = false;
-            _worker = new Thread(Run) { IsBackground = true, Name = "Replay buffer encoder" };
-            _worker.Start();
+        // Arm and Disarm run one at a time, so a re-arm waits until a Disarm under way has
+        // joined the old worker and cleared its feeds before it clears the stop flag.
+        lock (_armGate) {
+            lock (_gate) {
+                // Arming twice is a no-op, so only one encoder thread ever runs.
+                if (_armed) return;
+                _armed = true;
+                // Cleared before the new worker starts, or it would see the previous Disarm's stop
+                // flag and exit on its first wake.
+                _stop = false;
+                _worker = new Thread(Run) { IsBackground = true, Name = "Replay buffer encoder" };
+                _worker.Start();
+            }
+            // Registered outside _gate, since the compositor thread calls OnProgramFrame, which takes
+            // _gate.
+            _compositor.AddSink(this, ProgramTarget.Landscape, SinkRole.Monitor);
+            ArmedChanged?.Invoke(true);
         }
-        // Registered outside _gate, since the compositor thread calls OnProgramFrame, which takes
-        // _gate.
-        _compositor.AddSink(this, ProgramTarget.Landscape, SinkRole.Monitor);
-        ArmedChanged?.Invoke(true);
     }
 
     private void Disarm()
     {
-        Thread? worker;
-        lock (_gate) {
-            if (!_armed) return;
-            _armed = false;
-            // Set before the wake, so the worker leaves its loop instead of encoding one more
-            // frame.
-            _stop = true;
-            worker = _worker;
-            _worker = null;
-        }
-        ArmedChanged?.Invoke(false);
-        _compositor.RemoveSink(this);
-        _wake.Set();
-        // The worker closes every feed's encoder on its way out, so _feeds may only be cleared
-        // after it has finished.
-        worker?.Join();
-        lock (_gate) {
-            // OnProgramFrame reads _armed without the lock, so a frame can still land here during
-            // Disarm; the worker exits without taking it, and this releases it.
-            _pending?.Release();
-            _pending = null;
-            // Dropping the feeds also resets their admitted size and rate limit for the next arm.
-            _feeds.Clear();
+        lock (_armGate) {
+            Thread? worker;
+            lock (_gate) {
+                if (!_armed) return;
+                _armed = false;
+                // Set before the wake, so the worker leaves its loop instead of encoding one more
+                // frame.
+                _stop = true;
+                worker = _worker;
+                _worker = null;
+            }
+            ArmedChanged?.Invoke(false);
+            _compositor.RemoveSink(this);
+            _wake.Set();
+            // The worker closes every feed's encoder on its way out, so _feeds may only be cleared
+            // after it has finished.
+            worker?.Join();
+            lock (_gate) {
+                // OnProgramFrame reads _armed without the lock, so a frame can still land here during
+                // Disarm; the worker exits without taking it, and this releases it.
+                _pending?.Release();
+                _pending = null;
+                // Dropping the feeds also resets their admitted size and rate limit for the next arm.
+                _feeds.Clear();
+            }
         }
     }
 

@@ -139,7 +139,10 @@ public sealed partial class PlayReviewController
         var settings = _host.Settings.Clamped();
         // A copy, so the background loop walks a fixed list.
         var angles = active.Angles.ToList();
-        _ = Task.Run(async () =>
+        // Started on the caller's thread, not the thread pool: the proxy work runs in the host's
+        // own tasks, and each await comes back to the thread that drives the review, so Proxies,
+        // LastProblem, the reviewers and their sends are never changed from two threads at once.
+        _ = new Func<Task>(async () =>
         {
             foreach (var angle in angles)
             {
@@ -173,7 +176,7 @@ public sealed partial class PlayReviewController
                 // An angle ready is worth offering now, not only at the end.
                 Pump();
             }
-        });
+        })();
     }
 
     /// <summary>When the clock starts, and so when reviewers who opened late are told it has.</summary>

@@ -79,9 +79,31 @@ public static class CutListExport
     }
 
     /// <summary>
-    /// The timecode of a sidecar's last marker — used as the recording's end.
-    /// "00:00:00:00" for an empty marker list.
+    /// The recording's end: its last marker's timecode carried on by the wall-clock time from that
+    /// marker to the sidecar's end stamp. A sidecar that was never ended, or whose last marker's
+    /// timecode does not read, ends at that marker. "00:00:00:00" for an empty marker list.
     /// </summary>
-    public static string EndTimecodeFor(RecordingSidecar sidecar) =>
-        sidecar.Markers.OrderBy(m => m.Frame).LastOrDefault()?.Timecode ?? "00:00:00:00";
+    public static string EndTimecodeFor(RecordingSidecar sidecar)
+    {
+        var last = sidecar.Markers.OrderBy(m => m.Frame).LastOrDefault();
+        if (last is null || sidecar.EndedAt is not { } end || !TryFrames(last.Timecode, sidecar.TimecodeRate, out var frames))
+            return last?.Timecode ?? "00:00:00:00";
+        return new Timecode(frames + Timecode.FromSeconds((end - last.WallClock).TotalSeconds, sidecar.TimecodeRate).Frames,
+            sidecar.TimecodeRate).Label;
+    }
+
+    /// <summary>The frame count an "HH:MM:SS:FF" (drop-frame "HH:MM:SS;FF") label stands for at a rate.</summary>
+    static bool TryFrames(string label, TimecodeRate rate, out int frames)
+    {
+        frames = 0;
+        var parts = label.Split(':', ';');
+        var f = new int[4];
+        if (parts.Length != 4) return false;
+        for (var i = 0; i < 4; i++)
+            if (!int.TryParse(parts[i], NumberStyles.None, CultureInfo.InvariantCulture, out f[i])) return false;
+        // A drop-frame label skips the first frame numbers of every minute but each tenth.
+        var minutes = f[0] * 60 + f[1];
+        frames = (minutes * 60 + f[2]) * rate.Nominal() + f[3] - rate.DroppedPerMinute() * (minutes - minutes / 10);
+        return true;
+    }
 }

@@ -50,6 +50,24 @@ public class RecordingRuleTests
         Assert.True(first.Finished);
     }
 
+    [Fact]
+    public void An_edl_whose_last_marker_is_a_cue_keeps_the_last_clip_to_the_recordings_end()
+    {
+        foreach (var rate in new[] { PelvaLia.Core.Settings.TimecodeRate.Fps30, PelvaLia.Core.Settings.TimecodeRate.Fps29_97 })
+        {
+            var start = ProgrammeClock.StartForHour(1, rate);
+            var at = new DateTime(2025, 1, 1, 12, 0, 0, DateTimeKind.Utc);
+            RecordingMarker Cue(int frame, string label) =>
+                new(Guid.NewGuid(), MarkerKind.Cue, frame, start.Adding(frame).Label, 0, at.AddSeconds(frame / 30.0), label, new Dictionary<string, string>());
+            var sidecar = new RecordingSidecar { TimecodeRate = rate, StartedAt = at, StartTimecode = start.Label, EndedAt = at.AddSeconds(70) };
+            sidecar.Markers.AddRange([Cue(0, "Intro"), Cue(1500, "Talk")]);
+            var cuts = CutListExport.Cuts(sidecar.Markers, CutListExport.EndTimecodeFor(sidecar));
+            Assert.Equal(2, cuts.Count);
+            // The last cue's wall clock is 50 s in, so its clip runs 20 s more to the end stamp.
+            Assert.Equal(start.Adding(1500 + Timecode.FromSeconds(20, rate).Frames).Label, cuts[1].EndTimecode);
+        }
+    }
+
     private sealed class Writers : IRecordingWriterFactory
     {
         public List<Writer> Opened { get; } = [];

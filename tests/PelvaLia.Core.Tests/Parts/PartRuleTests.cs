@@ -509,6 +509,21 @@ public class SceneUndoRuleTests
     }
 }
 
+/// <summary>Scene templates: the ops a template's frame is drawn with, bottom first.</summary>
+public class SceneTemplateRuleTests
+{
+    [Fact]
+    public void A_polaroid_cards_shadow_is_drawn_behind_the_card()
+    {
+        var t = PelvaLia.Core.Scenes.Templates.TemplateCatalog.ById("creators.polaroid")!;
+        var ops = PelvaLia.Core.Scenes.Templates.TemplateComposer.Compose(t, "", "", "", t.ResolvedShapes(),
+            PelvaLia.Core.Scenes.Templates.TemplateLayer.Frame).Layer.ToList();
+        var shadow = ops.FindIndex(o => o is PelvaLia.Core.Scenes.Templates.ArtPolygon { ShadowRadius: > 0 });
+        var card = ops.FindIndex(o => o is PelvaLia.Core.Scenes.Templates.ArtRoundRect { Fill: { } f } && f == PelvaLia.Core.Overlays.OverlayColor.White);
+        Assert.InRange(shadow, 0, card - 1);
+    }
+}
+
 /// <summary>Camera actions: the action schedule across a restart and go-live.</summary>
 public class ActionScheduleRuleTests
 {

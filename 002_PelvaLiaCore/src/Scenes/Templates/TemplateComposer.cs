@@ -431,14 +431,14 @@ public static class TemplateComposer
             if (t.Layout == TemplateLayout.PolaroidRow)
             {
                 // The card extends 18 pixels on every side, plus 60 more at the bottom. The shadow
-                // is added after the white card.
+                // is added before the white card, so it sits behind it.
                 var borderBox = new RectD(rect.X - 18, rect.Y - 18,
                     rect.Width + 36, rect.Height + 36 + 60);
-                ops.Add(new ArtRoundRect(borderBox, 4, OverlayColor.White));
                 ops.Add(new ArtPolygon(ShapePolygons.Rect(borderBox))
                 {
                     ShadowRadius = 24, ShadowOffsetY = 10,
                 });
+                ops.Add(new ArtRoundRect(borderBox, 4, OverlayColor.White));
                 continue;
             }
 

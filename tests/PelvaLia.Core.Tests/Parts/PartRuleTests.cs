@@ -522,6 +522,18 @@ public class SceneTemplateRuleTests
         var card = ops.FindIndex(o => o is PelvaLia.Core.Scenes.Templates.ArtRoundRect { Fill: { } f } && f == PelvaLia.Core.Overlays.OverlayColor.White);
         Assert.InRange(shadow, 0, card - 1);
     }
+
+    [Fact]
+    public void A_polaroid_card_leaves_its_camera_slot_open()
+    {
+        var t = PelvaLia.Core.Scenes.Templates.TemplateCatalog.ById("creators.polaroid")!;
+        var ops = PelvaLia.Core.Scenes.Templates.TemplateComposer.Compose(t, "", "", "", t.ResolvedShapes(),
+            PelvaLia.Core.Scenes.Templates.TemplateLayer.Frame).Layer.ToList();
+        var cards = Enumerable.Range(0, ops.Count)
+            .Where(i => ops[i] is PelvaLia.Core.Scenes.Templates.ArtRoundRect { Fill: { } f } && f == PelvaLia.Core.Overlays.OverlayColor.White).ToList();
+        Assert.Equal(3, cards.Count);
+        Assert.All(cards, i => Assert.True(ops[i + 1] is PelvaLia.Core.Scenes.Templates.ArtPolygon { Clear: true }));
+    }
 }
 
 /// <summary>Camera actions: the action schedule across a restart and go-live.</summary>

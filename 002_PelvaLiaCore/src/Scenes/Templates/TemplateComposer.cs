@@ -439,6 +439,8 @@ public static class TemplateComposer
                     ShadowRadius = 24, ShadowOffsetY = 10,
                 });
                 ops.Add(new ArtRoundRect(borderBox, 4, OverlayColor.White));
+                // The card covers the slot cut out above, so the slot is cut out of it again.
+                ops.Add(new ArtPolygon(ShapePolygons.Points(shape, rect)) { Clear = true });
                 continue;
             }
 

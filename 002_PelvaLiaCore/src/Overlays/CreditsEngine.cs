@@ -147,14 +147,15 @@ public static class CreditsEngine
         FontSpec TitleFont(double size, int weight, bool serif = false) =>
             FontFor(c.TitleFontName, c.FontName, size, c.TitleBold ? Math.Max(weight, 700) : weight, c.TitleItalic, c.TitleUnderline, serif);
 
-        Frag Text(string text, FontSpec font, OverlayColor color, double tracking = 0)
+        Frag Text(string text, FontSpec font, OverlayColor color, double tracking = 0, double? fitWidth = null)
         {
             FontSpec fitted = font;
-            // Text is only refitted when it is wider than the column. Text that fits keeps the
-            // requested font size.
-            if (TextMeasure.Width(m, text, font, tracking) > columnWidth)
+            double width = fitWidth ?? columnWidth;
+            // Text is only refitted when it is wider than the column (or the given cell width).
+            // Text that fits keeps the requested font size.
+            if (TextMeasure.Width(m, text, font, tracking) > width)
             {
-                fitted = TextFit.FitOneLine(m, text, font, columnWidth, 0.3, tracking);
+                fitted = TextFit.FitOneLine(m, text, font, width, 0.3, tracking);
             }
 
             return Frag.Text(m, text, fitted, color, tracking, null, TextAlign.Leading, null, false);
@@ -397,8 +398,8 @@ public static class CreditsEngine
                 Frag Cell(RollingCreditsEntry? entry) =>
                     entry != null
                         ? Frag.VStack(6, Frag.Cross.Center,
-                            Text(entry.Name, NameFont(nameSize, 600), nameColor),
-                            entry.Title.Length > 0 ? Text(entry.Title, TitleFont(titleSize, 400), roleColor) : null).MinSize(cell, 0, center: true)
+                            Text(entry.Name, NameFont(nameSize, 600), nameColor, fitWidth: cell),
+                            entry.Title.Length > 0 ? Text(entry.Title, TitleFont(titleSize, 400), roleColor, fitWidth: cell) : null).MinSize(cell, 0, center: true)
                         : Frag.Spacer(cell, 0);
 
                 // Copied to a list so the loop can look ahead by index.

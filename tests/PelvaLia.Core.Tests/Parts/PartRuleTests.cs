@@ -10,8 +10,8 @@ using static PelvaLia.Core.Tests.AppFixture;
 
 namespace PelvaLia.Core.Tests.Parts;
 
-/// <summary>Recording: the disk limit a take starts and stops by, where a feed's audio lands, and a
-/// restarted delayed start.</summary>
+/// <summary>Recording: the disk limit a take starts and stops by, where a feed's audio lands, a
+/// restarted delayed start, and where an EDL's last clip ends.</summary>
 public class RecordingRuleTests
 {
     [Fact]
@@ -93,7 +93,7 @@ public class RecordingRuleTests
     }
 }
 
-/// <summary>Overlays: text set from outside.</summary>
+/// <summary>Overlays: text set from outside, and the rolling credits' rows.</summary>
 public class OverlayRuleTests
 {
     [Fact]
@@ -106,6 +106,26 @@ public class OverlayRuleTests
         await app.Call("overlay_text", new JsonObject { ["overlay"] = lower.Id.ToString(), ["secondary"] = "" });
         Assert.Null(lower.SecondaryText);
         Assert.Equal("Grace", lower.PrimaryText);
+    }
+
+    [Fact]
+    public void Two_long_names_side_by_side_keep_a_dual_column_row_inside_its_column()
+    {
+        var name = new string('N', 40);  // 960 wide at 48: wider than an 810 cell, narrower than the 1920 column
+        var content = new PelvaLia.Core.Overlays.CreditsContent
+        {
+            Layout = "dualColumnList",
+            Entries = [new() { Name = name }, new() { Name = name }],
+        };
+        var column = PelvaLia.Core.Overlays.CreditsEngine.Layout(new HalfEmMeasurer(), content, 1920);
+        Assert.InRange(column.Frag.W, 0, 1920);
+    }
+
+    /// <summary>Every character is half the font size wide; a line is the font size tall.</summary>
+    private sealed class HalfEmMeasurer : PelvaLia.Core.Overlays.ITextMeasurer
+    {
+        public double Width(string text, PelvaLia.Core.Overlays.FontSpec font) => text.Length * font.Size / 2;
+        public PelvaLia.Core.Overlays.FontMetricsPts Metrics(PelvaLia.Core.Overlays.FontSpec font) => new(font.Size * 0.8, font.Size * 0.2, 0);
     }
 }
 

@@ -10,8 +10,8 @@ using static PelvaLia.Core.Tests.AppFixture;
 
 namespace PelvaLia.Core.Tests.Parts;
 
-/// <summary>Recording: the disk limit a take starts and stops by, where a feed's audio lands, and a
-/// restarted delayed start.</summary>
+/// <summary>Recording: the disk limit a take starts and stops by, where a feed's audio lands, a
+/// restarted delayed start, and where an EDL's last clip ends.</summary>
 public class RecordingRuleTests
 {
     [Fact]
@@ -50,6 +50,24 @@ public class RecordingRuleTests
         Assert.True(first.Finished);
     }
 
+    [Fact]
+    public void An_edl_whose_last_marker_is_a_cue_keeps_the_last_clip_to_the_recordings_end()
+    {
+        foreach (var rate in new[] { PelvaLia.Core.Settings.TimecodeRate.Fps30, PelvaLia.Core.Settings.TimecodeRate.Fps29_97 })
+        {
+            var start = ProgrammeClock.StartForHour(1, rate);
+            var at = new DateTime(2025, 1, 1, 12, 0, 0, DateTimeKind.Utc);
+            RecordingMarker Cue(int frame, string label) =>
+                new(Guid.NewGuid(), MarkerKind.Cue, frame, start.Adding(frame).Label, 0, at.AddSeconds(frame / 30.0), label, new Dictionary<string, string>());
+            var sidecar = new RecordingSidecar { TimecodeRate = rate, StartedAt = at, StartTimecode = start.Label, EndedAt = at.AddSeconds(70) };
+            sidecar.Markers.AddRange([Cue(0, "Intro"), Cue(1500, "Talk")]);
+            var cuts = CutListExport.Cuts(sidecar.Markers, CutListExport.EndTimecodeFor(sidecar));
+            Assert.Equal(2, cuts.Count);
+            // The last cue's wall clock is 50 s in, so its clip runs 20 s more to the end stamp.
+            Assert.Equal(start.Adding(1500 + Timecode.FromSeconds(20, rate).Frames).Label, cuts[1].EndTimecode);
+        }
+    }
+
     private sealed class Writers : IRecordingWriterFactory
     {
         public List<Writer> Opened { get; } = [];
@@ -75,7 +93,7 @@ public class RecordingRuleTests
     }
 }
 
-/// <summary>Overlays: text set from outside.</summary>
+/// <summary>Overlays: text set from outside, and the rolling credits' rows.</summary>
 public class OverlayRuleTests
 {
     [Fact]
@@ -88,6 +106,26 @@ public class OverlayRuleTests
         await app.Call("overlay_text", new JsonObject { ["overlay"] = lower.Id.ToString(), ["secondary"] = "" });
         Assert.Null(lower.SecondaryText);
         Assert.Equal("Grace", lower.PrimaryText);
+    }
+
+    [Fact]
+    public void Two_long_names_side_by_side_keep_a_dual_column_row_inside_its_column()
+    {
+        var name = new string('N', 40);  // 960 wide at 48: wider than an 810 cell, narrower than the 1920 column
+        var content = new PelvaLia.Core.Overlays.CreditsContent
+        {
+            Layout = "dualColumnList",
+            Entries = [new() { Name = name }, new() { Name = name }],
+        };
+        var column = PelvaLia.Core.Overlays.CreditsEngine.Layout(new HalfEmMeasurer(), content, 1920);
+        Assert.InRange(column.Frag.W, 0, 1920);
+    }
+
+    /// <summary>Every character is half the font size wide; a line is the font size tall.</summary>
+    private sealed class HalfEmMeasurer : PelvaLia.Core.Overlays.ITextMeasurer
+    {
+        public double Width(string text, PelvaLia.Core.Overlays.FontSpec font) => text.Length * font.Size / 2;
+        public PelvaLia.Core.Overlays.FontMetricsPts Metrics(PelvaLia.Core.Overlays.FontSpec font) => new(font.Size * 0.8, font.Size * 0.2, 0);
     }
 }
 
@@ -556,6 +594,33 @@ public class SceneUndoRuleTests
         Assert.False(history.CanRedo);
         Assert.Equal("edited", history.Undo("latest"));
         Assert.Equal("one", history.Undo("edited"));
+    }
+}
+
+/// <summary>Scene templates: the ops a template's frame is drawn with, bottom first.</summary>
+public class SceneTemplateRuleTests
+{
+    [Fact]
+    public void A_polaroid_cards_shadow_is_drawn_behind_the_card()
+    {
+        var t = PelvaLia.Core.Scenes.Templates.TemplateCatalog.ById("creators.polaroid")!;
+        var ops = PelvaLia.Core.Scenes.Templates.TemplateComposer.Compose(t, "", "", "", t.ResolvedShapes(),
+            PelvaLia.Core.Scenes.Templates.TemplateLayer.Frame).Layer.ToList();
+        var shadow = ops.FindIndex(o => o is PelvaLia.Core.Scenes.Templates.ArtPolygon { ShadowRadius: > 0 });
+        var card = ops.FindIndex(o => o is PelvaLia.Core.Scenes.Templates.ArtRoundRect { Fill: { } f } && f == PelvaLia.Core.Overlays.OverlayColor.White);
+        Assert.InRange(shadow, 0, card - 1);
+    }
+
+    [Fact]
+    public void A_polaroid_card_leaves_its_camera_slot_open()
+    {
+        var t = PelvaLia.Core.Scenes.Templates.TemplateCatalog.ById("creators.polaroid")!;
+        var ops = PelvaLia.Core.Scenes.Templates.TemplateComposer.Compose(t, "", "", "", t.ResolvedShapes(),
+            PelvaLia.Core.Scenes.Templates.TemplateLayer.Frame).Layer.ToList();
+        var cards = Enumerable.Range(0, ops.Count)
+            .Where(i => ops[i] is PelvaLia.Core.Scenes.Templates.ArtRoundRect { Fill: { } f } && f == PelvaLia.Core.Overlays.OverlayColor.White).ToList();
+        Assert.Equal(3, cards.Count);
+        Assert.All(cards, i => Assert.True(ops[i + 1] is PelvaLia.Core.Scenes.Templates.ArtPolygon { Clear: true }));
     }
 }
 

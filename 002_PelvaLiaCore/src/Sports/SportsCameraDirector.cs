@@ -24,12 +24,12 @@ public sealed record SportsCameraMoment(
 
 /// C2 `SportsCameraRules.isLivePlay` — only the idle and live states can be
 /// live play; every other state never is. Within those, trust the running
-/// clock. No-clock sports (fencing): action IS Live-state.
+/// clock. No-clock sports (baseball): action IS Live-state.
 public static class SportsCameraRules
 {
     /// <summary>
-    /// Example: basketball, Pregame, clock running gives live. Fencing has no clock, so Idle with a
-    /// ticking clock is not live; only the Live state is.
+    /// Example: basketball, Pregame, clock running gives live. Baseball has no clock, so Pregame with
+    /// a ticking clock is not live; only the Live state is.
     /// </summary>
     public static bool IsLivePlay(SportsCameraMoment m) => m.State switch
     {
@@ -122,9 +122,10 @@ public sealed class SportsCameraDirector
         // tick a lamp was actually on.
         if (board.First.LampOn || board.Second.LampOn) _lampSeenAt = now;
         var state = _host.FlowState;
-        // A running clock promotes Pregame to Live, so a clockless sport still reads as live play
-        // here.
-        if (state == GameState.Pregame && board.ClockRunning) state = GameState.Live;
+        // A running clock promotes Pregame to Live only where the sport has a clock; a clockless
+        // sport is live play in the Live state alone.
+        if (state == GameState.Pregame && board.ClockRunning
+            && SportKindInfo.Definition(_host.Scoreboard.Sport).Clock != SportClock.None) state = GameState.Live;
         var moment = new SportsCameraMoment(
             Sport: _host.Scoreboard.Sport,
             State: state,

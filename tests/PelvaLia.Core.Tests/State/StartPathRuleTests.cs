@@ -163,6 +163,37 @@ public class StartPathRuleTests
     }
 
     [Fact]
+    public void A_running_board_clock_before_the_start_is_live_play_only_for_a_sport_with_a_clock()
+    {
+        var host = new DirectorHost();
+        host.Settings.IsEnabled = true;
+        host.Board.ClockRunning = true;
+        var director = new SportsCameraDirector(host);
+
+        host.Scoreboard.Sport = SportKind.Baseball;
+        director.Update(0);
+        Assert.Same(host.Settings.StoppageGroups, director.Decision.Groups);
+        host.Scoreboard.Sport = SportKind.Basketball;
+        director.Update(0.2);
+        Assert.Same(host.Settings.LivePlayGroups, director.Decision.Groups);
+    }
+
+    /// <summary>The director's host with no game flow attached (Pregame), no replay and no cameras.</summary>
+    sealed class DirectorHost : ICameraDirectorHost
+    {
+        public SportsCameraSettings Settings { get; } = new();
+        public bool SportsScoreboardUnlocked => true;
+        public Scoreboard Board { get; } = new();
+        public SportsScoreboardSettings Scoreboard { get; } = new();
+        public GameState FlowState => GameState.Pregame;
+        public double? LatestActionStartTime => null;
+        public Guid? CurrentAutoSwitcherSourceId => null;
+        public IEnumerable<Guid> ObsbotCameraIds => [];
+        public void SetAiTracking(Guid cameraId, bool on) { }
+        public void SetAutoFrameEnabled(bool enabled, Guid sourceId) { }
+    }
+
+    [Fact]
     public async Task A_queued_capability_probe_runs_on_the_program_poll_and_waits_while_its_camera_is_on_air()
     {
         await using var t = await Start();

@@ -70,6 +70,10 @@ public sealed class SportsEventSettings
         settings.ShowRecordLine = Field("showRecordLine", settings.ShowRecordLine);
         // The count is taken as stored, with no range check here.
         settings.TickerCount = Field("tickerCount", settings.TickerCount);
+        // Keys this type does not declare go to Extra, so ToJson writes them back unchanged.
+        string[] known = ["shapes", "meet", "golf", "tournament", "resultsAtLastTouch", "showRecordLine", "tickerCount"];
+        foreach (var property in root.EnumerateObject())
+            if (!known.Contains(property.Name)) (settings.Extra ??= [])[property.Name] = property.Value.Clone();
         return settings;
     }
 

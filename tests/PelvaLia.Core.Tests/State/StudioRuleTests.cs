@@ -94,6 +94,17 @@ public class StudioRuleTests
     }
 
     [Fact]
+    public async Task Sports_event_settings_keep_the_keys_they_do_not_know_through_a_read_and_a_save()
+    {
+        await using var app = new AppFixture();
+        app.Studio.Settings.SportsEvent = System.Text.Json.JsonDocument.Parse("""{"tickerCount":5,"later":{"on":true}}""").RootElement;
+
+        Assert.Equal(5, app.Studio.SportsEventSettings.TickerCount);
+        app.Studio.FlushSportsSettings();
+        Assert.True(app.Studio.Settings.SportsEvent!.Value.GetProperty("later").GetProperty("on").GetBoolean());
+    }
+
+    [Fact]
     public async Task Factory_reset_backs_up_then_clears_settings_and_opens_a_fresh_profile()
     {
         await using var app = new AppFixture();

@@ -436,7 +436,10 @@ public partial class Studio : ObservableObject, IDisposable
                     AutoSwitcherSettingsOps.RebalancePercentages(settings, PercentageGroup.GroupD);
                     break;
                 default:
-                    settings.GroupCPercentage = percentage;
+                    // C takes what A, B and D leave, so D gives way to it; the rebalance cuts D to
+                    // fit beside A and B, and C gets the rest.
+                    settings.GroupDPercentage = 100 - settings.GroupAPercentage - settings.GroupBPercentage - percentage;
+                    AutoSwitcherSettingsOps.RebalancePercentages(settings, PercentageGroup.GroupD);
                     break;
             }
         });

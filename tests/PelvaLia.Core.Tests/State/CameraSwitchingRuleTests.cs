@@ -140,6 +140,22 @@ public class CameraSwitchingRuleTests
     }
 
     [Fact]
+    public async Task Setting_or_nudging_group_C_keeps_the_group_mix_at_100()
+    {
+        await using var app = await StartedAsync();
+        var s = app.Studio;
+        Assert.True(s.SetGroupMix(CameraGroup.GroupA, 40));
+        Assert.True(s.SetGroupMix(CameraGroup.GroupB, 30));
+        Assert.True(s.SetGroupMix(CameraGroup.GroupD, 10));
+
+        Assert.True(Ok(await app.Call("group_mix", new JsonObject { ["group"] = "C", ["percentage"] = 25 })));
+        Assert.Equal([40, 30, 25, 5], s.DeckStudio.GroupMix()!);
+        // C gets only what A and B leave.
+        Assert.True(s.NudgeGroupMix(CameraGroup.GroupC, 10));
+        Assert.Equal([40, 30, 30, 0], s.DeckStudio.GroupMix()!);
+    }
+
+    [Fact]
     public async Task Concert_mode_from_the_panel_and_the_control_api_reaches_the_switcher_through_the_scenes_snapshot()
     {
         await using var app = await StartedAsync();

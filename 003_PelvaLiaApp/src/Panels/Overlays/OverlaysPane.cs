@@ -37,7 +37,13 @@ public sealed partial class OverlaysPane : UserControl
         _pane.AddCard(PackCards.Card(new PackCardInfo("overlays.onAir",
             PelvaLia.Core.Localization.L10n.Get("On the Scene"), _vm.OnSceneSubtitle, "\uE7F7"), _sceneBody, true, tint));
 
-        _vm.PropertyChanged += (_, _) => Schedule();
+        // The preview size is left to its slider, which lays the tiles out again when a drag ends;
+        // rebuilding at each step would replace the slider under the pointer.
+        _vm.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName is not (nameof(OverlaysPanelViewModel.PreviewSize) or nameof(OverlaysPanelViewModel.TileWidth) or nameof(OverlaysPanelViewModel.TileHeight)))
+                Schedule();
+        };
         _vm.Rows.CollectionChanged += (_, _) => Schedule();
         _vm.OnScene.CollectionChanged += (_, _) => Schedule();
         Unloaded += (_, _) => _vm.Dispose();
@@ -113,6 +119,8 @@ public sealed partial class OverlaysPane : UserControl
         // mode.
         if (_vm.ViewMode != OverlayViewMode.Previews) return header;
         var size = Kit.SliderRow("", 96, 340, 1, _vm.PreviewSize, v => _vm.PreviewSize = v, v => ((int)v).ToString());
+        // The size is stored at each step; the tiles are laid out again once the drag ends.
+        size.AddHandler(UIElement.PointerCaptureLostEvent, new PointerEventHandler((_, _) => Schedule()), true);
         return Kit.VStack(6, header, size);
     }
 

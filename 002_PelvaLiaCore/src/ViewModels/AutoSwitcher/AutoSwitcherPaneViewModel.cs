@@ -55,8 +55,8 @@ public sealed class AutoSwitcherPaneViewModel
     public string AiDirectorTooltip => L10n.Get("Open the full AI Director panel (Ctrl+Shift+D)");
 
     /// <summary>
-    /// "AI Director" opens the Director panel, so it is shown only from the
-    /// Director control level upwards.
+    /// "AI Director" opens the Director panel, so it is shown only at the
+    /// Full control level.
     /// </summary>
     public bool ShowsAiDirectorButton => _level() >= ControlLevel.Full;
 
